@@ -1,0 +1,516 @@
+namespace CoreTuning {
+    using System;
+    using System.Drawing;
+    using System.Linq;
+    using System.Windows.Forms;
+    using System.IO;
+    using System.Reflection;
+    using System.Diagnostics;
+    using System.Collections.Generic;
+    using System.Threading;
+    using System.Threading.Tasks;
+    public partial class MainForm : Form {
+        /// <summary>
+        /// Waits until IsSafe turns false, checking every 10 ms, before any failure review starts.
+        /// </summary>
+        private async Task AnalyseFailure() {
+            List<int> isFailedCores;
+            List<int> dropdownIndex;
+            while (this.IsSafe) {
+                await Task.Delay(10);
+            }
+            isFailedCores = new List<int>();
+            dropdownIndex = new List<int>();
+            try {
+                int failCoreX = 0;
+                int failCoreY = 0;
+                int dropCore = 0;
+                int dropThread = 0;
+                // Stays 0 when ThresholdMode is neither 1 nor 2, and that 0 then appears in the
+                // dialog's load-threshold answers.
+                double threadLoad = 0;
+                bool helpActive = false;
+                this.GetWindowPosition( out failCoreX, out failCoreY );
+                if(this.ThresholdMode == 2) {
+                    threadLoad = this.LoadThresholdA;
+                }
+                else if(this.ThresholdMode == 1) {
+                    threadLoad = this.LoadThresholdB;
+                }
+                // Turns each selected index into a zero-based core number (dropCore) and a
+                // one-based number for the log and dropdown (dropThread). With IsLogging, two
+                // indices share a core, so 7 gives core 3, shown as #4.
+                foreach(int failInd in this.SelectedCores) {
+                    if(this.IsLogging){
+                        if(this.CoreCount == 16 || this.CoreCount == 6 || this.CoreCount == 8){
+                            dropCore = failInd / 2;
+                            dropThread = dropCore + 1;
+                        }else if(this.CoreCount == 12){
+                            if(failInd <= 11){
+                                dropCore = failInd / 2;
+                                dropThread = dropCore + 1;
+                            }else{
+                                dropCore = (failInd-4) / 2;
+                                dropThread = dropCore + 1;
+                            }
+                        }
+                    }else{
+                        if(this.CoreCount == 16 || this.CoreCount == 6 || this.CoreCount == 8){
+                            dropCore = failInd;
+                            dropThread = dropCore + 1;
+                        }else if(this.CoreCount == 12){
+                            if(failInd <= 11){
+                                dropCore = failInd;
+                                dropThread = dropCore + 1;
+                            }else{
+                                dropCore = failInd-2;
+                                dropThread = dropCore + 1;
+                            }
+                        }
+                    }
+                    // Both lists skip duplicates, so two indices that map to one core add that
+                    // core only once.
+                    if(!isFailedCores.Contains(dropCore)){
+                        isFailedCores.Add(dropCore);
+                    }
+                    if(!dropdownIndex.Contains(dropThread)){
+                        dropdownIndex.Add(dropThread);
+                    }
+                }
+                // The review runs only once per error date: the date text is saved to memory and
+                // to two settings slots before anything else happens, so a later call with the
+                // same date skips this block.
+                if(this.CheckErrors && this.LastErrorDate.ToString() != this.LastErrorDateText && this.ErrorDetected){
+                    this.LastErrorDateText = this.LastErrorDate.ToString();
+                    this.SettingsStore.SetValue("LAST_ERROR_DATE", this.LastErrorDateText, 2, "SETTINGS");
+                    this.SettingsStore.SetValue("LAST_ERROR_DATE", this.LastErrorDateText, 3, "SETTINGS");
+                    if(isFailedCores.Count > 0){
+                        this.Log("\n");
+                        // Reads dropdownIndex and Timestamps by the same position i as
+                        // isFailedCores. The first two lists are filled together in the loop
+                        // above.
+                        for(int i = 0;i<isFailedCores.Count;i++){
+                            this.Log("Core #"+dropdownIndex[i] + " is not able to run at the requested frequency. Date of failure: " + this.Timestamps[i]+".");
+                        }
+                    }else if(this.ErrorDetected){
+                        this.Log("An abnormal system shutdown was detected. Date of failure: " + this.LastErrorDate.ToString() +".");
+                        for(int j = 0;j<this.CoreCount;j++){
+                            isFailedCores.Add(j);
+                        }
+                    }
+                    if(isFailedCores.Count > 0){
+                        // Without ShowWarnings this returns at once. That skips the profile button
+                        // update and RefreshState at the end of the method.
+                        if(!this.ShowWarnings){
+                            this.Log("The help of the Assistant is possible only in the \"PRO\" version.");
+                            return;
+                        }else if(this.PboMode == true && this.CoValues.Min() < 0 && this.ProfileModeEnabled == false){
+                            // Dialog position is given as an offset from the window position read
+                            // above. Answer 0 accepts the fix; any other answer restores the
+                            // window and stops.
+                            int issue = AssistantDialog.Ask("Some of the core(s) were not able to run at the requested frequency. The details are in the log.","HYDRA ASSISTANT suggests changing some AMD PBO2 values (CO) to solve the problem.",true,"Yeah, let's give it a try.",true,"I want to ignore the ASSISTANT's help.",false,"---",false,"---",false,"---",failCoreX + 640 - 350, failCoreY + 384 - 216);
+                            this.AfterDialogClosed();
+                            if(issue == 0){
+                                this.AdjustCurveOptimizer(isFailedCores);
+                                this.ApplyChanges();
+                            }else{
+                                this.RestoreWindowPosition(failCoreX, failCoreY);
+                                return;
+                            }
+                        }else if(this.PboMode == false && this.ProfileModeEnabled == true){
+                            int issue = AssistantDialog.Ask("Some of the core(s) were not able to run at the requested frequency. The details are in the log.","HYDRA ASSISTANT will help solve the problem. What were you doing before the failure?",true,"I played а game.",true,"The system was in a state of inactivity (idle).",true,"I used a multi-threaded load, CPU usage > " + threadLoad + "%.",true,"I used a low-threaded load, CPU usage < " + threadLoad + "%.",true,"I want to ignore the ASSISTANT's help.",failCoreX + 640 - 350, failCoreY + 384 - 216);
+                            this.AfterDialogClosed();
+                            // 4 is the fifth button, "ignore". Every other answer turns the
+                            // assistant on here, and it is turned off again after RunAssistant
+                            // below.
+                            if(issue != 4){
+                                helpActive = true;
+                                this.ToggleAssistant();
+                            }
+                            if(issue == 0){
+                                // Moves the game offset one step down, clamped at index 0, and
+                                // keeps the dropdown in step with it. The log labels each step as
+                                // -25.
+                                this.GameOffsetIndex -= 1;
+                                if(this.GameOffsetIndex < 0) {this.GameOffsetIndex = 0;}
+                                this.gameOffsetDropdown.SelectedIndex = this.GameOffsetIndex;
+                                this.Log("GAME CO OFFSET -25");
+                                this.RecreateProfile(MainForm.ProfileKind.Game, isFailedCores);
+                            }
+                            // An answer of 0 that is not caught by these branches falls to the
+                            // final else. That restores the window and returns, so the game case
+                            // never reaches ApplyChanges or RunAssistant.
+                            if(issue == 1){
+                                this.ResetTuning();
+                                this.AdjustFailedCores(isFailedCores, false);
+                                this.ApplyChanges();
+                            }else if(issue == 2){
+                                this.ResetTuning();
+                                this.AdjustFailedCores(isFailedCores);
+                                this.RecreateProfile(MainForm.ProfileKind.MultiThreaded, isFailedCores);
+                                this.ApplyChanges();
+                            }else if(issue == 3){
+                                this.ResetTuning();
+                                this.AdjustFailedCores(isFailedCores, false);
+                                this.RecreateProfile(MainForm.ProfileKind.LowThreaded, isFailedCores);
+                                this.ApplyChanges();
+                            }else{
+                                this.RestoreWindowPosition(failCoreX, failCoreY);
+                                return;
+                            }
+                        }else if(this.PboMode == true && this.ProfileModeEnabled == true){
+                            int issue = AssistantDialog.Ask("Some of the core(s) were not able to run at the requested frequency. The details are in the log.","HYDRA ASSISTANT will help solve the problem. What were you doing before the failure?",true,"I played а game.",true,"The system was in a state of inactivity (idle).",true,"I used a multi-threaded load, CPU usage > " + threadLoad + "%.",true,"I used a low-threaded load, CPU usage < " + threadLoad + "%.",true,"I want to ignore the ASSISTANT's help.",failCoreX + 640 - 350, failCoreY + 384 - 216);
+                            this.AfterDialogClosed();
+                            if(issue != 4){
+                                helpActive = true;
+                                this.ToggleAssistant();
+                            }
+                            if(issue == 0){
+                                if(this.GameProfileEnabled) {
+                                    this.GameOffsetIndex -= 1;
+                                    if(this.GameOffsetIndex < 0) {this.GameOffsetIndex = 0;}
+                                    this.gameOffsetDropdown.SelectedIndex = this.GameOffsetIndex;
+                                    this.Log("GAME CO OFFSET -25");
+                                    this.RecreateProfile(MainForm.ProfileKind.Game, isFailedCores);
+                                }else{
+                                    this.AdjustCurveOptimizer(isFailedCores);
+                                }
+                            }
+                            if(issue == 1){
+                                // For idle, the curve optimizer is used when no idle profile
+                                // exists. Otherwise the tuning is reset and only the failed cores
+                                // are adjusted.
+                                if(!this.IdleProfileEnabled){
+                                    this.AdjustCurveOptimizer(isFailedCores);
+                                }else{
+                                    this.ResetTuning();
+                                    this.AdjustFailedCores(isFailedCores, false);
+                                }
+                                this.ApplyChanges();
+                            }else if(issue == 2){
+                                // If a profile of this kind exists, only the curve optimizer is
+                                // adjusted before the profile is rebuilt. Otherwise tuning starts
+                                // over from a reset.
+                                if(this.HasProfile(MainForm.ProfileKind.MultiThreaded)){
+                                    this.AdjustCurveOptimizer(isFailedCores);
+                                    this.RecreateProfile(MainForm.ProfileKind.MultiThreaded, isFailedCores);
+                                }else{
+                                    this.ResetTuning();
+                                    this.AdjustFailedCores(isFailedCores);
+                                    this.RecreateProfile(MainForm.ProfileKind.MultiThreaded, isFailedCores);
+                                }
+                                this.ApplyChanges();
+                            }else if(issue == 3){
+                                if(this.HasProfile(MainForm.ProfileKind.LowThreaded)){
+                                    this.AdjustCurveOptimizer(isFailedCores);
+                                    this.RecreateProfile(MainForm.ProfileKind.LowThreaded, isFailedCores);
+                                }else{
+                                    this.ResetTuning();
+                                    this.AdjustFailedCores(isFailedCores, true);
+                                    this.RecreateProfile(MainForm.ProfileKind.LowThreaded, isFailedCores);
+                                }
+                                this.ApplyChanges();
+                            }else{
+                                this.RestoreWindowPosition(failCoreX, failCoreY);
+                                return;
+                            }
+                        }
+                        // Only runs when profile mode is on or the user accepted help.
+                        if(this.ProfileModeEnabled || helpActive){
+                            await this.RunAssistant(this.PboMode, failCoreX, failCoreY);
+                        }
+                        this.RestoreWindowPosition(failCoreX, failCoreY);
+                        if(helpActive){
+                            this.ToggleAssistant();
+                        }
+                    }
+                    
+                }
+            }catch(Exception ex){
+                this.Log("AnalyseCrash");
+                this.Log(ex.ToString());
+            }
+            this.Log("\n");
+
+            
+            // Enables the profile button only when IsProfileReady reports true. This runs after
+            // the try, so it runs even when the review threw.
+            if(this.IsProfileReady() == false){
+                ((Control)this.profileButton).Enabled = false;
+            }else{
+                ((Control)this.profileButton).Enabled = true;
+            }
+            await this.RefreshState();
+        }
+
+        private async Task RunBoostTest() {
+            this.BoostTestRunning = true;
+            this.WindowState = FormWindowState.Minimized;
+            // Cinebench writes its log next to this executable. The process starts elevated
+            // through the "runas" verb.
+            string param = "g_acceptDisclaimer=true g_CinebenchCpu1Test=true g_logFile=\"" + System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\CBlog.log\"";
+            Process testProcess = new Process() {
+                StartInfo = new ProcessStartInfo() {
+                    WorkingDirectory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\CB23",
+                    FileName = "Cinebench.exe",
+                    Verb = "runas",
+                    Arguments = param ?? ""
+                }
+            };
+            testProcess.Start();
+            
+            // Waits at most 18 s, as 18 one-second steps, for the benchmark to come up. It stops
+            // early if BoostTestRunning is cleared.
+            for (int i = 0; i<18000 && this.BoostTestRunning; i+=1000){
+                await Task.Delay(1000);
+            }
+            this.WindowState = FormWindowState.Normal;
+            // Spreads 100 % across twice ProcessorCount. For example, 16 processors give 100/16/2
+            // = 3.125.
+            double loadShare = 100d / this.ProcessorCount / 2d;
+            MainForm.SetLoadShare(loadShare);
+            this.Log("\n");
+            this.SetStatus("Boost testing started!");
+            this.boostProgress.Value = 0;
+            double[] avgFreq = new double[this.CoreCount];
+            double[] avgTemp = new double[this.CoreCount];
+            double[] avgVid = new double[this.CoreCount];
+            double[] avgSecondary = new double[this.CoreCount];
+            double[] avgPower = new double[this.CoreCount];
+
+            double[] maxFreq = new double[this.CoreCount];
+            double[] maxTemp = new double[this.CoreCount];
+            double[] maxVid = new double[this.CoreCount];
+            double[] maxSecondary = new double[this.CoreCount];
+            double[] maxPower = new double[this.CoreCount];
+            
+            try {
+                for(int coreIndex = 0;coreIndex < this.CoreCount && this.BoostTestRunning;coreIndex++) {
+                    long coreAffin;
+                    // With IsLogging, only every second logical processor is used, one per core.
+                    // Core 3 then maps to bit 6 (0x40); without it, core 3 maps to bit 3 (0x8).
+                    if(this.IsLogging){
+                        coreAffin = (1L << (coreIndex * 2));
+                    }else{
+                        coreAffin = (1L << coreIndex);
+                    }               
+                    try{
+                        // If the affinity cannot be set (for example, the process has exited), the
+                        // method returns. No results are logged and the status is not updated.
+                        testProcess.ProcessorAffinity = (IntPtr)coreAffin;
+                    }catch{
+                        return;
+                    }
+                    // Gives the benchmark 2 s on the new core before sampling starts.
+                    await Task.Delay(2000);
+                    for(int sampleIndex = 0;sampleIndex < 50 && this.BoostTestRunning;sampleIndex++) {
+                        bool cinebenchFound = false;
+                        // Checks up to 5 times, 50 ms apart, that a process named "Cinebench" is
+                        // still in the snapshot.
+                        for(int pollCount = 0;pollCount < 5 && !cinebenchFound;pollCount++){
+                            MainForm.TakeProcessSnapshot(out MainForm.ProcessSnapshot);
+                            for(int p = 0;p < MainForm.ProcessSnapshot.Count;p++){
+                                if(Process.GetProcessById((int)MainForm.ProcessSnapshot.ProcessIds[p]).ProcessName == "Cinebench"){
+                                    cinebenchFound = true;
+                                    break;
+                                }
+                            }
+                            await Task.Delay(50);
+                        }
+                        if(cinebenchFound){
+                            if(sampleIndex > 0){
+                                // Each new sample weighs half against everything before it, so
+                                // this is a decaying average, not a plain mean. For example, 4000
+                                // and a new 4200 give 4100.
+                                avgFreq[coreIndex] = Math.Round((avgFreq[coreIndex] + this.Telemetry.CoreFrequencies[coreIndex])/2, 0);
+                                avgTemp[coreIndex] = Math.Round((avgTemp[coreIndex] + this.Telemetry.CoreTemperatures[coreIndex])/2, 1);
+                                avgVid[coreIndex] = Math.Round((avgVid[coreIndex] + this.Voltage.Vid)/2, 3);
+                                avgPower[coreIndex] = Math.Round((avgPower[coreIndex] + this.Telemetry.CorePowers[coreIndex])/2, 2);
+                                avgSecondary[coreIndex] = Math.Round((avgSecondary[coreIndex] + this.Telemetry.CoreSecondaryValues[coreIndex])/2, 3);
+
+                                if(maxFreq[coreIndex] < this.Telemetry.CoreFrequencies[coreIndex]){
+                                    maxFreq[coreIndex] = this.Telemetry.CoreFrequencies[coreIndex];
+                                }
+                                if(maxTemp[coreIndex] < this.Telemetry.CoreTemperatures[coreIndex]){
+                                    maxTemp[coreIndex] = this.Telemetry.CoreTemperatures[coreIndex];
+                                }
+                                if(maxVid[coreIndex] < this.Voltage.Vid){
+                                    maxVid[coreIndex] = this.Voltage.Vid;
+                                }
+                                if(maxPower[coreIndex] < this.Telemetry.CorePowers[coreIndex]){
+                                    maxPower[coreIndex] = this.Telemetry.CorePowers[coreIndex];
+                                }
+                                if(maxSecondary[coreIndex] < this.Telemetry.CoreSecondaryValues[coreIndex]){
+                                    maxSecondary[coreIndex] = this.Telemetry.CoreSecondaryValues[coreIndex];
+                                }
+                            }else{
+                                // The first sample seeds both the average and the maximum, so the
+                                // comparisons above start from a real reading and not from 0.
+                                avgFreq[coreIndex] = this.Telemetry.CoreFrequencies[coreIndex];
+                                avgTemp[coreIndex] = this.Telemetry.CoreTemperatures[coreIndex];
+                                avgVid[coreIndex] = this.Voltage.Vid;
+                                avgPower[coreIndex] = this.Telemetry.CorePowers[coreIndex];
+                                avgSecondary[coreIndex] = this.Telemetry.CoreSecondaryValues[coreIndex];
+
+                                maxFreq[coreIndex] = this.Telemetry.CoreFrequencies[coreIndex];
+                                maxTemp[coreIndex] = this.Telemetry.CoreTemperatures[coreIndex];
+                                maxVid[coreIndex] = this.Voltage.Vid;
+                                maxPower[coreIndex] = this.Telemetry.CorePowers[coreIndex];
+                                maxSecondary[coreIndex] = this.Telemetry.CoreSecondaryValues[coreIndex];
+                            }
+                            // Samples are taken PollingInterval*5 ms apart, up to 50 per core.
+                            await Task.Delay(this.PollingInterval * 5);
+                        }else{
+                            avgFreq[coreIndex] = 0;
+                            avgTemp[coreIndex] = 0;
+                            avgVid[coreIndex] = 0;
+                            avgPower[coreIndex] = 0;
+                            avgSecondary[coreIndex] = 0;
+
+                            maxFreq[coreIndex] = 0;
+                            maxTemp[coreIndex] = 0;
+                            maxVid[coreIndex] = 0;
+                            maxPower[coreIndex] = 0;
+                            maxSecondary[coreIndex] = 0;
+                            // When the benchmark is gone, this core's figures are zeroed. Pushing
+                            // both loop counters past their limits ends the sampling and the core
+                            // loop together.
+                            sampleIndex = 100;
+                            coreIndex = this.CoreCount-1;
+                            this.SetTestActive(false);
+                        }
+                        
+                        // The integer division rounds down. With 12 cores each step is 8, so the
+                        // bar ends at 96, not 100.
+                        this.boostProgress.Value = (int)(100/this.CoreCount)*(coreIndex+1);
+                    }
+                }
+            }catch{
+                Console.WriteLine();
+            }
+            this.boostProgress.Value = 0;
+            // A cleared BoostTestRunning flag means the test was stopped. In that case the results
+            // table is not logged.
+            if (!this.BoostTestRunning) {
+                this.SetStatus("Boost testing terminated!");
+                return;
+            }else{
+                this.SetStatus("Boost testing finished!");
+                this.SetTestActive(false);
+                this.Log("\n");
+                this.Log("HYDRA BOOST TESTER RESULTS");
+                this.Log("CORE | AVG/MAX FREQ |   POWER   |    TEMP    |    VID   |");
+            }
+            for(int i = 0;i<this.CoreCount;i++){
+                // Pads labels to two digits (C01…C09, then C10…) so the columns line up.
+                this.Log(string.Concat(new string[] { ((i<9) ? ("C0"+(i+1).ToString()):("C" + (i+1).ToString())) + "\t" + avgFreq[i] + " / " + maxFreq[i] + "\t" + avgPower[i] + "\t   " + avgTemp[i] + "\t   " + avgVid[i] }));
+            }
+
+            this.Log("\n");
+        }
+        
+        private async void ConfirmBoostTest(object dt, EventArgs du) {
+            string todo;
+            Point mainLoc = this.Location;
+            // The dialog returns "1" for YES. Any other result does nothing.
+            todo = ChoiceDialog.Ask("You start the BOOST TEST.", "Click \"YES\" if you want to continue.", "YES", "NO", mainLoc.X + 640 - 300, mainLoc.Y + 384 - 100);
+            this.AfterDialogClosed();
+            if(todo == "1"){
+                bool restoreCheckbox = false;
+                // Auto mode is switched off while the test runs and switched back on afterwards,
+                // but only if it was on before.
+                if(this.AutoModeEnabled == true){
+                    restoreCheckbox = true;
+                    this.AutoModeEnabled = false;
+                    this.autoModeCheckBox.Checked = false;
+                    Thread.Sleep(200);
+                }
+                this.BoostTestRunning = true;
+                // The benchmark must sit in the CB23 folder next to this executable. If it is
+                // missing, the download page opens and no test runs.
+                if(File.Exists(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CB23\\Cinebench.exe")){
+                    ((TabControl)this.mainPages).SelectedIndex = 2;
+                    ((TabControl)this.detailPages).SelectedIndex = 1;
+                    this.SelectMode(4);
+                    // SelectMode may clear BoostTestRunning. In that case only the controls are
+                    // restored.
+                    if(this.BoostTestRunning){
+                        this.SetControlsEnabled(false);
+                        // Process monitoring is paused only in profile mode, and only for the
+                        // length of the test.
+                        if(this.ProfileModeEnabled){
+                            this.SuspendMonitoring = true;
+                        }
+                        await this.RunProfileTest();
+                        if(this.ProfileModeEnabled){
+                            this.SuspendMonitoring = false;
+                        }
+                        this.RestoreControls();
+                    }else{
+                        this.RestoreControls();
+                    }
+                }else{
+                    this.BoostTestRunning = false;
+                    this.Log("Cinebench R23 not found!");
+                    Process.Start("https://www.maxon.net/en/downloads/cinebench-r23-downloads/");
+                }
+                if(restoreCheckbox == true){
+                    this.AutoModeEnabled = true;
+                    this.autoModeCheckBox.Checked = true;
+                }
+            }
+        }
+        
+        private async void RunSelectedAction(object dt, EventArgs du) {
+            Point mainLoc = this.Location;
+            int choice = ChoiceMenu.Ask(mainLoc.X + 640 - 300, mainLoc.Y + 384 - 100);
+            this.AfterDialogClosed();
+            // Choice 3 cancels before any mode change.
+            if(choice == 3) {
+                return;
+            }
+            this.SelectMode(6);
+            if(choice == 2) {
+                this.RunSecondaryAction();
+            }else if(choice == 1) {
+                await this.RunAction(choice);
+            }else if(choice == 0) {
+                // Choice 0 pauses monitoring for as long as the action runs. Choice 1 leaves
+                // monitoring on.
+                this.SuspendMonitoring = true;
+                await this.RunAction(choice);
+                this.SuspendMonitoring = false;
+            }
+        }
+        
+        private async Task MonitorLoop() {
+            // Runs once per second. Cancellation is checked only after each delay, so the body
+            // runs at least once and stopping can take up to a second.
+            do {
+                if((this.ProfileModeEnabled && !this.IsSafe) || this.ProcessOverrideEnabled) {
+                    if(this.ProfileModeEnabled && !this.IsSafe) {
+                        // With no watched or excluded names, all process flags are cleared so that
+                        // no stale game or heavy-load state remains.
+                        if(this.WatchedProcessNames.Count != 0 || this.ExcludedNames.Count != 0){
+                            this.RefreshWatchedProcesses();
+                            this.WatchedProcessActive = true;
+                            this.ApplyWatchedProfile();
+                        }else{
+                            this.WatchedProcessActive = false;
+                            this.GameProcessRunning = false;
+                            this.HeavyProcessRunning = false;
+                        }
+                    }
+                    if(this.ProcessOverrideEnabled) {
+                        // Overrides are applied under SyncRoot so that they do not overlap other
+                        // code that locks the same object.
+                        lock(this.SyncRoot) {
+                            this.ApplyProcessOverrides();
+                        }
+                    }
+                }
+                await Task.Delay(1000);
+            } while(!this.MonitorCancellation.IsCancellationRequested);
+        }
+    }
+}

@@ -1,0 +1,244 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace CoreTuning
+{
+    public partial class MainForm : Form
+    {
+		#region PHASE56
+		private async Task RunCoreSweep(Process Process)
+        {
+            int completedSteps = 0;
+            int totalSteps = 0;
+            ulong affinityMask = 0;
+            double[] voltagesBefore = new double[uj];
+            double[] frequenciesBefore = new double[uj];
+            double[] temperaturesBefore = new double[uj];
+            double[] powersBefore = new double[uj];
+            double[] voltagesAfter = new double[uj];
+            double[] frequenciesAfter = new double[uj];
+            double[] temperaturesAfter = new double[uj];
+            double[] powersAfter = new double[uj];
+            double[] voltageDeltas = new double[uj];
+            double[] frequencyDeltas = new double[uj];
+            double[] temperatureDeltas = new double[uj];
+            double[] powerDeltas = new double[uj];
+            
+			try
+			{
+				for (int i = 0; i < uj; i++)
+				{
+					if (mf[i])
+					{
+						// Each selected core is visited twice, once per pass, so progress reaches
+						// 100 only after both passes.
+						totalSteps += 2;
+					}
+				}
+				ber("\n");
+				ber("Changes in voltage, frequency, temperature and power consumption with respect to CO 0");
+				ber("CORE |  TEL VID  |  FREQ  |  TEMP  | POWER");
+				bes(1344, 1344, 1, 0, 1, false);
+				await Task.Delay(1000);
+				
+				Process.Start();
+
+				await Task.Delay(2000);
+
+				// nz is checked on every step so clearing it stops the sweep between readings.
+				for(int coreIndex = 0; coreIndex < uj && nz; coreIndex++)
+				{
+					if (!mf[coreIndex])
+					{
+						continue;
+					}
+					// Set affinity
+					ber(coreIndex, ref affinityMask);
+					// Pinning the load to this single core makes the readings reflect that core
+					// alone.
+					Process.ProcessorAffinity = (IntPtr)(long)affinityMask;
+
+					// Gives the load time to settle on the new core before readings start.
+					await Task.Delay(2000);
+						
+					for (int sampleIndex = 0; sampleIndex < 10 && nz; sampleIndex++)
+					{
+						// Take the average of many readings
+						if (sampleIndex == 0)
+						{
+							voltagesBefore[coreIndex] = VoltageSource.cip;
+							frequenciesBefore[coreIndex] = TelemetrySnapshot.cgl[coreIndex];
+							temperaturesBefore[coreIndex] = TelemetrySnapshot.cgh[coreIndex];
+							powersBefore[coreIndex] = TelemetrySnapshot.cgf[coreIndex];
+						}
+						else
+						{
+							// Each reading is halved into the previous value, so later readings
+							// weigh more than earlier ones; readings 10, 20 and 30 give 15, then
+							// 22.5, not the mean of 20.
+							voltagesBefore[coreIndex] = Math.Round((voltagesBefore[coreIndex] + VoltageSource.cip) / 2, 3);
+							frequenciesBefore[coreIndex] = Math.Round((frequenciesBefore[coreIndex] + TelemetrySnapshot.cgl[coreIndex]) / 2, 0);
+							temperaturesBefore[coreIndex] = Math.Round((temperaturesBefore[coreIndex] + TelemetrySnapshot.cgh[coreIndex]) / 2, 1);
+							powersBefore[coreIndex] = Math.Round((powersBefore[coreIndex] + TelemetrySnapshot.cgf[coreIndex]) / 2, 0);
+						}
+						await Task.Delay(250);
+					}
+					// Calculate progress bar
+					completedSteps++;
+					int progress = (int)Math.Round(completedSteps * 100.00 / totalSteps, 0);
+					// Rounding can push the value past 100, which the progress bar would reject,
+					// so it is clamped.
+					if (progress <= 100) zw.Value = progress;
+					else zw.Value = 100;
+				}
+				for (int coreIndex = 0; coreIndex < uj && nz; coreIndex++)
+				{
+					if (!mf[coreIndex])
+					{
+						continue;
+					}
+					// Set affinity
+					ber(coreIndex, ref affinityMask);
+					Process.ProcessorAffinity = (IntPtr)(long)affinityMask;
+					// Unlike the first pass, this pass calls bey for the core before sampling and
+					// calls it again with true once the row is printed.
+					bey(1, coreIndex, false);
+
+					await Task.Delay(2000);
+						
+					for (int sampleIndex = 0; sampleIndex < 10 && nz; sampleIndex++)
+					{
+						// Take the average of many readings (set 2)
+						if (sampleIndex == 0)
+						{
+							voltagesAfter[coreIndex] = VoltageSource.cip;
+							frequenciesAfter[coreIndex] = TelemetrySnapshot.cgl[coreIndex];
+							temperaturesAfter[coreIndex] = TelemetrySnapshot.cgh[coreIndex];
+							powersAfter[coreIndex] = TelemetrySnapshot.cgf[coreIndex];
+						}
+						else
+						{
+							voltagesAfter[coreIndex] = Math.Round((voltagesAfter[coreIndex] + VoltageSource.cip) / 2, 3);
+							frequenciesAfter[coreIndex] = Math.Round((frequenciesAfter[coreIndex] + TelemetrySnapshot.cgl[coreIndex]) / 2, 0);
+							temperaturesAfter[coreIndex] = Math.Round((temperaturesAfter[coreIndex] + TelemetrySnapshot.cgh[coreIndex]) / 2, 1);
+							powersAfter[coreIndex] = Math.Round((powersAfter[coreIndex] + TelemetrySnapshot.cgf[coreIndex]) / 2, 0);
+						}
+						await Task.Delay(250);
+					}
+					// Get the difference
+					voltageDeltas[coreIndex] = Math.Round(voltagesAfter[coreIndex] - voltagesBefore[coreIndex], 3);
+					// Frequency and power averages are already rounded to whole numbers, so their
+					// differences need no further rounding.
+					frequencyDeltas[coreIndex] = frequenciesAfter[coreIndex] - frequenciesBefore[coreIndex];
+					temperatureDeltas[coreIndex] = Math.Round(temperaturesAfter[coreIndex] - temperaturesBefore[coreIndex], 1);
+					powerDeltas[coreIndex] = powersAfter[coreIndex] - powersBefore[coreIndex];
+					string label;
+					// Pads single-digit core numbers so the labels line up, giving C01 to C09,
+					// then C10.
+					if (coreIndex < 9)
+					{
+						label = "C0" + (coreIndex + 1);
+					}
+					else
+					{
+						label = "C" + (coreIndex + 1);
+					}
+					ber(label + "\t" + voltageDeltas[coreIndex].ToString() + "\t " + frequencyDeltas[coreIndex].ToString() + "\t" + temperatureDeltas[coreIndex].ToString() + "\t " + powerDeltas[coreIndex].ToString());
+					// Calculate progress bar
+					completedSteps++;
+					int progress = (int)Math.Round(completedSteps * 100.00 / totalSteps, 0);
+					if (progress <= 100) zw.Value = progress;
+					else zw.Value = 100;
+
+					bey(1, coreIndex, true);
+					await Task.Delay(1000);
+				}
+
+				ber("\n");
+				bes(false);
+				zw.Value = 0;
+				voltagesBefore = null;
+				frequenciesBefore = null;
+				temperaturesBefore = null;
+				powersBefore = null;
+				voltagesAfter = null;
+				frequenciesAfter = null;
+				temperaturesAfter = null;
+				powersAfter = null;
+				voltageDeltas = null;
+				frequencyDeltas = null;
+				temperatureDeltas = null;
+				powerDeltas = null;
+				
+			}
+			catch
+			{
+				// The message is printed only if nz was still set when the error occurred.
+				if (nz is true)
+				{
+					ber("An exception arose in phase 6!");
+				}
+
+				nz = false;
+				bey(4, 0, true);
+				bes(false);
+				abn.Enabled = false;
+				zw.Value = 0;
+				ber();
+			}
+		}
+		#endregion
+
+		private async Task RunComparativeTest()
+		{
+			ber("\n");
+			ber("Comparative testing #1 has begun...");
+			Process process = ber(LaunchMode.Kombustor);
+			int sampleCount = 0;
+			string logPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\MSI Kombustor 4 x64\\_kombustor_log.txt";
+			// Cleared first so averages from an earlier run do not mix into this one.
+			ye = default(BenchmarkResult);
+			bhh();
+			process.Start();
+			WindowState = FormWindowState.Minimized;
+			// Gives the process time to appear in the process list; otherwise the loop below could
+			// end before any reading.
+			await Task.Delay(6000);
+
+			IOrderedEnumerable<Process> processes = Process.GetProcesses(".").OrderBy(p => p.Id);
+			// Runs until no process name contains "Kombustor" or nz is cleared.
+			while (processes.Count(p => p.ProcessName.Contains("Kombustor")) > 0 && nz)
+			{
+				// Readings count only while both of these values are above their limits, so
+				// samples outside those limits do not affect the averages.
+				if (Telemetry.cua.ewn[19] > 50 && Telemetry.cua.ewn[1] > 1000)
+				{
+					if (sampleCount == 0)
+					{
+						ye.bxn = Telemetry.cua.ewn[23];
+						ye.bxo = Telemetry.cua.ewn[1];
+					}
+					else
+					{
+						// Same halving average as the core sweep, so later samples weigh more.
+						ye.bxn = (ye.bxn + Telemetry.cua.ewn[23]) / 2;
+						ye.bxo = (ye.bxo + Telemetry.cua.ewn[1]) / 2;
+					}
+					sampleCount++;
+				}
+				await Task.Delay(1000);
+				processes = Process.GetProcesses(".").OrderBy(p => p.Id);
+			}
+
+			// The log is read only after the loop ends, which happens once the process has exited
+			// or nz is cleared.
+			bev(logPath, out ye.bxj, out ye.bxk, out ye.bxl, out ye.bxm);
+			WindowState = FormWindowState.Normal;
+		}
+	}
+}
