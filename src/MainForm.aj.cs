@@ -12,14 +12,6 @@ namespace CoreTuning;
 
 public partial class MainForm : Form
 {
-	private partial struct MemtestBenchmarkState : IAsyncStateMachine
-	{
-		[DebuggerHidden]
-		void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
-		{
-			Builder.SetStateMachine(stateMachine);
-		}
-	}
 
 	/// <summary>
 	/// Runs the RMP activation flow. State -1 is a fresh start, 0 resumes after the awaited

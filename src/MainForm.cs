@@ -283,6 +283,7 @@ namespace CoreTuning
 		}
 		public MainForm()
 		{
+			this.InitializeComponent();
 			// If CanStart() returns false, the process exits at once and nothing below runs.
 			if (CanStart())
 			{
