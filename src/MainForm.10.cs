@@ -14,8 +14,8 @@ namespace CoreTuning {
         /// defaultResult, which must already hold the default pass.
         /// </summary>
         private async Task RunComparativeTestAsync(){
-            Log("\n");
-            Log("Comparative testing #2 has begun...");
+            WriteLog("\n");
+            WriteLog("Comparative testing #2 has begun...");
             Process a = CreateBenchmarkProcess(LaunchMode.KombustorBenchmark);
             int c = 0;
             string d = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)+"\\MSI Kombustor 4 x64\\_kombustor_log.txt";
@@ -24,9 +24,9 @@ namespace CoreTuning {
             a.Start();
             WindowState = FormWindowState.Minimized;
             // The 6-second delay lets the benchmark start before the loop checks for a process
-            // named "furmark"; without it the loop could end at once.
+            // whose name contains "Kombustor"; without it the loop could end at once.
             await Task.Delay(6000);
-            while(Process.GetProcesses(".").OrderBy(p=>p.Id).Count(p=>p.ProcessName.Equals("furmark"))>0 && testActive){
+            while(Process.GetProcesses(".").OrderBy(p=>p.Id).Count(p=>p.ProcessName.Contains("Kombustor"))>0 && RunActive){
                 // Samples count only while Sensors[19] exceeds 50 and Sensors[1] exceeds 1000.
                 if (Telemetry.Current.Sensors[19]>50&&Telemetry.Current.Sensors[1]>1000){
                     if (c==0){
@@ -43,17 +43,17 @@ namespace CoreTuning {
                 await Task.Delay(1000);
             }
             WindowState = FormWindowState.Normal;
-            // The log is read even when testActive is false, but results are only printed while it
+            // The log is read even when RunActive is false, but results are only printed while it
             // is true.
             ParseKombustorLog(d, out tunedResult.Score, out tunedResult.MinFps, out tunedResult.AvgFps, out tunedResult.MaxFps);
-            if (testActive){
-                Log("DEFAULT / TUNED RESULTS:");
-                Log("SCORE: "+defaultResult.Score+" / "+tunedResult.Score);
-                Log("AVG TBP: "+defaultResult.AvgTbp+" / "+tunedResult.AvgTbp);
-                Log("AVG CORE FREQ: "+defaultResult.AvgCoreFreq+" / "+tunedResult.AvgCoreFreq);
-                Log("MIN FPS: "+defaultResult.MinFps+" / "+tunedResult.MinFps);
-                Log("AVG FPS: "+defaultResult.AvgFps+" / "+tunedResult.AvgFps);
-                Log("MAX FPS: "+defaultResult.MaxFps+" / "+tunedResult.MaxFps);
+            if (RunActive){
+                WriteLog("DEFAULT / TUNED RESULTS:");
+                WriteLog("SCORE: "+defaultResult.Score+" / "+tunedResult.Score);
+                WriteLog("AVG TBP: "+defaultResult.AvgTbp+" / "+tunedResult.AvgTbp);
+                WriteLog("AVG CORE FREQ: "+defaultResult.AvgCoreFreq+" / "+tunedResult.AvgCoreFreq);
+                WriteLog("MIN FPS: "+defaultResult.MinFps+" / "+tunedResult.MinFps);
+                WriteLog("AVG FPS: "+defaultResult.AvgFps+" / "+tunedResult.AvgFps);
+                WriteLog("MAX FPS: "+defaultResult.MaxFps+" / "+tunedResult.MaxFps);
             }
         }
     }

@@ -46,17 +46,17 @@ namespace CoreTuning
                 double baseline = 0;
                 // The baseline is parsed as an integer from cell (2, 0) of the grid. A non-integer
                 // or empty value throws, which is handled by the catch below.
-                baseline = long.Parse(resultsGrid[2, 0].Value.ToString());
+                baseline = long.Parse(profileGrid[2, 0].Value.ToString());
                 int startFrequency, threshold;
-                GetStepParameters((int)baseline, out startFrequency, out threshold);
+                FindingOptimalFrequencyValues((int)baseline, out startFrequency, out threshold);
                 if (isRunning)
                 {
                     ResetCoreOffsets();
                     SetAllCoresFrequency(MaxClockMhz);
-                    SetStatus(baseline);
+                    ApplyVid(baseline);
                     if (extendedRun && isRunning)
                     {
-                        ApplyTestPreset(4, 0, false);
+                        SetCoreState(4, 0, false);
                         await Task.Delay(1000);
                     }
                     SetStatus("Determining the optimal frequencies for each of the cores...");
@@ -81,7 +81,7 @@ namespace CoreTuning
                         {
                             for (int j = 0; j < coreCount; j += 1)
                             {
-                                coreDeviations[j] = telemetry.CoreVids[j] * 1000 - rankingVidOffsets[j] - voltageSource.TargetVoltage * 1000;
+                                coreDeviations[j] = telemetry.CoreVids[j] * 1000 - coreVoltageTargets[j] - voltageSource.TargetVoltage * 1000;
                             }
                             currentFrequencies[0] += 25;
                             SetCoreFrequency(coreCcd[coreMap[i]], coreCcx[coreMap[i]], coreLocalIndex[coreMap[i]], currentFrequencies[0]);
@@ -111,16 +111,16 @@ namespace CoreTuning
                     }
                     AppendLog("The process of determining the optimal frequencies is complete!");
                     if (extendedRun)
-                        ApplyTestPreset(4, 0, true);
+                        SetCoreState(4, 0, true);
                     SetTestActive(false);
-                    FinishTest();
+                    RestoreDefaults();
                     progressBar.Value = 0;
                     // Limits are copied into coreFrequencyLimits only if the run was not stopped,
                     // so a cancelled run leaves earlier values in place.
                     if (isRunning)
                     {
                         // Results are committed only after the benchmark has been shut down by
-                        // FinishTest.
+                        // RestoreDefaults.
                         for (int i = 0; i < coreCount; i += 1)
                             coreFrequencyLimits[i] = frequencyResults[i];
 
@@ -148,7 +148,7 @@ namespace CoreTuning
             {
                 // Test state is cleared on failure, so the UI does not stay in running mode.
                 SetTestActive(false);
-                FinishTest();
+                RestoreDefaults();
                 AppendLog("ProfileCreationMaxFreq");
                 AppendLog(ex.ToString());
             }
@@ -171,7 +171,7 @@ namespace CoreTuning
                 WindowState = FormWindowState.Normal;
                 if (extendedRun && isRunning)
                 {
-                    ApplyTestPreset(4, 0, false);
+                    SetCoreState(4, 0, false);
                     await Task.Delay(1000);
                 }
                 ulong affinityMask = 0;
@@ -191,12 +191,12 @@ namespace CoreTuning
                 // Converts volts to whole millivolts by truncating: 1.2347 becomes 1234.
                 baseline = (int)(baseline * 1000);
                 int startFrequency, threshold;
-                GetStepParameters((int)baseline, out startFrequency, out threshold);
+                FindingOptimalFrequencyValues((int)baseline, out startFrequency, out threshold);
                 if (isRunning)
                 {
                     ResetCoreOffsets();
                     SetAllCoresFrequency(MaxClockMhz);
-                    SetStatus(baseline);
+                    ApplyVid(baseline);
                     for (int i = 0; i < coreCount && isRunning; i++)
                     {
                         if (i != 0)
@@ -208,7 +208,7 @@ namespace CoreTuning
                         // Raise until the offset-corrected VID plus `threshold` reaches the
                         // target. This loop reads only core i, whereas FindMaxFrequencyAsync
                         // watches every core.
-                        while ((telemetry.CoreVids[i] * 1000 - rankingVidOffsets[i] + threshold) < (voltageSource.TargetVoltage * 1000))
+                        while ((telemetry.CoreVids[i] * 1000 - coreVoltageTargets[i] + threshold) < (voltageSource.TargetVoltage * 1000))
                         {
                             currentFrequencies[0] += 25;
                             SetCoreFrequency(coreCcd[coreMap[i]], coreCcx[coreMap[i]], coreLocalIndex[coreMap[i]], currentFrequencies[0]);
@@ -216,15 +216,15 @@ namespace CoreTuning
                         }
                         // If the last step overshot the target by more than threshold / 3 mV, drop
                         // back one step.
-                        if ((telemetry.CoreVids[i] * 1000 - rankingVidOffsets[i] + threshold) >= (voltageSource.TargetVoltage * 1000 + (threshold / 3)))
+                        if ((telemetry.CoreVids[i] * 1000 - coreVoltageTargets[i] + threshold) >= (voltageSource.TargetVoltage * 1000 + (threshold / 3)))
                             currentFrequencies[0] -= 25;
                         rankedFrequencies[i] = currentFrequencies[0];
                         progressBar.Value = (100 / coreCount * (i + 1));
                     }
                     if (extendedRun)
-                        ApplyTestPreset(4, 0, true);
+                        SetCoreState(4, 0, true);
                     SetTestActive(false);
-                    FinishTest();
+                    RestoreDefaults();
                     progressBar.Value = 0;
                     if (isRunning)
                     {
@@ -241,7 +241,7 @@ namespace CoreTuning
             catch (Exception ex)
             {
                 SetTestActive(false);
-                FinishTest();
+                RestoreDefaults();
                 AppendLog("GetRawMaxFreq");
                 AppendLog(ex.ToString());
             }
@@ -254,7 +254,7 @@ namespace CoreTuning
             {
                 if (ccdCount == 2)
                 {
-                    GetCcdVids(telemetry.CoreVids, ref ccdVids);
+                    ComputeCcdDeviations(telemetry.CoreVids, ref ccdVids);
                     // The two CCDs are tuned together, each against its own target. CCD0 uses the
                     // entry at ccd0CoreCount - 1 and CCD1 the entry at coreCount - 1. The loop
                     // ends only when both are at or above their lower edge. Inside it, a CCD that
@@ -285,7 +285,7 @@ namespace CoreTuning
                             ApplyCcdFrequency(1);
                         }
                         await Task.Delay(pollInterval * 3);
-                        GetCcdVids(telemetry.CoreVids, ref ccdVids);
+                        ComputeCcdDeviations(telemetry.CoreVids, ref ccdVids);
                     }
                     // After the loop, each CCD that ended above the upper edge is backed off by
                     // one step. The loop condition only checks the lower edge.
@@ -324,7 +324,7 @@ namespace CoreTuning
                 // 3 = 3 iterations. With pollInterval above 83 it is 0 and nothing is adjusted.
                 for (int iteration = 0; iteration < (250 / pollInterval / 3) && isRunning; iteration++)
                 {
-                    GetCcdVids(telemetry.CoreVids, ref ccdVids);
+                    ComputeCcdDeviations(telemetry.CoreVids, ref ccdVids);
                     if (ccdCount == 2)
                     {
                         if (((ccdVids[0] - voltageSource.TargetVoltage) * 1000) < (ccdTargetVids[ccd0CoreCount - 1] - tolerance))

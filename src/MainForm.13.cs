@@ -234,7 +234,7 @@ namespace CoreTuning
 
 						try
 						{
-							ber(out wy);
+							TakeProcessSnapshot(out ProcessSnapshot);
 						}
 						catch (Exception ex)
 						{

@@ -21,7 +21,7 @@ namespace CoreTuning
                 SetRunningState(false);
                 // Converts the configured seconds to whole milliseconds for the timer; for example
                 // 90.5 seconds gives 90500.
-                int durationMs = (int)Math.Round(timingSettings.DurationSeconds * 1000.0, 0);
+                int durationMs = (int)Math.Round(voltageSource.Vid * 1000.0, 0);
                 // The kill and timer stop must happen once per pause, not on every one-second
                 // poll, so this flag is cleared after the first pass.
                 bool killPending = true;
@@ -29,17 +29,17 @@ namespace CoreTuning
                 {
                     if (killPending)
                     {
-                        UpdateStage(4, 0, true);
+                        SetCoreState(4, 0, true);
                         try
                         {
                             // Kill throws if the process has already exited; the catch still stops
                             // the timer so a dead test is not timed.
                             activeProcess.Kill();
-                            SetTimerEnabled(false);
+                            SetTestActive(false);
                         }
                         catch
                         {
-                            SetTimerEnabled(false);
+                            SetTestActive(false);
                         }
                         if (!CanRun)
                         {
@@ -67,9 +67,9 @@ namespace CoreTuning
                         {
                             // Test mode 3 runs on every core, so the per-slot mask is ignored in
                             // that case.
-                            activeProcess.ProcessorAffinity = fullAffinity;
+                            activeProcess.ProcessorAffinity = stressAffinity;
                             await Task.Delay(1000);
-                            UpdateStage(5, 0, false);
+                            SetCoreState(5, 0, false);
                         }
                         else
                         {
@@ -77,35 +77,35 @@ namespace CoreTuning
                             // test to the third logical processor.
                             activeProcess.ProcessorAffinity = (IntPtr)(long)affinityMask;
                             await Task.Delay(1000);
-                            UpdateStage(phase, slotIndex, false);
+                            SetCoreState(phase, slotIndex, false);
                             await Task.Delay(1000);
                             activeProcess.PriorityClass = ProcessPriorityClass.High;
                             if (testMode == 4)
                             {
-                                ResetCounters();
+                                ResetCoreOffsets();
                                 // The clock limit and timer are reset before the per-core settings
                                 // are applied, so the new run starts from a clean count.
-                                SetClockLimit(MaxClockMhz);
-                                StartTimer(durationMs);
+                                SetAllCoresFrequency(MaxClockMhz);
+                                ApplyVid(durationMs);
                                 // coreOrder maps the slot to a core index, so slot and core can
                                 // differ; every profile array must have an entry for each index
                                 // coreOrder holds.
-                                ApplyCoreSettings(profileClocks[coreOrder[slotIndex]], profileVoltages[coreOrder[slotIndex]], profileCurrents[coreOrder[slotIndex]], profileLimits[0]);
+                                SetCoreFrequency(coreCcd[coreMap[slotIndex]], coreCcx[coreMap[slotIndex]], coreLocalIndex[coreMap[slotIndex]], ccdFrequencies[0]);
                                 await Task.Delay(1000);
                             }
                         }
                     }
                     else if (phase == 2)
                     {
-                        UpdateStage(phase, 0, false);
+                        SetCoreState(phase, 0, false);
                         await Task.Delay(1000);
                         activeProcess.Start();
                         await Task.Delay(2000);
-                        activeProcess.ProcessorAffinity = fullAffinity;
+                        activeProcess.ProcessorAffinity = stressAffinity;
                         await Task.Delay(1000);
-                        ResetCounters();
-                        SetClockLimit(MaxClockMhz);
-                        StartTimer(durationMs);
+                        ResetCoreOffsets();
+                        SetAllCoresFrequency(MaxClockMhz);
+                        ApplyVid(durationMs);
                         ApplyAllCoreSettings();
                         await Task.Delay(1000);
                     }
@@ -129,7 +129,7 @@ namespace CoreTuning
                 {
                     if (wasActive)
                     {
-                        SetTimerEnabled(false);
+                        SetTestActive(false);
                         OnStartupPaused();
                         await Task.Delay(1000);
                         wasActive = false;
@@ -145,7 +145,7 @@ namespace CoreTuning
                 {
                     // Restores the selection in case it was changed while the dropdown was enabled
                     // during the pause.
-                    profileDropdown.SelectedIndex = selectedProfileIndex;
+                    profileDropdown.SelectedIndex = SelectedGpu;
                     profileDropdown.Enabled = false;
                     OnStartupResumed();
                     await Task.Delay(2500);
@@ -163,12 +163,12 @@ namespace CoreTuning
         /// </summary>
         private async Task RunDiagnosticAsync()
         {
-            AppendLog("\n");
-            AppendLog("Restoring the diagnostic process. Please do not take any actions.");
-            ShowLogPanel(true);
-            mainPages.SelectedIndex = 2;
-            diagnosticPages.SelectedIndex = 1;
-            SetStage(4);
+            WriteLog("\n");
+            WriteLog("Restoring the diagnostic process. Please do not take any actions.");
+            ResetLogView(true);
+            mainTabs.SelectedIndex = 2;
+            settingsTabs.SelectedIndex = 1;
+            ShowStatusStage(4);
             isRunning = true;
             int slot = 0;
             if (backgroundType != BackgroundType.Dark)
@@ -196,44 +196,44 @@ namespace CoreTuning
                             isTesting = true;
                             // Resumes the per-core pass from the recovered slot rather than from
                             // the first core.
-                            await RunCoreDiagnosticAsync(slot, true);
+                            await RunToCompletion(() => RunCurveOptimizerSearch(true, slot));
                             isTesting = false;
                             SetRunningState(false);
                             SetActiveTest(false, 0, false);
                         }
-                        // singlePassOnly limits a mode 1 restore to the per-core pass and skips
+                        // QuickMode limits a mode 1 restore to the per-core pass and skips
                         // the cycle and memory stages.
-                        if (runSecondPass && isRunning && !singlePassOnly)
+                        if (DiagSweepStage && isRunning && !QuickMode)
                         {
                             SetActiveTest(true, 2, false);
                             isPaused = false;
                             isTesting = true;
-                            await RunCoreCycleAsync(false);
+                            await HybridOC(false);
                             isTesting = false;
                             if (isRunning)
                             {
-                                MarkStageDone(2);
-                                RefreshResults();
+                                SaveStageResults(2);
+                                UpdateResultsView();
                             }
                             SetActiveTest(false, 0, false);
                         }
-                        if (runMemoryTest && isRunning && !singlePassOnly)
+                        if (DiagProfileStage && isRunning && !QuickMode)
                         {
                             // The memory stress test starts from the default affinity, so it is
                             // not left pinned to the last core tested.
-                            Process.GetCurrentProcess().ProcessorAffinity = defaultAffinity;
+                            Process.GetCurrentProcess().ProcessorAffinity = WorkAffinity;
                             isTesting = true;
-                            await RunStressAsync(true);
-                            CompleteStage();
-                            MarkStageDone(3);
+                            await RunDiagnostics(true);
+                            StopProfileTest();
+                            SaveStageResults(3);
                             isTesting = false;
-                            RefreshResults();
+                            UpdateResultsView();
                         }
                         // The scan results replace the stored core values only when
-                        // HasBetterResults reports they are better; SaveResults runs either way.
-                        // The six per-core arrays copy 9 entries and the CCD arrays copy ccdCount,
+                        // ShouldApplyResults reports they are better; FinishDiagnostics runs either way.
+                        // The six profile arrays copy 9 entries and the curve arrays copy coreCount,
                         // so every array must be at least that long.
-                        if (isRunning && HasBetterResults())
+                        if (isRunning && ShouldApplyResults())
                         {
                             Array.Copy(ScanEnabled, CoreEnabled, 9);
                             Array.Copy(ScanValues, CoreRatios, 9);
@@ -241,10 +241,10 @@ namespace CoreTuning
                             Array.Copy(ScanLimits, CoreTemps, 9);
                             Array.Copy(ScanFlags, CoreFlags, 9);
                             Array.Copy(ScanCounts, CoreLoads, 9);
-                            Array.Copy(ScanCcdValues, CoreCcdValues, ccdCount);
-                            Array.Copy(ScanCcdOffsets, CoreCcdOffsets, ccdCount);
+                            Array.Copy(ScanCurveValues, CoreCurveValues, coreCount);
+                            Array.Copy(ScanCurveOffsets, CoreCurveOffsets, coreCount);
                         }
-                        SaveResults();
+                        FinishDiagnostics();
                         if (shutdownWhenDone && isRunning)
                         {
                             // Forced shutdown after a 15 second delay, so the results are saved
@@ -256,7 +256,7 @@ namespace CoreTuning
                             // The dialog is placed relative to the form's location using fixed
                             // offsets, not the form's actual size.
                             MessageDialog.ShowMessage("The diagnostic process successfully completed!", "", Location.X + 640 - 300, Location.Y + 384 - 100);
-                            OnDiagnosticCompleted();
+                            RestoreFocus();
                         }
                     }
                     catch (Exception ex)
@@ -282,28 +282,28 @@ namespace CoreTuning
                         isTesting = true;
                         // Mode 2 resumes the cycle itself, which passes true here, unlike the
                         // fresh cycle started after the per-core pass.
-                        await RunCoreCycleAsync(true);
+                        await HybridOC(true);
                         isTesting = false;
                         if (isRunning)
                         {
-                            MarkStageDone(2);
-                            RefreshResults();
+                            SaveStageResults(2);
+                            UpdateResultsView();
                         }
                         SetActiveTest(false, 0, false);
-                        if (runMemoryTest && isRunning)
+                        if (DiagProfileStage && isRunning)
                         {
-                            Process.GetCurrentProcess().ProcessorAffinity = defaultAffinity;
+                            Process.GetCurrentProcess().ProcessorAffinity = WorkAffinity;
                             isTesting = true;
-                            await RunStressAsync(true);
-                            CompleteStage();
-                            MarkStageDone(3);
+                            await RunDiagnostics(true);
+                            StopProfileTest();
+                            SaveStageResults(3);
                             isTesting = false;
                             if (isRunning)
                             {
-                                RefreshResults();
+                                UpdateResultsView();
                             }
                         }
-                        if (isRunning && HasBetterResults())
+                        if (isRunning && ShouldApplyResults())
                         {
                             Array.Copy(ScanEnabled, CoreEnabled, 9);
                             Array.Copy(ScanValues, CoreRatios, 9);
@@ -311,10 +311,10 @@ namespace CoreTuning
                             Array.Copy(ScanLimits, CoreTemps, 9);
                             Array.Copy(ScanFlags, CoreFlags, 9);
                             Array.Copy(ScanCounts, CoreLoads, 9);
-                            Array.Copy(ScanCcdValues, CoreCcdValues, ccdCount);
-                            Array.Copy(ScanCcdOffsets, CoreCcdOffsets, ccdCount);
+                            Array.Copy(ScanCurveValues, CoreCurveValues, coreCount);
+                            Array.Copy(ScanCurveOffsets, CoreCurveOffsets, coreCount);
                         }
-                        SaveResults();
+                        FinishDiagnostics();
                         if (shutdownWhenDone && isRunning)
                         {
                             Process.Start("cmd", "/c shutdown -s -f -t 15");
@@ -322,7 +322,7 @@ namespace CoreTuning
                         else if (!shutdownWhenDone && isRunning)
                         {
                             MessageDialog.ShowMessage("The diagnostic process successfully completed!", "", Location.X + 640 - 300, Location.Y + 384 - 100);
-                            OnDiagnosticCompleted();
+                            RestoreFocus();
                         }
                     }
                     catch (Exception ex)
@@ -345,7 +345,7 @@ namespace CoreTuning
                 // failure is reported but results are still saved below.
                 if (TryLoadLog(out var fromLog, LogFolders[0]))
                 {
-                    await RunFromLogAsync(fromLog, true);
+                    await RunGpuTuning(true, fromLog);
                 }
                 else
                 {
@@ -353,18 +353,18 @@ namespace CoreTuning
                 }
                 if (isRunning)
                 {
-                    ResetStatus();
-                    UpdateSummary();
+                    SaveGpuResults();
+                    UpdateGpuResultsView();
                 }
                 isTesting = false;
                 SetRunningState(false);
                 SetActiveTest(false, 0, false);
-                SaveResults();
+                FinishDiagnostics();
                 // The dark theme is applied again after the test state is cleared, and once more
                 // at the end of the method.
                 if (backgroundType == BackgroundType.Dark)
                 {
-                    ApplyTheme();
+                    RefreshProfile();
                 }
                 if (shutdownWhenDone && isRunning)
                 {
@@ -373,23 +373,23 @@ namespace CoreTuning
                 else if (!shutdownWhenDone && isRunning)
                 {
                     MessageDialog.ShowMessage("The diagnostic process successfully completed!", "", Location.X + 640 - 300, Location.Y + 384 - 100);
-                    OnDiagnosticCompleted();
+                    RestoreFocus();
                 }
             }
             // The results button is enabled only when saved results exist, whatever the outcome
             // above.
-            if (!HasSavedResults())
+            if (!IsProfileReady())
             {
-                resultsButton.Enabled = false;
+                profilesButton.Enabled = false;
             }
             else
             {
-                resultsButton.Enabled = true;
+                profilesButton.Enabled = true;
             }
-            await RefreshHistoryAsync();
+            await RefreshState();
             if (backgroundType == BackgroundType.Dark)
             {
-                ApplyTheme();
+                RefreshProfile();
             }
         }
     }

@@ -54,7 +54,7 @@ namespace CoreTuning
 			private bool Advance(MainForm form)
 			{
 				// States 0 to 3 are the four await points: benchmark warm-up, VID sampling, the
-				// pause after SetCoreState, and TuneCcdFrequencies. Any other value, including the
+				// pause after SetCoreState, and BalanceLoop. Any other value, including the
 				// initial -1, runs from the beginning.
 				int resumeAt = (uint)this.State <= 3u ? this.State : -1;
 				System.Runtime.CompilerServices.TaskAwaiter taskAwaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
@@ -101,9 +101,9 @@ namespace CoreTuning
 					this.Ratio = 0;
 					int[,] groupAndCoreIndexArray;
 					form.FindGroupOfTheCoresIndexForSpecificCores(out groupAndCoreIndexArray);
-					// Integer division of logicalCoreCount happens before the cast, so an odd
+					// Integer division of ccd0CoreCount happens before the cast, so an odd
 					// count rounds down, e.g. 15 logical cores gives 7.0 for both arguments.
-					this.Mask = form.FindAffinityMaskByCoreIndex((double)(form.logicalCoreCount / 2), (double)(form.logicalCoreCount / 2), groupAndCoreIndexArray);
+					this.Mask = form.FindAffinityMaskByCoreIndex((double)(form.ccd0CoreCount / 2), (double)(form.ccd0CoreCount / 2), groupAndCoreIndexArray);
 					if (form.autoVid)
 					{
 						form.ShowStatus("Finding the optimal VID in accordance with the target values...");
@@ -185,16 +185,16 @@ namespace CoreTuning
 					{
 						return true;
 					}
-					form.PrepareFrequencyTuning();
-					form.ApplyAllCcdFrequencies(form.MaxClockMhz);
-					form.ShowVid(this.Ratio);
+					form.ResetCoreOffsets();
+					form.SetAllCoresFrequency(form.MaxClockMhz);
+					form.ApplyVid(this.Ratio);
 					form.ShowStatus("Determining the optimal frequencies for group of the cores...");
 					form.ccdFrequencies[0] = constantCCDValue;
 					form.ccdFrequencies[1] = constantCCDValue;
 					// The benchmark process is pinned to the selected cores only after both CCDs
 					// start from the same constant frequency.
 					this.Child.ProcessorAffinity = (IntPtr)((long)this.Mask);
-					taskAwaiter = form.TuneCcdFrequencies(stepCount, form.frequencyStepMhz).GetAwaiter();
+					taskAwaiter = form.BalanceLoop(form.coreVoltageTargets, stepCount).GetAwaiter();
 					if (!taskAwaiter.IsCompleted)
 					{
 						this.Suspend(3, ref taskAwaiter);
@@ -336,9 +336,9 @@ namespace CoreTuning
 					this.vid = 0;
 					int[,] groupAndCoreIndexArray;
 					form.FindGroupOfTheCoresIndexForSpecificCores(out groupAndCoreIndexArray);
-					// With logicalCoreCount 16 this passes 13.0 and 12.0. Unlike the 9T-12T
+					// With ccd0CoreCount 8 this passes 7.0 and 6.0. Unlike the 9T-12T
 					// profile, the two arguments differ by one here.
-					this.affinityMask = form.FindAffinityMaskByCoreIndex(form.logicalCoreCount * 1.5 / 2.0 + 1.0, form.logicalCoreCount * 1.5 / 2.0, groupAndCoreIndexArray);
+					this.affinityMask = form.FindAffinityMaskByCoreIndex(form.ccd0CoreCount * 1.5 / 2.0 + 1.0, form.ccd0CoreCount * 1.5 / 2.0, groupAndCoreIndexArray);
 					if (form.autoVid)
 					{
 						form.ShowStatus("Finding the optimal VID in accordance with the target values...");
@@ -415,14 +415,14 @@ namespace CoreTuning
 					{
 						return true;
 					}
-					form.PrepareFrequencyTuning();
-					form.ApplyAllCcdFrequencies(form.MaxClockMhz);
-					form.ShowVid(this.vid);
+					form.ResetCoreOffsets();
+					form.SetAllCoresFrequency(form.MaxClockMhz);
+					form.ApplyVid(this.vid);
 					form.ShowStatus("Determining the optimal frequencies for group of the cores...");
 					form.ccdFrequencies[0] = constantCCDValue;
 					form.ccdFrequencies[1] = constantCCDValue;
 					this.benchmarkProcess.ProcessorAffinity = (IntPtr)((long)this.affinityMask);
-					taskAwaiter = form.TuneCcdFrequencies(stepCount, form.frequencyStepMhz).GetAwaiter();
+					taskAwaiter = form.BalanceLoop(form.coreVoltageTargets, stepCount).GetAwaiter();
 					if (!taskAwaiter.IsCompleted)
 					{
 						this.Suspend(3, ref taskAwaiter);
@@ -636,9 +636,9 @@ namespace CoreTuning
 					{
 						return true;
 					}
-					form.PrepareFrequencyTuning();
-					form.ApplyAllCcdFrequencies(form.MaxClockMhz);
-					form.ShowVid(this.vid);
+					form.ResetCoreOffsets();
+					form.SetAllCoresFrequency(form.MaxClockMhz);
+					form.ApplyVid(this.vid);
 					form.ShowStatus("Determining the optimal frequencies for group of the cores...");
 					// Every CCD starts at MaxClockMhz. Each one in turn is then dropped to
 					// groupFrequency while it is measured, and reset afterwards.
@@ -691,7 +691,7 @@ namespace CoreTuning
 					form.progressBar.Value = 100 / form.ccdCount * (this.coreIndex + 1);
 					this.coreFrequencies[this.coreIndex] = form.ccdFrequencies[this.coreIndex];
 					form.ccdFrequencies[this.coreIndex] = form.MaxClockMhz;
-					form.ApplyAllCcdFrequencies(form.MaxClockMhz);
+					form.SetAllCoresFrequency(form.MaxClockMhz);
 					this.coreIndex++;
 				}
 				form.AppendLog("The process of determining the optimal frequencies is complete!");

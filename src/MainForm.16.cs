@@ -52,11 +52,11 @@ namespace CoreTuning
 				double[] coreErrors = new double[this.coreCount];
 				double[] coreTargets = new double[this.ccdCount];
 				int[,] coreLayout;
-				this.GetCoreLayout(out coreLayout);
+				this.FindGroupOfTheCoresIndexForSpecificCores(out coreLayout);
 				ulong[] affinityMasks;
-				// Example: with coresPerCcd = 8 this argument is 8 * 1.5 / 2 + 0.5 = 6.5. The
+				// Example: with ccd0CoreCount = 8 this argument is 8 * 1.5 / 2 + 0.5 = 6.5. The
 				// 8-thread profile passes a fixed 4.0 instead.
-				this.BuildAffinityMasks((double)this.coresPerCcd * 1.5 / 2.0 + 0.5, coreLayout, out affinityMasks);
+				this.FindAffinityMaskForNCores((double)this.ccd0CoreCount * 1.5 / 2.0 + 0.5, coreLayout, out affinityMasks);
 				if (this.autoVid)
 				{
 					this.SetStatus("Finding the optimal VID in accordance with the target values...");
@@ -95,13 +95,13 @@ namespace CoreTuning
 				}
 				// Must run after vid is final, because the start frequency and tolerance are
 				// derived from the millivolt value.
-				this.GetStartFrequency((int)vid, out var groupFrequency, out var tolerance);
+				this.FindingOptimalFrequencyValues((int)vid, out var groupFrequency, out var tolerance);
 				if (!this.isTuning)
 				{
 					return;
 				}
 				// Monitoring has to be running before the telemetry reads in the loop below.
-				this.StartMonitoring();
+				this.ResetCoreOffsets();
 				this.SetAllCoresFrequency(this.MaxClockMhz);
 				this.ApplyVid(vid);
 				this.SetStatus("Determining the optimal frequencies for group of the cores...");
@@ -121,7 +121,7 @@ namespace CoreTuning
 						// Each core's reading is scaled by 1000, then its own offset and the
 						// voltage source's scaled offset are subtracted. Example: 4.5 * 1000 - 100
 						// - 0.05 * 1000 = 4350.
-						coreErrors[k] = this.telemetry.CoreClocks[k] * 1000.0 - (double)this.coreFrequencyOffsets[k] - this.voltageSource.FrequencyOffset * 1000.0;
+						coreErrors[k] = this.telemetry.CoreClocks[k] * 1000.0 - (double)this.coreVoltageTargets[k] - this.voltageSource.FrequencyOffset * 1000.0;
 					}
 					this.ComputeCcdDeviations(coreErrors, ref coreTargets);
 					// The clock rises in 25 MHz steps until this group's deviation climbs above
@@ -133,7 +133,7 @@ namespace CoreTuning
 						await System.Threading.Tasks.Task.Delay(this.pollInterval * 3);
 						for (int l = 0; l < this.coreCount; l++)
 						{
-							coreErrors[l] = this.telemetry.CoreClocks[l] * 1000.0 - (double)this.coreFrequencyOffsets[l] - this.voltageSource.FrequencyOffset * 1000.0;
+							coreErrors[l] = this.telemetry.CoreClocks[l] * 1000.0 - (double)this.coreVoltageTargets[l] - this.voltageSource.FrequencyOffset * 1000.0;
 						}
 						this.ComputeCcdDeviations(coreErrors, ref coreTargets);
 					}
@@ -223,9 +223,9 @@ namespace CoreTuning
 				double[] deltas = new double[this.coreCount];
 				double[] errors = new double[this.ccdCount];
 				int[,] coreLayout;
-				this.GetCoreLayout(out coreLayout);
+				this.FindGroupOfTheCoresIndexForSpecificCores(out coreLayout);
 				ulong[] affinityMasks;
-				this.BuildAffinityMasks(4.0, coreLayout, out affinityMasks);
+				this.FindAffinityMaskForNCores(4.0, coreLayout, out affinityMasks);
 				if (this.autoVid)
 				{
 					this.SetStatus("Finding the optimal VID in accordance with the target values...");
@@ -259,12 +259,12 @@ namespace CoreTuning
 					await System.Threading.Tasks.Task.Delay(1000);
 				}
 				// Called after the optional UpdateSystemState, unlike CreateProfileAsync.
-				this.GetStartFrequency((int)voltage, out var optimalRatio, out var tolerance);
+				this.FindingOptimalFrequencyValues((int)voltage, out var optimalRatio, out var tolerance);
 				if (!this.isTuning)
 				{
 					return;
 				}
-				this.StartMonitoring();
+				this.ResetCoreOffsets();
 				this.SetAllCoresFrequency(this.MaxClockMhz);
 				this.ApplyVid(voltage);
 				this.SetStatus("Determining the optimal frequencies for group of the cores...");
@@ -276,7 +276,7 @@ namespace CoreTuning
 					await System.Threading.Tasks.Task.Delay(1000);
 					for (int l = 0; l < this.coreCount; l++)
 					{
-						deltas[l] = this.telemetry.CoreClocks[l] * 1000.0 - (double)this.coreFrequencyOffsets[l] - this.voltageSource.FrequencyOffset * 1000.0;
+						deltas[l] = this.telemetry.CoreClocks[l] * 1000.0 - (double)this.coreVoltageTargets[l] - this.voltageSource.FrequencyOffset * 1000.0;
 					}
 					this.ComputeCcdDeviations(deltas, ref errors);
 					while (errors[loopIndex] <= (double)(-tolerance))
@@ -286,7 +286,7 @@ namespace CoreTuning
 						await System.Threading.Tasks.Task.Delay(this.pollInterval * 3);
 						for (int m = 0; m < this.coreCount; m++)
 						{
-							deltas[m] = this.telemetry.CoreClocks[m] * 1000.0 - (double)this.coreFrequencyOffsets[m] - this.voltageSource.FrequencyOffset * 1000.0;
+							deltas[m] = this.telemetry.CoreClocks[m] * 1000.0 - (double)this.coreVoltageTargets[m] - this.voltageSource.FrequencyOffset * 1000.0;
 						}
 						this.ComputeCcdDeviations(deltas, ref errors);
 					}
@@ -337,7 +337,7 @@ namespace CoreTuning
 
 		/// <summary>
 		/// Loads all logical processors and tunes every group at once through
-		/// TuneAllCoreFrequencyAsync instead of one group at a time.
+		/// BalanceLoop instead of one group at a time.
 		/// </summary>
 		private async System.Threading.Tasks.Task CreateAvxProfileAsync(bool ApplyFinalSettings)
 		{
@@ -407,12 +407,12 @@ namespace CoreTuning
 					this.UpdateSystemState(4, 0, wasRunning: false);
 					await System.Threading.Tasks.Task.Delay(1000);
 				}
-				this.GetStartFrequency((int)voltage, out var frequency, out var tolerance);
+				this.FindingOptimalFrequencyValues((int)voltage, out var frequency, out var tolerance);
 				if (!this.isTuning)
 				{
 					return;
 				}
-				this.StartMonitoring();
+				this.ResetCoreOffsets();
 				this.SetAllCoresFrequency(this.MaxClockMhz);
 				this.ApplyVid(voltage);
 				this.SetStatus("Determining the optimal frequencies for group of the cores...");
@@ -422,7 +422,7 @@ namespace CoreTuning
 				{
 					this.ccdFrequencies[1] = frequency;
 				}
-				await this.TuneAllCoreFrequencyAsync(tolerance, this.tuningSteps);
+				await this.BalanceLoop(this.coreVoltageTargets, tolerance);
 				this.AppendLog("The process of determining the optimal frequencies is complete!");
 				if (ApplyFinalSettings)
 				{

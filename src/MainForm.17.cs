@@ -80,7 +80,7 @@ namespace CoreTuning
                 }
                 // The VID must be final here because the start and limit frequencies are estimated
                 // from it.
-                EstimateFrequencies((int)vid, out int startFrequency, out int frequencyLimit);
+                FindingOptimalFrequencyValues((int)vid, out int startFrequency, out int frequencyLimit);
                 if (!tuningActive)
                 {
                     return;
@@ -88,7 +88,7 @@ namespace CoreTuning
                 // Offsets are cleared and the clock cap and VID applied before the search, so the
                 // search starts from a known state.
                 ResetCoreOffsets();
-                SetMaxClock(MaxClockMhz);
+                SetAllCoresFrequency(MaxClockMhz);
                 ApplyVid(vid);
                 SetStatus("Determining the optimal frequencies for group of the cores...");
                 // Both CCD groups start from the same estimated frequency; the second is set only
@@ -98,7 +98,7 @@ namespace CoreTuning
                 {
                     ccdFrequencies[1] = startFrequency;
                 }
-                await FindOptimalFrequencies(frequencyLimit, frequencyTarget);
+                await BalanceLoop(coreVoltageTargets, frequencyLimit);
                 LogLine("The process of determining the optimal frequencies is complete!");
                 if (applyFinalSettings)
                 {
@@ -230,13 +230,13 @@ namespace CoreTuning
                     ApplyProfileSettings(4, 0, false);
                     await Task.Delay(1000);
                 }
-                EstimateFrequencies((int)vid, out int startFrequency, out int frequencyLimit);
+                FindingOptimalFrequencyValues((int)vid, out int startFrequency, out int frequencyLimit);
                 if (!tuningActive)
                 {
                     return;
                 }
                 ResetCoreOffsets();
-                SetMaxClock(MaxClockMhz);
+                SetAllCoresFrequency(MaxClockMhz);
                 ApplyVid(vid);
                 SetStatus("Determining the optimal frequencies for group of the cores...");
                 ccdFrequencies[0] = startFrequency;
@@ -244,7 +244,7 @@ namespace CoreTuning
                 {
                     ccdFrequencies[1] = startFrequency;
                 }
-                await FindOptimalFrequencies(frequencyLimit, frequencyTarget);
+                await BalanceLoop(coreVoltageTargets, frequencyLimit);
                 LogLine("The process of determining the optimal frequencies is complete!");
                 if (applyOnFinish)
                 {
@@ -339,13 +339,13 @@ namespace CoreTuning
                 {
                     vid = long.Parse(((DataGridView)profileGrid)[2, 6].Value.ToString());
                 }
-                EstimateFrequencies((int)vid, out int startFrequency, out int frequencyLimit);
+                FindingOptimalFrequencyValues((int)vid, out int startFrequency, out int frequencyLimit);
                 if (!tuningActive)
                 {
                     return;
                 }
                 ResetCoreOffsets();
-                SetMaxClock(MaxClockMhz);
+                SetAllCoresFrequency(MaxClockMhz);
                 ApplyVid(vid);
                 SetStatus("Determining the optimal frequencies for group of the cores...");
                 ccdFrequencies[0] = startFrequency;
@@ -353,7 +353,7 @@ namespace CoreTuning
                 {
                     ccdFrequencies[1] = startFrequency;
                 }
-                await FindOptimalFrequencies(frequencyLimit, frequencyTarget);
+                await BalanceLoop(coreVoltageTargets, frequencyLimit);
                 LogLine("The process of determining the optimal frequencies is complete!");
                 if (applyOnFinish)
                 {

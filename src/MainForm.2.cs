@@ -30,7 +30,7 @@ namespace CoreTuning {
                 // dialog's load-threshold answers.
                 double threadLoad = 0;
                 bool helpActive = false;
-                this.GetWindowPosition( out failCoreX, out failCoreY );
+                this.GetDialogOrigin( out failCoreX, out failCoreY );
                 if(this.ThresholdMode == 2) {
                     threadLoad = this.LoadThresholdA;
                 }
@@ -82,18 +82,18 @@ namespace CoreTuning {
                 // same date skips this block.
                 if(this.CheckErrors && this.LastErrorDate.ToString() != this.LastErrorDateText && this.ErrorDetected){
                     this.LastErrorDateText = this.LastErrorDate.ToString();
-                    this.SettingsStore.SetValue("LAST_ERROR_DATE", this.LastErrorDateText, 2, "SETTINGS");
-                    this.SettingsStore.SetValue("LAST_ERROR_DATE", this.LastErrorDateText, 3, "SETTINGS");
+                    this.SettingsStore.WriteValue("LAST_ERROR_DATE", this.LastErrorDateText, 2, "SETTINGS");
+                    this.SettingsStore.WriteValue("LAST_ERROR_DATE", this.LastErrorDateText, 3, "SETTINGS");
                     if(isFailedCores.Count > 0){
-                        this.Log("\n");
+                        this.WriteLog("\n");
                         // Reads dropdownIndex and Timestamps by the same position i as
                         // isFailedCores. The first two lists are filled together in the loop
                         // above.
                         for(int i = 0;i<isFailedCores.Count;i++){
-                            this.Log("Core #"+dropdownIndex[i] + " is not able to run at the requested frequency. Date of failure: " + this.Timestamps[i]+".");
+                            this.WriteLog("Core #"+dropdownIndex[i] + " is not able to run at the requested frequency. Date of failure: " + this.Timestamps[i]+".");
                         }
                     }else if(this.ErrorDetected){
-                        this.Log("An abnormal system shutdown was detected. Date of failure: " + this.LastErrorDate.ToString() +".");
+                        this.WriteLog("An abnormal system shutdown was detected. Date of failure: " + this.LastErrorDate.ToString() +".");
                         for(int j = 0;j<this.CoreCount;j++){
                             isFailedCores.Add(j);
                         }
@@ -102,14 +102,14 @@ namespace CoreTuning {
                         // Without ShowWarnings this returns at once. That skips the profile button
                         // update and RefreshState at the end of the method.
                         if(!this.ShowWarnings){
-                            this.Log("The help of the Assistant is possible only in the \"PRO\" version.");
+                            this.WriteLog("The help of the Assistant is possible only in the \"PRO\" version.");
                             return;
                         }else if(this.PboMode == true && this.CoValues.Min() < 0 && this.ProfileModeEnabled == false){
                             // Dialog position is given as an offset from the window position read
                             // above. Answer 0 accepts the fix; any other answer restores the
                             // window and stops.
                             int issue = AssistantDialog.Ask("Some of the core(s) were not able to run at the requested frequency. The details are in the log.","HYDRA ASSISTANT suggests changing some AMD PBO2 values (CO) to solve the problem.",true,"Yeah, let's give it a try.",true,"I want to ignore the ASSISTANT's help.",false,"---",false,"---",false,"---",failCoreX + 640 - 350, failCoreY + 384 - 216);
-                            this.AfterDialogClosed();
+                            this.RestoreFocus();
                             if(issue == 0){
                                 this.AdjustCurveOptimizer(isFailedCores);
                                 this.ApplyChanges();
@@ -119,7 +119,7 @@ namespace CoreTuning {
                             }
                         }else if(this.PboMode == false && this.ProfileModeEnabled == true){
                             int issue = AssistantDialog.Ask("Some of the core(s) were not able to run at the requested frequency. The details are in the log.","HYDRA ASSISTANT will help solve the problem. What were you doing before the failure?",true,"I played а game.",true,"The system was in a state of inactivity (idle).",true,"I used a multi-threaded load, CPU usage > " + threadLoad + "%.",true,"I used a low-threaded load, CPU usage < " + threadLoad + "%.",true,"I want to ignore the ASSISTANT's help.",failCoreX + 640 - 350, failCoreY + 384 - 216);
-                            this.AfterDialogClosed();
+                            this.RestoreFocus();
                             // 4 is the fifth button, "ignore". Every other answer turns the
                             // assistant on here, and it is turned off again after RunAssistant
                             // below.
@@ -134,13 +134,11 @@ namespace CoreTuning {
                                 this.GameOffsetIndex -= 1;
                                 if(this.GameOffsetIndex < 0) {this.GameOffsetIndex = 0;}
                                 this.gameOffsetDropdown.SelectedIndex = this.GameOffsetIndex;
-                                this.Log("GAME CO OFFSET -25");
+                                this.WriteLog("GAME CO OFFSET -25");
                                 this.RecreateProfile(MainForm.ProfileKind.Game, isFailedCores);
                             }
-                            // An answer of 0 that is not caught by these branches falls to the
-                            // final else. That restores the window and returns, so the game case
-                            // never reaches ApplyChanges or RunAssistant.
-                            if(issue == 1){
+                            // Answer 0 skips the branches below and goes on to RunAssistant.
+                            else if(issue == 1){
                                 this.ResetTuning();
                                 this.AdjustFailedCores(isFailedCores, false);
                                 this.ApplyChanges();
@@ -160,7 +158,7 @@ namespace CoreTuning {
                             }
                         }else if(this.PboMode == true && this.ProfileModeEnabled == true){
                             int issue = AssistantDialog.Ask("Some of the core(s) were not able to run at the requested frequency. The details are in the log.","HYDRA ASSISTANT will help solve the problem. What were you doing before the failure?",true,"I played а game.",true,"The system was in a state of inactivity (idle).",true,"I used a multi-threaded load, CPU usage > " + threadLoad + "%.",true,"I used a low-threaded load, CPU usage < " + threadLoad + "%.",true,"I want to ignore the ASSISTANT's help.",failCoreX + 640 - 350, failCoreY + 384 - 216);
-                            this.AfterDialogClosed();
+                            this.RestoreFocus();
                             if(issue != 4){
                                 helpActive = true;
                                 this.ToggleAssistant();
@@ -170,13 +168,13 @@ namespace CoreTuning {
                                     this.GameOffsetIndex -= 1;
                                     if(this.GameOffsetIndex < 0) {this.GameOffsetIndex = 0;}
                                     this.gameOffsetDropdown.SelectedIndex = this.GameOffsetIndex;
-                                    this.Log("GAME CO OFFSET -25");
+                                    this.WriteLog("GAME CO OFFSET -25");
                                     this.RecreateProfile(MainForm.ProfileKind.Game, isFailedCores);
                                 }else{
                                     this.AdjustCurveOptimizer(isFailedCores);
                                 }
                             }
-                            if(issue == 1){
+                            else if(issue == 1){
                                 // For idle, the curve optimizer is used when no idle profile
                                 // exists. Otherwise the tuning is reset and only the failed cores
                                 // are adjusted.
@@ -227,18 +225,18 @@ namespace CoreTuning {
                     
                 }
             }catch(Exception ex){
-                this.Log("AnalyseCrash");
-                this.Log(ex.ToString());
+                this.WriteLog("AnalyseCrash");
+                this.WriteLog(ex.ToString());
             }
-            this.Log("\n");
+            this.WriteLog("\n");
 
             
             // Enables the profile button only when IsProfileReady reports true. This runs after
             // the try, so it runs even when the review threw.
             if(this.IsProfileReady() == false){
-                ((Control)this.profileButton).Enabled = false;
+                ((Control)this.profilesButton).Enabled = false;
             }else{
-                ((Control)this.profileButton).Enabled = true;
+                ((Control)this.profilesButton).Enabled = true;
             }
             await this.RefreshState();
         }
@@ -269,9 +267,9 @@ namespace CoreTuning {
             // = 3.125.
             double loadShare = 100d / this.ProcessorCount / 2d;
             MainForm.SetLoadShare(loadShare);
-            this.Log("\n");
+            this.WriteLog("\n");
             this.SetStatus("Boost testing started!");
-            this.boostProgress.Value = 0;
+            this.progressBar.Value = 0;
             double[] avgFreq = new double[this.CoreCount];
             double[] avgTemp = new double[this.CoreCount];
             double[] avgVid = new double[this.CoreCount];
@@ -298,6 +296,7 @@ namespace CoreTuning {
                         // If the affinity cannot be set (for example, the process has exited), the
                         // method returns. No results are logged and the status is not updated.
                         testProcess.ProcessorAffinity = (IntPtr)coreAffin;
+                        this.ReportAffinityMask((ulong)coreAffin);
                     }catch{
                         return;
                     }
@@ -322,41 +321,41 @@ namespace CoreTuning {
                                 // Each new sample weighs half against everything before it, so
                                 // this is a decaying average, not a plain mean. For example, 4000
                                 // and a new 4200 give 4100.
-                                avgFreq[coreIndex] = Math.Round((avgFreq[coreIndex] + this.Telemetry.CoreFrequencies[coreIndex])/2, 0);
-                                avgTemp[coreIndex] = Math.Round((avgTemp[coreIndex] + this.Telemetry.CoreTemperatures[coreIndex])/2, 1);
+                                avgFreq[coreIndex] = Math.Round((avgFreq[coreIndex] + this.telemetry.CoreFrequencies[coreIndex])/2, 0);
+                                avgTemp[coreIndex] = Math.Round((avgTemp[coreIndex] + this.telemetry.CoreTemperatures[coreIndex])/2, 1);
                                 avgVid[coreIndex] = Math.Round((avgVid[coreIndex] + this.Voltage.Vid)/2, 3);
-                                avgPower[coreIndex] = Math.Round((avgPower[coreIndex] + this.Telemetry.CorePowers[coreIndex])/2, 2);
-                                avgSecondary[coreIndex] = Math.Round((avgSecondary[coreIndex] + this.Telemetry.CoreSecondaryValues[coreIndex])/2, 3);
+                                avgPower[coreIndex] = Math.Round((avgPower[coreIndex] + this.telemetry.CorePowers[coreIndex])/2, 2);
+                                avgSecondary[coreIndex] = Math.Round((avgSecondary[coreIndex] + this.telemetry.CoreSecondaryValues[coreIndex])/2, 3);
 
-                                if(maxFreq[coreIndex] < this.Telemetry.CoreFrequencies[coreIndex]){
-                                    maxFreq[coreIndex] = this.Telemetry.CoreFrequencies[coreIndex];
+                                if(maxFreq[coreIndex] < this.telemetry.CoreFrequencies[coreIndex]){
+                                    maxFreq[coreIndex] = this.telemetry.CoreFrequencies[coreIndex];
                                 }
-                                if(maxTemp[coreIndex] < this.Telemetry.CoreTemperatures[coreIndex]){
-                                    maxTemp[coreIndex] = this.Telemetry.CoreTemperatures[coreIndex];
+                                if(maxTemp[coreIndex] < this.telemetry.CoreTemperatures[coreIndex]){
+                                    maxTemp[coreIndex] = this.telemetry.CoreTemperatures[coreIndex];
                                 }
                                 if(maxVid[coreIndex] < this.Voltage.Vid){
                                     maxVid[coreIndex] = this.Voltage.Vid;
                                 }
-                                if(maxPower[coreIndex] < this.Telemetry.CorePowers[coreIndex]){
-                                    maxPower[coreIndex] = this.Telemetry.CorePowers[coreIndex];
+                                if(maxPower[coreIndex] < this.telemetry.CorePowers[coreIndex]){
+                                    maxPower[coreIndex] = this.telemetry.CorePowers[coreIndex];
                                 }
-                                if(maxSecondary[coreIndex] < this.Telemetry.CoreSecondaryValues[coreIndex]){
-                                    maxSecondary[coreIndex] = this.Telemetry.CoreSecondaryValues[coreIndex];
+                                if(maxSecondary[coreIndex] < this.telemetry.CoreSecondaryValues[coreIndex]){
+                                    maxSecondary[coreIndex] = this.telemetry.CoreSecondaryValues[coreIndex];
                                 }
                             }else{
                                 // The first sample seeds both the average and the maximum, so the
                                 // comparisons above start from a real reading and not from 0.
-                                avgFreq[coreIndex] = this.Telemetry.CoreFrequencies[coreIndex];
-                                avgTemp[coreIndex] = this.Telemetry.CoreTemperatures[coreIndex];
+                                avgFreq[coreIndex] = this.telemetry.CoreFrequencies[coreIndex];
+                                avgTemp[coreIndex] = this.telemetry.CoreTemperatures[coreIndex];
                                 avgVid[coreIndex] = this.Voltage.Vid;
-                                avgPower[coreIndex] = this.Telemetry.CorePowers[coreIndex];
-                                avgSecondary[coreIndex] = this.Telemetry.CoreSecondaryValues[coreIndex];
+                                avgPower[coreIndex] = this.telemetry.CorePowers[coreIndex];
+                                avgSecondary[coreIndex] = this.telemetry.CoreSecondaryValues[coreIndex];
 
-                                maxFreq[coreIndex] = this.Telemetry.CoreFrequencies[coreIndex];
-                                maxTemp[coreIndex] = this.Telemetry.CoreTemperatures[coreIndex];
+                                maxFreq[coreIndex] = this.telemetry.CoreFrequencies[coreIndex];
+                                maxTemp[coreIndex] = this.telemetry.CoreTemperatures[coreIndex];
                                 maxVid[coreIndex] = this.Voltage.Vid;
-                                maxPower[coreIndex] = this.Telemetry.CorePowers[coreIndex];
-                                maxSecondary[coreIndex] = this.Telemetry.CoreSecondaryValues[coreIndex];
+                                maxPower[coreIndex] = this.telemetry.CorePowers[coreIndex];
+                                maxSecondary[coreIndex] = this.telemetry.CoreSecondaryValues[coreIndex];
                             }
                             // Samples are taken PollingInterval*5 ms apart, up to 50 per core.
                             await Task.Delay(this.PollingInterval * 5);
@@ -382,13 +381,13 @@ namespace CoreTuning {
                         
                         // The integer division rounds down. With 12 cores each step is 8, so the
                         // bar ends at 96, not 100.
-                        this.boostProgress.Value = (int)(100/this.CoreCount)*(coreIndex+1);
+                        this.progressBar.Value = (int)(100/this.CoreCount)*(coreIndex+1);
                     }
                 }
             }catch{
                 Console.WriteLine();
             }
-            this.boostProgress.Value = 0;
+            this.progressBar.Value = 0;
             // A cleared BoostTestRunning flag means the test was stopped. In that case the results
             // table is not logged.
             if (!this.BoostTestRunning) {
@@ -397,16 +396,16 @@ namespace CoreTuning {
             }else{
                 this.SetStatus("Boost testing finished!");
                 this.SetTestActive(false);
-                this.Log("\n");
-                this.Log("HYDRA BOOST TESTER RESULTS");
-                this.Log("CORE | AVG/MAX FREQ |   POWER   |    TEMP    |    VID   |");
+                this.WriteLog("\n");
+                this.WriteLog("HYDRA BOOST TESTER RESULTS");
+                this.WriteLog("CORE | AVG/MAX FREQ |   POWER   |    TEMP    |    VID   |");
             }
             for(int i = 0;i<this.CoreCount;i++){
                 // Pads labels to two digits (C01…C09, then C10…) so the columns line up.
-                this.Log(string.Concat(new string[] { ((i<9) ? ("C0"+(i+1).ToString()):("C" + (i+1).ToString())) + "\t" + avgFreq[i] + " / " + maxFreq[i] + "\t" + avgPower[i] + "\t   " + avgTemp[i] + "\t   " + avgVid[i] }));
+                this.WriteLog(string.Concat(new string[] { ((i<9) ? ("C0"+(i+1).ToString()):("C" + (i+1).ToString())) + "\t" + avgFreq[i] + " / " + maxFreq[i] + "\t" + avgPower[i] + "\t   " + avgTemp[i] + "\t   " + avgVid[i] }));
             }
 
-            this.Log("\n");
+            this.WriteLog("\n");
         }
         
         private async void ConfirmBoostTest(object dt, EventArgs du) {
@@ -414,24 +413,24 @@ namespace CoreTuning {
             Point mainLoc = this.Location;
             // The dialog returns "1" for YES. Any other result does nothing.
             todo = ChoiceDialog.Ask("You start the BOOST TEST.", "Click \"YES\" if you want to continue.", "YES", "NO", mainLoc.X + 640 - 300, mainLoc.Y + 384 - 100);
-            this.AfterDialogClosed();
+            this.RestoreFocus();
             if(todo == "1"){
                 bool restoreCheckbox = false;
                 // Auto mode is switched off while the test runs and switched back on afterwards,
                 // but only if it was on before.
-                if(this.AutoModeEnabled == true){
+                if(this.autoApplyEnabled == true){
                     restoreCheckbox = true;
-                    this.AutoModeEnabled = false;
-                    this.autoModeCheckBox.Checked = false;
+                    this.autoApplyEnabled = false;
+                    this.autoApplyCheckBox.Checked = false;
                     Thread.Sleep(200);
                 }
                 this.BoostTestRunning = true;
                 // The benchmark must sit in the CB23 folder next to this executable. If it is
                 // missing, the download page opens and no test runs.
                 if(File.Exists(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CB23\\Cinebench.exe")){
-                    ((TabControl)this.mainPages).SelectedIndex = 2;
-                    ((TabControl)this.detailPages).SelectedIndex = 1;
-                    this.SelectMode(4);
+                    ((TabControl)this.mainTabs).SelectedIndex = 2;
+                    ((TabControl)this.settingsTabs).SelectedIndex = 1;
+                    this.ShowStatusStage(4);
                     // SelectMode may clear BoostTestRunning. In that case only the controls are
                     // restored.
                     if(this.BoostTestRunning){
@@ -441,7 +440,7 @@ namespace CoreTuning {
                         if(this.ProfileModeEnabled){
                             this.SuspendMonitoring = true;
                         }
-                        await this.RunProfileTest();
+                        await this.RunBoostTest();
                         if(this.ProfileModeEnabled){
                             this.SuspendMonitoring = false;
                         }
@@ -451,12 +450,12 @@ namespace CoreTuning {
                     }
                 }else{
                     this.BoostTestRunning = false;
-                    this.Log("Cinebench R23 not found!");
+                    this.WriteLog("Cinebench R23 not found!");
                     Process.Start("https://www.maxon.net/en/downloads/cinebench-r23-downloads/");
                 }
                 if(restoreCheckbox == true){
-                    this.AutoModeEnabled = true;
-                    this.autoModeCheckBox.Checked = true;
+                    this.autoApplyEnabled = true;
+                    this.autoApplyCheckBox.Checked = true;
                 }
             }
         }
@@ -464,12 +463,12 @@ namespace CoreTuning {
         private async void RunSelectedAction(object dt, EventArgs du) {
             Point mainLoc = this.Location;
             int choice = ChoiceMenu.Ask(mainLoc.X + 640 - 300, mainLoc.Y + 384 - 100);
-            this.AfterDialogClosed();
+            this.RestoreFocus();
             // Choice 3 cancels before any mode change.
             if(choice == 3) {
                 return;
             }
-            this.SelectMode(6);
+            this.ShowStatusStage(6);
             if(choice == 2) {
                 this.RunSecondaryAction();
             }else if(choice == 1) {
@@ -510,7 +509,7 @@ namespace CoreTuning {
                     }
                 }
                 await Task.Delay(1000);
-            } while(!this.MonitorCancellation.IsCancellationRequested);
+            } while(!this.CancelToken.IsCancellationRequested);
         }
     }
 }

@@ -28,8 +28,8 @@ namespace CoreTuning
                 // before the cycle, so a crash mid-cycle will not repeat it.
                 if (lastBootDate != bootTime.ToString())
                 {
-                    SettingsStore.Write("LAST_BOOT_DATE", bootTime.ToString(), 2, "SETTINGS");
-                    SettingsStore.Write("LAST_BOOT_DATE", bootTime.ToString(), 3, "SETTINGS");
+                    SettingsStore.WriteValue("LAST_BOOT_DATE", bootTime.ToString(), 2, "SETTINGS");
+                    SettingsStore.WriteValue("LAST_BOOT_DATE", bootTime.ToString(), 3, "SETTINGS");
                     for (int i = 0; i < 6; i++)
                     {
                         // Skips unassigned channels and tables whose bit 15 is already set, so
@@ -91,7 +91,7 @@ namespace CoreTuning
                         // Unchecking the box is what turns the flag off; without it the loop would
                         // retry with no delay and spin.
                         clearStandbyCacheCheckBox.Checked = false;
-                        ShowStatus("Unable to clear caches. Clear standby cache disabled.");
+                        SetStatus("Unable to clear caches. Clear standby cache disabled.");
                     }
                 }
                 else

@@ -46,7 +46,7 @@ namespace CoreTuning
             // disabled.
             if (!this.avxProfileEnabled && ocMode == 0)
             {
-                this.Log("Unable to perform a test. \"ALL (AVX)\" profile disabled!");
+                this.WriteLog("Unable to perform a test. \"ALL (AVX)\" profile disabled!");
             }
             else
             {
@@ -83,8 +83,8 @@ namespace CoreTuning
                     }
                 };
 
-                ((TabControl)mainPages).SelectedIndex = 2;
-                ((TabControl)testPages).SelectedIndex = 1;
+                ((TabControl)mainTabs).SelectedIndex = 2;
+                ((TabControl)settingsTabs).SelectedIndex = 1;
 
                 this.ShowStatusStage(4);
                 this.SetTestMode(true);
@@ -93,7 +93,7 @@ namespace CoreTuning
 
                 // Any active tuning is switched off so the first run measures the stock state.
                 // Each flag records what to restore once both runs are done.
-                if (hybridOcActive)
+                if (ProfileModeEnabled)
                 {
                     this.hybridOcButton.PerformClick();
                     restoreHybridOc = true;
@@ -104,7 +104,7 @@ namespace CoreTuning
                     restoreAutoApply = true;
                 }
 
-                if (this.pbo2Active)
+                if (this.PboMode)
                 {
                     this.pbo2Button.PerformClick();
                     restorePbo2 = true;
@@ -245,11 +245,11 @@ namespace CoreTuning
                         // The results file is emptied before the default results are written, so
                         // the file starts from nothing on each comparison.
                         File.WriteAllText(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CB23RESULTS", string.Empty);
-                        this.Log("Testing of the processor in the default state is now complete.");
-                        this.Log("Default score: " + defaultScore.ToString());
-                        this.Log("Default VID: " + defaultVid.ToString() + "V");
-                        this.Log("Default PPT: " + defaultPpt.ToString() + "W");
-                        this.Log("Default TEMP: " + defaultTemp.ToString() + "°C");
+                        this.WriteLog("Testing of the processor in the default state is now complete.");
+                        this.WriteLog("Default score: " + defaultScore.ToString());
+                        this.WriteLog("Default VID: " + defaultVid.ToString() + "V");
+                        this.WriteLog("Default PPT: " + defaultPpt.ToString() + "W");
+                        this.WriteLog("Default TEMP: " + defaultTemp.ToString() + "°C");
                         this.WriteResult("Default score: " + defaultScore.ToString());
                         this.WriteResult("Default VID: " + defaultVid.ToString());
                         this.WriteResult("Default PPT: " + defaultPpt.ToString());
@@ -257,14 +257,14 @@ namespace CoreTuning
 
                         if (this.ccdCount == 2)
                         {
-                            this.Log("Default CCD#1 FREQ: " + defaultCcdFreqs[0].ToString() + "MHz");
+                            this.WriteLog("Default CCD#1 FREQ: " + defaultCcdFreqs[0].ToString() + "MHz");
                             this.WriteResult("Default CCD#1 FREQ: " + defaultCcdFreqs[0].ToString());
-                            this.Log("Default CCD#2 FREQ: " + defaultCcdFreqs[1].ToString() + "MHz");
+                            this.WriteLog("Default CCD#2 FREQ: " + defaultCcdFreqs[1].ToString() + "MHz");
                             this.WriteResult("Default CCD#2 FREQ: " + defaultCcdFreqs[1].ToString());
                         }
                         else if (this.ccdCount == 1)
                         {
-                            this.Log("Default CCD#1 FREQ: " + defaultCcdFreqs[0].ToString() + "MHz");
+                            this.WriteLog("Default CCD#1 FREQ: " + defaultCcdFreqs[0].ToString() + "MHz");
                             this.WriteResult("Default CCD#1 FREQ: " + defaultCcdFreqs[0].ToString());
                         }
 
@@ -287,14 +287,14 @@ namespace CoreTuning
                         // If the default log is missing or the test was cancelled, the method
                         // returns here without running the tuned pass.
                         this.SetBusy(false);
-                        this.Log("CBlog.log not found or test terminated!");
-                        this.RestoreStatus();
+                        this.WriteLog("CBlog.log not found or test terminated!");
+                        this.RestoreControls();
                         return;
                     }
                 }
                 catch (Exception)
                 {
-                    this.Log("Problems with reading CBlog.log");
+                    this.WriteLog("Problems with reading CBlog.log");
                 }
 
                 testRunning = true;
@@ -416,23 +416,23 @@ namespace CoreTuning
                         }
 
 
-                        this.Log("Testing of the processor in the tunned state is now complete.");
+                        this.WriteLog("Testing of the processor in the tunned state is now complete.");
                         // pbo2Active is read after the tuned run. In mode 0, this label reports
                         // whether PBO2 actually ended up on. modeLabel stays null for any other
                         // mode, and it appears as empty text in the chart titles.
-                        if (ocMode == 0 && this.pbo2Active)
+                        if (ocMode == 0 && this.PboMode)
                         {
-                            this.Log("HYBRID OC + AMD PBO2 mode");
+                            this.WriteLog("HYBRID OC + AMD PBO2 mode");
                             modeLabel = "Mode: HYBRID OC + AMD PBO2";
                         }
-                        else if (ocMode == 0 && !this.pbo2Active)
+                        else if (ocMode == 0 && !this.PboMode)
                         {
-                            this.Log("HYBRID OC mode");
+                            this.WriteLog("HYBRID OC mode");
                             modeLabel = "Mode: HYBRID OC";
                         }
                         else if (ocMode == 1)
                         {
-                            this.Log("AMD PBO2 mode");
+                            this.WriteLog("AMD PBO2 mode");
                             modeLabel = "Mode: AMD PBO2";
                         }
 
@@ -441,25 +441,25 @@ namespace CoreTuning
                         // the results file.
                         WriteResult(modeLabel);
 
-                        this.Log("Tuned score: " + tunedScore.ToString());
+                        this.WriteLog("Tuned score: " + tunedScore.ToString());
                         this.WriteResult("Tuned score: " + tunedScore.ToString());
-                        this.Log("Tuned VID: " + tunedVid.ToString() + "V");
+                        this.WriteLog("Tuned VID: " + tunedVid.ToString() + "V");
                         this.WriteResult("Tuned VID: " + tunedVid.ToString());
-                        this.Log("Tuned PPT: " + tunedPpt.ToString() + "W");
+                        this.WriteLog("Tuned PPT: " + tunedPpt.ToString() + "W");
                         this.WriteResult("Tuned PPT: " + tunedPpt.ToString());
-                        this.Log("Tuned TEMP: " + tunedTemp.ToString() + "°C");
+                        this.WriteLog("Tuned TEMP: " + tunedTemp.ToString() + "°C");
                         this.WriteResult("Tuned TEMP: " + tunedTemp.ToString());
 
                         if (this.ccdCount == 2)
                         {
-                            this.Log("Tuned CCD#1 FREQ: " + tunedCcdFreqs[0].ToString() + "MHz");
+                            this.WriteLog("Tuned CCD#1 FREQ: " + tunedCcdFreqs[0].ToString() + "MHz");
                             this.WriteResult("Tuned CCD#1 FREQ: " + tunedCcdFreqs[0].ToString());
-                            this.Log("Tuned CCD#2 FREQ: " + tunedCcdFreqs[1].ToString() + "MHz");
+                            this.WriteLog("Tuned CCD#2 FREQ: " + tunedCcdFreqs[1].ToString() + "MHz");
                             this.WriteResult("Tuned CCD#2 FREQ: " + tunedCcdFreqs[1].ToString());
                         }
                         else if (this.ccdCount == 1)
                         {
-                            this.Log("Tuned CCD#1 FREQ: " + tunedCcdFreqs[0].ToString() + "MHz");
+                            this.WriteLog("Tuned CCD#1 FREQ: " + tunedCcdFreqs[0].ToString() + "MHz");
                             this.WriteResult("Tuned CCD#1 FREQ: " + tunedCcdFreqs[0].ToString());
                         }
 
@@ -475,22 +475,22 @@ namespace CoreTuning
                     }
                     else
                     {
-                        this.Log("CBlog.log not found or test terminated!");
+                        this.WriteLog("CBlog.log not found or test terminated!");
                     }
                 }
                 catch (Exception)
                 {
-                    this.Log("Problems with reading CBlog.log");
+                    this.WriteLog("Problems with reading CBlog.log");
                 }
 
                 // The window is restored and the UI unlocked here whether or not the tuned pass
                 // succeeded.
                 this.WindowState = FormWindowState.Normal;
                 this.SetBusy(false);
-                this.RestoreStatus();
+                this.RestoreControls();
                 // PerformClick toggles the control. A control that was off before the comparison
                 // is clicked again here to return it to that state.
-                if (!restoreHybridOc)
+                if (ocMode == 0 ? !restoreHybridOc : restoreHybridOc)
                 {
                     this.hybridOcButton.PerformClick();
                 }
@@ -512,7 +512,7 @@ namespace CoreTuning
                     this.loggingCheckBox.Checked = true;
                 }
 
-                ((TabControl)mainPages).SelectedIndex = 4;
+                ((TabControl)mainTabs).SelectedIndex = 4;
                 // The comparison is shown before the charts are filled, using the averaged figures
                 // even if score parsing failed.
                 this.ShowComparison(defaultPpt, tunedPpt, defaultTemp, tunedTemp, defaultVid, tunedVid);
@@ -729,8 +729,8 @@ namespace CoreTuning
                     }
                     else
                     {
-                        ((TabControl)mainPages).SelectedIndex = 2;
-                        ((TabControl)testPages).SelectedIndex = 1;
+                        ((TabControl)mainTabs).SelectedIndex = 2;
+                        ((TabControl)settingsTabs).SelectedIndex = 1;
                         this.ShowStatusStage(4);
                     }
                 }
@@ -738,7 +738,7 @@ namespace CoreTuning
                 {
                     // Any failure while building the charts is reported once here. Points added
                     // before the failure stay on the charts.
-                    this.Log("It is not possible to display a graph with performance evaluation!");
+                    this.WriteLog("It is not possible to display a graph with performance evaluation!");
                 }
             }
         }

@@ -202,7 +202,7 @@ namespace CoreTuning
 			int sampleCount = 0;
 			string logPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\MSI Kombustor 4 x64\\_kombustor_log.txt";
 			// Cleared first so averages from an earlier run do not mix into this one.
-			ye = default(BenchmarkResult);
+			defaultResult = default(BenchmarkResult);
 			bhh();
 			process.Start();
 			WindowState = FormWindowState.Minimized;
@@ -220,14 +220,14 @@ namespace CoreTuning
 				{
 					if (sampleCount == 0)
 					{
-						ye.bxn = Telemetry.cua.ewn[23];
-						ye.bxo = Telemetry.cua.ewn[1];
+						defaultResult.AvgTbp = Telemetry.cua.ewn[23];
+						defaultResult.AvgCoreFreq = Telemetry.cua.ewn[1];
 					}
 					else
 					{
 						// Same halving average as the core sweep, so later samples weigh more.
-						ye.bxn = (ye.bxn + Telemetry.cua.ewn[23]) / 2;
-						ye.bxo = (ye.bxo + Telemetry.cua.ewn[1]) / 2;
+						defaultResult.AvgTbp = (defaultResult.AvgTbp + Telemetry.cua.ewn[23]) / 2;
+						defaultResult.AvgCoreFreq = (defaultResult.AvgCoreFreq + Telemetry.cua.ewn[1]) / 2;
 					}
 					sampleCount++;
 				}
@@ -237,7 +237,7 @@ namespace CoreTuning
 
 			// The log is read only after the loop ends, which happens once the process has exited
 			// or nz is cleared.
-			bev(logPath, out ye.bxj, out ye.bxk, out ye.bxl, out ye.bxm);
+			bev(logPath, out defaultResult.Score, out defaultResult.MinFps, out defaultResult.AvgFps, out defaultResult.MaxFps);
 			WindowState = FormWindowState.Normal;
 		}
 	}

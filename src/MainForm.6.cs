@@ -18,9 +18,9 @@ namespace CoreTuning
             string choice = ChoiceDialog.Ask("For which device do you want to run diagnostics?", ":)", "CPU", "GPU", DesktopLocation.X + 640 - 300, DesktopLocation.Y + 384 - 100);
             RestoreFocus();
             // If no CPU model was detected, choosing CPU falls through silently and nothing runs.
-            if (choice == "1" && DetectedCpuModel != default(CpuModel))
+            if (choice == "1" && DetectedCpu != default(CpuModel))
             {
-                if (DetectedCpuModel == CpuModel.Raphael && CcdCount == 1)
+                if (DetectedCpu == CpuModel.Raphael && ccdCount == 1)
                 {
                     // The warning applies only to single-CCD Raphael parts whose reported max
                     // boost is at or below the listed per-model threshold. Other names never
@@ -42,7 +42,7 @@ namespace CoreTuning
                 if (!File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Prime95\\prime95.exe"))
                 {
                     RunActive = false;
-                    Log("Prime95 not found!");
+                    WriteLog("Prime95 not found!");
                     Process.Start("https://www.mersenne.org/download/");
                     return;
                 }
@@ -50,12 +50,12 @@ namespace CoreTuning
                 if (!File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CB23\\Cinebench.exe"))
                 {
                     RunActive = false;
-                    Log("Cinebench R23 not found!");
+                    WriteLog("Cinebench R23 not found!");
                     Process.Start("https://www.maxon.net/en/downloads/cinebench-r23-downloads/");
                     return;
                 }
 
-                int cpuResult = BenchmarkRunner.Configure(ShowWarnings, QuickMode, DetectedCpuModel.ToString(), CoreCount, ThreadCount, CoreOrder,
+                int cpuResult = BenchmarkRunner.Configure(ShowWarnings, QuickMode, DetectedCpu.ToString(), CoreCount, threadCount, CoreOrder,
                     ref DiagCoreStage, ref DiagCoreStageExtended, ref DiagCoreStageCycles, ref DiagCoreStageCores,
                     ref DiagUseAvx, ref DiagUseFma, ref DiagUseSse, ref DiagSweepStage, ref DiagSweepDuration,
                     ref DiagProfileStage, ref DiagProfileExtended, ref DiagProfileParam1, ref DiagProfileParam2,
@@ -75,7 +75,7 @@ namespace CoreTuning
                 // curve optimizer are reset first, so the tests run without them.
                 if (ProfileApplied)
                 {
-                    await ResetProfileAsync();
+                    await ResetUiAsync();
                 }
 
                 if (GpuOverridesActive)
@@ -83,9 +83,9 @@ namespace CoreTuning
                     ResetGpuOverrides();
                 }
 
-                if (AutoApplyEnabled)
+                if (autoApplyEnabled)
                 {
-                    AutoApplyCheckBox.Checked = false;
+                    autoApplyCheckBox.Checked = false;
                 }
 
                 if (CurveOptimizerActive && DiagProfileStage)
@@ -96,17 +96,17 @@ namespace CoreTuning
                 RunActive = true;
                 StageCounter = 0;
                 PrepareDiagnostics();
-                Log("Deleting obsolete diagnostic logs...");
+                WriteLog("Deleting obsolete diagnostic logs...");
                 ResetLogView(true);
-                if (StartupApplyEnabled)
+                if (AutoStartEnabled)
                 {
-                    StartupApplyEnabled = false;
+                    AutoStartEnabled = false;
                     StartupApplyCheckBox.Checked = false;
                 }
 
-                ((TabControl)MainPages).SelectedIndex = 2;
-                ((TabControl)LogPages).SelectedIndex = 1;
-                SetPhase(4);
+                ((TabControl)mainTabs).SelectedIndex = 2;
+                ((TabControl)settingsTabs).SelectedIndex = 1;
+                ShowStatusStage(4);
                 // Each stage rechecks RunActive, so an abort during one stage skips all later
                 // ones. The sweep and profile stages are also skipped in QuickMode.
                 if (DiagCoreStage && RunActive)
@@ -116,7 +116,7 @@ namespace CoreTuning
                     AbortRequested = false;
                     SetRunningUi(true);
                     TestInProgress = true;
-                    await RunCoreTestAsync(0, false);
+                    await RunToCompletion(() => RunCurveOptimizerSearch(false, 0));
                     TestInProgress = false;
                     SetRunningUi(false);
                     SetTestIndicator(false, 0, false);
@@ -135,7 +135,7 @@ namespace CoreTuning
                     AbortRequested = false;
                     SetRunningUi(true);
                     TestInProgress = true;
-                    await RunCoreSweepAsync(false);
+                    await HybridOC(false);
                     TestInProgress = false;
                     SetRunningUi(false);
                     if (RunActive)
@@ -155,7 +155,7 @@ namespace CoreTuning
                     }
 
                     TestInProgress = true;
-                    await RunProfileTestAsync(true);
+                    await RunDiagnostics(true);
                     // Unlike the sweep stage, the profile stage stops its test and saves stage 3
                     // results even when RunActive was cleared during the run. Only the view
                     // refresh depends on RunActive.
@@ -215,7 +215,7 @@ namespace CoreTuning
                 if (!File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\MSI Kombustor 4 x64\\MSI-Kombustor-x64.exe"))
                 {
                     RunActive = false;
-                    Log("MSI-Kombustor-x64 not found!");
+                    WriteLog("MSI-Kombustor-x64 not found!");
                     Process.Start("https://geeks3d.com/furmark/kombustor/downloads/");
                     return;
                 }
@@ -293,22 +293,22 @@ namespace CoreTuning
 
                 if (ProfileApplied)
                 {
-                    await ResetProfileAsync();
+                    await ResetUiAsync();
                 }
 
                 PrepareGpuDiagnostics();
                 RunActive = true;
                 StageCounter = 0;
                 PrepareDiagnostics();
-                Log("Deleting obsolete diagnostic logs...");
+                WriteLog("Deleting obsolete diagnostic logs...");
                 ResetLogView(true);
-                ((TabControl)MainPages).SelectedIndex = 2;
-                ((TabControl)LogPages).SelectedIndex = 1;
-                SetPhase(4);
+                ((TabControl)mainTabs).SelectedIndex = 2;
+                ((TabControl)settingsTabs).SelectedIndex = 1;
+                ShowStatusStage(4);
                 TestInProgress = true;
                 AbortRequested = false;
                 SetRunningUi(true);
-                await RunGpuTestAsync(true, false);
+                await RunGpuTuning(false, true);
                 if (RunActive)
                 {
                     SaveGpuResults();
@@ -320,7 +320,7 @@ namespace CoreTuning
                 SetRunningUi(false);
                 FinishDiagnostics();
                 // The profile is refreshed here only on systems without a detected CPU model.
-                if (DetectedCpuModel == default(CpuModel))
+                if (DetectedCpu == default(CpuModel))
                 {
                     RefreshProfile();
                 }
@@ -360,7 +360,7 @@ namespace CoreTuning
             if (!File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\amdvbflash\\AMDVBFlashDriverInstaller.exe"))
             {
                 RunActive = false;
-                Log("AMDVBFlashDriverInstaller.exe not found!");
+                WriteLog("AMDVBFlashDriverInstaller.exe not found!");
                 Process.Start("https://www.techpowerup.com/download/ati-atiflash/");
                 return;
             }
@@ -412,8 +412,8 @@ namespace CoreTuning
             {
                 // Any failure to start or stop the installer is only logged. Nothing is raised to
                 // the caller.
-                Log("DriverUnistall");
-                Log(ex.ToString());
+                WriteLog("DriverUnistall");
+                WriteLog(ex.ToString());
             }
         }
     }

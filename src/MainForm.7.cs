@@ -21,7 +21,7 @@ namespace CoreTuning
 				// reference scaled the same way.
 				firstSeries[i] = telemetry.CoreClocks[i] * 1000.0 - offsets[i] - voltageSource.Reference * 1000.0;
 			}
-			ComputeCcdDeviations(firstSeries, out secondSeries);
+			ComputeCcdDeviations(firstSeries, ref secondSeries);
 			if (ccdCount == 2)
 			{
 				// Loops while either chiplet is too low, so a chiplet already in range can still
@@ -53,7 +53,7 @@ namespace CoreTuning
 					{
 						firstSeries[i] = telemetry.CoreClocks[i] * 1000.0 - offsets[i] - voltageSource.Reference * 1000.0;
 					}
-					ComputeCcdDeviations(firstSeries, out secondSeries);
+					ComputeCcdDeviations(firstSeries, ref secondSeries);
 				}
 				// Raising can overshoot, so one final lowering step follows the loop.
 				if (secondSeries[0] >= sampleCount / 3)
@@ -78,7 +78,7 @@ namespace CoreTuning
 					{
 						firstSeries[i] = telemetry.CoreClocks[i] * 1000.0 - offsets[i] - voltageSource.Reference * 1000.0;
 					}
-					ComputeCcdDeviations(firstSeries, out secondSeries);
+					ComputeCcdDeviations(firstSeries, ref secondSeries);
 				}
 				if (secondSeries[0] >= sampleCount / 3)
 				{

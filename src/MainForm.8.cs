@@ -15,7 +15,7 @@ namespace CoreTuning
         private async Task HybridOC(bool IsActive)
         {
             Loads(false);
-            Log("The search a CO for HYBRID OC has begun...");
+            WriteLog("The search a CO for HYBRID OC has begun...");
 
 			if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Prime95\results.txt"))
             {
@@ -70,21 +70,21 @@ namespace CoreTuning
                 {
                     for (int c = 0; c < coresN; c++)
                     {
-                        corrections[c] = -maxCO;
+                        corrections[c] = -StepMhz;
                     }
                 }
             }
 
-            Log("Target PPT: " + valPPT.ToString());
-            Log("Target EDC: " + valEDC.ToString());
-            Log("Target TDC: " + valTDC.ToString());
-            Log("Target THM: " + valTemp.ToString());
-            Log("Target Fmax: " + valFreqMax.ToString());
+            WriteLog("Target PPT: " + valPPT.ToString());
+            WriteLog("Target EDC: " + valEDC.ToString());
+            WriteLog("Target TDC: " + valTDC.ToString());
+            WriteLog("Target THM: " + valTemp.ToString());
+            WriteLog("Target Fmax: " + valFreqMax.ToString());
 
             try
             {
-                Log("\n");
-                Log("Determining the optimal voltages for the test...");
+                WriteLog("\n");
+                WriteLog("Determining the optimal voltages for the test...");
                 SetPPT(valPPT);
                 SetEDC(valEDC);
                 SetTDC(valTDC);
@@ -128,7 +128,7 @@ namespace CoreTuning
                 SmartOC(4, 0, true);
                 Loads(false);
 
-                Log("VID: " + lastIndex + "mV");
+                WriteLog("VID: " + lastIndex + "mV");
                 // The averaged VID chooses the offset step. Chips running at a higher voltage step
                 // faster: on Raphael, 1150 mV gives 10 and 1151 mV gives 15.
                 switch (CPUArch)
@@ -185,15 +185,15 @@ namespace CoreTuning
                         }
                     }
 
-                    Log("\n");
-                    Log("STEP #" + numStep.ToString());
+                    WriteLog("\n");
+                    WriteLog("STEP #" + numStep.ToString());
                     if (ccdN == 2)
                     {
-                        Log("CCD#1 CO: " + corrections[ccdTH - 1] + "\tCCD#2 CO: " + corrections[coresN - 1]);
+                        WriteLog("CCD#1 CO: " + corrections[ccdTH - 1] + "\tCCD#2 CO: " + corrections[coresN - 1]);
                     }
                     else
                     {
-                        Log("CCD#1 CO: " + corrections[ccdTH - 1]);
+                        WriteLog("CCD#1 CO: " + corrections[ccdTH - 1]);
                     }
                     Set_and_verify(2, 0, LogFolders[0], false);
 
@@ -216,8 +216,8 @@ namespace CoreTuning
 
                         await Task.Delay(1000);
 
-                        LogNotice("Test #" + (attempt + 1) + " started!");
-                        Log("FFT MIN: " + ChannelCommandRates[attempt + 3] + "    FFT MAX: " + ChannelTimings[attempt + 3] + "    DURATION: " + ChannelVoltages[attempt + 3] + "    MODE: " + GetTypeLabel(attempt + 3));
+                        SetStatus("Test #" + (attempt + 1) + " started!");
+                        WriteLog("FFT MIN: " + ChannelCommandRates[attempt + 3] + "    FFT MAX: " + ChannelTimings[attempt + 3] + "    DURATION: " + ChannelVoltages[attempt + 3] + "    MODE: " + GetTypeLabel(attempt + 3));
                         // iteration is reused here as the running sum of enabled durations.
                         // exitCode is the cumulative millisecond mark at which this test ends. For
                         // example, tests of 60 and 120 end at 60000 and 180000. elapsed is not
@@ -227,9 +227,9 @@ namespace CoreTuning
                         int exitCode = 1000 * iteration;
 
                         CPU("Test", ref powerSamples, ref previousValues, ref frequencySamples, ref errorCounts, ref buffer, ref coreSamples, ref elapsedSeconds);
-                        AutoMulti();
+                        ResetCoreOffsets();
 
-                        SetFreqMax(MaxClockMhz);
+                        SetAllCoresFrequency(MaxClockMhz);
 
                         SmartOC(CPUVID: (double)lastIndex);
 
@@ -256,7 +256,7 @@ namespace CoreTuning
                         SmartOC(4, 0, false);
 
                         await Task.Delay(1000);
-                        await TestOC(true, lastIndex);
+                        await TuneCcdFrequenciesAsync(lastIndex, true);
 
                         while (elapsed <= sampleCount && enabled)
                         {
@@ -265,7 +265,7 @@ namespace CoreTuning
                                 ((Control)turbo).Enabled = true;
                             }
 
-                            await WaitTest(2, 0, childProcess, 0UL);
+                            await RunProcessAffinityAsync(childProcess, 2, 0UL, 0);
 
                             childProcess.Refresh();
 
@@ -369,33 +369,33 @@ namespace CoreTuning
                                             }
                                         }
 
-                                        Log("\n");
+                                        WriteLog("\n");
                                         for (int c = 0; c < coresN; c++)
                                         {
                                             if (stable.Contains(c))
                                             {
-                                                LogNotice("CORE#" + (c + 1) + " CO " + corrections[c] + " unstable, CO is reduced.");
+                                                SetStatus("CORE#" + (c + 1) + " CO " + corrections[c] + " unstable, CO is reduced.");
                                             }
                                         }
-                                        Log("\n");
+                                        WriteLog("\n");
 
                                         numStep = numStep + 1;
-                                        Log("STEP #" + numStep.ToString());
+                                        WriteLog("STEP #" + numStep.ToString());
                                         if (ccdN == 2)
                                         {
-                                            Log("CCD#1 CO: " + corrections[ccdTH - 1] + "\tCCD#2 CO: " + corrections[coresN - 1]);
+                                            WriteLog("CCD#1 CO: " + corrections[ccdTH - 1] + "\tCCD#2 CO: " + corrections[coresN - 1]);
                                         }
                                         else
                                         {
-                                            Log("CCD#1 CO: " + corrections[ccdTH - 1]);
+                                            WriteLog("CCD#1 CO: " + corrections[ccdTH - 1]);
                                         }
                                     }
                                 }
                                 else if (childProcess.HasExited && enabled)
                                 {
-                                    Log("\n");
-                                    LogNotice("Prime95 crashed!");
-                                    Log("\n");
+                                    WriteLog("\n");
+                                    SetStatus("Prime95 crashed!");
+                                    WriteLog("\n");
 
                                     for (int b = 0; b < coresN; b++)
                                     {
@@ -404,14 +404,14 @@ namespace CoreTuning
                                     }
 
                                     numStep = numStep + 1;
-                                    Log("STEP #" + numStep.ToString());
+                                    WriteLog("STEP #" + numStep.ToString());
                                     if (ccdN == 2)
                                     {
-                                        Log("CCD#1 CO: " + corrections[ccdTH - 1] + "\tCCD#2 CO: " + corrections[coresN - 1]);
+                                        WriteLog("CCD#1 CO: " + corrections[ccdTH - 1] + "\tCCD#2 CO: " + corrections[coresN - 1]);
                                     }
                                     else
                                     {
-                                        Log("CCD#1 CO: " + corrections[ccdTH - 1]);
+                                        WriteLog("CCD#1 CO: " + corrections[ccdTH - 1]);
                                     }
                                     break;
                                 }
@@ -452,7 +452,7 @@ namespace CoreTuning
                             }
                             elapsed = elapsed + 250;
 
-                            await wSO(false, lastIndex);
+                            await TuneCcdFrequenciesAsync(lastIndex, false);
 
                             // This is an exact equality check. It works because elapsed only ever
                             // moves in steps of 250 and every exitCode is a multiple of 1000.
@@ -557,9 +557,9 @@ namespace CoreTuning
                         corrections[c] /= tN;
                     }
 
-                    Log("\n");
-                    Log("Found CO values");
-                    Log("CORE   |   CO");
+                    WriteLog("\n");
+                    WriteLog("Found CO values");
+                    WriteLog("CORE   |   CO");
                     for (int c = 0; c < coresN;c++)
                     {
                         string core;
@@ -573,16 +573,16 @@ namespace CoreTuning
                         {
                             core = "C" + (c + 1);
                         }
-                        Log(core + "\t" + corrections[c]);
+                        WriteLog(core + "\t" + corrections[c]);
                     }
-                    Log("\n");
+                    WriteLog("\n");
                 }
             }
             catch
             {
                 if (enabled)
                 {
-                    Log("An exception arose in phase 5!");
+                    WriteLog("An exception arose in phase 5!");
                 }
                 enabled = false;
                 SmartOC(4, 0, true);
@@ -590,7 +590,7 @@ namespace CoreTuning
 
                 ((Control)turbo).Enabled = false;
                 pbMix.Value = 0;
-                ResetAfterTest();
+                RestoreControls();
             }
             GetMulti();
         }

@@ -202,7 +202,7 @@ namespace CoreTuning
                                                 ((Control)this.abn).Enabled = true;
                                             }
 
-                                            await this.ber(1, attemptCount, primaryProcess, timestampTicks);
+                                            await this.RunProcessAffinityAsync(primaryProcess, 1, timestampTicks, attemptCount);
 
                                             primaryProcess.Refresh();
 
@@ -449,7 +449,7 @@ namespace CoreTuning
                                     isRunning = false;
                                 }
 
-                                MainForm.ber(100d / this.ProcessorCount * 0.75);
+                                MainForm.SetLoadShare(100d / this.ProcessorCount * 0.75);
                                 this.zw.Value = 0;
                                 this.mw = 2;
                                 // Refreshes timestampTicks to the mask for this core, and it is
@@ -507,11 +507,11 @@ namespace CoreTuning
                                         // them.
                                         for (int mode = 0; mode < 5 && !cancelled; mode++)
                                         {
-                                            MainForm.ber(out MainForm.wy);
+                                            MainForm.TakeProcessSnapshot(out MainForm.ProcessSnapshot);
 
-                                            for (int index = 0; index < MainForm.wy.cjm; index++)
+                                            for (int index = 0; index < MainForm.ProcessSnapshot.Count; index++)
                                             {
-                                                if (maxAttempts == (int)MainForm.wy.cjo[index])
+                                                if (maxAttempts == (int)MainForm.ProcessSnapshot.ProcessIds[index])
                                                 {
                                                     cancelled = true;
                                                     break;
@@ -643,7 +643,7 @@ namespace CoreTuning
                                     ((Control)this.abn).Enabled = true;
                                 }
 
-                                await this.ber(1, 0, primaryProcess, timestampTicks);
+                                await this.RunProcessAffinityAsync(primaryProcess, 1, timestampTicks, 0);
 
                                 await Task.Delay(1000);
 
@@ -904,7 +904,7 @@ namespace CoreTuning
                                         this.bkl();
                                         this.bfg(this.MaxClockMhz);
                                         this.bes(totalPower);
-                                        await this.ber(true, attemptCount, totalPower);
+                                        await this.AdjustCoreFrequencyAsync(totalPower, true, attemptCount);
 
                                         while (loopIndex <= stepIndex && this.nz)
                                         {
@@ -913,7 +913,7 @@ namespace CoreTuning
                                                 ((Control)this.abn).Enabled = true;
                                             }
 
-                                            await this.ber(1, attemptCount, primaryProcess, timestampTicks);
+                                            await this.RunProcessAffinityAsync(primaryProcess, 1, timestampTicks, attemptCount);
 
                                             primaryProcess.Refresh();
 
@@ -1007,7 +1007,7 @@ namespace CoreTuning
                                                 maxTemperature = Math.Round((maxTemperature + this.bbt.cgg[attemptCount]) / 2, 3);
                                             }
 
-                                            await this.ber(false, attemptCount, totalPower);
+                                            await this.AdjustCoreFrequencyAsync(totalPower, false, attemptCount);
 
                                             if (loopIndex == phase)
                                             {

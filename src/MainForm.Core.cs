@@ -36,6 +36,7 @@ namespace CoreTuning
 		private Task BackgroundTask;
 		private bool GpuOnlyMode;
 		private bool RxTunerDisabled;
+		private bool SupportsBoost;
 		private byte[] configBuffer;
 		private MainForm.APCBConfig apcbConfig;
 		/// <summary>The run flag: cleared to stop the test that is running.</summary>
@@ -158,8 +159,10 @@ namespace CoreTuning
 			this.RestoreControls();
 		}
 
+		/// <summary>End of a tuning run: the CPU goes back to its stock clocks and the window is unlocked.</summary>
 		private void RestoreDefaults()
 		{
+			this.RestoreStockClocks();
 			this.RestoreControls();
 		}
 

@@ -65,7 +65,26 @@ namespace CoreTuning
 			this.tempChart = new Chart();
 			this.vidChart = new Chart();
 			this.FormDock = new BunifuFormDock();
+			this.applyPowerPlayButton = new Button();
+			this.resetGpuProfilesButton = new Button();
+			this.rmpButton = new Button();
+			this.gpuInfoLabel = new Label();
+			this.profileDock = new BunifuFormDock();
 			// [controls]
+			this.testControlsPanel = new FlowLayoutPanel();
+			this.pauseButton = new BunifuButton();
+			this.stopButton = new Button();
+			this.shutdownCheckBox = new CheckBox();
+			this.diagnosticResultsGrid = new DataGridView();
+			this.profileDropdown = new ComboBox();
+			this.boostTestButton = new Button();
+			this.monitorPage = new TabPage();
+			this.monitorLabel = new Label();
+			this.benchmarkPage = new TabPage();
+			this.gpuReadingsLabel = new Label();
+			this.gpuReadingsLabel.Dock = DockStyle.Bottom;
+			this.gpuReadingsLabel.Height = 22;
+			this.gpuPage.Controls.Add(this.gpuReadingsLabel);
 			this.SuspendLayout();
 			this.titleLabel.Text = "HYDRA 1.3";
 			this.titleLabel.Dock = DockStyle.Top;
@@ -165,7 +184,66 @@ namespace CoreTuning
 			this.logBox.Dock = DockStyle.Fill;
 			this.logListPage.Controls.Add(this.logBox);
 			this.FormDock.ContainerControl = this;
+			this.AddButton(this.gpuButtons, this.applyPowerPlayButton, "APPLY POWERPLAY");
+			this.AddButton(this.gpuButtons, this.resetGpuProfilesButton, "DELETE PROFILES");
+			this.AddButton(this.gpuButtons, this.rmpButton, "RMP");
+			this.gpuInfoLabel.Dock = DockStyle.Fill;
+			this.gpuInfoLabel.Font = new Font(FontFamily.GenericMonospace, 10f);
+			this.gpuPage.Controls.Add(this.gpuInfoLabel);
+			this.gpuInfoLabel.BringToFront();
+			this.profileDock.ContainerControl = this;
+			this.applyPowerPlayButton.Click += new System.EventHandler(this.applyPowerPlayButton_Click);
+			this.resetGpuProfilesButton.Click += new System.EventHandler(this.resetGpuProfilesButton_Click);
+			this.rmpButton.Click += new System.EventHandler(this.rmpButton_Click);
+			this.GpuComboBox.SelectedIndexChanged += new System.EventHandler(this.GpuComboBox_SelectedIndexChanged);
+			this.ProfileCheckBox.CheckedChanged += new System.EventHandler(this.ProfileCheckBox_CheckedChanged);
+			this.clearStandbyCacheCheckBox.CheckedChanged += new System.EventHandler(this.clearStandbyCacheCheckBox_CheckedChanged);
 			// [events]
+			this.testControlsPanel.Dock = DockStyle.Top;
+			this.testControlsPanel.Height = 36;
+			this.AddButton(this.testControlsPanel, this.pauseButton, "PAUSE");
+			this.AddButton(this.testControlsPanel, this.stopButton, "STOP");
+			this.pauseButton.Enabled = false;
+			this.stopButton.Enabled = false;
+			this.logListPage.Controls.Add(this.testControlsPanel);
+			this.shutdownCheckBox.Text = "Shut down the PC when the diagnostics end";
+			this.shutdownCheckBox.AutoSize = true;
+			this.settingsPanel.Controls.Add(this.shutdownCheckBox);
+			this.diagnosticResultsGrid.Dock = DockStyle.Fill;
+			this.diagnosticResultsGrid.ReadOnly = true;
+			this.diagnosticResultsGrid.AllowUserToAddRows = false;
+			this.diagnosticResultsGrid.RowHeadersVisible = false;
+			this.resultsPage.Controls.Add(this.diagnosticResultsGrid);
+			this.profileDropdown.DropDownStyle = ComboBoxStyle.DropDownList;
+			this.profileDropdown.Items.AddRange(new object[] { "0", "1", "2", "3", "4", "5" });
+			this.profileDropdown.Width = 48;
+			this.gpuButtons.Controls.Add(this.profileDropdown);
+			this.cpuDiagnosticButton.Click += new System.EventHandler(this.cpuDiagnosticButton_Click);
+			this.pauseButton.Click += new System.EventHandler(this.pauseButton_Click);
+			this.stopButton.Click += new System.EventHandler(this.stopButton_Click);
+			this.shutdownCheckBox.CheckedChanged += new System.EventHandler(this.shutdownCheckBox_CheckedChanged);
+			this.AddButton(this.cpuButtons, this.boostTestButton, "BOOST TEST");
+			this.monitorPage.Text = "MONITOR";
+			this.monitorLabel.Dock = DockStyle.Fill;
+			this.monitorPage.Controls.Add(this.monitorLabel);
+			this.benchmarkPage.Text = "BENCHMARK";
+			this.chartPanel.Dock = DockStyle.Fill;
+			foreach (Chart chart in new Chart[] { this.freqChart, this.pptChart, this.scoreChart, this.tempChart, this.vidChart })
+			{
+				chart.Titles.Add(new Title());
+				chart.Size = new Size(600, 200);
+			}
+			this.benchmarkPage.Controls.Add(this.chartPanel);
+			this.mainTabs.TabPages.Add(this.monitorPage);
+			this.mainTabs.TabPages.Add(this.benchmarkPage);
+			this.boostTestButton.Click += new System.EventHandler(this.ConfirmBoostTest);
+			this.cpuBenchmarkButton.Click += new System.EventHandler(this.RunSelectedAction);
+			this.hybridOcButton.Click += new System.EventHandler(this.hybridOcButton_Click);
+			this.pbo2Button.Click += new System.EventHandler(this.pbo2Button_Click);
+			this.autoApplyCheckBox.CheckedChanged += new System.EventHandler(this.autoApplyCheckBox_CheckedChanged);
+			this.loggingCheckBox.CheckedChanged += new System.EventHandler(this.loggingCheckBox_CheckedChanged);
+			this.gameOffsetDropdown.SelectedIndexChanged += new System.EventHandler(this.gameOffsetDropdown_SelectedIndexChanged);
+			this.profilesButton.Click += new System.EventHandler(this.profilesButton_Click);
 			this.ClientSize = new Size(1280, 768);
 			this.Controls.Add(this.mainTabs);
 			this.Controls.Add(this.progressBar);
@@ -236,6 +314,22 @@ namespace CoreTuning
 		private Chart tempChart;
 		private Chart vidChart;
 		private BunifuFormDock FormDock;
+		private Button applyPowerPlayButton;
+		private Button resetGpuProfilesButton;
+		private Button rmpButton;
+		private Label gpuInfoLabel;
+		private BunifuFormDock profileDock;
 		// [fields]
+		private FlowLayoutPanel testControlsPanel;
+		private BunifuButton pauseButton;
+		private Button stopButton;
+		private CheckBox shutdownCheckBox;
+		private DataGridView diagnosticResultsGrid;
+		private ComboBox profileDropdown;
+		private Button boostTestButton;
+		private TabPage monitorPage;
+		private Label monitorLabel;
+		private TabPage benchmarkPage;
+		private Label gpuReadingsLabel;
 	}
 }

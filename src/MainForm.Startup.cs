@@ -35,7 +35,7 @@ namespace CoreTuning
 				{
 					row.Cells[2].Value = this.CoreCurveValues[i];
 				}
-				row.Cells[3].Value = Math.Round(this.telemetry.CoreFrequencies[i], 0);
+				row.Cells[3].Value = this.telemetry.CoreFrequencies[i];
 				row.Cells[4].Value = Math.Round(this.telemetry.CoreTemperatures[i], 1);
 				row.Cells[5].Value = Math.Round(this.telemetry.CorePowers[i], 1);
 			}

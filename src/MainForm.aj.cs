@@ -495,7 +495,10 @@ public partial class MainForm : Form
 	{
 		Off,
 		Single,
-		Multiple
+		Multiple,
+		Game,
+		MultiThreaded,
+		LowThreaded
 	}
 
 	public enum CommandCode
@@ -754,7 +757,11 @@ public partial class MainForm : Form
 		Level0,
 		Level1,
 		Level2,
-		Level3
+		Level3,
+		Kombustor,
+		KombustorBenchmark = Kombustor,
+		dmm,
+		dmn
 	}
 
 	public enum ClockLevel
@@ -781,6 +788,7 @@ public partial class MainForm : Form
 	public enum CpuModel
 	{
 		Unsupported,
+		Undefined = Unsupported,
 		Vermeer,
 		Cezanne,
 		Raphael

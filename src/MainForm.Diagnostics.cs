@@ -1,0 +1,719 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace CoreTuning
+{
+	/// <summary>
+	/// The members of the diagnostics run (MainForm.6 RunDiagnostics, the core sweep in MainForm.5):
+	/// the options the BenchmarkRunner dialog writes, the stage bookkeeping, the results and the
+	/// DIAGNOSTICS / PAUSE / STOP buttons. Obfuscated names of the same things are one-line
+	/// forwarders at the end.
+	/// </summary>
+	public partial class MainForm : Form
+	{
+		#region Options written by BenchmarkRunner.Configure (saved in Settings2.ini, section DIAGNOSTICS)
+
+		/// <summary>Stage 1: the Curve Optimizer search (RunCurveOptimizerSearch).</summary>
+		private bool DiagCoreStage = true;
+
+		/// <summary>Per core: the core is tested by the stages (mf in MainForm.9 and MainForm.5).</summary>
+		private bool[] DiagCoreStageCores = new bool[0];
+
+		/// <summary>Stage 2: Hybrid OC (HybridOC).</summary>
+		private bool DiagSweepStage = true;
+
+		/// <summary>Stage 3: the profiles are created (RunDiagnostics(bool)).</summary>
+		private bool DiagProfileStage = true;
+
+		/// <summary>Only stage 1 runs; set by the QUICK option of the dialog's caller and kept in the settings.</summary>
+		private bool QuickMode;
+
+		// The dialog also sets the Curve Optimizer search options and the limits, which belong to
+		// the search (src/MainForm.CurveOptimizer.cs); these are their names in MainForm.6.
+		private ref bool DiagCoreStageExtended
+		{
+			get { return ref this.coSearchCinebench; }
+		}
+
+		private ref int DiagCoreStageCycles
+		{
+			get { return ref this.coSearchStepDown; }
+		}
+
+		private ref bool DiagUseAvx
+		{
+			get { return ref this.coSearchAllCore; }
+		}
+
+		private ref bool DiagUseFma
+		{
+			get { return ref this.coSearchNoHoc; }
+		}
+
+		private ref bool DiagUseSse
+		{
+			get { return ref this.coSearchCoreSweep; }
+		}
+
+		/// <summary>The sampling interval of the CPU readings (ms); the stages wait multiples of it between samples.</summary>
+		private ref int DiagSweepDuration
+		{
+			get { return ref this.SampleIntervalMs; }
+		}
+
+		private ref bool DiagProfileExtended
+		{
+			get { return ref this.autoVid; }
+		}
+
+		private ref int DiagProfileParam1
+		{
+			get { return ref this.valPPT; }
+		}
+
+		private ref int DiagProfileParam2
+		{
+			get { return ref this.valEDC; }
+		}
+
+		private ref int DiagProfileParam3
+		{
+			get { return ref this.valTDC; }
+		}
+
+		private ref int DiagProfileParam4
+		{
+			get { return ref this.valTemp; }
+		}
+
+		private ref int DiagProfileParam5
+		{
+			get { return ref this.valFreqMax; }
+		}
+
+		private ref int DiagChannelSelection
+		{
+			get { return ref this.valTemp2; }
+		}
+
+		#endregion
+
+		#region Run state
+
+		/// <summary>Counts the stages finished in this run (SaveStageResults sets it).</summary>
+		private int StageCounter;
+
+		/// <summary>The test shown as running: 1 CO search, 2 Hybrid OC, 5 GPU undervolting, 6 GPU overclocking, 0 none.</summary>
+		private int ActiveStage;
+
+		/// <summary>PAUSE pressed: the pause handlers of the tests wait (and stop the load) while it is set.</summary>
+		private bool AbortRequested;
+
+		/// <summary>A stage of a diagnostic run is in progress.</summary>
+		private bool TestInProgress;
+
+		/// <summary>Per core: the Hybrid OC offsets (mV) the last accepted diagnostic found.</summary>
+		private int[] CoreCurveOffsets = new int[0];
+
+		/// <summary>Per core: the last accepted diagnostic settled the core.</summary>
+		private bool[] CoreCurveFlags = new bool[0];
+
+		/// <summary>Set by a GPU override (a per-game GPU setting in force); the diagnostics take it back first.</summary>
+		private bool GpuOverridesActive;
+
+		/// <summary>A GPU operation (PowerPlay write, driver restart, tuning run) is in progress.</summary>
+		private bool GpuBusy;
+
+		private int[] ScanCurveValues
+		{
+			get { return this.loadedCorrections; }
+		}
+
+		private int[] CoreCurveValues
+		{
+			get { return this.CoValues; }
+		}
+
+		private int[] ScanCurveOffsets
+		{
+			get { return this.corrections; }
+		}
+
+		private bool[] ScanCurveFlags
+		{
+			get { return this.coreCorrections; }
+		}
+
+		/// <summary>The cores in CPPC order (best first), as the dialog lists them.</summary>
+		private int[] CoreOrder
+		{
+			get { return this.cppcRanking; }
+		}
+
+		/// <summary>The user's Curve Optimizer values are in force (some core has a CO other than 0).</summary>
+		private bool CurveOptimizerActive
+		{
+			get { return this.CoValues.Take(this.coreCount).Any(value => value != 0); }
+		}
+
+		/// <summary>Shut the PC down when a diagnostic run ends (check box on the OPTIONS page).</summary>
+		private bool ShutdownWhenDone
+		{
+			get { return this.shutdownCheckBox.Checked; }
+			set { this.shutdownCheckBox.Checked = value; }
+		}
+
+		#endregion
+
+		#region Buttons
+
+		private void cpuDiagnosticButton_Click(object sender, EventArgs e)
+		{
+			this.RunDiagnostics();
+		}
+
+		/// <summary>STOP: the running test ends at its next check of RunActive; a paused test ends too.</summary>
+		private void stopButton_Click(object sender, EventArgs e)
+		{
+			if (this.RunActive)
+			{
+				this.RunActive = false;
+				this.AbortRequested = false;
+				this.pauseButton.Text = "PAUSE";
+				this.WriteLog("The test was stopped by the user.");
+			}
+		}
+
+		/// <summary>PAUSE / RESUME: only while a test samples (the tests enable the button then).</summary>
+		private void pauseButton_Click(object sender, EventArgs e)
+		{
+			if (!this.RunActive)
+			{
+				return;
+			}
+			this.AbortRequested = !this.AbortRequested;
+			this.pauseButton.Text = this.AbortRequested ? "RESUME" : "PAUSE";
+			this.SetStatus(this.AbortRequested ? "Paused" : this.StageLabel(this.ActiveStage));
+		}
+
+		private void shutdownCheckBox_CheckedChanged(object sender, EventArgs e)
+		{
+			this.SettingsStore.WriteValue("SHUTDOWN_WHEN_DONE", this.shutdownCheckBox.Checked.ToString(), 2, "DIAGNOSTICS");
+		}
+
+		#endregion
+
+		#region Awaiting an async void method
+
+		/// <summary>
+		/// Counts the async void methods started under it; OperationCompleted of the last one
+		/// completes the task. Their continuations run where they would have run (the window's
+		/// context).
+		/// </summary>
+		private sealed class AsyncVoidTracker : SynchronizationContext
+		{
+			private readonly SynchronizationContext inner;
+			private int pending;
+
+			public readonly TaskCompletionSource<bool> Completion = new TaskCompletionSource<bool>();
+
+			public AsyncVoidTracker(SynchronizationContext inner)
+			{
+				this.inner = inner ?? new SynchronizationContext();
+			}
+
+			public override void OperationStarted()
+			{
+				Interlocked.Increment(ref this.pending);
+			}
+
+			public override void OperationCompleted()
+			{
+				if (Interlocked.Decrement(ref this.pending) == 0)
+				{
+					this.Completion.TrySetResult(true);
+				}
+			}
+
+			public override void Post(SendOrPostCallback callback, object state)
+			{
+				this.inner.Post(callback, state);
+			}
+
+			public override void Send(SendOrPostCallback callback, object state)
+			{
+				this.inner.Send(callback, state);
+			}
+
+			public override SynchronizationContext CreateCopy()
+			{
+				return this;
+			}
+		}
+
+		/// <summary>
+		/// Runs an async void method (RunCurveOptimizerSearch) and returns a task that completes
+		/// when that method has finished, so the stages after it wait for it.
+		/// </summary>
+		private Task RunToCompletion(Action asyncVoidCall)
+		{
+			SynchronizationContext previous = SynchronizationContext.Current;
+			AsyncVoidTracker tracker = new AsyncVoidTracker(previous);
+			SynchronizationContext.SetSynchronizationContext(tracker);
+			try
+			{
+				asyncVoidCall();
+			}
+			finally
+			{
+				SynchronizationContext.SetSynchronizationContext(previous);
+			}
+			return tracker.Completion.Task;
+		}
+
+		#endregion
+
+		#region Settings of the dialogs
+
+		private static string JoinValues<T>(T[] values)
+		{
+			return string.Join(",", values.Select(value => value.ToString()).ToArray());
+		}
+
+		private static T[] SplitValues<T>(string text, Func<string, T> parse)
+		{
+			if (string.IsNullOrEmpty(text))
+			{
+				return null;
+			}
+			return text.Split(',').Select(parse).ToArray();
+		}
+
+		/// <summary>Stores what the last BenchmarkRunner / TuningRunner dialog returned (Settings2.ini, section DIAGNOSTICS).</summary>
+		private void ApplyDialogSettings()
+		{
+			const string section = "DIAGNOSTICS";
+			this.SettingsStore.WriteValue("CORE_STAGE", this.DiagCoreStage.ToString(), 2, section);
+			this.SettingsStore.WriteValue("CORE_STAGE_CINEBENCH", this.DiagCoreStageExtended.ToString(), 2, section);
+			this.SettingsStore.WriteValue("CORE_STAGE_STEP", this.DiagCoreStageCycles.ToString(), 2, section);
+			this.SettingsStore.WriteValue("CORE_STAGE_CORES", JoinValues(this.DiagCoreStageCores), 2, section);
+			this.SettingsStore.WriteValue("CORE_STAGE_ALL_CORE", this.DiagUseAvx.ToString(), 2, section);
+			this.SettingsStore.WriteValue("CORE_STAGE_NO_HOC", this.DiagUseFma.ToString(), 2, section);
+			this.SettingsStore.WriteValue("CORE_STAGE_SWEEP", this.DiagUseSse.ToString(), 2, section);
+			this.SettingsStore.WriteValue("HYBRID_STAGE", this.DiagSweepStage.ToString(), 2, section);
+			this.SettingsStore.WriteValue("POLL_INTERVAL", this.DiagSweepDuration.ToString(), 2, section);
+			this.SettingsStore.WriteValue("PROFILE_STAGE", this.DiagProfileStage.ToString(), 2, section);
+			this.SettingsStore.WriteValue("AUTO_VID", this.DiagProfileExtended.ToString(), 2, section);
+			this.SettingsStore.WriteValue("PPT", this.DiagProfileParam1.ToString(), 2, section);
+			this.SettingsStore.WriteValue("EDC", this.DiagProfileParam2.ToString(), 2, section);
+			this.SettingsStore.WriteValue("TDC", this.DiagProfileParam3.ToString(), 2, section);
+			this.SettingsStore.WriteValue("THM", this.DiagProfileParam4.ToString(), 2, section);
+			this.SettingsStore.WriteValue("FMAX", this.DiagProfileParam5.ToString(), 2, section);
+			this.SettingsStore.WriteValue("THM2", this.DiagChannelSelection.ToString(), 2, section);
+			this.SettingsStore.WriteValue("QUICK_MODE", this.QuickMode.ToString(), 2, section);
+			this.SettingsStore.WriteValue("CHANNEL_ENABLED", JoinValues(this.ChannelEnabled), 2, section);
+			this.SettingsStore.WriteValue("CHANNEL_FFT_MIN", JoinValues(this.ChannelCommandRates), 2, section);
+			this.SettingsStore.WriteValue("CHANNEL_FFT_MAX", JoinValues(this.ChannelTimings), 2, section);
+			this.SettingsStore.WriteValue("CHANNEL_DURATION", JoinValues(this.ChannelVoltages), 2, section);
+			this.SettingsStore.WriteValue("CHANNEL_MODE", JoinValues(this.ChannelCodes), 2, section);
+			this.SettingsStore.WriteValue("CHANNEL_SMT", JoinValues(this.ChannelFlags), 2, section);
+			this.SaveGpuDialogSettings();
+		}
+
+		/// <summary>Reads the options back; called at start-up, so an interrupted run resumes with them.</summary>
+		private void LoadDiagnosticSettings()
+		{
+			const string section = "DIAGNOSTICS";
+			bool flag;
+			int number;
+			if (bool.TryParse(this.SettingsStore.ReadValue("CORE_STAGE", 2, section), out flag))
+			{
+				this.DiagCoreStage = flag;
+			}
+			if (bool.TryParse(this.SettingsStore.ReadValue("CORE_STAGE_CINEBENCH", 2, section), out flag))
+			{
+				this.DiagCoreStageExtended = flag;
+			}
+			if (int.TryParse(this.SettingsStore.ReadValue("CORE_STAGE_STEP", 2, section), out number))
+			{
+				this.DiagCoreStageCycles = number;
+			}
+			this.DiagCoreStageCores = SplitValues(this.SettingsStore.ReadValue("CORE_STAGE_CORES", 2, section), bool.Parse) ?? this.DiagCoreStageCores;
+			if (bool.TryParse(this.SettingsStore.ReadValue("CORE_STAGE_ALL_CORE", 2, section), out flag))
+			{
+				this.DiagUseAvx = flag;
+			}
+			if (bool.TryParse(this.SettingsStore.ReadValue("CORE_STAGE_NO_HOC", 2, section), out flag))
+			{
+				this.DiagUseFma = flag;
+			}
+			if (bool.TryParse(this.SettingsStore.ReadValue("CORE_STAGE_SWEEP", 2, section), out flag))
+			{
+				this.DiagUseSse = flag;
+			}
+			if (bool.TryParse(this.SettingsStore.ReadValue("HYBRID_STAGE", 2, section), out flag))
+			{
+				this.DiagSweepStage = flag;
+			}
+			if (int.TryParse(this.SettingsStore.ReadValue("POLL_INTERVAL", 2, section), out number))
+			{
+				this.DiagSweepDuration = number;
+			}
+			if (bool.TryParse(this.SettingsStore.ReadValue("PROFILE_STAGE", 2, section), out flag))
+			{
+				this.DiagProfileStage = flag;
+			}
+			if (bool.TryParse(this.SettingsStore.ReadValue("AUTO_VID", 2, section), out flag))
+			{
+				this.DiagProfileExtended = flag;
+			}
+			if (int.TryParse(this.SettingsStore.ReadValue("PPT", 2, section), out number))
+			{
+				this.DiagProfileParam1 = number;
+			}
+			if (int.TryParse(this.SettingsStore.ReadValue("EDC", 2, section), out number))
+			{
+				this.DiagProfileParam2 = number;
+			}
+			if (int.TryParse(this.SettingsStore.ReadValue("TDC", 2, section), out number))
+			{
+				this.DiagProfileParam3 = number;
+			}
+			if (int.TryParse(this.SettingsStore.ReadValue("THM", 2, section), out number))
+			{
+				this.DiagProfileParam4 = number;
+			}
+			if (int.TryParse(this.SettingsStore.ReadValue("FMAX", 2, section), out number))
+			{
+				this.DiagProfileParam5 = number;
+			}
+			if (int.TryParse(this.SettingsStore.ReadValue("THM2", 2, section), out number))
+			{
+				this.DiagChannelSelection = number;
+			}
+			if (bool.TryParse(this.SettingsStore.ReadValue("QUICK_MODE", 2, section), out flag))
+			{
+				this.QuickMode = flag;
+			}
+			if (this.SettingsStore.ReadValue("CHANNEL_ENABLED", 2, section) == null)
+			{
+				// First start: CO search test 1 (small FFT, AVX2/FMA3, 2 min a step) and Hybrid OC
+				// test 4 (8K FFT on every thread, 2 min) on; the others ready but off.
+				int[] fftSizes = new int[] { 1344, 128, 36, 8, 1344, 128 };
+				for (int test = 0; test < 6; test++)
+				{
+					this.ChannelEnabled[test] = test == 0 || test == 3;
+					this.ChannelCommandRates[test] = fftSizes[test];
+					this.ChannelTimings[test] = fftSizes[test];
+					this.ChannelVoltages[test] = 120;
+					this.ChannelCodes[test] = test == 1 || test == 4 ? 1 : 0;
+					this.ChannelFlags[test] = test >= 3;
+				}
+			}
+			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_ENABLED", 2, section), bool.Parse), this.ChannelEnabled);
+			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_FFT_MIN", 2, section), int.Parse), this.ChannelCommandRates);
+			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_FFT_MAX", 2, section), int.Parse), this.ChannelTimings);
+			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_DURATION", 2, section), int.Parse), this.ChannelVoltages);
+			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_MODE", 2, section), int.Parse), this.ChannelCodes);
+			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_SMT", 2, section), bool.Parse), this.ChannelFlags);
+			this.CoreCurveOffsets = SplitValues(this.SettingsStore.ReadValue("HYBRID_OFFSETS", 2, section), int.Parse) ?? this.CoreCurveOffsets;
+			this.CoreCurveFlags = SplitValues(this.SettingsStore.ReadValue("SETTLED_CORES", 2, section), bool.Parse) ?? this.CoreCurveFlags;
+			if (bool.TryParse(this.SettingsStore.ReadValue("SHUTDOWN_WHEN_DONE", 2, section), out flag))
+			{
+				this.shutdownCheckBox.Checked = flag;
+			}
+			this.LoadGpuDialogSettings();
+		}
+
+		private void CopyInto<T>(T[] source, T[] target)
+		{
+			if (source != null)
+			{
+				Array.Copy(source, target, Math.Min(source.Length, target.Length));
+			}
+		}
+
+		/// <summary>Sizes the per-core arrays the results are copied into to the core count.</summary>
+		private void SizeResultArrays()
+		{
+			if (this.CoreCurveOffsets.Length < this.coreCount)
+			{
+				int[] offsets = new int[this.coreCount];
+				Array.Copy(this.CoreCurveOffsets, offsets, this.CoreCurveOffsets.Length);
+				this.CoreCurveOffsets = offsets;
+			}
+			if (this.CoreCurveFlags.Length < this.coreCount)
+			{
+				bool[] flags = new bool[this.coreCount];
+				Array.Copy(this.CoreCurveFlags, flags, this.CoreCurveFlags.Length);
+				this.CoreCurveFlags = flags;
+			}
+		}
+
+		#endregion
+
+		#region Stages of a run
+
+		/// <summary>Names the test in the status line.</summary>
+		private string StageLabel(int stage)
+		{
+			switch (stage)
+			{
+				case 1:
+					return "Diagnostics: Curve Optimizer search";
+				case 2:
+					return "Diagnostics: Hybrid OC";
+				case 3:
+					return "Diagnostics: profiles";
+				case 5:
+					return "Diagnostics: GPU undervolting";
+				case 6:
+					return "Diagnostics: GPU overclocking";
+				default:
+					return "";
+			}
+		}
+
+		/// <summary>
+		/// Shows which test runs (1 CO search, 2 Hybrid OC, 5 GPU UV, 6 GPU OC). Switching it off
+		/// (the end of a stage) also clears the resume state, so a finished or stopped test is not
+		/// resumed at the next start.
+		/// </summary>
+		private void SetTestIndicator(bool on, int kind, bool resumed)
+		{
+			this.ActiveStage = on ? kind : 0;
+			this.AbortRequested = false;
+			this.pauseButton.Text = "PAUSE";
+			if (on)
+			{
+				this.SetStatus(this.StageLabel(kind) + (resumed ? " (restored)" : ""));
+			}
+			else
+			{
+				this.pauseButton.Enabled = false;
+				this.ClearResumeState();
+				this.SetStatus("");
+			}
+		}
+
+		private void bff(bool on, int kind, bool resumed)
+		{
+			this.SetTestIndicator(on, kind, resumed);
+		}
+
+		/// <summary>Locks the window while a stage runs; STOP stays usable. Unlocks it while paused and after the stage.</summary>
+		private void SetRunningUi(bool running)
+		{
+			this.SetControlsEnabled(!running);
+			this.stopButton.Enabled = this.RunActive;
+			if (!running)
+			{
+				this.pauseButton.Enabled = this.AbortRequested;
+			}
+		}
+
+		/// <summary>Start of a diagnostic run: the results of the last one are cleared and the resume files emptied.</summary>
+		private void PrepareDiagnostics()
+		{
+			this.SizeResultArrays();
+			this.oa = 1;
+			this.StageCounter = 0;
+			this.AbortRequested = false;
+			this.progressBar.Value = 0;
+			this.ClearResumeState();
+			for (int i = 1; i < this.LogFolders.Length; i++)
+			{
+				if (File.Exists(this.LogFolders[i]))
+				{
+					File.Delete(this.LogFolders[i]);
+				}
+			}
+			this.stopButton.Enabled = true;
+			this.WriteLog("\n");
+			this.WriteLog("Diagnostics started: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
+		}
+
+		/// <summary>Clears the log view (with clear) and brings it to the front.</summary>
+		private void ResetLogView(bool clear)
+		{
+			if (clear)
+			{
+				this.logBox.Clear();
+			}
+			this.mainTabs.SelectedIndex = 2;
+			this.settingsTabs.SelectedIndex = 1;
+		}
+
+		/// <summary>End of the profile stage: its load stops and the program's own affinity goes back to the working mask.</summary>
+		private void StopProfileTest()
+		{
+			this.SetTestActive(false);
+			this.pauseButton.Enabled = false;
+			this.progressBar.Value = 0;
+			try
+			{
+				Process.GetCurrentProcess().ProcessorAffinity = this.WorkAffinity;
+			}
+			catch (Exception)
+			{
+			}
+		}
+
+		/// <summary>Records a finished stage: its results go to LOGS\DIAGNOSTICS.txt.</summary>
+		private void SaveStageResults(int stage)
+		{
+			this.StageCounter = stage;
+			string path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "LOGS", "DIAGNOSTICS.txt");
+			string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\tSTAGE " + stage + "\t";
+			switch (stage)
+			{
+				case 1:
+					line += "CO " + JoinValues(this.ScanCurveValues.Take(this.coreCount).ToArray());
+					break;
+				case 2:
+					line += "HYBRID OC " + JoinValues(this.ScanCurveOffsets.Take(this.coreCount).ToArray());
+					break;
+				default:
+					line += "PROFILES " + this.profileGrid.Rows.Count;
+					break;
+			}
+			File.AppendAllText(path, line + Environment.NewLine);
+		}
+
+		/// <summary>Shows the results of the run on the RESULTS page and the CO column of the core grid.</summary>
+		private void UpdateResultsView()
+		{
+			this.SizeResultArrays();
+			this.diagnosticResultsGrid.Columns.Clear();
+			foreach (string column in new string[] { "CORE", "SELECTED", "CO FOUND", "CO IN USE", "HYBRID OC mV", "SETTLED" })
+			{
+				this.diagnosticResultsGrid.Columns.Add(column.Replace(" ", ""), column);
+			}
+			this.diagnosticResultsGrid.Rows.Clear();
+			for (int core = 0; core < this.coreCount; core++)
+			{
+				this.diagnosticResultsGrid.Rows.Add("C" + (core + 1).ToString("00"), this.mf[core] ? "yes" : "no", this.ScanCurveValues[core], this.CoreCurveValues[core], this.ScanCurveOffsets[core], this.ScanCurveFlags[core] ? "yes" : "no");
+			}
+			this.RefreshCoreView(true);
+		}
+
+		/// <summary>
+		/// The search results replace the Curve Optimizer values in use only when they differ
+		/// from them on a tested core and no tested core ended at the search limit (-StepMhz),
+		/// which is where the search stops without finding a stable value.
+		/// </summary>
+		private bool ShouldApplyResults()
+		{
+			bool differs = false;
+			for (int core = 0; core < this.coreCount; core++)
+			{
+				if (!this.mf[core])
+				{
+					continue;
+				}
+				if (this.ScanCurveValues[core] < -this.StepMhz)
+				{
+					return false;
+				}
+				if (this.ScanCurveValues[core] != this.CoreCurveValues[core])
+				{
+					differs = true;
+				}
+			}
+			return differs;
+		}
+
+		/// <summary>
+		/// End of a run: the load stops, the CPU gets the Curve Optimizer values in use (the
+		/// accepted results, if any) and its limits back, the values are saved and the window is
+		/// unlocked.
+		/// </summary>
+		private void FinishDiagnostics()
+		{
+			this.SetTestActive(false);
+			this.SizeResultArrays();
+			if (this.DetectedCpu != CpuModel.Undefined)
+			{
+				this.SetCoreState(4, 0, true);
+				this.RestoreStockLimits();
+				this.SettingsStore.WriteValue("HYBRID_OFFSETS", JoinValues(this.CoreCurveOffsets), 2, "DIAGNOSTICS");
+				this.SettingsStore.WriteValue("SETTLED_CORES", JoinValues(this.CoreCurveFlags), 2, "DIAGNOSTICS");
+			}
+			this.TestInProgress = false;
+			this.AbortRequested = false;
+			this.pauseButton.Enabled = false;
+			this.stopButton.Enabled = false;
+			this.RestoreControls();
+			this.ShowStatusStage(3);
+			this.WriteLog("Diagnostics ended: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + (this.RunActive ? "" : " (stopped)"));
+		}
+
+		/// <summary>The profile stage runs with the Curve Optimizer at 0 on every core.</summary>
+		private void ResetCurveOptimizer()
+		{
+			for (int core = 0; core < this.coreCount; core++)
+			{
+				this.SetCoreCurveOptimizer(core, 0);
+			}
+			this.WriteLog("Curve Optimizer values are reset to 0 for the profile stage.");
+		}
+
+		#endregion
+
+		#region Other names (one-line forwarders)
+
+		private bool nz { get { return this.RunActive; } set { this.RunActive = value; } }
+
+		private int uj { get { return this.coreCount; } }
+
+		private ProgressBar zw { get { return this.progressBar; } }
+
+		private Control abn { get { return this.pauseButton; } }
+
+		/// <summary>Per core: selected for the tests (every core until the dialog says otherwise).</summary>
+		private bool[] mf
+		{
+			get
+			{
+				if (this.DiagCoreStageCores.Length != this.coreCount)
+				{
+					this.DiagCoreStageCores = Enumerable.Repeat(true, this.coreCount).ToArray();
+				}
+				return this.DiagCoreStageCores;
+			}
+		}
+
+		private void bey(int mode, int core, bool restore) { this.SetCoreState(mode, core, restore); }
+
+		private void bes(bool active) { this.SetTestActive(active); }
+
+		private void ber(int core, ref ulong mask) { this.BuildAffinityMask(core, ref mask); }
+
+		private Task ber(Process process) { return this.RunCoreSweep(process); }
+
+		#endregion
+	}
+
+	/// <summary>The process selectors UninstallFlashDriverAsync passes to OrderBy / Count.</summary>
+	internal sealed class ProcessSelectors
+	{
+		public static readonly ProcessSelectors Instance = new ProcessSelectors();
+
+		public int GetProcessIdI(Process process)
+		{
+			return process.Id;
+		}
+
+		/// <summary>The AMDVBFlash driver installer (its uninstall run).</summary>
+		public bool IsAmdFlashInstallerAlt(Process process)
+		{
+			return process.ProcessName == "AMDVBFlashDriverInstaller";
+		}
+	}
+}

@@ -1,0 +1,634 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace CoreTuning
+{
+	/// <summary>
+	/// The members of the GPU diagnostics (MainForm.11 RunGpuTuning and the Kombustor comparison
+	/// passes in MainForm.5 / MainForm.10): the options the TuningRunner dialog writes, the
+	/// targets, the PowerPlay writes of a tuning step, the Kombustor log check and the statistics
+	/// of a step. The obfuscated names MainForm.11 uses are one-line forwarders at the end.
+	/// </summary>
+	public partial class MainForm : Form
+	{
+		#region Options written by TuningRunner.Configure (saved in Settings2.ini, section GPU_DIAGNOSTICS)
+
+		/// <summary>Test #1 (maximum frequencies, Kombustor full load): name and duration in seconds (nj, nl).</summary>
+		private string GpuCoreTargetText = "Furry torus";
+		private int GpuTestDuration = 60;
+
+		/// <summary>Test #2 (minimum frequencies, Kombustor light load): name and duration in seconds (nk, nm).</summary>
+		private string GpuMemTargetText = "Phong donut";
+		private int GpuTestExtended = 60;
+
+		/// <summary>Kombustor benchmark before and after the search, results compared (ne).</summary>
+		private bool GpuTestEnabled;
+
+		/// <summary>Pre-step: the curve offsets start from the factory table (nn).</summary>
+		private bool GpuTestMode;
+
+		/// <summary>Pre-step: the VRAM search starts from the highest VRAM clock (no).</summary>
+		private bool GpuTestLoop;
+
+		/// <summary>Undervolting: highest core frequency (MHz), start offset and step (mV), power offset (%) (np, nq, nr, ns).</summary>
+		private int GpuCoreTarget;
+		private int GpuCoreOffset;
+		private int GpuCoreStep = 5;
+		private int GpuPowerStep;
+
+		/// <summary>Overclocking: core VID (mV), start offset and step (mV), power offset (%) (nt, nu, nv, nw).</summary>
+		private int GpuVoltageStep;
+		private int GpuMemOffset;
+		private int GpuMemStep = 5;
+		private int GpuFanStep;
+
+		/// <summary>VRAM clock of the run, MHz (yc); the VRAM search lowers it.</summary>
+		private int GpuMemTarget;
+
+		/// <summary>The card's limits the dialog bounded the values by (kept with the results).</summary>
+		private int GpuCoreTargetLimit;
+		private int GpuCoreScale;
+		private int GpuMemTargetLimit;
+		private int GpuMemScale;
+		private int GpuTestIterations;
+		private int GpuCoreFactor;
+		private int GpuMemFactor;
+		private int GpuTestResult;
+
+		#endregion
+
+		#region Run state
+
+		/// <summary>Step counter of the searches ("STEP #n"), shared by the CPU and GPU searches.</summary>
+		private int oa;
+
+		/// <summary>The Kombustor comparison: the pass before the search and the pass after it.</summary>
+		private BenchmarkResult defaultResult;
+		private BenchmarkResult tunedResult;
+
+		/// <summary>Targets of the run: VRAM clock at the start, highest core frequency (MHz), core VID (mV), power offset (%).</summary>
+		private int gpuStartVramClock;
+		private int gpuTargetFrequency;
+		private int gpuTargetVid;
+		private int gpuTargetPowerOffset;
+
+		/// <summary>The GPU's table as it was before the run; a stopped run puts it back.</summary>
+		private PowerPlayTable gpuTableBeforeRun;
+
+		/// <summary>A GPU profile is applied (ResetUiAsync switches it off).</summary>
+		private bool ProfileApplied;
+
+		/// <summary>The limits of a GPU's working table the search works within (dac = layout 1|3, czr = curve-frequency limit).</summary>
+		private sealed class GpuTableLimits
+		{
+			private readonly PowerPlayTable table;
+
+			public GpuTableLimits(PowerPlayTable table)
+			{
+				this.table = table;
+			}
+
+			public int dac
+			{
+				get { return this.table.Layout; }
+			}
+
+			public int czr
+			{
+				get { return this.table.MaxCoreClock; }
+			}
+
+			public int MemoryMin
+			{
+				get { return this.table.MinMemClock; }
+			}
+
+			public int MemoryMax
+			{
+				get { return this.table.MaxMemClock; }
+			}
+
+			public int CoreMin
+			{
+				get { return this.table.MinCoreClock; }
+			}
+
+			public int CoreMax
+			{
+				get { return this.table.MaxCoreClock; }
+			}
+		}
+
+		private GpuTableLimits[] GpuLimits
+		{
+			get { return this.powerTables.Select(table => table == null ? null : new GpuTableLimits(table)).ToArray(); }
+		}
+
+		/// <summary>Commands of the step statistics: start, add a sample, print after a VRAM step, print after a core step.</summary>
+		private enum bu
+		{
+			dob,
+			doc,
+			dod,
+			don
+		}
+
+		#endregion
+
+		#region Settings
+
+		private void SaveGpuDialogSettings()
+		{
+			const string section = "GPU_DIAGNOSTICS";
+			this.SettingsStore.WriteValue("UNDERVOLTING", this.Initialized.ToString(), 2, section);
+			this.SettingsStore.WriteValue("TEST1_NAME", this.GpuCoreTargetText, 2, section);
+			this.SettingsStore.WriteValue("TEST1_DURATION", this.GpuTestDuration.ToString(), 2, section);
+			this.SettingsStore.WriteValue("TEST2_NAME", this.GpuMemTargetText, 2, section);
+			this.SettingsStore.WriteValue("TEST2_DURATION", this.GpuTestExtended.ToString(), 2, section);
+			this.SettingsStore.WriteValue("COMPARE", this.GpuTestEnabled.ToString(), 2, section);
+			this.SettingsStore.WriteValue("RESET_CURVE", this.GpuTestMode.ToString(), 2, section);
+			this.SettingsStore.WriteValue("VRAM_FROM_MAX", this.GpuTestLoop.ToString(), 2, section);
+			this.SettingsStore.WriteValue("UV_MAX_FREQ", this.GpuCoreTarget.ToString(), 2, section);
+			this.SettingsStore.WriteValue("UV_START", this.GpuCoreOffset.ToString(), 2, section);
+			this.SettingsStore.WriteValue("UV_STEP", this.GpuCoreStep.ToString(), 2, section);
+			this.SettingsStore.WriteValue("UV_POWER", this.GpuPowerStep.ToString(), 2, section);
+			this.SettingsStore.WriteValue("OC_VID", this.GpuVoltageStep.ToString(), 2, section);
+			this.SettingsStore.WriteValue("OC_START", this.GpuMemOffset.ToString(), 2, section);
+			this.SettingsStore.WriteValue("OC_STEP", this.GpuMemStep.ToString(), 2, section);
+			this.SettingsStore.WriteValue("OC_POWER", this.GpuFanStep.ToString(), 2, section);
+			this.SettingsStore.WriteValue("VRAM", this.GpuMemTarget.ToString(), 2, section);
+		}
+
+		private void LoadGpuDialogSettings()
+		{
+			const string section = "GPU_DIAGNOSTICS";
+			bool flag;
+			if (bool.TryParse(this.SettingsStore.ReadValue("UNDERVOLTING", 2, section), out flag))
+			{
+				this.Initialized = flag;
+			}
+			this.GpuCoreTargetText = this.SettingsStore.ReadValue("TEST1_NAME", 2, section) ?? this.GpuCoreTargetText;
+			this.GpuMemTargetText = this.SettingsStore.ReadValue("TEST2_NAME", 2, section) ?? this.GpuMemTargetText;
+			this.GpuTestDuration = this.ReadGpuNumber("TEST1_DURATION", this.GpuTestDuration);
+			this.GpuTestExtended = this.ReadGpuNumber("TEST2_DURATION", this.GpuTestExtended);
+			if (bool.TryParse(this.SettingsStore.ReadValue("COMPARE", 2, section), out flag))
+			{
+				this.GpuTestEnabled = flag;
+			}
+			if (bool.TryParse(this.SettingsStore.ReadValue("RESET_CURVE", 2, section), out flag))
+			{
+				this.GpuTestMode = flag;
+			}
+			if (bool.TryParse(this.SettingsStore.ReadValue("VRAM_FROM_MAX", 2, section), out flag))
+			{
+				this.GpuTestLoop = flag;
+			}
+			this.GpuCoreTarget = this.ReadGpuNumber("UV_MAX_FREQ", this.GpuCoreTarget);
+			this.GpuCoreOffset = this.ReadGpuNumber("UV_START", this.GpuCoreOffset);
+			this.GpuCoreStep = this.ReadGpuNumber("UV_STEP", this.GpuCoreStep);
+			this.GpuPowerStep = this.ReadGpuNumber("UV_POWER", this.GpuPowerStep);
+			this.GpuVoltageStep = this.ReadGpuNumber("OC_VID", this.GpuVoltageStep);
+			this.GpuMemOffset = this.ReadGpuNumber("OC_START", this.GpuMemOffset);
+			this.GpuMemStep = this.ReadGpuNumber("OC_STEP", this.GpuMemStep);
+			this.GpuFanStep = this.ReadGpuNumber("OC_POWER", this.GpuFanStep);
+			this.GpuMemTarget = this.ReadGpuNumber("VRAM", this.GpuMemTarget);
+		}
+
+		private int ReadGpuNumber(string key, int fallback)
+		{
+			int value;
+			return int.TryParse(this.SettingsStore.ReadValue(key, 2, "GPU_DIAGNOSTICS"), out value) ? value : fallback;
+		}
+
+		#endregion
+
+		#region Steps of a GPU run
+
+		/// <summary>Before a Kombustor start: a Kombustor left running is closed and its old log deleted.</summary>
+		private void PrepareBenchmark()
+		{
+			foreach (Process process in Process.GetProcessesByName("MSI-Kombustor-x64"))
+			{
+				try
+				{
+					process.Kill();
+					process.WaitForExit(5000);
+				}
+				catch (Exception)
+				{
+				}
+			}
+			string log = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\MSI Kombustor 4 x64\\_kombustor_log.txt";
+			try
+			{
+				if (File.Exists(log))
+				{
+					File.Delete(log);
+				}
+			}
+			catch (IOException)
+			{
+			}
+		}
+
+		/// <summary>Start of a GPU run: the table is kept for a stop, the GPU selector shows the GPU, the counters start.</summary>
+		private void PrepareGpuDiagnostics()
+		{
+			this.GpuBusy = true;
+			this.oa = 1;
+			this.defaultResult = default(BenchmarkResult);
+			this.tunedResult = default(BenchmarkResult);
+			this.gpuTableBeforeRun = this.bdw[this.SelectedGpu] != null ? this.bdw[this.SelectedGpu].Clone() : null;
+			if (this.GpuMemTarget <= 0 && this.bdw[this.SelectedGpu] != null)
+			{
+				this.GpuMemTarget = this.bdw[this.SelectedGpu].MemClock;
+			}
+			this.profileDropdown.Text = this.SelectedGpu.ToString();
+			this.PrepareBenchmark();
+		}
+
+		/// <summary>The path the table of a GPU is written through (registry file, DumpGPU\temp_N.pp).</summary>
+		private string GpuTableFile(int gpu)
+		{
+			return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + gpu + ".pp";
+		}
+
+		/// <summary>Writes the working table of the GPU to the registry and restarts the driver so it runs with it.</summary>
+		private async Task ApplyGpuTableAsync()
+		{
+			string file = this.GpuTableFile(this.nd);
+			MainForm.SavePowerTable(file);
+			MainForm.WriteTable(this.bdw[this.nd]);
+			MainForm.ApplyTableFile(file);
+			await this.RefreshGpuAsync();
+		}
+
+		/// <summary>
+		/// Before each Kombustor start: the VRAM clock and power offset of the run (and the highest
+		/// core frequency when undervolting, the core VID when overclocking) go into the table;
+		/// only when that changes the table, it is written and the driver restarted.
+		/// </summary>
+		private void ApplyGpuTargets()
+		{
+			PowerPlayTable table = this.bdw[this.nd];
+			uint[] before = (uint[])table.Data.Clone();
+			table.MemClock = Math.Max(table.MinMemClock, Math.Min(table.MaxMemClock, this.yc));
+			table.PowerOffset = Math.Max(-table.MaxPowerOffset, Math.Min(table.MaxPowerOffset, this.beg));
+			if (this.Initialized && this.bee > 0)
+			{
+				// Word 3 (GFX clock max): the curve is capped at the target frequency.
+				table.Data[3] = (uint)this.bee;
+			}
+			else if (!this.Initialized && this.bef > 0)
+			{
+				// Word 13 (VID max): the curve top gets the target voltage.
+				table.Data[13] = (uint)this.bef;
+			}
+			if (before.SequenceEqual(table.Data))
+			{
+				return;
+			}
+			string file = this.GpuTableFile(this.nd);
+			this.StopGpuDriver(this.nd);
+			MainForm.SavePowerTable(file);
+			MainForm.WriteTable(table);
+			MainForm.ApplyTableFile(file);
+			this.StartGpuDriver(this.nd);
+			DateTime deadline = DateTime.Now.AddSeconds(30);
+			while (DateTime.Now < deadline && !this.IsAdapterActive(this.ChannelAssignments[this.nd]))
+			{
+				System.Threading.Thread.Sleep(250);
+				Application.DoEvents();
+			}
+			this.UpdateGpuInfo(this.nd);
+		}
+
+		/// <summary>After a stop: the GPU gets its table from before the run back (the factory table if there is none).</summary>
+		private async Task RestoreGpuAfterStopAsync()
+		{
+			PowerPlayTable original = this.gpuTableBeforeRun ?? this.vbiosTables[this.nd];
+			if (original == null)
+			{
+				return;
+			}
+			this.powerTables[this.nd] = original.Clone();
+			await this.ApplyGpuTableAsync();
+		}
+
+		/// <summary>The curve offset of the working table, mV.</summary>
+		private string CurveOffsetText()
+		{
+			return this.bdw[this.nd].CurveOffset.ToString();
+		}
+
+		/// <summary>Pre-step: the curve settings of the working table go back to those of the factory table.</summary>
+		private void ResetCurveToFactory()
+		{
+			PowerPlayTable factory = this.vbiosTables[this.nd];
+			PowerPlayTable table = this.bdw[this.nd];
+			if (factory == null)
+			{
+				return;
+			}
+			Array.Copy(factory.dap, table.dap, table.dap.Length);
+			Array.Copy(factory.das, table.das, table.das.Length);
+			Array.Copy(factory.czn, table.czn, table.czn.Length);
+			this.WriteLog("The curve offsets start from the factory table.");
+		}
+
+		/// <summary>Pre-step: the VRAM search starts at the highest VRAM clock of the table.</summary>
+		private void StartVramFromMaximum()
+		{
+			this.yc = this.bdw[this.nd].MaxMemClock;
+			this.beh = this.yc;
+			this.WriteLog("The VRAM search starts from " + this.yc + "MHz.");
+		}
+
+		/// <summary>Waits until the GPU activity reaches loadPct %, at most timeoutSec seconds (or until the run is stopped).</summary>
+		private async Task WaitForLoadAsync(int loadPct, int timeoutSec)
+		{
+			DateTime deadline = DateTime.Now.AddSeconds(timeoutSec);
+			while (DateTime.Now < deadline && this.RunActive && Telemetry.Current.Sensors[19] < loadPct)
+			{
+				await Task.Delay(1000);
+			}
+		}
+
+		/// <summary>
+		/// The errors Kombustor logged in the last test: the artifact scanner's counts plus the
+		/// ERROR lines (a lost device). 0 = clean; -1 = there is no log (no test ran).
+		/// </summary>
+		private int CountKombustorErrors(string logPath)
+		{
+			string text;
+			try
+			{
+				if (!File.Exists(logPath))
+				{
+					return -1;
+				}
+				using (FileStream stream = new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+				using (StreamReader reader = new StreamReader(stream))
+				{
+					text = reader.ReadToEnd();
+				}
+			}
+			catch (IOException)
+			{
+				return -1;
+			}
+			int errors = 0;
+			foreach (Match match in Regex.Matches(text, @"artifact scanner: (\d+) errors"))
+			{
+				errors += int.Parse(match.Groups[1].Value);
+			}
+			errors += Regex.Matches(text, @"\bERROR\b").Count;
+			return errors;
+		}
+
+		/// <summary>When the display driver of the GPU was last seen failing.</summary>
+		private DateTime lastDriverFailure = DateTime.MinValue;
+
+		/// <summary>
+		/// True when the display driver failed (TDR) after since: the adapter is found inactive
+		/// (the driver is recovering) or the System event log has event 4101 of the source
+		/// "Display". With log set, the failure time goes to the log.
+		/// </summary>
+		private bool DriverFailedSince(DateTime since, bool log)
+		{
+			int adapter = this.ChannelAssignments[this.nd];
+			if (adapter != -1 && !this.IsAdapterActive(adapter))
+			{
+				this.lastDriverFailure = DateTime.Now;
+			}
+			try
+			{
+				using (EventLog system = new EventLog("System"))
+				{
+					foreach (EventLogEntry entry in system.Entries)
+					{
+						if (entry.Source == "Display" && (entry.InstanceId & 0xFFFF) == 4101 && entry.TimeGenerated > this.lastDriverFailure)
+						{
+							this.lastDriverFailure = entry.TimeGenerated;
+						}
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+			if (this.lastDriverFailure <= since)
+			{
+				return false;
+			}
+			if (log)
+			{
+				this.WriteLog("The video driver stopped responding at " + this.lastDriverFailure.ToString("HH:mm:ss") + ".");
+			}
+			return true;
+		}
+
+		private static void AddSample(ref double[] series, int index, double value)
+		{
+			if (series.Length <= index)
+			{
+				Array.Resize(ref series, index + 16);
+			}
+			series[index] = value;
+		}
+
+		/// <summary>
+		/// The readings of a test step: start (dob, room for durationSec samples), a sample each
+		/// second (doc), the averages and peaks after a VRAM step (dod) or a core step (don).
+		/// </summary>
+		private void GpuStepStatistics(bu command, int durationSec, ref int count, ref double[] power, ref double[] coreClock, ref double[] memClock, ref double[] edgeTemp, ref double[] hotspotTemp, ref double[] coreVoltage, ref double[] activity, ref double[] fan)
+		{
+			switch (command)
+			{
+				case bu.dob:
+					count = 0;
+					power = new double[durationSec + 1];
+					coreClock = new double[durationSec + 1];
+					memClock = new double[durationSec + 1];
+					edgeTemp = new double[durationSec + 1];
+					hotspotTemp = new double[durationSec + 1];
+					coreVoltage = new double[durationSec + 1];
+					activity = new double[durationSec + 1];
+					fan = new double[durationSec + 1];
+					break;
+				case bu.doc:
+					int[] sensors = Telemetry.Current.Sensors;
+					AddSample(ref power, count, sensors[23]);
+					AddSample(ref coreClock, count, sensors[1]);
+					AddSample(ref memClock, count, sensors[2]);
+					AddSample(ref edgeTemp, count, sensors[8]);
+					AddSample(ref hotspotTemp, count, sensors[27]);
+					AddSample(ref coreVoltage, count, sensors[21]);
+					AddSample(ref activity, count, sensors[19]);
+					AddSample(ref fan, count, sensors[15]);
+					count++;
+					break;
+				default:
+					if (count == 0)
+					{
+						this.WriteLog("No readings were taken in this step.");
+						break;
+					}
+					int n = count;
+					Func<double[], double> average = series => Math.Round(series.Take(n).Average(), 0);
+					Func<double[], double> peak = series => series.Take(n).Max();
+					if (command == bu.dod)
+					{
+						this.WriteLog("AVG TBP: " + average(power) + "W    AVG VRAM FREQ: " + average(memClock) + "MHz    AVG GPU LOAD: " + average(activity) + "%");
+					}
+					else
+					{
+						this.WriteLog("AVG TBP: " + average(power) + "W    AVG CORE FREQ: " + average(coreClock) + "MHz    AVG CORE VOLTAGE: " + average(coreVoltage) + "mV    AVG GPU LOAD: " + average(activity) + "%");
+					}
+					this.WriteLog("MAX EDGE TEMP: " + peak(edgeTemp) + "°C    MAX HOTSPOT TEMP: " + peak(hotspotTemp) + "°C    MAX FAN: " + peak(fan) + "%");
+					break;
+			}
+		}
+
+		/// <summary>The results of the GPU run are kept: settings section GPU{n} and LOGS\DIAGNOSTICS.txt.</summary>
+		private void SaveGpuResults()
+		{
+			string section = "GPU" + this.nd;
+			string mode = this.Initialized ? "UNDERVOLTING" : "OVERCLOCKING";
+			this.SettingsStore.WriteValue("MODE", mode, 2, section);
+			this.SettingsStore.WriteValue("CURVE_OFFSET", this.CurveOffsetText(), 2, section);
+			this.SettingsStore.WriteValue("VRAM_FREQ", this.yc.ToString(), 2, section);
+			this.SettingsStore.WriteValue("TARGET_FREQ", this.bee.ToString(), 2, section);
+			this.SettingsStore.WriteValue("TARGET_VID", this.bef.ToString(), 2, section);
+			this.SettingsStore.WriteValue("POWER_OFFSET", this.beg.ToString(), 2, section);
+			this.SettingsStore.WriteValue("LIMITS", string.Join(",", new int[] { this.GpuCoreScale, this.GpuCoreTargetLimit, this.GpuMemScale, this.GpuMemTargetLimit, this.GpuTestIterations, this.GpuMemFactor, this.GpuCoreFactor, this.GpuTestResult }.Select(value => value.ToString()).ToArray()), 2, section);
+			string path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "LOGS", "DIAGNOSTICS.txt");
+			File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\tGPU " + this.nd + "\t" + mode + " CURVE OFFSET " + this.CurveOffsetText() + "mV VRAM " + this.yc + "MHz POWER " + this.beg + "%" + Environment.NewLine);
+		}
+
+		/// <summary>Shows the results of the GPU run on the RESULTS page.</summary>
+		private void UpdateGpuResultsView()
+		{
+			this.diagnosticResultsGrid.Columns.Clear();
+			foreach (string column in new string[] { "GPU", "MODE", "CURVE OFFSET mV", "MAX CURVE FREQ MHz", "TARGET FREQ MHz", "TARGET VID mV", "POWER %", "VRAM MHz" })
+			{
+				this.diagnosticResultsGrid.Columns.Add(column.Replace(" ", ""), column);
+			}
+			this.diagnosticResultsGrid.Rows.Clear();
+			this.diagnosticResultsGrid.Rows.Add(this.nd, this.Initialized ? "UV" : "OC", this.CurveOffsetText(), Telemetry.Gpus[this.nd].ewq, this.bee, this.bef, this.beg, this.yc);
+		}
+
+		/// <summary>The GPU page shows the settings of the tuned GPU again (GPU-only systems).</summary>
+		private void RefreshProfile()
+		{
+			this.SuppressEvents = true;
+			this.LoadGpuSettings(this.SelectedGpu);
+			this.SuppressEvents = false;
+			this.RefreshProfileUi();
+		}
+
+		/// <summary>The profile check box follows ProfileApplied; the status line names the profile in use.</summary>
+		private void RefreshProfileUi()
+		{
+			this.SuppressEvents = true;
+			this.ProfileCheckBox.Checked = this.ProfileApplied;
+			this.SuppressEvents = false;
+			this.SetStatus(this.ProfileApplied ? "GPU profile: " + this.ProfileComboBox.Text : "GPU profile: off");
+		}
+
+		/// <summary>A GPU override in force is taken back: the GPU gets its saved settings.</summary>
+		private void ResetGpuOverrides()
+		{
+			this.GpuOverridesActive = false;
+			this.SuppressEvents = true;
+			this.LoadGpuSettings(this.SelectedGpu);
+			this.SuppressEvents = false;
+		}
+
+		#endregion
+
+		#region Other names (one-line forwarders)
+
+		private string nj { get { return this.GpuCoreTargetText; } }
+
+		private string nk { get { return this.GpuMemTargetText; } }
+
+		private int nl { get { return this.GpuTestDuration; } }
+
+		private int nm { get { return this.GpuTestExtended; } }
+
+		private bool ne { get { return this.GpuTestEnabled; } }
+
+		private bool nn { get { return this.GpuTestMode; } }
+
+		private bool no { get { return this.GpuTestLoop; } }
+
+		private int np { get { return this.GpuCoreTarget; } }
+
+		private int nq { get { return this.GpuCoreOffset; } }
+
+		private int nr { get { return this.GpuCoreStep; } }
+
+		private int ns { get { return this.GpuPowerStep; } }
+
+		private int nt { get { return this.GpuVoltageStep; } }
+
+		private int nu { get { return this.GpuMemOffset; } }
+
+		private int nv { get { return this.GpuMemStep; } }
+
+		private int nw { get { return this.GpuFanStep; } }
+
+		private int yc { get { return this.GpuMemTarget; } set { this.GpuMemTarget = value; } }
+
+		private int beh { get { return this.gpuStartVramClock; } set { this.gpuStartVramClock = value; } }
+
+		private int bee { get { return this.gpuTargetFrequency; } set { this.gpuTargetFrequency = value; } }
+
+		private int bef { get { return this.gpuTargetVid; } set { this.gpuTargetVid = value; } }
+
+		private int beg { get { return this.gpuTargetPowerOffset; } set { this.gpuTargetPowerOffset = value; } }
+
+		private ComboBox aeu { get { return this.profileDropdown; } }
+
+		private GpuTableLimits[] bdx { get { return this.GpuLimits; } }
+
+		private Task fpt() { return this.RunComparativeTest(); }
+
+		private Task fpv() { return this.RunComparativeTestAsync(); }
+
+		private Task fpj() { return this.ApplyGpuTableAsync(); }
+
+		private Task fpg() { return this.RestoreGpuAfterStopAsync(); }
+
+		private string foq() { return this.CurveOffsetText(); }
+
+		private void bhh() { this.PrepareBenchmark(); }
+
+		private void bhk() { this.ResetCurveToFactory(); }
+
+		private void bhj() { this.StartVramFromMaximum(); }
+
+		private void bhi() { this.ApplyGpuTargets(); }
+
+		private Task bex(int loadPct, int timeoutSec) { return this.WaitForLoadAsync(loadPct, timeoutSec); }
+
+		private Task bes(Process process) { return this.RunStartupAsync(process); }
+
+		private void bey(bool vram, string path, bool verify) { this.SaveGpuResumeState(vram, path, verify); }
+
+		private int bfn(string logPath) { return this.CountKombustorErrors(logPath); }
+
+		private bool ber(DateTime since, bool log) { return this.DriverFailedSince(since, log); }
+
+		private void ber(bu command, int durationSec, ref int count, ref double[] power, ref double[] coreClock, ref double[] memClock, ref double[] edgeTemp, ref double[] hotspotTemp, ref double[] coreVoltage, ref double[] activity, ref double[] fan) { this.GpuStepStatistics(command, durationSec, ref count, ref power, ref coreClock, ref memClock, ref edgeTemp, ref hotspotTemp, ref coreVoltage, ref activity, ref fan); }
+
+		#endregion
+	}
+}

@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace CoreTuning.Tests
+{
+	/// <summary>Reaches the form's private members, as its own code does, and lays out the files beside the program.</summary>
+	internal static class FormAccess
+	{
+		internal static readonly string Folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+
+		internal static T Get<T>(object target, string name)
+		{
+			Type type = target.GetType();
+			FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+			if (field != null)
+			{
+				return (T)field.GetValue(target);
+			}
+			return (T)type.GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+		}
+
+		internal static object Call(object target, string name, params object[] args)
+		{
+			return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Array.ConvertAll(args, a => a.GetType()), null).Invoke(target, args);
+		}
+
+		/// <summary>Writes the main and backup settings files (slots 2 and 3) with the given lines.</summary>
+		internal static void WriteSettings(params string[] lines)
+		{
+			foreach (int slot in new int[] { 2, 3 })
+			{
+				File.WriteAllLines(Path.Combine(Folder, "Settings" + slot + ".ini"), lines);
+			}
+		}
+	}
+}
