@@ -26,7 +26,7 @@ namespace CoreTuning
                 LogLine("\n");
                 SetStatus("The process of creating the ALL (FMA3) profile has begun!");
                 Process benchmarkProcess = CreatePrime95Process();
-                WriteStressConfig(4, 4, 1, 0, threadCount, true);
+                WriteStressConfig(4, 4, 1, 0, coreCount, true);
                 benchmarkProcess.Start();
                 // The process must be running before its affinity can be set, so the affinity is
                 // applied only after the start delay.
@@ -167,7 +167,7 @@ namespace CoreTuning
                 SetStatus("The process of creating the ALL (GAME) profile has begun!");
                 // The form is minimized while Cinebench starts and restored after the wait.
                 WindowState = FormWindowState.Minimized;
-                Process benchmarkProcess = StartCinebench("g_threadCount=" + threadCount + " g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
+                Process benchmarkProcess = StartCinebench("g_threadCount=" + coreCount + " g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
                 // Waits up to 15 s in 1 s steps, so a cancel ends the wait within about a second.
                 for (int elapsed = 0; elapsed < 15000 && tuningActive; elapsed += 1000)
                 {
@@ -177,9 +177,9 @@ namespace CoreTuning
                 ulong affinity = 0uL;
                 int i;
                 // Sets every second bit from 0: 4 threads give bits 0, 2, 4, 6 (0x55). This puts
-                // one thread on each even logical processor. threadCount above 32 would shift past
+                // one thread on each even logical processor. coreCount above 32 would shift past
                 // 64 bits.
-                for (i = 0; i < threadCount; i++)
+                for (i = 0; i < coreCount; i++)
                 {
                     if (i == 0)
                     {
@@ -308,7 +308,7 @@ namespace CoreTuning
                 SetStatus("The process of creating the CUSTOM#" + customSlot + " profile has begun!");
                 Process benchmarkProcess = CreatePrime95Process();
                 // Custom profiles use 8/8 Prime95 settings, where FMA3 uses 4/4.
-                WriteStressConfig(8, 8, 1, 0, threadCount, true);
+                WriteStressConfig(8, 8, 1, 0, coreCount, true);
                 benchmarkProcess.Start();
                 await Task.Delay(2000);
                 benchmarkProcess.ProcessorAffinity = stressAffinity;

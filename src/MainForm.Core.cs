@@ -41,6 +41,7 @@ namespace CoreTuning
 		private MainForm.APCBConfig apcbConfig;
 		/// <summary>The run flag: cleared to stop the test that is running.</summary>
 		private bool RunActive;
+		private readonly int UiThreadId = Thread.CurrentThread.ManagedThreadId;
 
 		/// <summary>One instance at a time, since two would drive the same hardware.</summary>
 		private static bool CanStart()
@@ -88,14 +89,24 @@ namespace CoreTuning
 				{
 				}
 			}
-			if (this.logBox.InvokeRequired)
-			{
-				this.logBox.BeginInvoke(new Action(() => this.logBox.AppendText(line + Environment.NewLine)));
-			}
-			else
+			// Lines from other threads before the window exists are shown by OnShown, from LogLines.
+			if (Thread.CurrentThread.ManagedThreadId == this.UiThreadId)
 			{
 				this.logBox.AppendText(line + Environment.NewLine);
 			}
+			else if (this.logBox.IsHandleCreated)
+			{
+				this.logBox.BeginInvoke(new Action(() => this.logBox.AppendText(line + Environment.NewLine)));
+			}
+		}
+
+		protected override void OnShown(EventArgs e)
+		{
+			lock (this.LogLock)
+			{
+				this.logBox.Lines = this.LogLines.ToArray();
+			}
+			base.OnShown(e);
 		}
 
 		private void ber(string text)
@@ -103,8 +114,10 @@ namespace CoreTuning
 			this.WriteLog(text);
 		}
 
+		/// <summary>A highlighted message: shown in the status line and written to the log.</summary>
 		private void SetStatus(string text)
 		{
+			this.WriteLog(text);
 			if (this.statusLabel.InvokeRequired)
 			{
 				this.statusLabel.BeginInvoke(new Action(() => this.statusLabel.Text = text));
@@ -230,9 +243,10 @@ namespace CoreTuning
 			}
 		}
 
-		/// <summary>Reads today's earlier log lines, which FinishStartup shows ahead of this session's.</summary>
+		/// <summary>Reads the state of an interrupted diagnostic and today's earlier log lines, which OnShown shows ahead of this session's.</summary>
 		private void PrepareLogs()
 		{
+			this.LoadResumeState();
 			try
 			{
 				string[] earlier = File.ReadAllLines(this.DailyLogPath);
@@ -280,6 +294,8 @@ namespace CoreTuning
 			{
 				this.StartedByScheduler = true;
 			}
+			this.LoadDiagnosticSettings();
+			this.LoadMonitorSettings();
 		}
 
 		private bool ReadSetting(string key, bool fallback)

@@ -38,8 +38,8 @@ namespace CoreTuning
 			this.cpuMonitorButton = new Button();
 			this.cpuSettingsButton = new Button();
 			this.pendingActionButton = new Button();
-			this.hybridOcButton = new Button();
-			this.pbo2Button = new Button();
+			this.hybridOcButton = new BunifuButton();
+			this.pbo2Button = new BunifuButton();
 			this.rxTunerButton = new Button();
 			this.GpuComboBox = new ComboBox();
 			this.ProfileComboBox = new ComboBox();
@@ -287,8 +287,8 @@ namespace CoreTuning
 		private Button cpuMonitorButton;
 		private Button cpuSettingsButton;
 		private Button pendingActionButton;
-		private Button hybridOcButton;
-		private Button pbo2Button;
+		private BunifuButton hybridOcButton;
+		private BunifuButton pbo2Button;
 		private Button rxTunerButton;
 		private ComboBox GpuComboBox;
 		private ComboBox ProfileComboBox;

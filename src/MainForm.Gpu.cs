@@ -76,7 +76,7 @@ namespace CoreTuning
 			}
 		}
 
-		/// <summary>What ber(int, bd) shows of the selected GPU's table.</summary>
+		/// <summary>What ShowGpuTable (ber(int, bd)) shows of the selected GPU's table.</summary>
 		internal enum bd
 		{
 			Mode1,
@@ -173,7 +173,6 @@ namespace CoreTuning
 				this.GpuNames.AddRange(names);
 			}
 			this.GpuName = string.Join(", ", names);
-			this.WriteLog("GPU: " + (names.Count > 0 ? this.GpuName : "no AMD graphics adapter found"));
 		}
 
 		/// <summary>The adapters ADL lists, one entry per display output.</summary>
@@ -268,6 +267,7 @@ namespace CoreTuning
 		private void InitializeRxTuner()
 		{
 			this.gpus = Telemetry.Gpus;
+			Telemetry.SelectedAdapter = () => this.ChannelAssignments[Math.Max(0, Math.Min(5, this.SelectedGpu))];
 			this.SuppressEvents = true;
 			this.GpuComboBox.Items.Clear();
 			for (int i = 0; i < 6; i++)
@@ -441,8 +441,8 @@ namespace CoreTuning
 				this.BeginInvoke(new Action(this.UpdateGpuControls));
 				return;
 			}
-			this.ber(8, bd.Mode2);
-			bool assigned = this.ChannelAssignments[this.SelectedGpu] != -1 && this.powerTables[this.SelectedGpu] != null;
+			this.ShowGpuTable(8, bd.Mode2);
+			bool assigned = this.ChannelAssignments[this.SelectedGpu] != -1;
 			this.applyPowerPlayButton.Enabled = assigned;
 			this.resetGpuProfilesButton.Enabled = assigned;
 			this.rmpButton.Enabled = assigned;
@@ -454,7 +454,7 @@ namespace CoreTuning
 		}
 
 		/// <summary>Shows the first lines of the selected GPU's table: Mode1 the factory values, Mode2 the program's table next to them.</summary>
-		private void ber(int lines, bd mode)
+		private void ShowGpuTable(int lines, bd mode)
 		{
 			PowerPlayTable table = this.powerTables[this.SelectedGpu];
 			PowerPlayTable factory = this.vbiosTables[this.SelectedGpu];
@@ -490,6 +490,11 @@ namespace CoreTuning
 			this.gpuInfoLabel.Text = text.ToString();
 		}
 
+		private void ber(int lines, bd mode)
+		{
+			this.ShowGpuTable(lines, mode);
+		}
+
 		/// <summary>Saves the values the GPU dialogs change.</summary>
 		private void bio()
 		{
@@ -503,7 +508,7 @@ namespace CoreTuning
 		/// GPU's table, writes it with the driver stopped, then restarts the driver so it runs with it.
 		/// result "1" applies the values; "0" returns the three to the factory values.
 		/// </summary>
-		private async Task ber(int gpu, string result)
+		private async Task ActivateRmpAsync(int gpu, string result)
 		{
 			PowerPlayTable table = this.powerTables[gpu];
 			PowerPlayTable factory = this.vbiosTables[gpu];
@@ -532,6 +537,11 @@ namespace CoreTuning
 			await this.RefreshGpuAsync();
 			this.LoadGpuSettings(gpu);
 			this.WriteLog("RMP: VRAM FREQ " + table.MemClock + "MHz    POWER OFFSET " + table.PowerOffset + "%    MEMORY TIMING " + (table.Data[0] >> 12 & 3u));
+		}
+
+		private Task ber(int gpu, string result)
+		{
+			return this.ActivateRmpAsync(gpu, result);
 		}
 
 		private void ApplyPowerPlay()

@@ -30,8 +30,10 @@ namespace CoreTuning
 		public static ProcessLoadSnapshot ProcessSnapshot;
 		/// <summary>Share of the whole CPU (all logical processors = 100) a process must use to be listed.</summary>
 		private static double LoadShare;
-		private static readonly Dictionary<int, TimeSpan> LastProcessorTimes = new Dictionary<int, TimeSpan>();
+		private static Dictionary<int, TimeSpan> LastProcessorTimes = new Dictionary<int, TimeSpan>();
 		private static DateTime LastSnapshotTime = DateTime.MinValue;
+		/// <summary>Shortest time a load is measured over; quicker snapshots measure from the same earlier one.</summary>
+		private const double MinimumSnapshotWindowMs = 250;
 		private static readonly object SnapshotLock = new object();
 
 		private bool ProfileModeEnabled;
@@ -55,6 +57,9 @@ namespace CoreTuning
 		private bool GameProcessRunning;
 		private bool HeavyProcessRunning;
 		private MainForm.ProfileKind AppliedProfileKind = MainForm.ProfileKind.Off;
+		/// <summary>The running processes of WatchedProcessNames (games) and of ExcludedNames, found by RefreshWatchedProcesses.</summary>
+		private List<Process> WatchedProcesses = new List<Process>();
+		private List<Process> ExcludedWatchedProcesses = new List<Process>();
 
 		private bool BoostTestRunning { get { return this.RunActive; } set { this.RunActive = value; } }
 		private bool isTestActive { get { return this.RunActive; } set { this.RunActive = value; } }
@@ -73,8 +78,9 @@ namespace CoreTuning
 
 		/// <summary>
 		/// Lists the processes whose CPU time since the previous snapshot is above the load share.
-		/// A process seen for the first time is measured from the previous snapshot's time, so its
-		/// whole CPU time counts once.
+		/// Snapshots less than MinimumSnapshotWindowMs apart measure from the same earlier one, so a
+		/// short poll still spans enough clock ticks. A process seen for the first time is measured
+		/// from that snapshot's time, so its whole CPU time counts once.
 		/// </summary>
 		public static void TakeProcessSnapshot(out ProcessLoadSnapshot snapshot)
 		{
@@ -105,12 +111,11 @@ namespace CoreTuning
 					}
 					process.Dispose();
 				}
-				MainForm.LastProcessorTimes.Clear();
-				foreach (KeyValuePair<int, TimeSpan> time in times)
+				if (MainForm.LastSnapshotTime == DateTime.MinValue || (now - MainForm.LastSnapshotTime).TotalMilliseconds >= MainForm.MinimumSnapshotWindowMs)
 				{
-					MainForm.LastProcessorTimes[time.Key] = time.Value;
+					MainForm.LastProcessorTimes = times;
+					MainForm.LastSnapshotTime = now;
 				}
-				MainForm.LastSnapshotTime = now;
 				snapshot.Count = ids.Count;
 				snapshot.ProcessIds = ids.ToArray();
 			}
@@ -432,8 +437,8 @@ namespace CoreTuning
 					process.Dispose();
 				}
 			}
-			this.RunningProcesses = watched;
-			this.ExcludedProcesses = excluded;
+			this.WatchedProcesses = watched;
+			this.ExcludedWatchedProcesses = excluded;
 		}
 
 		/// <summary>The load threshold (percent of the whole CPU) between the low- and multi-threaded profiles.</summary>
@@ -450,8 +455,8 @@ namespace CoreTuning
 		private void ApplyWatchedProfile()
 		{
 			double load = this.threadCount > 0 ? (double)Enumerable.Sum(this.telemetry.ThreadLoads) / this.threadCount : 0;
-			bool excluded = this.ExcludedProcesses.Count > 0;
-			this.GameProcessRunning = this.RunningProcesses.Count > 0 && !excluded;
+			bool excluded = this.ExcludedWatchedProcesses.Count > 0;
+			this.GameProcessRunning = this.WatchedProcesses.Count > 0 && !excluded;
 			this.HeavyProcessRunning = load > this.CurrentLoadThreshold();
 			if (this.SuspendMonitoring || !this.autoApplyEnabled || excluded)
 			{
@@ -466,23 +471,11 @@ namespace CoreTuning
 			this.UpdateModeButtons();
 		}
 
-		/// <summary>Per-process override: the watched programs run at high priority.</summary>
+		/// <summary>Per-process override (the OverrideLoop's name mode): finds the processes of ProcessNames and confines them again.</summary>
 		private void ApplyProcessOverrides()
 		{
-			foreach (Process process in this.RunningProcesses)
-			{
-				try
-				{
-					if (process.PriorityClass != ProcessPriorityClass.High)
-					{
-						process.PriorityClass = ProcessPriorityClass.High;
-						this.WriteLog(process.ProcessName + ": priority set to high.");
-					}
-				}
-				catch (Exception)
-				{
-				}
-			}
+			this.FindOverrideProcesses();
+			this.OverrideNamedProcesses();
 		}
 
 		#endregion

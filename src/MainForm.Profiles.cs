@@ -220,15 +220,16 @@ namespace CoreTuning
 		}
 
 		/// <summary>
-		/// The frequency a search starts from for the given VID (mV) and its tolerance. The start
-		/// follows the usual Zen voltage/frequency slope (about 4 MHz per mV, 3800 MHz at 1100
-		/// mV), 200 MHz lower so that the search climbs to the limit, on the 25 MHz grid.
+		/// The frequency a search starts from for the given VID (mV), and its tolerance. The start
+		/// is kept below what the VID allows, so that every search climbs to its limit: 4000 MHz
+		/// at 1250 mV and 2.5 MHz a mV (the Zen voltage/frequency slope at the top of the curve),
+		/// on the 25 MHz grid. 1375 mV gives 4300 MHz, 1200 mV 3875 MHz.
 		/// </summary>
 		private void FindingOptimalFrequencyValues(int vid, out int startFrequency, out int tolerance)
 		{
 			tolerance = this.GetTolerance(vid);
-			int estimate = 3800 + (vid - 1100) * 4 - 200;
-			startFrequency = estimate / 25 * 25;
+			double estimate = 4000 + (vid - 1250) * 2.5;
+			startFrequency = (int)(estimate / 25) * 25;
 		}
 
 		/// <summary>

@@ -104,14 +104,10 @@ namespace CoreTuning
 			this.settingsTabs.SelectedIndex = 0;
 		}
 
-		/// <summary>Shows the day's log and releases the tasks that wait for the start-up to end.</summary>
+		/// <summary>Releases the tasks that wait for the start-up to end.</summary>
 		private void FinishStartup()
 		{
-			lock (this.LogLock)
-			{
-				this.logBox.Lines = this.LogLines.ToArray();
-			}
-			this.SetStatus("Ready");
+			this.statusLabel.Text = "Ready";
 			this.IsSafe = false;
 		}
 

@@ -104,20 +104,38 @@ namespace CoreTuning
 			get { return Gpus; }
 		}
 
-		/// <summary>The readings of the selected adapter (see Select).</summary>
+		/// <summary>When set, gives the adapter of the GPU the program has selected; Current follows it.</summary>
+		public static Func<int> SelectedAdapter;
+
+		/// <summary>The readings of the selected adapter (SelectedAdapter, else the last Select).</summary>
 		public static GpuReadings Current
 		{
-			get { return current; }
+			get
+			{
+				Func<int> selected = SelectedAdapter;
+				if (selected != null)
+				{
+					lock (Sync)
+					{
+						GpuReadings readings;
+						if (ReadingsByAdapter.TryGetValue(selected(), out readings))
+						{
+							return readings;
+						}
+					}
+				}
+				return current;
+			}
 		}
 
 		public static GpuReadings Instance
 		{
-			get { return current; }
+			get { return Current; }
 		}
 
 		public static GpuReadings cua
 		{
-			get { return current; }
+			get { return Current; }
 		}
 
 		/// <summary>Stops polling, forgets the adapters and opens a new ADL context.</summary>

@@ -29,8 +29,12 @@ namespace Bunifu.UI.WinForms
 		public bool FadeWhenInactive { get; set; }
 	}
 
-	/// <summary>The button the program reaches through ((Control)x).Enabled.</summary>
+	/// <summary>The button the program reaches through ((Control)x).Enabled; PerformClick clicks it even while its page is hidden.</summary>
 	public class BunifuButton : Button
 	{
+		public new void PerformClick()
+		{
+			this.OnClick(System.EventArgs.Empty);
+		}
 	}
 }

@@ -364,7 +364,8 @@ static void simulate(const IniFile *config, const IniFile *state, int gpu, Readi
 	{
 		volt = vidMin;
 	}
-	fullPower = idlePower + (loadPower - idlePower) * (freq / curveFreq) * (volt / defaultVid) * (volt / defaultVid);
+	/* load_intensity: the power per MHz of the running scene relative to gpu.ini's load_power. */
+	fullPower = idlePower + (loadPower - idlePower) * ini_number(state, "load_intensity", 1.0) * (freq / curveFreq) * (volt / defaultVid) * (volt / defaultVid);
 	if (fullPower > limit && fullPower > idlePower)
 	{
 		/* Power-limited: the clock (and with it the voltage on the curve) comes down. */
