@@ -164,7 +164,7 @@ namespace CoreTuning
 		{
 			this.SetControlsEnabled(true);
 			this.progressBar.Value = 0;
-			this.SetStatus("");
+			this.statusLabel.Text = "";
 		}
 
 		private void ber()

@@ -457,16 +457,46 @@ namespace CoreTuning
 			this.gpuReadingsLabel.Text = "GPU: " + sensors[1] + " MHz    " + sensors[8] + " °C    " + sensors[19] + " %    " + sensors[23] + " W";
 		}
 
-		/// <summary>Once at the start of OverrideLoop: the own process is never overridden, and the lists start empty.</summary>
+		/// <summary>
+		/// Once at the start of OverrideLoop: the mode and the process names come from the settings
+		/// (section OVERRIDE of Settings2.ini: OVERRIDE_LOADED=True|False, OVERRIDE_PROCESSES = a
+		/// comma list of process names); the own process and the ExcludedNames are never overridden.
+		/// </summary>
 		private void PrepareOverrides()
 		{
+			bool loaded;
+			if (bool.TryParse(this.SettingsStore.ReadValue("OVERRIDE_LOADED", 2, "OVERRIDE"), out loaded))
+			{
+				this.overrideLoadedProcesses = loaded;
+			}
 			lock (this.SyncRoot)
 			{
+				this.AddNames(this.ProcessNames, this.SettingsStore.ReadValue("OVERRIDE_PROCESSES", 2, "OVERRIDE"));
 				int own = Process.GetCurrentProcess().Id;
 				this.TrackedPids.Clear();
 				this.TrackedPids.Add(own);
 				this.RunningProcesses.Clear();
 				this.ExcludedProcesses.Clear();
+			}
+		}
+
+		private void AddNames(List<string> names, string list)
+		{
+			if (string.IsNullOrEmpty(list))
+			{
+				return;
+			}
+			foreach (string name in list.Split(','))
+			{
+				string trimmed = name.Trim();
+				if (trimmed.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+				{
+					trimmed = trimmed.Substring(0, trimmed.Length - 4);
+				}
+				if (trimmed.Length > 0 && !names.Contains(trimmed))
+				{
+					names.Add(trimmed);
+				}
 			}
 		}
 

@@ -70,6 +70,7 @@ namespace CoreTuning
 			this.rmpButton = new Button();
 			this.gpuInfoLabel = new Label();
 			this.profileDock = new BunifuFormDock();
+			this.rebootDriverButton = new Button();
 			// [controls]
 			this.testControlsPanel = new FlowLayoutPanel();
 			this.pauseButton = new BunifuButton();
@@ -77,6 +78,7 @@ namespace CoreTuning
 			this.shutdownCheckBox = new CheckBox();
 			this.diagnosticResultsGrid = new DataGridView();
 			this.profileDropdown = new ComboBox();
+			this.uninstallFlashDriverButton = new Button();
 			this.boostTestButton = new Button();
 			this.monitorPage = new TabPage();
 			this.monitorLabel = new Label();
@@ -187,6 +189,7 @@ namespace CoreTuning
 			this.AddButton(this.gpuButtons, this.applyPowerPlayButton, "APPLY POWERPLAY");
 			this.AddButton(this.gpuButtons, this.resetGpuProfilesButton, "DELETE PROFILES");
 			this.AddButton(this.gpuButtons, this.rmpButton, "RMP");
+			this.AddButton(this.gpuButtons, this.rebootDriverButton, "RESTART DRIVER");
 			this.gpuInfoLabel.Dock = DockStyle.Fill;
 			this.gpuInfoLabel.Font = new Font(FontFamily.GenericMonospace, 10f);
 			this.gpuPage.Controls.Add(this.gpuInfoLabel);
@@ -198,6 +201,7 @@ namespace CoreTuning
 			this.GpuComboBox.SelectedIndexChanged += new System.EventHandler(this.GpuComboBox_SelectedIndexChanged);
 			this.ProfileCheckBox.CheckedChanged += new System.EventHandler(this.ProfileCheckBox_CheckedChanged);
 			this.clearStandbyCacheCheckBox.CheckedChanged += new System.EventHandler(this.clearStandbyCacheCheckBox_CheckedChanged);
+			this.rebootDriverButton.Click += new System.EventHandler(this.rebootDriverButton_Click);
 			// [events]
 			this.testControlsPanel.Dock = DockStyle.Top;
 			this.testControlsPanel.Height = 36;
@@ -218,6 +222,8 @@ namespace CoreTuning
 			this.profileDropdown.Items.AddRange(new object[] { "0", "1", "2", "3", "4", "5" });
 			this.profileDropdown.Width = 48;
 			this.gpuButtons.Controls.Add(this.profileDropdown);
+			this.AddButton(this.gpuButtons, this.uninstallFlashDriverButton, "UNINSTALL AMDVBFLASH DRIVER");
+			this.uninstallFlashDriverButton.Click += new System.EventHandler(this.uninstallFlashDriverButton_Click);
 			this.cpuDiagnosticButton.Click += new System.EventHandler(this.cpuDiagnosticButton_Click);
 			this.pauseButton.Click += new System.EventHandler(this.pauseButton_Click);
 			this.stopButton.Click += new System.EventHandler(this.stopButton_Click);
@@ -319,6 +325,7 @@ namespace CoreTuning
 		private Button rmpButton;
 		private Label gpuInfoLabel;
 		private BunifuFormDock profileDock;
+		private Button rebootDriverButton;
 		// [fields]
 		private FlowLayoutPanel testControlsPanel;
 		private BunifuButton pauseButton;
@@ -326,6 +333,7 @@ namespace CoreTuning
 		private CheckBox shutdownCheckBox;
 		private DataGridView diagnosticResultsGrid;
 		private ComboBox profileDropdown;
+		private Button uninstallFlashDriverButton;
 		private Button boostTestButton;
 		private TabPage monitorPage;
 		private Label monitorLabel;

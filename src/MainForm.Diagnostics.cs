@@ -202,6 +202,20 @@ namespace CoreTuning
 			this.SetStatus(this.AbortRequested ? "Paused" : this.StageLabel(this.ActiveStage));
 		}
 
+		/// <summary>Removes the AMDVBFlash driver (UninstallFlashDriverAsync); the button is locked while it runs.</summary>
+		private async void uninstallFlashDriverButton_Click(object sender, EventArgs e)
+		{
+			this.uninstallFlashDriverButton.Enabled = false;
+			try
+			{
+				await this.UninstallFlashDriverAsync();
+			}
+			finally
+			{
+				this.uninstallFlashDriverButton.Enabled = true;
+			}
+		}
+
 		private void shutdownCheckBox_CheckedChanged(object sender, EventArgs e)
 		{
 			this.SettingsStore.WriteValue("SHUTDOWN_WHEN_DONE", this.shutdownCheckBox.Checked.ToString(), 2, "DIAGNOSTICS");
@@ -539,15 +553,16 @@ namespace CoreTuning
 			this.WriteLog("Diagnostics started: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
 		}
 
-		/// <summary>Clears the log view (with clear) and brings it to the front.</summary>
-		private void ResetLogView(bool clear)
+		/// <summary>Brings the log view to the front (with show) and scrolls it to its last line.</summary>
+		private void ResetLogView(bool show)
 		{
-			if (clear)
+			if (show)
 			{
-				this.logBox.Clear();
+				this.mainTabs.SelectedIndex = 2;
+				this.settingsTabs.SelectedIndex = 1;
 			}
-			this.mainTabs.SelectedIndex = 2;
-			this.settingsTabs.SelectedIndex = 1;
+			this.logBox.SelectionStart = this.logBox.TextLength;
+			this.logBox.ScrollToCaret();
 		}
 
 		/// <summary>End of the profile stage: its load stops and the program's own affinity goes back to the working mask.</summary>
@@ -647,6 +662,7 @@ namespace CoreTuning
 			}
 			this.TestInProgress = false;
 			this.AbortRequested = false;
+			this.GpuBusy = false;
 			this.pauseButton.Enabled = false;
 			this.stopButton.Enabled = false;
 			this.RestoreControls();

@@ -607,7 +607,13 @@ namespace CoreTuning
 			{
 				this.Profiles[i].IsActive = this.ProfileCheckBox.Checked && i == this.ProfileComboBox.SelectedIndex;
 			}
+			this.ProfileApplied = this.ProfileCheckBox.Checked;
 			this.SaveGpuProfiles();
+		}
+
+		private async void rebootDriverButton_Click(object sender, EventArgs e)
+		{
+			await this.RebootGpuDriver();
 		}
 
 		private void clearStandbyCacheCheckBox_CheckedChanged(object sender, EventArgs e)

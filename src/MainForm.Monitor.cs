@@ -437,6 +437,10 @@ namespace CoreTuning
 					process.Dispose();
 				}
 			}
+			foreach (Process old in this.WatchedProcesses.Concat(this.ExcludedWatchedProcesses))
+			{
+				old.Dispose();
+			}
 			this.WatchedProcesses = watched;
 			this.ExcludedWatchedProcesses = excluded;
 		}

@@ -273,7 +273,17 @@ namespace CoreTuning
 			}
 			if (finished == core)
 			{
-				slot = core + 1;
+				if (this.testMode == 3)
+				{
+					// Phase 3 was finished as a whole: the run goes on with phase 4 from its first core.
+					this.testMode = 4;
+					this.coreCorrections = new bool[this.coreCount];
+					slot = 0;
+				}
+				else
+				{
+					slot = core + 1;
+				}
 				return true;
 			}
 			slot = core;

@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using System.Windows.Forms.DataVisualization.Charting;
+using Xunit;
+
+namespace CoreTuning.Tests
+{
+	/// <summary>J6 Cinebench comparison, J7 boost test, J8 failure review, J10 process watch, J11 configuration block.</summary>
+	public class MonitorTests
+	{
+		private static MainForm Open(params string[] settings)
+		{
+			Environment.SetEnvironmentVariable("PATH", Path.Combine(FormAccess.Folder, "CB23") + ":" + Environment.GetEnvironmentVariable("PATH"));
+			foreach (string stale in new[] { "LOGS", "cpu_state.ini", "CB23RESULTS" }.Select(name => Path.Combine(FormAccess.Folder, name)))
+			{
+				if (Directory.Exists(stale)) Directory.Delete(stale, true);
+				File.Delete(stale);
+			}
+			string[] profiles = Enumerable.Range(0, 9).SelectMany(row => new[] { "P" + row + "_VID=1250", "P" + row + "_CCD1=4300", "P" + row + "_CCD2=4200" }).ToArray();
+			FormAccess.WriteSettings(new[] { "[SETTINGS]", "FIRST_START=True" }.Concat(settings).Concat(new[] { "[CPU_PROFILES]" }).Concat(profiles).ToArray());
+			return new MainForm();
+		}
+
+		/// <summary>Clicks, in order, the dialog buttons whose text starts with each answer; a one-button message gets OK.</summary>
+		private static System.Windows.Forms.Timer Answer(params string[] answers)
+		{
+			Queue<string> queue = new Queue<string>(answers);
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 300 };
+			timer.Tick += (s, e) =>
+			{
+				foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible).ToArray())
+				{
+					Button[] buttons = dialog.Controls.OfType<Button>().ToArray();
+					Button pick = buttons.Length == 1 ? buttons[0] : buttons.FirstOrDefault(b => queue.Count > 0 && b.Text.StartsWith(queue.Peek()));
+					if (pick != null && buttons.Length > 1) queue.Dequeue();
+					if (pick != null) pick.PerformClick();
+				}
+			};
+			timer.Start();
+			return timer;
+		}
+
+		private static bool Pump(Func<bool> done, int seconds)
+		{
+			DateTime end = DateTime.Now.AddSeconds(seconds);
+			while (!done() && DateTime.Now < end)
+			{
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+			return done();
+		}
+
+		private static string Log(MainForm form)
+		{
+			return string.Join("\n", FormAccess.Get<List<string>>(form, "LogLines").ToArray());
+		}
+
+		/// <summary>Ends the form's background loops, so they do not act on the next test's CPU.</summary>
+		private static void Stop(MainForm form)
+		{
+			FormAccess.Get<CancellationTokenSource>(form, "CancelSource").Cancel();
+			FormAccess.Call(form, "SetTestActive", false);
+		}
+
+		[Fact]
+		public void FailureReviewRaisesTheFailedCoresCurveOptimizer()
+		{
+			string store = Path.Combine(FormAccess.Folder, "eventlog");
+			if (Directory.Exists(store)) Directory.Delete(store, true);
+			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + store);
+			try
+			{
+				EventLog.CreateEventSource("Microsoft-Windows-WHEA-Logger", "System");
+				EventLog.WriteEntry("Microsoft-Windows-WHEA-Logger", "A fatal hardware error has occurred.\nProcessor APIC ID: 7", EventLogEntryType.Error, 18);
+				File.WriteAllLines(Path.Combine(FormAccess.Folder, "Settings1.ini"), new[] { "[CO]", "CO_VALUES=" + string.Join(",", Enumerable.Repeat("-20", 12)) });
+				using (Answer("Yeah"))
+				using (MainForm form = Open("PBO2=True", "HYBRID_OC=False"))
+				{
+					Stop(form);
+					Assert.Contains("Core #4 is not able to run at the requested frequency.", Log(form));
+					Assert.Equal(-15, FormAccess.Get<int[]>(form, "CoValues")[3]);
+					Assert.Contains("CO_VALUES=-20,-20,-20,-15,-20", File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings1.ini")));
+					Assert.Contains("LAST_ERROR_DATE=", File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings3.ini")));
+				}
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+				File.Delete(Path.Combine(FormAccess.Folder, "Settings1.ini"));
+			}
+		}
+
+		[Fact]
+		public void WatchedProgramGetsTheGameProfileUntilItEnds()
+		{
+			using (MainForm form = Open("HYBRID_OC=True", "AUTO_APPLY=True", "WATCHED_PROCESSES=sleep"))
+			using (Process game = Process.Start("sleep", "60"))
+			{
+				Assert.True(Pump(() => Log(form).Contains("ALL (GAME) profile applied"), 20));
+				game.Kill();
+				Assert.True(Pump(() => Log(form).Split('\n').Last().Contains("1T-4T profile applied"), 20));
+				Stop(form);
+			}
+		}
+
+		[Fact]
+		public void BoostTestLogsEachCoresClock()
+		{
+			using (MainForm form = Open())
+			using (Answer("YES"))
+			{
+				form.GetType().GetField("SampleIntervalMs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, 10);
+				FormAccess.Call(form, "ConfirmBoostTest", form, EventArgs.Empty);
+				Assert.True(Pump(() => Log(form).Contains("C12\t"), 170));
+				Stop(form);
+				string[] rows = Log(form).Split('\n').Where(line => System.Text.RegularExpressions.Regex.IsMatch(line, @"  C\d\d\t")).ToArray();
+				Assert.Equal(12, rows.Length);
+				Assert.All(rows, row => Assert.DoesNotContain("\t0 / 0", row));
+			}
+		}
+
+		[Fact]
+		public void CinebenchComparisonWritesResultsAndFillsTheCharts()
+		{
+			File.WriteAllLines(Path.Combine(FormAccess.Folder, "Settings1.ini"), new[] { "[CO]", "CO_VALUES=" + string.Join(",", Enumerable.Repeat("-10", 12)) });
+			try
+			{
+				using (MainForm form = Open("PBO2=False"))
+				using (Answer("CB23: AMD PBO2"))
+				{
+					FormAccess.Call(form, "RunSelectedAction", form, EventArgs.Empty);
+					string results = Path.Combine(FormAccess.Folder, "CB23RESULTS");
+					Assert.True(Pump(() => File.Exists(results) && File.ReadAllText(results).Contains("Tuned TEMP") && !FormAccess.Get<bool>(form, "RunActive"), 170));
+					Stop(form);
+					string[] lines = File.ReadAllLines(results);
+					Assert.Contains("Mode: AMD PBO2", lines);
+					Assert.True(int.Parse(lines.First(l => l.StartsWith("Default score: ")).Substring(15)) > 0);
+					Assert.True(int.Parse(lines.First(l => l.StartsWith("Tuned score: ")).Substring(13)) > 0);
+					Assert.Equal(2, FormAccess.Get<Chart>(form, "pptChart").Series["Series1"].Points.Count);
+					Assert.True(FormAccess.Get<bool>(form, "PboMode") == false);
+				}
+			}
+			finally
+			{
+				File.Delete(Path.Combine(FormAccess.Folder, "Settings1.ini"));
+			}
+		}
+
+		[Fact]
+		public void ConfigBytesFillTheApcbFields()
+		{
+			byte[] block = new byte[128];
+			block[27] = 0x34;
+			block[28] = 0x12;
+			block[33] = 7;
+			block[92] = 5;
+			using (MainForm form = Open())
+			{
+				Stop(form);
+				form.ConfigBytes = block;
+				form.ConfigBytes = null;
+				Assert.Same(block, form.ConfigBytes);
+				Assert.Equal(0x1234, form.Config.MemVddio);
+				Assert.Equal(7, form.Config.ProcODT);
+				Assert.Equal(5, form.Config.CkeDrvStren);
+			}
+		}
+	}
+}
