@@ -398,7 +398,7 @@ namespace CoreTuning
 			CancellationToken token = this.cpuPollingCancel.Token;
 			this.cpuPollingTask = Task.Run(async () =>
 			{
-				while (!token.IsCancellationRequested)
+				while (!token.IsCancellationRequested && !this.IsDisposed)
 				{
 					try
 					{

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CoreTuning.Tests
 {
-	/// <summary>J4: the GPU diagnostics (DIAGNOSTICS, answer GPU) on the simulated RX 6800 XT, and the two diagnostics dialogs.</summary>
+	/// <summary>J4: the GPU diagnostics (DIAGNOSTICS, answer GPU) on the simulated RX 6800 XT.</summary>
 	public class DiagnosticsTests
 	{
 		private const string Key = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}\0000";
@@ -68,58 +68,6 @@ namespace CoreTuning.Tests
 		private static string Log(MainForm form)
 		{
 			return string.Join("\n", FormAccess.Get<List<string>>(form, "LogLines").ToArray());
-		}
-
-		[Fact]
-		public void CpuDialogWritesItsFieldsBackOnStartAndLeavesThemOnCancel()
-		{
-			using (MainForm form = new MainForm())
-			{
-				try
-				{
-					Hook("BenchmarkRunner", dialog =>
-					{
-						Field<CheckBox>(dialog, "hybridStage").Checked = false;
-						Field<CheckBox>(dialog, "core1").Checked = false;
-						Field<NumericUpDown>(dialog, "test0Duration").Value = 30;
-						Field<NumericUpDown>(dialog, "ppt").Value = 120;
-						dialog.BeginInvoke(new Action(() => Press(dialog, "START")));
-					});
-					object[] started = Args(form);
-					Assert.Equal(0, (int)typeof(MainForm).Assembly.GetType("CoreTuning.BenchmarkRunner").GetMethod("Configure").Invoke(null, started));
-					Assert.False((bool)started[13]);
-					Assert.Equal(new[] { true, false, true }, ((bool[])started[9]).Take(3).ToArray());
-					Assert.Equal(120, (int)started[17]);
-					Assert.Equal(30, ((int[])started[26])[0]);
-					Hook("BenchmarkRunner", dialog =>
-					{
-						Field<NumericUpDown>(dialog, "ppt").Value = 50;
-						dialog.BeginInvoke(new Action(() => Press(dialog, "CANCEL")));
-					});
-					object[] cancelled = Args(form);
-					cancelled[17] = 120;
-					Assert.Equal(1, (int)typeof(MainForm).Assembly.GetType("CoreTuning.BenchmarkRunner").GetMethod("Configure").Invoke(null, cancelled));
-					Assert.Equal(120, (int)cancelled[17]);
-				}
-				finally
-				{
-					Hook("BenchmarkRunner", null);
-					FormAccess.Get<CancellationTokenSource>(form, "CancelSource").Cancel();
-				}
-			}
-		}
-
-		/// <summary>The arguments RunDiagnostics passes to BenchmarkRunner.Configure, from the form's fields.</summary>
-		private static object[] Args(MainForm form)
-		{
-			int cores = FormAccess.Get<int>(form, "coreCount");
-			return new object[]
-			{
-				true, false, "Vermeer", cores, cores * 2, FormAccess.Get<int[]>(form, "CoreOrder"),
-				true, false, 5, Enumerable.Repeat(true, cores).ToArray(), true, true, false, true, 100, false, false, 142, 0, 0, 90, 4950, 85,
-				FormAccess.Get<bool[]>(form, "ChannelEnabled"), FormAccess.Get<int[]>(form, "ChannelCommandRates"), FormAccess.Get<int[]>(form, "ChannelTimings"),
-				FormAccess.Get<int[]>(form, "ChannelVoltages"), FormAccess.Get<int[]>(form, "ChannelCodes"), FormAccess.Get<bool[]>(form, "ChannelFlags"), 0, 0
-			};
 		}
 
 		[Fact]

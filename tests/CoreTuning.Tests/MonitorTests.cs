@@ -92,6 +92,7 @@ namespace CoreTuning.Tests
 			finally
 			{
 				Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+				Directory.Delete(store, true);
 				File.Delete(Path.Combine(FormAccess.Folder, "Settings1.ini"));
 			}
 		}
