@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -26,12 +27,17 @@ namespace CoreTuning.Tests
 			return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Array.ConvertAll(args, a => a.GetType()), null).Invoke(target, args);
 		}
 
-		/// <summary>Writes the main and backup settings files (slots 2 and 3) with the given lines.</summary>
+		/// <summary>
+		/// Writes the main and backup settings files (slots 2 and 3) with the given lines. The GPU's
+		/// once-per-boot table cycle counts as done unless the lines set LAST_BOOT_DATE themselves, so
+		/// a form's pending cycle cannot reach the GPU while a later test pumps messages.
+		/// </summary>
 		internal static void WriteSettings(params string[] lines)
 		{
+			object boot = typeof(MainForm).GetMethod("ReadBootTime", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
 			foreach (int slot in new int[] { 2, 3 })
 			{
-				File.WriteAllLines(Path.Combine(Folder, "Settings" + slot + ".ini"), lines);
+				File.WriteAllLines(Path.Combine(Folder, "Settings" + slot + ".ini"), lines.Concat(new[] { "[SETTINGS]", "LAST_BOOT_DATE=" + boot }));
 			}
 		}
 	}
