@@ -28,12 +28,18 @@ namespace CoreTuning.Tests
 		}
 
 		/// <summary>
-		/// Writes the main and backup settings files (slots 2 and 3) with the given lines. The GPU's
+		/// Writes the main and backup settings files (slots 2 and 3) with the given lines, with no log
+		/// or diagnostic state left from an earlier test (the form shows the day's earlier log). The GPU's
 		/// once-per-boot table cycle counts as done unless the lines set LAST_BOOT_DATE themselves, so
 		/// a form's pending cycle cannot reach the GPU while a later test pumps messages.
 		/// </summary>
 		internal static void WriteSettings(params string[] lines)
 		{
+			string logs = Path.Combine(Folder, "LOGS");
+			if (Directory.Exists(logs))
+			{
+				Directory.Delete(logs, true);
+			}
 			object boot = typeof(MainForm).GetMethod("ReadBootTime", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
 			foreach (int slot in new int[] { 2, 3 })
 			{
