@@ -86,7 +86,7 @@ namespace CoreTuning.Tests
 					Assert.Contains("Core #4 is not able to run at the requested frequency.", Log(form));
 					Assert.Equal(-15, FormAccess.Get<int[]>(form, "CoValues")[3]);
 					Assert.Contains("CO_VALUES=-20,-20,-20,-15,-20", File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings1.ini")));
-					Assert.Contains("LAST_ERROR_DATE=", File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings3.ini")));
+					Assert.True(Pump(() => File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings3.ini")).Contains("LAST_ERROR_DATE="), 10));
 				}
 			}
 			finally
