@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static CoreTuning.Tests.FormAccess;
 
 namespace CoreTuning.Tests
 {
@@ -51,22 +52,6 @@ namespace CoreTuning.Tests
 			};
 			timer.Start();
 			return timer;
-		}
-
-		private static bool Pump(Func<bool> done, int seconds)
-		{
-			DateTime end = DateTime.Now.AddSeconds(seconds);
-			while (!done() && DateTime.Now < end)
-			{
-				Application.DoEvents();
-				Thread.Sleep(20);
-			}
-			return done();
-		}
-
-		private static string Log(MainForm form)
-		{
-			return string.Join("\n", FormAccess.Get<List<string>>(form, "LogLines").ToArray());
 		}
 
 		private static void Stop(MainForm form)

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
+using static CoreTuning.Tests.FormAccess;
 
 namespace CoreTuning.Tests
 {
@@ -52,22 +53,6 @@ namespace CoreTuning.Tests
 			};
 			timer.Start();
 			return timer;
-		}
-
-		private static bool Pump(Func<bool> done, int seconds)
-		{
-			DateTime end = DateTime.Now.AddSeconds(seconds);
-			while (!done() && DateTime.Now < end)
-			{
-				Application.DoEvents();
-				Thread.Sleep(20);
-			}
-			return done();
-		}
-
-		private static string Log(MainForm form)
-		{
-			return string.Join("\n", FormAccess.Get<List<string>>(form, "LogLines").ToArray());
 		}
 
 		[Fact]

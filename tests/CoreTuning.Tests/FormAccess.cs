@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Threading;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -45,6 +47,22 @@ namespace CoreTuning.Tests
 			{
 				File.WriteAllLines(Path.Combine(Folder, "Settings" + slot + ".ini"), lines.Concat(new[] { "[SETTINGS]", "LAST_BOOT_DATE=" + boot }));
 			}
+		}
+
+		internal static bool Pump(Func<bool> done, int seconds)
+		{
+			DateTime end = DateTime.Now.AddSeconds(seconds);
+			while (!done() && DateTime.Now < end)
+			{
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+			return done();
+		}
+
+		internal static string Log(MainForm form)
+		{
+			return string.Join("\n", FormAccess.Get<List<string>>(form, "LogLines").ToArray());
 		}
 	}
 }

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using static CoreTuning.Tests.FormAccess;
 
 namespace CoreTuning.Tests
 {
@@ -25,17 +26,6 @@ namespace CoreTuning.Tests
 			FormAccess.WriteSettings(new[] { "[SETTINGS]", "FIRST_START=True", "PBO2=False", "HYBRID_OC=False", "[DIAGNOSTICS]", "AUTO_VID=" + autoVid, "POLL_INTERVAL=20", "[CPU_PROFILES]" }
 				.Concat(vids.Select((vid, row) => "P" + row + "_VID=" + vid)).ToArray());
 			return new MainForm();
-		}
-
-		private static bool Pump(Func<bool> done, int seconds)
-		{
-			DateTime end = DateTime.Now.AddSeconds(seconds);
-			while (!done() && DateTime.Now < end)
-			{
-				Application.DoEvents();
-				Thread.Sleep(20);
-			}
-			return done();
 		}
 
 		private static string Log(MainForm form)
