@@ -377,7 +377,8 @@ namespace CoreTuning
 		/// <summary>
 		/// Checks the profile input before the profile stages run: every VID the stages read from the
 		/// profile grid must be a whole number of mV (in Auto VID mode an empty cell is allowed, the
-		/// stage measures it), and the targets must be in range.
+		/// stage measures it, except on the CUSTOM rows, whose stages always read it), and the
+		/// targets must be in range.
 		/// </summary>
 		private bool fot()
 		{
@@ -396,7 +397,7 @@ namespace CoreTuning
 				long vid;
 				if (text.Length == 0)
 				{
-					if (!this.autoVid)
+					if (!this.autoVid || Convert.ToString(row.Cells[1].Value).StartsWith("CUSTOM"))
 					{
 						return false;
 					}

@@ -135,10 +135,13 @@ namespace CoreTuning
 			get { return this.loadedCorrections; }
 		}
 
+		/// <summary>Per core: the CO values the last accepted diagnostic found; a new run's values replace them only when ShouldApplyResults agrees.</summary>
 		private int[] CoreCurveValues
 		{
-			get { return this.CoValues; }
+			get { return this.PerCoreArray(ref this.coreCurveValueArray); }
 		}
+
+		private int[] coreCurveValueArray;
 
 		private int[] ScanCurveOffsets
 		{
@@ -436,6 +439,7 @@ namespace CoreTuning
 			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_DURATION", 2, section), int.Parse), this.ChannelVoltages);
 			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_MODE", 2, section), int.Parse), this.ChannelCodes);
 			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_SMT", 2, section), bool.Parse), this.ChannelFlags);
+			this.coreCurveValueArray = SplitValues(this.SettingsStore.ReadValue("CO_RESULTS", 2, section), int.Parse) ?? this.coreCurveValueArray;
 			this.CoreCurveOffsets = SplitValues(this.SettingsStore.ReadValue("HYBRID_OFFSETS", 2, section), int.Parse) ?? this.CoreCurveOffsets;
 			this.CoreCurveFlags = SplitValues(this.SettingsStore.ReadValue("SETTLED_CORES", 2, section), bool.Parse) ?? this.CoreCurveFlags;
 			if (bool.TryParse(this.SettingsStore.ReadValue("SHUTDOWN_WHEN_DONE", 2, section), out flag))
@@ -606,7 +610,7 @@ namespace CoreTuning
 		{
 			this.SizeResultArrays();
 			this.diagnosticResultsGrid.Columns.Clear();
-			foreach (string column in new string[] { "CORE", "SELECTED", "CO FOUND", "CO IN USE", "HYBRID OC mV", "SETTLED" })
+			foreach (string column in new string[] { "CORE", "SELECTED", "CO FOUND", "CO ACCEPTED", "HYBRID OC mV", "SETTLED" })
 			{
 				this.diagnosticResultsGrid.Columns.Add(column.Replace(" ", ""), column);
 			}
@@ -620,8 +624,8 @@ namespace CoreTuning
 
 		/// <summary>
 		/// The search results replace the Curve Optimizer values in use only when they differ
-		/// from them on a tested core and no tested core ended at the search limit (-StepMhz),
-		/// which is where the search stops without finding a stable value.
+		/// from them on a tested core and no tested core is past the search limit (-StepMhz),
+		/// where the search never settles.
 		/// </summary>
 		private bool ShouldApplyResults()
 		{
@@ -657,6 +661,7 @@ namespace CoreTuning
 			{
 				this.SetCoreState(4, 0, true);
 				this.RestoreStockLimits();
+				this.SettingsStore.WriteValue("CO_RESULTS", JoinValues(this.CoreCurveValues), 2, "DIAGNOSTICS");
 				this.SettingsStore.WriteValue("HYBRID_OFFSETS", JoinValues(this.CoreCurveOffsets), 2, "DIAGNOSTICS");
 				this.SettingsStore.WriteValue("SETTLED_CORES", JoinValues(this.CoreCurveFlags), 2, "DIAGNOSTICS");
 			}

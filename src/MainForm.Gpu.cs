@@ -325,9 +325,8 @@ namespace CoreTuning
 		}
 
 		/// <summary>
-		/// Starts every GPU channel's table from its factory (VBIOS) table, which the tuner edits
-		/// and the PowerPlay buttons write; a soft table the driver still runs shows as a non-zero
-		/// GetPowerPlayState. Then loads the GPU profiles.
+		/// Loads every GPU channel's table as the driver has it (LoadGpuSettings(int)), which the
+		/// tuner edits and the PowerPlay buttons write. Then loads the GPU profiles.
 		/// </summary>
 		private void LoadGpuSettings()
 		{
@@ -336,10 +335,6 @@ namespace CoreTuning
 				if (this.ChannelAssignments[i] != -1)
 				{
 					this.LoadGpuSettings(i);
-					if (this.vbiosTables[i] != null)
-					{
-						this.powerTables[i] = this.vbiosTables[i].Clone();
-					}
 				}
 			}
 			PowerPlayTable selected = this.powerTables[this.SelectedGpu];

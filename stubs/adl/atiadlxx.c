@@ -334,65 +334,87 @@ static int load_of(const IniFile *state, int gpu)
 	return load > 100 ? 100 : (int)load;
 }
 
+/* The applied V/F curve: a negative curve offset moves the whole curve down in voltage, so the top
+ * (vid_max) is reached at a higher frequency and a given frequency needs less voltage. */
+typedef struct Curve
+{
+	double freq, slope, offset, vidMin, vidMax, defaultVid, idlePower, loadPower, intensity;
+} Curve;
+
+static double curve_volt(const Curve *c, double freq)
+{
+	double volt = c->vidMax + c->offset + (freq - c->freq) / c->slope;
+	return volt < c->vidMin ? c->vidMin : volt > c->vidMax ? c->vidMax : volt;
+}
+
+/* Board power at full activity at this clock; load_intensity is the power per MHz of the running
+ * scene relative to gpu.ini's load_power. */
+static double curve_power(const Curve *c, double freq)
+{
+	double volt = curve_volt(c, freq) / c->defaultVid;
+	return c->idlePower + (c->loadPower - c->idlePower) * c->intensity * (freq / c->freq) * volt * volt;
+}
+
 static void simulate(const IniFile *config, const IniFile *state, int gpu, Readings *out)
 {
 	double load = load_of(state, gpu);
 	double gfxMin = applied(state, config, gpu, "gfx_clock_min", 500);
 	double gfxMax = applied(state, config, gpu, "gfx_clock_max", 2800);
-	double curveFreq = applied(state, config, gpu, "curve_freq", 2360);
-	double slope = gpu_number(config, gpu, "curve_mhz_per_mv", 2.0);
-	double offset = gpu_number(state, gpu, "curve_offset", 0);
-	double vidMin = applied(state, config, gpu, "vid_min", 700);
-	double vidMax = applied(state, config, gpu, "vid_max", 1150);
-	double defaultVid = gpu_number(config, gpu, "vid_max", vidMax);
-	double idlePower = gpu_number(config, gpu, "idle_power", 30);
-	double loadPower = gpu_number(config, gpu, "load_power", 250);
 	double limit = applied(state, config, gpu, "power_limit", 255) * (100.0 + gpu_number(state, gpu, "power_offset", 0)) / 100.0;
 	double ambient = gpu_number(config, gpu, "ambient", 28);
 	double thermalRes = gpu_number(config, gpu, "thermal_res", 0.17);
 	double tau = gpu_number(config, gpu, "thermal_tau", 4);
 	double fanMax = applied(state, config, gpu, "fan_max", 100);
-	/* A negative curve offset moves the whole curve down in voltage: the top (vid_max) is reached
-	 * at a higher frequency, and a given frequency needs less voltage. */
-	double curveTop = curveFreq - offset * slope;
-	double freq = curveTop < gfxMax ? curveTop : gfxMax;
-	double volt = vidMax - (curveTop - freq) / slope;
+	Curve c;
+	c.freq = applied(state, config, gpu, "curve_freq", 2360);
+	c.slope = gpu_number(config, gpu, "curve_mhz_per_mv", 2.0);
+	c.offset = gpu_number(state, gpu, "curve_offset", 0);
+	c.vidMin = applied(state, config, gpu, "vid_min", 700);
+	c.vidMax = applied(state, config, gpu, "vid_max", 1150);
+	c.defaultVid = gpu_number(config, gpu, "vid_max", c.vidMax);
+	c.idlePower = gpu_number(config, gpu, "idle_power", 30);
+	c.loadPower = gpu_number(config, gpu, "load_power", 250);
+	c.intensity = ini_number(state, "load_intensity", 1.0);
+	double freq = c.freq - c.offset * c.slope;
+	double volt;
 	double fullPower;
 	double target;
 	long long now = now_ms();
-	if (volt < vidMin)
+	freq = freq > gfxMax ? gfxMax : freq < gfxMin ? gfxMin : freq;
+	if (curve_power(&c, freq) > limit)
 	{
-		volt = vidMin;
-	}
-	/* load_intensity: the power per MHz of the running scene relative to gpu.ini's load_power. */
-	fullPower = idlePower + (loadPower - idlePower) * ini_number(state, "load_intensity", 1.0) * (freq / curveFreq) * (volt / defaultVid) * (volt / defaultVid);
-	if (fullPower > limit && fullPower > idlePower)
-	{
-		/* Power-limited: the clock (and with it the voltage on the curve) comes down. */
-		double scale = (limit - idlePower) / (fullPower - idlePower);
-		double lowered = freq * scale;
-		volt -= (freq - lowered) / slope;
-		if (volt < vidMin)
+		/* Power-limited: the clock comes down the curve to the highest one whose power fits. */
+		double lo = gfxMin, hi = freq;
+		for (int i = 0; i < 40; i++)
 		{
-			volt = vidMin;
+			double mid = (lo + hi) / 2;
+			if (curve_power(&c, mid) <= limit)
+			{
+				lo = mid;
+			}
+			else
+			{
+				hi = mid;
+			}
 		}
-		freq = lowered;
-		fullPower = limit;
+		freq = lo;
 	}
+	volt = curve_volt(&c, freq);
+	fullPower = curve_power(&c, freq);
 	if (load > 0)
 	{
 		out->gfxClock = gfxMin + (freq - gfxMin) * (load >= 50 ? 1.0 : load / 50.0);
 		out->memClock = applied(state, config, gpu, "mem_clock", 2000);
-		out->voltage = vidMin + (volt - vidMin) * (load >= 50 ? 1.0 : load / 50.0);
+		out->voltage = c.vidMin + (volt - c.vidMin) * (load >= 50 ? 1.0 : load / 50.0);
 	}
 	else
 	{
 		out->gfxClock = gfxMin;
 		out->memClock = 96;
-		out->voltage = vidMin;
+		out->voltage = c.vidMin;
 	}
 	out->activity = load;
-	out->power = idlePower + (fullPower - idlePower) * load / 100.0;
+	out->power = c.idlePower + (fullPower - c.idlePower) * load / 100.0;
 	/* The edge temperature moves towards its steady value with the time constant tau. */
 	target = ambient + out->power * thermalRes;
 	if (last_time[gpu] == 0)

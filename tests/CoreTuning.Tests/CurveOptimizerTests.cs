@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -30,29 +30,13 @@ namespace CoreTuning.Tests
 			FormAccess.WriteSettings(new[] { "[SETTINGS]", "FIRST_START=True", "[DIAGNOSTICS]" }.Concat(diagnostics).ToArray());
 		}
 
-		/// <summary>Presses, in every dialog that opens, the button whose text starts with the next answer (a lone OK button always).</summary>
-		private static System.Windows.Forms.Timer Answer(params string[] answers)
+		/// <summary>Stage 1 alone on core 1, one 10 s Prime95 test a step, CO steps of 5.</summary>
+		private static readonly string[] SearchOfCore1 =
 		{
-			Queue<string> queue = new Queue<string>(answers);
-			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 300 };
-			timer.Tick += (s, e) =>
-			{
-				foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible).ToArray())
-				{
-					List<Button> buttons = new List<Button>();
-					Stack<Control> open = new Stack<Control>(new Control[] { dialog });
-					while (open.Count > 0)
-					{
-						foreach (Control child in open.Pop().Controls) { open.Push(child); if (child is Button) buttons.Add((Button)child); }
-					}
-					Button pick = buttons.Count == 1 ? buttons[0] : buttons.FirstOrDefault(b => queue.Count > 0 && b.Text.StartsWith(queue.Peek()));
-					if (pick != null && buttons.Count > 1) queue.Dequeue();
-					if (pick != null) pick.PerformClick();
-				}
-			};
-			timer.Start();
-			return timer;
-		}
+			"CORE_STAGE=True", "CORE_STAGE_CORES=" + One(0, true, false), "CORE_STAGE_STEP=5", "CORE_STAGE_CINEBENCH=False",
+			"CORE_STAGE_ALL_CORE=False", "CORE_STAGE_NO_HOC=True", "CORE_STAGE_SWEEP=False", "HYBRID_STAGE=False", "PROFILE_STAGE=False", "SHUTDOWN_WHEN_DONE=False",
+			"CHANNEL_ENABLED=True,False,False,False,False,False", "CHANNEL_FFT_MIN=4,4,4,8,8,8", "CHANNEL_FFT_MAX=4,4,4,8,8,8", "CHANNEL_DURATION=10,10,10,10,10,10", "CHANNEL_MODE=1,1,1,0,0,0"
+		};
 
 		private static void Stop(MainForm form)
 		{
@@ -63,9 +47,7 @@ namespace CoreTuning.Tests
 		[Fact]
 		public void SearchStepsTheSelectedCoreDownToItsLastStableValue()
 		{
-			Prepare("CORE_STAGE=True", "CORE_STAGE_CORES=" + One(0, true, false), "CORE_STAGE_STEP=5", "CORE_STAGE_CINEBENCH=False",
-				"CORE_STAGE_ALL_CORE=False", "CORE_STAGE_NO_HOC=True", "CORE_STAGE_SWEEP=False", "HYBRID_STAGE=False", "PROFILE_STAGE=False", "SHUTDOWN_WHEN_DONE=False",
-				"CHANNEL_ENABLED=True,False,False,False,False,False", "CHANNEL_FFT_MIN=4,4,4,8,8,8", "CHANNEL_FFT_MAX=4,4,4,8,8,8", "CHANNEL_DURATION=10,10,10,10,10,10", "CHANNEL_MODE=1,1,1,0,0,0");
+			Prepare(SearchOfCore1);
 			using (MainForm form = new MainForm())
 			using (Answer("CPU", "START"))
 			{
@@ -82,6 +64,71 @@ namespace CoreTuning.Tests
 				Assert.EndsWith("CORE#1 AMD CO: " + found, log.Split('\n').Last(line => line.Contains("AMD CO:")));
 				Assert.DoesNotContain("CORE#2 AMD CO", log);
 				Assert.Contains("CO_VALUES=" + found + ",0,0", File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings1.ini")));
+			}
+		}
+
+		[Fact]
+		public void CrashedLoadRaisesTheCoresCoAndSettlesIt()
+		{
+			Prepare(SearchOfCore1);
+			using (MainForm form = new MainForm())
+			using (Answer("CPU", "START"))
+			{
+				FormAccess.Call(form, "cpuDiagnosticButton_Click", form, EventArgs.Empty);
+				// Prime95 ends while the first test of -15 (which the core holds) samples: the load crashed, not the core.
+				bool killed = false;
+				Assert.True(Pump(() =>
+				{
+					if (!killed && FormAccess.Get<Button>(form, "pauseButton").Enabled)
+					{
+						foreach (Process prime in Process.GetProcessesByName("prime95")) prime.Kill();
+						killed = true;
+					}
+					return Log(form).Contains("Curve Optimizer values saved");
+				}, 150), Log(form));
+				Stop(form);
+				Assert.Contains("Prime95 crashed!", Log(form));
+				Assert.Equal(-13, FormAccess.Get<int[]>(form, "CoValues")[0]);
+			}
+		}
+
+		[Fact]
+		public void MissingPrime95EndsTheRunBeforeItsDialog()
+		{
+			Prepare(SearchOfCore1);
+			string prime = Path.Combine(FormAccess.Folder, "Prime95", "prime95.exe");
+			File.Move(prime, prime + ".away");
+			try
+			{
+				using (MainForm form = new MainForm())
+				using (Answer("CPU"))
+				{
+					FormAccess.Call(form, "cpuDiagnosticButton_Click", form, EventArgs.Empty);
+					Assert.True(Pump(() => Log(form).Contains("Prime95 not found!"), 20), Log(form));
+					Pump(() => false, 1);
+					Stop(form);
+					Assert.False(FormAccess.Get<bool>(form, "RunActive"));
+					Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), dialog => dialog.Name == "CPU diagnostics");
+				}
+			}
+			finally
+			{
+				File.Move(prime + ".away", prime);
+			}
+		}
+
+		[Theory]
+		[InlineData(-12, 0, true)] // a tested core found a new value
+		[InlineData(-12, -12, false)] // the run found what is already accepted
+		public void RunResultsReplaceTheAcceptedOnesOnlyWhenTheyDiffer(int found, int accepted, bool replaced)
+		{
+			Prepare();
+			using (MainForm form = new MainForm())
+			{
+				Stop(form);
+				FormAccess.Get<int[]>(form, "ScanCurveValues")[0] = found;
+				FormAccess.Get<int[]>(form, "CoreCurveValues")[0] = accepted;
+				Assert.Equal(replaced, (bool)FormAccess.Call(form, "ShouldApplyResults"));
 			}
 		}
 

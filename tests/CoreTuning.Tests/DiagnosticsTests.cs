@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -31,28 +33,25 @@ namespace CoreTuning.Tests
 			form.Controls.Find(text == "START" ? "startButton" : "cancelButton", true).Cast<Button>().First().PerformClick();
 		}
 
-		/// <summary>Presses, in every other dialog that opens, the button whose text starts with the next answer (a lone OK button always).</summary>
-		private static System.Windows.Forms.Timer Answer(params string[] answers)
+		[Fact]
+		public void KombustorLogGivesTheBenchmarksScoreAndFps()
 		{
-			Queue<string> queue = new Queue<string>(answers);
-			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 300 };
-			timer.Tick += (s, e) =>
+			string log = Path.Combine(Path.GetTempPath(), "_kombustor_log.txt");
+			File.WriteAllLines(log, new[]
 			{
-				foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible && f.Name != "GPU diagnostics" && f.Name != "CPU diagnostics").ToArray())
-				{
-					List<Button> buttons = new List<Button>();
-					Stack<Control> open = new Stack<Control>(new Control[] { dialog });
-					while (open.Count > 0)
-					{
-						foreach (Control child in open.Pop().Controls) { open.Push(child); if (child is Button) buttons.Add((Button)child); }
-					}
-					Button pick = buttons.Count == 1 ? buttons[0] : buttons.FirstOrDefault(b => queue.Count > 0 && b.Text.StartsWith(queue.Peek()));
-					if (pick != null && buttons.Count > 1) queue.Dequeue();
-					if (pick != null) pick.PerformClick();
-				}
-			};
-			timer.Start();
-			return timer;
+				"(2026/12/14 23:38:08) [MSI Kombustor] MSI Kombustor 4 stand-in - furry torus (OpenGL), 1280x720 - benchmark mode",
+				"(2026/12/14 23:39:08) [MSI Kombustor] artifact scanner: 2 errors",
+				"(2026/12/14 23:39:08) [MSI Kombustor] Benchmark done:",
+				"(2026/12/14 23:39:08) [MSI Kombustor] - score => 11857 points",
+				"(2026/12/14 23:39:08) [MSI Kombustor] - duration => 60000 ms",
+				"(2026/12/14 23:39:08) [MSI Kombustor] - min FPS => 133",
+				"(2026/12/14 23:39:08) [MSI Kombustor] - avg FPS => 197",
+				"(2026/12/14 23:39:08) [MSI Kombustor] - max FPS => 206"
+			});
+			object[] results = { log, 0, 0, 0, 0 };
+			typeof(MainForm).GetMethod("ParseKombustorLog", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(FormatterServices.GetUninitializedObject(typeof(MainForm)), results);
+			File.Delete(log);
+			Assert.Equal(new object[] { 11857, 133, 197, 206 }, results.Skip(1).ToArray());
 		}
 
 		[Fact]

@@ -49,6 +49,30 @@ namespace CoreTuning.Tests
 			}
 		}
 
+		/// <summary>Presses, in every dialog that opens, the button whose text starts with the next answer (a lone OK button always).</summary>
+		internal static System.Windows.Forms.Timer Answer(params string[] answers)
+		{
+			Queue<string> queue = new Queue<string>(answers);
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 300 };
+			timer.Tick += (s, e) =>
+			{
+				foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible).ToArray())
+				{
+					List<Button> buttons = new List<Button>();
+					Stack<Control> open = new Stack<Control>(new Control[] { dialog });
+					while (open.Count > 0)
+					{
+						foreach (Control child in open.Pop().Controls) { open.Push(child); if (child is Button) buttons.Add((Button)child); }
+					}
+					Button pick = buttons.Count == 1 ? buttons[0] : buttons.FirstOrDefault(b => queue.Count > 0 && b.Text.StartsWith(queue.Peek()));
+					if (pick != null && buttons.Count > 1) queue.Dequeue();
+					if (pick != null) pick.PerformClick();
+				}
+			};
+			timer.Start();
+			return timer;
+		}
+
 		internal static bool Pump(Func<bool> done, int seconds)
 		{
 			DateTime end = DateTime.Now.AddSeconds(seconds);

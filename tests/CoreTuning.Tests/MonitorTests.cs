@@ -27,25 +27,6 @@ namespace CoreTuning.Tests
 			return new MainForm();
 		}
 
-		/// <summary>Clicks, in order, the dialog buttons whose text starts with each answer; a one-button message gets OK.</summary>
-		private static System.Windows.Forms.Timer Answer(params string[] answers)
-		{
-			Queue<string> queue = new Queue<string>(answers);
-			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 300 };
-			timer.Tick += (s, e) =>
-			{
-				foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible).ToArray())
-				{
-					Button[] buttons = dialog.Controls.OfType<Button>().ToArray();
-					Button pick = buttons.Length == 1 ? buttons[0] : buttons.FirstOrDefault(b => queue.Count > 0 && b.Text.StartsWith(queue.Peek()));
-					if (pick != null && buttons.Length > 1) queue.Dequeue();
-					if (pick != null) pick.PerformClick();
-				}
-			};
-			timer.Start();
-			return timer;
-		}
-
 		/// <summary>Ends the form's background loops, so they do not act on the next test's CPU.</summary>
 		private static void Stop(MainForm form)
 		{
@@ -92,6 +73,29 @@ namespace CoreTuning.Tests
 				game.Kill();
 				Assert.True(Pump(() => Log(form).Split('\n').Last().Contains("1T-4T profile applied"), 20));
 				Stop(form);
+			}
+		}
+
+		[Fact]
+		public void RefusedStandbyPurgeTurnsTheOptionOff()
+		{
+			// The ntdll stand-in cannot record the purge where a folder takes its log's name, and refuses it.
+			string purges = Path.Combine(FormAccess.Folder, "standby_purges.log");
+			if (File.Exists(purges)) File.Delete(purges);
+			Directory.CreateDirectory(purges);
+			try
+			{
+				using (MainForm form = Open("CLEAR_STANDBY_CACHE=True"))
+				{
+					Assert.True(Pump(() => Log(form).Contains("Unable to clear caches. Clear standby cache disabled."), 20), Log(form));
+					Stop(form);
+					Assert.False(FormAccess.Get<CheckBox>(form, "clearStandbyCacheCheckBox").Checked);
+					Assert.Contains("CLEAR_STANDBY_CACHE=False", File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings2.ini")));
+				}
+			}
+			finally
+			{
+				Directory.Delete(purges);
 			}
 		}
 

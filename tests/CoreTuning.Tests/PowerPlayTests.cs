@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
+using static CoreTuning.Tests.FormAccess;
 
 namespace CoreTuning.Tests
 {
@@ -40,15 +41,6 @@ namespace CoreTuning.Tests
 				finally { FormAccess.Get<CancellationTokenSource>(form, "CancelSource").Cancel(); FormAccess.Call(form, "SetTestActive", false); Fresh(); }
 			}
 		}
-
-		private static bool Pump(Func<bool> done, int seconds)
-		{
-			DateTime end = DateTime.Now.AddSeconds(seconds);
-			while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
-			return done();
-		}
-
-		private static string Log(MainForm form) => string.Join("\n", FormAccess.Get<List<string>>(form, "LogLines"));
 
 		/// <summary>What the driver applied (gpu_state.ini); null before its first start.</summary>
 		private static string[] Gpu(params string[] keys)
@@ -130,7 +122,7 @@ namespace CoreTuning.Tests
 		[Theory]
 		[InlineData(true, "2", "-50")]
 		[InlineData(false, null, null)] // the factory table, nothing stored: no reboot
-		public void RebootGpuDriverRunsTheProgramsTable(bool edited, string starts, string curveOffset)
+		public void RebootGpuDriverRunsTheProgramsTableAndTheNextStartReadsItBack(bool edited, string starts, string curveOffset)
 		{
 			With(false, null, form =>
 			{
@@ -141,6 +133,11 @@ namespace CoreTuning.Tests
 				Assert.True(Pump(() => run.IsCompleted, 30), Log(form));
 				Assert.Equal(new[] { starts, curveOffset }, Gpu("starts", "curve_offset"));
 				Assert.Equal(edited, SoftTable() != null);
+				using (MainForm again = new MainForm()) // the next start edits the table the driver runs
+				{
+					Assert.True(Pump(() => FormAccess.Get<double[]>(FormAccess.Get<Array>(again, "powerTables").GetValue(0), "das")[0] == (edited ? -0.050 : 0), 20));
+					FormAccess.Get<CancellationTokenSource>(again, "CancelSource").Cancel();
+				}
 			});
 		}
 

@@ -13,8 +13,8 @@ namespace CoreTuning.Tests
 	/// <summary>J5: the CPU profiles (profilesButton -> RunDiagnostics(bool) -> the profile stages).</summary>
 	public class ProfilesTests
 	{
-		/// <summary>Fresh files beside the program, Cinebench on PATH, the profile inputs (rows 1 and 3 of the VID column given).</summary>
-		private static MainForm Open(bool autoVid, string row1Vid = "1300", string row3Vid = "1250")
+		/// <summary>Fresh files beside the program, Cinebench on PATH, the profile inputs (one row of the VID column given).</summary>
+		private static MainForm Open(bool autoVid, int row = 0, string vid = "1350")
 		{
 			Environment.SetEnvironmentVariable("PATH", Path.Combine(FormAccess.Folder, "CB23") + ":" + Environment.GetEnvironmentVariable("PATH"));
 			foreach (string stale in new[] { "LOGS", "cpu_state.ini" }.Select(name => Path.Combine(FormAccess.Folder, name)))
@@ -22,7 +22,8 @@ namespace CoreTuning.Tests
 				if (Directory.Exists(stale)) Directory.Delete(stale, true);
 				File.Delete(stale);
 			}
-			string[] vids = { "1350", row1Vid, "1275", row3Vid, "1225", "1200", "1250", "1250", "1200" };
+			string[] vids = { "1350", "1300", "1275", "1250", "1225", "1200", "1250", "1250", "1200" };
+			vids[row] = vid;
 			FormAccess.WriteSettings(new[] { "[SETTINGS]", "FIRST_START=True", "PBO2=False", "HYBRID_OC=False", "[DIAGNOSTICS]", "AUTO_VID=" + autoVid, "POLL_INTERVAL=20", "[CPU_PROFILES]" }
 				.Concat(vids.Select((vid, row) => "P" + row + "_VID=" + vid)).ToArray());
 			return new MainForm();
@@ -107,7 +108,7 @@ namespace CoreTuning.Tests
 		[InlineData("1450", 1375)] // capped at 1375 mV
 		public void NineThreadStageCapsItsVidAt1375AndThePreviousRow(string previousRowVid, int expected)
 		{
-			using (MainForm form = Open(true, row1Vid: previousRowVid))
+			using (MainForm form = Open(true, 1, previousRowVid))
 			{
 				FormAccess.Call(form, "RestoreDefaults");
 				typeof(MainForm).GetField("RunActive", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(form, true);
@@ -122,11 +123,12 @@ namespace CoreTuning.Tests
 		}
 
 		[Theory]
-		[InlineData(false, "")] // manual VID: every row needs its VID
-		[InlineData(true, "13O0")] // Auto VID may leave a VID empty, but not malformed
-		public void BadProfileInputEndsTheRunBeforeAnyStage(bool autoVid, string row3Vid)
+		[InlineData(false, 3, "")] // manual VID: every row needs its VID
+		[InlineData(true, 3, "13O0")] // Auto VID may leave a VID empty, but not malformed
+		[InlineData(true, 7, "")] // nor on a CUSTOM row, whose stage always reads it
+		public void BadProfileInputEndsTheRunBeforeAnyStage(bool autoVid, int row, string vid)
 		{
-			using (MainForm form = Open(autoVid, row3Vid: row3Vid))
+			using (MainForm form = Open(autoVid, row, vid))
 			{
 				FormAccess.Call(form, "profilesButton_Click", form, EventArgs.Empty);
 				Assert.True(Pump(() => FormAccess.Get<int>(form, "Stage") == 3, 20), Log(form));
