@@ -17,6 +17,7 @@
 #include <string.h>
 #include <sys/time.h>
 #include <sys/types.h>
+#include "gpu_curve.h"
 
 #define ADL_OK 0
 #define ADL_ERR -1
@@ -334,87 +335,46 @@ static int load_of(const IniFile *state, int gpu)
 	return load > 100 ? 100 : (int)load;
 }
 
-/* The applied V/F curve: a negative curve offset moves the whole curve down in voltage, so the top
- * (vid_max) is reached at a higher frequency and a given frequency needs less voltage. */
-typedef struct Curve
-{
-	double freq, slope, offset, vidMin, vidMax, defaultVid, idlePower, loadPower, intensity;
-} Curve;
-
-static double curve_volt(const Curve *c, double freq)
-{
-	double volt = c->vidMax + c->offset + (freq - c->freq) / c->slope;
-	return volt < c->vidMin ? c->vidMin : volt > c->vidMax ? c->vidMax : volt;
-}
-
-/* Board power at full activity at this clock; load_intensity is the power per MHz of the running
- * scene relative to gpu.ini's load_power. */
-static double curve_power(const Curve *c, double freq)
-{
-	double volt = curve_volt(c, freq) / c->defaultVid;
-	return c->idlePower + (c->loadPower - c->idlePower) * c->intensity * (freq / c->freq) * volt * volt;
-}
-
 static void simulate(const IniFile *config, const IniFile *state, int gpu, Readings *out)
 {
 	double load = load_of(state, gpu);
-	double gfxMin = applied(state, config, gpu, "gfx_clock_min", 500);
-	double gfxMax = applied(state, config, gpu, "gfx_clock_max", 2800);
-	double limit = applied(state, config, gpu, "power_limit", 255) * (100.0 + gpu_number(state, gpu, "power_offset", 0)) / 100.0;
 	double ambient = gpu_number(config, gpu, "ambient", 28);
 	double thermalRes = gpu_number(config, gpu, "thermal_res", 0.17);
 	double tau = gpu_number(config, gpu, "thermal_tau", 4);
 	double fanMax = applied(state, config, gpu, "fan_max", 100);
-	Curve c;
-	c.freq = applied(state, config, gpu, "curve_freq", 2360);
-	c.slope = gpu_number(config, gpu, "curve_mhz_per_mv", 2.0);
-	c.offset = gpu_number(state, gpu, "curve_offset", 0);
-	c.vidMin = applied(state, config, gpu, "vid_min", 700);
-	c.vidMax = applied(state, config, gpu, "vid_max", 1150);
-	c.defaultVid = gpu_number(config, gpu, "vid_max", c.vidMax);
-	c.idlePower = gpu_number(config, gpu, "idle_power", 30);
-	c.loadPower = gpu_number(config, gpu, "load_power", 250);
-	c.intensity = ini_number(state, "load_intensity", 1.0);
-	double freq = c.freq - c.offset * c.slope;
-	double volt;
-	double fullPower;
+	gpu_curve_t c;
+	c.curve_freq = applied(state, config, gpu, "curve_freq", 2360);
+	c.mhz_per_mv = gpu_number(config, gpu, "curve_mhz_per_mv", 2.0);
+	c.curve_offset = gpu_number(state, gpu, "curve_offset", 0);
+	c.vid_min = applied(state, config, gpu, "vid_min", 700);
+	c.vid_max = applied(state, config, gpu, "vid_max", 1150);
+	c.default_vid = gpu_number(config, gpu, "vid_max", c.vid_max);
+	c.clock_min = applied(state, config, gpu, "gfx_clock_min", 500);
+	c.clock_max = applied(state, config, gpu, "gfx_clock_max", 2800);
+	c.idle_power = gpu_number(config, gpu, "idle_power", 30);
+	c.load_power = gpu_number(config, gpu, "load_power", 250);
+	c.power_limit = applied(state, config, gpu, "power_limit", 255) * (100.0 + gpu_number(state, gpu, "power_offset", 0)) / 100.0;
+	/* load_intensity: the power per MHz of the running scene relative to gpu.ini's load_power. */
+	double intensity = ini_number(state, "load_intensity", 1.0);
+	double freq = held_clock(&c, intensity);
+	double volt = curve_mv(&c, freq);
+	double fullPower = board_power(&c, freq, intensity);
 	double target;
 	long long now = now_ms();
-	freq = freq > gfxMax ? gfxMax : freq < gfxMin ? gfxMin : freq;
-	if (curve_power(&c, freq) > limit)
-	{
-		/* Power-limited: the clock comes down the curve to the highest one whose power fits. */
-		double lo = gfxMin, hi = freq;
-		for (int i = 0; i < 40; i++)
-		{
-			double mid = (lo + hi) / 2;
-			if (curve_power(&c, mid) <= limit)
-			{
-				lo = mid;
-			}
-			else
-			{
-				hi = mid;
-			}
-		}
-		freq = lo;
-	}
-	volt = curve_volt(&c, freq);
-	fullPower = curve_power(&c, freq);
 	if (load > 0)
 	{
-		out->gfxClock = gfxMin + (freq - gfxMin) * (load >= 50 ? 1.0 : load / 50.0);
+		out->gfxClock = c.clock_min + (freq - c.clock_min) * (load >= 50 ? 1.0 : load / 50.0);
 		out->memClock = applied(state, config, gpu, "mem_clock", 2000);
-		out->voltage = c.vidMin + (volt - c.vidMin) * (load >= 50 ? 1.0 : load / 50.0);
+		out->voltage = c.vid_min + (volt - c.vid_min) * (load >= 50 ? 1.0 : load / 50.0);
 	}
 	else
 	{
-		out->gfxClock = gfxMin;
+		out->gfxClock = c.clock_min;
 		out->memClock = 96;
-		out->voltage = c.vidMin;
+		out->voltage = c.vid_min;
 	}
 	out->activity = load;
-	out->power = c.idlePower + (fullPower - c.idlePower) * load / 100.0;
+	out->power = c.idle_power + (fullPower - c.idle_power) * load / 100.0;
 	/* The edge temperature moves towards its steady value with the time constant tau. */
 	target = ambient + out->power * thermalRes;
 	if (last_time[gpu] == 0)

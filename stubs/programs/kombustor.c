@@ -27,6 +27,7 @@
  *   running scene loses the device (exit code 2).
  */
 #include "standin.h"
+#include "../adl/gpu_curve.h"
 
 static volatile sig_atomic_t stop_requested = 0;
 
@@ -58,9 +59,8 @@ static void log_line(const char *fmt, ...)
 
 typedef struct
 {
-	double curve_freq, mhz_per_mv, clock_min, clock_max, vid_min, vid_max;
-	double power_limit, idle_power, load_power;
-	double mem_clock, mem_default, curve_offset;
+	gpu_curve_t curve;
+	double mem_clock, mem_default;
 	double offset_limit, mem_limit;
 	int driver_running;
 } gpu_view_t;
@@ -77,19 +77,20 @@ static void gpu_read(gpu_view_t *g, int index)
 	int have_state = ini_load(&gpu_state, path);
 #define CFG(key, def) ini_numf(&gpu_cfg, def, "gpu%d." key, index)
 #define APPLIED(key, def) ini_numf(&gpu_state, CFG(key, def), "gpu%d." key, index)
-	g->curve_freq = APPLIED("curve_freq", 2300);
-	g->mhz_per_mv = CFG("curve_mhz_per_mv", 2.0);
-	g->clock_min = APPLIED("gfx_clock_min", 500);
-	g->clock_max = APPLIED("gfx_clock_max", 2800);
-	g->vid_min = APPLIED("vid_min", 700);
-	g->vid_max = APPLIED("vid_max", 1150);
+	g->curve.curve_freq = APPLIED("curve_freq", 2300);
+	g->curve.mhz_per_mv = CFG("curve_mhz_per_mv", 2.0);
+	g->curve.clock_min = APPLIED("gfx_clock_min", 500);
+	g->curve.clock_max = APPLIED("gfx_clock_max", 2800);
+	g->curve.vid_min = APPLIED("vid_min", 700);
+	g->curve.vid_max = APPLIED("vid_max", 1150);
+	g->curve.default_vid = CFG("vid_max", 1150);
 	double offset = ini_numf(&gpu_state, 0, "gpu%d.power_offset", index);
-	g->power_limit = APPLIED("power_limit", 250) * (1.0 + offset / 100.0);
-	g->idle_power = CFG("idle_power", 30);
-	g->load_power = CFG("load_power", 250);
+	g->curve.power_limit = APPLIED("power_limit", 250) * (1.0 + offset / 100.0);
+	g->curve.idle_power = CFG("idle_power", 30);
+	g->curve.load_power = CFG("load_power", 250);
 	g->mem_default = CFG("mem_clock", 2000);
 	g->mem_clock = APPLIED("mem_clock", 2000);
-	g->curve_offset = ini_numf(&gpu_state, 0, "gpu%d.curve_offset", index);
+	g->curve.curve_offset = ini_numf(&gpu_state, 0, "gpu%d.curve_offset", index);
 	g->offset_limit = CFG("curve_offset_limit", -100);
 	g->mem_limit = CFG("mem_clock_limit", 100000);
 #undef CFG
@@ -111,64 +112,9 @@ static void gpu_read(gpu_view_t *g, int index)
 	}
 }
 
-/* Core voltage (mV) the applied curve asks for at clock f: the default curve reaches curve_freq at
- * vid_max; a negative curve offset lowers every point by that many mV. */
-static double curve_mv(const gpu_view_t *g, double f)
-{
-	double mv = g->vid_max + g->curve_offset + (f - g->curve_freq) / g->mhz_per_mv;
-	if (mv < g->vid_min)
-	{
-		mv = g->vid_min;
-	}
-	if (mv > g->vid_max)
-	{
-		mv = g->vid_max;
-	}
-	return mv;
-}
-
 /* load_power in gpu.ini is the board power at full activity on the default curve top for a typical
  * game load; scene_power is how much more (or less) the scene draws per MHz than that. */
 static double scene_power = 1.0;
-
-static double board_power(const gpu_view_t *g, double f, double activity)
-{
-	double v = curve_mv(g, f) / g->vid_max;
-	return g->idle_power + (g->load_power - g->idle_power) * scene_power * activity * (f / g->curve_freq) * v * v;
-}
-
-/* The clock the GPU holds at this activity: the top of the applied curve (where it reaches vid_max),
- * within the applied clock range, lowered until the board power fits the power limit. */
-static double held_clock(const gpu_view_t *g, double activity)
-{
-	double top = g->curve_freq - g->curve_offset * g->mhz_per_mv;
-	if (top > g->clock_max)
-	{
-		top = g->clock_max;
-	}
-	if (top < g->clock_min)
-	{
-		top = g->clock_min;
-	}
-	if (board_power(g, top, activity) <= g->power_limit)
-	{
-		return top;
-	}
-	double lo = g->clock_min, hi = top;
-	for (int i = 0; i < 40; i++)
-	{
-		double mid = (lo + hi) / 2;
-		if (board_power(g, mid, activity) <= g->power_limit)
-		{
-			lo = mid;
-		}
-		else
-		{
-			hi = mid;
-		}
-	}
-	return lo;
-}
 
 static void set_load(int percent)
 {
@@ -278,7 +224,7 @@ int main(int argc, char **argv)
 		/* Clock and frame rate now: the scene keeps the GPU fully busy; the VRAM clock decides a
 		 * part of the frame rate. */
 		double activity = 1.0;
-		double clock = held_clock(&g, activity);
+		double clock = held_clock(&g.curve, scene_power * activity);
 		double mem_factor = 0.85 + 0.15 * g.mem_clock / g.mem_default;
 		double fps = fps_per_mhz * clock * mem_factor;
 		/* The scene's frame cost follows its animation; the first two seconds compile shaders. */
@@ -319,7 +265,7 @@ int main(int argc, char **argv)
 		if (now - window_started >= 5000)
 		{
 			/* What the on-screen display shows. */
-			printf("GPU 0: %.0f MHz, VRAM %.0f MHz, %.0f W, %.0f FPS\n", clock, g.mem_clock, board_power(&g, clock, activity), fps);
+			printf("GPU 0: %.0f MHz, VRAM %.0f MHz, %.0f W, %.0f FPS\n", clock, g.mem_clock, board_power(&g.curve, clock, scene_power * activity), fps);
 			fflush(stdout);
 			/* Wrong pixels are counted whole; a part of one carries over to the next report. */
 			int errors = (int)window_errors;
@@ -332,9 +278,9 @@ int main(int argc, char **argv)
 		}
 
 		/* A curve offset past the card's limit starves the core of voltage: it hangs (TDR). */
-		if (g.curve_offset < g.offset_limit)
+		if (g.curve.curve_offset < g.offset_limit)
 		{
-			dose += (g.offset_limit - g.curve_offset) / 10.0 * dt;
+			dose += (g.offset_limit - g.curve.curve_offset) / 10.0 * dt;
 			if (dose >= FAIL_DOSE)
 			{
 				char when[32];

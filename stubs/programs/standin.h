@@ -208,31 +208,6 @@ static inline int ini_save(const ini_t *ini, const char *path)
 	return rename(tmp, path) == 0;
 }
 
-/* The folder of CoreTuning.exe: the parent of the folder this program lives in
- * (CB23, Prime95, "MSI Kombustor 4 x64", amdvbflash, system32). */
-static inline void app_dir(char *out, size_t size)
-{
-	char self[PATH_MAX];
-	ssize_t len = readlink("/proc/self/exe", self, sizeof self - 1);
-	if (len <= 0)
-	{
-		snprintf(out, size, ".");
-		return;
-	}
-	self[len] = 0;
-	char *slash = strrchr(self, '/');
-	if (slash)
-	{
-		*slash = 0; /* own folder */
-	}
-	slash = strrchr(self, '/');
-	if (slash && slash != self)
-	{
-		*slash = 0; /* its parent */
-	}
-	snprintf(out, size, "%s", self);
-}
-
 /* The folder this program lives in. */
 static inline void own_dir(char *out, size_t size)
 {
@@ -250,6 +225,18 @@ static inline void own_dir(char *out, size_t size)
 		*slash = 0;
 	}
 	snprintf(out, size, "%s", self);
+}
+
+/* The folder of CoreTuning.exe: the parent of the folder this program lives in
+ * (CB23, Prime95, "MSI Kombustor 4 x64", amdvbflash, system32). */
+static inline void app_dir(char *out, size_t size)
+{
+	own_dir(out, size);
+	char *slash = strrchr(out, '/');
+	if (slash && slash != out)
+	{
+		*slash = 0; /* its parent */
+	}
 }
 
 static inline void app_path(char *out, size_t size, const char *name)
