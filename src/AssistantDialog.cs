@@ -17,15 +17,8 @@ namespace CoreTuning
 			bool[] enabled = new bool[] { enabled1, enabled2, enabled3, enabled4, enabled5 };
 			string[] texts = new string[] { text1, text2, text3, text4, text5 };
 			int answer = Array.LastIndexOf(enabled, true);
-			using (Form form = new Form())
+			using (Form form = DialogForm.Window("HYDRA ASSISTANT", x, y, 700, 432))
 			{
-				form.FormBorderStyle = FormBorderStyle.FixedDialog;
-				form.StartPosition = FormStartPosition.Manual;
-				form.Location = new Point(x, y);
-				form.ClientSize = new Size(700, 432);
-				form.Text = "HYDRA ASSISTANT";
-				form.MaximizeBox = false;
-				form.MinimizeBox = false;
 				form.Controls.Add(new Label { Text = message, Location = new Point(16, 16), Size = new Size(668, 48) });
 				form.Controls.Add(new Label { Text = question, Font = new Font(FontFamily.GenericSansSerif, 10f, FontStyle.Bold), Location = new Point(16, 72), Size = new Size(668, 48) });
 				int top = 132;
@@ -53,15 +46,8 @@ namespace CoreTuning
 		{
 			string[] texts = new string[] { "CB23: HYBRID OC + AMD PBO2", "CB23: AMD PBO2", "BOOST TEST", "CANCEL" };
 			int choice = 3;
-			using (Form form = new Form())
+			using (Form form = DialogForm.Window("HYDRA", x, y, 600, 200))
 			{
-				form.FormBorderStyle = FormBorderStyle.FixedDialog;
-				form.StartPosition = FormStartPosition.Manual;
-				form.Location = new Point(x, y);
-				form.ClientSize = new Size(600, 200);
-				form.Text = "HYDRA";
-				form.MaximizeBox = false;
-				form.MinimizeBox = false;
 				form.Controls.Add(new Label { Text = "Select the test.", Font = new Font(FontFamily.GenericSansSerif, 10f, FontStyle.Bold), Location = new Point(12, 12), Size = new Size(576, 40) });
 				for (int i = 0; i < texts.Length; i++)
 				{

@@ -8,16 +8,23 @@ namespace CoreTuning
 	/// <summary>The program's small modal dialogs, each placed at the point its caller gives.</summary>
 	internal static class DialogForm
 	{
-		internal static Form Create(string title, string text, int x, int y, params string[] buttons)
+		/// <summary>An empty fixed-size dialog window with that caption, placed at x, y.</summary>
+		internal static Form Window(string caption, int x, int y, int width, int height)
 		{
 			Form form = new Form();
 			form.FormBorderStyle = FormBorderStyle.FixedDialog;
 			form.StartPosition = FormStartPosition.Manual;
 			form.Location = new Point(x, y);
-			form.ClientSize = new Size(600, 200);
-			form.Text = "HYDRA";
+			form.ClientSize = new Size(width, height);
+			form.Text = caption;
 			form.MaximizeBox = false;
 			form.MinimizeBox = false;
+			return form;
+		}
+
+		internal static Form Create(string title, string text, int x, int y, params string[] buttons)
+		{
+			Form form = DialogForm.Window("HYDRA", x, y, 600, 200);
 			form.Controls.Add(new Label { Text = title, Font = new Font(FontFamily.GenericSansSerif, 10f, FontStyle.Bold), Location = new Point(12, 12), Size = new Size(576, 40) });
 			form.Controls.Add(new Label { Text = text, Location = new Point(12, 56), Size = new Size(576, 80) });
 			for (int i = 0; i < buttons.Length; i++)

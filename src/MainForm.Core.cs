@@ -186,16 +186,23 @@ namespace CoreTuning
 			{
 				foreach (string name in LoadProcessNames)
 				{
-					foreach (Process process in Process.GetProcessesByName(name))
-					{
-						try
-						{
-							process.Kill();
-						}
-						catch (Exception)
-						{
-						}
-					}
+					KillProcesses(name, 0);
+				}
+			}
+		}
+
+		/// <summary>Ends every running process of that name, waiting up to waitMs for each to exit.</summary>
+		private static void KillProcesses(string name, int waitMs)
+		{
+			foreach (Process process in Process.GetProcessesByName(name))
+			{
+				try
+				{
+					process.Kill();
+					process.WaitForExit(waitMs);
+				}
+				catch (Exception)
+				{
 				}
 			}
 		}

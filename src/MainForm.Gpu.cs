@@ -669,15 +669,8 @@ namespace CoreTuning
 		/// </summary>
 		public static string clz(bool pro, bool gpuChanged, string gpuLabel, ref int vramClock, ref int powerOffset, ref int timing, int x, int y)
 		{
-			using (Form form = new Form())
+			using (Form form = DialogForm.Window(pro ? "HYDRA PRO - RMP" : "HYDRA - RMP", x, y, 600, 300))
 			{
-				form.Text = pro ? "HYDRA PRO - RMP" : "HYDRA - RMP";
-				form.FormBorderStyle = FormBorderStyle.FixedDialog;
-				form.StartPosition = FormStartPosition.Manual;
-				form.Location = new Point(x, y);
-				form.ClientSize = new Size(600, 300);
-				form.MaximizeBox = false;
-				form.MinimizeBox = false;
 				form.Controls.Add(new Label { Text = "RMP activation: " + gpuLabel, Font = new Font(FontFamily.GenericSansSerif, 10f, FontStyle.Bold), Location = new Point(12, 12), Size = new Size(576, 30) });
 				NumericUpDown vram = new NumericUpDown { Name = "vramClock", Minimum = 0, Maximum = 3000, Location = new Point(220, 60), Width = 120 };
 				NumericUpDown power = new NumericUpDown { Name = "powerOffset", Minimum = 0, Maximum = 50, Location = new Point(220, 100), Width = 120 };

@@ -213,17 +213,7 @@ namespace CoreTuning
 		/// <summary>Before a Kombustor start: a Kombustor left running is closed and its old log deleted.</summary>
 		private void PrepareBenchmark()
 		{
-			foreach (Process process in Process.GetProcessesByName("MSI-Kombustor-x64"))
-			{
-				try
-				{
-					process.Kill();
-					process.WaitForExit(5000);
-				}
-				catch (Exception)
-				{
-				}
-			}
+			MainForm.KillProcesses("MSI-Kombustor-x64", 5000);
 			string log = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\MSI Kombustor 4 x64\\_kombustor_log.txt";
 			try
 			{

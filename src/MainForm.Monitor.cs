@@ -617,17 +617,7 @@ namespace CoreTuning
 		/// <summary>Closes Cinebench left over from an earlier run.</summary>
 		private void CloseBenchmarkProcesses()
 		{
-			foreach (Process process in Process.GetProcessesByName("Cinebench"))
-			{
-				try
-				{
-					process.Kill();
-					process.WaitForExit(5000);
-				}
-				catch (Exception)
-				{
-				}
-			}
+			MainForm.KillProcesses("Cinebench", 5000);
 		}
 
 		/// <summary>Test mode: the status tells that a test runs and the progress is cleared.</summary>

@@ -38,12 +38,6 @@ namespace CoreTuning.Tests
 			"CHANNEL_ENABLED=True,False,False,False,False,False", "CHANNEL_FFT_MIN=4,4,4,8,8,8", "CHANNEL_FFT_MAX=4,4,4,8,8,8", "CHANNEL_DURATION=10,10,10,10,10,10", "CHANNEL_MODE=1,1,1,0,0,0"
 		};
 
-		private static void Stop(MainForm form)
-		{
-			FormAccess.Get<CancellationTokenSource>(form, "CancelSource").Cancel();
-			FormAccess.Call(form, "SetTestActive", false);
-		}
-
 		[Fact]
 		public void SearchStepsTheSelectedCoreDownToItsLastStableValue()
 		{

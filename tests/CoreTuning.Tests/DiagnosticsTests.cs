@@ -90,8 +90,7 @@ namespace CoreTuning.Tests
 				finally
 				{
 					Hook("TuningRunner", null);
-					FormAccess.Get<CancellationTokenSource>(form, "CancelSource").Cancel();
-					FormAccess.Call(form, "SetTestActive", false);
+					Stop(form);
 				}
 			}
 		}

@@ -84,6 +84,13 @@ namespace CoreTuning.Tests
 			return done();
 		}
 
+		/// <summary>Ends the form's background loops and its load programs, so they do not act on the next test.</summary>
+		internal static void Stop(MainForm form)
+		{
+			FormAccess.Get<CancellationTokenSource>(form, "CancelSource").Cancel();
+			FormAccess.Call(form, "SetTestActive", false);
+		}
+
 		internal static string Log(MainForm form)
 		{
 			return string.Join("\n", FormAccess.Get<List<string>>(form, "LogLines").ToArray());

@@ -27,13 +27,6 @@ namespace CoreTuning.Tests
 			return new MainForm();
 		}
 
-		/// <summary>Ends the form's background loops, so they do not act on the next test's CPU.</summary>
-		private static void Stop(MainForm form)
-		{
-			FormAccess.Get<CancellationTokenSource>(form, "CancelSource").Cancel();
-			FormAccess.Call(form, "SetTestActive", false);
-		}
-
 		[Fact]
 		public void FailureReviewRaisesTheFailedCoresCurveOptimizer()
 		{

@@ -38,7 +38,7 @@ namespace CoreTuning.Tests
 			using (MainForm form = new MainForm())
 			{
 				try { test(form); }
-				finally { FormAccess.Get<CancellationTokenSource>(form, "CancelSource").Cancel(); FormAccess.Call(form, "SetTestActive", false); Fresh(); }
+				finally { Stop(form); Fresh(); }
 			}
 		}
 

@@ -29,18 +29,6 @@ namespace CoreTuning.Tests
 			return new MainForm();
 		}
 
-		private static string Log(MainForm form)
-		{
-			return string.Join("\n", FormAccess.Get<System.Collections.Generic.List<string>>(form, "LogLines").ToArray());
-		}
-
-		/// <summary>Ends the form's background loops and its load programs.</summary>
-		private static void Stop(MainForm form)
-		{
-			FormAccess.Get<CancellationTokenSource>(form, "CancelSource").Cancel();
-			FormAccess.Call(form, "SetTestActive", false);
-		}
-
 		private static DataGridView Grid(MainForm form)
 		{
 			return FormAccess.Get<DataGridView>(form, "profileGrid");
