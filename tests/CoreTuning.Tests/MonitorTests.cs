@@ -59,12 +59,15 @@ namespace CoreTuning.Tests
 		[Fact]
 		public void WatchedProgramGetsTheGameProfileUntilItEnds()
 		{
-			using (MainForm form = Open("HYBRID_OC=True", "AUTO_APPLY=True", "WATCHED_PROCESSES=sleep"))
-			using (Process game = Process.Start("sleep", "60"))
+			// A game with a name of its own: any other "sleep" on the machine would count as the game too.
+			string watched = Path.Combine(Path.GetTempPath(), "watchedgame");
+			File.Copy("/bin/sleep", watched, true);
+			using (MainForm form = Open("HYBRID_OC=True", "AUTO_APPLY=True", "WATCHED_PROCESSES=watchedgame"))
+			using (Process game = Process.Start(watched, "60"))
 			{
-				Assert.True(Pump(() => Log(form).Contains("ALL (GAME) profile applied"), 20));
+				Assert.True(Pump(() => Log(form).Contains("ALL (GAME) profile applied"), 20), Log(form));
 				game.Kill();
-				Assert.True(Pump(() => Log(form).Split('\n').Last().Contains("1T-4T profile applied"), 20));
+				Assert.True(Pump(() => Log(form).Split('\n').Last().Contains("1T-4T profile applied"), 20), Log(form));
 				Stop(form);
 			}
 		}
