@@ -19,12 +19,12 @@ namespace CoreTuning
 	{
 		#region Options written by TuningRunner.Configure (saved in Settings2.ini, section GPU_DIAGNOSTICS)
 
-		/// <summary>Test #1 (maximum frequencies, Kombustor full load): name and duration in seconds (nj, nl).</summary>
-		private string GpuCoreTargetText = "Furry torus";
+		/// <summary>Test #1 (maximum frequencies, Kombustor phong donut): name and duration in seconds (nj, nl).</summary>
+		private string GpuCoreTargetText = "Phong donut";
 		private int GpuTestDuration = 60;
 
-		/// <summary>Test #2 (minimum frequencies, Kombustor light load): name and duration in seconds (nk, nm).</summary>
-		private string GpuMemTargetText = "Phong donut";
+		/// <summary>Test #2 (minimum frequencies, Kombustor furry torus): name and duration in seconds (nk, nm).</summary>
+		private string GpuMemTargetText = "Furry torus";
 		private int GpuTestExtended = 60;
 
 		/// <summary>Kombustor benchmark before and after the search, results compared (ne).</summary>
@@ -297,6 +297,7 @@ namespace CoreTuning
 				Application.DoEvents();
 			}
 			this.UpdateGpuInfo(this.nd);
+			this.UpdateGpuControls();
 		}
 
 		/// <summary>After a stop: the GPU gets its table from before the run back (the factory table if there is none).</summary>

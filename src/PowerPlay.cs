@@ -224,7 +224,7 @@ namespace CoreTuning
 
 		private PowerPlayTable[] DefaultPowerPlayTables
 		{
-			get { return this.powerTables; }
+			get { return this.vbiosTables; }
 		}
 
 		private PowerPlayTable[] powerTableFiles
@@ -288,9 +288,11 @@ namespace CoreTuning
 			}
 		}
 
+		/// <summary>The reset of a channel: stops its driver and returns its table to the factory table, which the reset then writes.</summary>
 		private void bfc(int gpu)
 		{
 			this.StopGpuDriver(gpu);
+			this.powerTables[gpu] = this.vbiosTables[gpu]?.Clone() ?? this.powerTables[gpu];
 		}
 
 		private void BackupGpuSettings(int gpu)
@@ -443,7 +445,7 @@ namespace CoreTuning
 		/// <summary>
 		/// Restarts the display driver of every GPU channel (stop, then start), so each loads the
 		/// table in the registry; waits until ADL reports the adapters active again, then takes the
-		/// limits and curve values of the tables now in use into Telemetry.Gpus.
+		/// limits and curve values of the tables now in use into Telemetry.Gpus, and shows the table on the GPU page.
 		/// </summary>
 		private async Task RefreshGpuAsync()
 		{
@@ -472,6 +474,7 @@ namespace CoreTuning
 			{
 				this.UpdateGpuInfo(i);
 			}
+			this.UpdateGpuControls();
 		}
 
 		private Task fqk()

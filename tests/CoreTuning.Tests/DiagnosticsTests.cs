@@ -15,22 +15,26 @@ namespace CoreTuning.Tests
 	/// <summary>J4: the GPU diagnostics (DIAGNOSTICS, answer GPU) on the simulated RX 6800 XT.</summary>
 	public class DiagnosticsTests
 	{
-		private const string Key = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}\0000";
-
-		/// <summary>Sets the hook a dialog class calls with its form before it is shown.</summary>
-		private static void Hook(string dialog, Action<Form> onShown)
+		/// <summary>Fills in the GPU diagnostics dialog (TuningRunner's form) once it is open, as a user would, and presses START.</summary>
+		private static System.Windows.Forms.Timer OnGpuDialog(Action<Form> fill)
 		{
-			typeof(MainForm).Assembly.GetType("CoreTuning." + dialog).GetField("Shown").SetValue(null, onShown);
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 300 };
+			timer.Tick += (s, e) =>
+			{
+				Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == "GPU diagnostics" && f.Visible);
+				if (dialog != null)
+				{
+					fill(dialog);
+					Field<Button>(dialog, "startButton").PerformClick();
+				}
+			};
+			timer.Start();
+			return timer;
 		}
 
 		private static T Field<T>(Form form, string name) where T : Control
 		{
 			return (T)form.Controls.Find(name, true).First();
-		}
-
-		private static void Press(Form form, string text)
-		{
-			form.Controls.Find(text == "START" ? "startButton" : "cancelButton", true).Cast<Button>().First().PerformClick();
 		}
 
 		[Fact]
@@ -59,22 +63,24 @@ namespace CoreTuning.Tests
 		{
 			Environment.SetEnvironmentVariable("PATH", Path.Combine(FormAccess.Folder, "MSI Kombustor 4 x64") + ":" + Path.Combine(FormAccess.Folder, "system32") + ":" + Environment.GetEnvironmentVariable("PATH"));
 			foreach (string name in new[] { "gpu_state.ini", "ProfilesGPU.ini", "ProfilesBackupGPU.ini" }) File.Delete(Path.Combine(FormAccess.Folder, name));
-			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key)) key.DeleteValue("PP_PhmSoftPowerPlayTable", false);
+			RunTunedTable(); // DO IT! returns the GPU to its factory table before the search
 			FormAccess.WriteSettings("[SETTINGS]", "FIRST_START=True", "[GPU_DIAGNOSTICS]", "UNDERVOLTING=True", "COMPARE=False", "UV_START=0", "UV_STEP=25", "VRAM=2150");
+			string[] beforeSearch = null;
 			using (MainForm form = new MainForm())
 			using (Answer("GPU", "DO IT!"))
+			using (OnGpuDialog(dialog =>
+			{
+				beforeSearch = new[] { Gpu("power_offset")[0], (SoftTable() == null).ToString() };
+				Field<NumericUpDown>(dialog, "test1Duration").Value = 6;
+				Field<NumericUpDown>(dialog, "test2Duration").Value = 6;
+			}))
 			{
 				try
 				{
-					Hook("TuningRunner", dialog =>
-					{
-						Field<NumericUpDown>(dialog, "test1Duration").Value = 6;
-						Field<NumericUpDown>(dialog, "test2Duration").Value = 6;
-						dialog.BeginInvoke(new Action(() => Press(dialog, "START")));
-					});
 					FormAccess.Call(form, "cpuDiagnosticButton_Click", form, EventArgs.Empty);
 					Assert.True(Pump(() => Log(form).Contains("Diagnostics ended"), 420), Log(form));
 					string log = Log(form);
+					Assert.Equal(new[] { "0", "True" }, beforeSearch);
 					// gpu.ini: the VRAM holds 2100 MHz and the curve offset -90 mV (curve_offset_limit); the
 					// search steps 25 mV, a hang backs the offset off by 18.75 mV and the retest ends the search.
 					Assert.Contains("The VRAM frequency has been reduced...", log);
@@ -89,7 +95,6 @@ namespace CoreTuning.Tests
 				}
 				finally
 				{
-					Hook("TuningRunner", null);
 					Stop(form);
 				}
 			}

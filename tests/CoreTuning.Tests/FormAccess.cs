@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 namespace CoreTuning.Tests
 {
@@ -12,6 +13,8 @@ namespace CoreTuning.Tests
 	internal static class FormAccess
 	{
 		internal static readonly string Folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+
+		internal const string TableKey = GpuDriver.DisplayDevices.ClassKeyPath + @"\0000", SoftValue = "PP_PhmSoftPowerPlayTable";
 
 		internal static T Get<T>(object target, string name)
 		{
@@ -89,6 +92,31 @@ namespace CoreTuning.Tests
 		{
 			FormAccess.Get<CancellationTokenSource>(form, "CancelSource").Cancel();
 			FormAccess.Call(form, "SetTestActive", false);
+		}
+
+		/// <summary>What the driver applied (gpu_state.ini); null before its first start.</summary>
+		internal static string[] Gpu(params string[] keys)
+		{
+			string path = Path.Combine(Folder, "gpu_state.ini");
+			string[] lines = File.Exists(path) ? File.ReadAllLines(path) : new string[0];
+			return keys.Select(key => lines.FirstOrDefault(l => l.StartsWith("gpu0." + key + "="))?.Substring(key.Length + 6)).ToArray();
+		}
+
+		internal static byte[] SoftTable()
+		{
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(TableKey)) return key?.GetValue(SoftValue) as byte[];
+		}
+
+		/// <summary>The GPU as an earlier session leaves it: a soft table (the factory one with a 10 % power offset) in the registry, and the driver runs it (its adapter active again).</summary>
+		internal static void RunTunedTable()
+		{
+			byte[] bytes = GpuDriver.DisplayDevices.ReadVbiosTable("0000");
+			bytes[40] = 10; // word 10, and the checksum (word 21) with it
+			BitConverter.GetBytes(BitConverter.ToUInt32(bytes, 84) + 10).CopyTo(bytes, 84);
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(TableKey)) key.SetValue(SoftValue, bytes, RegistryValueKind.Binary);
+			GpuDriver.DisplayDevices.Disable("0000");
+			GpuDriver.DisplayDevices.Enable("0000");
+			Pump(() => long.Parse(Gpu("ready_at")[0]) < (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds, 10);
 		}
 
 		internal static string Log(MainForm form)

@@ -15,7 +15,6 @@ namespace CoreTuning.Tests
 	/// <summary>J9: the GPU page's PowerPlay buttons, RMP, driver reboot, start-up table cycle (simulated RX 6800 XT).</summary>
 	public class PowerPlayTests
 	{
-		private const string Key = GpuDriver.DisplayDevices.ClassKeyPath + @"\0000", Soft = "PP_PhmSoftPowerPlayTable";
 		private const string Profile = "[PROFILE_0]\r\nNAME=GAME\r\nACTIVE=True\r\n";
 
 		private static string FileAt(string name) => Path.Combine(FormAccess.Folder, name);
@@ -25,7 +24,7 @@ namespace CoreTuning.Tests
 		{
 			if (Directory.Exists(FileAt("LOGS"))) Directory.Delete(FileAt("LOGS"), true);
 			foreach (string name in new[] { "gpu_state.ini", "ProfilesGPU.ini", "ProfilesBackupGPU.ini", "amdvbflash_driver.ini" }) File.Delete(FileAt(name));
-			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key)) key.DeleteValue(Soft, false);
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(TableKey)) key.DeleteValue(SoftValue, false);
 		}
 
 		/// <summary>A new form on a fresh GPU; bootCycle false marks this boot's table cycle as done.</summary>
@@ -40,18 +39,6 @@ namespace CoreTuning.Tests
 				try { test(form); }
 				finally { Stop(form); Fresh(); }
 			}
-		}
-
-		/// <summary>What the driver applied (gpu_state.ini); null before its first start.</summary>
-		private static string[] Gpu(params string[] keys)
-		{
-			string[] lines = File.Exists(FileAt("gpu_state.ini")) ? File.ReadAllLines(FileAt("gpu_state.ini")) : new string[0];
-			return keys.Select(key => lines.FirstOrDefault(l => l.StartsWith("gpu0." + key + "="))?.Substring(key.Length + 6)).ToArray();
-		}
-
-		private static byte[] SoftTable()
-		{
-			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Key)) return key?.GetValue(Soft) as byte[];
 		}
 
 		/// <summary>Runs the click handler to its end (the program's RunToCompletion), answering its dialogs.</summary>
@@ -84,7 +71,7 @@ namespace CoreTuning.Tests
 			});
 		}
 
-		/// <summary>The GPU runs a soft table (10 % power offset) from an earlier session; profile GAME is on.</summary>
+		/// <summary>The GPU runs a soft table (10 % power offset) from an earlier session, which the form holds; profile GAME is on.</summary>
 		[Theory]
 		[InlineData("YES", "3", "0", false)]
 		[InlineData("NO", "1", "10", true)]
@@ -92,12 +79,8 @@ namespace CoreTuning.Tests
 		{
 			With(false, Profile, form =>
 			{
-				byte[] bytes = GpuDriver.DisplayDevices.ReadVbiosTable("0000");
-				bytes[40] = 10; // word 10, and the checksum (word 21) with it
-				BitConverter.GetBytes(BitConverter.ToUInt32(bytes, 84) + 10).CopyTo(bytes, 84);
-				using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key)) key.SetValue(Soft, bytes, RegistryValueKind.Binary);
-				GpuDriver.DisplayDevices.Disable("0000");
-				GpuDriver.DisplayDevices.Enable("0000");
+				RunTunedTable();
+				FormAccess.Call(form, "LoadGpuSettings", 0);
 				Click(form, "resetGpuProfilesButton_Click", answer);
 				Assert.Equal(new[] { starts, powerOffset }, Gpu("starts", "power_offset"));
 				Assert.Equal(new[] { kept, kept, kept }, new[] { SoftTable() != null, File.Exists(FileAt("ProfilesGPU.ini")), File.Exists(FileAt("ProfilesBackupGPU.ini")) });
