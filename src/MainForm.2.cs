@@ -16,6 +16,7 @@ namespace CoreTuning {
         private async Task AnalyseFailure() {
             List<int> isFailedCores;
             List<int> dropdownIndex;
+            List<DateTime> failureDates = new List<DateTime>();
             while (this.IsSafe) {
                 await Task.Delay(10);
             }
@@ -72,6 +73,7 @@ namespace CoreTuning {
                     // core only once.
                     if(!isFailedCores.Contains(dropCore)){
                         isFailedCores.Add(dropCore);
+                        failureDates.Add(this.Timestamps[this.SelectedCores.IndexOf(failInd)]);
                     }
                     if(!dropdownIndex.Contains(dropThread)){
                         dropdownIndex.Add(dropThread);
@@ -86,11 +88,11 @@ namespace CoreTuning {
                     this.SettingsStore.WriteValue("LAST_ERROR_DATE", this.LastErrorDateText, 3, "SETTINGS");
                     if(isFailedCores.Count > 0){
                         this.WriteLog("\n");
-                        // Reads dropdownIndex and Timestamps by the same position i as
-                        // isFailedCores. The first two lists are filled together in the loop
-                        // above.
+                        // Reads dropdownIndex and failureDates by the same position i as
+                        // isFailedCores. The three lists are filled together in the loop
+                        // above, each core with the date of its own record.
                         for(int i = 0;i<isFailedCores.Count;i++){
-                            this.WriteLog("Core #"+dropdownIndex[i] + " is not able to run at the requested frequency. Date of failure: " + this.Timestamps[i]+".");
+                            this.WriteLog("Core #"+dropdownIndex[i] + " is not able to run at the requested frequency. Date of failure: " + failureDates[i]+".");
                         }
                     }else if(this.ErrorDetected){
                         this.WriteLog("An abnormal system shutdown was detected. Date of failure: " + this.LastErrorDate.ToString() +".");

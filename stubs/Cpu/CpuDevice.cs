@@ -8,6 +8,12 @@
 // and the load that the program stand-ins report (cpu_load_<program>.ini), derives clocks,
 // voltages, power and temperatures from them, and writes the result to cpu_state.ini beside the
 // exe, where the program stand-ins read it to decide whether the loaded cores are stable.
+//
+// When a loaded core goes past its stability limit, it adds the record Windows adds for a hardware
+// error on that core to the System event log, once per failure: source Microsoft-Windows-WHEA-Logger,
+// event 18, naming the loaded logical processor by its APIC ID. It writes through
+// System.Diagnostics.EventLog, which under Mono keeps the record in the files of
+// MONO_EVENTLOG_TYPE=local:<folder> and does nothing when that variable is not set.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -87,6 +93,7 @@ namespace CoreTuning
 		// Last simulation results.
 		private double[] coreMhz, coreVolt, coreTarget, corePower, coreTemp, coreFmaxNow, coreLoad;
 		private double[] threadLoad, threadClock;
+		private bool[] failing;
 		private double packageVid, vddcr, packagePower, packageTemp, tdcNow, edcNow;
 		private readonly List<string> workerLines = new List<string>();
 		private string lastStateBody = "";
@@ -467,6 +474,7 @@ namespace CoreTuning
 			this.coreTemp = new double[this.cores];
 			this.coreFmaxNow = new double[this.cores];
 			this.coreLoad = new double[this.cores];
+			this.failing = new bool[this.cores];
 			this.threadLoad = new double[threads];
 			this.threadClock = new double[threads];
 			this.LoadAppliedState();
@@ -724,6 +732,11 @@ namespace CoreTuning
 			for (int c = 0; c < this.cores; c++)
 			{
 				bool stable = this.coreLoad[c] <= 0 || this.coreMhz[c] <= this.coreFmaxNow[c];
+				if (!stable && !this.failing[c])
+				{
+					this.RecordHardwareError(c);
+				}
+				this.failing[c] = !stable;
 				text.AppendLine("core" + c + ".co=" + this.co[c]);
 				text.AppendLine("core" + c + ".co_limit=" + this.coLimit[c]);
 				text.AppendLine("core" + c + ".set_mhz=" + this.perCoreMhz[c]);
@@ -766,6 +779,28 @@ namespace CoreTuning
 			{
 				// The next change writes the file again.
 			}
+		}
+
+		/// <summary>
+		/// The WHEA-Logger event 18 Windows writes for a failing core. APIC IDs: 8 core slots per CCD,
+		/// one ID per thread of a core; the record names the core's loaded thread.
+		/// </summary>
+		private void RecordHardwareError(int core)
+		{
+			const string source = "Microsoft-Windows-WHEA-Logger";
+			int ccd = 0, slot = core;
+			while (slot >= this.CoresOfCcd(ccd))
+			{
+				slot -= this.CoresOfCcd(ccd);
+				ccd++;
+			}
+			int sibling = Enumerable.Range(0, this.threadsPerCore).First(s => this.threadLoad[core * this.threadsPerCore + s] > 0);
+			if (!EventLog.SourceExists(source))
+			{
+				EventLog.CreateEventSource(source, "System");
+			}
+			EventLog.WriteEntry(source, "A fatal hardware error has occurred.\r\n\r\nReported by component: Processor Core\r\nError Source: Machine Check Exception\r\nProcessor APIC ID: "
+				+ ((ccd * SlotsPerCcd + slot) * this.threadsPerCore + sibling), EventLogEntryType.Error, 18);
 		}
 
 		private static bool ProcessAlive(int pid)

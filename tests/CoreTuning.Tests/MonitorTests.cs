@@ -27,33 +27,74 @@ namespace CoreTuning.Tests
 			return new MainForm();
 		}
 
-		[Fact]
-		public void FailureReviewRaisesTheFailedCoresCurveOptimizer()
+		/// <summary>Runs the test with Windows' System event log kept in an empty store of Mono's beside the program.</summary>
+		private static void WithEventLog(Action<string> test)
 		{
 			string store = Path.Combine(FormAccess.Folder, "eventlog");
 			if (Directory.Exists(store)) Directory.Delete(store, true);
 			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + store);
-			try
+			try { test(store); }
+			finally
 			{
-				EventLog.CreateEventSource("Microsoft-Windows-WHEA-Logger", "System");
-				EventLog.WriteEntry("Microsoft-Windows-WHEA-Logger", "A fatal hardware error has occurred.\nProcessor APIC ID: 7", EventLogEntryType.Error, 18);
-				File.WriteAllLines(Path.Combine(FormAccess.Folder, "Settings1.ini"), new[] { "[CO]", "CO_VALUES=" + string.Join(",", Enumerable.Repeat("-20", 12)) });
+				Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+				if (Directory.Exists(store)) Directory.Delete(store, true);
+				File.Delete(Path.Combine(FormAccess.Folder, "Settings1.ini"));
+			}
+		}
+
+		[Fact]
+		public void FailureReviewRaisesTheCurveOptimizerOfTheCoreThatFailedUnderLoad()
+		{
+			WithEventLog(store =>
+			{
+				// Core #4's CO is 5 steps past its limit (cpu.ini: core3.co_limit=-15); the boost test loads each core in turn.
+				File.WriteAllLines(Path.Combine(FormAccess.Folder, "Settings1.ini"), new[] { "[CO]", "CO_VALUES=0,0,0,-20,0,0,0,0,0,0,0,0" });
+				using (MainForm form = Open("PBO2=True", "HYBRID_OC=False", "AUTO_START=True"))
+				using (Answer("YES"))
+				{
+					Assert.True(Pump(() => Log(form).Contains("Curve Optimizer applied"), 20), Log(form));
+					form.GetType().GetField("SampleIntervalMs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, 10);
+					FormAccess.Call(form, "ConfirmBoostTest", form, EventArgs.Empty);
+					Assert.True(Pump(() => Directory.Exists(Path.Combine(store, "System")) && Directory.GetFiles(Path.Combine(store, "System"), "*.log").Any(), 120), Log(form));
+					Stop(form);
+				}
 				using (Answer("Yeah"))
 				using (MainForm form = Open("PBO2=True", "HYBRID_OC=False"))
 				{
 					Stop(form);
 					Assert.Contains("Core #4 is not able to run at the requested frequency.", Log(form));
+					Assert.DoesNotContain("Core #3 ", Log(form));
 					Assert.Equal(-15, FormAccess.Get<int[]>(form, "CoValues")[3]);
-					Assert.Contains("CO_VALUES=-20,-20,-20,-15,-20", File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings1.ini")));
+					Assert.Contains("CO_VALUES=0,0,0,-15,0", File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings1.ini")));
 					Assert.True(Pump(() => File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings3.ini")).Contains("LAST_ERROR_DATE="), 10));
 				}
-			}
-			finally
+			});
+		}
+
+		/// <summary>APIC IDs 1 and 0 are one core (#1), 16 is core #7: each printed core carries the date of its own record.</summary>
+		[Fact]
+		public void FailureReviewGivesEachCoreTheDateOfItsOwnRecord()
+		{
+			WithEventLog(store =>
 			{
-				Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
-				Directory.Delete(store, true);
-				File.Delete(Path.Combine(FormAccess.Folder, "Settings1.ini"));
-			}
+				EventLog.CreateEventSource("Microsoft-Windows-WHEA-Logger", "System");
+				DateTime lastWritten = DateTime.MinValue;
+				foreach (int apic in new[] { 1, 0, 16 })
+				{
+					Thread.Sleep(1100);
+					lastWritten = DateTime.Now;
+					EventLog.WriteEntry("Microsoft-Windows-WHEA-Logger", "A fatal hardware error has occurred.\nProcessor APIC ID: " + apic, EventLogEntryType.Error, 18);
+				}
+				using (MainForm form = Open())
+				{
+					Assert.True(Pump(() => Log(form).Contains("Core #7 "), 20), Log(form));
+					Stop(form);
+					string[] failures = Log(form).Split('\n').Where(line => line.Contains(" is not able to run at the requested frequency.")).ToArray();
+					Assert.Equal(2, failures.Length);
+					DateTime printed = DateTime.Parse(failures[1].Substring(failures[1].IndexOf("Date of failure: ") + 17).TrimEnd('.'));
+					Assert.InRange(printed, lastWritten.AddSeconds(-1), DateTime.Now);
+				}
+			});
 		}
 
 		[Fact]
