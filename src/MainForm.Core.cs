@@ -94,9 +94,9 @@ namespace CoreTuning
 			{
 				this.logBox.AppendText(line + Environment.NewLine);
 			}
-			else if (this.logBox.IsHandleCreated)
+			else if (this.IsHandleCreated)
 			{
-				this.logBox.BeginInvoke(new Action(() => this.logBox.AppendText(line + Environment.NewLine)));
+				this.BeginInvoke(new Action(() => this.logBox.AppendText(line + Environment.NewLine)));
 			}
 		}
 

@@ -374,14 +374,21 @@ namespace CoreTuning
 
 		#region RunDiagnostics(bool) (MainForm.13)
 
+		/// <summary>The length of the log when the profile stages last started (fot); SaveStageResults(3) counts the profiles created after it.</summary>
+		private int profileStageLogStart;
+
 		/// <summary>
 		/// Checks the profile input before the profile stages run: every VID the stages read from the
 		/// profile grid must be a whole number of mV (in Auto VID mode an empty cell is allowed, the
 		/// stage measures it, except on the CUSTOM rows, whose stages always read it), and the
-		/// targets must be in range.
+		/// targets must be in range. The profile stages start here, so the log position is kept.
 		/// </summary>
 		private bool fot()
 		{
+			lock (this.LogLock)
+			{
+				this.profileStageLogStart = this.LogLines.Count;
+			}
 			if (this.coreCount <= 0 || this.profileGrid.Rows.Count == 0)
 			{
 				return false;

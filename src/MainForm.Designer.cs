@@ -248,6 +248,7 @@ namespace CoreTuning
 			this.pbo2Button.Click += new System.EventHandler(this.pbo2Button_Click);
 			this.autoApplyCheckBox.CheckedChanged += new System.EventHandler(this.autoApplyCheckBox_CheckedChanged);
 			this.loggingCheckBox.CheckedChanged += new System.EventHandler(this.loggingCheckBox_CheckedChanged);
+			this.StartupApplyCheckBox.CheckedChanged += new System.EventHandler(this.StartupApplyCheckBox_CheckedChanged);
 			this.gameOffsetDropdown.SelectedIndexChanged += new System.EventHandler(this.gameOffsetDropdown_SelectedIndexChanged);
 			this.profilesButton.Click += new System.EventHandler(this.profilesButton_Click);
 			this.ClientSize = new Size(1280, 768);

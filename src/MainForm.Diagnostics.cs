@@ -599,7 +599,10 @@ namespace CoreTuning
 					line += "HYBRID OC " + JoinValues(this.ScanCurveOffsets.Take(this.coreCount).ToArray());
 					break;
 				default:
-					line += "PROFILES " + this.profileGrid.Rows.Count;
+					lock (this.LogLock)
+					{
+						line += "PROFILES " + this.LogLines.Skip(this.profileStageLogStart).Count(text => text.EndsWith(" profile successfully created!"));
+					}
 					break;
 			}
 			File.AppendAllText(path, line + Environment.NewLine);
@@ -650,8 +653,8 @@ namespace CoreTuning
 
 		/// <summary>
 		/// End of a run: the load stops, the CPU gets the Curve Optimizer values in use (the
-		/// accepted results, if any) and its limits back, the values are saved and the window is
-		/// unlocked.
+		/// accepted results, if any) and its limits back, the values are saved and shown on the
+		/// RESULTS page, and the window is unlocked.
 		/// </summary>
 		private void FinishDiagnostics()
 		{
@@ -664,6 +667,7 @@ namespace CoreTuning
 				this.SettingsStore.WriteValue("CO_RESULTS", JoinValues(this.CoreCurveValues), 2, "DIAGNOSTICS");
 				this.SettingsStore.WriteValue("HYBRID_OFFSETS", JoinValues(this.CoreCurveOffsets), 2, "DIAGNOSTICS");
 				this.SettingsStore.WriteValue("SETTLED_CORES", JoinValues(this.CoreCurveFlags), 2, "DIAGNOSTICS");
+				this.UpdateResultsView();
 			}
 			this.TestInProgress = false;
 			this.AbortRequested = false;

@@ -542,6 +542,15 @@ namespace CoreTuning
 			}
 		}
 
+		private void StartupApplyCheckBox_CheckedChanged(object sender, EventArgs e)
+		{
+			this.AutoStartEnabled = this.StartupApplyCheckBox.Checked;
+			if (!this.IsLoadingSettings)
+			{
+				this.SaveSetting("AUTO_START", this.AutoStartEnabled.ToString());
+			}
+		}
+
 		private void loggingCheckBox_CheckedChanged(object sender, EventArgs e)
 		{
 			bool start = this.loggingCheckBox.Checked && !this.loggingEnabled;

@@ -220,16 +220,14 @@ namespace CoreTuning
 		}
 
 		/// <summary>
-		/// The frequency a search starts from for the given VID (mV), and its tolerance. The start
-		/// is kept below what the VID allows, so that every search climbs to its limit: 4000 MHz
-		/// at 1250 mV and 2.5 MHz a mV (the Zen voltage/frequency slope at the top of the curve),
-		/// on the 25 MHz grid. 1375 mV gives 4300 MHz, 1200 mV 3875 MHz.
+		/// The frequency a search starts from, and its tolerance for the given VID (mV). The searches
+		/// only climb (then take back at most one step), so they start from MaxClockMhz, the clock
+		/// the other cores stand at while one is measured: each climbs to its own core's limit.
 		/// </summary>
 		private void FindingOptimalFrequencyValues(int vid, out int startFrequency, out int tolerance)
 		{
 			tolerance = this.GetTolerance(vid);
-			double estimate = 4000 + (vid - 1250) * 2.5;
-			startFrequency = (int)(estimate / 25) * 25;
+			startFrequency = this.MaxClockMhz;
 		}
 
 		/// <summary>

@@ -46,7 +46,7 @@ namespace CoreTuning.Tests
 			using (Answer("CPU", "START"))
 			{
 				FormAccess.Call(form, "cpuDiagnosticButton_Click", form, EventArgs.Empty);
-				Assert.True(Pump(() => Log(form).Contains("Curve Optimizer values saved"), 150), Log(form));
+				Assert.True(Pump(() => Log(form).Contains("Diagnostics ended"), 150), Log(form));
 				Stop(form);
 				string log = Log(form);
 				// core0.co_limit = -18 in the stand-in's cpu.ini: -15 passes, a value a few steps past the limit
@@ -58,6 +58,7 @@ namespace CoreTuning.Tests
 				Assert.EndsWith("CORE#1 AMD CO: " + found, log.Split('\n').Last(line => line.Contains("AMD CO:")));
 				Assert.DoesNotContain("CORE#2 AMD CO", log);
 				Assert.Contains("CO_VALUES=" + found + ",0,0", File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings1.ini")));
+				Assert.Equal(found, FormAccess.Get<DataGridView>(form, "diagnosticResultsGrid")[3, 0].Value); // CO ACCEPTED
 			}
 		}
 

@@ -34,27 +34,41 @@ namespace CoreTuning.Tests
 			return FormAccess.Get<DataGridView>(form, "profileGrid");
 		}
 
+		/// <summary>Core #11 is made far weaker than the others (core10.fmax 350 MHz lower in the stand-in's cpu.ini).</summary>
 		[Fact]
 		public void ProfilesButtonCreatesTheFirstProfile()
 		{
-			using (MainForm form = Open(false))
+			string ini = Path.Combine(FormAccess.Folder, "cpu.ini");
+			string original = File.ReadAllText(ini);
+			File.WriteAllText(ini, original.Replace("core10.fmax=4520", "core10.fmax=4170"));
+			try
 			{
-				FormAccess.Call(form, "profilesButton_Click", form, EventArgs.Empty);
-				Assert.True(Pump(() => Log(form).Contains("1T-4T profile successfully created!"), 170), Log(form));
-				// The run goes on with the 5T-8T stage; STOP ends it there, as a user would.
-				FormAccess.Call(form, "stopButton_Click", form, EventArgs.Empty);
-				Assert.True(Pump(() => FormAccess.Get<int>(form, "Stage") == 3, 30), Log(form));
-				Stop(form);
-				string log = Log(form);
-				int ccd1 = int.Parse(Grid(form)[3, 0].Value.ToString());
-				int ccd2 = int.Parse(Grid(form)[4, 0].Value.ToString());
-				Assert.Contains("C12    LIMIT: ", log);
-				Assert.Contains("CCD1 FREQUENCY: " + ccd1 + "MHz", log);
-				Assert.Contains("CCD2 FREQUENCY: " + ccd2 + "MHz", log);
-				Assert.All(new[] { ccd1, ccd2 }, mhz => { Assert.InRange(mhz, 4000, 5000); Assert.Equal(0, mhz % 25); });
-				Assert.DoesNotContain("5T-8T profile successfully created!", log);
-				Assert.DoesNotContain("Unable to run diagnostics", log);
-				Assert.Contains("P0_CCD1=" + ccd1, File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings2.ini")));
+				using (MainForm form = Open(false))
+				{
+					FormAccess.Call(form, "profilesButton_Click", form, EventArgs.Empty);
+					Assert.True(Pump(() => Log(form).Contains("1T-4T profile successfully created!"), 170), Log(form));
+					// The run goes on with the 5T-8T stage; STOP ends it there, as a user would.
+					FormAccess.Call(form, "stopButton_Click", form, EventArgs.Empty);
+					Assert.True(Pump(() => FormAccess.Get<int>(form, "Stage") == 3, 30), Log(form));
+					Stop(form);
+					string log = Log(form);
+					int ccd1 = int.Parse(Grid(form)[3, 0].Value.ToString());
+					int ccd2 = int.Parse(Grid(form)[4, 0].Value.ToString());
+					Assert.Contains("C12    LIMIT: ", log);
+					Assert.Contains("CCD1 FREQUENCY: " + ccd1 + "MHz", log);
+					Assert.Contains("CCD2 FREQUENCY: " + ccd2 + "MHz", log);
+					Assert.All(new[] { ccd1, ccd2 }, mhz => { Assert.InRange(mhz, 4000, 5000); Assert.Equal(0, mhz % 25); });
+					Assert.DoesNotContain("5T-8T profile successfully created!", log);
+					Assert.DoesNotContain("Unable to run diagnostics", log);
+					Assert.Contains("P0_CCD1=" + ccd1, File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings2.ini")));
+					// Each search climbs to its own core's limit: C11 ends as far below C09 (core8.fmax=4540) as its fmax is.
+					int[] limits = Enumerable.Range(1, 12).Select(c => int.Parse(System.Text.RegularExpressions.Regex.Match(log, "C" + c.ToString("00") + "    LIMIT: (\\d+)MHz").Groups[1].Value)).ToArray();
+					Assert.InRange(limits[10] - limits[8], -370 - 50, -370 + 50);
+				}
+			}
+			finally
+			{
+				File.WriteAllText(ini, original);
 			}
 		}
 
