@@ -91,12 +91,6 @@ namespace CoreTuning
 			this.table.SetColumnSpan(label, 6);
 			return label;
 		}
-
-		/// <summary>The control of the given name (tests find the fields this way).</summary>
-		public T Field<T>(string name) where T : Control
-		{
-			return (T)this.Controls.Find(name, true).First();
-		}
 	}
 
 	/// <summary>
@@ -107,9 +101,6 @@ namespace CoreTuning
 	/// </summary>
 	internal static class BenchmarkRunner
 	{
-		/// <summary>Called with the dialog before it is shown (tests fill in and close it from here).</summary>
-		public static Action<RunnerForm> Shown;
-
 		public static int Configure(bool pro, bool quick, string model, int cores, int threads, int[] coreOrder,
 			ref bool coreStage, ref bool cinebenchPhase, ref int coStepDown, ref bool[] testedCores,
 			ref bool allCorePhase, ref bool skipHocPhase, ref bool coreSweepPhase, ref bool hybridStage, ref int sampleIntervalMs,
@@ -185,10 +176,6 @@ namespace CoreTuning
 					modeBoxes[test] = form.Number("test" + test + "Mode", modes[test], 0, 3, 1);
 					smtBoxes[test] = form.Check("test" + test + "Smt", "", smt[test]);
 				}
-				if (BenchmarkRunner.Shown != null)
-				{
-					form.Load += delegate { BenchmarkRunner.Shown(form); };
-				}
 				form.ShowDialog();
 				if (!form.Accepted)
 				{
@@ -235,9 +222,6 @@ namespace CoreTuning
 	/// </summary>
 	internal static class TuningRunner
 	{
-		/// <summary>Called with the dialog before it is shown (tests fill in and close it from here).</summary>
-		public static Action<RunnerForm> Shown;
-
 		public static int Configure(bool pro, bool powerPlayNotRestored, int gpu, string[] labels, bool[] skipped,
 			ref int test1Duration, ref int test2Duration, ref bool undervolting, ref bool compare, ref bool resetCurve, ref bool vramFromMax,
 			ref int uvStep, ref int ocStep, ref int uvPower, ref int ocVid, ref int ocPower,
@@ -293,10 +277,6 @@ namespace CoreTuning
 				NumericUpDown ocStepBox = form.Number("ocStep", ocStep, 1, 100, 1);
 				form.Row("power offset, %");
 				NumericUpDown ocPowerBox = form.Number("ocPower", ocPower, -maxPowerOffset, maxPowerOffset, 1);
-				if (TuningRunner.Shown != null)
-				{
-					form.Load += delegate { TuningRunner.Shown(form); };
-				}
 				form.ShowDialog();
 				if (!form.Accepted)
 				{
