@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -119,7 +118,7 @@ namespace CoreTuning.Tests
 				using (MainForm again = new MainForm()) // the next start edits the table the driver runs
 				{
 					Assert.True(Pump(() => FormAccess.Get<double[]>(FormAccess.Get<Array>(again, "powerTables").GetValue(0), "das")[0] == (edited ? -0.050 : 0), 20));
-					FormAccess.Get<CancellationTokenSource>(again, "CancelSource").Cancel();
+					Stop(again);
 				}
 			});
 		}
@@ -168,7 +167,7 @@ namespace CoreTuning.Tests
 			using (MainForm again = new MainForm()) // the settings now hold this boot
 			{
 				Assert.True(Pump(() => FormAccess.Get<bool>(again, "gpuDumpDone"), 20));
-				FormAccess.Get<CancellationTokenSource>(again, "CancelSource").Cancel();
+				Stop(again);
 			}
 			Assert.Null(Gpu("starts")[0]);
 		}
