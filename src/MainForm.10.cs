@@ -42,6 +42,7 @@ namespace CoreTuning {
                 }
                 await Task.Delay(1000);
             }
+            a.Dispose();
             WindowState = FormWindowState.Normal;
             // The log is read even when RunActive is false, but results are only printed while it
             // is true.

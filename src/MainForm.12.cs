@@ -208,7 +208,7 @@ namespace CoreTuning
                         // Raise until the offset-corrected VID plus `threshold` reaches the
                         // target. This loop reads only core i, whereas FindMaxFrequencyAsync
                         // watches every core.
-                        while ((telemetry.CoreVids[i] * 1000 - coreVoltageTargets[i] + threshold) < (voltageSource.TargetVoltage * 1000))
+                        while ((telemetry.CoreVids[i] * 1000 - coreVoltageTargets[i] + threshold) < (voltageSource.TargetVoltage * 1000) && isRunning)
                         {
                             currentFrequencies[0] += 25;
                             SetCoreFrequency(coreCcd[coreMap[i]], coreCcx[coreMap[i]], coreLocalIndex[coreMap[i]], currentFrequencies[0]);

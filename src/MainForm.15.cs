@@ -666,8 +666,8 @@ namespace CoreTuning
 					this.UpdateCoreErrors(form);
 					// Raises the current CCD by 25 MHz while even the highest core error is at or
 					// below -tolerance, meaning every core is still at least tolerance mV under
-					// its target. This loop does not check tuningActive.
-					while (this.coreErrors.Max() <= (double)(-this.tolerance))
+					// its target. A stop ends the loop as well.
+					while (this.coreErrors.Max() <= (double)(-this.tolerance) && form.tuningActive)
 					{
 						form.ccdFrequencies[this.coreIndex] += 25;
 						form.ApplyCcdFrequency(this.coreIndex);

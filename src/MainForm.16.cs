@@ -125,8 +125,8 @@ namespace CoreTuning
 					}
 					this.ComputeCcdDeviations(coreErrors, ref coreTargets);
 					// The clock rises in 25 MHz steps until this group's deviation climbs above
-					// -tolerance. isTuning is not checked inside this loop.
-					while (coreTargets[coreIndex] <= (double)(-tolerance))
+					// -tolerance, or until the run is stopped.
+					while (coreTargets[coreIndex] <= (double)(-tolerance) && this.isTuning)
 					{
 						this.ccdFrequencies[coreIndex] += 25;
 						this.ApplyCcdFrequency(coreIndex);
@@ -279,7 +279,7 @@ namespace CoreTuning
 						deltas[l] = this.telemetry.CoreClocks[l] * 1000.0 - (double)this.coreVoltageTargets[l] - this.voltageSource.FrequencyOffset * 1000.0;
 					}
 					this.ComputeCcdDeviations(deltas, ref errors);
-					while (errors[loopIndex] <= (double)(-tolerance))
+					while (errors[loopIndex] <= (double)(-tolerance) && this.isTuning)
 					{
 						this.ccdFrequencies[loopIndex] += 25;
 						this.ApplyCcdFrequency(loopIndex);

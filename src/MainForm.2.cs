@@ -296,10 +296,12 @@ namespace CoreTuning {
                     }               
                     try{
                         // If the affinity cannot be set (for example, the process has exited), the
-                        // method returns. No results are logged and the status is not updated.
+                        // test ends as terminated and no results are logged.
                         testProcess.ProcessorAffinity = (IntPtr)coreAffin;
                         this.ReportAffinityMask((ulong)coreAffin);
                     }catch{
+                        this.SetTestActive(false);
+                        this.SetStatus("Boost testing terminated!");
                         return;
                     }
                     // Gives the benchmark 2 s on the new core before sampling starts.
@@ -311,9 +313,13 @@ namespace CoreTuning {
                         for(int pollCount = 0;pollCount < 5 && !cinebenchFound;pollCount++){
                             MainForm.TakeProcessSnapshot(out MainForm.ProcessSnapshot);
                             for(int p = 0;p < MainForm.ProcessSnapshot.Count;p++){
-                                if(Process.GetProcessById((int)MainForm.ProcessSnapshot.ProcessIds[p]).ProcessName == "Cinebench"){
-                                    cinebenchFound = true;
-                                    break;
+                                // A process that exits after the snapshot is skipped.
+                                try{
+                                    if(Process.GetProcessById((int)MainForm.ProcessSnapshot.ProcessIds[p]).ProcessName == "Cinebench"){
+                                        cinebenchFound = true;
+                                        break;
+                                    }
+                                }catch(ArgumentException){
                                 }
                             }
                             await Task.Delay(50);
@@ -389,10 +395,12 @@ namespace CoreTuning {
             }catch{
                 Console.WriteLine();
             }
+            testProcess.Dispose();
             this.progressBar.Value = 0;
-            // A cleared BoostTestRunning flag means the test was stopped. In that case the results
-            // table is not logged.
+            // A cleared BoostTestRunning flag means the test was stopped. In that case the benchmark
+            // is ended and the results table is not logged.
             if (!this.BoostTestRunning) {
+                this.SetTestActive(false);
                 this.SetStatus("Boost testing terminated!");
                 return;
             }else{

@@ -191,9 +191,9 @@ namespace CoreTuning
                 do
                 {
                     // The run counts as finished only when the total load falls below half of full
-                    // and no process on the machine has more than 52 threads. Both conditions must
+                    // and no Cinebench process has more than 52 threads. Both conditions must
                     // hold, so load from another heavy process delays the end.
-                    if ((double)System.Linq.Enumerable.Sum(this.telemetrySnapshot.ThreadLoads) < (double)(this.threadCount * 50) && Process.GetProcesses(".").OrderBy(a => a.Threads.Count).Count(p => p.Threads.Count > 52) == 0)
+                    if ((double)System.Linq.Enumerable.Sum(this.telemetrySnapshot.ThreadLoads) < (double)(this.threadCount * 50) && Process.GetProcessesByName("Cinebench").OrderBy(a => a.Threads.Count).Count(p => p.Threads.Count > 52) == 0)
                     {
                         testRunning = false;
                     }
@@ -285,16 +285,37 @@ namespace CoreTuning
                     else
                     {
                         // If the default log is missing or the test was cancelled, the method
-                        // returns here without running the tuned pass.
+                        // returns here without running the tuned pass, once the window and the
+                        // switched-off modes are restored.
                         this.SetBusy(false);
                         this.WriteLog("CBlog.log not found or test terminated!");
                         this.RestoreControls();
+                        this.WindowState = FormWindowState.Normal;
+                        if (restoreHybridOc)
+                        {
+                            this.hybridOcButton.PerformClick();
+                        }
+                        if (restorePbo2)
+                        {
+                            this.pbo2Button.PerformClick();
+                        }
+                        if (restoreAutoApply)
+                        {
+                            this.autoApplyCheckBox.Checked = true;
+                        }
+                        if (restoreLogging)
+                        {
+                            this.loggingCheckBox.Checked = true;
+                        }
                         return;
                     }
                 }
                 catch (Exception)
                 {
+                    // Without a default score there is nothing to compare: the tuned pass is
+                    // skipped as for a cancelled test.
                     this.WriteLog("Problems with reading CBlog.log");
+                    this.isTestActive = false;
                 }
 
                 testRunning = true;
@@ -377,7 +398,7 @@ namespace CoreTuning
 
                 do
                 {
-                    if ((double)System.Linq.Enumerable.Sum(this.telemetrySnapshot.ThreadLoads) < (double)(this.threadCount * 50) && Process.GetProcesses(".").OrderBy(a => a.Threads.Count).Count(p => p.Threads.Count > 52) == 0)
+                    if ((double)System.Linq.Enumerable.Sum(this.telemetrySnapshot.ThreadLoads) < (double)(this.threadCount * 50) && Process.GetProcessesByName("Cinebench").OrderBy(a => a.Threads.Count).Count(p => p.Threads.Count > 52) == 0)
                     {
                         testRunning = false;
                     }

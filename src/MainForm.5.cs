@@ -234,6 +234,7 @@ namespace CoreTuning
 				await Task.Delay(1000);
 				processes = Process.GetProcesses(".").OrderBy(p => p.Id);
 			}
+			process.Dispose();
 
 			// The log is read only after the loop ends, which happens once the process has exited
 			// or nz is cleared.

@@ -734,10 +734,10 @@ namespace CoreTuning
                         {
                             for (int core = 0; (core < this.uj && this.nz); core++)
                             {
-                                // Cores still open step down by 2. Once mx has reached 0 or less,
-                                // every core is marked done, which ends the loop on the next
-                                // check.
-                                if (!this.mv[core] && this.mx > 0)
+                                // Flagged cores still open step down by 2. Once mx has reached 0
+                                // or less, every core is marked done, which ends the loop on the
+                                // next check.
+                                if (this.mf[core] && !this.mv[core] && this.mx > 0)
                                 {
                                     this.mt[core] -= 2;
                                 }

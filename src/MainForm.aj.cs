@@ -284,9 +284,13 @@ public partial class MainForm : Form
 					}
 					catch
 					{
-						// Any failure in the reset or refresh ends up here. Its only effect is
-						// that the two panels keep their current fade setting.
+						// Any failure in the reset or refresh ends up here: the two panels keep
+						// their current fade setting, and the window is unlocked with the
+						// failure in the log.
 						completed = false;
+						form.ber();
+						form.ber(3);
+						form.ber("Resetting settings failed!");
 					}
 					if (completed)
 					{

@@ -87,6 +87,23 @@ namespace CoreTuning.Tests
 			}
 		}
 
+		/// <summary>Stage 1 on core 1, then the all-core phase: its first clean round steps the raised core 1 down, and no other.</summary>
+		[Fact]
+		public void AllCorePhaseStepsDownOnlyTheSelectedCores()
+		{
+			Prepare(SearchOfCore1.Select(line => line == "CORE_STAGE_ALL_CORE=False" ? "CORE_STAGE_ALL_CORE=True" : line).ToArray());
+			using (MainForm form = new MainForm())
+			using (Answer("CPU", "START"))
+			{
+				FormAccess.Call(form, "cpuDiagnosticButton_Click", form, EventArgs.Empty);
+				Assert.True(Pump(() => FormAccess.Get<int>(form, "coSearchAllCoreOffset") == 10, 420), Log(form));
+				int[] values = (int[])FormAccess.Get<int[]>(form, "coSearchValues").Clone();
+				FormAccess.Call(form, "stopButton_Click", form, EventArgs.Empty);
+				Stop(form);
+				Assert.Equal(new int[11], values.Skip(1));
+			}
+		}
+
 		[Fact]
 		public void MissingPrime95EndsTheRunBeforeItsDialog()
 		{

@@ -156,6 +156,8 @@ namespace CoreTuning.Tests
 		public void CinebenchComparisonWritesResultsAndFillsTheCharts()
 		{
 			File.WriteAllLines(Path.Combine(FormAccess.Folder, "Settings1.ini"), new[] { "[CO]", "CO_VALUES=" + string.Join(",", Enumerable.Repeat("-10", 12)) });
+			ManualResetEvent release = new ManualResetEvent(false);
+			foreach (int thread in Enumerable.Range(0, 53)) new Thread(() => release.WaitOne()) { IsBackground = true }.Start();
 			try
 			{
 				using (MainForm form = Open("PBO2=False"))
@@ -171,6 +173,34 @@ namespace CoreTuning.Tests
 					Assert.True(int.Parse(lines.First(l => l.StartsWith("Tuned score: ")).Substring(13)) > 0);
 					Assert.Equal(2, FormAccess.Get<Chart>(form, "pptChart").Series["Series1"].Points.Count);
 					Assert.True(FormAccess.Get<bool>(form, "PboMode") == false);
+				}
+			}
+			finally
+			{
+				release.Set();
+				File.Delete(Path.Combine(FormAccess.Folder, "Settings1.ini"));
+			}
+		}
+
+		/// <summary>STOP while the default pass runs: the modes switched off for it come back.</summary>
+		[Fact]
+		public void CancelledCinebenchComparisonRestoresTheModes()
+		{
+			File.WriteAllLines(Path.Combine(FormAccess.Folder, "Settings1.ini"), new[] { "[CO]", "CO_VALUES=" + string.Join(",", Enumerable.Repeat("-10", 12)) });
+			try
+			{
+				using (MainForm form = Open("PBO2=True", "HYBRID_OC=True", "AUTO_APPLY=True"))
+				using (Answer("CB23: AMD PBO2"))
+				{
+					FormAccess.Call(form, "RunSelectedAction", form, EventArgs.Empty);
+					Assert.True(Pump(() => Log(form).Contains("AMD PBO2 disabled."), 20), Log(form));
+					FormAccess.Call(form, "stopButton_Click", form, EventArgs.Empty);
+					Assert.True(Pump(() => FormAccess.Get<int>(form, "Stage") == 3, 30), Log(form));
+					Stop(form);
+					Assert.Contains("CBlog.log not found or test terminated!", Log(form));
+					Assert.True(FormAccess.Get<bool>(form, "PboMode"));
+					Assert.True(FormAccess.Get<bool>(form, "ProfileModeEnabled"));
+					Assert.True(FormAccess.Get<CheckBox>(form, "autoApplyCheckBox").Checked);
 				}
 			}
 			finally
