@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace CoreTuning
 {
 	/// <summary>
-	/// The assistant's question after a failure (MainForm.2 AnalyseFailure): a message, a question
+	/// The assistant's question after a failure (MainForm.FailureReviewAndBoostTest AnalyseFailure): a message, a question
 	/// and up to five answer buttons, of which only the enabled ones are shown. Returns the
 	/// zero-based number of the answer; closing the window counts as the last enabled answer (the
 	/// "ignore" one).
@@ -39,7 +39,7 @@ namespace CoreTuning
 		}
 	}
 
-	/// <summary>The benchmark menu (MainForm.2 RunSelectedAction): returns 0-2 for the three tests and 3 for cancel or a closed window.</summary>
+	/// <summary>The benchmark menu (MainForm.FailureReviewAndBoostTest RunSelectedAction): returns 0-2 for the three tests and 3 for cancel or a closed window.</summary>
 	internal static class ChoiceMenu
 	{
 		public static int Ask(int x, int y)

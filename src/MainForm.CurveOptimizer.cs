@@ -11,14 +11,14 @@ using System.Windows.Forms;
 namespace CoreTuning
 {
 	/// <summary>
-	/// The members of the CPU diagnostic stages: the Curve Optimizer search (MainForm.9, stage 1),
-	/// Hybrid OC (MainForm.8, stage 2), the profile run RunDiagnostics(bool) and the two background
-	/// loops (MainForm.13). The obfuscated names those files call are one-line forwarders to the
+	/// The members of the CPU diagnostic stages: the Curve Optimizer search (MainForm.CurveOptimizerSearch, stage 1),
+	/// Hybrid OC (MainForm.HybridOC, stage 2), the profile run RunDiagnostics(bool) and the two background
+	/// loops (MainForm.ProfileRunAndLoops). The obfuscated names those files call are one-line forwarders to the
 	/// readable member of the same thing.
 	/// </summary>
 	public partial class MainForm : Form
 	{
-		#region Curve Optimizer search state (MainForm.9) and Hybrid OC state (MainForm.8)
+		#region Curve Optimizer search state (MainForm.CurveOptimizerSearch) and Hybrid OC state (MainForm.HybridOC)
 
 		/// <summary>Phase of the CO search now running: 1 per core, 2 Cinebench per core, 3 all cores, 4 HOC per core. Saved for a resume.</summary>
 		private int testMode;
@@ -372,7 +372,7 @@ namespace CoreTuning
 
 		#endregion
 
-		#region RunDiagnostics(bool) (MainForm.13)
+		#region RunDiagnostics(bool) (MainForm.ProfileRunAndLoops)
 
 		/// <summary>The length of the log when the profile stages last started (fot); SaveStageResults(3) counts the profiles created after it.</summary>
 		private int profileStageLogStart;
@@ -419,7 +419,7 @@ namespace CoreTuning
 
 		#endregion
 
-		#region RefreshLoop and OverrideLoop (MainForm.13)
+		#region RefreshLoop and OverrideLoop (MainForm.ProfileRunAndLoops)
 
 		/// <summary>Period of the window refresh in RefreshLoop, in ms (the GPU readings are polled every 500 ms).</summary>
 		private int uiRefreshIntervalMs = 500;

@@ -10,7 +10,7 @@ using System.Windows.Forms;
 namespace CoreTuning
 {
 	/// <summary>
-	/// The members of the diagnostics run (MainForm.6 RunDiagnostics, the core sweep in MainForm.5):
+	/// The members of the diagnostics run (MainForm.DiagnosticsMenu RunDiagnostics, the core sweep in MainForm.CoreSweepAndKombustorTest):
 	/// the options the BenchmarkRunner dialog writes, the stage bookkeeping, the results and the
 	/// DIAGNOSTICS / PAUSE / STOP buttons. Obfuscated names of the same things are one-line
 	/// forwarders at the end.
@@ -22,7 +22,7 @@ namespace CoreTuning
 		/// <summary>Stage 1: the Curve Optimizer search (RunCurveOptimizerSearch).</summary>
 		private bool DiagCoreStage = true;
 
-		/// <summary>Per core: the core is tested by the stages (mf in MainForm.9 and MainForm.5).</summary>
+		/// <summary>Per core: the core is tested by the stages (mf in MainForm.CurveOptimizerSearch and MainForm.CoreSweepAndKombustorTest).</summary>
 		private bool[] DiagCoreStageCores = new bool[0];
 
 		/// <summary>Stage 2: Hybrid OC (HybridOC).</summary>
@@ -35,7 +35,7 @@ namespace CoreTuning
 		private bool QuickMode;
 
 		// The dialog also sets the Curve Optimizer search options and the limits, which belong to
-		// the search (src/MainForm.CurveOptimizer.cs); these are their names in MainForm.6.
+		// the search (src/MainForm.CurveOptimizer.cs); these are their names in MainForm.DiagnosticsMenu.
 		private ref bool DiagCoreStageExtended
 		{
 			get { return ref this.coSearchCinebench; }

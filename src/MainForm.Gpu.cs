@@ -19,7 +19,7 @@ namespace CoreTuning
 	/// <summary>
 	/// The GPU layer: detection and channel assignment through the AMD display library, the RX
 	/// tuner's tables and profiles, the PowerPlay buttons of the GPU page and the members the
-	/// GPU code in MainForm.3 and MainForm.aj uses.
+	/// GPU code in MainForm.TableDumpAndStandbyPurge and MainForm.GpuStateMachinesAndTypes uses.
 	/// </summary>
 	public partial class MainForm
 	{
@@ -42,7 +42,7 @@ namespace CoreTuning
 
 		private int bct;
 
-		// MainForm.3 (the once-per-boot table cycle and the standby-list loop).
+		// MainForm.TableDumpAndStandbyPurge (the once-per-boot table cycle and the standby-list loop).
 		private bool suppressGpuDump;
 
 		private bool gpuDumpDone;

@@ -10,10 +10,10 @@ using System.Windows.Forms;
 namespace CoreTuning
 {
 	/// <summary>
-	/// The members of the GPU diagnostics (MainForm.11 RunGpuTuning and the Kombustor comparison
-	/// passes in MainForm.5 / MainForm.10): the options the TuningRunner dialog writes, the
+	/// The members of the GPU diagnostics (MainForm.GpuTuningRun RunGpuTuning and the Kombustor comparison
+	/// passes in MainForm.CoreSweepAndKombustorTest / MainForm.KombustorComparison): the options the TuningRunner dialog writes, the
 	/// targets, the PowerPlay writes of a tuning step, the Kombustor log check and the statistics
-	/// of a step. The obfuscated names MainForm.11 uses are one-line forwarders at the end.
+	/// of a step. The obfuscated names MainForm.GpuTuningRun uses are one-line forwarders at the end.
 	/// </summary>
 	public partial class MainForm : Form
 	{

@@ -13,9 +13,9 @@ using System.Windows.Forms.DataVisualization.Charting;
 namespace CoreTuning
 {
 	/// <summary>
-	/// The failure review and its assistant (MainForm.2 AnalyseFailure), the boost test and the
-	/// benchmark menu (MainForm.2), the Cinebench comparison's helpers (MainForm.4), the process
-	/// watch loop (MainForm.2 MonitorLoop) and the HYBRID OC / PBO2 / auto-apply / logging toggles.
+	/// The failure review and its assistant (MainForm.FailureReviewAndBoostTest AnalyseFailure), the boost test and the
+	/// benchmark menu (MainForm.FailureReviewAndBoostTest), the Cinebench comparison's helpers (MainForm.CinebenchComparison), the process
+	/// watch loop (MainForm.FailureReviewAndBoostTest MonitorLoop) and the HYBRID OC / PBO2 / auto-apply / logging toggles.
 	/// </summary>
 	public partial class MainForm
 	{
@@ -26,7 +26,7 @@ namespace CoreTuning
 			public uint[] ProcessIds;
 		}
 
-		/// <summary>Filled by TakeProcessSnapshot; MainForm.2 and MainForm.9 look for a test program's id in it.</summary>
+		/// <summary>Filled by TakeProcessSnapshot; MainForm.FailureReviewAndBoostTest and MainForm.CurveOptimizerSearch look for a test program's id in it.</summary>
 		public static ProcessLoadSnapshot ProcessSnapshot;
 		/// <summary>Share of the whole CPU (all logical processors = 100) a process must use to be listed.</summary>
 		private static double LoadShare;
@@ -234,7 +234,7 @@ namespace CoreTuning
 
 		#endregion
 
-		#region Failure review and assistant (MainForm.2 AnalyseFailure)
+		#region Failure review and assistant (MainForm.FailureReviewAndBoostTest AnalyseFailure)
 
 		/// <summary>Makes the Curve Optimizer value of each failed core 5 steps less negative and saves the table.</summary>
 		private void AdjustCurveOptimizer(List<int> failedCores)
@@ -414,7 +414,7 @@ namespace CoreTuning
 
 		#endregion
 
-		#region Process watch (MainForm.2 MonitorLoop)
+		#region Process watch (MainForm.FailureReviewAndBoostTest MonitorLoop)
 
 		/// <summary>Finds the running watched (game) and excluded processes.</summary>
 		private void RefreshWatchedProcesses()
@@ -588,7 +588,7 @@ namespace CoreTuning
 
 		#endregion
 
-		#region Benchmark menu, boost test and Cinebench comparison (MainForm.2, MainForm.4)
+		#region Benchmark menu, boost test and Cinebench comparison (MainForm.FailureReviewAndBoostTest, MainForm.CinebenchComparison)
 
 		/// <summary>Benchmark menu entries 0 and 1: the Cinebench comparison in HYBRID OC + PBO2 (0) or PBO2 (1) mode.</summary>
 		private async Task RunAction(int ocMode)

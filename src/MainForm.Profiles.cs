@@ -8,16 +8,16 @@ using System.Windows.Forms;
 namespace CoreTuning
 {
 	/// <summary>
-	/// CPU profile creation (job J5): the kickoffs of the hand-written state machines in
-	/// MainForm.15.cs, the names RunDiagnostics(bool) in MainForm.13.cs calls the stages by, the
-	/// helpers the stages in MainForm.12/15/16/17.cs share, the profile grid and the profiles
+	/// CPU profile creation: the kickoffs of the hand-written state machines in
+	/// MainForm.ProfileStateMachines.cs, the names RunDiagnostics(bool) in MainForm.ProfileRunAndLoops.cs calls the stages by, the
+	/// helpers the stages in MainForm.FrequencySearch, ProfileStateMachines, ThreadProfiles and InstructionAndCustomProfiles.cs share, the profile grid and the profiles
 	/// button.
 	/// </summary>
 	public partial class MainForm : Form
 	{
-		#region Kickoffs of the MainForm.15.cs state machines
+		#region Kickoffs of the MainForm.ProfileStateMachines.cs state machines
 
-		/// <summary>Second part of the 9T-12T state machine (MainForm.15.cs): its fields.</summary>
+		/// <summary>Second part of the 9T-12T state machine (MainForm.ProfileStateMachines.cs): its fields.</summary>
 		private partial struct DeferredStatusRunner
 		{
 			public int State;
@@ -76,7 +76,7 @@ namespace CoreTuning
 
 		#endregion
 
-		#region Stage names used by RunDiagnostics(bool) (MainForm.13.cs)
+		#region Stage names used by RunDiagnostics(bool) (MainForm.ProfileRunAndLoops.cs)
 
 		private Task fqm(bool autoMode) { return this.FindMaxFrequencyAsync(autoMode); }
 		private Task fpz(bool autoMode) { return this.RankCoresAsync(autoMode); }
@@ -141,7 +141,7 @@ namespace CoreTuning
 			set { this.adjustVidOffsetValues = value; }
 		}
 
-		/// <summary>Per core, in mV: the targets of TuneCcdFrequenciesAsync, read at the last core of each CCD (the Hybrid OC values, `corrections` in MainForm.8.cs).</summary>
+		/// <summary>Per core, in mV: the targets of TuneCcdFrequenciesAsync, read at the last core of each CCD (the Hybrid OC values, `corrections` in MainForm.HybridOC.cs).</summary>
 		private int[] ccdTargetVids
 		{
 			get { return this.PerCoreArray(ref this.ccdTargetVidValues); }

@@ -10,7 +10,7 @@ using System.Windows.Forms;
 namespace CoreTuning
 {
 	/// <summary>
-	/// Resuming a diagnostic that a restart cut off (MainForm.14). While a stage runs, its state is
+	/// Resuming a diagnostic that a restart cut off (MainForm.AffinityRunsAndResume). While a stage runs, its state is
 	/// kept in the files LOGS\phoenix (the run: mode, phase, core, the per-core values and the
 	/// options) and LOGS\phoenix1..6 (one a test channel, written before the channel's test
 	/// starts). All are plain key=value lines. At start-up LoadResumeState reads LOGS\phoenix; a

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace CoreTuning
 {
 	// Left out of the build: fields only, with no MoveNext and no caller; CreateProfileAsync in
-	// MainForm.16.cs does the same job.
+	// MainForm.ThreadProfiles.cs does the same job.
 	public partial class MainForm
 	{
 		private partial struct ProfileCreationStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine

@@ -1,7 +1,7 @@
 /*
  * Stand-in for AMD's display library atiadlxx.dll (ADL SDK), built as libatiadlxx.so beside
  * CoreTuning.exe (Mono maps DllImport("atiadlxx.dll") to it). It serves the imports of
- * src/AdlNative.aj.cs for the simulated cards described in gpu.ini (beside the .so). The PM-log
+ * src/AdlNative.cs for the simulated cards described in gpu.ini (beside the .so). The PM-log
  * readings (ADL_PMLOG ids: 1 GFX clock, 2 memory clock, 8 edge temperature, 15 fan %, 19 GFX
  * activity, 21 GFX voltage, 23 ASIC power, 27 hotspot) follow the load a program reports in
  * gpu_state.ini and the PowerPlay values the driver stand-in (stubs/GpuDriver) applied there.

@@ -1,6 +1,6 @@
 /*
  * cinebench.c -- STAND-IN for Maxon Cinebench R23, the CPU render benchmark the program starts as
- * <exe dir>\CB23\Cinebench.exe (StartCinebench, and inline in MainForm.2.cs / MainForm.4.cs).
+ * <exe dir>\CB23\Cinebench.exe (StartCinebench, and inline in MainForm.FailureReviewAndBoostTest.cs / MainForm.CinebenchComparison.cs).
  * Built as a native program named Cinebench.exe, so the process name is "Cinebench".
  *
  * Inputs (its real command line):

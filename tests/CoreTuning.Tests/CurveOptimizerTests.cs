@@ -9,7 +9,7 @@ using static CoreTuning.Tests.FormAccess;
 
 namespace CoreTuning.Tests
 {
-	/// <summary>J2 stage 1 (the Curve Optimizer search) and J3 (a search cut off by a restart goes on at start-up).</summary>
+	/// <summary>Stage 1 of the CPU diagnostics (the Curve Optimizer search) and resuming it (a search cut off by a restart goes on at start-up).</summary>
 	public class CurveOptimizerTests
 	{
 		private static readonly string Logs = Path.Combine(FormAccess.Folder, "LOGS");

@@ -12,7 +12,7 @@ using static CoreTuning.Tests.FormAccess;
 
 namespace CoreTuning.Tests
 {
-	/// <summary>J4: the GPU diagnostics (DIAGNOSTICS, answer GPU) on the simulated RX 6800 XT.</summary>
+	/// <summary>the GPU diagnostics (DIAGNOSTICS, answer GPU) on the simulated RX 6800 XT.</summary>
 	public class DiagnosticsTests
 	{
 		/// <summary>Fills in the GPU diagnostics dialog (TuningRunner's form) once it is open, as a user would, and presses START.</summary>

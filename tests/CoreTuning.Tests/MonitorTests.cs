@@ -11,7 +11,7 @@ using static CoreTuning.Tests.FormAccess;
 
 namespace CoreTuning.Tests
 {
-	/// <summary>J6 Cinebench comparison, J7 boost test, J8 failure review, J10 process watch, J11 configuration block.</summary>
+	/// <summary>Cinebench comparison, boost test, failure review, process watch, configuration block.</summary>
 	public class MonitorTests
 	{
 		private static MainForm Open(params string[] settings)

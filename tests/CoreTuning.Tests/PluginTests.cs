@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CoreTuning.Tests
 {
-	// J12: the host's part (examples/PluginHost) starts the Hydra plug-in, whose Awake registers the
+	// the host's part (examples/PluginHost) starts the Hydra plug-in, whose Awake registers the
 	// "hydra" bundle with OtherLoader from the plug-in's own folder. The plug-in is first installed in a
 	// plugins folder of its own, as in a game (xunit shadow-copies the test folder's DLLs elsewhere).
 	public class PluginTests

@@ -11,7 +11,7 @@ using static CoreTuning.Tests.FormAccess;
 
 namespace CoreTuning.Tests
 {
-	/// <summary>J9: the GPU page's PowerPlay buttons, RMP, driver reboot, start-up table cycle (simulated RX 6800 XT).</summary>
+	/// <summary>the GPU page's PowerPlay buttons, RMP, driver reboot, start-up table cycle (simulated RX 6800 XT).</summary>
 	public class PowerPlayTests
 	{
 		private const string Profile = "[PROFILE_0]\r\nNAME=GAME\r\nACTIVE=True\r\n";

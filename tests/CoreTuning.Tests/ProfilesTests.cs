@@ -10,7 +10,7 @@ using static CoreTuning.Tests.FormAccess;
 
 namespace CoreTuning.Tests
 {
-	/// <summary>J5: the CPU profiles (profilesButton -> RunDiagnostics(bool) -> the profile stages).</summary>
+	/// <summary>the CPU profiles (profilesButton -> RunDiagnostics(bool) -> the profile stages).</summary>
 	public class ProfilesTests
 	{
 		/// <summary>Fresh files beside the program, Cinebench on PATH, the profile inputs (one row of the VID column given).</summary>

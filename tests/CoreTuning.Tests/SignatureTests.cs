@@ -5,7 +5,7 @@ namespace CoreTuning.Tests
 {
 	public class SignatureTests
 	{
-		// J13: a blank name becomes "Signature", with a new id and an empty criteria list.
+		// a blank name becomes "Signature", with a new id and an empty criteria list.
 		[Fact]
 		public void BlankNamedSignatureIsNamedSignature()
 		{

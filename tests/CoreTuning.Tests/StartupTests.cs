@@ -5,7 +5,7 @@ namespace CoreTuning.Tests
 {
 	public class StartupTests
 	{
-		// J1: the window opens on the stand-in CPU and GPU with the settings the INI file holds.
+		// the window opens on the stand-in CPU and GPU with the settings the INI file holds.
 		[Fact]
 		public void FormDetectsStandInHardwareAndLoadsSettings()
 		{
