@@ -59,13 +59,6 @@ namespace CoreTuning
 		/// <summary>Time of the last update, UTC.</summary>
 		public DateTime Updated;
 
-		public int[] cgl { get { return this.CoreFrequencies; } }
-		public double[] cgh { get { return this.CoreTemperatures; } }
-		public double[] cgf { get { return this.CorePowers; } }
-		public double[] cgg { get { return this.CoreVids; } }
-		public double[] CoreVoltages { get { return this.CoreVids; } }
-		public double[] CoreClocks { get { return this.CoreVids; } }
-		public double[] CCDTempAvg { get { return this.CoreVids; } }
 
 		/// <summary>Sizes the arrays for the detected processor.</summary>
 		public void Resize(int cores, int threads)
@@ -133,15 +126,6 @@ namespace CoreTuning
 		public bool ManualMode;
 		public uint TableVersion;
 
-		public double VID { get { return this.Vid; } }
-		public double cil { get { return this.Vid; } }
-		public double CurrentVid { get { return this.Vid; } }
-		public double MeasuredVoltage { get { return this.Vid; } }
-		public double cip { get { return this.TargetVoltage; } }
-		public double SOC_PPT { get { return this.TargetVoltage; } }
-		public double VidOffset { get { return this.TargetVoltage; } }
-		public double FrequencyOffset { get { return this.TargetVoltage; } }
-		public double Reference { get { return this.TargetVoltage; } }
 
 		/// <summary>Takes the header of a PM table.</summary>
 		public void Update(float[] table)

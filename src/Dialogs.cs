@@ -47,15 +47,6 @@ namespace CoreTuning
 			}
 		}
 
-		public static void Display(string title, string text, int x, int y)
-		{
-			MessageDialog.ShowMessage(title, text, x, y);
-		}
-
-		public static void cnu(string title, string text, int x, int y)
-		{
-			MessageDialog.ShowMessage(title, text, x, y);
-		}
 	}
 
 	internal static class ChoiceDialog
@@ -70,10 +61,6 @@ namespace CoreTuning
 			}
 		}
 
-		public static string cmr(string title, string text, string button1, string button2, int x, int y)
-		{
-			return ChoiceDialog.Ask(title, text, button1, button2, x, y);
-		}
 	}
 
 	internal static class DeviceSelector
@@ -99,9 +86,5 @@ namespace CoreTuning
 			}
 		}
 
-		public static void cng(string[] labels, ref int selected, int x, int y)
-		{
-			DeviceSelector.Select(labels, ref selected, x, y);
-		}
 	}
 }

@@ -16,16 +16,16 @@ namespace CoreTuning
         /// </summary>
         private async Task RunProcessAffinityAsync(Process activeProcess, int phase, ulong affinityMask, int slotIndex)
         {
-            if (isPaused)
+            if (AbortRequested)
             {
-                SetRunningState(false);
+                SetRunningUi(false);
                 // Converts the configured seconds to whole milliseconds for the timer; for example
                 // 90.5 seconds gives 90500.
                 int durationMs = (int)Math.Round(voltageSource.Vid * 1000.0, 0);
                 // The kill and timer stop must happen once per pause, not on every one-second
                 // poll, so this flag is cleared after the first pass.
                 bool killPending = true;
-                while (isPaused)
+                while (AbortRequested)
                 {
                     if (killPending)
                     {
@@ -50,12 +50,12 @@ namespace CoreTuning
                     await Task.Delay(1000);
                     // A stop request while paused ends the wait; the restart below is then skipped
                     // because isRunning is false.
-                    if (!isRunning)
+                    if (!RunActive)
                     {
                         break;
                     }
                 }
-                if (isRunning)
+                if (RunActive)
                 {
                     if (phase == 1)
                     {
@@ -90,7 +90,7 @@ namespace CoreTuning
                                 // coreOrder maps the slot to a core index, so slot and core can
                                 // differ; every profile array must have an entry for each index
                                 // coreOrder holds.
-                                SetCoreFrequency(coreCcd[coreMap[slotIndex]], coreCcx[coreMap[slotIndex]], coreLocalIndex[coreMap[slotIndex]], ccdFrequencies[0]);
+                                SetCoreFrequency(coreCcdIndex[coreMap[slotIndex]], coreCcx[coreMap[slotIndex]], coreSlotIndex[coreMap[slotIndex]], ccdFrequencies[0]);
                                 await Task.Delay(1000);
                             }
                         }
@@ -112,7 +112,7 @@ namespace CoreTuning
                 }
                 // Running state is restored even after a stop while paused, so the caller sees the
                 // same state it had on entry.
-                SetRunningState(true);
+                SetRunningUi(true);
             }
         }
         /// <summary>
@@ -121,39 +121,39 @@ namespace CoreTuning
         /// </summary>
         private async Task RunStartupAsync(Process activeProcess)
         {
-            if (isPaused)
+            if (AbortRequested)
             {
-                SetRunningState(false);
+                SetRunningUi(false);
                 bool wasActive = true;
-                while (isPaused)
+                while (AbortRequested)
                 {
                     if (wasActive)
                     {
                         SetTestActive(false);
-                        OnStartupPaused();
+                        PrepareBenchmark();
                         await Task.Delay(1000);
                         wasActive = false;
                         profileDropdown.Enabled = true;
                     }
                     await Task.Delay(1000);
-                    if (!isRunning)
+                    if (!RunActive)
                     {
                         break;
                     }
                 }
-                if (isRunning)
+                if (RunActive)
                 {
                     // Restores the selection in case it was changed while the dropdown was enabled
                     // during the pause.
                     profileDropdown.SelectedIndex = SelectedGpu;
                     profileDropdown.Enabled = false;
-                    OnStartupResumed();
+                    ApplyGpuTargets();
                     await Task.Delay(2500);
                     activeProcess.Start();
                     // Waits for load to reach 85 within 60 before the startup stage continues.
                     await WaitForLoadAsync(85, 60);
                 }
-                SetRunningState(true);
+                SetRunningUi(true);
             }
         }
         /// <summary>
@@ -169,7 +169,7 @@ namespace CoreTuning
             mainTabs.SelectedIndex = 2;
             settingsTabs.SelectedIndex = 1;
             ShowStatusStage(4);
-            isRunning = true;
+            RunActive = true;
             int slot = 0;
             if (backgroundType != BackgroundType.Dark)
             {
@@ -188,52 +188,52 @@ namespace CoreTuning
                 {
                     try
                     {
-                        if (isRunning)
+                        if (RunActive)
                         {
-                            SetActiveTest(true, 1, false);
-                            isPaused = false;
-                            SetRunningState(true);
-                            isTesting = true;
+                            SetTestIndicator(true, 1, false);
+                            AbortRequested = false;
+                            SetRunningUi(true);
+                            TestInProgress = true;
                             // Resumes the per-core pass from the recovered slot rather than from
                             // the first core.
                             await RunToCompletion(() => RunCurveOptimizerSearch(true, slot));
-                            isTesting = false;
-                            SetRunningState(false);
-                            SetActiveTest(false, 0, false);
+                            TestInProgress = false;
+                            SetRunningUi(false);
+                            SetTestIndicator(false, 0, false);
                         }
                         // QuickMode limits a mode 1 restore to the per-core pass and skips
                         // the cycle and memory stages.
-                        if (DiagSweepStage && isRunning && !QuickMode)
+                        if (DiagSweepStage && RunActive && !QuickMode)
                         {
-                            SetActiveTest(true, 2, false);
-                            isPaused = false;
-                            isTesting = true;
+                            SetTestIndicator(true, 2, false);
+                            AbortRequested = false;
+                            TestInProgress = true;
                             await HybridOC(false);
-                            isTesting = false;
-                            if (isRunning)
+                            TestInProgress = false;
+                            if (RunActive)
                             {
                                 SaveStageResults(2);
                                 UpdateResultsView();
                             }
-                            SetActiveTest(false, 0, false);
+                            SetTestIndicator(false, 0, false);
                         }
-                        if (DiagProfileStage && isRunning && !QuickMode)
+                        if (DiagProfileStage && RunActive && !QuickMode)
                         {
                             // The memory stress test starts from the default affinity, so it is
                             // not left pinned to the last core tested.
                             Process.GetCurrentProcess().ProcessorAffinity = WorkAffinity;
-                            isTesting = true;
+                            TestInProgress = true;
                             await RunDiagnostics(true);
                             StopProfileTest();
                             SaveStageResults(3);
-                            isTesting = false;
+                            TestInProgress = false;
                             UpdateResultsView();
                         }
                         // The scan results replace the stored core values only when
                         // ShouldApplyResults reports they are better; FinishDiagnostics runs either way.
                         // The six profile arrays copy 9 entries and the curve arrays copy coreCount,
                         // so every array must be at least that long.
-                        if (isRunning && ShouldApplyResults())
+                        if (RunActive && ShouldApplyResults())
                         {
                             Array.Copy(ScanEnabled, CoreEnabled, 9);
                             Array.Copy(ScanValues, CoreRatios, 9);
@@ -241,17 +241,17 @@ namespace CoreTuning
                             Array.Copy(ScanLimits, CoreTemps, 9);
                             Array.Copy(ScanFlags, CoreFlags, 9);
                             Array.Copy(ScanCounts, CoreLoads, 9);
-                            Array.Copy(ScanCurveValues, CoreCurveValues, coreCount);
-                            Array.Copy(ScanCurveOffsets, CoreCurveOffsets, coreCount);
+                            Array.Copy(loadedCorrections, CoreCurveValues, coreCount);
+                            Array.Copy(ccdTargetVids, CoreCurveOffsets, coreCount);
                         }
                         FinishDiagnostics();
-                        if (shutdownWhenDone && isRunning)
+                        if (ShutdownWhenDone && RunActive)
                         {
                             // Forced shutdown after a 15 second delay, so the results are saved
                             // first.
                             Process.Start("cmd", "/c shutdown -s -f -t 15");
                         }
-                        else if (!shutdownWhenDone && isRunning)
+                        else if (!ShutdownWhenDone && RunActive)
                         {
                             // The dialog is placed relative to the form's location using fixed
                             // offsets, not the form's actual size.
@@ -277,33 +277,33 @@ namespace CoreTuning
                 {
                     try
                     {
-                        SetActiveTest(true, 2, false);
-                        isPaused = false;
-                        isTesting = true;
+                        SetTestIndicator(true, 2, false);
+                        AbortRequested = false;
+                        TestInProgress = true;
                         // Mode 2 resumes the cycle itself, which passes true here, unlike the
                         // fresh cycle started after the per-core pass.
                         await HybridOC(true);
-                        isTesting = false;
-                        if (isRunning)
+                        TestInProgress = false;
+                        if (RunActive)
                         {
                             SaveStageResults(2);
                             UpdateResultsView();
                         }
-                        SetActiveTest(false, 0, false);
-                        if (DiagProfileStage && isRunning)
+                        SetTestIndicator(false, 0, false);
+                        if (DiagProfileStage && RunActive)
                         {
                             Process.GetCurrentProcess().ProcessorAffinity = WorkAffinity;
-                            isTesting = true;
+                            TestInProgress = true;
                             await RunDiagnostics(true);
                             StopProfileTest();
                             SaveStageResults(3);
-                            isTesting = false;
-                            if (isRunning)
+                            TestInProgress = false;
+                            if (RunActive)
                             {
                                 UpdateResultsView();
                             }
                         }
-                        if (isRunning && ShouldApplyResults())
+                        if (RunActive && ShouldApplyResults())
                         {
                             Array.Copy(ScanEnabled, CoreEnabled, 9);
                             Array.Copy(ScanValues, CoreRatios, 9);
@@ -311,15 +311,15 @@ namespace CoreTuning
                             Array.Copy(ScanLimits, CoreTemps, 9);
                             Array.Copy(ScanFlags, CoreFlags, 9);
                             Array.Copy(ScanCounts, CoreLoads, 9);
-                            Array.Copy(ScanCurveValues, CoreCurveValues, coreCount);
-                            Array.Copy(ScanCurveOffsets, CoreCurveOffsets, coreCount);
+                            Array.Copy(loadedCorrections, CoreCurveValues, coreCount);
+                            Array.Copy(ccdTargetVids, CoreCurveOffsets, coreCount);
                         }
                         FinishDiagnostics();
-                        if (shutdownWhenDone && isRunning)
+                        if (ShutdownWhenDone && RunActive)
                         {
                             Process.Start("cmd", "/c shutdown -s -f -t 15");
                         }
-                        else if (!shutdownWhenDone && isRunning)
+                        else if (!ShutdownWhenDone && RunActive)
                         {
                             MessageDialog.ShowMessage("The diagnostic process successfully completed!", "", Location.X + 640 - 300, Location.Y + 384 - 100);
                             RestoreFocus();
@@ -337,10 +337,10 @@ namespace CoreTuning
             }
             else if (diagnosticMode == 5 || diagnosticMode == 6)
             {
-                SetActiveTest(true, diagnosticMode, false);
-                isPaused = false;
-                SetRunningState(true);
-                isTesting = true;
+                SetTestIndicator(true, diagnosticMode, false);
+                AbortRequested = false;
+                SetRunningUi(true);
+                TestInProgress = true;
                 // Replays from the log in the first log folder; if it cannot be loaded, the
                 // failure is reported but results are still saved below.
                 if (TryLoadLog(out var fromLog, LogFolders[0]))
@@ -351,14 +351,14 @@ namespace CoreTuning
                 {
                     ReportRestoreFailed();
                 }
-                if (isRunning)
+                if (RunActive)
                 {
                     SaveGpuResults();
                     UpdateGpuResultsView();
                 }
-                isTesting = false;
-                SetRunningState(false);
-                SetActiveTest(false, 0, false);
+                TestInProgress = false;
+                SetRunningUi(false);
+                SetTestIndicator(false, 0, false);
                 FinishDiagnostics();
                 // The dark theme is applied again after the test state is cleared, and once more
                 // at the end of the method.
@@ -366,11 +366,11 @@ namespace CoreTuning
                 {
                     RefreshProfile();
                 }
-                if (shutdownWhenDone && isRunning)
+                if (ShutdownWhenDone && RunActive)
                 {
                     Process.Start("cmd", "/c shutdown -s -f -t 15");
                 }
-                else if (!shutdownWhenDone && isRunning)
+                else if (!ShutdownWhenDone && RunActive)
                 {
                     MessageDialog.ShowMessage("The diagnostic process successfully completed!", "", Location.X + 640 - 300, Location.Y + 384 - 100);
                     RestoreFocus();

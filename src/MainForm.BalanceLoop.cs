@@ -19,7 +19,7 @@ namespace CoreTuning
 			{
 				// Deviation per core: clock in GHz scaled by 1000, minus its target offset and the
 				// reference scaled the same way.
-				firstSeries[i] = telemetry.CoreClocks[i] * 1000.0 - offsets[i] - voltageSource.Reference * 1000.0;
+				firstSeries[i] = telemetry.CoreVids[i] * 1000.0 - offsets[i] - voltageSource.TargetVoltage * 1000.0;
 			}
 			ComputeCcdDeviations(firstSeries, ref secondSeries);
 			if (ccdCount == 2)
@@ -48,10 +48,10 @@ namespace CoreTuning
 						ccdFrequencies[1] -= 25;
 						ApplyCcdFrequency(1);
 					}
-					await Task.Delay(sampleInterval * 3);
+					await Task.Delay(SampleIntervalMs * 3);
 					for (int i = 0; i < coreCount; i++)
 					{
-						firstSeries[i] = telemetry.CoreClocks[i] * 1000.0 - offsets[i] - voltageSource.Reference * 1000.0;
+						firstSeries[i] = telemetry.CoreVids[i] * 1000.0 - offsets[i] - voltageSource.TargetVoltage * 1000.0;
 					}
 					ComputeCcdDeviations(firstSeries, ref secondSeries);
 				}
@@ -72,18 +72,18 @@ namespace CoreTuning
 				while (secondSeries[0] <= -sampleCount)
 				{
 					ccdFrequencies[0] += 25;
-					ApplyAllCoreFrequency(ccdFrequencies[0]);
-					await Task.Delay(sampleInterval * 5);
+					SetAllCoresFrequency(ccdFrequencies[0]);
+					await Task.Delay(SampleIntervalMs * 5);
 					for (int i = 0; i < coreCount; i++)
 					{
-						firstSeries[i] = telemetry.CoreClocks[i] * 1000.0 - offsets[i] - voltageSource.Reference * 1000.0;
+						firstSeries[i] = telemetry.CoreVids[i] * 1000.0 - offsets[i] - voltageSource.TargetVoltage * 1000.0;
 					}
 					ComputeCcdDeviations(firstSeries, ref secondSeries);
 				}
 				if (secondSeries[0] >= sampleCount / 3)
 				{
 					ccdFrequencies[0] -= 25;
-					ApplyAllCoreFrequency(ccdFrequencies[0]);
+					SetAllCoresFrequency(ccdFrequencies[0]);
 				}
 			}
 		}

@@ -34,7 +34,7 @@ namespace CoreTuning
             int[] defaultCcdFreqs = new int[this.ccdCount];
             int[] tunedCcdFreqs = new int[this.ccdCount];
             bool testRunning = true;
-            this.isTestActive = true;
+            this.RunActive = true;
             bool restoreHybridOc = false;
             bool restorePbo2 = false;
             bool restoreLogging = false;
@@ -117,18 +117,18 @@ namespace CoreTuning
                 // The profile is applied and monitoring started before the benchmark launches, so
                 // telemetrySnapshot and voltageSource have data when the load check runs.
                 this.ApplyProfile();
-                this.StartMonitoring();
+                this.ResetCoreOffsets();
                 this.SetControlsEnabled(false);
                 benchProcess.Start();
 
-                while (this.isTestActive)
+                while (this.RunActive)
                 {
                     await Task.Delay(1000);
 
                     // The run counts as started once the total thread load reaches two threads
                     // short of full. For example, 16 threads need a sum of at least 1400. Sampling
                     // before this point would average idle readings.
-                    if ((double)System.Linq.Enumerable.Sum(this.telemetrySnapshot.ThreadLoads) >= (double)((this.threadCount - 2) * 100))
+                    if ((double)System.Linq.Enumerable.Sum(this.telemetry.ThreadLoads) >= (double)((this.threadCount - 2) * 100))
                     {
                         break;
                     }
@@ -136,11 +136,11 @@ namespace CoreTuning
 
                 // This two-second wait lets readings settle after the load threshold is crossed,
                 // before sampling starts.
-                if (isTestActive) await Task.Delay(2000);
+                if (RunActive) await Task.Delay(2000);
                 int loopIndex = 0;
                 // This takes 20 samples at 500 ms intervals, about ten seconds of averaging. It
                 // stops early if the test is cancelled.
-                while (loopIndex < 20 && this.isTestActive)
+                while (loopIndex < 20 && this.RunActive)
                 {
                     // The first sample seeds the averages. Without it, the zero start values would
                     // be halved into every later reading.
@@ -154,12 +154,12 @@ namespace CoreTuning
                         // secondCcdFirstCore.
                         if (this.ccdCount == 2)
                         {
-                            defaultCcdFreqs[0] = this.telemetrySnapshot.CoreFrequencies[0];
-                            defaultCcdFreqs[1] = this.telemetrySnapshot.CoreFrequencies[this.secondCcdFirstCore];
+                            defaultCcdFreqs[0] = this.telemetry.CoreFrequencies[0];
+                            defaultCcdFreqs[1] = this.telemetry.CoreFrequencies[this.ccd0CoreCount];
                         }
                         else if (this.ccdCount == 1)
                         {
-                            defaultCcdFreqs[0] = this.telemetrySnapshot.CoreFrequencies[0];
+                            defaultCcdFreqs[0] = this.telemetry.CoreFrequencies[0];
                         }
                     }
                     else
@@ -176,12 +176,12 @@ namespace CoreTuning
                         {
                             // Integer division truncates on each step. 4001 and 4002 average to
                             // 4001, so the frequency can drift slightly low over the 20 steps.
-                            defaultCcdFreqs[0] = (defaultCcdFreqs[0] + this.telemetrySnapshot.CoreFrequencies[0]) / 2;
-                            defaultCcdFreqs[1] = (defaultCcdFreqs[1] + this.telemetrySnapshot.CoreFrequencies[this.secondCcdFirstCore]) / 2;
+                            defaultCcdFreqs[0] = (defaultCcdFreqs[0] + this.telemetry.CoreFrequencies[0]) / 2;
+                            defaultCcdFreqs[1] = (defaultCcdFreqs[1] + this.telemetry.CoreFrequencies[this.ccd0CoreCount]) / 2;
                         }
                         else if (this.ccdCount == 1)
                         {
-                            defaultCcdFreqs[0] = (defaultCcdFreqs[0] + this.telemetrySnapshot.CoreFrequencies[0]) / 2;
+                            defaultCcdFreqs[0] = (defaultCcdFreqs[0] + this.telemetry.CoreFrequencies[0]) / 2;
                         }
                     }
                     await Task.Delay(500);
@@ -193,14 +193,14 @@ namespace CoreTuning
                     // The run counts as finished only when the total load falls below half of full
                     // and no Cinebench process has more than 52 threads. Both conditions must
                     // hold, so load from another heavy process delays the end.
-                    if ((double)System.Linq.Enumerable.Sum(this.telemetrySnapshot.ThreadLoads) < (double)(this.threadCount * 50) && Process.GetProcessesByName("Cinebench").OrderBy(a => a.Threads.Count).Count(p => p.Threads.Count > 52) == 0)
+                    if ((double)System.Linq.Enumerable.Sum(this.telemetry.ThreadLoads) < (double)(this.threadCount * 50) && Process.GetProcessesByName("Cinebench").OrderBy(a => a.Threads.Count).Count(p => p.Threads.Count > 52) == 0)
                     {
                         testRunning = false;
                     }
 
                     // Cancelling the test ends the wait loop at once, rather than waiting for the
                     // load to drop.
-                    if (!this.isTestActive)
+                    if (!this.RunActive)
                     {
                         break;
                     }
@@ -213,7 +213,7 @@ namespace CoreTuning
                 {
                     // The log is only read if the test is still active. A cancelled run falls
                     // through to the message and return below.
-                    if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CBlog.log") && this.isTestActive)
+                    if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CBlog.log") && this.RunActive)
                     {
                         string defaultLog = File.ReadAllText(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CBlog.log", Encoding.ASCII);
                         try
@@ -287,7 +287,7 @@ namespace CoreTuning
                         // If the default log is missing or the test was cancelled, the method
                         // returns here without running the tuned pass, once the window and the
                         // switched-off modes are restored.
-                        this.SetBusy(false);
+                        this.SetTestActive(false);
                         this.WriteLog("CBlog.log not found or test terminated!");
                         this.RestoreControls();
                         this.WindowState = FormWindowState.Normal;
@@ -315,7 +315,7 @@ namespace CoreTuning
                     // Without a default score there is nothing to compare: the tuned pass is
                     // skipped as for a cancelled test.
                     this.WriteLog("Problems with reading CBlog.log");
-                    this.isTestActive = false;
+                    this.RunActive = false;
                 }
 
                 testRunning = true;
@@ -337,25 +337,25 @@ namespace CoreTuning
 
                 // The second run is skipped if the test was cancelled during the default pass. The
                 // loops below then exit on isTestActive.
-                if (this.isTestActive)
+                if (this.RunActive)
                 {
                     benchProcess.Start();
 
                 }
 
-                while (this.isTestActive)
+                while (this.RunActive)
                 {
                     await Task.Delay(1000);
                 
-                    if ((double)System.Linq.Enumerable.Sum(this.telemetrySnapshot.ThreadLoads) >= (double)((this.threadCount - 2) * 100))
+                    if ((double)System.Linq.Enumerable.Sum(this.telemetry.ThreadLoads) >= (double)((this.threadCount - 2) * 100))
                     {
                         break;
                     }
                 }
 
-                if (this.isTestActive) await Task.Delay(2000);
+                if (this.RunActive) await Task.Delay(2000);
                 loopIndex = 0;
-                while (loopIndex < 20 && this.isTestActive)
+                while (loopIndex < 20 && this.RunActive)
                 {
                     // This seeds the tuned averages in the same way as the default pass, so both
                     // sets of figures are comparable.
@@ -368,12 +368,12 @@ namespace CoreTuning
 
                         if (this.ccdCount == 2)
                         {
-                            tunedCcdFreqs[0] = this.telemetrySnapshot.CoreFrequencies[0];
-                            tunedCcdFreqs[1] = this.telemetrySnapshot.CoreFrequencies[this.secondCcdFirstCore];
+                            tunedCcdFreqs[0] = this.telemetry.CoreFrequencies[0];
+                            tunedCcdFreqs[1] = this.telemetry.CoreFrequencies[this.ccd0CoreCount];
                         }
                         else if (this.ccdCount == 1)
                         {
-                            tunedCcdFreqs[0] = this.telemetrySnapshot.CoreFrequencies[0];
+                            tunedCcdFreqs[0] = this.telemetry.CoreFrequencies[0];
                         }
                     }
                     else
@@ -383,12 +383,12 @@ namespace CoreTuning
                         tunedTemp = Math.Round((tunedTemp + this.voltageSource.Temperature) / 2.0, 1);
                         if (this.ccdCount == 2)
                         {
-                            tunedCcdFreqs[0] = (tunedCcdFreqs[0] + this.telemetrySnapshot.CoreFrequencies[0]) / 2;
-                            tunedCcdFreqs[1] = (tunedCcdFreqs[1] + this.telemetrySnapshot.CoreFrequencies[this.secondCcdFirstCore]) / 2;
+                            tunedCcdFreqs[0] = (tunedCcdFreqs[0] + this.telemetry.CoreFrequencies[0]) / 2;
+                            tunedCcdFreqs[1] = (tunedCcdFreqs[1] + this.telemetry.CoreFrequencies[this.ccd0CoreCount]) / 2;
                         }
                         else if (this.ccdCount == 1)
                         {
-                            tunedCcdFreqs[0] = (tunedCcdFreqs[0] + this.telemetrySnapshot.CoreFrequencies[0]) / 2;
+                            tunedCcdFreqs[0] = (tunedCcdFreqs[0] + this.telemetry.CoreFrequencies[0]) / 2;
                         }
                     }
 
@@ -398,12 +398,12 @@ namespace CoreTuning
 
                 do
                 {
-                    if ((double)System.Linq.Enumerable.Sum(this.telemetrySnapshot.ThreadLoads) < (double)(this.threadCount * 50) && Process.GetProcessesByName("Cinebench").OrderBy(a => a.Threads.Count).Count(p => p.Threads.Count > 52) == 0)
+                    if ((double)System.Linq.Enumerable.Sum(this.telemetry.ThreadLoads) < (double)(this.threadCount * 50) && Process.GetProcessesByName("Cinebench").OrderBy(a => a.Threads.Count).Count(p => p.Threads.Count > 52) == 0)
                     {
                         testRunning = false;
                     }
 
-                    if (!this.isTestActive)
+                    if (!this.RunActive)
                     {
                         break;
                     }
@@ -414,7 +414,7 @@ namespace CoreTuning
 
                 try
                 {
-                    if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CBlog.log") && this.isTestActive)
+                    if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CBlog.log") && this.RunActive)
                     {
                         string tunedLog = File.ReadAllText(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CBlog.log", Encoding.ASCII);
                         try
@@ -507,7 +507,7 @@ namespace CoreTuning
                 // The window is restored and the UI unlocked here whether or not the tuned pass
                 // succeeded.
                 this.WindowState = FormWindowState.Normal;
-                this.SetBusy(false);
+                this.SetTestActive(false);
                 this.RestoreControls();
                 // PerformClick toggles the control. A control that was off before the comparison
                 // is clicked again here to return it to that state.
@@ -541,7 +541,7 @@ namespace CoreTuning
                 {
                     // Charts are built only for a run that finished. A cancelled run is returned
                     // to the test page instead.
-                    if (this.isTestActive)
+                    if (this.RunActive)
                     {
                         int pointIndex = 0;
                         if (tunedScore >= defaultScore)

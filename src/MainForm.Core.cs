@@ -109,11 +109,6 @@ namespace CoreTuning
 			base.OnShown(e);
 		}
 
-		private void ber(string text)
-		{
-			this.WriteLog(text);
-		}
-
 		/// <summary>A highlighted message: shown in the status line and written to the log.</summary>
 		private void SetStatus(string text)
 		{
@@ -128,21 +123,11 @@ namespace CoreTuning
 			}
 		}
 
-		private void bes(string text)
-		{
-			this.SetStatus(text);
-		}
-
 		/// <summary>Marks the side-menu stage shown (4 while an operation logs, 3 when it is over).</summary>
 		private void ShowStatusStage(int stage)
 		{
 			this.LastStage = this.Stage;
 			this.Stage = stage;
-		}
-
-		private void ber(int stage)
-		{
-			this.ShowStatusStage(stage);
 		}
 
 		private void SetControlsEnabled(bool enabled)
@@ -154,22 +139,12 @@ namespace CoreTuning
 			this.settingsPanel.Enabled = enabled;
 		}
 
-		private void ber(bool enabled)
-		{
-			this.SetControlsEnabled(enabled);
-		}
-
 		/// <summary>Unlocks the window after an operation and clears the progress.</summary>
 		private void RestoreControls()
 		{
 			this.SetControlsEnabled(true);
 			this.progressBar.Value = 0;
 			this.statusLabel.Text = "";
-		}
-
-		private void ber()
-		{
-			this.RestoreControls();
 		}
 
 		/// <summary>End of a tuning run: the CPU goes back to its stock clocks and the window is unlocked.</summary>
@@ -216,25 +191,10 @@ namespace CoreTuning
 			}
 		}
 
-		private void bfk()
-		{
-			this.RestoreFocus();
-		}
-
 		private void GetDialogOrigin(out int x, out int y)
 		{
 			x = this.Location.X;
 			y = this.Location.Y;
-		}
-
-		private TabControl ze
-		{
-			get { return this.mainTabs; }
-		}
-
-		private TabControl zt
-		{
-			get { return this.settingsTabs; }
 		}
 
 		/// <summary>Deletes the daily logs older than 30 days.</summary>

@@ -16,22 +16,22 @@ namespace CoreTuning
             int completedSteps = 0;
             int totalSteps = 0;
             ulong affinityMask = 0;
-            double[] voltagesBefore = new double[uj];
-            double[] frequenciesBefore = new double[uj];
-            double[] temperaturesBefore = new double[uj];
-            double[] powersBefore = new double[uj];
-            double[] voltagesAfter = new double[uj];
-            double[] frequenciesAfter = new double[uj];
-            double[] temperaturesAfter = new double[uj];
-            double[] powersAfter = new double[uj];
-            double[] voltageDeltas = new double[uj];
-            double[] frequencyDeltas = new double[uj];
-            double[] temperatureDeltas = new double[uj];
-            double[] powerDeltas = new double[uj];
+            double[] voltagesBefore = new double[coreCount];
+            double[] frequenciesBefore = new double[coreCount];
+            double[] temperaturesBefore = new double[coreCount];
+            double[] powersBefore = new double[coreCount];
+            double[] voltagesAfter = new double[coreCount];
+            double[] frequenciesAfter = new double[coreCount];
+            double[] temperaturesAfter = new double[coreCount];
+            double[] powersAfter = new double[coreCount];
+            double[] voltageDeltas = new double[coreCount];
+            double[] frequencyDeltas = new double[coreCount];
+            double[] temperatureDeltas = new double[coreCount];
+            double[] powerDeltas = new double[coreCount];
             
 			try
 			{
-				for (int i = 0; i < uj; i++)
+				for (int i = 0; i < coreCount; i++)
 				{
 					if (mf[i])
 					{
@@ -40,10 +40,10 @@ namespace CoreTuning
 						totalSteps += 2;
 					}
 				}
-				ber("\n");
-				ber("Changes in voltage, frequency, temperature and power consumption with respect to CO 0");
-				ber("CORE |  TEL VID  |  FREQ  |  TEMP  | POWER");
-				bes(1344, 1344, 1, 0, 1, false);
+				WriteLog("\n");
+				WriteLog("Changes in voltage, frequency, temperature and power consumption with respect to CO 0");
+				WriteLog("CORE |  TEL VID  |  FREQ  |  TEMP  | POWER");
+				WriteStressConfig(1344, 1344, 1, 0, 1, false);
 				await Task.Delay(1000);
 				
 				Process.Start();
@@ -51,14 +51,14 @@ namespace CoreTuning
 				await Task.Delay(2000);
 
 				// nz is checked on every step so clearing it stops the sweep between readings.
-				for(int coreIndex = 0; coreIndex < uj && nz; coreIndex++)
+				for(int coreIndex = 0; coreIndex < coreCount && RunActive; coreIndex++)
 				{
 					if (!mf[coreIndex])
 					{
 						continue;
 					}
 					// Set affinity
-					ber(coreIndex, ref affinityMask);
+					BuildAffinityMask(coreIndex, ref affinityMask);
 					// Pinning the load to this single core makes the readings reflect that core
 					// alone.
 					Process.ProcessorAffinity = (IntPtr)(long)affinityMask;
@@ -66,25 +66,25 @@ namespace CoreTuning
 					// Gives the load time to settle on the new core before readings start.
 					await Task.Delay(2000);
 						
-					for (int sampleIndex = 0; sampleIndex < 10 && nz; sampleIndex++)
+					for (int sampleIndex = 0; sampleIndex < 10 && RunActive; sampleIndex++)
 					{
 						// Take the average of many readings
 						if (sampleIndex == 0)
 						{
-							voltagesBefore[coreIndex] = VoltageSource.cip;
-							frequenciesBefore[coreIndex] = TelemetrySnapshot.cgl[coreIndex];
-							temperaturesBefore[coreIndex] = TelemetrySnapshot.cgh[coreIndex];
-							powersBefore[coreIndex] = TelemetrySnapshot.cgf[coreIndex];
+							voltagesBefore[coreIndex] = voltageSource.TargetVoltage;
+							frequenciesBefore[coreIndex] = telemetry.CoreFrequencies[coreIndex];
+							temperaturesBefore[coreIndex] = telemetry.CoreTemperatures[coreIndex];
+							powersBefore[coreIndex] = telemetry.CorePowers[coreIndex];
 						}
 						else
 						{
 							// Each reading is halved into the previous value, so later readings
 							// weigh more than earlier ones; readings 10, 20 and 30 give 15, then
 							// 22.5, not the mean of 20.
-							voltagesBefore[coreIndex] = Math.Round((voltagesBefore[coreIndex] + VoltageSource.cip) / 2, 3);
-							frequenciesBefore[coreIndex] = Math.Round((frequenciesBefore[coreIndex] + TelemetrySnapshot.cgl[coreIndex]) / 2, 0);
-							temperaturesBefore[coreIndex] = Math.Round((temperaturesBefore[coreIndex] + TelemetrySnapshot.cgh[coreIndex]) / 2, 1);
-							powersBefore[coreIndex] = Math.Round((powersBefore[coreIndex] + TelemetrySnapshot.cgf[coreIndex]) / 2, 0);
+							voltagesBefore[coreIndex] = Math.Round((voltagesBefore[coreIndex] + voltageSource.TargetVoltage) / 2, 3);
+							frequenciesBefore[coreIndex] = Math.Round((frequenciesBefore[coreIndex] + telemetry.CoreFrequencies[coreIndex]) / 2, 0);
+							temperaturesBefore[coreIndex] = Math.Round((temperaturesBefore[coreIndex] + telemetry.CoreTemperatures[coreIndex]) / 2, 1);
+							powersBefore[coreIndex] = Math.Round((powersBefore[coreIndex] + telemetry.CorePowers[coreIndex]) / 2, 0);
 						}
 						await Task.Delay(250);
 					}
@@ -93,40 +93,40 @@ namespace CoreTuning
 					int progress = (int)Math.Round(completedSteps * 100.00 / totalSteps, 0);
 					// Rounding can push the value past 100, which the progress bar would reject,
 					// so it is clamped.
-					if (progress <= 100) zw.Value = progress;
-					else zw.Value = 100;
+					if (progress <= 100) progressBar.Value = progress;
+					else progressBar.Value = 100;
 				}
-				for (int coreIndex = 0; coreIndex < uj && nz; coreIndex++)
+				for (int coreIndex = 0; coreIndex < coreCount && RunActive; coreIndex++)
 				{
 					if (!mf[coreIndex])
 					{
 						continue;
 					}
 					// Set affinity
-					ber(coreIndex, ref affinityMask);
+					BuildAffinityMask(coreIndex, ref affinityMask);
 					Process.ProcessorAffinity = (IntPtr)(long)affinityMask;
 					// Unlike the first pass, this pass calls bey for the core before sampling and
 					// calls it again with true once the row is printed.
-					bey(1, coreIndex, false);
+					SetCoreState(1, coreIndex, false);
 
 					await Task.Delay(2000);
 						
-					for (int sampleIndex = 0; sampleIndex < 10 && nz; sampleIndex++)
+					for (int sampleIndex = 0; sampleIndex < 10 && RunActive; sampleIndex++)
 					{
 						// Take the average of many readings (set 2)
 						if (sampleIndex == 0)
 						{
-							voltagesAfter[coreIndex] = VoltageSource.cip;
-							frequenciesAfter[coreIndex] = TelemetrySnapshot.cgl[coreIndex];
-							temperaturesAfter[coreIndex] = TelemetrySnapshot.cgh[coreIndex];
-							powersAfter[coreIndex] = TelemetrySnapshot.cgf[coreIndex];
+							voltagesAfter[coreIndex] = voltageSource.TargetVoltage;
+							frequenciesAfter[coreIndex] = telemetry.CoreFrequencies[coreIndex];
+							temperaturesAfter[coreIndex] = telemetry.CoreTemperatures[coreIndex];
+							powersAfter[coreIndex] = telemetry.CorePowers[coreIndex];
 						}
 						else
 						{
-							voltagesAfter[coreIndex] = Math.Round((voltagesAfter[coreIndex] + VoltageSource.cip) / 2, 3);
-							frequenciesAfter[coreIndex] = Math.Round((frequenciesAfter[coreIndex] + TelemetrySnapshot.cgl[coreIndex]) / 2, 0);
-							temperaturesAfter[coreIndex] = Math.Round((temperaturesAfter[coreIndex] + TelemetrySnapshot.cgh[coreIndex]) / 2, 1);
-							powersAfter[coreIndex] = Math.Round((powersAfter[coreIndex] + TelemetrySnapshot.cgf[coreIndex]) / 2, 0);
+							voltagesAfter[coreIndex] = Math.Round((voltagesAfter[coreIndex] + voltageSource.TargetVoltage) / 2, 3);
+							frequenciesAfter[coreIndex] = Math.Round((frequenciesAfter[coreIndex] + telemetry.CoreFrequencies[coreIndex]) / 2, 0);
+							temperaturesAfter[coreIndex] = Math.Round((temperaturesAfter[coreIndex] + telemetry.CoreTemperatures[coreIndex]) / 2, 1);
+							powersAfter[coreIndex] = Math.Round((powersAfter[coreIndex] + telemetry.CorePowers[coreIndex]) / 2, 0);
 						}
 						await Task.Delay(250);
 					}
@@ -148,20 +148,20 @@ namespace CoreTuning
 					{
 						label = "C" + (coreIndex + 1);
 					}
-					ber(label + "\t" + voltageDeltas[coreIndex].ToString() + "\t " + frequencyDeltas[coreIndex].ToString() + "\t" + temperatureDeltas[coreIndex].ToString() + "\t " + powerDeltas[coreIndex].ToString());
+					WriteLog(label + "\t" + voltageDeltas[coreIndex].ToString() + "\t " + frequencyDeltas[coreIndex].ToString() + "\t" + temperatureDeltas[coreIndex].ToString() + "\t " + powerDeltas[coreIndex].ToString());
 					// Calculate progress bar
 					completedSteps++;
 					int progress = (int)Math.Round(completedSteps * 100.00 / totalSteps, 0);
-					if (progress <= 100) zw.Value = progress;
-					else zw.Value = 100;
+					if (progress <= 100) progressBar.Value = progress;
+					else progressBar.Value = 100;
 
-					bey(1, coreIndex, true);
+					SetCoreState(1, coreIndex, true);
 					await Task.Delay(1000);
 				}
 
-				ber("\n");
-				bes(false);
-				zw.Value = 0;
+				WriteLog("\n");
+				SetTestActive(false);
+				progressBar.Value = 0;
 				voltagesBefore = null;
 				frequenciesBefore = null;
 				temperaturesBefore = null;
@@ -179,31 +179,31 @@ namespace CoreTuning
 			catch
 			{
 				// The message is printed only if nz was still set when the error occurred.
-				if (nz is true)
+				if (RunActive is true)
 				{
-					ber("An exception arose in phase 6!");
+					WriteLog("An exception arose in phase 6!");
 				}
 
-				nz = false;
-				bey(4, 0, true);
-				bes(false);
-				abn.Enabled = false;
-				zw.Value = 0;
-				ber();
+				RunActive = false;
+				SetCoreState(4, 0, true);
+				SetTestActive(false);
+				pauseButton.Enabled = false;
+				progressBar.Value = 0;
+				RestoreControls();
 			}
 		}
 		#endregion
 
 		private async Task RunComparativeTest()
 		{
-			ber("\n");
-			ber("Comparative testing #1 has begun...");
-			Process process = ber(LaunchMode.Kombustor);
+			WriteLog("\n");
+			WriteLog("Comparative testing #1 has begun...");
+			Process process = CreateBenchmarkProcess(LaunchMode.Kombustor);
 			int sampleCount = 0;
 			string logPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\MSI Kombustor 4 x64\\_kombustor_log.txt";
 			// Cleared first so averages from an earlier run do not mix into this one.
 			defaultResult = default(BenchmarkResult);
-			bhh();
+			PrepareBenchmark();
 			process.Start();
 			WindowState = FormWindowState.Minimized;
 			// Gives the process time to appear in the process list; otherwise the loop below could
@@ -212,22 +212,22 @@ namespace CoreTuning
 
 			IOrderedEnumerable<Process> processes = Process.GetProcesses(".").OrderBy(p => p.Id);
 			// Runs until no process name contains "Kombustor" or nz is cleared.
-			while (processes.Count(p => p.ProcessName.Contains("Kombustor")) > 0 && nz)
+			while (processes.Count(p => p.ProcessName.Contains("Kombustor")) > 0 && RunActive)
 			{
 				// Readings count only while both of these values are above their limits, so
 				// samples outside those limits do not affect the averages.
-				if (Telemetry.cua.ewn[19] > 50 && Telemetry.cua.ewn[1] > 1000)
+				if (Telemetry.Current.Sensors[19] > 50 && Telemetry.Current.Sensors[1] > 1000)
 				{
 					if (sampleCount == 0)
 					{
-						defaultResult.AvgTbp = Telemetry.cua.ewn[23];
-						defaultResult.AvgCoreFreq = Telemetry.cua.ewn[1];
+						defaultResult.AvgTbp = Telemetry.Current.Sensors[23];
+						defaultResult.AvgCoreFreq = Telemetry.Current.Sensors[1];
 					}
 					else
 					{
 						// Same halving average as the core sweep, so later samples weigh more.
-						defaultResult.AvgTbp = (defaultResult.AvgTbp + Telemetry.cua.ewn[23]) / 2;
-						defaultResult.AvgCoreFreq = (defaultResult.AvgCoreFreq + Telemetry.cua.ewn[1]) / 2;
+						defaultResult.AvgTbp = (defaultResult.AvgTbp + Telemetry.Current.Sensors[23]) / 2;
+						defaultResult.AvgCoreFreq = (defaultResult.AvgCoreFreq + Telemetry.Current.Sensors[1]) / 2;
 					}
 					sampleCount++;
 				}
@@ -238,7 +238,7 @@ namespace CoreTuning
 
 			// The log is read only after the loop ends, which happens once the process has exited
 			// or nz is cleared.
-			bev(logPath, out defaultResult.Score, out defaultResult.MinFps, out defaultResult.AvgFps, out defaultResult.MaxFps);
+			ParseKombustorLog(logPath, out defaultResult.Score, out defaultResult.MinFps, out defaultResult.AvgFps, out defaultResult.MaxFps);
 			WindowState = FormWindowState.Normal;
 		}
 	}

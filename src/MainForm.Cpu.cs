@@ -71,8 +71,6 @@ namespace CoreTuning
 		private int StockTdc;
 		private int StockTemp;
 		private int StockFmax;
-		/// <summary>The highest boost clock the processor reports (its Fmax limit at start-up), MHz.</summary>
-		private int MaxBoostClock { get { return this.StockFmax; } }
 
 		#endregion
 
@@ -89,25 +87,6 @@ namespace CoreTuning
 
 		#region Other names of the same members (one-line forwarders)
 
-		private CpuTelemetry telemetrySnapshot { get { return this.telemetry; } }
-		private CpuTelemetry TelemetrySnapshot { get { return this.telemetry; } }
-		private CpuTelemetry bbt { get { return this.telemetry; } }
-		private CpuPackageSensors VoltageSource { get { return this.voltageSource; } }
-		private CpuPackageSensors Voltage { get { return this.voltageSource; } }
-		private CpuPackageSensors bbr { get { return this.voltageSource; } }
-		private int pollInterval { get { return this.SampleIntervalMs; } set { this.SampleIntervalMs = value; } }
-		private int PollingInterval { get { return this.SampleIntervalMs; } }
-		private int pollIntervalMs { get { return this.SampleIntervalMs; } }
-		private int sampleIntervalMs { get { return this.SampleIntervalMs; } }
-		private int sampleInterval { get { return this.SampleIntervalMs; } }
-		private int CPULoad { get { return this.SampleIntervalMs; } }
-		private int vr { get { return this.SampleIntervalMs; } }
-		private CpuModel DetectedCpuModel { get { return this.DetectedCpu; } }
-		private int CcdCount { get { return this.ccdCount; } }
-		private int secondCcdFirstCore { get { return this.ccd0CoreCount; } }
-		private int[] CoValues { get { return this.loadedCorrections; } set { this.loadedCorrections = value; } }
-		private void StartMonitoring() { this.ResetCoreOffsets(); }
-		private void ApplyAllCoreFrequency(int mhz) { this.SetAllCoresFrequency(mhz); }
 
 		#endregion
 
@@ -408,7 +387,7 @@ namespace CoreTuning
 					{
 						// A missed reading is taken again on the next round.
 					}
-					await Task.Delay(Math.Max(10, this.pollInterval));
+					await Task.Delay(Math.Max(10, this.SampleIntervalMs));
 				}
 			});
 		}
@@ -420,7 +399,7 @@ namespace CoreTuning
 			{
 				return;
 			}
-			this.ApplyCurveOptimizer(this.CoValues);
+			this.ApplyCurveOptimizer(this.loadedCorrections);
 			this.WriteLog("Curve Optimizer applied: " + string.Join(" ", this.appliedCo.Select(value => value.ToString()).ToArray()));
 		}
 
@@ -629,7 +608,7 @@ namespace CoreTuning
 		/// </summary>
 		private void SetCoreState(int mode, int core, bool restore)
 		{
-			int[] saved = this.CoValues;
+			int[] saved = this.loadedCorrections;
 			if (mode == 1)
 			{
 				this.SetCoreCurveOptimizer(core, restore ? saved[core] : this.coSearchValues[core]);

@@ -101,65 +101,6 @@ namespace CoreTuning
 
 		#region Other names of the same members (one-line forwarders)
 
-		private int mw { get { return this.testMode; } set { this.testMode = value; } }
-		private int numStep { get { return this.oa; } set { this.oa = value; } }
-		private int[] mt { get { return this.coSearchValues; } }
-		private bool[] mv { get { return this.coreCorrections; } set { this.coreCorrections = value; } }
-		private int[] mu { get { return this.adjustVidOffsets; } }
-		private int[] corrections { get { return this.ccdTargetVids; } set { this.ccdTargetVids = value; } }
-		private int[] xc { get { return this.loadedCorrections; } }
-		private int[] mm { get { return this.coSearchStartValues; } }
-		private int[] bbv { get { return this.coreMap; } }
-		private int[] ug { get { return this.ccdFrequencies; } }
-		private int[] ccdWatchdog { get { return this.ccdFrequencies; } }
-		private int me { get { return this.coSearchStepDown; } }
-		private bool mr { get { return this.coSearchCinebench; } }
-		private bool ms { get { return this.coSearchAllCore; } }
-		private bool mo { get { return this.coSearchSkipHoc; } }
-		private bool mp { get { return this.coSearchNoHoc; } }
-		private bool mq { get { return this.coSearchCoreSweep; } }
-		private int mx { get { return this.coSearchAllCoreOffset; } set { this.coSearchAllCoreOffset = value; } }
-		private int ly { get { return this.valPPT; } }
-		private int ma { get { return this.valEDC; } }
-		private int mb { get { return this.valTDC; } }
-		private int lz { get { return this.valTemp; } }
-		private int md { get { return this.valTemp2; } }
-		private int mc { get { return this.valFreqMax; } }
-		private IntPtr tv { get { return this.stressAffinity; } }
-		private IntPtr tCoreLoad { get { return this.stressAffinity; } }
-		private IntPtr tw { get { return this.WorkAffinity; } }
-		private bool enabled { get { return this.RunActive; } set { this.RunActive = value; } }
-		private CpuModel bdg { get { return this.DetectedCpu; } }
-		private CpuModel CPUArch { get { return this.DetectedCpu; } }
-		private int coresN { get { return this.coreCount; } }
-		private int ui { get { return this.ccdCount; } }
-		private int ccdN { get { return this.ccdCount; } }
-		private int ccdTH { get { return this.ccd0CoreCount; } }
-		private ProgressBar pbMix { get { return this.progressBar; } }
-		private Control turbo { get { return this.pauseButton; } }
-		private CancellationToken tp { get { return this.CancelToken; } }
-		private void bfk(int watts) { this.SetPPT(watts); }
-		private void bfi(int amps) { this.SetEDC(amps); }
-		private void frn(int amps) { this.SetTDC(amps); }
-		private void fro(int celsius) { this.SetTemp(celsius); }
-		private void frl(int value) { this.SetFreqRed(value); }
-		private void frp(int mhz) { this.SetFreqMax(mhz); }
-		private void bfg(int mhz) { this.SetAllCoresFrequency(mhz); }
-		private void bkl() { this.ResetCoreOffsets(); }
-		private void bes(double vidMv) { this.ApplyVid(vidMv); }
-		private void bfi() { this.RestoreDefaults(); }
-		private void SmartOC() { this.RestoreDefaults(); }
-		private void SmartOC(int mode, int core, bool restore) { this.SetCoreState(mode, core, restore); }
-		private void SmartOC(double CPUVID) { this.ApplyVid(CPUVID); }
-		private void Loads(bool active) { this.SetTestActive(active); }
-		private void ber(int kind, int core, string path, bool verify) { this.Set_and_verify(kind, core, path, verify); }
-		private string bfl(int channel) { return this.GetTypeLabel(channel); }
-		private void bfl() { this.RestoreStockLimits(); }
-		private void GetMulti() { this.RestoreStockLimits(); }
-		private void bes(int core, ref ulong mask) { this.BuildSingleThreadMask(core, ref mask); }
-		private void ber(string mode, ref double[] vids, ref double[] temperatures, ref double[] powers, ref int[] samples, ref double[] clocks, ref double[] peakClocks, ref double vddcr) { this.CPU(mode, ref vids, ref temperatures, ref powers, ref samples, ref clocks, ref peakClocks, ref vddcr); }
-		private void fqt(int stage) { this.SaveStageResults(stage); }
-		private void bga() { this.UpdateResultsView(); }
 
 		#endregion
 
@@ -430,20 +371,7 @@ namespace CoreTuning
 		/// <summary>OverrideLoop, name mode: the running processes of ProcessNames are looked up again on every pass.</summary>
 		private bool overrideRescan = true;
 
-		private bool bbm { get { return this.IsCollecting; } }
-		private int vq { get { return this.uiRefreshIntervalMs; } }
-		private bool bdt { get { return this.GpuBusy; } }
-		private bool wm { get { return this.overrideLoadedProcesses; } }
-		private bool vh { get { return this.overrideRescan; } }
-		private double wi { get { return this.PerCoreShare; } }
-		private static void ber(double share) { MainForm.SetLoadShare(share); }
-		private void bfn(int gpu) { this.SelectGpuReadings(gpu); }
-		private void bjo() { this.ShowGpuReadings(); }
 		private void bjj() { this.RefreshCoreView(false); }
-		private void bjx() { this.PrepareOverrides(); }
-		private void bjv() { this.OverrideLoadedProcesses(); }
-		private void bhf() { this.FindOverrideProcesses(); }
-		private void bjw() { this.OverrideNamedProcesses(); }
 
 		/// <summary>Makes Telemetry.Current show the readings of the GPU in the given channel.</summary>
 		private void SelectGpuReadings(int gpu)

@@ -22,8 +22,8 @@ namespace CoreTuning
         /// </summary>
         private async void RunCurveOptimizerSearch(bool isRunning, int currentStep)
         {
-            this.bes(false);
-            this.ber("The search a Curve Optimizer values has begun...");
+            this.SetTestActive(false);
+            this.WriteLog("The search a Curve Optimizer values has begun...");
 
             // A results file left from an earlier run would hold "FATAL ERROR" and fail the first
             // test at once, so it is removed before any test starts.
@@ -42,16 +42,16 @@ namespace CoreTuning
             double maxTemperature;
             int loopIndex;
             int phase;
-            double[] voltageHistory = new double[this.ui];
-            double[] temperatureHistory = new double[this.ui];
-            double[] powerHistory = new double[this.ui];
-            int[] clockHistory = new int[this.ui];
-            double[] coreHistory = new double[this.ui];
-            double[] packageHistory = new double[this.ui];
-            double[,] coreHistoryGrid = new double[3, this.uj];
+            double[] voltageHistory = new double[this.ccdCount];
+            double[] temperatureHistory = new double[this.ccdCount];
+            double[] powerHistory = new double[this.ccdCount];
+            int[] clockHistory = new int[this.ccdCount];
+            double[] coreHistory = new double[this.ccdCount];
+            double[] packageHistory = new double[this.ccdCount];
+            double[,] coreHistoryGrid = new double[3, this.coreCount];
             double totalPower = 0;
 
-            Process primaryProcess = this.fop();
+            Process primaryProcess = this.CreatePrime95Process();
             Process secondaryProcess = this.fov();
 
             for (int channel = 0; channel < 3; channel++)
@@ -72,55 +72,55 @@ namespace CoreTuning
             {
                 // A fresh run clears every done flag. A resumed run keeps the flags and the
                 // current values as they were.
-                this.mv = new bool[this.uj];
+                this.coreCorrections = new bool[this.coreCount];
 
-                for (int core = 0; core < this.uj; core++)
+                for (int core = 0; core < this.coreCount; core++)
                 {
                     // Cores not flagged in mf take their start value from xc through the bbv
                     // index; flagged cores start from their stored mm value.
                     if (!this.mf[core])
                     {
-                        this.mt[core] = this.xc[this.bbv[core]];
+                        this.coSearchValues[core] = this.loadedCorrections[this.coreMap[core]];
                     }
                     else
                     {
-                        this.mt[core] = this.mm[core];
+                        this.coSearchValues[core] = this.coSearchStartValues[core];
                     }
                 }
             }
 
             // The limits are set before the targets are logged, so the log shows the values in
             // force for the whole search.
-            this.bfk(this.ly);
-            this.bfi(this.ma);
-            this.frn(this.mb);
-            this.fro(this.lz);
-            this.frl(1);
-            this.frp(this.mc);
+            this.SetPPT(this.valPPT);
+            this.SetEDC(this.valEDC);
+            this.SetTDC(this.valTDC);
+            this.SetTemp(this.valTemp);
+            this.SetFreqRed(1);
+            this.SetFreqMax(this.valFreqMax);
 
-            this.ber("Target PPT: " + this.ly.ToString());
-            this.ber("Target EDC: " + this.ma.ToString());
-            this.ber("Target TDC: " + this.mb.ToString());
-            this.ber("Target THM: " + this.lz.ToString());
-            this.ber("Target Fmax: " + this.mc.ToString());
-            this.bey(4, 0, true);
+            this.WriteLog("Target PPT: " + this.valPPT.ToString());
+            this.WriteLog("Target EDC: " + this.valEDC.ToString());
+            this.WriteLog("Target TDC: " + this.valTDC.ToString());
+            this.WriteLog("Target THM: " + this.valTemp.ToString());
+            this.WriteLog("Target Fmax: " + this.valFreqMax.ToString());
+            this.SetCoreState(4, 0, true);
 
-            if (this.nz && this.mw <= 2)
+            if (this.RunActive && this.testMode <= 2)
             {
                 try
                 {
                     // Cores whose mf entry is false are passed over here and keep their value. A
                     // resumed run begins at currentStep, not at core 0.
-                    for (int attemptCount = currentStep; attemptCount < this.uj && this.nz; attemptCount++)
+                    for (int attemptCount = currentStep; attemptCount < this.coreCount && this.RunActive; attemptCount++)
                     {
                         if (this.mf[attemptCount])
                         {
-                            while (this.nz)
+                            while (this.RunActive)
                             {
                                 // On the first pass of a resumed run the loop only continues if
                                 // phase 1 was the one stopped; any other saved phase leaves phase
                                 // 1 without testing.
-                                if (isRunning && this.mw != 1)
+                                if (isRunning && this.testMode != 1)
                                 {
                                     break;
                                 }
@@ -133,22 +133,22 @@ namespace CoreTuning
                                 }
 
                                 loopIndex = 0;
-                                this.mw = 1;
-                                this.ber("\n");
-                                this.ber("STEP #" + this.oa + " PHASE: " + this.mw);
-                                this.ber("CORE#" + (attemptCount + 1) + " AMD CO: " + this.mt[attemptCount]);
-                                this.ber(1, attemptCount, this.LogFolders[0], false);
+                                this.testMode = 1;
+                                this.WriteLog("\n");
+                                this.WriteLog("STEP #" + this.oa + " PHASE: " + this.testMode);
+                                this.WriteLog("CORE#" + (attemptCount + 1) + " AMD CO: " + this.coSearchValues[attemptCount]);
+                                this.Set_and_verify(1, attemptCount, this.LogFolders[0], false);
                                 await Task.Delay(3000);
 
                                 // Running total of the enabled durations so far. phase ends each
                                 // test at its own slice, while stepIndex is the full budget.
                                 int maxAttempts = 0;
 
-                                for (int countdown = 0; countdown < 3 && this.nz; countdown++)
+                                for (int countdown = 0; countdown < 3 && this.RunActive; countdown++)
                                 {
                                     if (this.ChannelEnabled[countdown])
                                     {
-                                        this.zw.Value = 0;
+                                        this.progressBar.Value = 0;
 
                                         minVoltage = 0;
                                         maxVoltage = 0;
@@ -162,12 +162,12 @@ namespace CoreTuning
                                         // its own 120000 ms.
                                         phase = 1000 * maxAttempts;
 
-                                        this.ber(1, attemptCount, this.LogFolders[countdown + 1], true);
+                                        this.Set_and_verify(1, attemptCount, this.LogFolders[countdown + 1], true);
                                         await Task.Delay(3000);
-                                        this.bes(this.ChannelCommandRates[countdown], this.ChannelTimings[countdown], 1, this.ChannelCodes[countdown], 1, this.ChannelFlags[countdown]);
+                                        this.WriteStressConfig(this.ChannelCommandRates[countdown], this.ChannelTimings[countdown], 1, this.ChannelCodes[countdown], 1, this.ChannelFlags[countdown]);
                                         await Task.Delay(1000);
-                                        this.bes("Test #" + (countdown + 1) + " started!");
-                                        this.ber("FFT MIN: " + this.ChannelCommandRates[countdown] + "    FFT MAX: " + this.ChannelTimings[countdown] + "    DURATION: " + this.ChannelVoltages[countdown] + "    MODE: " + this.bfl(countdown) + "    SMT: " + this.bfm(countdown));
+                                        this.SetStatus("Test #" + (countdown + 1) + " started!");
+                                        this.WriteLog("FFT MIN: " + this.ChannelCommandRates[countdown] + "    FFT MAX: " + this.ChannelTimings[countdown] + "    DURATION: " + this.ChannelVoltages[countdown] + "    MODE: " + this.GetTypeLabel(countdown) + "    SMT: " + this.bfm(countdown));
                                         primaryProcess.Start();
                                         await Task.Delay(2000);
 
@@ -176,11 +176,11 @@ namespace CoreTuning
                                         // process has started.
                                         if (this.ChannelFlags[countdown])
                                         {
-                                            this.ber(attemptCount, ref timestampTicks);
+                                            this.BuildAffinityMask(attemptCount, ref timestampTicks);
                                         }
                                         else
                                         {
-                                            this.bes(attemptCount, ref timestampTicks);
+                                            this.BuildSingleThreadMask(attemptCount, ref timestampTicks);
                                         }
 
                                         // Pins the stress run to the mask for this core so that
@@ -188,18 +188,18 @@ namespace CoreTuning
                                         primaryProcess.ProcessorAffinity = (IntPtr)(long)timestampTicks;
 
                                         await Task.Delay(1000);
-                                        this.bey(1, attemptCount, false);
+                                        this.SetCoreState(1, attemptCount, false);
                                         await Task.Delay(1000);
 
                                         primaryProcess.PriorityClass = ProcessPriorityClass.High;
 
                                         // Polls every 250 ms. A crash, a "FATAL ERROR" line,
                                         // reaching phase, or nz going false ends the loop.
-                                        while (loopIndex <= stepIndex && this.nz)
+                                        while (loopIndex <= stepIndex && this.RunActive)
                                         {
-                                            if (!((Control)this.abn).Enabled)
+                                            if (!((Control)this.pauseButton).Enabled)
                                             {
-                                                ((Control)this.abn).Enabled = true;
+                                                ((Control)this.pauseButton).Enabled = true;
                                             }
 
                                             await this.RunProcessAffinityAsync(primaryProcess, 1, timestampTicks, attemptCount);
@@ -208,20 +208,20 @@ namespace CoreTuning
 
                                             // Refresh is required first; without it HasExited and
                                             // other process data can be stale.
-                                            if (primaryProcess.HasExited && this.nz)
+                                            if (primaryProcess.HasExited && this.RunActive)
                                             {
-                                                this.bey(1, attemptCount, true);
+                                                this.SetCoreState(1, attemptCount, true);
 
-                                                this.bes(false);
-                                                this.ber("\n");
-                                                this.ber("Prime95 crashed!");
+                                                this.SetTestActive(false);
+                                                this.WriteLog("\n");
+                                                this.WriteLog("Prime95 crashed!");
 
                                                 hasError = true;
 
                                                 break;
                                             }
 
-                                            if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Prime95\\results.txt") && this.nz)
+                                            if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Prime95\\results.txt") && this.RunActive)
                                             {
                                                 // The file may still be locked while the stress
                                                 // process writes it. Up to 10 tries 333 ms apart,
@@ -245,11 +245,11 @@ namespace CoreTuning
                                                 {
                                                     hasError = true;
 
-                                                    this.bey(1, attemptCount, true);
+                                                    this.SetCoreState(1, attemptCount, true);
 
-                                                    this.bes(false);
-                                                    this.ber("\n");
-                                                    this.bes("CORE#" + (attemptCount + 1) + " CO " + this.mt[attemptCount] + " unstable, CO is reduced.");
+                                                    this.SetTestActive(false);
+                                                    this.WriteLog("\n");
+                                                    this.SetStatus("CORE#" + (attemptCount + 1) + " CO " + this.coSearchValues[attemptCount] + " unstable, CO is reduced.");
 
                                                     await this.fou();
 
@@ -264,37 +264,37 @@ namespace CoreTuning
                                             // average.
                                             if (minVoltage == 0)
                                             {
-                                                minVoltage = this.bbr.cip;
+                                                minVoltage = this.voltageSource.TargetVoltage;
                                             }
                                             else
                                             {
-                                                minVoltage = Math.Round((minVoltage + this.bbr.cip) / 2, 3);
+                                                minVoltage = Math.Round((minVoltage + this.voltageSource.TargetVoltage) / 2, 3);
                                             }
 
                                             if (maxVoltage == 0)
                                             {
-                                                maxVoltage = this.bbt.cgl[attemptCount];
+                                                maxVoltage = this.telemetry.CoreFrequencies[attemptCount];
                                             }
                                             else
                                             {
-                                                maxVoltage = Math.Round((maxVoltage + this.bbt.cgl[attemptCount]) / 2, 0);
+                                                maxVoltage = Math.Round((maxVoltage + this.telemetry.CoreFrequencies[attemptCount]) / 2, 0);
                                             }
                                             if (minTemperature == 0)
                                             {
-                                                minTemperature = this.bbt.cgh[attemptCount];
+                                                minTemperature = this.telemetry.CoreTemperatures[attemptCount];
                                             }
                                             else
                                             {
-                                                minTemperature = Math.Round((minTemperature + this.bbt.cgh[attemptCount]) / 2, 1);
+                                                minTemperature = Math.Round((minTemperature + this.telemetry.CoreTemperatures[attemptCount]) / 2, 1);
                                             }
 
                                             if (maxTemperature == 0)
                                             {
-                                                maxTemperature = this.bbt.cgg[attemptCount];
+                                                maxTemperature = this.telemetry.CoreVids[attemptCount];
                                             }
                                             else
                                             {
-                                                maxTemperature = Math.Round((maxTemperature + this.bbt.cgg[attemptCount]) / 2, 3);
+                                                maxTemperature = Math.Round((maxTemperature + this.telemetry.CoreVids[attemptCount]) / 2, 3);
                                             }
 
                                             // Stores the gap between the averaged cgg and cip
@@ -307,7 +307,7 @@ namespace CoreTuning
                                             {
                                                 // Progress as a percentage of the full budget. With
                                                 // a 180000 ms budget, 90000 ms shows 50.
-                                                this.zw.Value = loopIndex * 100 / stepIndex;
+                                                this.progressBar.Value = loopIndex * 100 / stepIndex;
                                             }
 
                                             loopIndex += 250;
@@ -322,18 +322,18 @@ namespace CoreTuning
                                             }
                                         }
 
-                                        ((Control)this.abn).Enabled = false;
+                                        ((Control)this.pauseButton).Enabled = false;
 
-                                        this.zw.Value = 0;
+                                        this.progressBar.Value = 0;
 
                                         if (!hasError)
                                         {
-                                            this.bey(1, attemptCount, true);
+                                            this.SetCoreState(1, attemptCount, true);
 
-                                            if (this.nz)
+                                            if (this.RunActive)
                                             {
-                                                this.bes(false);
-                                                this.ber("VDDCR: " + minVoltage + "    TARGET DLDO VID: " + maxTemperature + "    FREQUENCY: " + maxVoltage + "    TEMPERATURE: " + minTemperature);
+                                                this.SetTestActive(false);
+                                                this.WriteLog("VDDCR: " + minVoltage + "    TARGET DLDO VID: " + maxTemperature + "    FREQUENCY: " + maxVoltage + "    TEMPERATURE: " + minTemperature);
                                             }
                                         }
                                         else
@@ -348,15 +348,15 @@ namespace CoreTuning
 
                                 this.oa++;
 
-                                if (this.nz)
+                                if (this.RunActive)
                                 {
                                     if (hasError)
                                     {
                                         // A failure raises the value by 2 and marks the core done.
                                         // The next pass is then a confirmation run at the new
                                         // value.
-                                        this.mt[attemptCount] += 2;
-                                        this.mv[attemptCount] = true;
+                                        this.coSearchValues[attemptCount] += 2;
+                                        this.coreCorrections[attemptCount] = true;
                                         hasError = false;
                                     }
                                     else
@@ -364,7 +364,7 @@ namespace CoreTuning
                                         // A clean pass on a core already marked done ends the
                                         // search for that core. Its mu takes the largest grid
                                         // value among the enabled tests.
-                                        if (this.mv[attemptCount])
+                                        if (this.coreCorrections[attemptCount])
                                         {
                                             bool on = false;
 
@@ -374,12 +374,12 @@ namespace CoreTuning
                                                 {
                                                     if (!on)
                                                     {
-                                                        this.mu[attemptCount] = (int)coreHistoryGrid[channel, attemptCount];
+                                                        this.adjustVidOffsets[attemptCount] = (int)coreHistoryGrid[channel, attemptCount];
                                                         on = true;
                                                     }
-                                                    else if (coreHistoryGrid[channel, attemptCount] > this.mu[attemptCount])
+                                                    else if (coreHistoryGrid[channel, attemptCount] > this.adjustVidOffsets[attemptCount])
                                                     {
-                                                        this.mu[attemptCount] = (int)coreHistoryGrid[channel, attemptCount];
+                                                        this.adjustVidOffsets[attemptCount] = (int)coreHistoryGrid[channel, attemptCount];
                                                     }
                                                 }
                                             }
@@ -388,11 +388,11 @@ namespace CoreTuning
                                         }
                                         else
                                         {
-                                            if (!this.mv[attemptCount])
+                                            if (!this.coreCorrections[attemptCount])
                                             {
                                                 // A clean pass at the floor of -StepMhz ends the
                                                 // search the same way as a confirmed value.
-                                                if (this.mt[attemptCount] == (this.StepMhz * -1))
+                                                if (this.coSearchValues[attemptCount] == (this.StepMhz * -1))
                                                 {
                                                     bool add = false;
 
@@ -402,17 +402,17 @@ namespace CoreTuning
                                                         {
                                                             if (!add)
                                                             {
-                                                                this.mu[attemptCount] = (int)coreHistoryGrid[channel, attemptCount];
+                                                                this.adjustVidOffsets[attemptCount] = (int)coreHistoryGrid[channel, attemptCount];
                                                                 add = true;
                                                             }
-                                                            else if (coreHistoryGrid[channel, attemptCount] > this.mu[attemptCount])
+                                                            else if (coreHistoryGrid[channel, attemptCount] > this.adjustVidOffsets[attemptCount])
                                                             {
-                                                                this.mu[attemptCount] = (int)coreHistoryGrid[channel, attemptCount];
+                                                                this.adjustVidOffsets[attemptCount] = (int)coreHistoryGrid[channel, attemptCount];
                                                             }
                                                         }
                                                     }
 
-                                                    this.mv[attemptCount] = true;
+                                                    this.coreCorrections[attemptCount] = true;
 
                                                     break;
                                                 }
@@ -422,12 +422,12 @@ namespace CoreTuning
                                                     // is tested again. It is clamped at -StepMhz;
                                                     // reaching the clamp marks the core done, so the
                                                     // next pass is the last one.
-                                                    this.mt[attemptCount] -= this.me;
+                                                    this.coSearchValues[attemptCount] -= this.coSearchStepDown;
 
-                                                    if (this.mt[attemptCount] <= (this.StepMhz * -1))
+                                                    if (this.coSearchValues[attemptCount] <= (this.StepMhz * -1))
                                                     {
-                                                        this.mt[attemptCount] = (this.StepMhz * -1);
-                                                        this.mv[attemptCount] = true;
+                                                        this.coSearchValues[attemptCount] = (this.StepMhz * -1);
+                                                        this.coreCorrections[attemptCount] = true;
                                                     }
                                                 }
                                             }
@@ -442,7 +442,7 @@ namespace CoreTuning
 
                             // Phase 2, enabled by mr, runs a second workload on the same core. It
                             // only checks that the process stays alive for the set time.
-                            if (this.mr && this.nz)
+                            if (this.coSearchCinebench && this.RunActive)
                             {
                                 if (isRunning)
                                 {
@@ -450,39 +450,39 @@ namespace CoreTuning
                                 }
 
                                 MainForm.SetLoadShare(100d / this.ProcessorCount * 0.75);
-                                this.zw.Value = 0;
-                                this.mw = 2;
+                                this.progressBar.Value = 0;
+                                this.testMode = 2;
                                 // Refreshes timestampTicks to the mask for this core, and it is
                                 // applied below after the process starts.
-                                this.bes(attemptCount, ref timestampTicks);
+                                this.BuildSingleThreadMask(attemptCount, ref timestampTicks);
 
                                 int maxAttempts = 0;
 
-                                this.ber("\n");
-                                this.ber("STEP #" + this.oa + " PHASE: " + this.mw);
-                                this.ber("CORE#" + (attemptCount + 1) + " AMD CO: " + this.mt[attemptCount]);
-                                this.ber(1, attemptCount, this.LogFolders[0], true);
+                                this.WriteLog("\n");
+                                this.WriteLog("STEP #" + this.oa + " PHASE: " + this.testMode);
+                                this.WriteLog("CORE#" + (attemptCount + 1) + " AMD CO: " + this.coSearchValues[attemptCount]);
+                                this.Set_and_verify(1, attemptCount, this.LogFolders[0], true);
 
                                 for (int channel = 0; channel < 3; channel++)
                                 {
                                     if (this.ChannelEnabled[channel])
                                     {
-                                        this.ber(1, attemptCount, this.LogFolders[channel + 1], false);
+                                        this.Set_and_verify(1, attemptCount, this.LogFolders[channel + 1], false);
                                     }
                                 }
 
-                                while (this.nz)
+                                while (this.RunActive)
                                 {
-                                    this.zw.Value = 0;
+                                    this.progressBar.Value = 0;
                                     bool cancelled = false;
                                     // The form is minimized for the 18 s start-up wait and
                                     // restored afterwards. The wait still ends early if nz turns
                                     // false.
                                     this.WindowState = FormWindowState.Minimized;
                                     secondaryProcess.Start();
-                                    this.bes("Test CB23 started!");
+                                    this.SetStatus("Test CB23 started!");
 
-                                    for (int countdown = 0; countdown < 18000 && this.nz; countdown += 1000)
+                                    for (int countdown = 0; countdown < 18000 && this.RunActive; countdown += 1000)
                                     {
                                         await Task.Delay(1000);
                                     }
@@ -490,7 +490,7 @@ namespace CoreTuning
                                     this.WindowState = FormWindowState.Normal;
                                     secondaryProcess.ProcessorAffinity = (IntPtr)(long)timestampTicks;
                                     await Task.Delay(1000);
-                                    this.bey(1, attemptCount, false);
+                                    this.SetCoreState(1, attemptCount, false);
                                     await Task.Delay(1000);
 
                                     secondaryProcess.PriorityClass = ProcessPriorityClass.High;
@@ -498,7 +498,7 @@ namespace CoreTuning
                                     // process in each listing.
                                     maxAttempts = secondaryProcess.Id;
 
-                                    for (int countdown = 1; countdown <= 120 && this.nz; countdown++)
+                                    for (int countdown = 1; countdown <= 120 && this.RunActive; countdown++)
                                     {
                                         cancelled = false;
 
@@ -526,11 +526,11 @@ namespace CoreTuning
                                         // again at the new value.
                                         if (!cancelled)
                                         {
-                                            this.bey(1, attemptCount, true);
-                                            this.bes(false);
-                                            this.ber("\n");
-                                            this.bes("CORE#" + (attemptCount + 1) + " CO " + this.mt[attemptCount] + " unstable, CO is reduced.");
-                                            this.mt[attemptCount] += 2;
+                                            this.SetCoreState(1, attemptCount, true);
+                                            this.SetTestActive(false);
+                                            this.WriteLog("\n");
+                                            this.SetStatus("CORE#" + (attemptCount + 1) + " CO " + this.coSearchValues[attemptCount] + " unstable, CO is reduced.");
+                                            this.coSearchValues[attemptCount] += 2;
 
                                             break;
                                         }
@@ -538,17 +538,17 @@ namespace CoreTuning
                                         await Task.Delay(1000);
                                         // Each second of the 120 s run adds 0.83, so the bar
                                         // reaches about 100 at the end.
-                                        this.zw.Value = (int)Math.Round(0.83 * countdown, 0);
+                                        this.progressBar.Value = (int)Math.Round(0.83 * countdown, 0);
                                     }
 
-                                    this.zw.Value = 0;
+                                    this.progressBar.Value = 0;
 
                                     // Here cancelled means the process was still alive through
                                     // every check, so the core passed and phase 2 ends.
                                     if (cancelled)
                                     {
-                                        this.bey(1, attemptCount, true);
-                                        this.bes(false);
+                                        this.SetCoreState(1, attemptCount, true);
+                                        this.SetTestActive(false);
 
                                         break;
                                     }
@@ -568,7 +568,7 @@ namespace CoreTuning
             }
 
             // Phase 3, enabled by ms, tests all flagged cores together with a shared affinity tv.
-            if (this.nz && this.mw <= 3 && this.ms)
+            if (this.RunActive && this.testMode <= 3 && this.coSearchAllCore)
             {
                 try
                 {
@@ -577,103 +577,103 @@ namespace CoreTuning
                         // A fresh run raises every flagged core by 12 (mx) and then lowers them by
                         // 2 per clean round. For example, -30 becomes -18, and after clean rounds
                         // it goes -20, -22 and so on, back toward the value found per core.
-                        this.mx = 12;
-                        this.mv = new bool[this.uj];
+                        this.coSearchAllCoreOffset = 12;
+                        this.coreCorrections = new bool[this.coreCount];
 
-                        for (int core = 0; core < this.uj; core++)
+                        for (int core = 0; core < this.coreCount; core++)
                         {
                             if (this.mf[core])
                             {
-                                this.mt[core] += this.mx;
+                                this.coSearchValues[core] += this.coSearchAllCoreOffset;
                             }
                         }
                     }
 
-                    this.mw = 3;
+                    this.testMode = 3;
 
-                    this.ber(1, 0, this.LogFolders[0], true);
+                    this.Set_and_verify(1, 0, this.LogFolders[0], true);
 
                     for (int channel = 0; channel < 3; channel++)
                     {
                         if (this.ChannelEnabled[channel])
                         {
-                            this.ber(1, 0, this.LogFolders[channel + 1], false);
+                            this.Set_and_verify(1, 0, this.LogFolders[channel + 1], false);
                         }
                     }
 
                     await Task.Delay(3000);
 
-                    this.bes(8, 8, 1, 0, this.uj, true);
+                    this.WriteStressConfig(8, 8, 1, 0, this.coreCount, true);
 
-                    while (this.nz)
+                    while (this.RunActive)
                     {
                         // Ends once every core is marked done, unless this is the first pass of a
                         // resumed run.
-                        if (!this.mv.Contains(false) && !isRunning)
+                        if (!this.coreCorrections.Contains(false) && !isRunning)
                         {
                             break;
                         }
 
                         // Each round runs the test twice. Setting attemptCount to -1 on a failure
                         // makes the loop restart at 0 and run both tests again.
-                        for (int attemptCount = 0; attemptCount < 2 && this.nz; attemptCount++)
+                        for (int attemptCount = 0; attemptCount < 2 && this.RunActive; attemptCount++)
                         {
                             if (attemptCount <= 0)
                             {
                                 this.bgw();
                             }
 
-                            this.bes("Test #" + (attemptCount + 1) + " started!");
+                            this.SetStatus("Test #" + (attemptCount + 1) + " started!");
 
                             primaryProcess.Start();
                             await Task.Delay(2000);
 
-                            primaryProcess.ProcessorAffinity = this.tv;
+                            primaryProcess.ProcessorAffinity = this.stressAffinity;
                             await Task.Delay(1000);
 
-                            this.bey(5, 0, false);
-                            this.ber("Init", ref voltageHistory, ref temperatureHistory, ref powerHistory, ref clockHistory, ref coreHistory, ref packageHistory, ref minVoltage);
+                            this.SetCoreState(5, 0, false);
+                            this.CPU("Init", ref voltageHistory, ref temperatureHistory, ref powerHistory, ref clockHistory, ref coreHistory, ref packageHistory, ref minVoltage);
 
                             // 60 one-second polls make one test about a minute long. Each poll
                             // adds 1.6666 to the bar, so it ends at about 100.
-                            for (int maxAttempts = 1; maxAttempts <= 60 && this.nz; maxAttempts++)
+                            for (int maxAttempts = 1; maxAttempts <= 60 && this.RunActive; maxAttempts++)
                             {
-                                if (!((Control)this.abn).Enabled)
+                                if (!((Control)this.pauseButton).Enabled)
                                 {
-                                    ((Control)this.abn).Enabled = true;
+                                    ((Control)this.pauseButton).Enabled = true;
                                 }
 
                                 await this.RunProcessAffinityAsync(primaryProcess, 1, timestampTicks, 0);
 
                                 await Task.Delay(1000);
 
-                                this.zw.Value = (int)Math.Round(1.6666 * maxAttempts, 0);
+                                this.progressBar.Value = (int)Math.Round(1.6666 * maxAttempts, 0);
                                 primaryProcess.Refresh();
 
-                                if (primaryProcess.HasExited && this.nz)
+                                if (primaryProcess.HasExited && this.RunActive)
                                 {
-                                    this.ber("\n");
-                                    this.bes("Prime95 crashed!");
+                                    this.WriteLog("\n");
+                                    this.SetStatus("Prime95 crashed!");
 
-                                    this.bey(4, 0, true);
-                                    this.bes(false);
+                                    this.SetCoreState(4, 0, true);
+                                    this.SetTestActive(false);
 
                                     // A failure here cannot be traced to one core, so every core
                                     // is raised by 2 and marked done.
-                                    for (int core = 0; core < this.uj; core++)
+                                    for (int core = 0; core < this.coreCount; core++)
                                     {
-                                        this.mt[core] += 2;
-                                        this.mv[core] = true;
+                                        this.coSearchValues[core] += 2;
+                                        this.coreCorrections[core] = true;
                                     }
 
-                                    this.zw.Value = 0;
+                                    this.progressBar.Value = 0;
                                     // Setting maxAttempts to 60 ends the poll loop after this
                                     // pass.
                                     maxAttempts = 60;
                                     attemptCount = -1;
                                     this.oa++;
                                 }
-                                else if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Prime95\\results.txt") && this.nz)
+                                else if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Prime95\\results.txt") && this.RunActive)
                                 {
                                     for (int countdown = 0; countdown < 10; countdown++)
                                     {
@@ -681,21 +681,21 @@ namespace CoreTuning
                                         {
                                             if (File.ReadAllText(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Prime95\\results.txt").Contains("FATAL ERROR"))
                                             {
-                                                this.ber("\n");
-                                                this.bes("One or more cores are unstable, CO is reduced.");
+                                                this.WriteLog("\n");
+                                                this.SetStatus("One or more cores are unstable, CO is reduced.");
 
-                                                this.bey(4, 0, true);
-                                                this.bes(false);
+                                                this.SetCoreState(4, 0, true);
+                                                this.SetTestActive(false);
 
-                                                for (int core = 0; core < this.uj; core++)
+                                                for (int core = 0; core < this.coreCount; core++)
                                                 {
-                                                    this.mt[core] += 2;
-                                                    this.mv[core] = true;
+                                                    this.coSearchValues[core] += 2;
+                                                    this.coreCorrections[core] = true;
                                                 }
 
                                                 await this.fou();
 
-                                                this.zw.Value = 0;
+                                                this.progressBar.Value = 0;
                                                 maxAttempts = 60;
                                                 attemptCount = -1;
                                                 this.oa++;
@@ -713,51 +713,51 @@ namespace CoreTuning
                                     }
                                 }
 
-                                this.ber("Test", ref voltageHistory, ref temperatureHistory, ref powerHistory, ref clockHistory, ref coreHistory, ref packageHistory, ref minVoltage);
+                                this.CPU("Test", ref voltageHistory, ref temperatureHistory, ref powerHistory, ref clockHistory, ref coreHistory, ref packageHistory, ref minVoltage);
                             }
 
-                            ((Control)this.abn).Enabled = false;
+                            ((Control)this.pauseButton).Enabled = false;
 
-                            this.bey(4, 0, true);
-                            this.bes(false);
-                            this.zw.Value = 0;
+                            this.SetCoreState(4, 0, true);
+                            this.SetTestActive(false);
+                            this.progressBar.Value = 0;
 
                             // A round that failed has attemptCount set to -1, so its summary is
                             // not printed.
-                            if (this.nz && attemptCount != -1)
+                            if (this.RunActive && attemptCount != -1)
                             {
-                                this.ber("Print", ref voltageHistory, ref temperatureHistory, ref powerHistory, ref clockHistory, ref coreHistory, ref packageHistory, ref minVoltage);
+                                this.CPU("Print", ref voltageHistory, ref temperatureHistory, ref powerHistory, ref clockHistory, ref coreHistory, ref packageHistory, ref minVoltage);
                             }
                         }
 
                         if (!isRunning)
                         {
-                            for (int core = 0; (core < this.uj && this.nz); core++)
+                            for (int core = 0; (core < this.coreCount && this.RunActive); core++)
                             {
                                 // Flagged cores still open step down by 2. Once mx has reached 0
                                 // or less, every core is marked done, which ends the loop on the
                                 // next check.
-                                if (this.mf[core] && !this.mv[core] && this.mx > 0)
+                                if (this.mf[core] && !this.coreCorrections[core] && this.coSearchAllCoreOffset > 0)
                                 {
-                                    this.mt[core] -= 2;
+                                    this.coSearchValues[core] -= 2;
                                 }
                                 else
                                 {
-                                    this.mv[core] = true;
+                                    this.coreCorrections[core] = true;
                                 }
                             }
 
-                            this.mx -= 2;
+                            this.coSearchAllCoreOffset -= 2;
 
-                            if (this.nz)
+                            if (this.RunActive)
                             {
-                                this.ber(1, 0, this.LogFolders[0], false);
+                                this.Set_and_verify(1, 0, this.LogFolders[0], false);
 
                                 for (int channel = 0; channel < 3; channel++)
                                 {
                                     if (this.ChannelEnabled[channel])
                                     {
-                                        this.ber(1, 0, this.LogFolders[channel + 1], false);
+                                        this.Set_and_verify(1, 0, this.LogFolders[channel + 1], false);
                                     }
                                 }
 
@@ -775,12 +775,12 @@ namespace CoreTuning
                         }
                     }
 
-                    this.bey(4, 0, true);
-                    this.bes(false);
-                    this.zw.Value = 0;
+                    this.SetCoreState(4, 0, true);
+                    this.SetTestActive(false);
+                    this.progressBar.Value = 0;
 
                     this.oa++;
-                    this.ber(false, this.uj - 1);
+                    this.ber(false, this.coreCount - 1);
                 }
                 catch
                 {
@@ -790,7 +790,7 @@ namespace CoreTuning
 
             // Phase 4 runs unless mp or mo is set. It adjusts mu per core in steps of 20 while the
             // clock limit is raised.
-            if (this.nz && this.mw <= 4 && !this.mp && !this.mo)
+            if (this.RunActive && this.testMode <= 4 && !this.coSearchNoHoc && !this.coSearchSkipHoc)
             {
                 try
                 {
@@ -800,40 +800,40 @@ namespace CoreTuning
                     }
                     else
                     {
-                        this.mv = new bool[this.uj];
+                        this.coreCorrections = new bool[this.coreCount];
                         // A fresh run starts phase 4 at core 0. A resumed run keeps currentStep
                         // and the existing done flags.
                         currentStep = 0;
                     }
 
-                    for (int attemptCount = currentStep; attemptCount < this.uj && this.nz; attemptCount++)
+                    for (int attemptCount = currentStep; attemptCount < this.coreCount && this.RunActive; attemptCount++)
                     {
                         if (this.mf[attemptCount])
                         {
-                            while (this.nz)
+                            while (this.RunActive)
                             {
                                 loopIndex = 0;
-                                this.mw = 4;
-                                this.ber("\n");
-                                this.ber("STEP #" + this.oa + " PHASE: " + this.mw);
-                                this.ber("CORE#" + (attemptCount + 1) + " HOC CO: " + this.mu[attemptCount]);
-                                this.ber(1, attemptCount, this.LogFolders[0], false);
+                                this.testMode = 4;
+                                this.WriteLog("\n");
+                                this.WriteLog("STEP #" + this.oa + " PHASE: " + this.testMode);
+                                this.WriteLog("CORE#" + (attemptCount + 1) + " HOC CO: " + this.adjustVidOffsets[attemptCount]);
+                                this.Set_and_verify(1, attemptCount, this.LogFolders[0], false);
                                 await Task.Delay(3000);
 
                                 int maxAttempts = 0;
 
-                                for (int countdown = 0; countdown < 3 && this.nz; countdown++)
+                                for (int countdown = 0; countdown < 3 && this.RunActive; countdown++)
                                 {
                                     if (this.ChannelEnabled[countdown])
                                     {
-                                        this.zw.Value = 0;
+                                        this.progressBar.Value = 0;
 
                                         minVoltage = 0;
                                         maxVoltage = 0;
                                         minTemperature = 0;
                                         maxTemperature = 0;
 
-                                        this.ber(1, attemptCount, this.LogFolders[countdown + 1], true);
+                                        this.Set_and_verify(1, attemptCount, this.LogFolders[countdown + 1], true);
                                         await Task.Delay(3000);
 
                                         maxAttempts += this.ChannelVoltages[countdown];
@@ -841,29 +841,29 @@ namespace CoreTuning
 
                                         // ug[0] is set by model: Raphael gets 4900, other models
                                         // 4200.
-                                        if (this.bdg == CpuModel.Raphael)
+                                        if (this.DetectedCpu == CpuModel.Raphael)
                                         {
-                                            this.ug[0] = 4900;
+                                            this.ccdFrequencies[0] = 4900;
                                         }
                                         else
                                         {
-                                            this.ug[0] = 4200;
+                                            this.ccdFrequencies[0] = 4200;
                                         }
 
-                                        this.bes(this.ChannelCommandRates[countdown], this.ChannelTimings[countdown], 1, this.ChannelCodes[countdown], 1, this.ChannelFlags[countdown]);
+                                        this.WriteStressConfig(this.ChannelCommandRates[countdown], this.ChannelTimings[countdown], 1, this.ChannelCodes[countdown], 1, this.ChannelFlags[countdown]);
                                         await Task.Delay(1000);
-                                        this.bes("Test #" + (countdown + 1) + " started!");
-                                        this.ber("FFT MIN: " + this.ChannelCommandRates[countdown] + "    FFT MAX: " + this.ChannelTimings[countdown] + "    DURATION: " + this.ChannelVoltages[countdown] + "    MODE: " + this.bfl(countdown) + "    SMT: " + this.bfm(countdown));
+                                        this.SetStatus("Test #" + (countdown + 1) + " started!");
+                                        this.WriteLog("FFT MIN: " + this.ChannelCommandRates[countdown] + "    FFT MAX: " + this.ChannelTimings[countdown] + "    DURATION: " + this.ChannelVoltages[countdown] + "    MODE: " + this.GetTypeLabel(countdown) + "    SMT: " + this.bfm(countdown));
                                         primaryProcess.Start();
                                         await Task.Delay(2000);
 
                                         if (this.ChannelFlags[countdown])
                                         {
-                                            this.ber(attemptCount, ref timestampTicks);
+                                            this.BuildAffinityMask(attemptCount, ref timestampTicks);
                                         }
                                         else
                                         {
-                                            this.bes(attemptCount, ref timestampTicks);
+                                            this.BuildSingleThreadMask(attemptCount, ref timestampTicks);
                                         }
 
                                         primaryProcess.ProcessorAffinity = (IntPtr)(long)timestampTicks;
@@ -875,18 +875,18 @@ namespace CoreTuning
                                         // Averages 20 readings of cil, about vr * 100 ms in all,
                                         // into a value in thousandths. The first reading is taken
                                         // as is and later ones are halved into it.
-                                        for (int mode = 0; mode < 20 && this.nz; mode++)
+                                        for (int mode = 0; mode < 20 && this.RunActive; mode++)
                                         {
                                             if (mode == 0)
                                             {
-                                                totalPower = (int)(this.bbr.cil * 1000);
+                                                totalPower = (int)(this.voltageSource.Vid * 1000);
                                             }
                                             else
                                             {
-                                                totalPower = (int)((this.bbr.cil * 1000 + totalPower) / 2);
+                                                totalPower = (int)((this.voltageSource.Vid * 1000 + totalPower) / 2);
                                             }
 
-                                            await Task.Delay(this.vr * 5);
+                                            await Task.Delay(this.SampleIntervalMs * 5);
                                         }
 
                                         // Caps the averaged value at 1375 before it is applied
@@ -896,44 +896,44 @@ namespace CoreTuning
                                             totalPower = 1375;
                                         }
 
-                                        this.bey(1, attemptCount, false);
+                                        this.SetCoreState(1, attemptCount, false);
                                         await Task.Delay(1000);
 
                                         // The limits are applied only after the load has settled
                                         // and the average has been measured.
-                                        this.bkl();
-                                        this.bfg(this.MaxClockMhz);
-                                        this.bes(totalPower);
+                                        this.ResetCoreOffsets();
+                                        this.SetAllCoresFrequency(this.MaxClockMhz);
+                                        this.ApplyVid(totalPower);
                                         await this.AdjustCoreFrequencyAsync(totalPower, true, attemptCount);
 
-                                        while (loopIndex <= stepIndex && this.nz)
+                                        while (loopIndex <= stepIndex && this.RunActive)
                                         {
-                                            if (!((Control)this.abn).Enabled)
+                                            if (!((Control)this.pauseButton).Enabled)
                                             {
-                                                ((Control)this.abn).Enabled = true;
+                                                ((Control)this.pauseButton).Enabled = true;
                                             }
 
                                             await this.RunProcessAffinityAsync(primaryProcess, 1, timestampTicks, attemptCount);
 
                                             primaryProcess.Refresh();
 
-                                            if (primaryProcess.HasExited && this.nz)
+                                            if (primaryProcess.HasExited && this.RunActive)
                                             {
-                                                this.bey(1, attemptCount, true);
+                                                this.SetCoreState(1, attemptCount, true);
                                                 // bfi is called on every exit from a phase 4 test,
                                                 // whether it failed or passed.
-                                                this.bfi();
+                                                this.RestoreDefaults();
 
-                                                this.bes(false);
-                                                this.ber("\n");
-                                                this.bes("Prime95 crashed!");
+                                                this.SetTestActive(false);
+                                                this.WriteLog("\n");
+                                                this.SetStatus("Prime95 crashed!");
 
                                                 hasError = true;
 
                                                 break;
                                             }
 
-                                            if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Prime95\\results.txt") && this.nz)
+                                            if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Prime95\\results.txt") && this.RunActive)
                                             {
                                                 for (int mode = 0; mode < 10; mode++)
                                                 {
@@ -952,12 +952,12 @@ namespace CoreTuning
                                                 {
                                                     hasError = true;
 
-                                                    this.bey(1, attemptCount, true);
-                                                    this.bfi();
+                                                    this.SetCoreState(1, attemptCount, true);
+                                                    this.RestoreDefaults();
 
-                                                    this.bes(false);
-                                                    this.ber("\n");
-                                                    this.bes("CORE#" + (attemptCount + 1) + " CO " + this.mu[attemptCount] + " unstable, CO is reduced.");
+                                                    this.SetTestActive(false);
+                                                    this.WriteLog("\n");
+                                                    this.SetStatus("CORE#" + (attemptCount + 1) + " CO " + this.adjustVidOffsets[attemptCount] + " unstable, CO is reduced.");
 
                                                     await this.fou();
 
@@ -967,44 +967,44 @@ namespace CoreTuning
 
                                             if (loopIndex >= 0)
                                             {
-                                                this.zw.Value = loopIndex * 100 / stepIndex;
+                                                this.progressBar.Value = loopIndex * 100 / stepIndex;
                                             }
 
                                             loopIndex += 250;
 
                                             if (minVoltage == 0)
                                             {
-                                                minVoltage = this.bbr.cip;
+                                                minVoltage = this.voltageSource.TargetVoltage;
                                             }
                                             else
                                             {
-                                                minVoltage = Math.Round((minVoltage + this.bbr.cip) / 2, 3);
+                                                minVoltage = Math.Round((minVoltage + this.voltageSource.TargetVoltage) / 2, 3);
                                             }
 
                                             if (maxVoltage == 0)
                                             {
-                                                maxVoltage = this.bbt.cgl[attemptCount];
+                                                maxVoltage = this.telemetry.CoreFrequencies[attemptCount];
                                             }
                                             else
                                             {
-                                                maxVoltage = Math.Round((maxVoltage + this.bbt.cgl[attemptCount]) / 2, 0);
+                                                maxVoltage = Math.Round((maxVoltage + this.telemetry.CoreFrequencies[attemptCount]) / 2, 0);
                                             }
                                             if (minTemperature == 0)
                                             {
-                                                minTemperature = this.bbt.cgh[attemptCount];
+                                                minTemperature = this.telemetry.CoreTemperatures[attemptCount];
                                             }
                                             else
                                             {
-                                                minTemperature = Math.Round((minTemperature + this.bbt.cgh[attemptCount]) / 2, 1);
+                                                minTemperature = Math.Round((minTemperature + this.telemetry.CoreTemperatures[attemptCount]) / 2, 1);
                                             }
 
                                             if (maxTemperature == 0)
                                             {
-                                                maxTemperature = this.bbt.cgg[attemptCount];
+                                                maxTemperature = this.telemetry.CoreVids[attemptCount];
                                             }
                                             else
                                             {
-                                                maxTemperature = Math.Round((maxTemperature + this.bbt.cgg[attemptCount]) / 2, 3);
+                                                maxTemperature = Math.Round((maxTemperature + this.telemetry.CoreVids[attemptCount]) / 2, 3);
                                             }
 
                                             await this.AdjustCoreFrequencyAsync(totalPower, false, attemptCount);
@@ -1015,17 +1015,17 @@ namespace CoreTuning
                                             }
                                         }
 
-                                        ((Control)this.abn).Enabled = false;
+                                        ((Control)this.pauseButton).Enabled = false;
 
-                                        this.zw.Value = 0;
+                                        this.progressBar.Value = 0;
 
                                         if (!hasError)
                                         {
-                                            this.bey(1, attemptCount, true);
-                                            this.bfi();
+                                            this.SetCoreState(1, attemptCount, true);
+                                            this.RestoreDefaults();
 
-                                            this.bes(false);
-                                            this.ber("VDDCR: " + minVoltage + "    TARGET DLDO VID: " + maxTemperature + "    FREQUENCY: " + maxVoltage + "    TEMPERATURE: " + minTemperature);
+                                            this.SetTestActive(false);
+                                            this.WriteLog("VDDCR: " + minVoltage + "    TARGET DLDO VID: " + maxTemperature + "    FREQUENCY: " + maxVoltage + "    TEMPERATURE: " + minTemperature);
                                         }
                                         else
                                         {
@@ -1036,10 +1036,10 @@ namespace CoreTuning
 
                                 this.oa++;
 
-                                if (this.nz)
+                                if (this.RunActive)
                                 {
                                     // A clean pass on a core already marked done ends its search.
-                                    if (this.mv[attemptCount] && !hasError)
+                                    if (this.coreCorrections[attemptCount] && !hasError)
                                     {
                                         break;
                                     }
@@ -1051,13 +1051,13 @@ namespace CoreTuning
                                             // so the next pass checks the lower value. A clean
                                             // pass on an open core raises mu by 20 and tests
                                             // again.
-                                            this.mu[attemptCount] -= 20;
-                                            this.mv[attemptCount] = true;
+                                            this.adjustVidOffsets[attemptCount] -= 20;
+                                            this.coreCorrections[attemptCount] = true;
                                             hasError = false;
                                         }
-                                        else if (!this.mv[attemptCount])
+                                        else if (!this.coreCorrections[attemptCount])
                                         {
-                                            this.mu[attemptCount] += 20;
+                                            this.adjustVidOffsets[attemptCount] += 20;
                                         }
                                     }
                                 }
@@ -1077,32 +1077,32 @@ namespace CoreTuning
                 }
             }
 
-            if (this.nz && this.mq)
+            if (this.RunActive && this.coSearchCoreSweep)
             {
-                await this.ber(primaryProcess);
+                await this.RunCoreSweep(primaryProcess);
             }
 
             // The values are written back only when the search was not stopped. Both xc, through
             // bbv, and mm get the final value of each flagged core.
-            if (this.nz)
+            if (this.RunActive)
             {
-                for (int core = 0; core < this.uj; core++)
+                for (int core = 0; core < this.coreCount; core++)
                 {
                     if (this.mf[core])
                     {
-                        this.xc[this.bbv[core]] = this.mt[core];
-                        this.mm[core] = this.mt[core];
+                        this.loadedCorrections[this.coreMap[core]] = this.coSearchValues[core];
+                        this.coSearchStartValues[core] = this.coSearchValues[core];
                     }
                 }
 
-                this.fqt(1);
-                this.bga();
+                this.SaveStageResults(1);
+                this.UpdateResultsView();
                 this.biq();
                 this.bio();
             }
 
             // bfl runs on every exit, including a stop, after all phases end.
-            this.bfl();
+            this.RestoreStockLimits();
         }
     }
 }

@@ -130,11 +130,6 @@ namespace CoreTuning
 		/// <summary>A GPU operation (PowerPlay write, driver restart, tuning run) is in progress.</summary>
 		private bool GpuBusy;
 
-		private int[] ScanCurveValues
-		{
-			get { return this.loadedCorrections; }
-		}
-
 		/// <summary>Per core: the CO values the last accepted diagnostic found; a new run's values replace them only when ShouldApplyResults agrees.</summary>
 		private int[] CoreCurveValues
 		{
@@ -143,26 +138,10 @@ namespace CoreTuning
 
 		private int[] coreCurveValueArray;
 
-		private int[] ScanCurveOffsets
-		{
-			get { return this.corrections; }
-		}
-
-		private bool[] ScanCurveFlags
-		{
-			get { return this.coreCorrections; }
-		}
-
-		/// <summary>The cores in CPPC order (best first), as the dialog lists them.</summary>
-		private int[] CoreOrder
-		{
-			get { return this.cppcRanking; }
-		}
-
 		/// <summary>The user's Curve Optimizer values are in force (some core has a CO other than 0).</summary>
 		private bool CurveOptimizerActive
 		{
-			get { return this.CoValues.Take(this.coreCount).Any(value => value != 0); }
+			get { return this.loadedCorrections.Take(this.coreCount).Any(value => value != 0); }
 		}
 
 		/// <summary>Shut the PC down when a diagnostic run ends (check box on the OPTIONS page).</summary>
@@ -520,11 +499,6 @@ namespace CoreTuning
 			}
 		}
 
-		private void bff(bool on, int kind, bool resumed)
-		{
-			this.SetTestIndicator(on, kind, resumed);
-		}
-
 		/// <summary>Locks the window while a stage runs; STOP stays usable. Unlocks it while paused and after the stage.</summary>
 		private void SetRunningUi(bool running)
 		{
@@ -593,10 +567,10 @@ namespace CoreTuning
 			switch (stage)
 			{
 				case 1:
-					line += "CO " + JoinValues(this.ScanCurveValues.Take(this.coreCount).ToArray());
+					line += "CO " + JoinValues(this.loadedCorrections.Take(this.coreCount).ToArray());
 					break;
 				case 2:
-					line += "HYBRID OC " + JoinValues(this.ScanCurveOffsets.Take(this.coreCount).ToArray());
+					line += "HYBRID OC " + JoinValues(this.ccdTargetVids.Take(this.coreCount).ToArray());
 					break;
 				default:
 					lock (this.LogLock)
@@ -620,7 +594,7 @@ namespace CoreTuning
 			this.diagnosticResultsGrid.Rows.Clear();
 			for (int core = 0; core < this.coreCount; core++)
 			{
-				this.diagnosticResultsGrid.Rows.Add("C" + (core + 1).ToString("00"), this.mf[core] ? "yes" : "no", this.ScanCurveValues[core], this.CoreCurveValues[core], this.ScanCurveOffsets[core], this.ScanCurveFlags[core] ? "yes" : "no");
+				this.diagnosticResultsGrid.Rows.Add("C" + (core + 1).ToString("00"), this.mf[core] ? "yes" : "no", this.loadedCorrections[core], this.CoreCurveValues[core], this.ccdTargetVids[core], this.coreCorrections[core] ? "yes" : "no");
 			}
 			this.RefreshCoreView(true);
 		}
@@ -639,11 +613,11 @@ namespace CoreTuning
 				{
 					continue;
 				}
-				if (this.ScanCurveValues[core] < -this.StepMhz)
+				if (this.loadedCorrections[core] < -this.StepMhz)
 				{
 					return false;
 				}
-				if (this.ScanCurveValues[core] != this.CoreCurveValues[core])
+				if (this.loadedCorrections[core] != this.CoreCurveValues[core])
 				{
 					differs = true;
 				}
@@ -693,14 +667,6 @@ namespace CoreTuning
 
 		#region Other names (one-line forwarders)
 
-		private bool nz { get { return this.RunActive; } set { this.RunActive = value; } }
-
-		private int uj { get { return this.coreCount; } }
-
-		private ProgressBar zw { get { return this.progressBar; } }
-
-		private Control abn { get { return this.pauseButton; } }
-
 		/// <summary>Per core: selected for the tests (every core until the dialog says otherwise).</summary>
 		private bool[] mf
 		{
@@ -713,14 +679,6 @@ namespace CoreTuning
 				return this.DiagCoreStageCores;
 			}
 		}
-
-		private void bey(int mode, int core, bool restore) { this.SetCoreState(mode, core, restore); }
-
-		private void bes(bool active) { this.SetTestActive(active); }
-
-		private void ber(int core, ref ulong mask) { this.BuildAffinityMask(core, ref mask); }
-
-		private Task ber(Process process) { return this.RunCoreSweep(process); }
 
 		#endregion
 	}

@@ -25,14 +25,14 @@ namespace CoreTuning
                     // The warning applies only to single-CCD Raphael parts whose reported max
                     // boost is at or below the listed per-model threshold. Other names never
                     // match, so no warning is shown for them.
-                    bool lowFmax = (CpuName == "AMD Ryzen 5 7600 6-Core Processor" && MaxBoostClock <= 5275)
-                        || (CpuName == "AMD Ryzen 5 7600X 6-Core Processor" && MaxBoostClock <= 5475)
-                        || (CpuName == "AMD Ryzen 7 7700 8-Core Processor" && MaxBoostClock <= 5475)
-                        || (CpuName == "AMD Ryzen 7 7700X 8-Core Processor" && MaxBoostClock <= 5575)
-                        || (CpuName == "AMD Ryzen 7 7700X3D 8-Core Processor" && MaxBoostClock <= 5175);
+                    bool lowFmax = (CpuName == "AMD Ryzen 5 7600 6-Core Processor" && StockFmax <= 5275)
+                        || (CpuName == "AMD Ryzen 5 7600X 6-Core Processor" && StockFmax <= 5475)
+                        || (CpuName == "AMD Ryzen 7 7700 8-Core Processor" && StockFmax <= 5475)
+                        || (CpuName == "AMD Ryzen 7 7700X 8-Core Processor" && StockFmax <= 5575)
+                        || (CpuName == "AMD Ryzen 7 7700X3D 8-Core Processor" && StockFmax <= 5175);
                     if (lowFmax)
                     {
-                        MessageDialog.Display("WARNING!", "For the most accurate diagnosis, set Fmax to +200 MHz in the BIOS!", Location.X + 640 - 300, Location.Y + 384 - 100);
+                        MessageDialog.ShowMessage("WARNING!", "For the most accurate diagnosis, set Fmax to +200 MHz in the BIOS!", Location.X + 640 - 300, Location.Y + 384 - 100);
                     }
                 }
 
@@ -55,7 +55,7 @@ namespace CoreTuning
                     return;
                 }
 
-                int cpuResult = BenchmarkRunner.Configure(ShowWarnings, QuickMode, DetectedCpu.ToString(), CoreCount, threadCount, CoreOrder,
+                int cpuResult = BenchmarkRunner.Configure(ShowWarnings, QuickMode, DetectedCpu.ToString(), coreCount, threadCount, cppcRanking,
                     ref DiagCoreStage, ref DiagCoreStageExtended, ref DiagCoreStageCycles, ref DiagCoreStageCores,
                     ref DiagUseAvx, ref DiagUseFma, ref DiagUseSse, ref DiagSweepStage, ref DiagSweepDuration,
                     ref DiagProfileStage, ref DiagProfileExtended, ref DiagProfileParam1, ref DiagProfileParam2,
@@ -180,9 +180,9 @@ namespace CoreTuning
                     Array.Copy(ScanLimits, CoreTemps, 9);
                     Array.Copy(ScanFlags, CoreFlags, 9);
                     Array.Copy(ScanCounts, CoreLoads, 9);
-                    Array.Copy(ScanCurveValues, CoreCurveValues, CoreCount);
-                    Array.Copy(ScanCurveOffsets, CoreCurveOffsets, CoreCount);
-                    Array.Copy(ScanCurveFlags, CoreCurveFlags, CoreCount);
+                    Array.Copy(loadedCorrections, CoreCurveValues, coreCount);
+                    Array.Copy(ccdTargetVids, CoreCurveOffsets, coreCount);
+                    Array.Copy(coreCorrections, CoreCurveFlags, coreCount);
                 }
 
                 FinishDiagnostics();
@@ -194,7 +194,7 @@ namespace CoreTuning
                 }
                 else if (!ShutdownWhenDone && RunActive)
                 {
-                    MessageDialog.Display("The diagnostic process successfully completed!", "", Location.X + 640 - 300, Location.Y + 384 - 100);
+                    MessageDialog.ShowMessage("The diagnostic process successfully completed!", "", Location.X + 640 - 300, Location.Y + 384 - 100);
                     RestoreFocus();
                 }
             }
@@ -242,15 +242,15 @@ namespace CoreTuning
                         Location.X + 640 - 300, Location.Y + 384 - 100);
                     if (answer == "1")
                     {
-                        BackupGpuSettings(SelectedGpu);
+                        StopGpuDriver(SelectedGpu);
                         // The order matters. The current PowerPlay table is dumped to a per-GPU
                         // temp file first, then the default table is restored, then the dump is
                         // imported back. The temp file name carries the GPU index, so each adapter
                         // has its own file.
-                        DumpPowerPlay(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + SelectedGpu + ".pp");
-                        RestorePowerPlay(DefaultPowerPlayTables[SelectedGpu]);
-                        ImportPowerPlay(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + SelectedGpu + ".pp");
-                        ResetGpuOverrides(SelectedGpu);
+                        SavePowerTable(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + SelectedGpu + ".pp");
+                        WriteTable(vbiosTables[SelectedGpu]);
+                        ApplyTableFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + SelectedGpu + ".pp");
+                        StartGpuDriver(SelectedGpu);
                         do
                         {
                             // This loop waits at least once, then polls every 500 ms until reading
@@ -258,7 +258,7 @@ namespace CoreTuning
                             // reading stays above 65, so the GPU refresh below waits until then.
                             await Task.Delay(500);
                         }
-                        while (Telemetry.Current.Readings[8] > 65);
+                        while (Telemetry.Current.Sensors[8] > 65);
                         await RefreshGpuAsync();
                         // SuppressEvents is raised while the settings load, so control change
                         // handlers do not react to values set by code.
@@ -331,7 +331,7 @@ namespace CoreTuning
                 }
                 else if (!ShutdownWhenDone && RunActive)
                 {
-                    MessageDialog.Display("The diagnostic process successfully completed!", "", Location.X + 640 - 300, Location.Y + 384 - 100);
+                    MessageDialog.ShowMessage("The diagnostic process successfully completed!", "", Location.X + 640 - 300, Location.Y + 384 - 100);
                     RestoreFocus();
                 }
             }

@@ -43,10 +43,10 @@ namespace CoreTuning {
                 // indices share a core, so 7 gives core 3, shown as #4.
                 foreach(int failInd in this.SelectedCores) {
                     if(this.IsLogging){
-                        if(this.CoreCount == 16 || this.CoreCount == 6 || this.CoreCount == 8){
+                        if(this.coreCount == 16 || this.coreCount == 6 || this.coreCount == 8){
                             dropCore = failInd / 2;
                             dropThread = dropCore + 1;
-                        }else if(this.CoreCount == 12){
+                        }else if(this.coreCount == 12){
                             if(failInd <= 11){
                                 dropCore = failInd / 2;
                                 dropThread = dropCore + 1;
@@ -56,10 +56,10 @@ namespace CoreTuning {
                             }
                         }
                     }else{
-                        if(this.CoreCount == 16 || this.CoreCount == 6 || this.CoreCount == 8){
+                        if(this.coreCount == 16 || this.coreCount == 6 || this.coreCount == 8){
                             dropCore = failInd;
                             dropThread = dropCore + 1;
-                        }else if(this.CoreCount == 12){
+                        }else if(this.coreCount == 12){
                             if(failInd <= 11){
                                 dropCore = failInd;
                                 dropThread = dropCore + 1;
@@ -96,7 +96,7 @@ namespace CoreTuning {
                         }
                     }else if(this.ErrorDetected){
                         this.WriteLog("An abnormal system shutdown was detected. Date of failure: " + this.LastErrorDate.ToString() +".");
-                        for(int j = 0;j<this.CoreCount;j++){
+                        for(int j = 0;j<this.coreCount;j++){
                             isFailedCores.Add(j);
                         }
                     }
@@ -106,7 +106,7 @@ namespace CoreTuning {
                         if(!this.ShowWarnings){
                             this.WriteLog("The help of the Assistant is possible only in the \"PRO\" version.");
                             return;
-                        }else if(this.PboMode == true && this.CoValues.Min() < 0 && this.ProfileModeEnabled == false){
+                        }else if(this.PboMode == true && this.loadedCorrections.Min() < 0 && this.ProfileModeEnabled == false){
                             // Dialog position is given as an offset from the window position read
                             // above. Answer 0 accepts the fix; any other answer restores the
                             // window and stops.
@@ -244,7 +244,7 @@ namespace CoreTuning {
         }
 
         private async Task RunBoostTest() {
-            this.BoostTestRunning = true;
+            this.RunActive = true;
             this.WindowState = FormWindowState.Minimized;
             // Cinebench writes its log next to this executable. The process starts elevated
             // through the "runas" verb.
@@ -261,7 +261,7 @@ namespace CoreTuning {
             
             // Waits at most 18 s, as 18 one-second steps, for the benchmark to come up. It stops
             // early if BoostTestRunning is cleared.
-            for (int i = 0; i<18000 && this.BoostTestRunning; i+=1000){
+            for (int i = 0; i<18000 && this.RunActive; i+=1000){
                 await Task.Delay(1000);
             }
             this.WindowState = FormWindowState.Normal;
@@ -272,20 +272,20 @@ namespace CoreTuning {
             this.WriteLog("\n");
             this.SetStatus("Boost testing started!");
             this.progressBar.Value = 0;
-            double[] avgFreq = new double[this.CoreCount];
-            double[] avgTemp = new double[this.CoreCount];
-            double[] avgVid = new double[this.CoreCount];
-            double[] avgSecondary = new double[this.CoreCount];
-            double[] avgPower = new double[this.CoreCount];
+            double[] avgFreq = new double[this.coreCount];
+            double[] avgTemp = new double[this.coreCount];
+            double[] avgVid = new double[this.coreCount];
+            double[] avgSecondary = new double[this.coreCount];
+            double[] avgPower = new double[this.coreCount];
 
-            double[] maxFreq = new double[this.CoreCount];
-            double[] maxTemp = new double[this.CoreCount];
-            double[] maxVid = new double[this.CoreCount];
-            double[] maxSecondary = new double[this.CoreCount];
-            double[] maxPower = new double[this.CoreCount];
+            double[] maxFreq = new double[this.coreCount];
+            double[] maxTemp = new double[this.coreCount];
+            double[] maxVid = new double[this.coreCount];
+            double[] maxSecondary = new double[this.coreCount];
+            double[] maxPower = new double[this.coreCount];
             
             try {
-                for(int coreIndex = 0;coreIndex < this.CoreCount && this.BoostTestRunning;coreIndex++) {
+                for(int coreIndex = 0;coreIndex < this.coreCount && this.RunActive;coreIndex++) {
                     long coreAffin;
                     // With IsLogging, only every second logical processor is used, one per core.
                     // Core 3 then maps to bit 6 (0x40); without it, core 3 maps to bit 3 (0x8).
@@ -306,7 +306,7 @@ namespace CoreTuning {
                     }
                     // Gives the benchmark 2 s on the new core before sampling starts.
                     await Task.Delay(2000);
-                    for(int sampleIndex = 0;sampleIndex < 50 && this.BoostTestRunning;sampleIndex++) {
+                    for(int sampleIndex = 0;sampleIndex < 50 && this.RunActive;sampleIndex++) {
                         bool cinebenchFound = false;
                         // Checks up to 5 times, 50 ms apart, that a process named "Cinebench" is
                         // still in the snapshot.
@@ -331,7 +331,7 @@ namespace CoreTuning {
                                 // and a new 4200 give 4100.
                                 avgFreq[coreIndex] = Math.Round((avgFreq[coreIndex] + this.telemetry.CoreFrequencies[coreIndex])/2, 0);
                                 avgTemp[coreIndex] = Math.Round((avgTemp[coreIndex] + this.telemetry.CoreTemperatures[coreIndex])/2, 1);
-                                avgVid[coreIndex] = Math.Round((avgVid[coreIndex] + this.Voltage.Vid)/2, 3);
+                                avgVid[coreIndex] = Math.Round((avgVid[coreIndex] + this.voltageSource.Vid)/2, 3);
                                 avgPower[coreIndex] = Math.Round((avgPower[coreIndex] + this.telemetry.CorePowers[coreIndex])/2, 2);
                                 avgSecondary[coreIndex] = Math.Round((avgSecondary[coreIndex] + this.telemetry.CoreSecondaryValues[coreIndex])/2, 3);
 
@@ -341,8 +341,8 @@ namespace CoreTuning {
                                 if(maxTemp[coreIndex] < this.telemetry.CoreTemperatures[coreIndex]){
                                     maxTemp[coreIndex] = this.telemetry.CoreTemperatures[coreIndex];
                                 }
-                                if(maxVid[coreIndex] < this.Voltage.Vid){
-                                    maxVid[coreIndex] = this.Voltage.Vid;
+                                if(maxVid[coreIndex] < this.voltageSource.Vid){
+                                    maxVid[coreIndex] = this.voltageSource.Vid;
                                 }
                                 if(maxPower[coreIndex] < this.telemetry.CorePowers[coreIndex]){
                                     maxPower[coreIndex] = this.telemetry.CorePowers[coreIndex];
@@ -355,18 +355,18 @@ namespace CoreTuning {
                                 // comparisons above start from a real reading and not from 0.
                                 avgFreq[coreIndex] = this.telemetry.CoreFrequencies[coreIndex];
                                 avgTemp[coreIndex] = this.telemetry.CoreTemperatures[coreIndex];
-                                avgVid[coreIndex] = this.Voltage.Vid;
+                                avgVid[coreIndex] = this.voltageSource.Vid;
                                 avgPower[coreIndex] = this.telemetry.CorePowers[coreIndex];
                                 avgSecondary[coreIndex] = this.telemetry.CoreSecondaryValues[coreIndex];
 
                                 maxFreq[coreIndex] = this.telemetry.CoreFrequencies[coreIndex];
                                 maxTemp[coreIndex] = this.telemetry.CoreTemperatures[coreIndex];
-                                maxVid[coreIndex] = this.Voltage.Vid;
+                                maxVid[coreIndex] = this.voltageSource.Vid;
                                 maxPower[coreIndex] = this.telemetry.CorePowers[coreIndex];
                                 maxSecondary[coreIndex] = this.telemetry.CoreSecondaryValues[coreIndex];
                             }
                             // Samples are taken PollingInterval*5 ms apart, up to 50 per core.
-                            await Task.Delay(this.PollingInterval * 5);
+                            await Task.Delay(this.SampleIntervalMs * 5);
                         }else{
                             avgFreq[coreIndex] = 0;
                             avgTemp[coreIndex] = 0;
@@ -383,13 +383,13 @@ namespace CoreTuning {
                             // both loop counters past their limits ends the sampling and the core
                             // loop together.
                             sampleIndex = 100;
-                            coreIndex = this.CoreCount-1;
+                            coreIndex = this.coreCount-1;
                             this.SetTestActive(false);
                         }
                         
                         // The integer division rounds down. With 12 cores each step is 8, so the
                         // bar ends at 96, not 100.
-                        this.progressBar.Value = (int)(100/this.CoreCount)*(coreIndex+1);
+                        this.progressBar.Value = (int)(100/this.coreCount)*(coreIndex+1);
                     }
                 }
             }catch{
@@ -399,7 +399,7 @@ namespace CoreTuning {
             this.progressBar.Value = 0;
             // A cleared BoostTestRunning flag means the test was stopped. In that case the benchmark
             // is ended and the results table is not logged.
-            if (!this.BoostTestRunning) {
+            if (!this.RunActive) {
                 this.SetTestActive(false);
                 this.SetStatus("Boost testing terminated!");
                 return;
@@ -410,7 +410,7 @@ namespace CoreTuning {
                 this.WriteLog("HYDRA BOOST TESTER RESULTS");
                 this.WriteLog("CORE | AVG/MAX FREQ |   POWER   |    TEMP    |    VID   |");
             }
-            for(int i = 0;i<this.CoreCount;i++){
+            for(int i = 0;i<this.coreCount;i++){
                 // Pads labels to two digits (C01…C09, then C10…) so the columns line up.
                 this.WriteLog(string.Concat(new string[] { ((i<9) ? ("C0"+(i+1).ToString()):("C" + (i+1).ToString())) + "\t" + avgFreq[i] + " / " + maxFreq[i] + "\t" + avgPower[i] + "\t   " + avgTemp[i] + "\t   " + avgVid[i] }));
             }
@@ -434,7 +434,7 @@ namespace CoreTuning {
                     this.autoApplyCheckBox.Checked = false;
                     Thread.Sleep(200);
                 }
-                this.BoostTestRunning = true;
+                this.RunActive = true;
                 // The benchmark must sit in the CB23 folder next to this executable. If it is
                 // missing, the download page opens and no test runs.
                 if(File.Exists(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CB23\\Cinebench.exe")){
@@ -443,7 +443,7 @@ namespace CoreTuning {
                     this.ShowStatusStage(4);
                     // SelectMode may clear BoostTestRunning. In that case only the controls are
                     // restored.
-                    if(this.BoostTestRunning){
+                    if(this.RunActive){
                         this.SetControlsEnabled(false);
                         // Process monitoring is paused only in profile mode, and only for the
                         // length of the test.
@@ -459,7 +459,7 @@ namespace CoreTuning {
                         this.RestoreControls();
                     }
                 }else{
-                    this.BoostTestRunning = false;
+                    this.RunActive = false;
                     this.WriteLog("Cinebench R23 not found!");
                     Process.Start("https://www.maxon.net/en/downloads/cinebench-r23-downloads/");
                 }

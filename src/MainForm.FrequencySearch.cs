@@ -14,7 +14,7 @@ namespace CoreTuning
         {
             try
             {
-                AppendLog("\n");
+                WriteLog("\n");
                 SetStatus("The process of finding the maximum single-threaded frequency has begun!");
                 WindowState = FormWindowState.Minimized;
                 // The benchmark runs with one thread, so a single core carries the load at a time.
@@ -24,7 +24,7 @@ namespace CoreTuning
                 {
                     for (int i = 0; i < 15; i += 1)
                     {
-                        if (isRunning)
+                        if (RunActive)
                             await Task.Delay(1000);
                         else
                             break;
@@ -34,7 +34,7 @@ namespace CoreTuning
                 {
                     for (int i = 0; i < 20; i += 1)
                     {
-                        if (isRunning)
+                        if (RunActive)
                             await Task.Delay(1000);
                         else
                             break;
@@ -49,18 +49,18 @@ namespace CoreTuning
                 baseline = long.Parse(profileGrid[2, 0].Value.ToString());
                 int startFrequency, threshold;
                 FindingOptimalFrequencyValues((int)baseline, out startFrequency, out threshold);
-                if (isRunning)
+                if (RunActive)
                 {
                     ResetCoreOffsets();
                     SetAllCoresFrequency(MaxClockMhz);
                     ApplyVid(baseline);
-                    if (extendedRun && isRunning)
+                    if (extendedRun && RunActive)
                     {
                         SetCoreState(4, 0, false);
                         await Task.Delay(1000);
                     }
                     SetStatus("Determining the optimal frequencies for each of the cores...");
-                    for (int i = 0; i < coreCount && isRunning; i += 1)
+                    for (int i = 0; i < coreCount && RunActive; i += 1)
                     {
                         // Restores every core to MaxClockMhz before the next core is tested, which
                         // undoes the frequency left on the previous core.
@@ -68,7 +68,7 @@ namespace CoreTuning
                             SetAllCoresFrequency(MaxClockMhz);
                         // Only slot 0 is used here, as a scratch frequency for the core currently
                         // under test.
-                        currentFrequencies[0] = startFrequency;
+                        ccdFrequencies[0] = startFrequency;
                         // Pins the single-threaded benchmark to core i, so that only that core's
                         // load changes while it is stepped.
                         BuildAffinityMask(i, ref affinityMask);
@@ -83,33 +83,33 @@ namespace CoreTuning
                             {
                                 coreDeviations[j] = telemetry.CoreVids[j] * 1000 - coreVoltageTargets[j] - voltageSource.TargetVoltage * 1000;
                             }
-                            currentFrequencies[0] += 25;
-                            SetCoreFrequency(coreCcd[coreMap[i]], coreCcx[coreMap[i]], coreLocalIndex[coreMap[i]], currentFrequencies[0]);
-                            await Task.Delay(pollInterval * 3);
+                            ccdFrequencies[0] += 25;
+                            SetCoreFrequency(coreCcdIndex[coreMap[i]], coreCcx[coreMap[i]], coreSlotIndex[coreMap[i]], ccdFrequencies[0]);
+                            await Task.Delay(SampleIntervalMs * 3);
                             // Keep stepping while every core's VID, less its ranking offset, stays
                             // at least `threshold` mV under the target. The deviations are sampled
                             // before this step's frequency is applied, so the recorded limit is
                             // one 25 MHz step past the last reading that was still in range.
-                            if (coreDeviations.Max() <= -threshold && isRunning) continue;
-                            frequencyResults[i] = currentFrequencies[0];
+                            if (coreDeviations.Max() <= -threshold && RunActive) continue;
+                            frequencyResults[i] = ccdFrequencies[0];
                             // Integer division makes the step truncate. With 16 cores it is 100 /
                             // 16 = 6, so the bar ends at 96 rather than 100.
                             progressBar.Value = (100 / coreCount * (i + 1));
-                            AppendLog(String.Concat(((i + 1) < 10) ? "C0" : "C", i + 1, "    LIMIT: ", frequencyResults[i], "MHz"));
+                            WriteLog(String.Concat(((i + 1) < 10) ? "C0" : "C", i + 1, "    LIMIT: ", frequencyResults[i], "MHz"));
                             break;
                         }
                     }
                     // If the two preferred cores differ, the lower one is raised by a single 25
                     // MHz step. When their limits are equal, neither is changed.
-                    if (frequencyResults[preferredCores[0]] > frequencyResults[preferredCores[1]])
+                    if (frequencyResults[cppcRanking[0]] > frequencyResults[cppcRanking[1]])
                     {
-                        frequencyResults[preferredCores[1]] += 25;
+                        frequencyResults[cppcRanking[1]] += 25;
                     }
-                    else if (frequencyResults[preferredCores[1]] > frequencyResults[preferredCores[0]])
+                    else if (frequencyResults[cppcRanking[1]] > frequencyResults[cppcRanking[0]])
                     {
-                        frequencyResults[preferredCores[0]] += 25;
+                        frequencyResults[cppcRanking[0]] += 25;
                     }
-                    AppendLog("The process of determining the optimal frequencies is complete!");
+                    WriteLog("The process of determining the optimal frequencies is complete!");
                     if (extendedRun)
                         SetCoreState(4, 0, true);
                     SetTestActive(false);
@@ -117,7 +117,7 @@ namespace CoreTuning
                     progressBar.Value = 0;
                     // Limits are copied into coreFrequencyLimits only if the run was not stopped,
                     // so a cancelled run leaves earlier values in place.
-                    if (isRunning)
+                    if (RunActive)
                     {
                         // Results are committed only after the benchmark has been shut down by
                         // RestoreDefaults.
@@ -138,7 +138,7 @@ namespace CoreTuning
                             ChannelTargets[i] = coreOrder[i];
 
                         SetStatus("Filling in the tables by the obtained results...");
-                        AppendLog("\n");
+                        WriteLog("\n");
                     }
                     benchProcess = null;
                     frequencyResults = null;
@@ -149,27 +149,27 @@ namespace CoreTuning
                 // Test state is cleared on failure, so the UI does not stay in running mode.
                 SetTestActive(false);
                 RestoreDefaults();
-                AppendLog("ProfileCreationMaxFreq");
-                AppendLog(ex.ToString());
+                WriteLog("ProfileCreationMaxFreq");
+                WriteLog(ex.ToString());
             }
         }
         private async Task RankCoresAsync(bool extendedRun)
         {
             try
             {
-                AppendLog("\n");
+                WriteLog("\n");
                 SetStatus("The process of forming a core rating has begun!");
                 WindowState = FormWindowState.Minimized;
                 Process benchProcess = StartCinebench("g_threadCount=1 g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
                 for (int i = 0; i < 20; i += 1)
                 {
-                    if (isRunning)
+                    if (RunActive)
                         await Task.Delay(1000);
                     else
                         break;
                 }
                 WindowState = FormWindowState.Normal;
-                if (extendedRun && isRunning)
+                if (extendedRun && RunActive)
                 {
                     SetCoreState(4, 0, false);
                     await Task.Delay(1000);
@@ -177,48 +177,48 @@ namespace CoreTuning
                 ulong affinityMask = 0;
                 int[] rankedFrequencies = new int[coreCount];
                 double baseline = 0;
-                for (int i = 0; i < 50 && isRunning; i += 1)
+                for (int i = 0; i < 50 && RunActive; i += 1)
                 {
                     // The running average weights later samples more heavily: each new reading
                     // counts for half. For example, 1.200 followed by 1.300 gives 1.250, and a
                     // further 1.300 gives 1.275.
                     if (i == 0)
-                        baseline = voltageSource.MeasuredVoltage;
+                        baseline = voltageSource.Vid;
                     else
-                        baseline = Math.Round((baseline + voltageSource.MeasuredVoltage) / 2.000, 3);
-                    await Task.Delay(pollInterval * 5);
+                        baseline = Math.Round((baseline + voltageSource.Vid) / 2.000, 3);
+                    await Task.Delay(SampleIntervalMs * 5);
                 }
                 // Converts volts to whole millivolts by truncating: 1.2347 becomes 1234.
                 baseline = (int)(baseline * 1000);
                 int startFrequency, threshold;
                 FindingOptimalFrequencyValues((int)baseline, out startFrequency, out threshold);
-                if (isRunning)
+                if (RunActive)
                 {
                     ResetCoreOffsets();
                     SetAllCoresFrequency(MaxClockMhz);
                     ApplyVid(baseline);
-                    for (int i = 0; i < coreCount && isRunning; i++)
+                    for (int i = 0; i < coreCount && RunActive; i++)
                     {
                         if (i != 0)
                             SetAllCoresFrequency(MaxClockMhz);
-                        currentFrequencies[0] = startFrequency;
+                        ccdFrequencies[0] = startFrequency;
                         BuildAffinityMask(i, ref affinityMask);
                         benchProcess.ProcessorAffinity = (IntPtr)(long)affinityMask;
                         await Task.Delay(1000);
                         // Raise until the offset-corrected VID plus `threshold` reaches the
                         // target. This loop reads only core i, whereas FindMaxFrequencyAsync
                         // watches every core.
-                        while ((telemetry.CoreVids[i] * 1000 - coreVoltageTargets[i] + threshold) < (voltageSource.TargetVoltage * 1000) && isRunning)
+                        while ((telemetry.CoreVids[i] * 1000 - coreVoltageTargets[i] + threshold) < (voltageSource.TargetVoltage * 1000) && RunActive)
                         {
-                            currentFrequencies[0] += 25;
-                            SetCoreFrequency(coreCcd[coreMap[i]], coreCcx[coreMap[i]], coreLocalIndex[coreMap[i]], currentFrequencies[0]);
-                            await Task.Delay(pollInterval * 3);
+                            ccdFrequencies[0] += 25;
+                            SetCoreFrequency(coreCcdIndex[coreMap[i]], coreCcx[coreMap[i]], coreSlotIndex[coreMap[i]], ccdFrequencies[0]);
+                            await Task.Delay(SampleIntervalMs * 3);
                         }
                         // If the last step overshot the target by more than threshold / 3 mV, drop
                         // back one step.
                         if ((telemetry.CoreVids[i] * 1000 - coreVoltageTargets[i] + threshold) >= (voltageSource.TargetVoltage * 1000 + (threshold / 3)))
-                            currentFrequencies[0] -= 25;
-                        rankedFrequencies[i] = currentFrequencies[0];
+                            ccdFrequencies[0] -= 25;
+                        rankedFrequencies[i] = ccdFrequencies[0];
                         progressBar.Value = (100 / coreCount * (i + 1));
                     }
                     if (extendedRun)
@@ -226,13 +226,13 @@ namespace CoreTuning
                     SetTestActive(false);
                     RestoreDefaults();
                     progressBar.Value = 0;
-                    if (isRunning)
+                    if (RunActive)
                     {
                         for (int i = 0; i < coreCount; i++)
                             coreFrequencyLimits[i] = rankedFrequencies[i];
 
                         SetStatus("The core ranking process is complete...");
-                        AppendLog("\n");
+                        WriteLog("\n");
                     }
                     benchProcess = null;
                     rankedFrequencies = null;
@@ -242,8 +242,8 @@ namespace CoreTuning
             {
                 SetTestActive(false);
                 RestoreDefaults();
-                AppendLog("GetRawMaxFreq");
-                AppendLog(ex.ToString());
+                WriteLog("GetRawMaxFreq");
+                WriteLog(ex.ToString());
             }
         }
         private async Task TuneCcdFrequenciesAsync(int startIndex, bool untilReached)
@@ -259,44 +259,44 @@ namespace CoreTuning
                     // entry at ccd0CoreCount - 1 and CCD1 the entry at coreCount - 1. The loop
                     // ends only when both are at or above their lower edge. Inside it, a CCD that
                     // is already past its upper edge is stepped down.
-                    while ((((ccdVids[0] - voltageSource.TargetVoltage) * 1000) < (ccdTargetVids[ccd0CoreCount - 1] - tolerance) || ((ccdVids[1] - voltageSource.TargetVoltage) * 1000) < (ccdTargetVids[coreCount - 1] - tolerance)) && isRunning)
+                    while ((((ccdVids[0] - voltageSource.TargetVoltage) * 1000) < (ccdTargetVids[ccd0CoreCount - 1] - tolerance) || ((ccdVids[1] - voltageSource.TargetVoltage) * 1000) < (ccdTargetVids[coreCount - 1] - tolerance)) && RunActive)
                     {
                         // The accepted band is uneven: from `tolerance` below the target to
                         // `tolerance / 3` above it, using integer division. For example, tolerance
                         // 10 gives a band of -10 to +3 mV.
                         if (((ccdVids[0] - voltageSource.TargetVoltage) * 1000) < (ccdTargetVids[ccd0CoreCount - 1] - tolerance))
                         {
-                            currentFrequencies[0] += 25;
+                            ccdFrequencies[0] += 25;
                             ApplyCcdFrequency(0);
                         }
                         else if (((ccdVids[0] - voltageSource.TargetVoltage) * 1000) > (ccdTargetVids[ccd0CoreCount - 1] + (tolerance / 3)))
                         {
-                            currentFrequencies[0] -= 25;
+                            ccdFrequencies[0] -= 25;
                             ApplyCcdFrequency(0);
                         }
                         if (((ccdVids[1] - voltageSource.TargetVoltage) * 1000) < (ccdTargetVids[coreCount - 1] - tolerance))
                         {
-                            currentFrequencies[1] += 25;
+                            ccdFrequencies[1] += 25;
                             ApplyCcdFrequency(1);
                         }
                         else if (((ccdVids[1] - voltageSource.TargetVoltage) * 1000) > (ccdTargetVids[coreCount - 1] + (tolerance / 3)))
                         {
-                            currentFrequencies[1] -= 25;
+                            ccdFrequencies[1] -= 25;
                             ApplyCcdFrequency(1);
                         }
-                        await Task.Delay(pollInterval * 3);
+                        await Task.Delay(SampleIntervalMs * 3);
                         ComputeCcdDeviations(telemetry.CoreVids, ref ccdVids);
                     }
                     // After the loop, each CCD that ended above the upper edge is backed off by
                     // one step. The loop condition only checks the lower edge.
-                    if (((ccdVids[0] - voltageSource.TargetVoltage) * 1000) > (ccdTargetVids[ccd0CoreCount - 1] + (tolerance / 3)) && isRunning)
+                    if (((ccdVids[0] - voltageSource.TargetVoltage) * 1000) > (ccdTargetVids[ccd0CoreCount - 1] + (tolerance / 3)) && RunActive)
                     {
-                        currentFrequencies[0] -= 25;
+                        ccdFrequencies[0] -= 25;
                         ApplyCcdFrequency(0);
                     }
-                    if (((ccdVids[1] - voltageSource.TargetVoltage) * 1000) > (ccdTargetVids[coreCount - 1] + (tolerance / 3)) && isRunning)
+                    if (((ccdVids[1] - voltageSource.TargetVoltage) * 1000) > (ccdTargetVids[coreCount - 1] + (tolerance / 3)) && RunActive)
                     {
-                        currentFrequencies[1] -= 25;
+                        ccdFrequencies[1] -= 25;
                         ApplyCcdFrequency(1);
                     }
                 }
@@ -306,15 +306,15 @@ namespace CoreTuning
                     // checking the VID.
                     do
                     {
-                        currentFrequencies[0] += 25;
-                        SetAllCoresFrequency(currentFrequencies[0]);
-                        await Task.Delay(pollInterval * 3);
+                        ccdFrequencies[0] += 25;
+                        SetAllCoresFrequency(ccdFrequencies[0]);
+                        await Task.Delay(SampleIntervalMs * 3);
                     }
-                    while (((Enumerable.Max(telemetry.CoreVids) - voltageSource.TargetVoltage) * 1000) < (ccdTargetVids[ccd0CoreCount - 1] - tolerance) && isRunning);
-                    if (((Enumerable.Max(telemetry.CoreVids) - voltageSource.TargetVoltage) * 1000) > (ccdTargetVids[ccd0CoreCount - 1] + (tolerance / 3)) && isRunning)
+                    while (((Enumerable.Max(telemetry.CoreVids) - voltageSource.TargetVoltage) * 1000) < (ccdTargetVids[ccd0CoreCount - 1] - tolerance) && RunActive);
+                    if (((Enumerable.Max(telemetry.CoreVids) - voltageSource.TargetVoltage) * 1000) > (ccdTargetVids[ccd0CoreCount - 1] + (tolerance / 3)) && RunActive)
                     {
-                        currentFrequencies[0] -= 25;
-                        SetAllCoresFrequency(currentFrequencies[0]);
+                        ccdFrequencies[0] -= 25;
+                        SetAllCoresFrequency(ccdFrequencies[0]);
                     }
                 }
             }
@@ -322,29 +322,29 @@ namespace CoreTuning
             {
                 // Integer division sets the iteration count. With pollInterval 25 it is 250 / 25 /
                 // 3 = 3 iterations. With pollInterval above 83 it is 0 and nothing is adjusted.
-                for (int iteration = 0; iteration < (250 / pollInterval / 3) && isRunning; iteration++)
+                for (int iteration = 0; iteration < (250 / SampleIntervalMs / 3) && RunActive; iteration++)
                 {
                     ComputeCcdDeviations(telemetry.CoreVids, ref ccdVids);
                     if (ccdCount == 2)
                     {
                         if (((ccdVids[0] - voltageSource.TargetVoltage) * 1000) < (ccdTargetVids[ccd0CoreCount - 1] - tolerance))
                         {
-                            currentFrequencies[0] += 25;
+                            ccdFrequencies[0] += 25;
                             ApplyCcdFrequency(0);
                         }
                         else if (((ccdVids[0] - voltageSource.TargetVoltage) * 1000) > (ccdTargetVids[ccd0CoreCount - 1] + (tolerance / 3)))
                         {
-                            currentFrequencies[0] -= 25;
+                            ccdFrequencies[0] -= 25;
                             ApplyCcdFrequency(0);
                         }
                         if (((ccdVids[1] - voltageSource.TargetVoltage) * 1000) < (ccdTargetVids[coreCount - 1] - tolerance))
                         {
-                            currentFrequencies[1] += 25;
+                            ccdFrequencies[1] += 25;
                             ApplyCcdFrequency(1);
                         }
                         else if (((ccdVids[1] - voltageSource.TargetVoltage) * 1000) > (ccdTargetVids[coreCount - 1] + (tolerance / 3)))
                         {
-                            currentFrequencies[1] -= 25;
+                            ccdFrequencies[1] -= 25;
                             ApplyCcdFrequency(1);
                         }
                     }
@@ -352,16 +352,16 @@ namespace CoreTuning
                     {
                         if (((ccdVids[0] - voltageSource.TargetVoltage) * 1000) < (ccdTargetVids[ccd0CoreCount - 1] - tolerance))
                         {
-                            currentFrequencies[0] += 25;
-                            SetAllCoresFrequency(currentFrequencies[0]);
+                            ccdFrequencies[0] += 25;
+                            SetAllCoresFrequency(ccdFrequencies[0]);
                         }
                         else if (((ccdVids[0] - voltageSource.TargetVoltage) * 1000) > (ccdTargetVids[ccd0CoreCount - 1] + (tolerance / 3)))
                         {
-                            currentFrequencies[0] -= 25;
-                            SetAllCoresFrequency(currentFrequencies[0]);
+                            ccdFrequencies[0] -= 25;
+                            SetAllCoresFrequency(ccdFrequencies[0]);
                         }
                     }
-                    await Task.Delay(pollInterval * 3);
+                    await Task.Delay(SampleIntervalMs * 3);
                 }
             }
         }
@@ -374,15 +374,15 @@ namespace CoreTuning
                 // tolerance.
                 do
                 {
-                    currentFrequencies[0] += 25;
-                    SetCoreFrequency(coreCcd[coreMap[coreIndex]], coreCcx[coreMap[coreIndex]], coreLocalIndex[coreMap[coreIndex]], currentFrequencies[0]);
-                    await Task.Delay(pollInterval * 3);
+                    ccdFrequencies[0] += 25;
+                    SetCoreFrequency(coreCcdIndex[coreMap[coreIndex]], coreCcx[coreMap[coreIndex]], coreSlotIndex[coreMap[coreIndex]], ccdFrequencies[0]);
+                    await Task.Delay(SampleIntervalMs * 3);
                 }
-                while ((telemetry.CoreVids[coreIndex] * 1000 - adjustVidOffsets[coreIndex] + tolerance) < (voltageSource.TargetVoltage * 1000) && isRunning);
-                if (((telemetry.CoreVids[coreIndex] * 1000 - adjustVidOffsets[coreIndex]) > ((voltageSource.TargetVoltage * 1000) + (tolerance / 3))) && isRunning)
+                while ((telemetry.CoreVids[coreIndex] * 1000 - adjustVidOffsets[coreIndex] + tolerance) < (voltageSource.TargetVoltage * 1000) && RunActive);
+                if (((telemetry.CoreVids[coreIndex] * 1000 - adjustVidOffsets[coreIndex]) > ((voltageSource.TargetVoltage * 1000) + (tolerance / 3))) && RunActive)
                 {
-                    currentFrequencies[0] -= 25;
-                    SetCoreFrequency(coreCcd[coreMap[coreIndex]], coreCcx[coreMap[coreIndex]], coreLocalIndex[coreMap[coreIndex]], currentFrequencies[0]);
+                    ccdFrequencies[0] -= 25;
+                    SetCoreFrequency(coreCcdIndex[coreMap[coreIndex]], coreCcx[coreMap[coreIndex]], coreSlotIndex[coreMap[coreIndex]], ccdFrequencies[0]);
                 }
             }
             else
@@ -390,19 +390,19 @@ namespace CoreTuning
                 // This is a bounded number of corrective passes, rather than looping until the
                 // target is reached. The iteration count follows the same integer arithmetic as in
                 // TuneCcdFrequenciesAsync.
-                for (int iteration = 0; iteration < (250 / pollInterval / 3) && isRunning; iteration++)
+                for (int iteration = 0; iteration < (250 / SampleIntervalMs / 3) && RunActive; iteration++)
                 {
-                    if (((telemetry.CoreVids[coreIndex] * 1000 - adjustVidOffsets[coreIndex]) + tolerance) < (voltageSource.TargetVoltage * 1000) && isRunning)
+                    if (((telemetry.CoreVids[coreIndex] * 1000 - adjustVidOffsets[coreIndex]) + tolerance) < (voltageSource.TargetVoltage * 1000) && RunActive)
                     {
-                        currentFrequencies[0] += 25;
-                        SetCoreFrequency(coreCcd[coreMap[coreIndex]], coreCcx[coreMap[coreIndex]], coreLocalIndex[coreMap[coreIndex]], currentFrequencies[0]);
+                        ccdFrequencies[0] += 25;
+                        SetCoreFrequency(coreCcdIndex[coreMap[coreIndex]], coreCcx[coreMap[coreIndex]], coreSlotIndex[coreMap[coreIndex]], ccdFrequencies[0]);
                     }
-                    else if (((telemetry.CoreVids[coreIndex] * 1000 - adjustVidOffsets[coreIndex]) > ((voltageSource.TargetVoltage * 1000) + (tolerance / 3))) && isRunning)
+                    else if (((telemetry.CoreVids[coreIndex] * 1000 - adjustVidOffsets[coreIndex]) > ((voltageSource.TargetVoltage * 1000) + (tolerance / 3))) && RunActive)
                     {
-                        currentFrequencies[0] -= 25;
-                        SetCoreFrequency(coreCcd[coreMap[coreIndex]], coreCcx[coreMap[coreIndex]], coreLocalIndex[coreMap[coreIndex]], currentFrequencies[0]);
+                        ccdFrequencies[0] -= 25;
+                        SetCoreFrequency(coreCcdIndex[coreMap[coreIndex]], coreCcx[coreMap[coreIndex]], coreSlotIndex[coreMap[coreIndex]], ccdFrequencies[0]);
                     }
-                    await Task.Delay(pollInterval * 3);
+                    await Task.Delay(SampleIntervalMs * 3);
                 }
             }
         }

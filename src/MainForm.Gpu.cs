@@ -69,11 +69,6 @@ namespace CoreTuning
 				this.Name = name;
 			}
 
-			public bool cyc
-			{
-				get { return this.IsActive; }
-				set { this.IsActive = value; }
-			}
 		}
 
 		/// <summary>What ShowGpuTable (ber(int, bd)) shows of the selected GPU's table.</summary>
@@ -91,54 +86,6 @@ namespace CoreTuning
 		private ref int selectedGpu
 		{
 			get { return ref this.SelectedGpu; }
-		}
-
-		private bool tl
-		{
-			get { return this.SuppressEvents; }
-			set { this.SuppressEvents = value; }
-		}
-
-		private bool suppressGpuEvents
-		{
-			get { return this.SuppressEvents; }
-			set { this.SuppressEvents = value; }
-		}
-
-		private GpuProfileEntry[] bdu
-		{
-			get { return this.Profiles; }
-		}
-
-		private ComboBox anj
-		{
-			get { return this.GpuComboBox; }
-		}
-
-		private ComboBox anp
-		{
-			get { return this.ProfileComboBox; }
-		}
-
-		private CheckBox ant
-		{
-			get { return this.ProfileCheckBox; }
-		}
-
-		/// <summary>Locked while the driver restarts; RestoreControls unlocks it with the other page buttons.</summary>
-		private Control aam
-		{
-			get { return this.GpuComboBox; }
-		}
-
-		private BunifuFormDock aqo
-		{
-			get { return this.FormDock; }
-		}
-
-		private BunifuFormDock anl
-		{
-			get { return this.profileDock; }
 		}
 
 		private static string ExeFolder
@@ -288,11 +235,6 @@ namespace CoreTuning
 			this.bct = this.SettingsStore.fsh("RMP_TIMING", 2, "SETTINGS");
 		}
 
-		private void bit()
-		{
-			this.InitializeRxTuner();
-		}
-
 		/// <summary>Makes the GPU channel the selected one: telemetry, the GPU list and the tuner follow it.</summary>
 		private void SelectGpu(int gpu)
 		{
@@ -319,11 +261,6 @@ namespace CoreTuning
 			this.SuppressEvents = false;
 		}
 
-		private void bfq(int gpu)
-		{
-			this.SelectGpu(gpu);
-		}
-
 		/// <summary>
 		/// Loads every GPU channel's table as the driver has it (LoadGpuSettings(int)), which the
 		/// tuner edits and the PowerPlay buttons write. Then loads the GPU profiles.
@@ -344,11 +281,6 @@ namespace CoreTuning
 			}
 			this.LoadProfiles();
 			this.UpdateGpuControls();
-		}
-
-		private void bky()
-		{
-			this.LoadGpuSettings();
 		}
 
 		/// <summary>Loads the GPU channel's table as the driver has it (the soft table in the registry, else the factory table).</summary>
@@ -411,11 +343,6 @@ namespace CoreTuning
 			this.SuppressEvents = false;
 		}
 
-		private void blb()
-		{
-			this.LoadProfiles();
-		}
-
 		/// <summary>Writes Profiles to ProfilesGPU.ini and its copy ProfilesBackupGPU.ini.</summary>
 		private void SaveGpuProfiles()
 		{
@@ -441,11 +368,6 @@ namespace CoreTuning
 			this.applyPowerPlayButton.Enabled = assigned;
 			this.resetGpuProfilesButton.Enabled = assigned;
 			this.rmpButton.Enabled = assigned;
-		}
-
-		private void blf()
-		{
-			this.UpdateGpuControls();
 		}
 
 		/// <summary>Shows the first lines of the selected GPU's table: Mode1 the factory values, Mode2 the program's table next to them.</summary>
@@ -483,11 +405,6 @@ namespace CoreTuning
 				text.Append(names[row] + ": " + (mode == bd.Mode2 ? value(table, row) + "  (default " + value(factory, row) + ")" : value(factory, row)) + "\r\n");
 			}
 			this.gpuInfoLabel.Text = text.ToString();
-		}
-
-		private void ber(int lines, bd mode)
-		{
-			this.ShowGpuTable(lines, mode);
 		}
 
 		/// <summary>Saves the values the GPU dialogs change.</summary>
@@ -532,11 +449,6 @@ namespace CoreTuning
 			await this.RefreshGpuAsync();
 			this.LoadGpuSettings(gpu);
 			this.WriteLog("RMP: VRAM FREQ " + table.MemClock + "MHz    POWER OFFSET " + table.PowerOffset + "%    MEMORY TIMING " + (table.Data[0] >> 12 & 3u));
-		}
-
-		private Task ber(int gpu, string result)
-		{
-			return this.ActivateRmpAsync(gpu, result);
 		}
 
 		private void ApplyPowerPlay()

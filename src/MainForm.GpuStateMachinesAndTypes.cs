@@ -46,12 +46,12 @@ public partial class MainForm : Form
 						int previousChannel = form.nd;
 						// The channel picker appears only when anj lists more than one item. With
 						// a single item, channel 0 is used without asking.
-						if (form.anj.Items.Count > 1)
+						if (form.GpuComboBox.Items.Count > 1)
 						{
-							form.bfk();
+							form.RestoreFocus();
 							// Dialog positions are offsets from the form origin. For example, a
 							// form at (100, 50) puts this picker at (440, 334).
-							DeviceSelector.cng(form.ChannelLabels, ref form.nd, form.Location.X + 640 - 300, form.Location.Y + 384 - 100);
+							DeviceSelector.Select(form.ChannelLabels, ref form.nd, form.Location.X + 640 - 300, form.Location.Y + 384 - 100);
 						}
 						else
 						{
@@ -65,16 +65,16 @@ public partial class MainForm : Form
 						// screen is shown and no task is started.
 						if (result != "-1")
 						{
-							form.ze.SelectedIndex = 2;
-							form.zt.SelectedIndex = 1;
-							form.ber(4);
-							form.ber(false);
-							form.aam.Enabled = false;
-							form.ber("\n");
-							form.ber("RMP activation will take some time (~40 seconds), please wait!");
+							form.mainTabs.SelectedIndex = 2;
+							form.settingsTabs.SelectedIndex = 1;
+							form.ShowStatusStage(4);
+							form.SetControlsEnabled(false);
+							form.GpuComboBox.Enabled = false;
+							form.WriteLog("\n");
+							form.WriteLog("RMP activation will take some time (~40 seconds), please wait!");
 							// The log and controls are put into a busy state before this call and
 							// are restored only after it completes.
-							awaiter = form.ber(form.nd, result).GetAwaiter();
+							awaiter = form.ActivateRmpAsync(form.nd, result).GetAwaiter();
 							if (!awaiter.IsCompleted)
 							{
 								currentState = (state = 0);
@@ -98,10 +98,10 @@ public partial class MainForm : Form
 				if (hasAwaiter)
 				{
 					awaiter.GetResult();
-					form.ber();
-					form.ze.SelectedIndex = 2;
-					form.zt.SelectedIndex = 3;
-					form.ber(3);
+					form.RestoreControls();
+					form.mainTabs.SelectedIndex = 2;
+					form.settingsTabs.SelectedIndex = 3;
+					form.ShowStatusStage(3);
 				}
 			}
 			catch (Exception exception)
@@ -150,23 +150,23 @@ public partial class MainForm : Form
 				bool confirmed = (uint)currentState <= 1u;
 				// Only the first button ("YES") returns "1". Any other answer leaves confirmed
 				// false, and nothing is deleted or reset.
-				if (!confirmed && ChoiceDialog.cmr("Do you really want to delete all the profiles?", "Note. The values of the PowerPlay table will also be returned to the factory default.", "YES", "NO", form.Location.X + 640 - 300, form.Location.Y + 384 - 100) == "1")
+				if (!confirmed && ChoiceDialog.Ask("Do you really want to delete all the profiles?", "Note. The values of the PowerPlay table will also be returned to the factory default.", "YES", "NO", form.Location.X + 640 - 300, form.Location.Y + 384 - 100) == "1")
 				{
 					confirmed = true;
 					// An active profile on entry 0 is switched off under SyncRoot before its files
 					// are removed. tl is true only while the controls change.
-					if (form.bdu[0].cyc)
+					if (form.Profiles[0].IsActive)
 					{
 						object syncRoot = form.SyncRoot;
 						bool lockTaken = false;
 						try
 						{
 							Monitor.Enter(syncRoot, ref lockTaken);
-							form.bdu[0].cyc = false;
-							form.tl = true;
-							form.anp.SelectedIndex = 0;
-							form.ant.Checked = false;
-							form.tl = false;
+							form.Profiles[0].IsActive = false;
+							form.SuppressEvents = true;
+							form.ProfileComboBox.SelectedIndex = 0;
+							form.ProfileCheckBox.Checked = false;
+							form.SuppressEvents = false;
 						}
 						finally
 						{
@@ -223,13 +223,13 @@ public partial class MainForm : Form
 							{
 								// Devices with no channel (-1) or whose fqu returns 0 are skipped.
 								// At most six devices are handled.
-								if (form.ChannelAssignments[deviceIndex] != -1 && form.fqu(deviceIndex) != 0)
+								if (form.ChannelAssignments[deviceIndex] != -1 && form.GetPowerPlayState(deviceIndex) != 0)
 								{
 									form.bfc(deviceIndex);
-									MainForm.bfp(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + deviceIndex + ".pp");
-									MainForm.ber(form.bdw[deviceIndex]);
-									MainForm.bfq(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + deviceIndex + ".pp");
-									form.bfv(deviceIndex);
+									MainForm.SavePowerTable(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + deviceIndex + ".pp");
+									MainForm.WriteTable(form.powerTables[deviceIndex]);
+									MainForm.ApplyTableFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + deviceIndex + ".pp");
+									form.StartGpuDriver(deviceIndex);
 									// There is a 250 ms pause after each device. applied turns
 									// true only once a device has been written, so with none the
 									// driver restart is skipped.
@@ -247,14 +247,14 @@ public partial class MainForm : Form
 							}
 							if (applied)
 							{
-								form.ze.SelectedIndex = 2;
-								form.zt.SelectedIndex = 1;
-								form.ber(4);
-								form.ber(false);
-								form.aam.Enabled = false;
-								form.ber("\n");
-								form.ber("Resetting settings will take some time (~20 seconds), please wait!");
-								awaiter = form.fqk().GetAwaiter();
+								form.mainTabs.SelectedIndex = 2;
+								form.settingsTabs.SelectedIndex = 1;
+								form.ShowStatusStage(4);
+								form.SetControlsEnabled(false);
+								form.GpuComboBox.Enabled = false;
+								form.WriteLog("\n");
+								form.WriteLog("Resetting settings will take some time (~20 seconds), please wait!");
+								awaiter = form.RefreshGpuAsync().GetAwaiter();
 								if (!awaiter.IsCompleted)
 								{
 									currentState = (state = 1);
@@ -268,19 +268,19 @@ public partial class MainForm : Form
 						if (waitForReset)
 						{
 							awaiter.GetResult();
-							form.ber();
-							form.ze.SelectedIndex = 2;
-							form.zt.SelectedIndex = 3;
-							form.ber(3);
+							form.RestoreControls();
+							form.mainTabs.SelectedIndex = 2;
+							form.settingsTabs.SelectedIndex = 3;
+							form.ShowStatusStage(3);
 						}
 						// These refresh steps run whether or not a restart took place.
-						form.bit();
+						form.InitializeRxTuner();
 						form.Revision = form.SettingsStore.fsh("STRUCT_SIZE", 8, "MAIN");
-						form.bfq(0);
-						form.bky();
-						form.ber(8, bd.Mode2);
-						form.blb();
-						form.blf();
+						form.SelectGpu(0);
+						form.LoadGpuSettings();
+						form.ShowGpuTable(8, bd.Mode2);
+						form.LoadProfiles();
+						form.UpdateGpuControls();
 					}
 					catch
 					{
@@ -288,14 +288,14 @@ public partial class MainForm : Form
 						// their current fade setting, and the window is unlocked with the
 						// failure in the log.
 						completed = false;
-						form.ber();
-						form.ber(3);
-						form.ber("Resetting settings failed!");
+						form.RestoreControls();
+						form.ShowStatusStage(3);
+						form.WriteLog("Resetting settings failed!");
 					}
 					if (completed)
 					{
-						form.aqo.FadeWhenInactive = true;
-						form.anl.FadeWhenInactive = true;
+						form.FormDock.FadeWhenInactive = true;
+						form.profileDock.FadeWhenInactive = true;
 					}
 				}
 			}
@@ -367,10 +367,10 @@ public partial class MainForm : Form
 								{
 									if (currentState != 0)
 									{
-										MainForm.bfp(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + deviceIndex + ".pp");
-										MainForm.ber(form.bdw[deviceIndex]);
-										MainForm.bfq(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + deviceIndex + ".pp");
-										form.bfv(deviceIndex);
+										MainForm.SavePowerTable(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + deviceIndex + ".pp");
+										MainForm.WriteTable(form.powerTables[deviceIndex]);
+										MainForm.ApplyTableFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + deviceIndex + ".pp");
+										form.StartGpuDriver(deviceIndex);
 										awaiter = Task.Delay(250).GetAwaiter();
 										if (!awaiter.IsCompleted)
 										{
@@ -395,16 +395,16 @@ public partial class MainForm : Form
 						}
 						// An active profile is switched off before the restart. It is switched
 						// back on afterwards only if it was active here.
-						if (form.bdu[form.anp.SelectedIndex].cyc)
+						if (form.Profiles[form.ProfileComboBox.SelectedIndex].IsActive)
 						{
-							form.anp.SelectedIndex = 0;
-							form.ant.Checked = false;
+							form.ProfileComboBox.SelectedIndex = 0;
+							form.ProfileCheckBox.Checked = false;
 							profileWasActive = true;
 						}
 						// The tables are already written at this point. Cancelling skips only the
 						// driver restart.
-						string answer = ChoiceDialog.cmr("Close all apps, changing PowerPlay settings requires restarting the graphical driver!", "Do you want to do this automatically (wait ~20 seconds)?", "YES", "CANCEL", form.Location.X + 640 - 300, form.Location.Y + 384 - 100);
-						form.bfk();
+						string answer = ChoiceDialog.Ask("Close all apps, changing PowerPlay settings requires restarting the graphical driver!", "Do you want to do this automatically (wait ~20 seconds)?", "YES", "CANCEL", form.Location.X + 640 - 300, form.Location.Y + 384 - 100);
+						form.RestoreFocus();
 						proceed = answer == "1";
 					}
 					if (proceed)
@@ -434,15 +434,15 @@ public partial class MainForm : Form
 								}
 								awaiter.GetResult();
 							}
-							while (Telemetry.cua.ewn[8] > 65);
-							form.ze.SelectedIndex = 2;
-							form.zt.SelectedIndex = 1;
-							form.ber(4);
-							form.ber(false);
-							form.aam.Enabled = false;
-							form.ber("\n");
-							form.ber("Applying PowerPlay settings will take some time (~20 seconds), please wait!");
-							awaiter = form.fqk().GetAwaiter();
+							while (Telemetry.Current.Sensors[8] > 65);
+							form.mainTabs.SelectedIndex = 2;
+							form.settingsTabs.SelectedIndex = 1;
+							form.ShowStatusStage(4);
+							form.SetControlsEnabled(false);
+							form.GpuComboBox.Enabled = false;
+							form.WriteLog("\n");
+							form.WriteLog("Applying PowerPlay settings will take some time (~20 seconds), please wait!");
+							awaiter = form.RefreshGpuAsync().GetAwaiter();
 							if (!awaiter.IsCompleted)
 							{
 								currentState = (state = 2);
@@ -458,24 +458,24 @@ public partial class MainForm : Form
 							currentState = (state = -1);
 						}
 						awaiter.GetResult();
-						form.ber();
-						form.ze.SelectedIndex = 2;
-						form.zt.SelectedIndex = 3;
-						form.ber(3);
+						form.RestoreControls();
+						form.mainTabs.SelectedIndex = 2;
+						form.settingsTabs.SelectedIndex = 3;
+						form.ShowStatusStage(3);
 						// The profile is restored on entry 0, because the selection was reset to 0
 						// when it was switched off.
 						if (profileWasActive)
 						{
-							form.anp.SelectedIndex = 0;
-							form.ant.Checked = true;
-							form.anl.FadeWhenInactive = true;
+							form.ProfileComboBox.SelectedIndex = 0;
+							form.ProfileCheckBox.Checked = true;
+							form.profileDock.FadeWhenInactive = true;
 						}
-						form.aqo.FadeWhenInactive = true;
+						form.FormDock.FadeWhenInactive = true;
 					}
 				}
 				else
 				{
-					MessageDialog.cnu("Modifying the PowerPlay table is not allowed! No BIOS dump or PowerPlay default table!", "Try running \"AMDVBFlashDriverInstaller.exe\" before next launching \"HYDRA\".", form.Location.X + 640 - 300, form.Location.Y + 384 - 100);
+					MessageDialog.ShowMessage("Modifying the PowerPlay table is not allowed! No BIOS dump or PowerPlay default table!", "Try running \"AMDVBFlashDriverInstaller.exe\" before next launching \"HYDRA\".", form.Location.X + 640 - 300, form.Location.Y + 384 - 100);
 				}
 			}
 			catch (Exception exception)

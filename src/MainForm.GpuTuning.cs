@@ -234,10 +234,10 @@ namespace CoreTuning
 			this.oa = 1;
 			this.defaultResult = default(BenchmarkResult);
 			this.tunedResult = default(BenchmarkResult);
-			this.gpuTableBeforeRun = this.bdw[this.SelectedGpu] != null ? this.bdw[this.SelectedGpu].Clone() : null;
-			if (this.GpuMemTarget <= 0 && this.bdw[this.SelectedGpu] != null)
+			this.gpuTableBeforeRun = this.powerTables[this.SelectedGpu] != null ? this.powerTables[this.SelectedGpu].Clone() : null;
+			if (this.GpuMemTarget <= 0 && this.powerTables[this.SelectedGpu] != null)
 			{
-				this.GpuMemTarget = this.bdw[this.SelectedGpu].MemClock;
+				this.GpuMemTarget = this.powerTables[this.SelectedGpu].MemClock;
 			}
 			this.profileDropdown.Text = this.SelectedGpu.ToString();
 			this.PrepareBenchmark();
@@ -254,7 +254,7 @@ namespace CoreTuning
 		{
 			string file = this.GpuTableFile(this.nd);
 			MainForm.SavePowerTable(file);
-			MainForm.WriteTable(this.bdw[this.nd]);
+			MainForm.WriteTable(this.powerTables[this.nd]);
 			MainForm.ApplyTableFile(file);
 			await this.RefreshGpuAsync();
 		}
@@ -266,19 +266,19 @@ namespace CoreTuning
 		/// </summary>
 		private void ApplyGpuTargets()
 		{
-			PowerPlayTable table = this.bdw[this.nd];
+			PowerPlayTable table = this.powerTables[this.nd];
 			uint[] before = (uint[])table.Data.Clone();
-			table.MemClock = Math.Max(table.MinMemClock, Math.Min(table.MaxMemClock, this.yc));
-			table.PowerOffset = Math.Max(-table.MaxPowerOffset, Math.Min(table.MaxPowerOffset, this.beg));
-			if (this.Initialized && this.bee > 0)
+			table.MemClock = Math.Max(table.MinMemClock, Math.Min(table.MaxMemClock, this.GpuMemTarget));
+			table.PowerOffset = Math.Max(-table.MaxPowerOffset, Math.Min(table.MaxPowerOffset, this.gpuTargetPowerOffset));
+			if (this.Initialized && this.gpuTargetFrequency > 0)
 			{
 				// Word 3 (GFX clock max): the curve is capped at the target frequency.
-				table.Data[3] = (uint)this.bee;
+				table.Data[3] = (uint)this.gpuTargetFrequency;
 			}
-			else if (!this.Initialized && this.bef > 0)
+			else if (!this.Initialized && this.gpuTargetVid > 0)
 			{
 				// Word 13 (VID max): the curve top gets the target voltage.
-				table.Data[13] = (uint)this.bef;
+				table.Data[13] = (uint)this.gpuTargetVid;
 			}
 			if (before.SequenceEqual(table.Data))
 			{
@@ -315,14 +315,14 @@ namespace CoreTuning
 		/// <summary>The curve offset of the working table, mV.</summary>
 		private string CurveOffsetText()
 		{
-			return this.bdw[this.nd].CurveOffset.ToString();
+			return this.powerTables[this.nd].CurveOffset.ToString();
 		}
 
 		/// <summary>Pre-step: the curve settings of the working table go back to those of the factory table.</summary>
 		private void ResetCurveToFactory()
 		{
 			PowerPlayTable factory = this.vbiosTables[this.nd];
-			PowerPlayTable table = this.bdw[this.nd];
+			PowerPlayTable table = this.powerTables[this.nd];
 			if (factory == null)
 			{
 				return;
@@ -336,9 +336,9 @@ namespace CoreTuning
 		/// <summary>Pre-step: the VRAM search starts at the highest VRAM clock of the table.</summary>
 		private void StartVramFromMaximum()
 		{
-			this.yc = this.bdw[this.nd].MaxMemClock;
-			this.beh = this.yc;
-			this.WriteLog("The VRAM search starts from " + this.yc + "MHz.");
+			this.GpuMemTarget = this.powerTables[this.nd].MaxMemClock;
+			this.gpuStartVramClock = this.GpuMemTarget;
+			this.WriteLog("The VRAM search starts from " + this.GpuMemTarget + "MHz.");
 		}
 
 		/// <summary>Waits until the GPU activity reaches loadPct %, at most timeoutSec seconds (or until the run is stopped).</summary>
@@ -494,13 +494,13 @@ namespace CoreTuning
 			string mode = this.Initialized ? "UNDERVOLTING" : "OVERCLOCKING";
 			this.SettingsStore.WriteValue("MODE", mode, 2, section);
 			this.SettingsStore.WriteValue("CURVE_OFFSET", this.CurveOffsetText(), 2, section);
-			this.SettingsStore.WriteValue("VRAM_FREQ", this.yc.ToString(), 2, section);
-			this.SettingsStore.WriteValue("TARGET_FREQ", this.bee.ToString(), 2, section);
-			this.SettingsStore.WriteValue("TARGET_VID", this.bef.ToString(), 2, section);
-			this.SettingsStore.WriteValue("POWER_OFFSET", this.beg.ToString(), 2, section);
+			this.SettingsStore.WriteValue("VRAM_FREQ", this.GpuMemTarget.ToString(), 2, section);
+			this.SettingsStore.WriteValue("TARGET_FREQ", this.gpuTargetFrequency.ToString(), 2, section);
+			this.SettingsStore.WriteValue("TARGET_VID", this.gpuTargetVid.ToString(), 2, section);
+			this.SettingsStore.WriteValue("POWER_OFFSET", this.gpuTargetPowerOffset.ToString(), 2, section);
 			this.SettingsStore.WriteValue("LIMITS", string.Join(",", new int[] { this.GpuCoreScale, this.GpuCoreTargetLimit, this.GpuMemScale, this.GpuMemTargetLimit, this.GpuTestIterations, this.GpuMemFactor, this.GpuCoreFactor, this.GpuTestResult }.Select(value => value.ToString()).ToArray()), 2, section);
 			string path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "LOGS", "DIAGNOSTICS.txt");
-			File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\tGPU " + this.nd + "\t" + mode + " CURVE OFFSET " + this.CurveOffsetText() + "mV VRAM " + this.yc + "MHz POWER " + this.beg + "%" + Environment.NewLine);
+			File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\tGPU " + this.nd + "\t" + mode + " CURVE OFFSET " + this.CurveOffsetText() + "mV VRAM " + this.GpuMemTarget + "MHz POWER " + this.gpuTargetPowerOffset + "%" + Environment.NewLine);
 		}
 
 		/// <summary>Shows the results of the GPU run on the RESULTS page.</summary>
@@ -512,7 +512,7 @@ namespace CoreTuning
 				this.diagnosticResultsGrid.Columns.Add(column.Replace(" ", ""), column);
 			}
 			this.diagnosticResultsGrid.Rows.Clear();
-			this.diagnosticResultsGrid.Rows.Add(this.nd, this.Initialized ? "UV" : "OC", this.CurveOffsetText(), Telemetry.Gpus[this.nd].ewq, this.bee, this.bef, this.beg, this.yc);
+			this.diagnosticResultsGrid.Rows.Add(this.nd, this.Initialized ? "UV" : "OC", this.CurveOffsetText(), Telemetry.Gpus[this.nd].CurveMaxFrequency, this.gpuTargetFrequency, this.gpuTargetVid, this.gpuTargetPowerOffset, this.GpuMemTarget);
 		}
 
 		/// <summary>The GPU page shows the settings of the tuned GPU again (GPU-only systems).</summary>
@@ -545,80 +545,6 @@ namespace CoreTuning
 		#endregion
 
 		#region Other names (one-line forwarders)
-
-		private string nj { get { return this.GpuCoreTargetText; } }
-
-		private string nk { get { return this.GpuMemTargetText; } }
-
-		private int nl { get { return this.GpuTestDuration; } }
-
-		private int nm { get { return this.GpuTestExtended; } }
-
-		private bool ne { get { return this.GpuTestEnabled; } }
-
-		private bool nn { get { return this.GpuTestMode; } }
-
-		private bool no { get { return this.GpuTestLoop; } }
-
-		private int np { get { return this.GpuCoreTarget; } }
-
-		private int nq { get { return this.GpuCoreOffset; } }
-
-		private int nr { get { return this.GpuCoreStep; } }
-
-		private int ns { get { return this.GpuPowerStep; } }
-
-		private int nt { get { return this.GpuVoltageStep; } }
-
-		private int nu { get { return this.GpuMemOffset; } }
-
-		private int nv { get { return this.GpuMemStep; } }
-
-		private int nw { get { return this.GpuFanStep; } }
-
-		private int yc { get { return this.GpuMemTarget; } set { this.GpuMemTarget = value; } }
-
-		private int beh { get { return this.gpuStartVramClock; } set { this.gpuStartVramClock = value; } }
-
-		private int bee { get { return this.gpuTargetFrequency; } set { this.gpuTargetFrequency = value; } }
-
-		private int bef { get { return this.gpuTargetVid; } set { this.gpuTargetVid = value; } }
-
-		private int beg { get { return this.gpuTargetPowerOffset; } set { this.gpuTargetPowerOffset = value; } }
-
-		private ComboBox aeu { get { return this.profileDropdown; } }
-
-		private GpuTableLimits[] bdx { get { return this.GpuLimits; } }
-
-		private Task fpt() { return this.RunComparativeTest(); }
-
-		private Task fpv() { return this.RunComparativeTestAsync(); }
-
-		private Task fpj() { return this.ApplyGpuTableAsync(); }
-
-		private Task fpg() { return this.RestoreGpuAfterStopAsync(); }
-
-		private string foq() { return this.CurveOffsetText(); }
-
-		private void bhh() { this.PrepareBenchmark(); }
-
-		private void bhk() { this.ResetCurveToFactory(); }
-
-		private void bhj() { this.StartVramFromMaximum(); }
-
-		private void bhi() { this.ApplyGpuTargets(); }
-
-		private Task bex(int loadPct, int timeoutSec) { return this.WaitForLoadAsync(loadPct, timeoutSec); }
-
-		private Task bes(Process process) { return this.RunStartupAsync(process); }
-
-		private void bey(bool vram, string path, bool verify) { this.SaveGpuResumeState(vram, path, verify); }
-
-		private int bfn(string logPath) { return this.CountKombustorErrors(logPath); }
-
-		private bool ber(DateTime since, bool log) { return this.DriverFailedSince(since, log); }
-
-		private void ber(bu command, int durationSec, ref int count, ref double[] power, ref double[] coreClock, ref double[] memClock, ref double[] edgeTemp, ref double[] hotspotTemp, ref double[] coreVoltage, ref double[] activity, ref double[] fan) { this.GpuStepStatistics(command, durationSec, ref count, ref power, ref coreClock, ref memClock, ref edgeTemp, ref hotspotTemp, ref coreVoltage, ref activity, ref fan); }
 
 		#endregion
 	}

@@ -24,26 +24,26 @@ private async Task RunGpuTuning(bool IsTuned, bool IsDefault)
 if (this.bds)
 {
 // Only logs the message. The run still continues.
-this.ber("Critical error. Problem with the video driver or PowerPlay table!");
+this.WriteLog("Critical error. Problem with the video driver or PowerPlay table!");
 }
-this.ber("GPU: " + this.nd.ToString());
-if (this.nl != 0)
+this.WriteLog("GPU: " + this.nd.ToString());
+if (this.GpuTestDuration != 0)
 {
-this.ber("TEST#1: " + this.nj + "    DURATION: " + this.nl.ToString());
+this.WriteLog("TEST#1: " + this.GpuCoreTargetText + "    DURATION: " + this.GpuTestDuration.ToString());
 }
-if (this.nm != 0)
+if (this.GpuTestExtended != 0)
 {
-this.ber("TEST#2: " + this.nk + "    DURATION: " + this.nm.ToString());
+this.WriteLog("TEST#2: " + this.GpuMemTargetText + "    DURATION: " + this.GpuTestExtended.ToString());
 }
 if (this.Initialized)
 {
-this.bff(true, 5, false);
-this.ber("UNDERVOLTING started...");
+this.SetTestIndicator(true, 5, false);
+this.WriteLog("UNDERVOLTING started...");
 }
 else
 {
-this.bff(true, 6, false);
-this.ber("OVERCLOCKING started...");
+this.SetTestIndicator(true, 6, false);
+this.WriteLog("OVERCLOCKING started...");
 }
 int elapsedMs = 0;
 int durationMs;
@@ -61,378 +61,378 @@ double[] sampleSeries8 = new double[0];
 Process process = null;
 DateTime startTime = DateTime.Now;
 string logPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\MSI Kombustor 4 x64\\_kombustor_log.txt";
-this.aeu.Text = this.nd.ToString();
-this.aeu.Enabled = false;
+this.profileDropdown.Text = this.nd.ToString();
+this.profileDropdown.Enabled = false;
 // Starting targets are captured only on a fresh run, so a tuned rerun reports the values it
 // already had.
 if (!IsTuned)
 {
-this.beh = this.yc;
+this.gpuStartVramClock = this.GpuMemTarget;
 if (this.Initialized)
 {
-this.bee = this.np;
-this.bef = Telemetry.cub[this.nd].eww;
-this.beg = this.ns;
+this.gpuTargetFrequency = this.GpuCoreTarget;
+this.gpuTargetVid = Telemetry.Gpus[this.nd].CoreVid;
+this.gpuTargetPowerOffset = this.GpuPowerStep;
 }
 else
 {
-this.bee = Telemetry.cub[this.nd].ewq;
-this.bef = this.nt;
-this.beg = this.nw;
+this.gpuTargetFrequency = Telemetry.Gpus[this.nd].CurveMaxFrequency;
+this.gpuTargetVid = this.GpuVoltageStep;
+this.gpuTargetPowerOffset = this.GpuFanStep;
 }
 }
-if (this.ne && !IsTuned)
+if (this.GpuTestEnabled && !IsTuned)
 {
-await this.fpt();
-if (!this.nz)
+await this.RunComparativeTest();
+if (!this.RunActive)
 {
 return;
 }
 }
-if (this.nn && !IsTuned)
+if (this.GpuTestMode && !IsTuned)
 {
-this.bhk();
+this.ResetCurveToFactory();
 }
-if (this.no && !IsTuned)
+if (this.GpuTestLoop && !IsTuned)
 {
-this.bhj();
+this.StartVramFromMaximum();
 }
-if (this.nz && !IsTuned)
+if (this.RunActive && !IsTuned)
 {
 if (this.Initialized)
 {
-if (this.bdx[this.nd].dac != 3)
+if (this.GpuLimits[this.nd].dac != 3)
 {
-this.bdw[this.nd].dap[0] = 1;
+this.powerTables[this.nd].dap[0] = 1;
 // nq and nu are in millivolts. Multiplying by 0.001 turns them into the offset's volt scale, so 25
 // becomes 0.025.
-this.bdw[this.nd].das[0] = (double)this.nq * 0.001;
+this.powerTables[this.nd].das[0] = (double)this.GpuCoreOffset * 0.001;
 }
 else
 {
 // Layout 3 stores the offset across czn[1..4], so every adjustment shifts all four entries by the
 // same amount.
-this.bdw[this.nd].czn[1] += (double)this.nq * 0.001;
-this.bdw[this.nd].czn[2] += (double)this.nq * 0.001;
-this.bdw[this.nd].czn[3] += (double)this.nq * 0.001;
-this.bdw[this.nd].czn[4] += (double)this.nq * 0.001;
+this.powerTables[this.nd].czn[1] += (double)this.GpuCoreOffset * 0.001;
+this.powerTables[this.nd].czn[2] += (double)this.GpuCoreOffset * 0.001;
+this.powerTables[this.nd].czn[3] += (double)this.GpuCoreOffset * 0.001;
+this.powerTables[this.nd].czn[4] += (double)this.GpuCoreOffset * 0.001;
 }
 }
 else
 {
-if (this.bdx[this.nd].dac != 3)
+if (this.GpuLimits[this.nd].dac != 3)
 {
-this.bdw[this.nd].dap[0] = 1;
-this.bdw[this.nd].das[0] = (double)this.nu * 0.001;
+this.powerTables[this.nd].dap[0] = 1;
+this.powerTables[this.nd].das[0] = (double)this.GpuMemOffset * 0.001;
 }
 else
 {
-this.bdw[this.nd].czn[1] += (double)this.nu * 0.001;
-this.bdw[this.nd].czn[2] += (double)this.nu * 0.001;
-this.bdw[this.nd].czn[3] += (double)this.nu * 0.001;
-this.bdw[this.nd].czn[4] += (double)this.nu * 0.001;
+this.powerTables[this.nd].czn[1] += (double)this.GpuMemOffset * 0.001;
+this.powerTables[this.nd].czn[2] += (double)this.GpuMemOffset * 0.001;
+this.powerTables[this.nd].czn[3] += (double)this.GpuMemOffset * 0.001;
+this.powerTables[this.nd].czn[4] += (double)this.GpuMemOffset * 0.001;
 }
 }
 }
-if (this.nz && this.fqu(this.nd) != 0)
+if (this.RunActive && this.GetPowerPlayState(this.nd) != 0)
 {
-await this.fpj();
+await this.ApplyGpuTableAsync();
 }
 // nz being cleared means the run was stopped. Controls are re-enabled and cleanup runs before
 // returning.
-if (!this.nz)
+if (!this.RunActive)
 {
-this.aeu.Enabled = true;
-await this.fpg();
-this.bhh();
+this.profileDropdown.Enabled = true;
+await this.RestoreGpuAfterStopAsync();
+this.PrepareBenchmark();
 return;
 }
 if (IsDefault)
 {
-this.ber("\n");
-this.ber("The VRAM stability testing process has begun...");
-process = this.ber(MainForm.LaunchMode.dmm);
-if (this.nl != 0)
+this.WriteLog("\n");
+this.WriteLog("The VRAM stability testing process has begun...");
+process = this.CreateBenchmarkProcess(MainForm.LaunchMode.dmm);
+if (this.GpuTestDuration != 0)
 {
 // The VRAM loop uses the first test's duration, or the second test's when the first is zero.
-durationMs = this.nl * 1000;
+durationMs = this.GpuTestDuration * 1000;
 }
 else
 {
-durationMs = this.nm * 1000;
+durationMs = this.GpuTestExtended * 1000;
 }
-while (this.nz)
+while (this.RunActive)
 {
-this.ber("\n");
-this.ber("STEP #" + this.oa.ToString());
-this.ber(string.Concat(new string[]
+this.WriteLog("\n");
+this.WriteLog("STEP #" + this.oa.ToString());
+this.WriteLog(string.Concat(new string[]
 {
 "CORE VID: ",
-this.bef.ToString(),
+this.gpuTargetVid.ToString(),
 "mV    CORE CURVE OFFSET: ",
-this.foq(),
+this.CurveOffsetText(),
 "mV    POWER OFFSET: ",
-this.beg.ToString(),
+this.gpuTargetPowerOffset.ToString(),
 "%"
 }));
-this.ber(string.Concat(new string[]
+this.WriteLog(string.Concat(new string[]
 {
 "CORE MAX FREQ: ",
-this.bee.ToString(),
+this.gpuTargetFrequency.ToString(),
 "MHz    CORE MAX CURVER FREQ: ",
-Telemetry.cub[this.nd].ewq.ToString(),
+Telemetry.Gpus[this.nd].CurveMaxFrequency.ToString(),
 "MHz    VRAM FREQ: ",
-this.yc.ToString(),
+this.GpuMemTarget.ToString(),
 "MHz"
 }));
-this.bey(true, this.LogFolders[0], true);
-this.bhi();
+this.SaveGpuResumeState(true, this.LogFolders[0], true);
+this.ApplyGpuTargets();
 // The delay gives the applied settings time to take effect before the stress process starts.
 await Task.Delay(2000);
-if (this.nz)
+if (this.RunActive)
 {
 process.Start();
 }
-await this.bex(85, 60);
-if (this.nl != 0)
+await this.WaitForLoadAsync(85, 60);
+if (this.GpuTestDuration != 0)
 {
-this.ber(MainForm.bu.dob, this.nl, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.bu.dob, this.GpuTestDuration, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
 else
 {
-this.ber(MainForm.bu.dob, this.nm, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.bu.dob, this.GpuTestExtended, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
-while (elapsedMs <= durationMs && this.nz)
+while (elapsedMs <= durationMs && this.RunActive)
 {
-if (!this.abn.Enabled)
+if (!this.pauseButton.Enabled)
 {
-this.abn.Enabled = true;
+this.pauseButton.Enabled = true;
 }
-await this.bes(process);
+await this.RunStartupAsync(process);
 // With ewn[19] below 30 and ber(startTime, false) true, the window is restored and the step ends
 // early.
-if (Telemetry.cua.ewn[19] < 30 && this.ber(startTime, false))
+if (Telemetry.Current.Sensors[19] < 30 && this.DriverFailedSince(startTime, false))
 {
 base.WindowState = FormWindowState.Minimized;
 base.WindowState = FormWindowState.Normal;
 base.Show();
 break;
 }
-this.ber(MainForm.bu.doc, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.bu.doc, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 if (elapsedMs >= 0)
 {
 // This divides by durationMs. If both test durations are zero it throws.
-this.zw.Value = elapsedMs * 100 / durationMs;
+this.progressBar.Value = elapsedMs * 100 / durationMs;
 }
 elapsedMs += 1000;
 await Task.Delay(1000);
 }
-this.abn.Enabled = false;
-this.bes(false);
-if (this.nz)
+this.pauseButton.Enabled = false;
+this.SetTestActive(false);
+if (this.RunActive)
 {
-this.ber(MainForm.bu.dod, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.bu.dod, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
-this.zw.Value = 0;
+this.progressBar.Value = 0;
 elapsedMs = 0;
 this.oa++;
-if (!this.nz)
+if (!this.RunActive)
 {
 continue;
 }
 await Task.Delay(1000);
 // When bfn finds nothing in the Kombustor log and no failure is detected, the current VRAM clock
 // is accepted and the loop exits.
-if (this.bfn(logPath) <= 0 && !this.ber(startTime, false))
+if (this.CountKombustorErrors(logPath) <= 0 && !this.DriverFailedSince(startTime, false))
 {
 break;
 }
-if (this.ber(startTime, true))
+if (this.DriverFailedSince(startTime, true))
 {
 startTime = DateTime.Now;
 }
 // A failure lowers VRAM by 25 MHz, never below ewx. Once the clock is clamped, further failures
 // keep retrying at the floor.
-this.yc -= 25;
-if (this.yc < Telemetry.cub[this.nd].ewx)
+this.GpuMemTarget -= 25;
+if (this.GpuMemTarget < Telemetry.Gpus[this.nd].MinMemClock)
 {
-this.yc = Telemetry.cub[this.nd].ewx;
+this.GpuMemTarget = Telemetry.Gpus[this.nd].MinMemClock;
 }
-this.ber("The VRAM frequency has been reduced...");
-this.ber("\n");
+this.WriteLog("The VRAM frequency has been reduced...");
+this.WriteLog("\n");
 }
 }
-if (!this.nz)
+if (!this.RunActive)
 {
-this.aeu.Enabled = true;
-await this.fpg();
-this.bhh();
+this.profileDropdown.Enabled = true;
+await this.RestoreGpuAfterStopAsync();
+this.PrepareBenchmark();
 return;
 }
 isRunning = false;
 // The progress bar spans both tests. Phase 1 runs until elapsed time reaches this combined total.
-durationMs = (this.nl + this.nm) * 1000;
-this.ber("\n");
+durationMs = (this.GpuTestDuration + this.GpuTestExtended) * 1000;
+this.WriteLog("\n");
 if (this.Initialized)
 {
-this.ber("The process of finding the highest possible Core offset voltage has begun...");
+this.WriteLog("The process of finding the highest possible Core offset voltage has begun...");
 }
 else
 {
-this.ber("The process of finding the highest possible Core frequency has begun...");
+this.WriteLog("The process of finding the highest possible Core frequency has begun...");
 }
-while (this.nz && !isRunning)
+while (this.RunActive && !isRunning)
 {
 if (!this.Initialized)
 {
-this.bee = Telemetry.cub[this.nd].ewq;
+this.gpuTargetFrequency = Telemetry.Gpus[this.nd].CurveMaxFrequency;
 }
-this.ber("\n");
-this.ber("STEP #" + this.oa.ToString());
-this.ber(string.Concat(new string[]
+this.WriteLog("\n");
+this.WriteLog("STEP #" + this.oa.ToString());
+this.WriteLog(string.Concat(new string[]
 {
 "CORE VID: ",
-this.bef.ToString(),
+this.gpuTargetVid.ToString(),
 "mV    CORE CURVE OFFSET: ",
-this.foq(),
+this.CurveOffsetText(),
 "mV    POWER OFFSET: ",
-this.beg.ToString(),
+this.gpuTargetPowerOffset.ToString(),
 "%"
 }));
-this.ber(string.Concat(new string[]
+this.WriteLog(string.Concat(new string[]
 {
 "CORE MAX FREQ: ",
-this.bee.ToString(),
+this.gpuTargetFrequency.ToString(),
 "MHz    CORE MAX CURVER FREQ: ",
-Telemetry.cub[this.nd].ewq.ToString(),
+Telemetry.Gpus[this.nd].CurveMaxFrequency.ToString(),
 "MHz    VRAM FREQ: ",
-this.yc.ToString(),
+this.GpuMemTarget.ToString(),
 "MHz"
 }));
-this.bey(false, this.LogFolders[0], true);
+this.SaveGpuResumeState(false, this.LogFolders[0], true);
 // Phase 0 is the maximum-frequency test and phase 1 the minimum-frequency test. A phase with zero
 // duration is skipped.
 for (int phase = 0; phase < 2; phase++)
 {
-if (phase == 0 && this.nl != 0)
+if (phase == 0 && this.GpuTestDuration != 0)
 {
-process = this.ber(MainForm.LaunchMode.dmm);
-this.ber("Testing of GPU stability in the range of maximum frequencies...");
-coreDurationMs = this.nl * 1000;
+process = this.CreateBenchmarkProcess(MainForm.LaunchMode.dmm);
+this.WriteLog("Testing of GPU stability in the range of maximum frequencies...");
+coreDurationMs = this.GpuTestDuration * 1000;
 }
 else
 {
-if (phase == 0 && this.nl == 0)
+if (phase == 0 && this.GpuTestDuration == 0)
 {
 continue;
 }
-if (phase == 1 && this.nm != 0)
+if (phase == 1 && this.GpuTestExtended != 0)
 {
-process = this.ber(MainForm.LaunchMode.dmn);
-this.ber("Testing of GPU stability in the range of minimum frequencies...");
+process = this.CreateBenchmarkProcess(MainForm.LaunchMode.dmn);
+this.WriteLog("Testing of GPU stability in the range of minimum frequencies...");
 // elapsedMs carries over from phase 0, so phase 1 only runs for the remaining time. With durations
 // 60 and 30, phase 1 covers 60000 to 90000 ms.
 coreDurationMs = durationMs;
 }
-else if (phase == 1 && this.nm == 0)
+else if (phase == 1 && this.GpuTestExtended == 0)
 {
 continue;
 }
 }
-this.bhi();
+this.ApplyGpuTargets();
 await Task.Delay(2000);
-if (this.nz)
+if (this.RunActive)
 {
 process.Start();
 }
-await this.bex(85, 60);
+await this.WaitForLoadAsync(85, 60);
 if (phase == 0)
 {
-this.ber(MainForm.bu.dob, this.nl, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.bu.dob, this.GpuTestDuration, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
 else
 {
-this.ber(MainForm.bu.dob, this.nm, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.bu.dob, this.GpuTestExtended, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
-while (elapsedMs <= coreDurationMs && this.nz)
+while (elapsedMs <= coreDurationMs && this.RunActive)
 {
-if (!this.abn.Enabled)
+if (!this.pauseButton.Enabled)
 {
-this.abn.Enabled = true;
+this.pauseButton.Enabled = true;
 }
-await this.bes(process);
-if (Telemetry.cua.ewn[19] < 30 && this.ber(startTime, false))
+await this.RunStartupAsync(process);
+if (Telemetry.Current.Sensors[19] < 30 && this.DriverFailedSince(startTime, false))
 {
 base.WindowState = FormWindowState.Minimized;
 base.WindowState = FormWindowState.Normal;
 base.Show();
 break;
 }
-this.ber(MainForm.bu.doc, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.bu.doc, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 if (elapsedMs >= 0)
 {
-this.zw.Value = elapsedMs * 100 / durationMs;
+this.progressBar.Value = elapsedMs * 100 / durationMs;
 }
 elapsedMs += 1000;
 await Task.Delay(1000);
 }
-this.abn.Enabled = false;
-this.bes(false);
-if (this.nz)
+this.pauseButton.Enabled = false;
+this.SetTestActive(false);
+if (this.RunActive)
 {
-this.ber(MainForm.bu.don, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.bu.don, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
-if (!this.nz)
+if (!this.RunActive)
 {
 break;
 }
 await Task.Delay(1000);
 // A clean log lets the loop move on to the next phase.
-if (this.bfn(logPath) <= 0 && !this.ber(startTime, false))
+if (this.CountKombustorErrors(logPath) <= 0 && !this.DriverFailedSince(startTime, false))
 {
 continue;
 }
-if (this.ber(startTime, true))
+if (this.DriverFailedSince(startTime, true))
 {
 startTime = DateTime.Now;
-if (this.bdx[this.nd].dac != 3)
+if (this.GpuLimits[this.nd].dac != 3)
 {
-this.bdw[this.nd].das[0] += 0.01875;
+this.powerTables[this.nd].das[0] += 0.01875;
 }
 else
 {
-this.bdw[this.nd].czn[1] += 0.01875;
-this.bdw[this.nd].czn[2] += 0.01875;
-this.bdw[this.nd].czn[3] += 0.01875;
-this.bdw[this.nd].czn[4] += 0.01875;
+this.powerTables[this.nd].czn[1] += 0.01875;
+this.powerTables[this.nd].czn[2] += 0.01875;
+this.powerTables[this.nd].czn[3] += 0.01875;
+this.powerTables[this.nd].czn[4] += 0.01875;
 }
 }
 else
 {
-if (this.bdx[this.nd].dac != 3)
+if (this.GpuLimits[this.nd].dac != 3)
 {
-this.bdw[this.nd].das[0] += 0.0125;
+this.powerTables[this.nd].das[0] += 0.0125;
 }
 else
 {
-this.bdw[this.nd].czn[1] += 0.0125;
-this.bdw[this.nd].czn[2] += 0.0125;
-this.bdw[this.nd].czn[3] += 0.0125;
-this.bdw[this.nd].czn[4] += 0.0125;
+this.powerTables[this.nd].czn[1] += 0.0125;
+this.powerTables[this.nd].czn[2] += 0.0125;
+this.powerTables[this.nd].czn[3] += 0.0125;
+this.powerTables[this.nd].czn[4] += 0.0125;
 }
 }
-this.zw.Value = 0;
+this.progressBar.Value = 0;
 elapsedMs = 0;
 isRunning = true;
 phase = -1;
-this.ber("Core offset has been reduced...");
-this.ber("\n");
-await this.fpj();
+this.WriteLog("Core offset has been reduced...");
+this.WriteLog("\n");
+await this.ApplyGpuTableAsync();
 }
 this.oa++;
-this.zw.Value = 0;
+this.progressBar.Value = 0;
 elapsedMs = 0;
-if (!this.nz)
+if (!this.RunActive)
 {
 continue;
 }
@@ -442,91 +442,91 @@ if (isRunning | IsTuned)
 break;
 }
 // The search stops when ewq comes within 12 of the czr limit.
-if (Telemetry.cub[this.nd].ewq >= this.bdx[this.nd].czr - 12)
+if (Telemetry.Gpus[this.nd].CurveMaxFrequency >= this.GpuLimits[this.nd].czr - 12)
 {
-this.ber("\n");
+this.WriteLog("\n");
 if (this.Initialized)
 {
-this.ber("The offset limit for the volt-frequency curve is reached, further undervolting is not possible.");
+this.WriteLog("The offset limit for the volt-frequency curve is reached, further undervolting is not possible.");
 }
 else
 {
-this.ber("The offset limit for the volt-frequency curve is reached, further overclocking is not possible.");
+this.WriteLog("The offset limit for the volt-frequency curve is reached, further overclocking is not possible.");
 }
 break;
 }
 if (this.Initialized)
 {
-if (this.bdx[this.nd].dac != 3)
+if (this.GpuLimits[this.nd].dac != 3)
 {
 // After a passing step the offset is lowered by nr mV when undervolting, or by nv mV when
 // overclocking, and then reapplied through fpj.
-this.bdw[this.nd].das[0] = this.bdw[this.nd].das[0] - (double)this.nr * 0.001;
+this.powerTables[this.nd].das[0] = this.powerTables[this.nd].das[0] - (double)this.GpuCoreStep * 0.001;
 }
 else
 {
-this.bdw[this.nd].czn[1] = this.bdw[this.nd].czn[1] - (double)this.nr * 0.001;
-this.bdw[this.nd].czn[2] = this.bdw[this.nd].czn[2] - (double)this.nr * 0.001;
-this.bdw[this.nd].czn[3] = this.bdw[this.nd].czn[3] - (double)this.nr * 0.001;
-this.bdw[this.nd].czn[4] = this.bdw[this.nd].czn[4] - (double)this.nr * 0.001;
+this.powerTables[this.nd].czn[1] = this.powerTables[this.nd].czn[1] - (double)this.GpuCoreStep * 0.001;
+this.powerTables[this.nd].czn[2] = this.powerTables[this.nd].czn[2] - (double)this.GpuCoreStep * 0.001;
+this.powerTables[this.nd].czn[3] = this.powerTables[this.nd].czn[3] - (double)this.GpuCoreStep * 0.001;
+this.powerTables[this.nd].czn[4] = this.powerTables[this.nd].czn[4] - (double)this.GpuCoreStep * 0.001;
 }
 }
 else
 {
-if (this.bdx[this.nd].dac != 3)
+if (this.GpuLimits[this.nd].dac != 3)
 {
-this.bdw[this.nd].das[0] = this.bdw[this.nd].das[0] - (double)this.nv * 0.001;
+this.powerTables[this.nd].das[0] = this.powerTables[this.nd].das[0] - (double)this.GpuMemStep * 0.001;
 }
 else
 {
-this.bdw[this.nd].czn[1] = this.bdw[this.nd].czn[1] - (double)this.nv * 0.001;
-this.bdw[this.nd].czn[2] = this.bdw[this.nd].czn[2] - (double)this.nv * 0.001;
-this.bdw[this.nd].czn[3] = this.bdw[this.nd].czn[3] - (double)this.nv * 0.001;
-this.bdw[this.nd].czn[4] = this.bdw[this.nd].czn[4] - (double)this.nv * 0.001;
+this.powerTables[this.nd].czn[1] = this.powerTables[this.nd].czn[1] - (double)this.GpuMemStep * 0.001;
+this.powerTables[this.nd].czn[2] = this.powerTables[this.nd].czn[2] - (double)this.GpuMemStep * 0.001;
+this.powerTables[this.nd].czn[3] = this.powerTables[this.nd].czn[3] - (double)this.GpuMemStep * 0.001;
+this.powerTables[this.nd].czn[4] = this.powerTables[this.nd].czn[4] - (double)this.GpuMemStep * 0.001;
 }
 }
-await this.fpj();
+await this.ApplyGpuTableAsync();
 }
-if (this.nz)
+if (this.RunActive)
 {
-this.ber("\n");
+this.WriteLog("\n");
 if (this.Initialized)
 {
-this.ber("GPU - " + this.nd.ToString() + "    UNDERVOLTING results:");
+this.WriteLog("GPU - " + this.nd.ToString() + "    UNDERVOLTING results:");
 }
 else
 {
-this.ber("GPU - " + this.nd.ToString() + "    OVERCLOCKING results:");
+this.WriteLog("GPU - " + this.nd.ToString() + "    OVERCLOCKING results:");
 }
-this.ber(string.Concat(new string[]
+this.WriteLog(string.Concat(new string[]
 {
 "TARGET CORE VID: ",
-this.bef.ToString(),
+this.gpuTargetVid.ToString(),
 "mV    CORE CURVE OFFSET: ",
-this.foq(),
+this.CurveOffsetText(),
 "mV    POWER OFFSET: ",
-this.beg.ToString(),
+this.gpuTargetPowerOffset.ToString(),
 "%"
 }));
-this.ber(string.Concat(new string[]
+this.WriteLog(string.Concat(new string[]
 {
 "TARGET MAX CORE FREQ: ",
-this.bee.ToString(),
+this.gpuTargetFrequency.ToString(),
 "MHz    TARGET VRAM FREQ: ",
-this.yc.ToString(),
+this.GpuMemTarget.ToString(),
 "MHz"
 }));
 }
 // Runs only when the pass finished without being stopped and ne was set at the start.
-if (this.nz && this.ne)
+if (this.RunActive && this.GpuTestEnabled)
 {
-await this.fpv();
+await this.RunComparativeTestAsync();
 }
-if (!this.nz)
+if (!this.RunActive)
 {
-await this.fpg();
+await this.RestoreGpuAfterStopAsync();
 }
-this.aeu.Enabled = true;
+this.profileDropdown.Enabled = true;
 }
 }
 }

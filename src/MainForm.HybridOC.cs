@@ -14,7 +14,7 @@ namespace CoreTuning
         //Phase 5: Hybrid OC using CPU cores
         private async Task HybridOC(bool IsActive)
         {
-            Loads(false);
+            SetTestActive(false);
             WriteLog("The search a CO for HYBRID OC has begun...");
 
 			if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Prime95\results.txt"))
@@ -41,36 +41,36 @@ namespace CoreTuning
             bool isWaiting = false;
             double elapsedSeconds = 0;
 
-            double[] powerSamples = new double[ccdN];
-            double[] previousValues = new double[ccdN];
-            double[] frequencySamples = new double[ccdN];
-            int[] errorCounts = new int[ccdN];
-            double[] buffer = new double[ccdN];
-            double[] coreSamples = new double[ccdN];
-            double[,] coreAverages = new double[3, coresN];
+            double[] powerSamples = new double[ccdCount];
+            double[] previousValues = new double[ccdCount];
+            double[] frequencySamples = new double[ccdCount];
+            int[] errorCounts = new int[ccdCount];
+            double[] buffer = new double[ccdCount];
+            double[] coreSamples = new double[ccdCount];
+            double[,] coreAverages = new double[3, coreCount];
             double[] gains = new double[3];
             int coStep = 0;
             int lastIndex = 0;
 
-            Process childProcess = CPU_Demander1();
+            Process childProcess = CreatePrime95Process();
             if (!IsActive)
             {
-                coreCorrections = new bool[coresN];
+                coreCorrections = new bool[coreCount];
 
                 // If any loaded correction is 0, all offsets start from 0. Otherwise they start at
                 // -maxCO and climb from there.
                 if (loadedCorrections.Min() == 0)
                 {
-                    for (int c = 0; c < coresN; c++)
+                    for (int c = 0; c < coreCount; c++)
                     {
-                        corrections[c] = 0;
+                        ccdTargetVids[c] = 0;
                     }
                 }
                 else
                 {
-                    for (int c = 0; c < coresN; c++)
+                    for (int c = 0; c < coreCount; c++)
                     {
-                        corrections[c] = -StepMhz;
+                        ccdTargetVids[c] = -StepMhz;
                     }
                 }
             }
@@ -92,7 +92,7 @@ namespace CoreTuning
                 SetFreqRed(1);
                 SetFreqMax(valFreqMax);
 
-                Loads(8, 8, 1, 0, coresN, IsLogging);
+                WriteStressConfig(8, 8, 1, 0, coreCount, IsLogging);
 
                 await Task.Delay(1000);
 
@@ -101,37 +101,37 @@ namespace CoreTuning
                 childProcess.Start();
 
                 await Task.Delay(2000);
-                childProcess.ProcessorAffinity = tCoreLoad;
+                childProcess.ProcessorAffinity = stressAffinity;
 
                 await Task.Delay(1000);
-                SmartOC(4, 0, false);
+                SetCoreState(4, 0, false);
 
                 await Task.Delay(1000);
 
                 int iteration;
-                for (iteration = 0; iteration < 20 && enabled; iteration++)
+                for (iteration = 0; iteration < 20 && RunActive; iteration++)
                 {
                     if (iteration == 0)
                     {
-                        lastIndex = (int)(VoltageSource.VID * 1000);
+                        lastIndex = (int)(voltageSource.Vid * 1000);
                     }
                     else
                     {
                         // This is a running average in which each new VID reading gets half the
                         // weight. The result is truncated to whole millivolts. Readings of 1200
                         // and then 1100 give 1150.
-                        lastIndex = (int)(((VoltageSource.VID * 1000) + lastIndex) / 2.0);
+                        lastIndex = (int)(((voltageSource.Vid * 1000) + lastIndex) / 2.0);
                     }
-                    await Task.Delay(CPULoad * 5);
+                    await Task.Delay(SampleIntervalMs * 5);
                 }
 
-                SmartOC(4, 0, true);
-                Loads(false);
+                SetCoreState(4, 0, true);
+                SetTestActive(false);
 
                 WriteLog("VID: " + lastIndex + "mV");
                 // The averaged VID chooses the offset step. Chips running at a higher voltage step
                 // faster: on Raphael, 1150 mV gives 10 and 1151 mV gives 15.
-                switch (CPUArch)
+                switch (DetectedCpu)
                 {
                     case CpuModel.Raphael:
                         if (lastIndex < 1100)
@@ -159,17 +159,17 @@ namespace CoreTuning
                         break;
                 }
 
-                while (enabled)
+                while (RunActive)
                 {
                     // The first pass, and any pass right after a back-off, tests the offsets
                     // unchanged. Only later passes add coStep to cores that are not yet settled.
                     if (!isWaiting && adjusted)
                     {
-                        for (int select = 0; select < coresN; select++)
+                        for (int select = 0; select < coreCount; select++)
                         {
                             if (!coreCorrections[select])
                             {
-                                corrections[select] += coStep;
+                                ccdTargetVids[select] += coStep;
                             }
                         }
                     }
@@ -186,14 +186,14 @@ namespace CoreTuning
                     }
 
                     WriteLog("\n");
-                    WriteLog("STEP #" + numStep.ToString());
-                    if (ccdN == 2)
+                    WriteLog("STEP #" + oa.ToString());
+                    if (ccdCount == 2)
                     {
-                        WriteLog("CCD#1 CO: " + corrections[ccdTH - 1] + "\tCCD#2 CO: " + corrections[coresN - 1]);
+                        WriteLog("CCD#1 CO: " + ccdTargetVids[ccd0CoreCount - 1] + "\tCCD#2 CO: " + ccdTargetVids[coreCount - 1]);
                     }
                     else
                     {
-                        WriteLog("CCD#1 CO: " + corrections[ccdTH - 1]);
+                        WriteLog("CCD#1 CO: " + ccdTargetVids[ccd0CoreCount - 1]);
                     }
                     Set_and_verify(2, 0, LogFolders[0], false);
 
@@ -202,17 +202,17 @@ namespace CoreTuning
                     // These are sized for six tests, but only indices 0 to 2 are used, one per
                     // test channel. Reallocating on every pass means only the last completed pass
                     // feeds the final result.
-                    coreAverages = new double[6, coresN];
+                    coreAverages = new double[6, coreCount];
                     gains = new double[6];
                     iteration = 0;
-                    for (int attempt = 0; attempt < 3 && enabled; attempt++)
+                    for (int attempt = 0; attempt < 3 && RunActive; attempt++)
                     {
                         if (!ChannelEnabled[attempt + 3])
                         {
                             continue;
                         }
 
-                        Loads(ChannelCommandRates[attempt + 3], ChannelTimings[attempt + 3], 1, ChannelCodes[attempt + 3], coresN, true);
+                        WriteStressConfig(ChannelCommandRates[attempt + 3], ChannelTimings[attempt + 3], 1, ChannelCodes[attempt + 3], coreCount, true);
 
                         await Task.Delay(1000);
 
@@ -231,45 +231,45 @@ namespace CoreTuning
 
                         SetAllCoresFrequency(MaxClockMhz);
 
-                        SmartOC(CPUVID: (double)lastIndex);
+                        ApplyVid(millivolts: (double)lastIndex);
 
                         // The per-CCD watchdog limit depends on the architecture. It is set before
                         // Prime95 starts each test.
-                        for (int w = 0; w < ccdN; w++)
+                        for (int w = 0; w < ccdCount; w++)
                         {
-                            if (CPUArch == CpuModel.Raphael)
+                            if (DetectedCpu == CpuModel.Raphael)
                             {
-                                ccdWatchdog[w] = 4500;
+                                ccdFrequencies[w] = 4500;
                             }
                             else
                             {
-                                ccdWatchdog[w] = 3700;
+                                ccdFrequencies[w] = 3700;
                             }
                         }
 
                         childProcess.Start();
 
                         await Task.Delay(2000);
-                        childProcess.ProcessorAffinity = tCoreLoad;
+                        childProcess.ProcessorAffinity = stressAffinity;
 
                         await Task.Delay(1000);
-                        SmartOC(4, 0, false);
+                        SetCoreState(4, 0, false);
 
                         await Task.Delay(1000);
                         await TuneCcdFrequenciesAsync(lastIndex, true);
 
-                        while (elapsed <= sampleCount && enabled)
+                        while (elapsed <= sampleCount && RunActive)
                         {
-                            if (!((Control)turbo).Enabled)
+                            if (!((Control)pauseButton).Enabled)
                             {
-                                ((Control)turbo).Enabled = true;
+                                ((Control)pauseButton).Enabled = true;
                             }
 
                             await RunProcessAffinityAsync(childProcess, 2, 0UL, 0);
 
                             childProcess.Refresh();
 
-                            if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Prime95\results.txt") && enabled)
+                            if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Prime95\results.txt") && RunActive)
                             {
                                 // Prime95 may still hold results.txt open. The read is tried up to
                                 // four times, 333 ms apart. If every try fails, arguments keeps
@@ -324,10 +324,10 @@ namespace CoreTuning
                                     }
                                     if (stable.Count > 0)
                                     {
-                                        SmartOC(4, 0, true);
-                                        Loads(false);
+                                        SetCoreState(4, 0, true);
+                                        SetTestActive(false);
 
-                                        pbMix.Value = 0;
+                                        progressBar.Value = 0;
                                         elapsed = 0;
                                         // isWaiting stops the sampling loop below. It also stops
                                         // the next outer pass from adding coStep again, since the
@@ -344,74 +344,74 @@ namespace CoreTuning
                                         // only that CCD. A failure that spans both backs off every
                                         // core. Each backed-off core is marked settled so later
                                         // steps no longer raise it.
-                                        if (stable.Min() < ccdTH && stable.Max() < ccdTH)
+                                        if (stable.Min() < ccd0CoreCount && stable.Max() < ccd0CoreCount)
                                         {
-                                            for (int b = 0; b < ccdTH; b++)
+                                            for (int b = 0; b < ccd0CoreCount; b++)
                                             {
-                                                corrections[b] = corrections[b] - coStep;
+                                                ccdTargetVids[b] = ccdTargetVids[b] - coStep;
                                                 coreCorrections[b] = true;
                                             }
                                         }
-                                        else if (stable.Min() < ccdTH && stable.Max() >= ccdTH)
+                                        else if (stable.Min() < ccd0CoreCount && stable.Max() >= ccd0CoreCount)
                                         {
-                                            for (int b = 0; b < coresN; b++)
+                                            for (int b = 0; b < coreCount; b++)
                                             {
-                                                corrections[b] = corrections[b] - coStep;
+                                                ccdTargetVids[b] = ccdTargetVids[b] - coStep;
                                                 coreCorrections[b] = true;
                                             }
                                         }
-                                        else if (stable.Min() >= ccdTH && stable.Max() >= ccdTH)
+                                        else if (stable.Min() >= ccd0CoreCount && stable.Max() >= ccd0CoreCount)
                                         {
-                                            for (int b = ccdTH; b < coresN; b++)
+                                            for (int b = ccd0CoreCount; b < coreCount; b++)
                                             {
-                                                corrections[b] = corrections[b] - coStep;
+                                                ccdTargetVids[b] = ccdTargetVids[b] - coStep;
                                                 coreCorrections[b] = true;
                                             }
                                         }
 
                                         WriteLog("\n");
-                                        for (int c = 0; c < coresN; c++)
+                                        for (int c = 0; c < coreCount; c++)
                                         {
                                             if (stable.Contains(c))
                                             {
-                                                SetStatus("CORE#" + (c + 1) + " CO " + corrections[c] + " unstable, CO is reduced.");
+                                                SetStatus("CORE#" + (c + 1) + " CO " + ccdTargetVids[c] + " unstable, CO is reduced.");
                                             }
                                         }
                                         WriteLog("\n");
 
-                                        numStep = numStep + 1;
-                                        WriteLog("STEP #" + numStep.ToString());
-                                        if (ccdN == 2)
+                                        oa = oa + 1;
+                                        WriteLog("STEP #" + oa.ToString());
+                                        if (ccdCount == 2)
                                         {
-                                            WriteLog("CCD#1 CO: " + corrections[ccdTH - 1] + "\tCCD#2 CO: " + corrections[coresN - 1]);
+                                            WriteLog("CCD#1 CO: " + ccdTargetVids[ccd0CoreCount - 1] + "\tCCD#2 CO: " + ccdTargetVids[coreCount - 1]);
                                         }
                                         else
                                         {
-                                            WriteLog("CCD#1 CO: " + corrections[ccdTH - 1]);
+                                            WriteLog("CCD#1 CO: " + ccdTargetVids[ccd0CoreCount - 1]);
                                         }
                                     }
                                 }
-                                else if (childProcess.HasExited && enabled)
+                                else if (childProcess.HasExited && RunActive)
                                 {
                                     WriteLog("\n");
                                     SetStatus("Prime95 crashed!");
                                     WriteLog("\n");
 
-                                    for (int b = 0; b < coresN; b++)
+                                    for (int b = 0; b < coreCount; b++)
                                     {
-                                        corrections[b] = corrections[b] - coStep;
+                                        ccdTargetVids[b] = ccdTargetVids[b] - coStep;
                                         coreCorrections[b] = true;
                                     }
 
-                                    numStep = numStep + 1;
-                                    WriteLog("STEP #" + numStep.ToString());
-                                    if (ccdN == 2)
+                                    oa = oa + 1;
+                                    WriteLog("STEP #" + oa.ToString());
+                                    if (ccdCount == 2)
                                     {
-                                        WriteLog("CCD#1 CO: " + corrections[ccdTH - 1] + "\tCCD#2 CO: " + corrections[coresN - 1]);
+                                        WriteLog("CCD#1 CO: " + ccdTargetVids[ccd0CoreCount - 1] + "\tCCD#2 CO: " + ccdTargetVids[coreCount - 1]);
                                     }
                                     else
                                     {
-                                        WriteLog("CCD#1 CO: " + corrections[ccdTH - 1]);
+                                        WriteLog("CCD#1 CO: " + ccdTargetVids[ccd0CoreCount - 1]);
                                     }
                                     break;
                                 }
@@ -425,30 +425,30 @@ namespace CoreTuning
                             CPU("Test", ref powerSamples, ref previousValues, ref frequencySamples, ref errorCounts, ref buffer, ref coreSamples, ref elapsedSeconds);
                             // This averaging is not a true mean. Each new reading gets half the
                             // weight. A value of exactly 0 is read as "no sample yet".
-                            for (int y = 0; y < coresN; y++)
+                            for (int y = 0; y < coreCount; y++)
                             {
                                 if (coreAverages[attempt, y] == 0)
                                 {
-                                    coreAverages[attempt, y] = TelemetrySnapshot.CCDTempAvg[y];
+                                    coreAverages[attempt, y] = telemetry.CoreVids[y];
                                 }
                                 else
                                 {
-                                    coreAverages[attempt, y] = Math.Round((coreAverages[attempt, y] + TelemetrySnapshot.CCDTempAvg[y]) / 2, 3);
+                                    coreAverages[attempt, y] = Math.Round((coreAverages[attempt, y] + telemetry.CoreVids[y]) / 2, 3);
                                 }
                             }
 
                             if (gains[attempt] == 0)
                             {
-                                gains[attempt] = VoltageSource.SOC_PPT;
+                                gains[attempt] = voltageSource.TargetVoltage;
                             }
                             else
                             {
-                                gains[attempt] = Math.Round((gains[attempt] + VoltageSource.SOC_PPT) / 2, 3);
+                                gains[attempt] = Math.Round((gains[attempt] + voltageSource.TargetVoltage) / 2, 3);
                             }
 
                             if (elapsed >= 0)
                             {
-                                pbMix.Value = elapsed * 100 / sampleCount;
+                                progressBar.Value = elapsed * 100 / sampleCount;
                             }
                             elapsed = elapsed + 250;
 
@@ -462,15 +462,15 @@ namespace CoreTuning
                             }
                         }
 
-                        ((Control)turbo).Enabled = false;
+                        ((Control)pauseButton).Enabled = false;
 
                         // A back-off has already restored the clock settings and stopped the load,
                         // so this restore runs only on a normal end.
                         if (!isWaiting)
                         {
-                            SmartOC(4, 0, true);
+                            SetCoreState(4, 0, true);
                         }
-                        Loads(false);
+                        SetTestActive(false);
 
                         // results.txt is removed after each test so that a fatal error from one
                         // test is not read again in the next. It uses the same four-try retry as
@@ -496,7 +496,7 @@ namespace CoreTuning
                             }
                         }
 
-                        SmartOC();
+                        RestoreDefaults();
 
                         // This clears the back-off flag. The next attempt (test 0, after the reset
                         // to -1) then runs normally. Its print and save step is skipped for the
@@ -512,10 +512,10 @@ namespace CoreTuning
                         }
                     }
 
-                    pbMix.Value = 0;
+                    progressBar.Value = 0;
                     elapsed = 0;
 
-                    numStep = numStep + 1;
+                    oa = oa + 1;
                     // The search ends once every core has been settled by at least one failure.
                     // Until then the offsets keep rising by coStep.
                     if (!coreCorrections.Contains(false))
@@ -527,9 +527,9 @@ namespace CoreTuning
                 // The final offset per core is the mean over enabled tests of (averaged
                 // temperature − averaged SOC_PPT) × 1000. Each term is truncated to int before the
                 // sum is divided. This overwrites the stepped corrections.
-                if (enabled)
+                if (RunActive)
                 {
-                    corrections = new int[coresN];
+                    ccdTargetVids = new int[coreCount];
                     int tN = 0;
 
                     for (int brr = 3; brr < 6; brr++)
@@ -538,29 +538,29 @@ namespace CoreTuning
                             tN += 1;
                     }
 
-                    for (int c = 0; c < coresN; c++)
+                    for (int c = 0; c < coreCount; c++)
                     {
                         for (int b = 0; b < 3; b++)
                         {
                             if (ChannelEnabled[b + 3])
                             {
-                                corrections[c] += (int)((coreAverages[b, c] - gains[b]) * 1000);
+                                ccdTargetVids[c] += (int)((coreAverages[b, c] - gains[b]) * 1000);
                             }
                         }
                     }
 
-                    for (int c = 0; c < coresN; c++)
+                    for (int c = 0; c < coreCount; c++)
                     {
                         // This is integer division and truncates toward zero. With no test channel
                         // enabled, tN is 0 and this throws. The outer catch then reports the
                         // exception.
-                        corrections[c] /= tN;
+                        ccdTargetVids[c] /= tN;
                     }
 
                     WriteLog("\n");
                     WriteLog("Found CO values");
                     WriteLog("CORE   |   CO");
-                    for (int c = 0; c < coresN;c++)
+                    for (int c = 0; c < coreCount;c++)
                     {
                         string core;
                         // The core number is zero-padded to two digits so the table lines up: C01
@@ -573,26 +573,26 @@ namespace CoreTuning
                         {
                             core = "C" + (c + 1);
                         }
-                        WriteLog(core + "\t" + corrections[c]);
+                        WriteLog(core + "\t" + ccdTargetVids[c]);
                     }
                     WriteLog("\n");
                 }
             }
             catch
             {
-                if (enabled)
+                if (RunActive)
                 {
                     WriteLog("An exception arose in phase 5!");
                 }
-                enabled = false;
-                SmartOC(4, 0, true);
-                Loads(false);
+                RunActive = false;
+                SetCoreState(4, 0, true);
+                SetTestActive(false);
 
-                ((Control)turbo).Enabled = false;
-                pbMix.Value = 0;
+                ((Control)pauseButton).Enabled = false;
+                progressBar.Value = 0;
                 RestoreControls();
             }
-            GetMulti();
+            RestoreStockLimits();
         }
     }
 }

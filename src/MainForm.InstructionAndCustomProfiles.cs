@@ -17,13 +17,13 @@ namespace CoreTuning
         /// </summary>
         private async Task ProfileCreationFMA3(bool applyFinalSettings)
         {
-            if (!tuningActive)
+            if (!RunActive)
             {
                 return;
             }
             try
             {
-                LogLine("\n");
+                WriteLog("\n");
                 SetStatus("The process of creating the ALL (FMA3) profile has begun!");
                 Process benchmarkProcess = CreatePrime95Process();
                 WriteStressConfig(4, 4, 1, 0, coreCount, true);
@@ -34,12 +34,12 @@ namespace CoreTuning
                 benchmarkProcess.ProcessorAffinity = stressAffinity;
                 await Task.Delay(1000);
                 double vid = 0.0;
-                if (autoVidSearch)
+                if (autoVid)
                 {
                     SetStatus("Finding the optimal VID in accordance with the target values...");
                     // Runs at most 50 samples and stops early when tuning is cancelled, so the VID
                     // may come from fewer readings.
-                    for (int iteration = 0; iteration < 50 && tuningActive; iteration++)
+                    for (int iteration = 0; iteration < 50 && RunActive; iteration++)
                     {
                         if (iteration == 0)
                         {
@@ -52,7 +52,7 @@ namespace CoreTuning
                             // 1.285.
                             vid = Math.Round((vid + voltageSource.Vid) / 2.0, 3);
                         }
-                        await Task.Delay(sampleIntervalMs * 5);
+                        await Task.Delay(SampleIntervalMs * 5);
                     }
                     // Converts volts to whole millivolts, truncating: 1.2857 V becomes 1285 mV.
                     vid = (int)(vid * 1000.0);
@@ -61,7 +61,7 @@ namespace CoreTuning
                     {
                         vid = 1375.0;
                     }
-                    LogLine("Optimal VID found: " + vid.ToString() + "mV");
+                    WriteLog("Optimal VID found: " + vid.ToString() + "mV");
                 }
                 else if (ccdCount == 2)
                 {
@@ -73,15 +73,15 @@ namespace CoreTuning
                 {
                     vid = long.Parse(((DataGridView)profileGrid)[2, 3].Value.ToString());
                 }
-                if (applyFinalSettings && tuningActive)
+                if (applyFinalSettings && RunActive)
                 {
-                    ApplyProfileSettings(4, 0, false);
+                    SetCoreState(4, 0, false);
                     await Task.Delay(1000);
                 }
                 // The VID must be final here because the start and limit frequencies are estimated
                 // from it.
                 FindingOptimalFrequencyValues((int)vid, out int startFrequency, out int frequencyLimit);
-                if (!tuningActive)
+                if (!RunActive)
                 {
                     return;
                 }
@@ -99,26 +99,26 @@ namespace CoreTuning
                     ccdFrequencies[1] = startFrequency;
                 }
                 await BalanceLoop(coreVoltageTargets, frequencyLimit);
-                LogLine("The process of determining the optimal frequencies is complete!");
+                WriteLog("The process of determining the optimal frequencies is complete!");
                 if (applyFinalSettings)
                 {
-                    ApplyProfileSettings(4, 0, true);
+                    SetCoreState(4, 0, true);
                 }
                 // Busy state and defaults are restored before the cancellation check, so a
                 // cancelled run still leaves the system reset but writes nothing to the grid.
-                SetBusy(false);
+                SetTestActive(false);
                 RestoreDefaults();
-                if (!tuningActive)
+                if (!RunActive)
                 {
                     return;
                 }
-                LogLine("Results:");
-                LogLine("VID: " + vid.ToString() + "mV");
+                WriteLog("Results:");
+                WriteLog("VID: " + vid.ToString() + "mV");
                 if (ccdCount == 2)
                 {
                     // The measured VID is written back only when it was found automatically; a VID
                     // read from the grid stays as it was.
-                    if (autoVidSearch)
+                    if (autoVid)
                     {
                         ((DataGridView)profileGrid)[2, 5].Value = vid;
                     }
@@ -126,28 +126,28 @@ namespace CoreTuning
                     ((DataGridView)profileGrid)[4, 5].Value = ccdFrequencies[1] - 25;
                     // Logs the values read back from the grid, so the log shows the stored
                     // margin-reduced frequency. With 4625 MHz found, 4600 MHz is stored.
-                    LogLine("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 5].Value.ToString()) + "MHz");
-                    LogLine("CCD2 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[4, 5].Value.ToString()) + "MHz");
+                    WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 5].Value.ToString()) + "MHz");
+                    WriteLog("CCD2 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[4, 5].Value.ToString()) + "MHz");
                 }
                 else
                 {
-                    if (autoVidSearch)
+                    if (autoVid)
                     {
                         ((DataGridView)profileGrid)[2, 3].Value = vid;
                     }
                     ((DataGridView)profileGrid)[3, 3].Value = ccdFrequencies[0] - 25;
-                    LogLine("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 3].Value.ToString()) + "MHz");
+                    WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 3].Value.ToString()) + "MHz");
                 }
                 SetStatus("Filling in the tables by the obtained results...");
                 SetStatus("ALL (FMA3) profile successfully created!");
-                LogLine("\n");
+                WriteLog("\n");
             }
             catch (Exception ex)
             {
-                SetBusy(false);
+                SetTestActive(false);
                 RestoreDefaults();
-                LogLine("ProfileCreationFMA3");
-                LogLine(ex.ToString());
+                WriteLog("ProfileCreationFMA3");
+                WriteLog(ex.ToString());
             }
         }
 
@@ -157,19 +157,19 @@ namespace CoreTuning
         /// </summary>
         private async Task ProfileCreationGAME(bool applyOnFinish)
         {
-            if (!tuningActive)
+            if (!RunActive)
             {
                 return;
             }
             try
             {
-                LogLine("\n");
+                WriteLog("\n");
                 SetStatus("The process of creating the ALL (GAME) profile has begun!");
                 // The form is minimized while Cinebench starts and restored after the wait.
                 WindowState = FormWindowState.Minimized;
                 Process benchmarkProcess = StartCinebench("g_threadCount=" + coreCount + " g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
                 // Waits up to 15 s in 1 s steps, so a cancel ends the wait within about a second.
-                for (int elapsed = 0; elapsed < 15000 && tuningActive; elapsed += 1000)
+                for (int elapsed = 0; elapsed < 15000 && RunActive; elapsed += 1000)
                 {
                     await Task.Delay(1000);
                 }
@@ -195,10 +195,10 @@ namespace CoreTuning
                 benchmarkProcess.ProcessorAffinity = (IntPtr)(long)affinity;
                 await Task.Delay(1000);
                 double vid = 0.0;
-                if (autoVidSearch)
+                if (autoVid)
                 {
                     SetStatus("Finding the optimal VID in accordance with the target values...");
-                    for (int iteration = 0; iteration < 50 && tuningActive; iteration++)
+                    for (int iteration = 0; iteration < 50 && RunActive; iteration++)
                     {
                         if (iteration == 0)
                         {
@@ -208,14 +208,14 @@ namespace CoreTuning
                         {
                             vid = Math.Round((vid + voltageSource.Vid) / 2.0, 3);
                         }
-                        await Task.Delay(sampleIntervalMs * 5);
+                        await Task.Delay(SampleIntervalMs * 5);
                     }
                     vid = (int)(vid * 1000.0);
                     if (vid > 1375.0)
                     {
                         vid = 1375.0;
                     }
-                    LogLine("Optimal VID found: " + vid.ToString() + "mV");
+                    WriteLog("Optimal VID found: " + vid.ToString() + "mV");
                 }
                 else if (ccdCount == 2)
                 {
@@ -225,13 +225,13 @@ namespace CoreTuning
                 {
                     vid = long.Parse(((DataGridView)profileGrid)[2, 4].Value.ToString());
                 }
-                if (applyOnFinish && tuningActive)
+                if (applyOnFinish && RunActive)
                 {
-                    ApplyProfileSettings(4, 0, false);
+                    SetCoreState(4, 0, false);
                     await Task.Delay(1000);
                 }
                 FindingOptimalFrequencyValues((int)vid, out int startFrequency, out int frequencyLimit);
-                if (!tuningActive)
+                if (!RunActive)
                 {
                     return;
                 }
@@ -245,49 +245,49 @@ namespace CoreTuning
                     ccdFrequencies[1] = startFrequency;
                 }
                 await BalanceLoop(coreVoltageTargets, frequencyLimit);
-                LogLine("The process of determining the optimal frequencies is complete!");
+                WriteLog("The process of determining the optimal frequencies is complete!");
                 if (applyOnFinish)
                 {
-                    ApplyProfileSettings(4, 0, true);
+                    SetCoreState(4, 0, true);
                 }
-                SetBusy(false);
+                SetTestActive(false);
                 RestoreDefaults();
-                if (!tuningActive)
+                if (!RunActive)
                 {
                     return;
                 }
-                LogLine("Results:");
-                LogLine("VID: " + vid.ToString() + "mV");
+                WriteLog("Results:");
+                WriteLog("VID: " + vid.ToString() + "mV");
                 if (ccdCount == 2)
                 {
-                    if (autoVidSearch)
+                    if (autoVid)
                     {
                         ((DataGridView)profileGrid)[2, 6].Value = vid;
                     }
                     ((DataGridView)profileGrid)[3, 6].Value = ccdFrequencies[0] - 50;
                     ((DataGridView)profileGrid)[4, 6].Value = ccdFrequencies[1] - 50;
-                    LogLine("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 6].Value.ToString()) + "MHz");
-                    LogLine("CCD2 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[4, 6].Value.ToString()) + "MHz");
+                    WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 6].Value.ToString()) + "MHz");
+                    WriteLog("CCD2 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[4, 6].Value.ToString()) + "MHz");
                 }
                 else
                 {
-                    if (autoVidSearch)
+                    if (autoVid)
                     {
                         ((DataGridView)profileGrid)[2, 4].Value = vid;
                     }
                     ((DataGridView)profileGrid)[3, 4].Value = ccdFrequencies[0] - 50;
-                    LogLine("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 4].Value.ToString()) + "MHz");
+                    WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 4].Value.ToString()) + "MHz");
                 }
                 SetStatus("Filling in the tables by the obtained results...");
                 SetStatus("ALL (GAME) profile successfully created!");
-                LogLine("\n");
+                WriteLog("\n");
             }
             catch (Exception ex)
             {
-                SetBusy(false);
+                SetTestActive(false);
                 RestoreDefaults();
-                LogLine("ProfileCreationGAME");
-                LogLine(ex.ToString());
+                WriteLog("ProfileCreationGAME");
+                WriteLog(ex.ToString());
             }
         }
 
@@ -298,13 +298,13 @@ namespace CoreTuning
         /// </summary>
         private async Task ProfileCreationCustom(int customSlot, bool applyOnFinish)
         {
-            if (!tuningActive)
+            if (!RunActive)
             {
                 return;
             }
             try
             {
-                LogLine("\n");
+                WriteLog("\n");
                 SetStatus("The process of creating the CUSTOM#" + customSlot + " profile has begun!");
                 Process benchmarkProcess = CreatePrime95Process();
                 // Custom profiles use 8/8 Prime95 settings, where FMA3 uses 4/4.
@@ -314,9 +314,9 @@ namespace CoreTuning
                 benchmarkProcess.ProcessorAffinity = stressAffinity;
                 await Task.Delay(2000);
                 // Unlike FMA3 and GAME, the settings are applied before the VID is read.
-                if (applyOnFinish && tuningActive)
+                if (applyOnFinish && RunActive)
                 {
-                    ApplyProfileSettings(4, 0, false);
+                    SetCoreState(4, 0, false);
                     await Task.Delay(1000);
                 }
                 double vid = 0.0;
@@ -340,7 +340,7 @@ namespace CoreTuning
                     vid = long.Parse(((DataGridView)profileGrid)[2, 6].Value.ToString());
                 }
                 FindingOptimalFrequencyValues((int)vid, out int startFrequency, out int frequencyLimit);
-                if (!tuningActive)
+                if (!RunActive)
                 {
                     return;
                 }
@@ -354,57 +354,57 @@ namespace CoreTuning
                     ccdFrequencies[1] = startFrequency;
                 }
                 await BalanceLoop(coreVoltageTargets, frequencyLimit);
-                LogLine("The process of determining the optimal frequencies is complete!");
+                WriteLog("The process of determining the optimal frequencies is complete!");
                 if (applyOnFinish)
                 {
-                    ApplyProfileSettings(4, 0, true);
+                    SetCoreState(4, 0, true);
                 }
-                SetBusy(false);
+                SetTestActive(false);
                 RestoreDefaults();
-                if (!tuningActive)
+                if (!RunActive)
                 {
                     return;
                 }
-                LogLine("Results:");
+                WriteLog("Results:");
                 // The VID is only logged here; custom rows never get a VID written back.
-                LogLine("VID: " + vid.ToString() + "mV");
+                WriteLog("VID: " + vid.ToString() + "mV");
                 if (ccdCount == 2)
                 {
                     if (customSlot == 1)
                     {
                         ((DataGridView)profileGrid)[3, 7].Value = ccdFrequencies[0] - 100;
                         ((DataGridView)profileGrid)[4, 7].Value = ccdFrequencies[1] - 100;
-                        LogLine("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 7].Value.ToString()) + "MHz");
-                        LogLine("CCD2 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[4, 7].Value.ToString()) + "MHz");
+                        WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 7].Value.ToString()) + "MHz");
+                        WriteLog("CCD2 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[4, 7].Value.ToString()) + "MHz");
                     }
                     else if (customSlot == 2)
                     {
                         ((DataGridView)profileGrid)[3, 8].Value = ccdFrequencies[0] - 100;
                         ((DataGridView)profileGrid)[4, 8].Value = ccdFrequencies[1] - 100;
-                        LogLine("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 8].Value.ToString()) + "MHz");
-                        LogLine("CCD2 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[4, 8].Value.ToString()) + "MHz");
+                        WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 8].Value.ToString()) + "MHz");
+                        WriteLog("CCD2 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[4, 8].Value.ToString()) + "MHz");
                     }
                 }
                 else if (customSlot == 1)
                 {
                     ((DataGridView)profileGrid)[3, 5].Value = ccdFrequencies[0] - 100;
-                    LogLine("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 5].Value.ToString()) + "MHz");
+                    WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 5].Value.ToString()) + "MHz");
                 }
                 else if (customSlot == 2)
                 {
                     ((DataGridView)profileGrid)[3, 6].Value = ccdFrequencies[0] - 100;
-                    LogLine("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 6].Value.ToString()) + "MHz");
+                    WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 6].Value.ToString()) + "MHz");
                 }
                 SetStatus("Filling in the tables by the obtained results...");
                 SetStatus("CUSTOM#" + customSlot + " profile successfully created!");
-                LogLine("\n");
+                WriteLog("\n");
             }
             catch (Exception ex)
             {
-                SetBusy(false);
+                SetTestActive(false);
                 RestoreDefaults();
-                LogLine("ProfileCreationCustom");
-                LogLine(ex.ToString());
+                WriteLog("ProfileCreationCustom");
+                WriteLog(ex.ToString());
             }
         }
 
@@ -414,11 +414,11 @@ namespace CoreTuning
         /// </summary>
         private async Task RebootGpuDriver()
         {
-            if (GetPowerTableStatus(selectedGpu) == 0)
+            if (GetPowerPlayState(selectedGpu) == 0)
             {
                 return;
             }
-            LogLine("The driver reboot time is 20 seconds. Be patient.");
+            WriteLog("The driver reboot time is 20 seconds. Be patient.");
             // The driver is stopped first, so the current table is saved while no driver is
             // running.
             StopGpuDriver(selectedGpu);
@@ -426,8 +426,8 @@ namespace CoreTuning
             // folder must exist. The stored table is then loaded and the temp copy restored before
             // the driver starts again.
             SavePowerTable(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + selectedGpu + ".pp");
-            LoadPowerTable(powerTableFiles[selectedGpu]);
-            RestorePowerTable(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + selectedGpu + ".pp");
+            WriteTable(powerTables[selectedGpu]);
+            ApplyTableFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + selectedGpu + ".pp");
             StartGpuDriver(selectedGpu);
             // Polls every 500 ms until telemetry value 8 is 65 or lower. There is no timeout, so
             // this waits as long as the value stays above 65.
@@ -435,13 +435,13 @@ namespace CoreTuning
             {
                 await Task.Delay(500);
             }
-            while (Telemetry.Instance.Values[8] > 65);
-            await RefreshGpuInfoAsync();
+            while (Telemetry.Current.Sensors[8] > 65);
+            await RefreshGpuAsync();
             // The flag is set while settings are loaded, so control events raised by the reload
             // can be suppressed. It is not reset if loading throws.
-            suppressGpuEvents = true;
+            SuppressEvents = true;
             LoadGpuSettings(selectedGpu);
-            suppressGpuEvents = false;
+            SuppressEvents = false;
         }
     }
 }

@@ -61,9 +61,6 @@ namespace CoreTuning
 		private List<Process> WatchedProcesses = new List<Process>();
 		private List<Process> ExcludedWatchedProcesses = new List<Process>();
 
-		private bool BoostTestRunning { get { return this.RunActive; } set { this.RunActive = value; } }
-		private bool isTestActive { get { return this.RunActive; } set { this.RunActive = value; } }
-		private int CoreCount { get { return this.coreCount; } }
 
 		/// <summary>The "ALL (AVX)" profile, which the HYBRID OC comparison runs on, has its values.</summary>
 		private bool avxProfileEnabled { get { return this.HasProfile(MainForm.ProfileKind.MultiThreaded); } }
@@ -241,12 +238,12 @@ namespace CoreTuning
 		{
 			foreach (int core in failedCores)
 			{
-				if (core < 0 || core >= this.CoValues.Length)
+				if (core < 0 || core >= this.loadedCorrections.Length)
 				{
 					continue;
 				}
-				this.CoValues[core] = Math.Min(0, this.CoValues[core] + 5);
-				this.WriteLog("Core #" + (core + 1) + " AMD CO: " + this.CoValues[core]);
+				this.loadedCorrections[core] = Math.Min(0, this.loadedCorrections[core] + 5);
+				this.WriteLog("Core #" + (core + 1) + " AMD CO: " + this.loadedCorrections[core]);
 			}
 			// Saved where LoadCurveOptimizer reads the table at the next start.
 			this.biq();
@@ -290,7 +287,7 @@ namespace CoreTuning
 		{
 			if (this.PboMode)
 			{
-				this.ApplyCurveOptimizer(this.CoValues);
+				this.ApplyCurveOptimizer(this.loadedCorrections);
 			}
 			if (this.ProfileModeEnabled)
 			{
@@ -379,7 +376,7 @@ namespace CoreTuning
 		{
 			if (pboMode)
 			{
-				await Task.Run(() => this.ApplyCurveOptimizer(this.CoValues));
+				await Task.Run(() => this.ApplyCurveOptimizer(this.loadedCorrections));
 			}
 			this.WriteLog("HYDRA ASSISTANT has changed the settings of the failed core(s).");
 			MessageDialog.ShowMessage("HYDRA ASSISTANT", "The settings of the failed core(s) were changed and applied. If the failure happens again, run the CPU diagnostics.", x + 640 - 300, y + 384 - 100);
@@ -518,7 +515,7 @@ namespace CoreTuning
 		private void pbo2Button_Click(object sender, EventArgs e)
 		{
 			this.PboMode = !this.PboMode;
-			this.ApplyCurveOptimizer(this.PboMode ? this.CoValues : new int[this.coreCount]);
+			this.ApplyCurveOptimizer(this.PboMode ? this.loadedCorrections : new int[this.coreCount]);
 			this.WriteLog(this.PboMode ? "AMD PBO2 enabled." : "AMD PBO2 disabled.");
 			this.SaveSetting("PBO2", this.PboMode.ToString());
 			this.UpdateModeButtons();

@@ -51,16 +51,6 @@ namespace CoreTuning
 			};
 		}
 
-		private Process CPU_Demander1()
-		{
-			return this.CreatePrime95Process();
-		}
-
-		private Process fop()
-		{
-			return this.CreatePrime95Process();
-		}
-
 		/// <summary>
 		/// Writes Prime95's prime.txt for the next start: the FFT size range in K, the minutes
 		/// spent on each FFT size, the instruction set (mode 0 = everything the CPU has, i.e.
@@ -94,16 +84,6 @@ namespace CoreTuning
 			File.WriteAllText(folder + "\\prime.txt", text.ToString(), Encoding.ASCII);
 		}
 
-		private void Loads(int fftMinK, int fftMaxK, int minutesPerFft, int mode, int threads, bool smt)
-		{
-			this.WriteStressConfig(fftMinK, fftMaxK, minutesPerFft, mode, threads, smt);
-		}
-
-		private void bes(int fftMinK, int fftMaxK, int minutesPerFft, int mode, int threads, bool smt)
-		{
-			this.WriteStressConfig(fftMinK, fftMaxK, minutesPerFft, mode, threads, smt);
-		}
-
 		/// <summary>
 		/// Builds, but does not start, a Cinebench R23 process with the given arguments.
 		/// </summary>
@@ -130,11 +110,6 @@ namespace CoreTuning
 			Process process = this.CreateCinebenchProcess(arguments);
 			process.Start();
 			return process;
-		}
-
-		private Process LaunchCinebench(string arguments)
-		{
-			return this.StartCinebench(arguments);
 		}
 
 		/// <summary>
@@ -180,11 +155,6 @@ namespace CoreTuning
 					Arguments = arguments
 				}
 			};
-		}
-
-		private Process ber(LaunchMode mode)
-		{
-			return this.CreateBenchmarkProcess(mode);
 		}
 
 		/// <summary>
@@ -234,9 +204,5 @@ namespace CoreTuning
 			}
 		}
 
-		private void bev(string path, out int score, out int minFps, out int avgFps, out int maxFps)
-		{
-			this.ParseKombustorLog(path, out score, out minFps, out avgFps, out maxFps);
-		}
 	}
 }

@@ -11,169 +11,169 @@ namespace CoreTuning
 		// Diagnostics routine
 		public async Task RunDiagnostics(bool autoMode)
 		{
-			bes(false);
+			SetTestActive(false);
 			// Affinity is set before any stage runs so every later stage starts under the same
 			// core mask tw.
-			Process.GetCurrentProcess().ProcessorAffinity = tw;
+			Process.GetCurrentProcess().ProcessorAffinity = WorkAffinity;
 
 			if (fot()) //check if all the data was successfully imported
 			{
-				bey(4, 0, true);
+				SetCoreState(4, 0, true);
 
-				if (lx) //Auto VID
+				if (autoVid) //Auto VID
 				{
-					ber("Auto VID search mode is used!");
-					ber("Target PPT value: " + ly + "W");
-					if (ma != 0) { ber("Target EDC value: " + ma + "A"); } else { ber("Target EDC value: NO LIMIT"); }
-					if (mb != 0) { ber("Target TDC value: " + mb + "A"); } else { ber("Target TDC value: NO LIMIT"); }
-					ber("Target THM value: " + lz + "°C");
-					ber("Target THM2 value: " + md + "°C");
-					ber("Target Fmax value: " + mc);
+					WriteLog("Auto VID search mode is used!");
+					WriteLog("Target PPT value: " + valPPT + "W");
+					if (valEDC != 0) { WriteLog("Target EDC value: " + valEDC + "A"); } else { WriteLog("Target EDC value: NO LIMIT"); }
+					if (valTDC != 0) { WriteLog("Target TDC value: " + valTDC + "A"); } else { WriteLog("Target TDC value: NO LIMIT"); }
+					WriteLog("Target THM value: " + valTemp + "°C");
+					WriteLog("Target THM2 value: " + valTemp2 + "°C");
+					WriteLog("Target Fmax value: " + valFreqMax);
 
 					//Set target values
-					bfk(ly);
-					bfi(ma);
-					frn(mb);
-					fro(lz);
-					frl(1);
-					frp(mc);
+					SetPPT(valPPT);
+					SetEDC(valEDC);
+					SetTDC(valTDC);
+					SetTemp(valTemp);
+					SetFreqRed(1);
+					SetFreqMax(valFreqMax);
 
 				}
 
 				// nz is rechecked before every stage, so once it turns false all remaining stages
 				// are skipped.
-				if (nz)
+				if (RunActive)
 				{
-					if (!lx)
+					if (!autoVid)
 					{
-						await fqm(autoMode);
+						await FindMaxFrequencyAsync(autoMode);
 					}
 					else
 					{
-						await fpz(autoMode);
+						await RankCoresAsync(autoMode);
 					}
 				}
 
-				if (nz)
+				if (RunActive)
 				{
-					await fqn(autoMode);
+					await ProfileCreation4T(autoMode);
 				}
 
 
 				// ui == 2 selects the split staged path; any other value runs one combined 5T
 				// stage sized at uj * 1.5 threads.
-				if (ui == 2)
+				if (ccdCount == 2)
 				{
-					if (nz)
+					if (RunActive)
 					{
-						await ber("5T-8T", autoMode);
+						await CreateEightThreadProfileAsync("5T-8T", autoMode);
 					}
 
 					//Target THM value
-					if (lx) { fro(md); } //Overwrite value with the second one!
+					if (autoVid) { SetTemp(valTemp2); } //Overwrite value with the second one!
 
 					// Only uj values of 12 and 16 get the 9T and upper-range stages; other uj
 					// values skip straight to fqo.
-					if (nz && uj == 12)
+					if (RunActive && coreCount == 12)
 					{
-						await bes("9T-13T", uj + 1, autoMode);
+						await ProfileCreation9T12T("9T-13T", coreCount + 1, autoMode);
 					}
 
-					if (nz && uj == 16)
+					if (RunActive && coreCount == 16)
 					{
-						await bes("9T-16T", uj, autoMode);
+						await ProfileCreation9T12T("9T-16T", coreCount, autoMode);
 					}
 
-					if (nz && uj == 12)
+					if (RunActive && coreCount == 12)
 					{
 						// Thread counts come from uj * 1.5, so uj = 12 gives 18 and uj = 16 gives
 						// 24, matching the stage labels.
-						await bet("14T-18T", (int)(uj * 1.5), autoMode);
+						await ProfileCreationAllLight("14T-18T", (int)(coreCount * 1.5), autoMode);
 					}
 
-					if (nz && uj == 16)
+					if (RunActive && coreCount == 16)
 					{
-						await bet("17T-24T", (int)(uj * 1.5), autoMode);
+						await ProfileCreationAllLight("17T-24T", (int)(coreCount * 1.5), autoMode);
 					}
 
-					if (nz)
+					if (RunActive)
 					{
-						await fqo(autoMode);
+						await CreateAvxProfileAsync(autoMode);
 					}
 
-					if (nz)
+					if (RunActive)
 					{
-						await bey(autoMode);
+						await ProfileCreationFMA3(autoMode);
 					}
 
-					if (nz)
+					if (RunActive)
 					{
-						await bez(autoMode);
+						await ProfileCreationGAME(autoMode);
 					}
 
-					if (nz)
+					if (RunActive)
 					{
-						await bet(1, autoMode);
+						await ProfileCreationCustom(1, autoMode);
 					}
 
-					if (nz)
+					if (RunActive)
 					{
-						await bet(2, autoMode);
+						await ProfileCreationCustom(2, autoMode);
 					}
 				}
 				else
 				{
 					//Target THM value
-					if (lx) { fro(md); } //Overwrite value with the second one!
+					if (autoVid) { SetTemp(valTemp2); } //Overwrite value with the second one!
 
-					if (nz)
+					if (RunActive)
 					{
-						await ber("5T-" + (int)(uj * 1.5) + "T", (int)(uj * 1.5), autoMode);
+						await CreateProfileAsync("5T-" + (int)(coreCount * 1.5) + "T", (int)(coreCount * 1.5), autoMode);
 					}
 
-					if (nz)
+					if (RunActive)
 					{
-						await fqo(autoMode);
+						await CreateAvxProfileAsync(autoMode);
 					}
 
-					if (nz)
+					if (RunActive)
 					{
-						await bey(autoMode);
+						await ProfileCreationFMA3(autoMode);
 					}
 
-					if (nz)
+					if (RunActive)
 					{
-						await bez(autoMode);
+						await ProfileCreationGAME(autoMode);
 					}
 
-					if (nz)
+					if (RunActive)
 					{
-						await bet(1, autoMode);
+						await ProfileCreationCustom(1, autoMode);
 					}
 
-					if (nz)
+					if (RunActive)
 					{
-						await bet(2, autoMode);
+						await ProfileCreationCustom(2, autoMode);
 					}
 				}
 
 				//Last stage
-				if (lx) //Auto VID
+				if (autoVid) //Auto VID
 				{ //Restore THM value
 					// The first THM target is restored before the final fqm pass, undoing the
 					// second value written for the middle stages.
-					fro(lz);
-					await fqm(autoMode);
+					SetTemp(valTemp);
+					await FindMaxFrequencyAsync(autoMode);
 				}
-				if (lx) { bfl(); }
+				if (autoVid) { RestoreStockLimits(); }
 			}
 			else
 			{
-				ber("Unable to run diagnostics. The profile input data contains errors.");
+				WriteLog("Unable to run diagnostics. The profile input data contains errors.");
 			}
 
 			// Runs on both the success and the input-error path, after the last stage.
-			bfk(); bfl();
+			RestoreFocus(); RestoreStockLimits();
 		}
 
 		// Periodic refresh loop
@@ -181,31 +181,31 @@ namespace CoreTuning
 		{
 			while (true)
 			{
-				while (bbm && WindowState != FormWindowState.Minimized)
+				while (IsCollecting && WindowState != FormWindowState.Minimized)
 				{
 					// Each pass waits vq in total, split in two halves around the two refreshes.
-					await Task.Delay(vq / 2);
+					await Task.Delay(uiRefreshIntervalMs / 2);
 
-					if (!tp.IsCancellationRequested && ActiveGpuIndex >= 0 && bdt == false)
+					if (!CancelToken.IsCancellationRequested && ActiveGpuIndex >= 0 && GpuBusy == false)
 					{
-						bfn(ActiveGpuIndex); bjo();
+						SelectGpuReadings(ActiveGpuIndex); ShowGpuReadings();
 					}
 
-					await Task.Delay(vq / 2);
+					await Task.Delay(uiRefreshIntervalMs / 2);
 
-					if (!tp.IsCancellationRequested) { bjj(); }
+					if (!CancelToken.IsCancellationRequested) { bjj(); }
 
 					// Set on every pass while the inner loop runs, not only once.
 					ShowAdvanced = true;
 				}
 
-				await Task.Delay(vq / 2);
-				if (!tp.IsCancellationRequested && ActiveGpuIndex >= 0 && bdt == false)
+				await Task.Delay(uiRefreshIntervalMs / 2);
+				if (!CancelToken.IsCancellationRequested && ActiveGpuIndex >= 0 && GpuBusy == false)
 				{
-					bfn(ActiveGpuIndex); bjo();
+					SelectGpuReadings(ActiveGpuIndex); ShowGpuReadings();
 				}
 
-				await Task.Delay(vq / 2);
+				await Task.Delay(uiRefreshIntervalMs / 2);
 			}
 		}
 
@@ -219,17 +219,17 @@ namespace CoreTuning
 
 			try
 			{
-				bjx();
+				PrepareOverrides();
 
 				// The body runs at least once before cancellation is checked, so a token already
 				// cancelled still gets one pass.
 				do
 				{
-					if (wm)
+					if (overrideLoadedProcesses)
 					{
 						if (IsAutoTune)
 						{
-							ber(wi); IsAutoTune = false;
+							SetLoadShare(PerCoreShare); IsAutoTune = false;
 						}
 
 						try
@@ -241,22 +241,22 @@ namespace CoreTuning
 							Console.WriteLine(ex.ToString());
 						}
 
-						bjv();
+						OverrideLoadedProcesses();
 						await Task.Delay(250);
 					}
 					else
 					{
-						if (vh) { bhf(); }
+						if (overrideRescan) { FindOverrideProcesses(); }
 
-						bjw();
+						OverrideNamedProcesses();
 						await Task.Delay(250);
 					}
 				}
-				while (tp.IsCancellationRequested == false);
+				while (CancelToken.IsCancellationRequested == false);
 			}
 			catch (Exception ex)
 			{
-				ber("Exception in OverrideFunction!"); ber(ex.ToString());
+				WriteLog("Exception in OverrideFunction!"); WriteLog(ex.ToString());
 			}
 		}
 	}

@@ -23,7 +23,7 @@ namespace CoreTuning
 					// pending awaiter is consumed, even if tuning was cancelled meanwhile. A fresh
 					// start runs only while tuningActive is set. Otherwise the task completes
 					// without doing anything.
-					if ((uint)this.State <= 3u || form.tuningActive)
+					if ((uint)this.State <= 3u || form.RunActive)
 					{
 						try
 						{
@@ -34,10 +34,10 @@ namespace CoreTuning
 						}
 						catch (Exception ex)
 						{
-							form.SetTestRunning(false);
-							form.StopBenchmark();
-							form.AppendLog("ProfileCreation9T12T");
-							form.AppendLog(ex.ToString());
+							form.SetTestActive(false);
+							form.RestoreDefaults();
+							form.WriteLog("ProfileCreation9T12T");
+							form.WriteLog(ex.ToString());
 						}
 					}
 				}
@@ -66,10 +66,10 @@ namespace CoreTuning
 				}
 				if (resumeAt < 0)
 				{
-					form.AppendLog("\n");
-					form.ShowStatus("The process of creating the " + this.Message + " profile has begun!");
+					form.WriteLog("\n");
+					form.SetStatus("The process of creating the " + this.Message + " profile has begun!");
 					form.WindowState = FormWindowState.Minimized;
-					this.Child = form.LaunchCinebench("g_threadCount=" + this.ThreadCount + " g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
+					this.Child = form.StartCinebench("g_threadCount=" + this.ThreadCount + " g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
 					this.Attempts = 0;
 				}
 				// Resuming at state 1 skips the warm-up and mask setup and goes straight back into
@@ -86,7 +86,7 @@ namespace CoreTuning
 						// counter.
 						this.Attempts += 1000;
 					}
-					while (this.Attempts < 15000 && form.tuningActive)
+					while (this.Attempts < 15000 && form.RunActive)
 					{
 						taskAwaiter = Task.Delay(1000).GetAwaiter();
 						if (!taskAwaiter.IsCompleted)
@@ -106,7 +106,7 @@ namespace CoreTuning
 					this.Mask = form.FindAffinityMaskByCoreIndex((double)(form.ccd0CoreCount / 2), (double)(form.ccd0CoreCount / 2), groupAndCoreIndexArray);
 					if (form.autoVid)
 					{
-						form.ShowStatus("Finding the optimal VID in accordance with the target values...");
+						form.SetStatus("Finding the optimal VID in accordance with the target values...");
 						this.Attempts = 0;
 						searchVid = true;
 					}
@@ -125,7 +125,7 @@ namespace CoreTuning
 						taskAwaiter.GetResult();
 						this.Attempts++;
 					}
-					while (this.Attempts < 50 && form.tuningActive)
+					while (this.Attempts < 50 && form.RunActive)
 					{
 						if (this.Attempts == 0)
 						{
@@ -135,7 +135,7 @@ namespace CoreTuning
 						{
 							this.Ratio = Math.Round((this.Ratio + form.voltageSource.Vid) / 2.0, 3);
 						}
-						taskAwaiter = Task.Delay(form.pollIntervalMs * 5).GetAwaiter();
+						taskAwaiter = Task.Delay(form.SampleIntervalMs * 5).GetAwaiter();
 						if (!taskAwaiter.IsCompleted)
 						{
 							this.Suspend(1, ref taskAwaiter);
@@ -156,7 +156,7 @@ namespace CoreTuning
 					{
 						this.Ratio = long.Parse(form.profileGrid[2, 1].Value.ToString());
 					}
-					form.AppendLog("Optimal VID found: " + this.Ratio + "mV");
+					form.WriteLog("Optimal VID found: " + this.Ratio + "mV");
 				}
 				if (resumeAt <= 2)
 				{
@@ -164,7 +164,7 @@ namespace CoreTuning
 					{
 						taskAwaiter.GetResult();
 					}
-					else if (this.AcceptDisclaimer && form.tuningActive)
+					else if (this.AcceptDisclaimer && form.RunActive)
 					{
 						form.SetCoreState(4, 0, false);
 						taskAwaiter = Task.Delay(1000).GetAwaiter();
@@ -181,14 +181,14 @@ namespace CoreTuning
 					// FindingOptimalFrequencyValues may run long enough for the user to cancel. In
 					// that case the method returns without stopping the benchmark or restoring
 					// core state.
-					if (!form.tuningActive)
+					if (!form.RunActive)
 					{
 						return true;
 					}
 					form.ResetCoreOffsets();
 					form.SetAllCoresFrequency(form.MaxClockMhz);
 					form.ApplyVid(this.Ratio);
-					form.ShowStatus("Determining the optimal frequencies for group of the cores...");
+					form.SetStatus("Determining the optimal frequencies for group of the cores...");
 					form.ccdFrequencies[0] = constantCCDValue;
 					form.ccdFrequencies[1] = constantCCDValue;
 					// The benchmark process is pinned to the selected cores only after both CCDs
@@ -202,17 +202,17 @@ namespace CoreTuning
 					}
 				}
 				taskAwaiter.GetResult();
-				form.AppendLog("The process of determining the optimal frequencies is complete!");
+				form.WriteLog("The process of determining the optimal frequencies is complete!");
 				if (this.AcceptDisclaimer)
 				{
 					form.SetCoreState(4, 0, true);
 				}
-				form.SetTestRunning(false);
-				form.StopBenchmark();
-				if (form.tuningActive)
+				form.SetTestActive(false);
+				form.RestoreDefaults();
+				if (form.RunActive)
 				{
-					form.AppendLog("Results:");
-					form.AppendLog("VID: " + this.Ratio + "mV");
+					form.WriteLog("Results:");
+					form.WriteLog("VID: " + this.Ratio + "mV");
 					if (form.autoVid)
 					{
 						form.profileGrid[2, 2].Value = this.Ratio;
@@ -221,11 +221,11 @@ namespace CoreTuning
 					// tuned 4700 is saved as 4550.
 					form.profileGrid[3, 2].Value = form.ccdFrequencies[0] - 150;
 					form.profileGrid[4, 2].Value = form.ccdFrequencies[1] - 150;
-					form.AppendLog("CCD1 FREQUENCY: " + long.Parse(form.profileGrid[3, 2].Value.ToString()) + "MHz");
-					form.AppendLog("CCD2 FREQUENCY: " + long.Parse(form.profileGrid[4, 2].Value.ToString()) + "MHz");
-					form.ShowStatus("Filling in the tables by the obtained results...");
-					form.ShowStatus(this.Message + " profile successfully created!");
-					form.AppendLog("\n");
+					form.WriteLog("CCD1 FREQUENCY: " + long.Parse(form.profileGrid[3, 2].Value.ToString()) + "MHz");
+					form.WriteLog("CCD2 FREQUENCY: " + long.Parse(form.profileGrid[4, 2].Value.ToString()) + "MHz");
+					form.SetStatus("Filling in the tables by the obtained results...");
+					form.SetStatus(this.Message + " profile successfully created!");
+					form.WriteLog("\n");
 					this.Child = null;
 				}
 				return true;
@@ -267,7 +267,7 @@ namespace CoreTuning
 				MainForm form = this.Owner;
 				try
 				{
-					if ((uint)this.State <= 3u || form.tuningActive)
+					if ((uint)this.State <= 3u || form.RunActive)
 					{
 						try
 						{
@@ -278,10 +278,10 @@ namespace CoreTuning
 						}
 						catch (Exception ex)
 						{
-							form.SetTestRunning(false);
-							form.StopBenchmark();
-							form.AppendLog("ProfileCreationAllLight");
-							form.AppendLog(ex.ToString());
+							form.SetTestActive(false);
+							form.RestoreDefaults();
+							form.WriteLog("ProfileCreationAllLight");
+							form.WriteLog(ex.ToString());
 						}
 					}
 				}
@@ -307,10 +307,10 @@ namespace CoreTuning
 				}
 				if (resumeAt < 0)
 				{
-					form.AppendLog("\n");
-					form.ShowStatus("The process of creating the " + this.ProfileName + " profile has begun!");
+					form.WriteLog("\n");
+					form.SetStatus("The process of creating the " + this.ProfileName + " profile has begun!");
 					form.WindowState = FormWindowState.Minimized;
-					this.benchmarkProcess = form.LaunchCinebench("g_threadCount=" + this.ThreadCount + " g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
+					this.benchmarkProcess = form.StartCinebench("g_threadCount=" + this.ThreadCount + " g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
 					this.elapsedMs = 0;
 				}
 				bool searchVid = resumeAt == 1;
@@ -321,7 +321,7 @@ namespace CoreTuning
 						taskAwaiter.GetResult();
 						this.elapsedMs += 1000;
 					}
-					while (this.elapsedMs < 15000 && form.tuningActive)
+					while (this.elapsedMs < 15000 && form.RunActive)
 					{
 						taskAwaiter = Task.Delay(1000).GetAwaiter();
 						if (!taskAwaiter.IsCompleted)
@@ -341,7 +341,7 @@ namespace CoreTuning
 					this.affinityMask = form.FindAffinityMaskByCoreIndex(form.ccd0CoreCount * 1.5 / 2.0 + 1.0, form.ccd0CoreCount * 1.5 / 2.0, groupAndCoreIndexArray);
 					if (form.autoVid)
 					{
-						form.ShowStatus("Finding the optimal VID in accordance with the target values...");
+						form.SetStatus("Finding the optimal VID in accordance with the target values...");
 						this.elapsedMs = 0;
 						searchVid = true;
 					}
@@ -357,7 +357,7 @@ namespace CoreTuning
 						taskAwaiter.GetResult();
 						this.elapsedMs++;
 					}
-					while (this.elapsedMs < 50 && form.tuningActive)
+					while (this.elapsedMs < 50 && form.RunActive)
 					{
 						if (this.elapsedMs == 0)
 						{
@@ -369,7 +369,7 @@ namespace CoreTuning
 						}
 						// Sampling here is spaced pollIntervalMs*3 apart, shorter than the *5 used
 						// by the other profiles.
-						taskAwaiter = Task.Delay(form.pollIntervalMs * 3).GetAwaiter();
+						taskAwaiter = Task.Delay(form.SampleIntervalMs * 3).GetAwaiter();
 						if (!taskAwaiter.IsCompleted)
 						{
 							this.Suspend(1, ref taskAwaiter);
@@ -389,7 +389,7 @@ namespace CoreTuning
 					{
 						this.vid = long.Parse(form.profileGrid[2, 2].Value.ToString());
 					}
-					form.AppendLog("Optimal VID found: " + this.vid + "mV");
+					form.WriteLog("Optimal VID found: " + this.vid + "mV");
 				}
 				if (resumeAt <= 2)
 				{
@@ -397,7 +397,7 @@ namespace CoreTuning
 					{
 						taskAwaiter.GetResult();
 					}
-					else if (this.AcceptDisclaimer && form.tuningActive)
+					else if (this.AcceptDisclaimer && form.RunActive)
 					{
 						form.SetCoreState(4, 0, false);
 						taskAwaiter = Task.Delay(1000).GetAwaiter();
@@ -411,14 +411,14 @@ namespace CoreTuning
 					int constantCCDValue;
 					int stepCount;
 					form.FindingOptimalFrequencyValues((int)this.vid, out constantCCDValue, out stepCount);
-					if (!form.tuningActive)
+					if (!form.RunActive)
 					{
 						return true;
 					}
 					form.ResetCoreOffsets();
 					form.SetAllCoresFrequency(form.MaxClockMhz);
 					form.ApplyVid(this.vid);
-					form.ShowStatus("Determining the optimal frequencies for group of the cores...");
+					form.SetStatus("Determining the optimal frequencies for group of the cores...");
 					form.ccdFrequencies[0] = constantCCDValue;
 					form.ccdFrequencies[1] = constantCCDValue;
 					this.benchmarkProcess.ProcessorAffinity = (IntPtr)((long)this.affinityMask);
@@ -430,28 +430,28 @@ namespace CoreTuning
 					}
 				}
 				taskAwaiter.GetResult();
-				form.AppendLog("The process of determining the optimal frequencies is complete!");
+				form.WriteLog("The process of determining the optimal frequencies is complete!");
 				if (this.AcceptDisclaimer)
 				{
 					form.SetCoreState(4, 0, true);
 				}
-				form.SetTestRunning(false);
-				form.StopBenchmark();
-				if (form.tuningActive)
+				form.SetTestActive(false);
+				form.RestoreDefaults();
+				if (form.RunActive)
 				{
-					form.AppendLog("Results:");
-					form.AppendLog("VID: " + this.vid + "mV");
+					form.WriteLog("Results:");
+					form.WriteLog("VID: " + this.vid + "mV");
 					if (form.autoVid)
 					{
 						form.profileGrid[2, 3].Value = this.vid;
 					}
 					form.profileGrid[3, 3].Value = form.ccdFrequencies[0] - 150;
 					form.profileGrid[4, 3].Value = form.ccdFrequencies[1] - 150;
-					form.AppendLog("CCD1 FREQUENCY: " + long.Parse(form.profileGrid[3, 3].Value.ToString()) + "MHz");
-					form.AppendLog("CCD2 FREQUENCY: " + long.Parse(form.profileGrid[4, 3].Value.ToString()) + "MHz");
-					form.ShowStatus("Filling in the tables by the obtained results...");
-					form.ShowStatus(this.ProfileName + " profile successfully created!");
-					form.AppendLog("\n");
+					form.WriteLog("CCD1 FREQUENCY: " + long.Parse(form.profileGrid[3, 3].Value.ToString()) + "MHz");
+					form.WriteLog("CCD2 FREQUENCY: " + long.Parse(form.profileGrid[4, 3].Value.ToString()) + "MHz");
+					form.SetStatus("Filling in the tables by the obtained results...");
+					form.SetStatus(this.ProfileName + " profile successfully created!");
+					form.WriteLog("\n");
 					this.benchmarkProcess = null;
 				}
 				return true;
@@ -491,7 +491,7 @@ namespace CoreTuning
 				MainForm form = this.Owner;
 				try
 				{
-					if ((uint)this.State <= 4u || form.tuningActive)
+					if ((uint)this.State <= 4u || form.RunActive)
 					{
 						try
 						{
@@ -502,10 +502,10 @@ namespace CoreTuning
 						}
 						catch (Exception ex)
 						{
-							form.SetTestRunning(false);
-							form.StopBenchmark();
-							form.AppendLog("ProfileCreation4T");
-							form.AppendLog(ex.ToString());
+							form.SetTestActive(false);
+							form.RestoreDefaults();
+							form.WriteLog("ProfileCreation4T");
+							form.WriteLog(ex.ToString());
 						}
 					}
 				}
@@ -533,13 +533,13 @@ namespace CoreTuning
 				}
 				if (resumeAt < 0)
 				{
-					form.AppendLog("\n");
-					form.ShowStatus("The process of creating the 1T-4T profile has begun!");
+					form.WriteLog("\n");
+					form.SetStatus("The process of creating the 1T-4T profile has begun!");
 					// Always runs the benchmark with 4 threads. coreIndex serves as the warm-up
 					// millisecond counter, then as the VID sample counter, and only from line 603
 					// as the CCD index.
 					form.WindowState = FormWindowState.Minimized;
-					this.benchmarkProcess = form.LaunchCinebench("g_threadCount=4 g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
+					this.benchmarkProcess = form.StartCinebench("g_threadCount=4 g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
 					this.coreIndex = 0;
 				}
 				bool searchVid = resumeAt == 1;
@@ -550,7 +550,7 @@ namespace CoreTuning
 						taskAwaiter.GetResult();
 						this.coreIndex += 1000;
 					}
-					while (this.coreIndex < 15000 && form.tuningActive)
+					while (this.coreIndex < 15000 && form.RunActive)
 					{
 						taskAwaiter = Task.Delay(1000).GetAwaiter();
 						if (!taskAwaiter.IsCompleted)
@@ -570,7 +570,7 @@ namespace CoreTuning
 					form.FindAffinityMaskForNCores(2.0, groupAndCoreIndexArray, out this.affinityMasks);
 					if (form.autoVid)
 					{
-						form.ShowStatus("Finding the optimal VID in accordance with the target values...");
+						form.SetStatus("Finding the optimal VID in accordance with the target values...");
 						this.coreIndex = 0;
 						searchVid = true;
 					}
@@ -586,7 +586,7 @@ namespace CoreTuning
 						taskAwaiter.GetResult();
 						this.coreIndex++;
 					}
-					while (this.coreIndex < 50 && form.tuningActive)
+					while (this.coreIndex < 50 && form.RunActive)
 					{
 						if (this.coreIndex == 0)
 						{
@@ -596,7 +596,7 @@ namespace CoreTuning
 						{
 							this.vid = Math.Round((this.vid + form.voltageSource.Vid) / 2.0, 3);
 						}
-						taskAwaiter = Task.Delay(form.pollIntervalMs * 5).GetAwaiter();
+						taskAwaiter = Task.Delay(form.SampleIntervalMs * 5).GetAwaiter();
 						if (!taskAwaiter.IsCompleted)
 						{
 							this.Suspend(1, ref taskAwaiter);
@@ -612,7 +612,7 @@ namespace CoreTuning
 					{
 						this.vid = 1375.0;
 					}
-					form.AppendLog("Optimal VID found: " + this.vid + "mV");
+					form.WriteLog("Optimal VID found: " + this.vid + "mV");
 				}
 				if (resumeAt <= 2)
 				{
@@ -620,7 +620,7 @@ namespace CoreTuning
 					{
 						taskAwaiter.GetResult();
 					}
-					else if (this.AcceptDisclaimer && form.tuningActive)
+					else if (this.AcceptDisclaimer && form.RunActive)
 					{
 						form.SetCoreState(4, 0, false);
 						taskAwaiter = Task.Delay(1000).GetAwaiter();
@@ -632,14 +632,14 @@ namespace CoreTuning
 						taskAwaiter.GetResult();
 					}
 					form.FindingOptimalFrequencyValues((int)this.vid, out this.groupFrequency, out this.tolerance);
-					if (!form.tuningActive)
+					if (!form.RunActive)
 					{
 						return true;
 					}
 					form.ResetCoreOffsets();
 					form.SetAllCoresFrequency(form.MaxClockMhz);
 					form.ApplyVid(this.vid);
-					form.ShowStatus("Determining the optimal frequencies for group of the cores...");
+					form.SetStatus("Determining the optimal frequencies for group of the cores...");
 					// Every CCD starts at MaxClockMhz. Each one in turn is then dropped to
 					// groupFrequency while it is measured, and reset afterwards.
 					form.ccdFrequencies = Enumerable.ToArray<int>(Enumerable.Repeat<int>(form.MaxClockMhz, form.ccdCount));
@@ -648,7 +648,7 @@ namespace CoreTuning
 				// A resume at state 3 or 4 re-enters this loop without re-checking its condition.
 				// resumeAt is then cleared so later iterations test coreIndex and tuningActive
 				// normally.
-				while (resumeAt >= 3 || (this.coreIndex < form.ccdCount && form.tuningActive))
+				while (resumeAt >= 3 || (this.coreIndex < form.ccdCount && form.RunActive))
 				{
 					if (resumeAt < 3)
 					{
@@ -667,11 +667,11 @@ namespace CoreTuning
 					// Raises the current CCD by 25 MHz while even the highest core error is at or
 					// below -tolerance, meaning every core is still at least tolerance mV under
 					// its target. A stop ends the loop as well.
-					while (this.coreErrors.Max() <= (double)(-this.tolerance) && form.tuningActive)
+					while (this.coreErrors.Max() <= (double)(-this.tolerance) && form.RunActive)
 					{
 						form.ccdFrequencies[this.coreIndex] += 25;
 						form.ApplyCcdFrequency(this.coreIndex);
-						taskAwaiter = Task.Delay(form.pollIntervalMs * 3).GetAwaiter();
+						taskAwaiter = Task.Delay(form.SampleIntervalMs * 3).GetAwaiter();
 						if (!taskAwaiter.IsCompleted)
 						{
 							this.Suspend(4, ref taskAwaiter);
@@ -694,18 +694,18 @@ namespace CoreTuning
 					form.SetAllCoresFrequency(form.MaxClockMhz);
 					this.coreIndex++;
 				}
-				form.AppendLog("The process of determining the optimal frequencies is complete!");
+				form.WriteLog("The process of determining the optimal frequencies is complete!");
 				if (this.AcceptDisclaimer)
 				{
 					form.SetCoreState(4, 0, true);
 				}
-				form.SetTestRunning(false);
-				form.StopBenchmark();
+				form.SetTestActive(false);
+				form.RestoreDefaults();
 				form.progressBar.Value = 0;
-				if (form.tuningActive)
+				if (form.RunActive)
 				{
-					form.AppendLog("Results:");
-					form.AppendLog("VID: " + this.vid + "mV");
+					form.WriteLog("Results:");
+					form.WriteLog("VID: " + this.vid + "mV");
 					if (form.autoVid)
 					{
 						form.profileGrid[2, 0].Value = this.vid;
@@ -716,17 +716,17 @@ namespace CoreTuning
 						// multi-thread profiles.
 						form.profileGrid[3, 0].Value = this.coreFrequencies[0] - 100;
 						form.profileGrid[4, 0].Value = this.coreFrequencies[1] - 100;
-						form.AppendLog("CCD1 FREQUENCY: " + long.Parse(form.profileGrid[3, 0].Value.ToString()) + "MHz");
-						form.AppendLog("CCD2 FREQUENCY: " + long.Parse(form.profileGrid[4, 0].Value.ToString()) + "MHz");
+						form.WriteLog("CCD1 FREQUENCY: " + long.Parse(form.profileGrid[3, 0].Value.ToString()) + "MHz");
+						form.WriteLog("CCD2 FREQUENCY: " + long.Parse(form.profileGrid[4, 0].Value.ToString()) + "MHz");
 					}
 					else
 					{
 						form.profileGrid[3, 0].Value = this.coreFrequencies[0] - 100;
-						form.AppendLog("CCD1 FREQUENCY: " + long.Parse(form.profileGrid[3, 0].Value.ToString()) + "MHz");
+						form.WriteLog("CCD1 FREQUENCY: " + long.Parse(form.profileGrid[3, 0].Value.ToString()) + "MHz");
 					}
-					form.ShowStatus("Filling in the tables by the obtained results...");
-					form.ShowStatus("1T-4T profile successfully created!");
-					form.AppendLog("\n");
+					form.SetStatus("Filling in the tables by the obtained results...");
+					form.SetStatus("1T-4T profile successfully created!");
+					form.WriteLog("\n");
 					this.benchmarkProcess = null;
 					this.coreFrequencies = null;
 					this.coreErrors = null;
@@ -742,7 +742,7 @@ namespace CoreTuning
 					// Error in mV for each core: measured voltage minus target minus VidOffset.
 					// For example, 1.250 V against a 1240 target with a 0.005 V offset gives 1250
 					// - 1240 - 5 = 5. A positive value means the core is above its target.
-					this.coreErrors[i] = form.telemetry.CoreVoltages[i] * 1000.0 - form.coreVoltageTargets[i] - form.voltageSource.VidOffset * 1000.0;
+					this.coreErrors[i] = form.telemetry.CoreVids[i] * 1000.0 - form.coreVoltageTargets[i] - form.voltageSource.TargetVoltage * 1000.0;
 				}
 			}
 

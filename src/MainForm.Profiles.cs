@@ -78,38 +78,11 @@ namespace CoreTuning
 
 		#region Stage names used by RunDiagnostics(bool) (MainForm.ProfileRunAndLoops.cs)
 
-		private Task fqm(bool autoMode) { return this.FindMaxFrequencyAsync(autoMode); }
-		private Task fpz(bool autoMode) { return this.RankCoresAsync(autoMode); }
-		private Task fqn(bool autoMode) { return this.ProfileCreation4T(autoMode); }
-		private Task ber(string profileName, bool autoMode) { return this.CreateEightThreadProfileAsync(profileName, autoMode); }
-		private Task ber(string profileName, int threadCount, bool autoMode) { return this.CreateProfileAsync(profileName, threadCount, autoMode); }
-		private Task bes(string profileName, int threadCount, bool autoMode) { return this.ProfileCreation9T12T(profileName, threadCount, autoMode); }
-		private Task bet(string profileName, int threadCount, bool autoMode) { return this.ProfileCreationAllLight(profileName, threadCount, autoMode); }
-		private Task fqo(bool autoMode) { return this.CreateAvxProfileAsync(autoMode); }
-		private Task bey(bool autoMode) { return this.ProfileCreationFMA3(autoMode); }
-		private Task bez(bool autoMode) { return this.ProfileCreationGAME(autoMode); }
-		private Task bet(int customSlot, bool autoMode) { return this.ProfileCreationCustom(customSlot, autoMode); }
 
 		#endregion
 
 		#region Other names of shared members (one-line forwarders)
 
-		private bool tuningActive { get { return this.RunActive; } set { this.RunActive = value; } }
-		private bool isTuning { get { return this.RunActive; } set { this.RunActive = value; } }
-		private bool isRunning { get { return this.RunActive; } set { this.RunActive = value; } }
-		private bool autoVidSearch { get { return this.autoVid; } set { this.autoVid = value; } }
-		private bool lx { get { return this.autoVid; } set { this.autoVid = value; } }
-		private void AppendLog(string text) { this.WriteLog(text); }
-		private void LogLine(string text) { this.WriteLog(text); }
-		private void ShowStatus(string text) { this.SetStatus(text); }
-		private void SetTestRunning(bool active) { this.SetTestActive(active); }
-		private void SetTuningState(bool setup) { this.SetTestActive(setup); }
-		private void SetBusy(bool busy) { this.SetTestActive(busy); }
-		private void StopBenchmark() { this.RestoreDefaults(); }
-		private void UpdateSystemState(int mode, int index, bool wasRunning) { this.SetCoreState(mode, index, wasRunning); }
-		private void ApplyProfileSettings(int mode, int index, bool restore) { this.SetCoreState(mode, index, restore); }
-		private int[] currentFrequencies { get { return this.ccdFrequencies; } set { this.ccdFrequencies = value; } }
-		private int[] preferredCores { get { return this.cppcRanking; } }
 
 		#endregion
 
@@ -161,17 +134,11 @@ namespace CoreTuning
 			get { return Enumerable.Range(0, this.coreCount).ToArray(); }
 		}
 
-		/// <summary>Per core: its CCD as the SMU numbers it (the argument of SetCoreFrequency).</summary>
-		private int[] coreCcd { get { return this.coreCcdIndex; } }
-
 		/// <summary>Per core: its CCX as the SMU numbers it; the supported processors have one CCX a CCD, CCX 0.</summary>
 		private int[] coreCcx
 		{
 			get { return new int[this.coreCount]; }
 		}
-
-		/// <summary>Per core: its slot inside the CCD as the SMU numbers it.</summary>
-		private int[] coreLocalIndex { get { return this.coreSlotIndex; } }
 
 		/// <summary>
 		/// Affinity of the Prime95 load (FMA3 and CUSTOM profiles, the all-core test steps): every

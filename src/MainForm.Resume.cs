@@ -42,14 +42,6 @@ namespace CoreTuning
 
 		#region Other names of the same members (one-line forwarders)
 
-		private bool isPaused { get { return this.AbortRequested; } set { this.AbortRequested = value; } }
-		private bool isTesting { get { return this.TestInProgress; } set { this.TestInProgress = value; } }
-		private bool shutdownWhenDone { get { return this.ShutdownWhenDone; } set { this.ShutdownWhenDone = value; } }
-		private void SetRunningState(bool running) { this.SetRunningUi(running); }
-		private void SetActiveTest(bool active, int mode, bool flag) { this.SetTestIndicator(active, mode, flag); }
-		private void OnStartupPaused() { this.PrepareBenchmark(); }
-		private void OnStartupResumed() { this.bhi(); }
-
 		#endregion
 
 		#region Writers
@@ -141,7 +133,7 @@ namespace CoreTuning
 			lines.Add("start=" + this.StateList(this.coSearchStartValues));
 			lines.Add("table=" + this.StateList(this.loadedCorrections));
 			lines.Add("offset=" + this.coSearchAllCoreOffset);
-			string offsets = this.StateList(this.corrections);
+			string offsets = this.StateList(this.ccdTargetVids);
 			lines.Add("corrections=" + offsets);
 			if (kind == 2)
 			{
@@ -335,16 +327,16 @@ namespace CoreTuning
 				{
 					if (!this.coreCorrections[core])
 					{
-						if (previous[core] != this.corrections[core])
+						if (previous[core] != this.ccdTargetVids[core])
 						{
-							this.SetStatus("CORE#" + (core + 1) + " CO " + this.corrections[core] + " unstable, CO is reduced.");
+							this.SetStatus("CORE#" + (core + 1) + " CO " + this.ccdTargetVids[core] + " unstable, CO is reduced.");
 						}
-						this.corrections[core] = previous[core];
+						this.ccdTargetVids[core] = previous[core];
 						this.coreCorrections[core] = true;
 					}
 				}
 			}
-			this.lastSavedCorrections = this.StateList(this.corrections);
+			this.lastSavedCorrections = this.StateList(this.ccdTargetVids);
 			return true;
 		}
 
@@ -395,7 +387,7 @@ namespace CoreTuning
 			this.CopyValues(this.StateValues("hoc"), this.adjustVidOffsets);
 			this.CopyValues(this.StateValues("start"), this.coSearchStartValues);
 			this.CopyValues(this.StateValues("table"), this.loadedCorrections);
-			this.CopyValues(this.StateValues("corrections"), this.corrections);
+			this.CopyValues(this.StateValues("corrections"), this.ccdTargetVids);
 			this.testMode = this.StateInt("phase", 1);
 			this.oa = this.StateInt("step", 0);
 			this.coSearchAllCoreOffset = this.StateInt("offset", 0);

@@ -33,7 +33,7 @@ namespace CoreTuning
 				DataGridViewRow row = this.coreGrid.Rows[i];
 				if (full)
 				{
-					row.Cells[2].Value = this.CoValues[i];
+					row.Cells[2].Value = this.loadedCorrections[i];
 				}
 				row.Cells[3].Value = this.telemetry.CoreFrequencies[i];
 				row.Cells[4].Value = Math.Round(this.telemetry.CoreTemperatures[i], 1);

@@ -38,10 +38,10 @@ namespace CoreTuning
                         {
                             dumpedIndices.Add(i);
                             powerTables[i].Data[0] = SetBit(powerTables[i].Data[0], 15, true);
-                            PrepareTableFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + i + ".pp");
+                            SavePowerTable(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + i + ".pp");
                             WriteTable(powerTables[i]);
                             ApplyTableFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + i + ".pp");
-                            RefreshGpu(i);
+                            StartGpuDriver(i);
                         }
                     }
 
@@ -49,20 +49,20 @@ namespace CoreTuning
                     {
                         // The reset must come between setting and clearing bit 15; the second
                         // reset applies the cleared tables.
-                        await ResetGpuAsync();
+                        await RefreshGpuAsync();
                         for (int j = 0; j < 6; j++)
                         {
                             if (dumpedIndices.Contains(j))
                             {
                                 powerTables[j].Data[0] = SetBit(powerTables[j].Data[0], 15, false);
-                                PrepareTableFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + j + ".pp");
+                                SavePowerTable(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + j + ".pp");
                                 WriteTable(powerTables[j]);
                                 ApplyTableFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + j + ".pp");
-                                RefreshGpu(j);
+                                StartGpuDriver(j);
                             }
                         }
 
-                        await ResetGpuAsync();
+                        await RefreshGpuAsync();
                     }
                 }
 

@@ -19,13 +19,13 @@ namespace CoreTuning
 		/// </summary>
 		private async System.Threading.Tasks.Task CreateProfileAsync(string ProfileName, int ThreadCount, bool AcceptDisclaimer)
 		{
-			if (!this.isTuning)
+			if (!this.RunActive)
 			{
 				return;
 			}
 			try
 			{
-				this.AppendLog("\n");
+				this.WriteLog("\n");
 				this.SetStatus("The process of creating the " + ProfileName + " profile has begun!");
 				base.WindowState = System.Windows.Forms.FormWindowState.Minimized;
 				System.Diagnostics.Process benchmarkProcess = this.StartCinebench("g_threadCount=" + ThreadCount + " g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
@@ -33,7 +33,7 @@ namespace CoreTuning
 				// cancel ends the wait within about a second.
 				for (int elapsed = 0; elapsed < 20000; elapsed += 1000)
 				{
-					if (!this.isTuning)
+					if (!this.RunActive)
 					{
 						break;
 					}
@@ -42,9 +42,9 @@ namespace CoreTuning
 				base.WindowState = System.Windows.Forms.FormWindowState.Normal;
 				// Here UpdateSystemState runs before the VID search. The 8-thread and AVX variants
 				// call it after the search.
-				if (AcceptDisclaimer && this.isTuning)
+				if (AcceptDisclaimer && this.RunActive)
 				{
-					this.UpdateSystemState(4, 0, wasRunning: false);
+					this.SetCoreState(4, 0, restore: false);
 					await System.Threading.Tasks.Task.Delay(1000);
 				}
 				double vid = 0.0;
@@ -62,7 +62,7 @@ namespace CoreTuning
 					this.SetStatus("Finding the optimal VID in accordance with the target values...");
 					for (int i = 0; i < 50; i++)
 					{
-						if (!this.isTuning)
+						if (!this.RunActive)
 						{
 							break;
 						}
@@ -70,8 +70,8 @@ namespace CoreTuning
 						// the running value and rounded to 3 decimals. Recent readings therefore
 						// weigh most. Example: 1.200 then 1.300 gives 1.250, and 1.250 then 1.300
 						// gives 1.275.
-						vid = ((i != 0) ? System.Math.Round((vid + this.voltageSource.CurrentVid) / 2.0, 3) : this.voltageSource.CurrentVid);
-						await System.Threading.Tasks.Task.Delay(this.pollInterval * 5);
+						vid = ((i != 0) ? System.Math.Round((vid + this.voltageSource.Vid) / 2.0, 3) : this.voltageSource.Vid);
+						await System.Threading.Tasks.Task.Delay(this.SampleIntervalMs * 5);
 					}
 					// Scales to millivolts and drops the fraction, so 1.2756 becomes 1275.
 					vid = (int)(vid * 1000.0);
@@ -87,7 +87,7 @@ namespace CoreTuning
 					{
 						vid = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 0].Value.ToString());
 					}
-					this.AppendLog("Optimal VID found: " + vid + "mV");
+					this.WriteLog("Optimal VID found: " + vid + "mV");
 				}
 				else
 				{
@@ -96,7 +96,7 @@ namespace CoreTuning
 				// Must run after vid is final, because the start frequency and tolerance are
 				// derived from the millivolt value.
 				this.FindingOptimalFrequencyValues((int)vid, out var groupFrequency, out var tolerance);
-				if (!this.isTuning)
+				if (!this.RunActive)
 				{
 					return;
 				}
@@ -108,7 +108,7 @@ namespace CoreTuning
 				// Every group starts at MaxClockMhz. Only the group under test is moved to the
 				// start frequency inside the loop.
 				this.ccdFrequencies = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(this.MaxClockMhz, this.ccdCount));
-				for (int coreIndex = 0; coreIndex < this.ccdCount && this.isTuning; coreIndex++)
+				for (int coreIndex = 0; coreIndex < this.ccdCount && this.RunActive; coreIndex++)
 				{
 					this.ccdFrequencies[coreIndex] = groupFrequency;
 					// Pins the benchmark to the current group's cores so the load lands on the
@@ -121,19 +121,19 @@ namespace CoreTuning
 						// Each core's reading is scaled by 1000, then its own offset and the
 						// voltage source's scaled offset are subtracted. Example: 4.5 * 1000 - 100
 						// - 0.05 * 1000 = 4350.
-						coreErrors[k] = this.telemetry.CoreClocks[k] * 1000.0 - (double)this.coreVoltageTargets[k] - this.voltageSource.FrequencyOffset * 1000.0;
+						coreErrors[k] = this.telemetry.CoreVids[k] * 1000.0 - (double)this.coreVoltageTargets[k] - this.voltageSource.TargetVoltage * 1000.0;
 					}
 					this.ComputeCcdDeviations(coreErrors, ref coreTargets);
 					// The clock rises in 25 MHz steps until this group's deviation climbs above
 					// -tolerance, or until the run is stopped.
-					while (coreTargets[coreIndex] <= (double)(-tolerance) && this.isTuning)
+					while (coreTargets[coreIndex] <= (double)(-tolerance) && this.RunActive)
 					{
 						this.ccdFrequencies[coreIndex] += 25;
 						this.ApplyCcdFrequency(coreIndex);
-						await System.Threading.Tasks.Task.Delay(this.pollInterval * 3);
+						await System.Threading.Tasks.Task.Delay(this.SampleIntervalMs * 3);
 						for (int l = 0; l < this.coreCount; l++)
 						{
-							coreErrors[l] = this.telemetry.CoreClocks[l] * 1000.0 - (double)this.coreVoltageTargets[l] - this.voltageSource.FrequencyOffset * 1000.0;
+							coreErrors[l] = this.telemetry.CoreVids[l] * 1000.0 - (double)this.coreVoltageTargets[l] - this.voltageSource.TargetVoltage * 1000.0;
 						}
 						this.ComputeCcdDeviations(coreErrors, ref coreTargets);
 					}
@@ -152,20 +152,20 @@ namespace CoreTuning
 					this.ccdFrequencies[coreIndex] = this.MaxClockMhz;
 					this.SetAllCoresFrequency(this.MaxClockMhz);
 				}
-				this.AppendLog("The process of determining the optimal frequencies is complete!");
+				this.WriteLog("The process of determining the optimal frequencies is complete!");
 				if (AcceptDisclaimer)
 				{
-					this.UpdateSystemState(4, 0, wasRunning: true);
+					this.SetCoreState(4, 0, restore: true);
 				}
-				this.SetTuningState(setup: false);
+				this.SetTestActive(active: false);
 				this.RestoreDefaults();
 				this.progressBar.Value = 0;
 				// Results are written only if isTuning is still true after SetTuningState and
 				// RestoreDefaults.
-				if (this.isTuning)
+				if (this.RunActive)
 				{
-					this.AppendLog("Results:");
-					this.AppendLog("VID: " + vid + "mV");
+					this.WriteLog("Results:");
+					this.WriteLog("VID: " + vid + "mV");
 					if (this.autoVid)
 					{
 						((System.Windows.Forms.DataGridView)this.profileGrid)[2, 1].Value = vid;
@@ -177,19 +177,19 @@ namespace CoreTuning
 					((System.Windows.Forms.DataGridView)this.profileGrid)[3, 1].Value = coreFrequencies[0] - 100;
 					// The stored frequency is the tuned value minus 100 MHz, and the log reads it
 					// back from the grid.
-					this.AppendLog("CCD1 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[3, 1].Value.ToString()) + "MHz");
+					this.WriteLog("CCD1 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[3, 1].Value.ToString()) + "MHz");
 					this.SetStatus("Filling in the tables by the obtained results...");
 					this.SetStatus(ProfileName + " profile successfully created!");
-					this.AppendLog("\n");
+					this.WriteLog("\n");
 				}
 			}
 			catch (System.Exception ex)
 			{
-				this.SetTuningState(setup: false);
+				this.SetTestActive(active: false);
 				this.RestoreDefaults();
 				// This tag is shared by the 6T and 8T paths, so the stack trace tells them apart.
-				this.AppendLog("ProfileCreation6T8T");
-				this.AppendLog(ex.ToString());
+				this.WriteLog("ProfileCreation6T8T");
+				this.WriteLog(ex.ToString());
 			}
 		}
 
@@ -199,19 +199,19 @@ namespace CoreTuning
 		/// </summary>
 		private async System.Threading.Tasks.Task CreateEightThreadProfileAsync(string ProfileName, bool ApplyFinalSettings)
 		{
-			if (!this.isTuning)
+			if (!this.RunActive)
 			{
 				return;
 			}
 			try
 			{
-				this.AppendLog("\n");
+				this.WriteLog("\n");
 				this.SetStatus("The process of creating the " + ProfileName + " profile has begun!");
 				base.WindowState = System.Windows.Forms.FormWindowState.Minimized;
 				System.Diagnostics.Process profileProcess = this.StartCinebench("g_threadCount=8 g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
 				for (int i = 0; i < 15000; i += 1000)
 				{
-					if (!this.isTuning)
+					if (!this.RunActive)
 					{
 						break;
 					}
@@ -231,12 +231,12 @@ namespace CoreTuning
 					this.SetStatus("Finding the optimal VID in accordance with the target values...");
 					for (int j = 0; j < 50; j++)
 					{
-						if (!this.isTuning)
+						if (!this.RunActive)
 						{
 							break;
 						}
-						voltage = ((j != 0) ? System.Math.Round((voltage + this.voltageSource.CurrentVid) / 2.0, 3) : this.voltageSource.CurrentVid);
-						await System.Threading.Tasks.Task.Delay(this.pollInterval * 5);
+						voltage = ((j != 0) ? System.Math.Round((voltage + this.voltageSource.Vid) / 2.0, 3) : this.voltageSource.Vid);
+						await System.Threading.Tasks.Task.Delay(this.SampleIntervalMs * 5);
 					}
 					voltage = (int)(voltage * 1000.0);
 					if (voltage > 1375.0)
@@ -247,20 +247,20 @@ namespace CoreTuning
 					{
 						voltage = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 0].Value.ToString());
 					}
-					this.AppendLog("Optimal VID found: " + voltage + "mV");
+					this.WriteLog("Optimal VID found: " + voltage + "mV");
 				}
 				else
 				{
 					voltage = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 1].Value.ToString());
 				}
-				if (ApplyFinalSettings && this.isTuning)
+				if (ApplyFinalSettings && this.RunActive)
 				{
-					this.UpdateSystemState(4, 0, wasRunning: false);
+					this.SetCoreState(4, 0, restore: false);
 					await System.Threading.Tasks.Task.Delay(1000);
 				}
 				// Called after the optional UpdateSystemState, unlike CreateProfileAsync.
 				this.FindingOptimalFrequencyValues((int)voltage, out var optimalRatio, out var tolerance);
-				if (!this.isTuning)
+				if (!this.RunActive)
 				{
 					return;
 				}
@@ -269,24 +269,24 @@ namespace CoreTuning
 				this.ApplyVid(voltage);
 				this.SetStatus("Determining the optimal frequencies for group of the cores...");
 				this.ccdFrequencies = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(this.MaxClockMhz, this.ccdCount));
-				for (int loopIndex = 0; loopIndex < this.ccdCount && this.isTuning; loopIndex++)
+				for (int loopIndex = 0; loopIndex < this.ccdCount && this.RunActive; loopIndex++)
 				{
 					this.ccdFrequencies[loopIndex] = optimalRatio;
 					profileProcess.ProcessorAffinity = (System.IntPtr)(long)affinityMasks[loopIndex];
 					await System.Threading.Tasks.Task.Delay(1000);
 					for (int l = 0; l < this.coreCount; l++)
 					{
-						deltas[l] = this.telemetry.CoreClocks[l] * 1000.0 - (double)this.coreVoltageTargets[l] - this.voltageSource.FrequencyOffset * 1000.0;
+						deltas[l] = this.telemetry.CoreVids[l] * 1000.0 - (double)this.coreVoltageTargets[l] - this.voltageSource.TargetVoltage * 1000.0;
 					}
 					this.ComputeCcdDeviations(deltas, ref errors);
-					while (errors[loopIndex] <= (double)(-tolerance) && this.isTuning)
+					while (errors[loopIndex] <= (double)(-tolerance) && this.RunActive)
 					{
 						this.ccdFrequencies[loopIndex] += 25;
 						this.ApplyCcdFrequency(loopIndex);
-						await System.Threading.Tasks.Task.Delay(this.pollInterval * 3);
+						await System.Threading.Tasks.Task.Delay(this.SampleIntervalMs * 3);
 						for (int m = 0; m < this.coreCount; m++)
 						{
-							deltas[m] = this.telemetry.CoreClocks[m] * 1000.0 - (double)this.coreVoltageTargets[m] - this.voltageSource.FrequencyOffset * 1000.0;
+							deltas[m] = this.telemetry.CoreVids[m] * 1000.0 - (double)this.coreVoltageTargets[m] - this.voltageSource.TargetVoltage * 1000.0;
 						}
 						this.ComputeCcdDeviations(deltas, ref errors);
 					}
@@ -299,16 +299,16 @@ namespace CoreTuning
 					this.ccdFrequencies[loopIndex] = this.MaxClockMhz;
 					this.SetAllCoresFrequency(this.MaxClockMhz);
 				}
-				this.AppendLog("The process of determining the optimal frequencies is complete!");
+				this.WriteLog("The process of determining the optimal frequencies is complete!");
 				// Runs whether or not ApplyFinalSettings is set, unlike the other two variants.
-				this.UpdateSystemState(4, 0, wasRunning: true);
-				this.SetTuningState(setup: false);
+				this.SetCoreState(4, 0, restore: true);
+				this.SetTestActive(active: false);
 				this.RestoreDefaults();
 				this.progressBar.Value = 0;
-				if (this.isTuning)
+				if (this.RunActive)
 				{
-					this.AppendLog("Results:");
-					this.AppendLog("VID: " + voltage + "mV");
+					this.WriteLog("Results:");
+					this.WriteLog("VID: " + voltage + "mV");
 					if (this.autoVid)
 					{
 						((System.Windows.Forms.DataGridView)this.profileGrid)[2, 1].Value = voltage;
@@ -319,19 +319,19 @@ namespace CoreTuning
 					}
 					((System.Windows.Forms.DataGridView)this.profileGrid)[3, 1].Value = coreRatios[0] - 100;
 					((System.Windows.Forms.DataGridView)this.profileGrid)[4, 1].Value = coreRatios[1] - 100;
-					this.AppendLog("CCD1 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[3, 1].Value.ToString()) + "MHz");
-					this.AppendLog("CCD2 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[4, 1].Value.ToString()) + "MHz");
+					this.WriteLog("CCD1 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[3, 1].Value.ToString()) + "MHz");
+					this.WriteLog("CCD2 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[4, 1].Value.ToString()) + "MHz");
 					this.SetStatus("Filling in the tables by the obtained results...");
 					this.SetStatus(ProfileName + " profile successfully created!");
-					this.AppendLog("\n");
+					this.WriteLog("\n");
 				}
 			}
 			catch (System.Exception ex)
 			{
-				this.SetTuningState(setup: false);
+				this.SetTestActive(active: false);
 				this.RestoreDefaults();
-				this.AppendLog("ProfileCreation6T8T");
-				this.AppendLog(ex.ToString());
+				this.WriteLog("ProfileCreation6T8T");
+				this.WriteLog(ex.ToString());
 			}
 		}
 
@@ -341,19 +341,19 @@ namespace CoreTuning
 		/// </summary>
 		private async System.Threading.Tasks.Task CreateAvxProfileAsync(bool ApplyFinalSettings)
 		{
-			if (!this.isTuning)
+			if (!this.RunActive)
 			{
 				return;
 			}
 			try
 			{
-				this.AppendLog("\n");
+				this.WriteLog("\n");
 				this.SetStatus("The process of creating the ALL (AVX) profile has begun!");
 				base.WindowState = System.Windows.Forms.FormWindowState.Minimized;
 				this.StartCinebench("g_threadCount=" + this.ProcessorCount + " g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
 				for (int elapsed = 0; elapsed < 15000; elapsed += 1000)
 				{
-					if (!this.isTuning)
+					if (!this.RunActive)
 					{
 						break;
 					}
@@ -366,12 +366,12 @@ namespace CoreTuning
 					this.SetStatus("Finding the optimal VID in accordance with the target values...");
 					for (int loopIndex = 0; loopIndex < 50; loopIndex++)
 					{
-						if (!this.isTuning)
+						if (!this.RunActive)
 						{
 							break;
 						}
-						voltage = ((loopIndex != 0) ? System.Math.Round((voltage + this.voltageSource.CurrentVid) / 2.0, 3) : this.voltageSource.CurrentVid);
-						await System.Threading.Tasks.Task.Delay(this.pollInterval * 5);
+						voltage = ((loopIndex != 0) ? System.Math.Round((voltage + this.voltageSource.Vid) / 2.0, 3) : this.voltageSource.Vid);
+						await System.Threading.Tasks.Task.Delay(this.SampleIntervalMs * 5);
 					}
 					voltage = (int)(voltage * 1000.0);
 					if (voltage > 1375.0)
@@ -391,7 +391,7 @@ namespace CoreTuning
 					{
 						voltage = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 1].Value.ToString());
 					}
-					this.AppendLog("Optimal VID found: " + voltage + "mV");
+					this.WriteLog("Optimal VID found: " + voltage + "mV");
 				}
 				else if (this.ccdCount == 2)
 				{
@@ -402,13 +402,13 @@ namespace CoreTuning
 				{
 					voltage = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 2].Value.ToString());
 				}
-				if (ApplyFinalSettings && this.isTuning)
+				if (ApplyFinalSettings && this.RunActive)
 				{
-					this.UpdateSystemState(4, 0, wasRunning: false);
+					this.SetCoreState(4, 0, restore: false);
 					await System.Threading.Tasks.Task.Delay(1000);
 				}
 				this.FindingOptimalFrequencyValues((int)voltage, out var frequency, out var tolerance);
-				if (!this.isTuning)
+				if (!this.RunActive)
 				{
 					return;
 				}
@@ -423,17 +423,17 @@ namespace CoreTuning
 					this.ccdFrequencies[1] = frequency;
 				}
 				await this.BalanceLoop(this.coreVoltageTargets, tolerance);
-				this.AppendLog("The process of determining the optimal frequencies is complete!");
+				this.WriteLog("The process of determining the optimal frequencies is complete!");
 				if (ApplyFinalSettings)
 				{
-					this.UpdateSystemState(4, 0, wasRunning: true);
+					this.SetCoreState(4, 0, restore: true);
 				}
-				this.SetTuningState(setup: false);
+				this.SetTestActive(active: false);
 				this.RestoreDefaults();
-				if (this.isTuning)
+				if (this.RunActive)
 				{
-					this.AppendLog("Results:");
-					this.AppendLog("VID: " + voltage + "mV");
+					this.WriteLog("Results:");
+					this.WriteLog("VID: " + voltage + "mV");
 					if (this.ccdCount == 2)
 					{
 						if (this.autoVid)
@@ -442,8 +442,8 @@ namespace CoreTuning
 						}
 						((System.Windows.Forms.DataGridView)this.profileGrid)[3, 4].Value = this.ccdFrequencies[0] - 125;
 						((System.Windows.Forms.DataGridView)this.profileGrid)[4, 4].Value = this.ccdFrequencies[1] - 125;
-						this.AppendLog("CCD1 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[3, 4].Value.ToString()) + "MHz");
-						this.AppendLog("CCD2 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[4, 4].Value.ToString()) + "MHz");
+						this.WriteLog("CCD1 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[3, 4].Value.ToString()) + "MHz");
+						this.WriteLog("CCD2 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[4, 4].Value.ToString()) + "MHz");
 					}
 					else
 					{
@@ -452,19 +452,19 @@ namespace CoreTuning
 							((System.Windows.Forms.DataGridView)this.profileGrid)[2, 2].Value = voltage;
 						}
 						((System.Windows.Forms.DataGridView)this.profileGrid)[3, 2].Value = this.ccdFrequencies[0] - 125;
-						this.AppendLog("CCD1 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[3, 2].Value.ToString()) + "MHz");
+						this.WriteLog("CCD1 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[3, 2].Value.ToString()) + "MHz");
 					}
 					this.SetStatus("Filling in the tables by the obtained results...");
 					this.SetStatus("ALL (AVX) profile successfully created!");
-					this.AppendLog("\n");
+					this.WriteLog("\n");
 				}
 			}
 			catch (System.Exception ex)
 			{
-				this.SetTuningState(setup: false);
+				this.SetTestActive(active: false);
 				this.RestoreDefaults();
-				this.AppendLog("ProfileCreationAVX2");
-				this.AppendLog(ex.ToString());
+				this.WriteLog("ProfileCreationAVX2");
+				this.WriteLog(ex.ToString());
 			}
 		}
 	}

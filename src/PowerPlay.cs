@@ -217,21 +217,6 @@ namespace CoreTuning
 		/// <summary>The table file SavePowerTable prepared; WriteTable appends to it.</summary>
 		private static string preparedTableFile;
 
-		private PowerPlayTable[] bdw
-		{
-			get { return this.powerTables; }
-		}
-
-		private PowerPlayTable[] DefaultPowerPlayTables
-		{
-			get { return this.vbiosTables; }
-		}
-
-		private PowerPlayTable[] powerTableFiles
-		{
-			get { return this.powerTables; }
-		}
-
 		/// <summary>
 		/// 0 when the GPU runs its factory table; otherwise bit 0 = a soft table is stored in the
 		/// registry, bit 1 = the program's table differs from the factory table.
@@ -252,16 +237,6 @@ namespace CoreTuning
 				state |= 2;
 			}
 			return state;
-		}
-
-		private int fqu(int gpu)
-		{
-			return this.GetPowerPlayState(gpu);
-		}
-
-		private int GetPowerTableStatus(int gpu)
-		{
-			return this.GetPowerPlayState(gpu);
 		}
 
 		/// <summary>True when the program's table of the GPU differs from the one the driver has in the registry (or from the factory table when there is none).</summary>
@@ -295,11 +270,6 @@ namespace CoreTuning
 			this.powerTables[gpu] = this.vbiosTables[gpu]?.Clone() ?? this.powerTables[gpu];
 		}
 
-		private void BackupGpuSettings(int gpu)
-		{
-			this.StopGpuDriver(gpu);
-		}
-
 		/// <summary>Starts the display driver of the GPU channel again; a stopped driver loads the table in the registry.</summary>
 		private void StartGpuDriver(int gpu)
 		{
@@ -309,41 +279,11 @@ namespace CoreTuning
 			}
 		}
 
-		private void bfv(int gpu)
-		{
-			this.StartGpuDriver(gpu);
-		}
-
-		private void ResetGpuOverrides(int gpu)
-		{
-			this.StartGpuDriver(gpu);
-		}
-
-		private void RefreshGpu(int gpu)
-		{
-			this.StartGpuDriver(gpu);
-		}
-
 		/// <summary>Starts a registry file (the format "reg import" reads) for the tables WriteTable adds.</summary>
 		private static void SavePowerTable(string path)
 		{
 			File.WriteAllText(path, "Windows Registry Editor Version 5.00\r\n", Encoding.ASCII);
 			preparedTableFile = path;
-		}
-
-		private static void bfp(string path)
-		{
-			SavePowerTable(path);
-		}
-
-		private static void DumpPowerPlay(string path)
-		{
-			SavePowerTable(path);
-		}
-
-		private static void PrepareTableFile(string path)
-		{
-			SavePowerTable(path);
 		}
 
 		/// <summary>
@@ -366,21 +306,6 @@ namespace CoreTuning
 				text.Append("hex:" + string.Join(",", bytes.Select(b => b.ToString("x2"))) + "\r\n");
 			}
 			File.AppendAllText(preparedTableFile, text.ToString(), Encoding.ASCII);
-		}
-
-		private static void ber(PowerPlayTable table)
-		{
-			WriteTable(table);
-		}
-
-		private static void RestorePowerPlay(PowerPlayTable table)
-		{
-			WriteTable(table);
-		}
-
-		private static void LoadPowerTable(PowerPlayTable table)
-		{
-			WriteTable(table);
 		}
 
 		/// <summary>Imports a registry file into the registry, as "reg import" does: hex values are set, "-" values deleted.</summary>
@@ -427,21 +352,6 @@ namespace CoreTuning
 			}
 		}
 
-		private static void bfq(string path)
-		{
-			ApplyTableFile(path);
-		}
-
-		private static void ImportPowerPlay(string path)
-		{
-			ApplyTableFile(path);
-		}
-
-		private static void RestorePowerTable(string path)
-		{
-			ApplyTableFile(path);
-		}
-
 		/// <summary>
 		/// Restarts the display driver of every GPU channel (stop, then start), so each loads the
 		/// table in the registry; waits until ADL reports the adapters active again, then takes the
@@ -475,21 +385,6 @@ namespace CoreTuning
 				this.UpdateGpuInfo(i);
 			}
 			this.UpdateGpuControls();
-		}
-
-		private Task fqk()
-		{
-			return this.RefreshGpuAsync();
-		}
-
-		private Task ResetGpuAsync()
-		{
-			return this.RefreshGpuAsync();
-		}
-
-		private Task RefreshGpuInfoAsync()
-		{
-			return this.RefreshGpuAsync();
 		}
 
 		private bool IsAdapterActive(int adapter)

@@ -16,28 +16,7 @@ namespace CoreTuning
 		/// <summary>The readings of one adapter; the array is replaced as a whole at each poll.</summary>
 		internal sealed class GpuReadings
 		{
-			private int[] values = new int[AdlNative.Option19];
-
-			public int[] Sensors
-			{
-				get { return this.values; }
-				set { this.values = value; }
-			}
-
-			public int[] Readings
-			{
-				get { return this.values; }
-			}
-
-			public int[] Values
-			{
-				get { return this.values; }
-			}
-
-			public int[] ewn
-			{
-				get { return this.values; }
-			}
+			public int[] Sensors = new int[AdlNative.Option19];
 		}
 
 		/// <summary>Limits and curve values of one GPU channel, taken from its PowerPlay table.</summary>
@@ -69,20 +48,6 @@ namespace CoreTuning
 			/// <summary>The table supports the driver's dump flag (RX 6000 tables).</summary>
 			public bool SupportsDump;
 
-			public int ewq
-			{
-				get { return this.CurveMaxFrequency; }
-			}
-
-			public int eww
-			{
-				get { return this.CoreVid; }
-			}
-
-			public int ewx
-			{
-				get { return this.MinMemClock; }
-			}
 		}
 
 		private static readonly object Sync = new object();
@@ -98,11 +63,6 @@ namespace CoreTuning
 		private static GpuReadings current = new GpuReadings();
 
 		public static readonly GpuInfo[] Gpus = new GpuInfo[] { new GpuInfo(), new GpuInfo(), new GpuInfo(), new GpuInfo(), new GpuInfo(), new GpuInfo() };
-
-		public static GpuInfo[] cub
-		{
-			get { return Gpus; }
-		}
 
 		/// <summary>When set, gives the adapter of the GPU the program has selected; Current follows it.</summary>
 		public static Func<int> SelectedAdapter;
@@ -126,16 +86,6 @@ namespace CoreTuning
 				}
 				return current;
 			}
-		}
-
-		public static GpuReadings Instance
-		{
-			get { return Current; }
-		}
-
-		public static GpuReadings cua
-		{
-			get { return Current; }
 		}
 
 		/// <summary>Stops polling, forgets the adapters and opens a new ADL context.</summary>

@@ -51,7 +51,7 @@ namespace CoreTuning.Tests
 				string log = Log(form);
 				// core0.co_limit = -18 in the stand-in's cpu.ini: -15 passes, a value a few steps past the limit
 				// fails, and the search ends on the last value confirmed near the limit.
-				int found = FormAccess.Get<int[]>(form, "CoValues")[0];
+				int found = FormAccess.Get<int[]>(form, "loadedCorrections")[0];
 				Assert.Contains("CORE#1 AMD CO: -15", log);
 				Assert.Matches(@"CORE#1 CO -2\d unstable, CO is reduced\.", log);
 				Assert.InRange(found, -20, -16);
@@ -83,7 +83,7 @@ namespace CoreTuning.Tests
 				}, 150), Log(form));
 				Stop(form);
 				Assert.Contains("Prime95 crashed!", Log(form));
-				Assert.Equal(-13, FormAccess.Get<int[]>(form, "CoValues")[0]);
+				Assert.Equal(-13, FormAccess.Get<int[]>(form, "loadedCorrections")[0]);
 			}
 		}
 
@@ -138,7 +138,7 @@ namespace CoreTuning.Tests
 			using (MainForm form = new MainForm())
 			{
 				Stop(form);
-				FormAccess.Get<int[]>(form, "ScanCurveValues")[0] = found;
+				FormAccess.Get<int[]>(form, "loadedCorrections")[0] = found;
 				FormAccess.Get<int[]>(form, "CoreCurveValues")[0] = accepted;
 				Assert.Equal(replaced, (bool)FormAccess.Call(form, "ShouldApplyResults"));
 			}
@@ -167,7 +167,7 @@ namespace CoreTuning.Tests
 				Assert.Contains("Restoring the diagnostic process. Please do not take any actions.", log);
 				Assert.Contains("CORE#4 CO -14 unstable, CO is reduced.", log);
 				Assert.Contains("CORE#4 AMD CO: -12", log);
-				Assert.Equal(-12, FormAccess.Get<int[]>(form, "CoValues")[3]);
+				Assert.Equal(-12, FormAccess.Get<int[]>(form, "loadedCorrections")[3]);
 				// A finished run is not resumed again at the next start.
 				Assert.Equal("", File.ReadAllText(Path.Combine(Logs, "phoenix")).Trim());
 			}

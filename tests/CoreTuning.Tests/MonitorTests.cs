@@ -64,7 +64,7 @@ namespace CoreTuning.Tests
 					Stop(form);
 					Assert.Contains("Core #4 is not able to run at the requested frequency.", Log(form));
 					Assert.DoesNotContain("Core #3 ", Log(form));
-					Assert.Equal(-15, FormAccess.Get<int[]>(form, "CoValues")[3]);
+					Assert.Equal(-15, FormAccess.Get<int[]>(form, "loadedCorrections")[3]);
 					Assert.Contains("CO_VALUES=0,0,0,-15,0", File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings1.ini")));
 					Assert.True(Pump(() => File.ReadAllText(Path.Combine(FormAccess.Folder, "Settings3.ini")).Contains("LAST_ERROR_DATE="), 10));
 				}
