@@ -253,8 +253,8 @@ namespace CoreTuning
 			this.AutoStartEnabled = this.ReadSetting("AUTO_START", false);
 			this.StartMinimized = this.ReadSetting("START_MINIMIZED", false);
 			this.ApplyReferenceLevel = this.ReadSetting("APPLY_REFCLK", false);
-			this.PrimaryOption = this.SettingsStore.fsh("PRIMARY_OPTION", 2, "SETTINGS");
-			this.SecondaryOption = this.SettingsStore.fsh("SECONDARY_OPTION", 2, "SETTINGS");
+			this.PrimaryOption = this.SettingsStore.ReadInt("PRIMARY_OPTION", 2, "SETTINGS");
+			this.SecondaryOption = this.SettingsStore.ReadInt("SECONDARY_OPTION", 2, "SETTINGS");
 			string[] args = Environment.GetCommandLineArgs();
 			int index = Array.IndexOf(args, "-profile");
 			if (index > 0 && index + 1 < args.Length && int.TryParse(args[index + 1], out this.ScheduledProfile))

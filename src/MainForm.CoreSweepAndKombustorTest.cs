@@ -33,7 +33,7 @@ namespace CoreTuning
 			{
 				for (int i = 0; i < coreCount; i++)
 				{
-					if (mf[i])
+					if (TestedCores[i])
 					{
 						// Each selected core is visited twice, once per pass, so progress reaches
 						// 100 only after both passes.
@@ -53,7 +53,7 @@ namespace CoreTuning
 				// nz is checked on every step so clearing it stops the sweep between readings.
 				for(int coreIndex = 0; coreIndex < coreCount && RunActive; coreIndex++)
 				{
-					if (!mf[coreIndex])
+					if (!TestedCores[coreIndex])
 					{
 						continue;
 					}
@@ -98,7 +98,7 @@ namespace CoreTuning
 				}
 				for (int coreIndex = 0; coreIndex < coreCount && RunActive; coreIndex++)
 				{
-					if (!mf[coreIndex])
+					if (!TestedCores[coreIndex])
 					{
 						continue;
 					}

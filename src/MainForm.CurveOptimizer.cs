@@ -123,13 +123,13 @@ namespace CoreTuning
 		}
 
 		/// <summary>The SMT label of a test channel.</summary>
-		private string bfm(int channel)
+		private string GetSmtLabel(int channel)
 		{
 			return this.ChannelFlags[channel] ? "ON" : "OFF";
 		}
 
 		/// <summary>After a "FATAL ERROR" the results file is removed (up to four tries, 333 ms apart, while Prime95 may still hold it), so that the next test starts clean.</summary>
-		private async Task fou()
+		private async Task DeleteResultsFileAsync()
 		{
 			string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Prime95\\results.txt";
 			for (int attempt = 0; attempt < 4 && File.Exists(path); attempt++)
@@ -147,7 +147,7 @@ namespace CoreTuning
 		}
 
 		/// <summary>Exception handler of a search phase: the run stops and the hardware and the window are put back.</summary>
-		private void bgx()
+		private void HandleSearchException()
 		{
 			if (this.RunActive)
 			{
@@ -162,13 +162,13 @@ namespace CoreTuning
 		}
 
 		/// <summary>Start of a phase 3 round: the step and the CO of every selected core go to the log.</summary>
-		private void bgw()
+		private void LogPhaseThreeStep()
 		{
 			this.WriteLog("\n");
-			this.WriteLog("STEP #" + this.oa + " PHASE: " + this.testMode);
+			this.WriteLog("STEP #" + this.stepNumber + " PHASE: " + this.testMode);
 			for (int core = 0; core < this.coreCount; core++)
 			{
-				if (this.mf[core])
+				if (this.TestedCores[core])
 				{
 					this.WriteLog("CORE#" + (core + 1) + " AMD CO: " + this.coSearchValues[core]);
 				}
@@ -180,7 +180,7 @@ namespace CoreTuning
 		/// so that a run cut off before the next core starts goes on with the next core. Phase 3
 		/// passes the last core.
 		/// </summary>
-		private void ber(bool hoc, int core)
+		private void MarkCoreFinished(bool hoc, int core)
 		{
 			this.SaveFinishedCore(hoc ? 4 : this.testMode, core);
 		}
@@ -190,7 +190,7 @@ namespace CoreTuning
 		/// present readings, "Print" writes the averages to the log and clears them for the next
 		/// test. vddcr is the averaged core rail voltage.
 		/// </summary>
-		private void CPU(string mode, ref double[] vids, ref double[] temperatures, ref double[] powers, ref int[] samples, ref double[] clocks, ref double[] peakClocks, ref double vddcr)
+		private void CcdStatistics(string mode, ref double[] vids, ref double[] temperatures, ref double[] powers, ref int[] samples, ref double[] clocks, ref double[] peakClocks, ref double vddcr)
 		{
 			if (mode == "Init")
 			{
@@ -244,7 +244,7 @@ namespace CoreTuning
 		}
 
 		/// <summary>Saves the Curve Optimizer table (the search result) to the settings, where LoadCurveOptimizer finds it at the next start.</summary>
-		private void biq()
+		private void SaveCurveOptimizer()
 		{
 			this.SettingsStore.WriteValue("CO_VALUES", string.Join(",", this.loadedCorrections.Select(value => value.ToString()).ToArray()), 1, "CO");
 			this.SettingsStore.WriteValue("CO_START_VALUES", string.Join(",", this.coSearchStartValues.Select(value => value.ToString()).ToArray()), 1, "CO");
@@ -324,7 +324,7 @@ namespace CoreTuning
 		/// stage measures it, except on the CUSTOM rows, whose stages always read it), and the
 		/// targets must be in range. The profile stages start here, so the log position is kept.
 		/// </summary>
-		private bool fot()
+		private bool ValidateProfileInput()
 		{
 			lock (this.LogLock)
 			{
@@ -370,8 +370,6 @@ namespace CoreTuning
 
 		/// <summary>OverrideLoop, name mode: the running processes of ProcessNames are looked up again on every pass.</summary>
 		private bool overrideRescan = true;
-
-		private void bjj() { this.RefreshCoreView(false); }
 
 		/// <summary>Makes Telemetry.Current show the readings of the GPU in the given channel.</summary>
 		private void SelectGpuReadings(int gpu)

@@ -52,7 +52,7 @@ namespace CoreTuning
             double totalPower = 0;
 
             Process primaryProcess = this.CreatePrime95Process();
-            Process secondaryProcess = this.fov();
+            Process secondaryProcess = this.CreateSingleCoreCinebenchProcess();
 
             for (int channel = 0; channel < 3; channel++)
             {
@@ -78,7 +78,7 @@ namespace CoreTuning
                 {
                     // Cores not flagged in mf take their start value from xc through the bbv
                     // index; flagged cores start from their stored mm value.
-                    if (!this.mf[core])
+                    if (!this.TestedCores[core])
                     {
                         this.coSearchValues[core] = this.loadedCorrections[this.coreMap[core]];
                     }
@@ -113,7 +113,7 @@ namespace CoreTuning
                     // resumed run begins at currentStep, not at core 0.
                     for (int attemptCount = currentStep; attemptCount < this.coreCount && this.RunActive; attemptCount++)
                     {
-                        if (this.mf[attemptCount])
+                        if (this.TestedCores[attemptCount])
                         {
                             while (this.RunActive)
                             {
@@ -135,7 +135,7 @@ namespace CoreTuning
                                 loopIndex = 0;
                                 this.testMode = 1;
                                 this.WriteLog("\n");
-                                this.WriteLog("STEP #" + this.oa + " PHASE: " + this.testMode);
+                                this.WriteLog("STEP #" + this.stepNumber + " PHASE: " + this.testMode);
                                 this.WriteLog("CORE#" + (attemptCount + 1) + " AMD CO: " + this.coSearchValues[attemptCount]);
                                 this.Set_and_verify(1, attemptCount, this.LogFolders[0], false);
                                 await Task.Delay(3000);
@@ -167,7 +167,7 @@ namespace CoreTuning
                                         this.WriteStressConfig(this.ChannelCommandRates[countdown], this.ChannelTimings[countdown], 1, this.ChannelCodes[countdown], 1, this.ChannelFlags[countdown]);
                                         await Task.Delay(1000);
                                         this.SetStatus("Test #" + (countdown + 1) + " started!");
-                                        this.WriteLog("FFT MIN: " + this.ChannelCommandRates[countdown] + "    FFT MAX: " + this.ChannelTimings[countdown] + "    DURATION: " + this.ChannelVoltages[countdown] + "    MODE: " + this.GetTypeLabel(countdown) + "    SMT: " + this.bfm(countdown));
+                                        this.WriteLog("FFT MIN: " + this.ChannelCommandRates[countdown] + "    FFT MAX: " + this.ChannelTimings[countdown] + "    DURATION: " + this.ChannelVoltages[countdown] + "    MODE: " + this.GetTypeLabel(countdown) + "    SMT: " + this.GetSmtLabel(countdown));
                                         primaryProcess.Start();
                                         await Task.Delay(2000);
 
@@ -251,7 +251,7 @@ namespace CoreTuning
                                                     this.WriteLog("\n");
                                                     this.SetStatus("CORE#" + (attemptCount + 1) + " CO " + this.coSearchValues[attemptCount] + " unstable, CO is reduced.");
 
-                                                    await this.fou();
+                                                    await this.DeleteResultsFileAsync();
 
                                                     break;
                                                 }
@@ -346,7 +346,7 @@ namespace CoreTuning
                                     }
                                 }
 
-                                this.oa++;
+                                this.stepNumber++;
 
                                 if (this.RunActive)
                                 {
@@ -459,7 +459,7 @@ namespace CoreTuning
                                 int maxAttempts = 0;
 
                                 this.WriteLog("\n");
-                                this.WriteLog("STEP #" + this.oa + " PHASE: " + this.testMode);
+                                this.WriteLog("STEP #" + this.stepNumber + " PHASE: " + this.testMode);
                                 this.WriteLog("CORE#" + (attemptCount + 1) + " AMD CO: " + this.coSearchValues[attemptCount]);
                                 this.Set_and_verify(1, attemptCount, this.LogFolders[0], true);
 
@@ -554,16 +554,16 @@ namespace CoreTuning
                                     }
                                 }
 
-                                this.oa++;
+                                this.stepNumber++;
                             }
 
-                            this.ber(false, attemptCount);
+                            this.MarkCoreFinished(false, attemptCount);
                         }
                     }
                 }
                 catch
                 {
-                    this.bgx();
+                    this.HandleSearchException();
                 }
             }
 
@@ -582,7 +582,7 @@ namespace CoreTuning
 
                         for (int core = 0; core < this.coreCount; core++)
                         {
-                            if (this.mf[core])
+                            if (this.TestedCores[core])
                             {
                                 this.coSearchValues[core] += this.coSearchAllCoreOffset;
                             }
@@ -620,7 +620,7 @@ namespace CoreTuning
                         {
                             if (attemptCount <= 0)
                             {
-                                this.bgw();
+                                this.LogPhaseThreeStep();
                             }
 
                             this.SetStatus("Test #" + (attemptCount + 1) + " started!");
@@ -632,7 +632,7 @@ namespace CoreTuning
                             await Task.Delay(1000);
 
                             this.SetCoreState(5, 0, false);
-                            this.CPU("Init", ref voltageHistory, ref temperatureHistory, ref powerHistory, ref clockHistory, ref coreHistory, ref packageHistory, ref minVoltage);
+                            this.CcdStatistics("Init", ref voltageHistory, ref temperatureHistory, ref powerHistory, ref clockHistory, ref coreHistory, ref packageHistory, ref minVoltage);
 
                             // 60 one-second polls make one test about a minute long. Each poll
                             // adds 1.6666 to the bar, so it ends at about 100.
@@ -671,7 +671,7 @@ namespace CoreTuning
                                     // pass.
                                     maxAttempts = 60;
                                     attemptCount = -1;
-                                    this.oa++;
+                                    this.stepNumber++;
                                 }
                                 else if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Prime95\\results.txt") && this.RunActive)
                                 {
@@ -693,12 +693,12 @@ namespace CoreTuning
                                                     this.coreCorrections[core] = true;
                                                 }
 
-                                                await this.fou();
+                                                await this.DeleteResultsFileAsync();
 
                                                 this.progressBar.Value = 0;
                                                 maxAttempts = 60;
                                                 attemptCount = -1;
-                                                this.oa++;
+                                                this.stepNumber++;
                                             }
 
                                             // The break also ends the retry loop after a read that
@@ -713,7 +713,7 @@ namespace CoreTuning
                                     }
                                 }
 
-                                this.CPU("Test", ref voltageHistory, ref temperatureHistory, ref powerHistory, ref clockHistory, ref coreHistory, ref packageHistory, ref minVoltage);
+                                this.CcdStatistics("Test", ref voltageHistory, ref temperatureHistory, ref powerHistory, ref clockHistory, ref coreHistory, ref packageHistory, ref minVoltage);
                             }
 
                             ((Control)this.pauseButton).Enabled = false;
@@ -726,7 +726,7 @@ namespace CoreTuning
                             // not printed.
                             if (this.RunActive && attemptCount != -1)
                             {
-                                this.CPU("Print", ref voltageHistory, ref temperatureHistory, ref powerHistory, ref clockHistory, ref coreHistory, ref packageHistory, ref minVoltage);
+                                this.CcdStatistics("Print", ref voltageHistory, ref temperatureHistory, ref powerHistory, ref clockHistory, ref coreHistory, ref packageHistory, ref minVoltage);
                             }
                         }
 
@@ -737,7 +737,7 @@ namespace CoreTuning
                                 // Flagged cores still open step down by 2. Once mx has reached 0
                                 // or less, every core is marked done, which ends the loop on the
                                 // next check.
-                                if (this.mf[core] && !this.coreCorrections[core] && this.coSearchAllCoreOffset > 0)
+                                if (this.TestedCores[core] && !this.coreCorrections[core] && this.coSearchAllCoreOffset > 0)
                                 {
                                     this.coSearchValues[core] -= 2;
                                 }
@@ -764,7 +764,7 @@ namespace CoreTuning
                                 await Task.Delay(3000);
                             }
 
-                            this.oa++;
+                            this.stepNumber++;
                         }
                         else
                         {
@@ -779,12 +779,12 @@ namespace CoreTuning
                     this.SetTestActive(false);
                     this.progressBar.Value = 0;
 
-                    this.oa++;
-                    this.ber(false, this.coreCount - 1);
+                    this.stepNumber++;
+                    this.MarkCoreFinished(false, this.coreCount - 1);
                 }
                 catch
                 {
-                    this.bgx();
+                    this.HandleSearchException();
                 }
             }
 
@@ -808,14 +808,14 @@ namespace CoreTuning
 
                     for (int attemptCount = currentStep; attemptCount < this.coreCount && this.RunActive; attemptCount++)
                     {
-                        if (this.mf[attemptCount])
+                        if (this.TestedCores[attemptCount])
                         {
                             while (this.RunActive)
                             {
                                 loopIndex = 0;
                                 this.testMode = 4;
                                 this.WriteLog("\n");
-                                this.WriteLog("STEP #" + this.oa + " PHASE: " + this.testMode);
+                                this.WriteLog("STEP #" + this.stepNumber + " PHASE: " + this.testMode);
                                 this.WriteLog("CORE#" + (attemptCount + 1) + " HOC CO: " + this.adjustVidOffsets[attemptCount]);
                                 this.Set_and_verify(1, attemptCount, this.LogFolders[0], false);
                                 await Task.Delay(3000);
@@ -853,7 +853,7 @@ namespace CoreTuning
                                         this.WriteStressConfig(this.ChannelCommandRates[countdown], this.ChannelTimings[countdown], 1, this.ChannelCodes[countdown], 1, this.ChannelFlags[countdown]);
                                         await Task.Delay(1000);
                                         this.SetStatus("Test #" + (countdown + 1) + " started!");
-                                        this.WriteLog("FFT MIN: " + this.ChannelCommandRates[countdown] + "    FFT MAX: " + this.ChannelTimings[countdown] + "    DURATION: " + this.ChannelVoltages[countdown] + "    MODE: " + this.GetTypeLabel(countdown) + "    SMT: " + this.bfm(countdown));
+                                        this.WriteLog("FFT MIN: " + this.ChannelCommandRates[countdown] + "    FFT MAX: " + this.ChannelTimings[countdown] + "    DURATION: " + this.ChannelVoltages[countdown] + "    MODE: " + this.GetTypeLabel(countdown) + "    SMT: " + this.GetSmtLabel(countdown));
                                         primaryProcess.Start();
                                         await Task.Delay(2000);
 
@@ -959,7 +959,7 @@ namespace CoreTuning
                                                     this.WriteLog("\n");
                                                     this.SetStatus("CORE#" + (attemptCount + 1) + " CO " + this.adjustVidOffsets[attemptCount] + " unstable, CO is reduced.");
 
-                                                    await this.fou();
+                                                    await this.DeleteResultsFileAsync();
 
                                                     break;
                                                 }
@@ -1034,7 +1034,7 @@ namespace CoreTuning
                                     }
                                 }
 
-                                this.oa++;
+                                this.stepNumber++;
 
                                 if (this.RunActive)
                                 {
@@ -1067,13 +1067,13 @@ namespace CoreTuning
                                 }
                             }
 
-                            this.ber(true, attemptCount);
+                            this.MarkCoreFinished(true, attemptCount);
                         }
                     }
                 }
                 catch
                 {
-                    this.bgx();
+                    this.HandleSearchException();
                 }
             }
 
@@ -1088,7 +1088,7 @@ namespace CoreTuning
             {
                 for (int core = 0; core < this.coreCount; core++)
                 {
-                    if (this.mf[core])
+                    if (this.TestedCores[core])
                     {
                         this.loadedCorrections[this.coreMap[core]] = this.coSearchValues[core];
                         this.coSearchStartValues[core] = this.coSearchValues[core];
@@ -1097,8 +1097,8 @@ namespace CoreTuning
 
                 this.SaveStageResults(1);
                 this.UpdateResultsView();
-                this.biq();
-                this.bio();
+                this.SaveCurveOptimizer();
+                this.SaveRmpSettings();
             }
 
             // bfl runs on every exit, including a stop, after all phases end.

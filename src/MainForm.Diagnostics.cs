@@ -514,7 +514,7 @@ namespace CoreTuning
 		private void PrepareDiagnostics()
 		{
 			this.SizeResultArrays();
-			this.oa = 1;
+			this.stepNumber = 1;
 			this.StageCounter = 0;
 			this.AbortRequested = false;
 			this.progressBar.Value = 0;
@@ -594,7 +594,7 @@ namespace CoreTuning
 			this.diagnosticResultsGrid.Rows.Clear();
 			for (int core = 0; core < this.coreCount; core++)
 			{
-				this.diagnosticResultsGrid.Rows.Add("C" + (core + 1).ToString("00"), this.mf[core] ? "yes" : "no", this.loadedCorrections[core], this.CoreCurveValues[core], this.ccdTargetVids[core], this.coreCorrections[core] ? "yes" : "no");
+				this.diagnosticResultsGrid.Rows.Add("C" + (core + 1).ToString("00"), this.TestedCores[core] ? "yes" : "no", this.loadedCorrections[core], this.CoreCurveValues[core], this.ccdTargetVids[core], this.coreCorrections[core] ? "yes" : "no");
 			}
 			this.RefreshCoreView(true);
 		}
@@ -609,7 +609,7 @@ namespace CoreTuning
 			bool differs = false;
 			for (int core = 0; core < this.coreCount; core++)
 			{
-				if (!this.mf[core])
+				if (!this.TestedCores[core])
 				{
 					continue;
 				}
@@ -668,7 +668,7 @@ namespace CoreTuning
 		#region Other names (one-line forwarders)
 
 		/// <summary>Per core: selected for the tests (every core until the dialog says otherwise).</summary>
-		private bool[] mf
+		private bool[] TestedCores
 		{
 			get
 			{
@@ -688,13 +688,13 @@ namespace CoreTuning
 	{
 		public static readonly ProcessSelectors Instance = new ProcessSelectors();
 
-		public int GetProcessIdI(Process process)
+		public int GetProcessId(Process process)
 		{
 			return process.Id;
 		}
 
 		/// <summary>The AMDVBFlash driver installer (its uninstall run).</summary>
-		public bool IsAmdFlashInstallerAlt(Process process)
+		public bool IsAmdFlashInstaller(Process process)
 		{
 			return process.ProcessName == "AMDVBFlashDriverInstaller";
 		}

@@ -393,7 +393,7 @@ namespace CoreTuning
 
                 // The ordering does not change the count. Only whether any matching process exists
                 // decides if the kill loop runs.
-                if (Process.GetProcesses(".").OrderBy(ProcessSelectors.Instance.GetProcessIdI).Count(ProcessSelectors.Instance.IsAmdFlashInstallerAlt) > 0)
+                if (Process.GetProcesses(".").OrderBy(ProcessSelectors.Instance.GetProcessId).Count(ProcessSelectors.Instance.IsAmdFlashInstaller) > 0)
                 {
                     try
                     {

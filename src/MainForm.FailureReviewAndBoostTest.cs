@@ -419,12 +419,12 @@ namespace CoreTuning {
         }
         
         private async void ConfirmBoostTest(object dt, EventArgs du) {
-            string todo;
+            string answer;
             Point mainLoc = this.Location;
             // The dialog returns "1" for YES. Any other result does nothing.
-            todo = ChoiceDialog.Ask("You start the BOOST TEST.", "Click \"YES\" if you want to continue.", "YES", "NO", mainLoc.X + 640 - 300, mainLoc.Y + 384 - 100);
+            answer = ChoiceDialog.Ask("You start the BOOST TEST.", "Click \"YES\" if you want to continue.", "YES", "NO", mainLoc.X + 640 - 300, mainLoc.Y + 384 - 100);
             this.RestoreFocus();
-            if(todo == "1"){
+            if(answer == "1"){
                 bool restoreCheckbox = false;
                 // Auto mode is switched off while the test runs and switched back on afterwards,
                 // but only if it was on before.

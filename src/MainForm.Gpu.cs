@@ -36,11 +36,11 @@ namespace CoreTuning
 		private GpuProfileEntry[] Profiles = new GpuProfileEntry[] { new GpuProfileEntry("DEFAULT") };
 
 		/// <summary>RMP dialog values: VRAM clock (MHz), power offset (%), memory timing level (0-2).</summary>
-		private int bcr;
+		private int rmpVramClock;
 
-		private int bcs;
+		private int rmpPowerOffset;
 
-		private int bct;
+		private int rmpTiming;
 
 		// MainForm.TableDumpAndStandbyPurge (the once-per-boot table cycle and the standby-list loop).
 		private bool suppressGpuDump;
@@ -72,20 +72,10 @@ namespace CoreTuning
 		}
 
 		/// <summary>What ShowGpuTable (ber(int, bd)) shows of the selected GPU's table.</summary>
-		internal enum bd
+		internal enum GpuTableView
 		{
-			Mode1,
-			Mode2
-		}
-
-		private ref int nd
-		{
-			get { return ref this.SelectedGpu; }
-		}
-
-		private ref int selectedGpu
-		{
-			get { return ref this.SelectedGpu; }
+			Factory,
+			CurrentAndFactory
 		}
 
 		private static string ExeFolder
@@ -227,12 +217,12 @@ namespace CoreTuning
 			}
 			this.SuppressEvents = false;
 			// Without the factory table of the first GPU nothing may be written (bds).
-			this.bds = this.vbiosTables[0] == null;
+			this.factoryTableMissing = this.vbiosTables[0] == null;
 			this.lastBootDate = this.SettingsStore.ReadValue("LAST_BOOT_DATE", 2, "SETTINGS");
 			this.bootTime = ReadBootTime();
-			this.bcr = this.SettingsStore.fsh("RMP_VRAM_CLOCK", 2, "SETTINGS");
-			this.bcs = this.SettingsStore.fsh("RMP_POWER_OFFSET", 2, "SETTINGS");
-			this.bct = this.SettingsStore.fsh("RMP_TIMING", 2, "SETTINGS");
+			this.rmpVramClock = this.SettingsStore.ReadInt("RMP_VRAM_CLOCK", 2, "SETTINGS");
+			this.rmpPowerOffset = this.SettingsStore.ReadInt("RMP_POWER_OFFSET", 2, "SETTINGS");
+			this.rmpTiming = this.SettingsStore.ReadInt("RMP_TIMING", 2, "SETTINGS");
 		}
 
 		/// <summary>Makes the GPU channel the selected one: telemetry, the GPU list and the tuner follow it.</summary>
@@ -275,9 +265,9 @@ namespace CoreTuning
 				}
 			}
 			PowerPlayTable selected = this.powerTables[this.SelectedGpu];
-			if (selected != null && this.bcr <= 0)
+			if (selected != null && this.rmpVramClock <= 0)
 			{
-				this.bcr = selected.MemClock;
+				this.rmpVramClock = selected.MemClock;
 			}
 			this.LoadProfiles();
 			this.UpdateGpuControls();
@@ -363,7 +353,7 @@ namespace CoreTuning
 				this.BeginInvoke(new Action(this.UpdateGpuControls));
 				return;
 			}
-			this.ShowGpuTable(8, bd.Mode2);
+			this.ShowGpuTable(8, GpuTableView.CurrentAndFactory);
 			bool assigned = this.ChannelAssignments[this.SelectedGpu] != -1;
 			this.applyPowerPlayButton.Enabled = assigned;
 			this.resetGpuProfilesButton.Enabled = assigned;
@@ -371,7 +361,7 @@ namespace CoreTuning
 		}
 
 		/// <summary>Shows the first lines of the selected GPU's table: Mode1 the factory values, Mode2 the program's table next to them.</summary>
-		private void ShowGpuTable(int lines, bd mode)
+		private void ShowGpuTable(int lines, GpuTableView mode)
 		{
 			PowerPlayTable table = this.powerTables[this.SelectedGpu];
 			PowerPlayTable factory = this.vbiosTables[this.SelectedGpu];
@@ -402,17 +392,17 @@ namespace CoreTuning
 			StringBuilder text = new StringBuilder(this.ChannelLabels[this.SelectedGpu] + "\r\n");
 			for (int row = 0; row < lines && row < names.Length; row++)
 			{
-				text.Append(names[row] + ": " + (mode == bd.Mode2 ? value(table, row) + "  (default " + value(factory, row) + ")" : value(factory, row)) + "\r\n");
+				text.Append(names[row] + ": " + (mode == GpuTableView.CurrentAndFactory ? value(table, row) + "  (default " + value(factory, row) + ")" : value(factory, row)) + "\r\n");
 			}
 			this.gpuInfoLabel.Text = text.ToString();
 		}
 
 		/// <summary>Saves the values the GPU dialogs change.</summary>
-		private void bio()
+		private void SaveRmpSettings()
 		{
-			this.SettingsStore.WriteValue("RMP_VRAM_CLOCK", this.bcr.ToString(CultureInfo.InvariantCulture), 2, "SETTINGS");
-			this.SettingsStore.WriteValue("RMP_POWER_OFFSET", this.bcs.ToString(CultureInfo.InvariantCulture), 2, "SETTINGS");
-			this.SettingsStore.WriteValue("RMP_TIMING", this.bct.ToString(CultureInfo.InvariantCulture), 2, "SETTINGS");
+			this.SettingsStore.WriteValue("RMP_VRAM_CLOCK", this.rmpVramClock.ToString(CultureInfo.InvariantCulture), 2, "SETTINGS");
+			this.SettingsStore.WriteValue("RMP_POWER_OFFSET", this.rmpPowerOffset.ToString(CultureInfo.InvariantCulture), 2, "SETTINGS");
+			this.SettingsStore.WriteValue("RMP_TIMING", this.rmpTiming.ToString(CultureInfo.InvariantCulture), 2, "SETTINGS");
 		}
 
 		/// <summary>
@@ -430,9 +420,9 @@ namespace CoreTuning
 			}
 			if (result == "1")
 			{
-				table.MemClock = Math.Max(table.MinMemClock, Math.Min(table.MaxMemClock, this.bcr));
-				table.PowerOffset = Math.Max(0, Math.Min(table.MaxPowerOffset, this.bcs));
-				table.Data[0] = table.Data[0] & ~0x3000u | (uint)(Math.Max(0, Math.Min(2, this.bct)) << 12);
+				table.MemClock = Math.Max(table.MinMemClock, Math.Min(table.MaxMemClock, this.rmpVramClock));
+				table.PowerOffset = Math.Max(0, Math.Min(table.MaxPowerOffset, this.rmpPowerOffset));
+				table.Data[0] = table.Data[0] & ~0x3000u | (uint)(Math.Max(0, Math.Min(2, this.rmpTiming)) << 12);
 			}
 			else
 			{
@@ -571,7 +561,7 @@ namespace CoreTuning
 	}
 
 	/// <summary>The RMP dialog: VRAM clock, power offset and memory timing for one GPU.</summary>
-	internal static class ad
+	internal static class RmpDialog
 	{
 		/// <summary>
 		/// Shows the dialog at (x, y). gpuChanged = the user just picked another GPU, so power
@@ -579,7 +569,7 @@ namespace CoreTuning
 		/// is kept into the new GPU's range when applied). Returns "1"
 		/// (apply), "0" (back to the factory values) or "-1" (cancel; nothing to do).
 		/// </summary>
-		public static string clz(bool pro, bool gpuChanged, string gpuLabel, ref int vramClock, ref int powerOffset, ref int timing, int x, int y)
+		public static string Show(bool pro, bool gpuChanged, string gpuLabel, ref int vramClock, ref int powerOffset, ref int timing, int x, int y)
 		{
 			using (Form form = DialogForm.Window(pro ? "HYDRA PRO - RMP" : "HYDRA - RMP", x, y, 600, 300))
 			{

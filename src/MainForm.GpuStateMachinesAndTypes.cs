@@ -43,7 +43,7 @@ public partial class MainForm : Form
 					// the method completes without doing anything.
 					if (form.DisabledDevices.Contains(6) && !form.DisabledDevices.Contains(5))
 					{
-						int previousChannel = form.nd;
+						int previousChannel = form.SelectedGpu;
 						// The channel picker appears only when anj lists more than one item. With
 						// a single item, channel 0 is used without asking.
 						if (form.GpuComboBox.Items.Count > 1)
@@ -51,16 +51,16 @@ public partial class MainForm : Form
 							form.RestoreFocus();
 							// Dialog positions are offsets from the form origin. For example, a
 							// form at (100, 50) puts this picker at (440, 334).
-							DeviceSelector.Select(form.ChannelLabels, ref form.nd, form.Location.X + 640 - 300, form.Location.Y + 384 - 100);
+							DeviceSelector.Select(form.ChannelLabels, ref form.SelectedGpu, form.Location.X + 640 - 300, form.Location.Y + 384 - 100);
 						}
 						else
 						{
-							form.nd = 0;
+							form.SelectedGpu = 0;
 						}
 						// The second argument is true only when the picker moved nd away from its
 						// previous value.
-						string result = ((previousChannel == form.nd) ? ad.clz(form.ShowWarnings, false, form.ChannelLabels[form.nd], ref form.bcr, ref form.bcs, ref form.bct, form.Location.X + 640 - 300, form.Location.Y + 384 - 150) : ad.clz(form.ShowWarnings, true, form.ChannelLabels[form.nd], ref form.bcr, ref form.bcs, ref form.bct, form.Location.X + 640 - 300, form.Location.Y + 384 - 150));
-						form.bio();
+						string result = ((previousChannel == form.SelectedGpu) ? RmpDialog.Show(form.ShowWarnings, false, form.ChannelLabels[form.SelectedGpu], ref form.rmpVramClock, ref form.rmpPowerOffset, ref form.rmpTiming, form.Location.X + 640 - 300, form.Location.Y + 384 - 150) : RmpDialog.Show(form.ShowWarnings, true, form.ChannelLabels[form.SelectedGpu], ref form.rmpVramClock, ref form.rmpPowerOffset, ref form.rmpTiming, form.Location.X + 640 - 300, form.Location.Y + 384 - 150));
+						form.SaveRmpSettings();
 						// A result of "-1" means there is nothing to apply. In that case no wait
 						// screen is shown and no task is started.
 						if (result != "-1")
@@ -74,7 +74,7 @@ public partial class MainForm : Form
 							form.WriteLog("RMP activation will take some time (~40 seconds), please wait!");
 							// The log and controls are put into a busy state before this call and
 							// are restored only after it completes.
-							awaiter = form.ActivateRmpAsync(form.nd, result).GetAwaiter();
+							awaiter = form.ActivateRmpAsync(form.SelectedGpu, result).GetAwaiter();
 							if (!awaiter.IsCompleted)
 							{
 								currentState = (state = 0);
@@ -225,7 +225,7 @@ public partial class MainForm : Form
 								// At most six devices are handled.
 								if (form.ChannelAssignments[deviceIndex] != -1 && form.GetPowerPlayState(deviceIndex) != 0)
 								{
-									form.bfc(deviceIndex);
+									form.ResetChannel(deviceIndex);
 									MainForm.SavePowerTable(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + deviceIndex + ".pp");
 									MainForm.WriteTable(form.powerTables[deviceIndex]);
 									MainForm.ApplyTableFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + deviceIndex + ".pp");
@@ -275,10 +275,10 @@ public partial class MainForm : Form
 						}
 						// These refresh steps run whether or not a restart took place.
 						form.InitializeRxTuner();
-						form.Revision = form.SettingsStore.fsh("STRUCT_SIZE", 8, "MAIN");
+						form.Revision = form.SettingsStore.ReadInt("STRUCT_SIZE", 8, "MAIN");
 						form.SelectGpu(0);
 						form.LoadGpuSettings();
-						form.ShowGpuTable(8, bd.Mode2);
+						form.ShowGpuTable(8, GpuTableView.CurrentAndFactory);
 						form.LoadProfiles();
 						form.UpdateGpuControls();
 					}
@@ -345,7 +345,7 @@ public partial class MainForm : Form
 				TaskAwaiter awaiter;
 				// A fresh run needs bds to be false. Otherwise only the message below is shown and
 				// nothing is written.
-				if (currentState == 0 || currentState == 1 || currentState == 2 || !form.bds)
+				if (currentState == 0 || currentState == 1 || currentState == 2 || !form.factoryTableMissing)
 				{
 					bool proceed = true;
 					if (currentState != 1 && currentState != 2)
@@ -359,7 +359,7 @@ public partial class MainForm : Form
 						{
 							// On resume (state 0), the current device counts as already chosen, so
 							// the check is not repeated for it.
-							if (currentState == 0 || (form.ChannelAssignments[deviceIndex] != -1 && form.fra(deviceIndex)))
+							if (currentState == 0 || (form.ChannelAssignments[deviceIndex] != -1 && form.TableDiffersFromDriver(deviceIndex)))
 							{
 								// A failure on one device is ignored so that the remaining devices
 								// are still written.
@@ -764,8 +764,8 @@ public partial class MainForm : Form
 		Level3,
 		Kombustor,
 		KombustorBenchmark = Kombustor,
-		dmm,
-		dmn
+		MaxFrequencyLoad,
+		MinFrequencyLoad
 	}
 
 	public enum ClockLevel

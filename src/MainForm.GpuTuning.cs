@@ -66,7 +66,7 @@ namespace CoreTuning
 		#region Run state
 
 		/// <summary>Step counter of the searches ("STEP #n"), shared by the CPU and GPU searches.</summary>
-		private int oa;
+		private int stepNumber;
 
 		/// <summary>The Kombustor comparison: the pass before the search and the pass after it.</summary>
 		private BenchmarkResult defaultResult;
@@ -84,7 +84,7 @@ namespace CoreTuning
 		/// <summary>A GPU profile is applied (ResetUiAsync switches it off).</summary>
 		private bool ProfileApplied;
 
-		/// <summary>The limits of a GPU's working table the search works within (dac = layout 1|3, czr = curve-frequency limit).</summary>
+		/// <summary>The limits of a GPU's working table the search works within (Layout = 1 or 3, CoreMax = the curve-frequency limit).</summary>
 		private sealed class GpuTableLimits
 		{
 			private readonly PowerPlayTable table;
@@ -94,14 +94,9 @@ namespace CoreTuning
 				this.table = table;
 			}
 
-			public int dac
+			public int Layout
 			{
 				get { return this.table.Layout; }
-			}
-
-			public int czr
-			{
-				get { return this.table.MaxCoreClock; }
 			}
 
 			public int MemoryMin
@@ -131,12 +126,12 @@ namespace CoreTuning
 		}
 
 		/// <summary>Commands of the step statistics: start, add a sample, print after a VRAM step, print after a core step.</summary>
-		private enum bu
+		private enum StepStatisticsCommand
 		{
-			dob,
-			doc,
-			dod,
-			don
+			Start,
+			AddSample,
+			PrintVramStep,
+			PrintCoreStep
 		}
 
 		#endregion
@@ -231,7 +226,7 @@ namespace CoreTuning
 		private void PrepareGpuDiagnostics()
 		{
 			this.GpuBusy = true;
-			this.oa = 1;
+			this.stepNumber = 1;
 			this.defaultResult = default(BenchmarkResult);
 			this.tunedResult = default(BenchmarkResult);
 			this.gpuTableBeforeRun = this.powerTables[this.SelectedGpu] != null ? this.powerTables[this.SelectedGpu].Clone() : null;
@@ -252,9 +247,9 @@ namespace CoreTuning
 		/// <summary>Writes the working table of the GPU to the registry and restarts the driver so it runs with it.</summary>
 		private async Task ApplyGpuTableAsync()
 		{
-			string file = this.GpuTableFile(this.nd);
+			string file = this.GpuTableFile(this.SelectedGpu);
 			MainForm.SavePowerTable(file);
-			MainForm.WriteTable(this.powerTables[this.nd]);
+			MainForm.WriteTable(this.powerTables[this.SelectedGpu]);
 			MainForm.ApplyTableFile(file);
 			await this.RefreshGpuAsync();
 		}
@@ -266,7 +261,7 @@ namespace CoreTuning
 		/// </summary>
 		private void ApplyGpuTargets()
 		{
-			PowerPlayTable table = this.powerTables[this.nd];
+			PowerPlayTable table = this.powerTables[this.SelectedGpu];
 			uint[] before = (uint[])table.Data.Clone();
 			table.MemClock = Math.Max(table.MinMemClock, Math.Min(table.MaxMemClock, this.GpuMemTarget));
 			table.PowerOffset = Math.Max(-table.MaxPowerOffset, Math.Min(table.MaxPowerOffset, this.gpuTargetPowerOffset));
@@ -284,59 +279,59 @@ namespace CoreTuning
 			{
 				return;
 			}
-			string file = this.GpuTableFile(this.nd);
-			this.StopGpuDriver(this.nd);
+			string file = this.GpuTableFile(this.SelectedGpu);
+			this.StopGpuDriver(this.SelectedGpu);
 			MainForm.SavePowerTable(file);
 			MainForm.WriteTable(table);
 			MainForm.ApplyTableFile(file);
-			this.StartGpuDriver(this.nd);
+			this.StartGpuDriver(this.SelectedGpu);
 			DateTime deadline = DateTime.Now.AddSeconds(30);
-			while (DateTime.Now < deadline && !this.IsAdapterActive(this.ChannelAssignments[this.nd]))
+			while (DateTime.Now < deadline && !this.IsAdapterActive(this.ChannelAssignments[this.SelectedGpu]))
 			{
 				System.Threading.Thread.Sleep(250);
 				Application.DoEvents();
 			}
-			this.UpdateGpuInfo(this.nd);
+			this.UpdateGpuInfo(this.SelectedGpu);
 			this.UpdateGpuControls();
 		}
 
 		/// <summary>After a stop: the GPU gets its table from before the run back (the factory table if there is none).</summary>
 		private async Task RestoreGpuAfterStopAsync()
 		{
-			PowerPlayTable original = this.gpuTableBeforeRun ?? this.vbiosTables[this.nd];
+			PowerPlayTable original = this.gpuTableBeforeRun ?? this.vbiosTables[this.SelectedGpu];
 			if (original == null)
 			{
 				return;
 			}
-			this.powerTables[this.nd] = original.Clone();
+			this.powerTables[this.SelectedGpu] = original.Clone();
 			await this.ApplyGpuTableAsync();
 		}
 
 		/// <summary>The curve offset of the working table, mV.</summary>
 		private string CurveOffsetText()
 		{
-			return this.powerTables[this.nd].CurveOffset.ToString();
+			return this.powerTables[this.SelectedGpu].CurveOffset.ToString();
 		}
 
 		/// <summary>Pre-step: the curve settings of the working table go back to those of the factory table.</summary>
 		private void ResetCurveToFactory()
 		{
-			PowerPlayTable factory = this.vbiosTables[this.nd];
-			PowerPlayTable table = this.powerTables[this.nd];
+			PowerPlayTable factory = this.vbiosTables[this.SelectedGpu];
+			PowerPlayTable table = this.powerTables[this.SelectedGpu];
 			if (factory == null)
 			{
 				return;
 			}
-			Array.Copy(factory.dap, table.dap, table.dap.Length);
-			Array.Copy(factory.das, table.das, table.das.Length);
-			Array.Copy(factory.czn, table.czn, table.czn.Length);
+			Array.Copy(factory.SingleCurveOffsetEnabled, table.SingleCurveOffsetEnabled, table.SingleCurveOffsetEnabled.Length);
+			Array.Copy(factory.SingleCurveOffset, table.SingleCurveOffset, table.SingleCurveOffset.Length);
+			Array.Copy(factory.CurvePointOffsets, table.CurvePointOffsets, table.CurvePointOffsets.Length);
 			this.WriteLog("The curve offsets start from the factory table.");
 		}
 
 		/// <summary>Pre-step: the VRAM search starts at the highest VRAM clock of the table.</summary>
 		private void StartVramFromMaximum()
 		{
-			this.GpuMemTarget = this.powerTables[this.nd].MaxMemClock;
+			this.GpuMemTarget = this.powerTables[this.SelectedGpu].MaxMemClock;
 			this.gpuStartVramClock = this.GpuMemTarget;
 			this.WriteLog("The VRAM search starts from " + this.GpuMemTarget + "MHz.");
 		}
@@ -393,7 +388,7 @@ namespace CoreTuning
 		/// </summary>
 		private bool DriverFailedSince(DateTime since, bool log)
 		{
-			int adapter = this.ChannelAssignments[this.nd];
+			int adapter = this.ChannelAssignments[this.SelectedGpu];
 			if (adapter != -1 && !this.IsAdapterActive(adapter))
 			{
 				this.lastDriverFailure = DateTime.Now;
@@ -438,11 +433,11 @@ namespace CoreTuning
 		/// The readings of a test step: start (dob, room for durationSec samples), a sample each
 		/// second (doc), the averages and peaks after a VRAM step (dod) or a core step (don).
 		/// </summary>
-		private void GpuStepStatistics(bu command, int durationSec, ref int count, ref double[] power, ref double[] coreClock, ref double[] memClock, ref double[] edgeTemp, ref double[] hotspotTemp, ref double[] coreVoltage, ref double[] activity, ref double[] fan)
+		private void GpuStepStatistics(StepStatisticsCommand command, int durationSec, ref int count, ref double[] power, ref double[] coreClock, ref double[] memClock, ref double[] edgeTemp, ref double[] hotspotTemp, ref double[] coreVoltage, ref double[] activity, ref double[] fan)
 		{
 			switch (command)
 			{
-				case bu.dob:
+				case StepStatisticsCommand.Start:
 					count = 0;
 					power = new double[durationSec + 1];
 					coreClock = new double[durationSec + 1];
@@ -453,7 +448,7 @@ namespace CoreTuning
 					activity = new double[durationSec + 1];
 					fan = new double[durationSec + 1];
 					break;
-				case bu.doc:
+				case StepStatisticsCommand.AddSample:
 					int[] sensors = Telemetry.Current.Sensors;
 					AddSample(ref power, count, sensors[23]);
 					AddSample(ref coreClock, count, sensors[1]);
@@ -474,7 +469,7 @@ namespace CoreTuning
 					int n = count;
 					Func<double[], double> average = series => Math.Round(series.Take(n).Average(), 0);
 					Func<double[], double> peak = series => series.Take(n).Max();
-					if (command == bu.dod)
+					if (command == StepStatisticsCommand.PrintVramStep)
 					{
 						this.WriteLog("AVG TBP: " + average(power) + "W    AVG VRAM FREQ: " + average(memClock) + "MHz    AVG GPU LOAD: " + average(activity) + "%");
 					}
@@ -490,7 +485,7 @@ namespace CoreTuning
 		/// <summary>The results of the GPU run are kept: settings section GPU{n} and LOGS\DIAGNOSTICS.txt.</summary>
 		private void SaveGpuResults()
 		{
-			string section = "GPU" + this.nd;
+			string section = "GPU" + this.SelectedGpu;
 			string mode = this.Initialized ? "UNDERVOLTING" : "OVERCLOCKING";
 			this.SettingsStore.WriteValue("MODE", mode, 2, section);
 			this.SettingsStore.WriteValue("CURVE_OFFSET", this.CurveOffsetText(), 2, section);
@@ -500,7 +495,7 @@ namespace CoreTuning
 			this.SettingsStore.WriteValue("POWER_OFFSET", this.gpuTargetPowerOffset.ToString(), 2, section);
 			this.SettingsStore.WriteValue("LIMITS", string.Join(",", new int[] { this.GpuCoreScale, this.GpuCoreTargetLimit, this.GpuMemScale, this.GpuMemTargetLimit, this.GpuTestIterations, this.GpuMemFactor, this.GpuCoreFactor, this.GpuTestResult }.Select(value => value.ToString()).ToArray()), 2, section);
 			string path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "LOGS", "DIAGNOSTICS.txt");
-			File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\tGPU " + this.nd + "\t" + mode + " CURVE OFFSET " + this.CurveOffsetText() + "mV VRAM " + this.GpuMemTarget + "MHz POWER " + this.gpuTargetPowerOffset + "%" + Environment.NewLine);
+			File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\tGPU " + this.SelectedGpu + "\t" + mode + " CURVE OFFSET " + this.CurveOffsetText() + "mV VRAM " + this.GpuMemTarget + "MHz POWER " + this.gpuTargetPowerOffset + "%" + Environment.NewLine);
 		}
 
 		/// <summary>Shows the results of the GPU run on the RESULTS page.</summary>
@@ -512,7 +507,7 @@ namespace CoreTuning
 				this.diagnosticResultsGrid.Columns.Add(column.Replace(" ", ""), column);
 			}
 			this.diagnosticResultsGrid.Rows.Clear();
-			this.diagnosticResultsGrid.Rows.Add(this.nd, this.Initialized ? "UV" : "OC", this.CurveOffsetText(), Telemetry.Gpus[this.nd].CurveMaxFrequency, this.gpuTargetFrequency, this.gpuTargetVid, this.gpuTargetPowerOffset, this.GpuMemTarget);
+			this.diagnosticResultsGrid.Rows.Add(this.SelectedGpu, this.Initialized ? "UV" : "OC", this.CurveOffsetText(), Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency, this.gpuTargetFrequency, this.gpuTargetVid, this.gpuTargetPowerOffset, this.GpuMemTarget);
 		}
 
 		/// <summary>The GPU page shows the settings of the tuned GPU again (GPU-only systems).</summary>

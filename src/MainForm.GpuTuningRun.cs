@@ -21,12 +21,12 @@ public partial class MainForm : Form
 /// </summary>
 private async Task RunGpuTuning(bool IsTuned, bool IsDefault)
 {
-if (this.bds)
+if (this.factoryTableMissing)
 {
 // Only logs the message. The run still continues.
 this.WriteLog("Critical error. Problem with the video driver or PowerPlay table!");
 }
-this.WriteLog("GPU: " + this.nd.ToString());
+this.WriteLog("GPU: " + this.SelectedGpu.ToString());
 if (this.GpuTestDuration != 0)
 {
 this.WriteLog("TEST#1: " + this.GpuCoreTargetText + "    DURATION: " + this.GpuTestDuration.ToString());
@@ -61,7 +61,7 @@ double[] sampleSeries8 = new double[0];
 Process process = null;
 DateTime startTime = DateTime.Now;
 string logPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\MSI Kombustor 4 x64\\_kombustor_log.txt";
-this.profileDropdown.Text = this.nd.ToString();
+this.profileDropdown.Text = this.SelectedGpu.ToString();
 this.profileDropdown.Enabled = false;
 // Starting targets are captured only on a fresh run, so a tuned rerun reports the values it
 // already had.
@@ -71,12 +71,12 @@ this.gpuStartVramClock = this.GpuMemTarget;
 if (this.Initialized)
 {
 this.gpuTargetFrequency = this.GpuCoreTarget;
-this.gpuTargetVid = Telemetry.Gpus[this.nd].CoreVid;
+this.gpuTargetVid = Telemetry.Gpus[this.SelectedGpu].CoreVid;
 this.gpuTargetPowerOffset = this.GpuPowerStep;
 }
 else
 {
-this.gpuTargetFrequency = Telemetry.Gpus[this.nd].CurveMaxFrequency;
+this.gpuTargetFrequency = Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency;
 this.gpuTargetVid = this.GpuVoltageStep;
 this.gpuTargetPowerOffset = this.GpuFanStep;
 }
@@ -101,40 +101,40 @@ if (this.RunActive && !IsTuned)
 {
 if (this.Initialized)
 {
-if (this.GpuLimits[this.nd].dac != 3)
+if (this.GpuLimits[this.SelectedGpu].Layout != 3)
 {
-this.powerTables[this.nd].dap[0] = 1;
+this.powerTables[this.SelectedGpu].SingleCurveOffsetEnabled[0] = 1;
 // nq and nu are in millivolts. Multiplying by 0.001 turns them into the offset's volt scale, so 25
 // becomes 0.025.
-this.powerTables[this.nd].das[0] = (double)this.GpuCoreOffset * 0.001;
+this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = (double)this.GpuCoreOffset * 0.001;
 }
 else
 {
 // Layout 3 stores the offset across czn[1..4], so every adjustment shifts all four entries by the
 // same amount.
-this.powerTables[this.nd].czn[1] += (double)this.GpuCoreOffset * 0.001;
-this.powerTables[this.nd].czn[2] += (double)this.GpuCoreOffset * 0.001;
-this.powerTables[this.nd].czn[3] += (double)this.GpuCoreOffset * 0.001;
-this.powerTables[this.nd].czn[4] += (double)this.GpuCoreOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[1] += (double)this.GpuCoreOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[2] += (double)this.GpuCoreOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[3] += (double)this.GpuCoreOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[4] += (double)this.GpuCoreOffset * 0.001;
 }
 }
 else
 {
-if (this.GpuLimits[this.nd].dac != 3)
+if (this.GpuLimits[this.SelectedGpu].Layout != 3)
 {
-this.powerTables[this.nd].dap[0] = 1;
-this.powerTables[this.nd].das[0] = (double)this.GpuMemOffset * 0.001;
+this.powerTables[this.SelectedGpu].SingleCurveOffsetEnabled[0] = 1;
+this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = (double)this.GpuMemOffset * 0.001;
 }
 else
 {
-this.powerTables[this.nd].czn[1] += (double)this.GpuMemOffset * 0.001;
-this.powerTables[this.nd].czn[2] += (double)this.GpuMemOffset * 0.001;
-this.powerTables[this.nd].czn[3] += (double)this.GpuMemOffset * 0.001;
-this.powerTables[this.nd].czn[4] += (double)this.GpuMemOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[1] += (double)this.GpuMemOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[2] += (double)this.GpuMemOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[3] += (double)this.GpuMemOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[4] += (double)this.GpuMemOffset * 0.001;
 }
 }
 }
-if (this.RunActive && this.GetPowerPlayState(this.nd) != 0)
+if (this.RunActive && this.GetPowerPlayState(this.SelectedGpu) != 0)
 {
 await this.ApplyGpuTableAsync();
 }
@@ -151,7 +151,7 @@ if (IsDefault)
 {
 this.WriteLog("\n");
 this.WriteLog("The VRAM stability testing process has begun...");
-process = this.CreateBenchmarkProcess(MainForm.LaunchMode.dmm);
+process = this.CreateBenchmarkProcess(MainForm.LaunchMode.MaxFrequencyLoad);
 if (this.GpuTestDuration != 0)
 {
 // The VRAM loop uses the first test's duration, or the second test's when the first is zero.
@@ -164,7 +164,7 @@ durationMs = this.GpuTestExtended * 1000;
 while (this.RunActive)
 {
 this.WriteLog("\n");
-this.WriteLog("STEP #" + this.oa.ToString());
+this.WriteLog("STEP #" + this.stepNumber.ToString());
 this.WriteLog(string.Concat(new string[]
 {
 "CORE VID: ",
@@ -180,7 +180,7 @@ this.WriteLog(string.Concat(new string[]
 "CORE MAX FREQ: ",
 this.gpuTargetFrequency.ToString(),
 "MHz    CORE MAX CURVER FREQ: ",
-Telemetry.Gpus[this.nd].CurveMaxFrequency.ToString(),
+Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency.ToString(),
 "MHz    VRAM FREQ: ",
 this.GpuMemTarget.ToString(),
 "MHz"
@@ -196,11 +196,11 @@ process.Start();
 await this.WaitForLoadAsync(85, 60);
 if (this.GpuTestDuration != 0)
 {
-this.GpuStepStatistics(MainForm.bu.dob, this.GpuTestDuration, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.StepStatisticsCommand.Start, this.GpuTestDuration, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
 else
 {
-this.GpuStepStatistics(MainForm.bu.dob, this.GpuTestExtended, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.StepStatisticsCommand.Start, this.GpuTestExtended, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
 while (elapsedMs <= durationMs && this.RunActive)
 {
@@ -218,7 +218,7 @@ base.WindowState = FormWindowState.Normal;
 base.Show();
 break;
 }
-this.GpuStepStatistics(MainForm.bu.doc, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.StepStatisticsCommand.AddSample, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 if (elapsedMs >= 0)
 {
 // This divides by durationMs. If both test durations are zero it throws.
@@ -231,11 +231,11 @@ this.pauseButton.Enabled = false;
 this.SetTestActive(false);
 if (this.RunActive)
 {
-this.GpuStepStatistics(MainForm.bu.dod, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.StepStatisticsCommand.PrintVramStep, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
 this.progressBar.Value = 0;
 elapsedMs = 0;
-this.oa++;
+this.stepNumber++;
 if (!this.RunActive)
 {
 continue;
@@ -254,9 +254,9 @@ startTime = DateTime.Now;
 // A failure lowers VRAM by 25 MHz, never below ewx. Once the clock is clamped, further failures
 // keep retrying at the floor.
 this.GpuMemTarget -= 25;
-if (this.GpuMemTarget < Telemetry.Gpus[this.nd].MinMemClock)
+if (this.GpuMemTarget < Telemetry.Gpus[this.SelectedGpu].MinMemClock)
 {
-this.GpuMemTarget = Telemetry.Gpus[this.nd].MinMemClock;
+this.GpuMemTarget = Telemetry.Gpus[this.SelectedGpu].MinMemClock;
 }
 this.WriteLog("The VRAM frequency has been reduced...");
 this.WriteLog("\n");
@@ -285,10 +285,10 @@ while (this.RunActive && !isRunning)
 {
 if (!this.Initialized)
 {
-this.gpuTargetFrequency = Telemetry.Gpus[this.nd].CurveMaxFrequency;
+this.gpuTargetFrequency = Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency;
 }
 this.WriteLog("\n");
-this.WriteLog("STEP #" + this.oa.ToString());
+this.WriteLog("STEP #" + this.stepNumber.ToString());
 this.WriteLog(string.Concat(new string[]
 {
 "CORE VID: ",
@@ -304,7 +304,7 @@ this.WriteLog(string.Concat(new string[]
 "CORE MAX FREQ: ",
 this.gpuTargetFrequency.ToString(),
 "MHz    CORE MAX CURVER FREQ: ",
-Telemetry.Gpus[this.nd].CurveMaxFrequency.ToString(),
+Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency.ToString(),
 "MHz    VRAM FREQ: ",
 this.GpuMemTarget.ToString(),
 "MHz"
@@ -316,7 +316,7 @@ for (int phase = 0; phase < 2; phase++)
 {
 if (phase == 0 && this.GpuTestDuration != 0)
 {
-process = this.CreateBenchmarkProcess(MainForm.LaunchMode.dmm);
+process = this.CreateBenchmarkProcess(MainForm.LaunchMode.MaxFrequencyLoad);
 this.WriteLog("Testing of GPU stability in the range of maximum frequencies...");
 coreDurationMs = this.GpuTestDuration * 1000;
 }
@@ -328,7 +328,7 @@ continue;
 }
 if (phase == 1 && this.GpuTestExtended != 0)
 {
-process = this.CreateBenchmarkProcess(MainForm.LaunchMode.dmn);
+process = this.CreateBenchmarkProcess(MainForm.LaunchMode.MinFrequencyLoad);
 this.WriteLog("Testing of GPU stability in the range of minimum frequencies...");
 // elapsedMs carries over from phase 0, so phase 1 only runs for the remaining time. With durations
 // 60 and 30, phase 1 covers 60000 to 90000 ms.
@@ -348,11 +348,11 @@ process.Start();
 await this.WaitForLoadAsync(85, 60);
 if (phase == 0)
 {
-this.GpuStepStatistics(MainForm.bu.dob, this.GpuTestDuration, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.StepStatisticsCommand.Start, this.GpuTestDuration, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
 else
 {
-this.GpuStepStatistics(MainForm.bu.dob, this.GpuTestExtended, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.StepStatisticsCommand.Start, this.GpuTestExtended, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
 while (elapsedMs <= coreDurationMs && this.RunActive)
 {
@@ -368,7 +368,7 @@ base.WindowState = FormWindowState.Normal;
 base.Show();
 break;
 }
-this.GpuStepStatistics(MainForm.bu.doc, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.StepStatisticsCommand.AddSample, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 if (elapsedMs >= 0)
 {
 this.progressBar.Value = elapsedMs * 100 / durationMs;
@@ -380,7 +380,7 @@ this.pauseButton.Enabled = false;
 this.SetTestActive(false);
 if (this.RunActive)
 {
-this.GpuStepStatistics(MainForm.bu.don, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.StepStatisticsCommand.PrintCoreStep, 0, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
 if (!this.RunActive)
 {
@@ -395,30 +395,30 @@ continue;
 if (this.DriverFailedSince(startTime, true))
 {
 startTime = DateTime.Now;
-if (this.GpuLimits[this.nd].dac != 3)
+if (this.GpuLimits[this.SelectedGpu].Layout != 3)
 {
-this.powerTables[this.nd].das[0] += 0.01875;
+this.powerTables[this.SelectedGpu].SingleCurveOffset[0] += 0.01875;
 }
 else
 {
-this.powerTables[this.nd].czn[1] += 0.01875;
-this.powerTables[this.nd].czn[2] += 0.01875;
-this.powerTables[this.nd].czn[3] += 0.01875;
-this.powerTables[this.nd].czn[4] += 0.01875;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[1] += 0.01875;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[2] += 0.01875;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[3] += 0.01875;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[4] += 0.01875;
 }
 }
 else
 {
-if (this.GpuLimits[this.nd].dac != 3)
+if (this.GpuLimits[this.SelectedGpu].Layout != 3)
 {
-this.powerTables[this.nd].das[0] += 0.0125;
+this.powerTables[this.SelectedGpu].SingleCurveOffset[0] += 0.0125;
 }
 else
 {
-this.powerTables[this.nd].czn[1] += 0.0125;
-this.powerTables[this.nd].czn[2] += 0.0125;
-this.powerTables[this.nd].czn[3] += 0.0125;
-this.powerTables[this.nd].czn[4] += 0.0125;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[1] += 0.0125;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[2] += 0.0125;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[3] += 0.0125;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[4] += 0.0125;
 }
 }
 this.progressBar.Value = 0;
@@ -429,7 +429,7 @@ this.WriteLog("Core offset has been reduced...");
 this.WriteLog("\n");
 await this.ApplyGpuTableAsync();
 }
-this.oa++;
+this.stepNumber++;
 this.progressBar.Value = 0;
 elapsedMs = 0;
 if (!this.RunActive)
@@ -442,7 +442,7 @@ if (isRunning | IsTuned)
 break;
 }
 // The search stops when ewq comes within 12 of the czr limit.
-if (Telemetry.Gpus[this.nd].CurveMaxFrequency >= this.GpuLimits[this.nd].czr - 12)
+if (Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency >= this.GpuLimits[this.SelectedGpu].CoreMax - 12)
 {
 this.WriteLog("\n");
 if (this.Initialized)
@@ -457,32 +457,32 @@ break;
 }
 if (this.Initialized)
 {
-if (this.GpuLimits[this.nd].dac != 3)
+if (this.GpuLimits[this.SelectedGpu].Layout != 3)
 {
 // After a passing step the offset is lowered by nr mV when undervolting, or by nv mV when
 // overclocking, and then reapplied through fpj.
-this.powerTables[this.nd].das[0] = this.powerTables[this.nd].das[0] - (double)this.GpuCoreStep * 0.001;
+this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = this.powerTables[this.SelectedGpu].SingleCurveOffset[0] - (double)this.GpuCoreStep * 0.001;
 }
 else
 {
-this.powerTables[this.nd].czn[1] = this.powerTables[this.nd].czn[1] - (double)this.GpuCoreStep * 0.001;
-this.powerTables[this.nd].czn[2] = this.powerTables[this.nd].czn[2] - (double)this.GpuCoreStep * 0.001;
-this.powerTables[this.nd].czn[3] = this.powerTables[this.nd].czn[3] - (double)this.GpuCoreStep * 0.001;
-this.powerTables[this.nd].czn[4] = this.powerTables[this.nd].czn[4] - (double)this.GpuCoreStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[1] = this.powerTables[this.SelectedGpu].CurvePointOffsets[1] - (double)this.GpuCoreStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[2] = this.powerTables[this.SelectedGpu].CurvePointOffsets[2] - (double)this.GpuCoreStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[3] = this.powerTables[this.SelectedGpu].CurvePointOffsets[3] - (double)this.GpuCoreStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[4] = this.powerTables[this.SelectedGpu].CurvePointOffsets[4] - (double)this.GpuCoreStep * 0.001;
 }
 }
 else
 {
-if (this.GpuLimits[this.nd].dac != 3)
+if (this.GpuLimits[this.SelectedGpu].Layout != 3)
 {
-this.powerTables[this.nd].das[0] = this.powerTables[this.nd].das[0] - (double)this.GpuMemStep * 0.001;
+this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = this.powerTables[this.SelectedGpu].SingleCurveOffset[0] - (double)this.GpuMemStep * 0.001;
 }
 else
 {
-this.powerTables[this.nd].czn[1] = this.powerTables[this.nd].czn[1] - (double)this.GpuMemStep * 0.001;
-this.powerTables[this.nd].czn[2] = this.powerTables[this.nd].czn[2] - (double)this.GpuMemStep * 0.001;
-this.powerTables[this.nd].czn[3] = this.powerTables[this.nd].czn[3] - (double)this.GpuMemStep * 0.001;
-this.powerTables[this.nd].czn[4] = this.powerTables[this.nd].czn[4] - (double)this.GpuMemStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[1] = this.powerTables[this.SelectedGpu].CurvePointOffsets[1] - (double)this.GpuMemStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[2] = this.powerTables[this.SelectedGpu].CurvePointOffsets[2] - (double)this.GpuMemStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[3] = this.powerTables[this.SelectedGpu].CurvePointOffsets[3] - (double)this.GpuMemStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[4] = this.powerTables[this.SelectedGpu].CurvePointOffsets[4] - (double)this.GpuMemStep * 0.001;
 }
 }
 await this.ApplyGpuTableAsync();
@@ -492,11 +492,11 @@ if (this.RunActive)
 this.WriteLog("\n");
 if (this.Initialized)
 {
-this.WriteLog("GPU - " + this.nd.ToString() + "    UNDERVOLTING results:");
+this.WriteLog("GPU - " + this.SelectedGpu.ToString() + "    UNDERVOLTING results:");
 }
 else
 {
-this.WriteLog("GPU - " + this.nd.ToString() + "    OVERCLOCKING results:");
+this.WriteLog("GPU - " + this.SelectedGpu.ToString() + "    OVERCLOCKING results:");
 }
 this.WriteLog(string.Concat(new string[]
 {

@@ -186,7 +186,7 @@ namespace CoreTuning
                     }
 
                     WriteLog("\n");
-                    WriteLog("STEP #" + oa.ToString());
+                    WriteLog("STEP #" + stepNumber.ToString());
                     if (ccdCount == 2)
                     {
                         WriteLog("CCD#1 CO: " + ccdTargetVids[ccd0CoreCount - 1] + "\tCCD#2 CO: " + ccdTargetVids[coreCount - 1]);
@@ -226,7 +226,7 @@ namespace CoreTuning
                         iteration += ChannelVoltages[attempt + 3];
                         int exitCode = 1000 * iteration;
 
-                        CPU("Test", ref powerSamples, ref previousValues, ref frequencySamples, ref errorCounts, ref buffer, ref coreSamples, ref elapsedSeconds);
+                        CcdStatistics("Test", ref powerSamples, ref previousValues, ref frequencySamples, ref errorCounts, ref buffer, ref coreSamples, ref elapsedSeconds);
                         ResetCoreOffsets();
 
                         SetAllCoresFrequency(MaxClockMhz);
@@ -379,8 +379,8 @@ namespace CoreTuning
                                         }
                                         WriteLog("\n");
 
-                                        oa = oa + 1;
-                                        WriteLog("STEP #" + oa.ToString());
+                                        stepNumber = stepNumber + 1;
+                                        WriteLog("STEP #" + stepNumber.ToString());
                                         if (ccdCount == 2)
                                         {
                                             WriteLog("CCD#1 CO: " + ccdTargetVids[ccd0CoreCount - 1] + "\tCCD#2 CO: " + ccdTargetVids[coreCount - 1]);
@@ -403,8 +403,8 @@ namespace CoreTuning
                                         coreCorrections[b] = true;
                                     }
 
-                                    oa = oa + 1;
-                                    WriteLog("STEP #" + oa.ToString());
+                                    stepNumber = stepNumber + 1;
+                                    WriteLog("STEP #" + stepNumber.ToString());
                                     if (ccdCount == 2)
                                     {
                                         WriteLog("CCD#1 CO: " + ccdTargetVids[ccd0CoreCount - 1] + "\tCCD#2 CO: " + ccdTargetVids[coreCount - 1]);
@@ -422,7 +422,7 @@ namespace CoreTuning
                                 break;
                             }
 
-                            CPU("Test", ref powerSamples, ref previousValues, ref frequencySamples, ref errorCounts, ref buffer, ref coreSamples, ref elapsedSeconds);
+                            CcdStatistics("Test", ref powerSamples, ref previousValues, ref frequencySamples, ref errorCounts, ref buffer, ref coreSamples, ref elapsedSeconds);
                             // This averaging is not a true mean. Each new reading gets half the
                             // weight. A value of exactly 0 is read as "no sample yet".
                             for (int y = 0; y < coreCount; y++)
@@ -507,7 +507,7 @@ namespace CoreTuning
                         }
                         else
                         {
-                            CPU("Print", ref powerSamples, ref previousValues, ref frequencySamples, ref errorCounts, ref buffer, ref coreSamples, ref elapsedSeconds);
+                            CcdStatistics("Print", ref powerSamples, ref previousValues, ref frequencySamples, ref errorCounts, ref buffer, ref coreSamples, ref elapsedSeconds);
                             Set_and_verify(2, 0, LogFolders[attempt + 1], true);
                         }
                     }
@@ -515,7 +515,7 @@ namespace CoreTuning
                     progressBar.Value = 0;
                     elapsed = 0;
 
-                    oa = oa + 1;
+                    stepNumber = stepNumber + 1;
                     // The search ends once every core has been settled by at least one failure.
                     // Until then the offsets keep rising by coStep.
                     if (!coreCorrections.Contains(false))

@@ -414,21 +414,21 @@ namespace CoreTuning
         /// </summary>
         private async Task RebootGpuDriver()
         {
-            if (GetPowerPlayState(selectedGpu) == 0)
+            if (GetPowerPlayState(SelectedGpu) == 0)
             {
                 return;
             }
             WriteLog("The driver reboot time is 20 seconds. Be patient.");
             // The driver is stopped first, so the current table is saved while no driver is
             // running.
-            StopGpuDriver(selectedGpu);
+            StopGpuDriver(SelectedGpu);
             // The current table is saved to DumpGPU\temp_<gpu>.pp next to the executable, and that
             // folder must exist. The stored table is then loaded and the temp copy restored before
             // the driver starts again.
-            SavePowerTable(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + selectedGpu + ".pp");
-            WriteTable(powerTables[selectedGpu]);
-            ApplyTableFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + selectedGpu + ".pp");
-            StartGpuDriver(selectedGpu);
+            SavePowerTable(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + SelectedGpu + ".pp");
+            WriteTable(powerTables[SelectedGpu]);
+            ApplyTableFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DumpGPU\\temp_" + SelectedGpu + ".pp");
+            StartGpuDriver(SelectedGpu);
             // Polls every 500 ms until telemetry value 8 is 65 or lower. There is no timeout, so
             // this waits as long as the value stays above 65.
             do
@@ -440,7 +440,7 @@ namespace CoreTuning
             // The flag is set while settings are loaded, so control events raised by the reload
             // can be suppressed. It is not reset if loading throws.
             SuppressEvents = true;
-            LoadGpuSettings(selectedGpu);
+            LoadGpuSettings(SelectedGpu);
             SuppressEvents = false;
         }
     }

@@ -246,7 +246,7 @@ namespace CoreTuning
 				this.WriteLog("Core #" + (core + 1) + " AMD CO: " + this.loadedCorrections[core]);
 			}
 			// Saved where LoadCurveOptimizer reads the table at the next start.
-			this.biq();
+			this.SaveCurveOptimizer();
 		}
 
 		/// <summary>

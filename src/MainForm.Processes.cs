@@ -116,7 +116,7 @@ namespace CoreTuning
 		/// The single-core Cinebench R23 run of the Curve Optimizer phase 2, not started. Its
 		/// default minimum duration (10 minutes) outlasts the 120 s the phase watches it.
 		/// </summary>
-		private Process fov()
+		private Process CreateSingleCoreCinebenchProcess()
 		{
 			return this.CreateCinebenchProcess("g_acceptDisclaimer=true g_CinebenchCpu1Test=true");
 		}
@@ -135,10 +135,10 @@ namespace CoreTuning
 			string arguments;
 			switch (mode)
 			{
-				case LaunchMode.dmm:
+				case LaunchMode.MaxFrequencyLoad:
 					arguments = "-width=1280 -height=720 -glphongdonut -logfile_in_app_folder";
 					break;
-				case LaunchMode.dmn:
+				case LaunchMode.MinFrequencyLoad:
 					arguments = "-width=1280 -height=720 -glfurrytorus -logfile_in_app_folder";
 					break;
 				default:

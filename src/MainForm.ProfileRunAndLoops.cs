@@ -16,7 +16,7 @@ namespace CoreTuning
 			// core mask tw.
 			Process.GetCurrentProcess().ProcessorAffinity = WorkAffinity;
 
-			if (fot()) //check if all the data was successfully imported
+			if (ValidateProfileInput()) //check if all the data was successfully imported
 			{
 				SetCoreState(4, 0, true);
 
@@ -193,7 +193,7 @@ namespace CoreTuning
 
 					await Task.Delay(uiRefreshIntervalMs / 2);
 
-					if (!CancelToken.IsCancellationRequested) { bjj(); }
+					if (!CancelToken.IsCancellationRequested) { RefreshCoreView(false); }
 
 					// Set on every pass while the inner loop runs, not only once.
 					ShowAdvanced = true;

@@ -124,9 +124,9 @@ namespace CoreTuning
 			lines.Add("core=" + core);
 			lines.Add("finished=" + finishedCore);
 			lines.Add("phase=" + this.testMode);
-			lines.Add("step=" + this.oa);
+			lines.Add("step=" + this.stepNumber);
 			lines.Add("cores=" + this.coreCount);
-			lines.Add("selected=" + this.StateFlagList(this.mf));
+			lines.Add("selected=" + this.StateFlagList(this.TestedCores));
 			lines.Add("values=" + this.StateList(this.coSearchValues));
 			lines.Add("done=" + this.StateFlagList(this.coreCorrections));
 			lines.Add("hoc=" + this.StateList(this.adjustVidOffsets));
@@ -380,16 +380,16 @@ namespace CoreTuning
 			}
 			this.coSearchValues = values;
 			this.coreCorrections = done;
-			for (int core = 0; core < this.coreCount && core < this.mf.Length; core++)
+			for (int core = 0; core < this.coreCount && core < this.TestedCores.Length; core++)
 			{
-				this.mf[core] = selected[core];
+				this.TestedCores[core] = selected[core];
 			}
 			this.CopyValues(this.StateValues("hoc"), this.adjustVidOffsets);
 			this.CopyValues(this.StateValues("start"), this.coSearchStartValues);
 			this.CopyValues(this.StateValues("table"), this.loadedCorrections);
 			this.CopyValues(this.StateValues("corrections"), this.ccdTargetVids);
 			this.testMode = this.StateInt("phase", 1);
-			this.oa = this.StateInt("step", 0);
+			this.stepNumber = this.StateInt("step", 0);
 			this.coSearchAllCoreOffset = this.StateInt("offset", 0);
 			this.coSearchStepDown = this.StateInt("stepdown", this.coSearchStepDown);
 			this.coSearchCinebench = this.StateBool("cinebench", this.coSearchCinebench);
@@ -417,7 +417,7 @@ namespace CoreTuning
 			this.CopyValues(this.StateValues("channel_duration"), this.ChannelVoltages);
 			this.CopyValues(this.StateValues("channel_code"), this.ChannelCodes);
 			this.CopyFlags(this.StateFlags("channel_smt"), this.ChannelFlags);
-			this.WriteLog("STEP #" + this.oa + " PHASE: " + this.testMode + "    CORE#" + (this.StateInt("core", 0) + 1));
+			this.WriteLog("STEP #" + this.stepNumber + " PHASE: " + this.testMode + "    CORE#" + (this.StateInt("core", 0) + 1));
 			return true;
 		}
 

@@ -29,13 +29,13 @@ namespace CoreTuning
 		public uint[] Data = new uint[WordCount];
 
 		/// <summary>[0] = 1 enables the single curve offset.</summary>
-		public int[] dap = new int[1];
+		public int[] SingleCurveOffsetEnabled = new int[1];
 
 		/// <summary>[0] = the single curve offset, V.</summary>
-		public double[] das = new double[1];
+		public double[] SingleCurveOffset = new double[1];
 
 		/// <summary>[1..4] = the curve-point offsets of layout 3, V.</summary>
-		public double[] czn = new double[5];
+		public double[] CurvePointOffsets = new double[5];
 
 		/// <summary>The adapter's class-key instance ("0000").</summary>
 		public string Instance;
@@ -119,9 +119,9 @@ namespace CoreTuning
 			{
 				if (this.Layout == 3)
 				{
-					return (int)Math.Round((this.czn[1] + this.czn[2] + this.czn[3] + this.czn[4]) / 4.0 * 1000.0);
+					return (int)Math.Round((this.CurvePointOffsets[1] + this.CurvePointOffsets[2] + this.CurvePointOffsets[3] + this.CurvePointOffsets[4]) / 4.0 * 1000.0);
 				}
-				return this.dap[0] != 0 ? (int)Math.Round(this.das[0] * 1000.0) : 0;
+				return this.SingleCurveOffsetEnabled[0] != 0 ? (int)Math.Round(this.SingleCurveOffset[0] * 1000.0) : 0;
 			}
 		}
 
@@ -155,11 +155,11 @@ namespace CoreTuning
 			{
 				return null;
 			}
-			table.dap[0] = (int)table.Data[15];
-			table.das[0] = (int)table.Data[16] / 1000000.0;
+			table.SingleCurveOffsetEnabled[0] = (int)table.Data[15];
+			table.SingleCurveOffset[0] = (int)table.Data[16] / 1000000.0;
 			for (int i = 1; i <= 4; i++)
 			{
-				table.czn[i] = (int)table.Data[16 + i] / 1000000.0;
+				table.CurvePointOffsets[i] = (int)table.Data[16 + i] / 1000000.0;
 			}
 			return table;
 		}
@@ -168,11 +168,11 @@ namespace CoreTuning
 		public byte[] ToBytes()
 		{
 			this.Data[1] = WordCount * 4;
-			this.Data[15] = (uint)this.dap[0];
-			this.Data[16] = (uint)(int)Math.Round(this.das[0] * 1000000.0);
+			this.Data[15] = (uint)this.SingleCurveOffsetEnabled[0];
+			this.Data[16] = (uint)(int)Math.Round(this.SingleCurveOffset[0] * 1000000.0);
 			for (int i = 1; i <= 4; i++)
 			{
-				this.Data[16 + i] = (uint)(int)Math.Round(this.czn[i] * 1000000.0);
+				this.Data[16 + i] = (uint)(int)Math.Round(this.CurvePointOffsets[i] * 1000000.0);
 			}
 			this.Data[WordCount - 1] = Checksum(this.Data);
 			byte[] bytes = new byte[WordCount * 4];
@@ -212,7 +212,7 @@ namespace CoreTuning
 		private string[] ChannelInstances = new string[6];
 
 		/// <summary>True when a table may not be written: no VBIOS (default) table could be read.</summary>
-		private bool bds;
+		private bool factoryTableMissing;
 
 		/// <summary>The table file SavePowerTable prepared; WriteTable appends to it.</summary>
 		private static string preparedTableFile;
@@ -240,7 +240,7 @@ namespace CoreTuning
 		}
 
 		/// <summary>True when the program's table of the GPU differs from the one the driver has in the registry (or from the factory table when there is none).</summary>
-		private bool fra(int gpu)
+		private bool TableDiffersFromDriver(int gpu)
 		{
 			if (this.powerTables[gpu] == null)
 			{
@@ -264,7 +264,7 @@ namespace CoreTuning
 		}
 
 		/// <summary>The reset of a channel: stops its driver and returns its table to the factory table, which the reset then writes.</summary>
-		private void bfc(int gpu)
+		private void ResetChannel(int gpu)
 		{
 			this.StopGpuDriver(gpu);
 			this.powerTables[gpu] = this.vbiosTables[gpu]?.Clone() ?? this.powerTables[gpu];

@@ -45,7 +45,7 @@ namespace CoreTuning
 		}
 
 		/// <summary>The integer value of key, 0 when it is missing or not a number.</summary>
-		public int fsh(string key, int slot, string section)
+		public int ReadInt(string key, int slot, string section)
 		{
 			int value;
 			return int.TryParse(this.ReadValue(key, slot, section), out value) ? value : 0;

@@ -62,8 +62,8 @@ namespace CoreTuning.Tests
 			{
 				object table = FormAccess.Get<Array>(form, "powerTables").GetValue(0);
 				FormAccess.Get<uint[]>(table, "Data")[10] = 10;
-				FormAccess.Get<int[]>(table, "dap")[0] = 1;
-				FormAccess.Get<double[]>(table, "das")[0] = -0.050;
+				FormAccess.Get<int[]>(table, "SingleCurveOffsetEnabled")[0] = 1;
+				FormAccess.Get<double[]>(table, "SingleCurveOffset")[0] = -0.050;
 				Click(form, "applyPowerPlayButton_Click", answer);
 				Assert.Equal(10u, BitConverter.ToUInt32(SoftTable(), 40));
 				Assert.Equal(new[] { starts, powerOffset, curveOffset }, Gpu("starts", "power_offset", "curve_offset"));
@@ -109,15 +109,15 @@ namespace CoreTuning.Tests
 			With(false, null, form =>
 			{
 				object table = FormAccess.Get<Array>(form, "powerTables").GetValue(0);
-				FormAccess.Get<int[]>(table, "dap")[0] = edited ? 1 : 0;
-				FormAccess.Get<double[]>(table, "das")[0] = edited ? -0.050 : 0;
+				FormAccess.Get<int[]>(table, "SingleCurveOffsetEnabled")[0] = edited ? 1 : 0;
+				FormAccess.Get<double[]>(table, "SingleCurveOffset")[0] = edited ? -0.050 : 0;
 				Task run = (Task)FormAccess.Call(form, "RebootGpuDriver");
 				Assert.True(Pump(() => run.IsCompleted, 30), Log(form));
 				Assert.Equal(new[] { starts, curveOffset }, Gpu("starts", "curve_offset"));
 				Assert.Equal(edited, SoftTable() != null);
 				using (MainForm again = new MainForm()) // the next start edits the table the driver runs
 				{
-					Assert.True(Pump(() => FormAccess.Get<double[]>(FormAccess.Get<Array>(again, "powerTables").GetValue(0), "das")[0] == (edited ? -0.050 : 0), 20));
+					Assert.True(Pump(() => FormAccess.Get<double[]>(FormAccess.Get<Array>(again, "powerTables").GetValue(0), "SingleCurveOffset")[0] == (edited ? -0.050 : 0), 20));
 					Stop(again);
 				}
 			});
