@@ -49,7 +49,7 @@ namespace CoreTuning
                     }
                     await Task.Delay(1000);
                     // A stop request while paused ends the wait; the restart below is then skipped
-                    // because isRunning is false.
+                    // because RunActive is false.
                     if (!RunActive)
                     {
                         break;

@@ -115,7 +115,7 @@ namespace CoreTuning
                     restoreLogging = true;
                 }
                 // The profile is applied and monitoring started before the benchmark launches, so
-                // telemetrySnapshot and voltageSource have data when the load check runs.
+                // telemetry and voltageSource have data when the load check runs.
                 this.ApplyProfile();
                 this.ResetCoreOffsets();
                 this.SetControlsEnabled(false);
@@ -151,7 +151,7 @@ namespace CoreTuning
                         defaultTemp = this.voltageSource.Temperature;
                         // Only one or two CCDs are read. For any other count, the frequency arrays
                         // stay at zero. The second CCD is sampled at its first core,
-                        // secondCcdFirstCore.
+                        // ccd0CoreCount.
                         if (this.ccdCount == 2)
                         {
                             defaultCcdFreqs[0] = this.telemetry.CoreFrequencies[0];
@@ -336,7 +336,7 @@ namespace CoreTuning
                 await Task.Delay(1000);
 
                 // The second run is skipped if the test was cancelled during the default pass. The
-                // loops below then exit on isTestActive.
+                // loops below then exit on RunActive.
                 if (this.RunActive)
                 {
                     benchProcess.Start();

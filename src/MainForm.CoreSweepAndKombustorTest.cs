@@ -50,7 +50,7 @@ namespace CoreTuning
 
 				await Task.Delay(2000);
 
-				// nz is checked on every step so clearing it stops the sweep between readings.
+				// RunActive is checked on every step so clearing it stops the sweep between readings.
 				for(int coreIndex = 0; coreIndex < coreCount && RunActive; coreIndex++)
 				{
 					if (!TestedCores[coreIndex])
@@ -178,7 +178,7 @@ namespace CoreTuning
 			}
 			catch
 			{
-				// The message is printed only if nz was still set when the error occurred.
+				// The message is printed only if RunActive was still set when the error occurred.
 				if (RunActive is true)
 				{
 					WriteLog("An exception arose in phase 6!");
@@ -211,7 +211,7 @@ namespace CoreTuning
 			await Task.Delay(6000);
 
 			IOrderedEnumerable<Process> processes = Process.GetProcesses(".").OrderBy(p => p.Id);
-			// Runs until no process name contains "Kombustor" or nz is cleared.
+			// Runs until no process name contains "Kombustor" or RunActive is cleared.
 			while (processes.Count(p => p.ProcessName.Contains("Kombustor")) > 0 && RunActive)
 			{
 				// Readings count only while both of these values are above their limits, so
@@ -237,7 +237,7 @@ namespace CoreTuning
 			process.Dispose();
 
 			// The log is read only after the loop ends, which happens once the process has exited
-			// or nz is cleared.
+			// or RunActive is cleared.
 			ParseKombustorLog(logPath, out defaultResult.Score, out defaultResult.MinFps, out defaultResult.AvgFps, out defaultResult.MaxFps);
 			WindowState = FormWindowState.Normal;
 		}

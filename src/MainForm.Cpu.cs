@@ -85,11 +85,6 @@ namespace CoreTuning
 
 		#endregion
 
-		#region Other names of the same members (one-line forwarders)
-
-
-		#endregion
-
 		#region Start-up
 
 		/// <summary>Start-up task: detects the processor (pool thread; reports nothing to the UI).</summary>
@@ -366,7 +361,7 @@ namespace CoreTuning
 			}
 		}
 
-		/// <summary>Starts the loop that reads the PM table every pollInterval ms.</summary>
+		/// <summary>Starts the loop that reads the PM table every SampleIntervalMs ms.</summary>
 		private void StartCpuPolling()
 		{
 			if (this.cpuPollingTask != null || this.coreCount == 0)
@@ -602,7 +597,7 @@ namespace CoreTuning
 
 		/// <summary>
 		/// The Curve Optimizer state of a test step. restore = true puts the cores back to the saved
-		/// values (CoValues): mode 1 the one core, other modes all cores. restore = false: mode 1
+		/// values (loadedCorrections): mode 1 the one core, other modes all cores. restore = false: mode 1
 		/// gives the core its value under test (coSearchValues), mode 4 sets every core to 0 (the
 		/// all-core test state), the other modes give every core its value under test.
 		/// </summary>

@@ -13,8 +13,7 @@ namespace CoreTuning
 	/// <summary>
 	/// The members of the CPU diagnostic stages: the Curve Optimizer search (MainForm.CurveOptimizerSearch, stage 1),
 	/// Hybrid OC (MainForm.HybridOC, stage 2), the profile run RunDiagnostics(bool) and the two background
-	/// loops (MainForm.ProfileRunAndLoops). The obfuscated names those files call are one-line forwarders to the
-	/// readable member of the same thing.
+	/// loops (MainForm.ProfileRunAndLoops).
 	/// </summary>
 	public partial class MainForm : Form
 	{
@@ -96,11 +95,6 @@ namespace CoreTuning
 			}
 			return values;
 		}
-
-		#endregion
-
-		#region Other names of the same members (one-line forwarders)
-
 
 		#endregion
 
@@ -315,7 +309,7 @@ namespace CoreTuning
 
 		#region RunDiagnostics(bool) (MainForm.ProfileRunAndLoops)
 
-		/// <summary>The length of the log when the profile stages last started (fot); SaveStageResults(3) counts the profiles created after it.</summary>
+		/// <summary>The length of the log when the profile stages last started (ValidateProfileInput); SaveStageResults(3) counts the profiles created after it.</summary>
 		private int profileStageLogStart;
 
 		/// <summary>

@@ -15,9 +15,9 @@ namespace CoreTuning
     public partial class MainForm : System.Windows.Forms.Form
     {
         /// <summary>
-        /// Drives the whole search as a chain of phases keyed by mw: 1 and 2 per core, 3 all cores
-        /// together, 4 per core on the mu values, then the optional step guarded by mq, then the
-        /// save. Each block runs only while nz holds and mw has not passed its phase, so a resumed
+        /// Drives the whole search as a chain of phases keyed by testMode: 1 and 2 per core, 3 all cores
+        /// together, 4 per core on the adjustVidOffsets values, then the optional step guarded by coSearchCoreSweep, then the
+        /// save. Each block runs only while RunActive holds and testMode has not passed its phase, so a resumed
         /// run (isRunning true, starting at currentStep) skips the phases already done.
         /// </summary>
         private async void RunCurveOptimizerSearch(bool isRunning, int currentStep)
@@ -76,8 +76,8 @@ namespace CoreTuning
 
                 for (int core = 0; core < this.coreCount; core++)
                 {
-                    // Cores not flagged in mf take their start value from xc through the bbv
-                    // index; flagged cores start from their stored mm value.
+                    // Cores not flagged in TestedCores take their start value from loadedCorrections through the coreMap
+                    // index; flagged cores start from their stored coSearchStartValues value.
                     if (!this.TestedCores[core])
                     {
                         this.coSearchValues[core] = this.loadedCorrections[this.coreMap[core]];
@@ -109,7 +109,7 @@ namespace CoreTuning
             {
                 try
                 {
-                    // Cores whose mf entry is false are passed over here and keep their value. A
+                    // Cores whose TestedCores entry is false are passed over here and keep their value. A
                     // resumed run begins at currentStep, not at core 0.
                     for (int attemptCount = currentStep; attemptCount < this.coreCount && this.RunActive; attemptCount++)
                     {
@@ -194,7 +194,7 @@ namespace CoreTuning
                                         primaryProcess.PriorityClass = ProcessPriorityClass.High;
 
                                         // Polls every 250 ms. A crash, a "FATAL ERROR" line,
-                                        // reaching phase, or nz going false ends the loop.
+                                        // reaching phase, or RunActive going false ends the loop.
                                         while (loopIndex <= stepIndex && this.RunActive)
                                         {
                                             if (!((Control)this.pauseButton).Enabled)
@@ -297,7 +297,7 @@ namespace CoreTuning
                                                 maxTemperature = Math.Round((maxTemperature + this.telemetry.CoreVids[attemptCount]) / 2, 3);
                                             }
 
-                                            // Stores the gap between the averaged cgg and cip
+                                            // Stores the gap between the averaged CoreVids and TargetVoltage
                                             // readings in thousandths: 1.25 and 1.2 give
                                             // (int)(0.05 * 1000) = 50. Phase 4 takes its start
                                             // values from these.
@@ -362,7 +362,7 @@ namespace CoreTuning
                                     else
                                     {
                                         // A clean pass on a core already marked done ends the
-                                        // search for that core. Its mu takes the largest grid
+                                        // search for that core. Its adjustVidOffsets takes the largest grid
                                         // value among the enabled tests.
                                         if (this.coreCorrections[attemptCount])
                                         {
@@ -440,7 +440,7 @@ namespace CoreTuning
                                 }
                             }
 
-                            // Phase 2, enabled by mr, runs a second workload on the same core. It
+                            // Phase 2, enabled by coSearchCinebench, runs a second workload on the same core. It
                             // only checks that the process stays alive for the set time.
                             if (this.coSearchCinebench && this.RunActive)
                             {
@@ -476,7 +476,7 @@ namespace CoreTuning
                                     this.progressBar.Value = 0;
                                     bool cancelled = false;
                                     // The form is minimized for the 18 s start-up wait and
-                                    // restored afterwards. The wait still ends early if nz turns
+                                    // restored afterwards. The wait still ends early if RunActive turns
                                     // false.
                                     this.WindowState = FormWindowState.Minimized;
                                     secondaryProcess.Start();
@@ -567,14 +567,14 @@ namespace CoreTuning
                 }
             }
 
-            // Phase 3, enabled by ms, tests all flagged cores together with a shared affinity tv.
+            // Phase 3, enabled by coSearchAllCore, tests all flagged cores together with a shared affinity stressAffinity.
             if (this.RunActive && this.testMode <= 3 && this.coSearchAllCore)
             {
                 try
                 {
                     if (!isRunning)
                     {
-                        // A fresh run raises every flagged core by 12 (mx) and then lowers them by
+                        // A fresh run raises every flagged core by 12 (coSearchAllCoreOffset) and then lowers them by
                         // 2 per clean round. For example, -30 becomes -18, and after clean rounds
                         // it goes -20, -22 and so on, back toward the value found per core.
                         this.coSearchAllCoreOffset = 12;
@@ -734,7 +734,7 @@ namespace CoreTuning
                         {
                             for (int core = 0; (core < this.coreCount && this.RunActive); core++)
                             {
-                                // Flagged cores still open step down by 2. Once mx has reached 0
+                                // Flagged cores still open step down by 2. Once coSearchAllCoreOffset has reached 0
                                 // or less, every core is marked done, which ends the loop on the
                                 // next check.
                                 if (this.TestedCores[core] && !this.coreCorrections[core] && this.coSearchAllCoreOffset > 0)
@@ -788,7 +788,7 @@ namespace CoreTuning
                 }
             }
 
-            // Phase 4 runs unless mp or mo is set. It adjusts mu per core in steps of 20 while the
+            // Phase 4 runs unless coSearchNoHoc or coSearchSkipHoc is set. It adjusts adjustVidOffsets per core in steps of 20 while the
             // clock limit is raised.
             if (this.RunActive && this.testMode <= 4 && !this.coSearchNoHoc && !this.coSearchSkipHoc)
             {
@@ -839,7 +839,7 @@ namespace CoreTuning
                                         maxAttempts += this.ChannelVoltages[countdown];
                                         phase = 1000 * maxAttempts;
 
-                                        // ug[0] is set by model: Raphael gets 4900, other models
+                                        // ccdFrequencies[0] is set by model: Raphael gets 4900, other models
                                         // 4200.
                                         if (this.DetectedCpu == CpuModel.Raphael)
                                         {
@@ -872,7 +872,7 @@ namespace CoreTuning
 
                                         primaryProcess.PriorityClass = ProcessPriorityClass.High;
 
-                                        // Averages 20 readings of cil, about vr * 100 ms in all,
+                                        // Averages 20 readings of Vid, about SampleIntervalMs * 100 ms in all,
                                         // into a value in thousandths. The first reading is taken
                                         // as is and later ones are halved into it.
                                         for (int mode = 0; mode < 20 && this.RunActive; mode++)
@@ -1047,9 +1047,9 @@ namespace CoreTuning
                                     {
                                         if (hasError)
                                         {
-                                            // A failure lowers mu by 20 and marks the core done,
+                                            // A failure lowers adjustVidOffsets by 20 and marks the core done,
                                             // so the next pass checks the lower value. A clean
-                                            // pass on an open core raises mu by 20 and tests
+                                            // pass on an open core raises adjustVidOffsets by 20 and tests
                                             // again.
                                             this.adjustVidOffsets[attemptCount] -= 20;
                                             this.coreCorrections[attemptCount] = true;
@@ -1082,8 +1082,8 @@ namespace CoreTuning
                 await this.RunCoreSweep(primaryProcess);
             }
 
-            // The values are written back only when the search was not stopped. Both xc, through
-            // bbv, and mm get the final value of each flagged core.
+            // The values are written back only when the search was not stopped. Both loadedCorrections, through
+            // coreMap, and coSearchStartValues get the final value of each flagged core.
             if (this.RunActive)
             {
                 for (int core = 0; core < this.coreCount; core++)

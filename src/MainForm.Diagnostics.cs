@@ -12,8 +12,7 @@ namespace CoreTuning
 	/// <summary>
 	/// The members of the diagnostics run (MainForm.DiagnosticsMenu RunDiagnostics, the core sweep in MainForm.CoreSweepAndKombustorTest):
 	/// the options the BenchmarkRunner dialog writes, the stage bookkeeping, the results and the
-	/// DIAGNOSTICS / PAUSE / STOP buttons. Obfuscated names of the same things are one-line
-	/// forwarders at the end.
+	/// DIAGNOSTICS / PAUSE / STOP buttons.
 	/// </summary>
 	public partial class MainForm : Form
 	{
@@ -22,7 +21,7 @@ namespace CoreTuning
 		/// <summary>Stage 1: the Curve Optimizer search (RunCurveOptimizerSearch).</summary>
 		private bool DiagCoreStage = true;
 
-		/// <summary>Per core: the core is tested by the stages (mf in MainForm.CurveOptimizerSearch and MainForm.CoreSweepAndKombustorTest).</summary>
+		/// <summary>Per core: the core is tested by the stages (TestedCores).</summary>
 		private bool[] DiagCoreStageCores = new bool[0];
 
 		/// <summary>Stage 2: Hybrid OC (HybridOC).</summary>
@@ -665,7 +664,7 @@ namespace CoreTuning
 
 		#endregion
 
-		#region Other names (one-line forwarders)
+		#region Tested cores
 
 		/// <summary>Per core: selected for the tests (every core until the dialog says otherwise).</summary>
 		private bool[] TestedCores

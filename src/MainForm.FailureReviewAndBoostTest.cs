@@ -260,7 +260,7 @@ namespace CoreTuning {
             testProcess.Start();
             
             // Waits at most 18 s, as 18 one-second steps, for the benchmark to come up. It stops
-            // early if BoostTestRunning is cleared.
+            // early if RunActive is cleared.
             for (int i = 0; i<18000 && this.RunActive; i+=1000){
                 await Task.Delay(1000);
             }
@@ -365,7 +365,7 @@ namespace CoreTuning {
                                 maxPower[coreIndex] = this.telemetry.CorePowers[coreIndex];
                                 maxSecondary[coreIndex] = this.telemetry.CoreSecondaryValues[coreIndex];
                             }
-                            // Samples are taken PollingInterval*5 ms apart, up to 50 per core.
+                            // Samples are taken SampleIntervalMs*5 ms apart, up to 50 per core.
                             await Task.Delay(this.SampleIntervalMs * 5);
                         }else{
                             avgFreq[coreIndex] = 0;
@@ -397,7 +397,7 @@ namespace CoreTuning {
             }
             testProcess.Dispose();
             this.progressBar.Value = 0;
-            // A cleared BoostTestRunning flag means the test was stopped. In that case the benchmark
+            // A cleared RunActive flag means the test was stopped. In that case the benchmark
             // is ended and the results table is not logged.
             if (!this.RunActive) {
                 this.SetTestActive(false);
@@ -441,7 +441,7 @@ namespace CoreTuning {
                     ((TabControl)this.mainTabs).SelectedIndex = 2;
                     ((TabControl)this.settingsTabs).SelectedIndex = 1;
                     this.ShowStatusStage(4);
-                    // SelectMode may clear BoostTestRunning. In that case only the controls are
+                    // SelectMode may clear RunActive. In that case only the controls are
                     // restored.
                     if(this.RunActive){
                         this.SetControlsEnabled(false);

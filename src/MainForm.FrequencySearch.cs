@@ -19,7 +19,7 @@ namespace CoreTuning
                 WindowState = FormWindowState.Minimized;
                 // The benchmark runs with one thread, so a single core carries the load at a time.
                 Process benchProcess = StartCinebench("g_threadCount=1 g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
-                // Warmup lasts 15 or 20 seconds. It ends early if isRunning is cleared.
+                // Warmup lasts 15 or 20 seconds. It ends early if RunActive is cleared.
                 if (shortWarmup)
                 {
                     for (int i = 0; i < 15; i += 1)
@@ -320,8 +320,8 @@ namespace CoreTuning
             }
             else
             {
-                // Integer division sets the iteration count. With pollInterval 25 it is 250 / 25 /
-                // 3 = 3 iterations. With pollInterval above 83 it is 0 and nothing is adjusted.
+                // Integer division sets the iteration count. With SampleIntervalMs 25 it is 250 / 25 /
+                // 3 = 3 iterations. With SampleIntervalMs above 83 it is 0 and nothing is adjusted.
                 for (int iteration = 0; iteration < (250 / SampleIntervalMs / 3) && RunActive; iteration++)
                 {
                     ComputeCcdDeviations(telemetry.CoreVids, ref ccdVids);

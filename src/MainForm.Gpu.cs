@@ -71,7 +71,7 @@ namespace CoreTuning
 
 		}
 
-		/// <summary>What ShowGpuTable (ber(int, bd)) shows of the selected GPU's table.</summary>
+		/// <summary>What ShowGpuTable shows of the selected GPU's table.</summary>
 		internal enum GpuTableView
 		{
 			Factory,
@@ -216,7 +216,7 @@ namespace CoreTuning
 				}
 			}
 			this.SuppressEvents = false;
-			// Without the factory table of the first GPU nothing may be written (bds).
+			// Without the factory table of the first GPU nothing may be written (factoryTableMissing).
 			this.factoryTableMissing = this.vbiosTables[0] == null;
 			this.lastBootDate = this.SettingsStore.ReadValue("LAST_BOOT_DATE", 2, "SETTINGS");
 			this.bootTime = ReadBootTime();

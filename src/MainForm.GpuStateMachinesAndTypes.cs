@@ -44,7 +44,7 @@ public partial class MainForm : Form
 					if (form.DisabledDevices.Contains(6) && !form.DisabledDevices.Contains(5))
 					{
 						int previousChannel = form.SelectedGpu;
-						// The channel picker appears only when anj lists more than one item. With
+						// The channel picker appears only when GpuComboBox lists more than one item. With
 						// a single item, channel 0 is used without asking.
 						if (form.GpuComboBox.Items.Count > 1)
 						{
@@ -57,7 +57,7 @@ public partial class MainForm : Form
 						{
 							form.SelectedGpu = 0;
 						}
-						// The second argument is true only when the picker moved nd away from its
+						// The second argument is true only when the picker moved SelectedGpu away from its
 						// previous value.
 						string result = ((previousChannel == form.SelectedGpu) ? RmpDialog.Show(form.ShowWarnings, false, form.ChannelLabels[form.SelectedGpu], ref form.rmpVramClock, ref form.rmpPowerOffset, ref form.rmpTiming, form.Location.X + 640 - 300, form.Location.Y + 384 - 150) : RmpDialog.Show(form.ShowWarnings, true, form.ChannelLabels[form.SelectedGpu], ref form.rmpVramClock, ref form.rmpPowerOffset, ref form.rmpTiming, form.Location.X + 640 - 300, form.Location.Y + 384 - 150));
 						form.SaveRmpSettings();
@@ -123,8 +123,8 @@ public partial class MainForm : Form
 
 	/// <summary>
 	/// Deletes both profile files, writes the stored power table back to every eligible device,
-	/// then restarts through fqk. State 0 resumes after the per-device delay and state 1 resumes
-	/// after fqk.
+	/// then restarts through RefreshGpuAsync. State 0 resumes after the per-device delay and state 1 resumes
+	/// after RefreshGpuAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
 	private struct ResetProfilesStateMachine : IAsyncStateMachine
@@ -154,7 +154,7 @@ public partial class MainForm : Form
 				{
 					confirmed = true;
 					// An active profile on entry 0 is switched off under SyncRoot before its files
-					// are removed. tl is true only while the controls change.
+					// are removed. SuppressEvents is true only while the controls change.
 					if (form.Profiles[0].IsActive)
 					{
 						object syncRoot = form.SyncRoot;
@@ -221,7 +221,7 @@ public partial class MainForm : Form
 							}
 							for (; deviceIndex < 6; deviceIndex++)
 							{
-								// Devices with no channel (-1) or whose fqu returns 0 are skipped.
+								// Devices with no channel (-1) or whose GetPowerPlayState returns 0 are skipped.
 								// At most six devices are handled.
 								if (form.ChannelAssignments[deviceIndex] != -1 && form.GetPowerPlayState(deviceIndex) != 0)
 								{
@@ -318,7 +318,7 @@ public partial class MainForm : Form
 
 	/// <summary>
 	/// Writes each flagged device's power table, waits for a reading to drop, then restarts the
-	/// driver. States 0, 1 and 2 resume after the per-device delay, the 500 ms poll and fqk
+	/// driver. States 0, 1 and 2 resume after the per-device delay, the 500 ms poll and RefreshGpuAsync
 	/// respectively.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
@@ -343,7 +343,7 @@ public partial class MainForm : Form
 			try
 			{
 				TaskAwaiter awaiter;
-				// A fresh run needs bds to be false. Otherwise only the message below is shown and
+				// A fresh run needs factoryTableMissing to be false. Otherwise only the message below is shown and
 				// nothing is written.
 				if (currentState == 0 || currentState == 1 || currentState == 2 || !form.factoryTableMissing)
 				{
@@ -411,7 +411,7 @@ public partial class MainForm : Form
 					{
 						if (currentState != 2)
 						{
-							// Polls every 500 ms and continues only once Telemetry.cua.ewn[8] is
+							// Polls every 500 ms and continues only once Telemetry.Current.Sensors[8] is
 							// 65 or below.
 							do
 							{

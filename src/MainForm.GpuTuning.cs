@@ -13,42 +13,42 @@ namespace CoreTuning
 	/// The members of the GPU diagnostics (MainForm.GpuTuningRun RunGpuTuning and the Kombustor comparison
 	/// passes in MainForm.CoreSweepAndKombustorTest / MainForm.KombustorComparison): the options the TuningRunner dialog writes, the
 	/// targets, the PowerPlay writes of a tuning step, the Kombustor log check and the statistics
-	/// of a step. The obfuscated names MainForm.GpuTuningRun uses are one-line forwarders at the end.
+	/// of a step.
 	/// </summary>
 	public partial class MainForm : Form
 	{
 		#region Options written by TuningRunner.Configure (saved in Settings2.ini, section GPU_DIAGNOSTICS)
 
-		/// <summary>Test #1 (maximum frequencies, Kombustor phong donut): name and duration in seconds (nj, nl).</summary>
+		/// <summary>Test #1 (maximum frequencies, Kombustor phong donut): name and duration in seconds.</summary>
 		private string GpuCoreTargetText = "Phong donut";
 		private int GpuTestDuration = 60;
 
-		/// <summary>Test #2 (minimum frequencies, Kombustor furry torus): name and duration in seconds (nk, nm).</summary>
+		/// <summary>Test #2 (minimum frequencies, Kombustor furry torus): name and duration in seconds.</summary>
 		private string GpuMemTargetText = "Furry torus";
 		private int GpuTestExtended = 60;
 
-		/// <summary>Kombustor benchmark before and after the search, results compared (ne).</summary>
+		/// <summary>Kombustor benchmark before and after the search, results compared.</summary>
 		private bool GpuTestEnabled;
 
-		/// <summary>Pre-step: the curve offsets start from the factory table (nn).</summary>
+		/// <summary>Pre-step: the curve offsets start from the factory table.</summary>
 		private bool GpuTestMode;
 
-		/// <summary>Pre-step: the VRAM search starts from the highest VRAM clock (no).</summary>
+		/// <summary>Pre-step: the VRAM search starts from the highest VRAM clock.</summary>
 		private bool GpuTestLoop;
 
-		/// <summary>Undervolting: highest core frequency (MHz), start offset and step (mV), power offset (%) (np, nq, nr, ns).</summary>
+		/// <summary>Undervolting: highest core frequency (MHz), start offset and step (mV), power offset (%).</summary>
 		private int GpuCoreTarget;
 		private int GpuCoreOffset;
 		private int GpuCoreStep = 5;
 		private int GpuPowerStep;
 
-		/// <summary>Overclocking: core VID (mV), start offset and step (mV), power offset (%) (nt, nu, nv, nw).</summary>
+		/// <summary>Overclocking: core VID (mV), start offset and step (mV), power offset (%).</summary>
 		private int GpuVoltageStep;
 		private int GpuMemOffset;
 		private int GpuMemStep = 5;
 		private int GpuFanStep;
 
-		/// <summary>VRAM clock of the run, MHz (yc); the VRAM search lowers it.</summary>
+		/// <summary>VRAM clock of the run, MHz; the VRAM search lowers it.</summary>
 		private int GpuMemTarget;
 
 		/// <summary>The card's limits the dialog bounded the values by (kept with the results).</summary>
@@ -430,8 +430,8 @@ namespace CoreTuning
 		}
 
 		/// <summary>
-		/// The readings of a test step: start (dob, room for durationSec samples), a sample each
-		/// second (doc), the averages and peaks after a VRAM step (dod) or a core step (don).
+		/// The readings of a test step: start (Start, room for durationSec samples), a sample each
+		/// second (AddSample), the averages and peaks after a VRAM step (PrintVramStep) or a core step (PrintCoreStep).
 		/// </summary>
 		private void GpuStepStatistics(StepStatisticsCommand command, int durationSec, ref int count, ref double[] power, ref double[] coreClock, ref double[] memClock, ref double[] edgeTemp, ref double[] hotspotTemp, ref double[] coreVoltage, ref double[] activity, ref double[] fan)
 		{
@@ -539,8 +539,5 @@ namespace CoreTuning
 
 		#endregion
 
-		#region Other names (one-line forwarders)
-
-		#endregion
 	}
 }

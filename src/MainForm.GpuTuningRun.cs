@@ -15,7 +15,7 @@ namespace CoreTuning
 public partial class MainForm : Form
 {
 /// <summary>
-/// Runs one tuning pass on GPU nd. Undervolting when Initialized is set, otherwise overclocking.
+/// Runs one tuning pass on GPU SelectedGpu. Undervolting when Initialized is set, otherwise overclocking.
 /// With IsTuned the starting values are kept and the core search stops after its first step. With
 /// IsDefault a VRAM search runs before the core search.
 /// </summary>
@@ -104,13 +104,13 @@ if (this.Initialized)
 if (this.GpuLimits[this.SelectedGpu].Layout != 3)
 {
 this.powerTables[this.SelectedGpu].SingleCurveOffsetEnabled[0] = 1;
-// nq and nu are in millivolts. Multiplying by 0.001 turns them into the offset's volt scale, so 25
+// GpuCoreOffset and GpuMemOffset are in millivolts. Multiplying by 0.001 turns them into the offset's volt scale, so 25
 // becomes 0.025.
 this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = (double)this.GpuCoreOffset * 0.001;
 }
 else
 {
-// Layout 3 stores the offset across czn[1..4], so every adjustment shifts all four entries by the
+// Layout 3 stores the offset across CurvePointOffsets[1..4], so every adjustment shifts all four entries by the
 // same amount.
 this.powerTables[this.SelectedGpu].CurvePointOffsets[1] += (double)this.GpuCoreOffset * 0.001;
 this.powerTables[this.SelectedGpu].CurvePointOffsets[2] += (double)this.GpuCoreOffset * 0.001;
@@ -138,7 +138,7 @@ if (this.RunActive && this.GetPowerPlayState(this.SelectedGpu) != 0)
 {
 await this.ApplyGpuTableAsync();
 }
-// nz being cleared means the run was stopped. Controls are re-enabled and cleanup runs before
+// RunActive being cleared means the run was stopped. Controls are re-enabled and cleanup runs before
 // returning.
 if (!this.RunActive)
 {
@@ -209,7 +209,7 @@ if (!this.pauseButton.Enabled)
 this.pauseButton.Enabled = true;
 }
 await this.RunStartupAsync(process);
-// With ewn[19] below 30 and ber(startTime, false) true, the window is restored and the step ends
+// With Sensors[19] below 30 and DriverFailedSince(startTime, false) true, the window is restored and the step ends
 // early.
 if (Telemetry.Current.Sensors[19] < 30 && this.DriverFailedSince(startTime, false))
 {
@@ -251,7 +251,7 @@ if (this.DriverFailedSince(startTime, true))
 {
 startTime = DateTime.Now;
 }
-// A failure lowers VRAM by 25 MHz, never below ewx. Once the clock is clamped, further failures
+// A failure lowers VRAM by 25 MHz, never below MinMemClock. Once the clock is clamped, further failures
 // keep retrying at the floor.
 this.GpuMemTarget -= 25;
 if (this.GpuMemTarget < Telemetry.Gpus[this.SelectedGpu].MinMemClock)
@@ -441,7 +441,7 @@ if (isRunning | IsTuned)
 {
 break;
 }
-// The search stops when ewq comes within 12 of the czr limit.
+// The search stops when CurveMaxFrequency comes within 12 of the CoreMax limit.
 if (Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency >= this.GpuLimits[this.SelectedGpu].CoreMax - 12)
 {
 this.WriteLog("\n");
@@ -459,8 +459,8 @@ if (this.Initialized)
 {
 if (this.GpuLimits[this.SelectedGpu].Layout != 3)
 {
-// After a passing step the offset is lowered by nr mV when undervolting, or by nv mV when
-// overclocking, and then reapplied through fpj.
+// After a passing step the offset is lowered by GpuCoreStep mV when undervolting, or by GpuMemStep mV when
+// overclocking, and then reapplied through ApplyGpuTableAsync.
 this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = this.powerTables[this.SelectedGpu].SingleCurveOffset[0] - (double)this.GpuCoreStep * 0.001;
 }
 else
@@ -517,7 +517,7 @@ this.GpuMemTarget.ToString(),
 "MHz"
 }));
 }
-// Runs only when the pass finished without being stopped and ne was set at the start.
+// Runs only when the pass finished without being stopped and GpuTestEnabled was set at the start.
 if (this.RunActive && this.GpuTestEnabled)
 {
 await this.RunComparativeTestAsync();

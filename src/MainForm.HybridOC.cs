@@ -339,7 +339,7 @@ namespace CoreTuning
                                         attempt = -1;
                                         iteration = 0;
 
-                                        // Cores below ccdTH are on the first CCD and the rest are
+                                        // Cores below ccd0CoreCount are on the first CCD and the rest are
                                         // on the second. A failure confined to one CCD backs off
                                         // only that CCD. A failure that spans both backs off every
                                         // core. Each backed-off core is marked settled so later

@@ -125,9 +125,9 @@ namespace CoreTuning
 		/// Builds, but does not start, MSI Kombustor for the given use. Kombustor writes its log,
 		/// _kombustor_log.txt, in its own folder (-logfile_in_app_folder), which ParseKombustorLog
 		/// and the stability checks read. Kombustor (the comparison benchmark): the furry torus
-		/// benchmark run, a fixed 60 s, ending with the score. dmm (maximum frequencies): the phong
+		/// benchmark run, a fixed 60 s, ending with the score. MaxFrequencyLoad (maximum frequencies): the phong
 		/// donut, which keeps the GPU busy at little power, so it runs at the top of its curve.
-		/// dmn (minimum frequencies): the furry torus power virus, which the power limit holds in
+		/// MinFrequencyLoad (minimum frequencies): the furry torus power virus, which the power limit holds in
 		/// the low part of the curve. Both keep the GPU fully busy and run until they are killed.
 		/// </summary>
 		private Process CreateBenchmarkProcess(LaunchMode mode)

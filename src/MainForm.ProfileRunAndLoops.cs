@@ -13,7 +13,7 @@ namespace CoreTuning
 		{
 			SetTestActive(false);
 			// Affinity is set before any stage runs so every later stage starts under the same
-			// core mask tw.
+			// core mask WorkAffinity.
 			Process.GetCurrentProcess().ProcessorAffinity = WorkAffinity;
 
 			if (ValidateProfileInput()) //check if all the data was successfully imported
@@ -40,7 +40,7 @@ namespace CoreTuning
 
 				}
 
-				// nz is rechecked before every stage, so once it turns false all remaining stages
+				// RunActive is rechecked before every stage, so once it turns false all remaining stages
 				// are skipped.
 				if (RunActive)
 				{
@@ -60,8 +60,8 @@ namespace CoreTuning
 				}
 
 
-				// ui == 2 selects the split staged path; any other value runs one combined 5T
-				// stage sized at uj * 1.5 threads.
+				// ccdCount == 2 selects the split staged path; any other value runs one combined 5T
+				// stage sized at coreCount * 1.5 threads.
 				if (ccdCount == 2)
 				{
 					if (RunActive)
@@ -72,8 +72,8 @@ namespace CoreTuning
 					//Target THM value
 					if (autoVid) { SetTemp(valTemp2); } //Overwrite value with the second one!
 
-					// Only uj values of 12 and 16 get the 9T and upper-range stages; other uj
-					// values skip straight to fqo.
+					// Only coreCount values of 12 and 16 get the 9T and upper-range stages; other coreCount
+					// values skip straight to CreateAvxProfileAsync.
 					if (RunActive && coreCount == 12)
 					{
 						await ProfileCreation9T12T("9T-13T", coreCount + 1, autoMode);
@@ -86,7 +86,7 @@ namespace CoreTuning
 
 					if (RunActive && coreCount == 12)
 					{
-						// Thread counts come from uj * 1.5, so uj = 12 gives 18 and uj = 16 gives
+						// Thread counts come from coreCount * 1.5, so coreCount = 12 gives 18 and coreCount = 16 gives
 						// 24, matching the stage labels.
 						await ProfileCreationAllLight("14T-18T", (int)(coreCount * 1.5), autoMode);
 					}
@@ -160,7 +160,7 @@ namespace CoreTuning
 				//Last stage
 				if (autoVid) //Auto VID
 				{ //Restore THM value
-					// The first THM target is restored before the final fqm pass, undoing the
+					// The first THM target is restored before the final FindMaxFrequencyAsync pass, undoing the
 					// second value written for the middle stages.
 					SetTemp(valTemp);
 					await FindMaxFrequencyAsync(autoMode);
@@ -183,7 +183,7 @@ namespace CoreTuning
 			{
 				while (IsCollecting && WindowState != FormWindowState.Minimized)
 				{
-					// Each pass waits vq in total, split in two halves around the two refreshes.
+					// Each pass waits uiRefreshIntervalMs in total, split in two halves around the two refreshes.
 					await Task.Delay(uiRefreshIntervalMs / 2);
 
 					if (!CancelToken.IsCancellationRequested && ActiveGpuIndex >= 0 && GpuBusy == false)

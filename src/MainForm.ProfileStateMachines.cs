@@ -21,7 +21,7 @@ namespace CoreTuning
 				{
 					// Once resumed from an await (state 0 to 3), Advance always runs so the
 					// pending awaiter is consumed, even if tuning was cancelled meanwhile. A fresh
-					// start runs only while tuningActive is set. Otherwise the task completes
+					// start runs only while RunActive is set. Otherwise the task completes
 					// without doing anything.
 					if ((uint)this.State <= 3u || form.RunActive)
 					{
@@ -367,7 +367,7 @@ namespace CoreTuning
 						{
 							this.vid = Math.Round((this.vid + form.voltageSource.Vid) / 2.0, 3);
 						}
-						// Sampling here is spaced pollIntervalMs*3 apart, shorter than the *5 used
+						// Sampling here is spaced SampleIntervalMs*3 apart, shorter than the *5 used
 						// by the other profiles.
 						taskAwaiter = Task.Delay(form.SampleIntervalMs * 3).GetAwaiter();
 						if (!taskAwaiter.IsCompleted)
@@ -646,7 +646,7 @@ namespace CoreTuning
 					this.coreIndex = 0;
 				}
 				// A resume at state 3 or 4 re-enters this loop without re-checking its condition.
-				// resumeAt is then cleared so later iterations test coreIndex and tuningActive
+				// resumeAt is then cleared so later iterations test coreIndex and RunActive
 				// normally.
 				while (resumeAt >= 3 || (this.coreIndex < form.ccdCount && form.RunActive))
 				{

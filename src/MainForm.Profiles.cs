@@ -81,11 +81,6 @@ namespace CoreTuning
 
 		#endregion
 
-		#region Other names of shared members (one-line forwarders)
-
-
-		#endregion
-
 		#region Profile creation state
 
 		/// <summary>Auto VID mode: each stage measures its VID under load instead of reading it from the profile grid.</summary>

@@ -40,10 +40,6 @@ namespace CoreTuning
 			get { return this.DetectedCpu == CpuModel.Undefined ? BackgroundType.Dark : BackgroundType.Light; }
 		}
 
-		#region Other names of the same members (one-line forwarders)
-
-		#endregion
-
 		#region Writers
 
 		/// <summary>

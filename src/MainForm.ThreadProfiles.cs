@@ -29,7 +29,7 @@ namespace CoreTuning
 				this.SetStatus("The process of creating the " + ProfileName + " profile has begun!");
 				base.WindowState = System.Windows.Forms.FormWindowState.Minimized;
 				System.Diagnostics.Process benchmarkProcess = this.StartCinebench("g_threadCount=" + ThreadCount + " g_acceptDisclaimer=true g_CinebenchCpuXTest=true g_CinebenchMinimumTestDuration=1");
-				// Gives the benchmark up to 20 s to ramp up. isTuning is checked each second, so a
+				// Gives the benchmark up to 20 s to ramp up. RunActive is checked each second, so a
 				// cancel ends the wait within about a second.
 				for (int elapsed = 0; elapsed < 20000; elapsed += 1000)
 				{
@@ -40,7 +40,7 @@ namespace CoreTuning
 					await System.Threading.Tasks.Task.Delay(1000);
 				}
 				base.WindowState = System.Windows.Forms.FormWindowState.Normal;
-				// Here UpdateSystemState runs before the VID search. The 8-thread and AVX variants
+				// Here SetCoreState runs before the VID search. The 8-thread and AVX variants
 				// call it after the search.
 				if (AcceptDisclaimer && this.RunActive)
 				{
@@ -160,7 +160,7 @@ namespace CoreTuning
 				this.SetTestActive(active: false);
 				this.RestoreDefaults();
 				this.progressBar.Value = 0;
-				// Results are written only if isTuning is still true after SetTuningState and
+				// Results are written only if RunActive is still true after SetTestActive and
 				// RestoreDefaults.
 				if (this.RunActive)
 				{
@@ -258,7 +258,7 @@ namespace CoreTuning
 					this.SetCoreState(4, 0, restore: false);
 					await System.Threading.Tasks.Task.Delay(1000);
 				}
-				// Called after the optional UpdateSystemState, unlike CreateProfileAsync.
+				// Called after the optional SetCoreState, unlike CreateProfileAsync.
 				this.FindingOptimalFrequencyValues((int)voltage, out var optimalRatio, out var tolerance);
 				if (!this.RunActive)
 				{

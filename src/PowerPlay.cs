@@ -19,7 +19,7 @@ namespace CoreTuning
 	/// 6/7/8 VRAM clock min/max/set MHz, 9 power limit W, 10 power offset %, 11 power offset max %,
 	/// 12/13 VID min/max mV, 14 fan max %, 15 curve offset enable, 16 curve offset uV (signed),
 	/// 17-20 curve-point offsets uV (signed), 21 checksum (sum of words 0-20).
-	/// Data holds the words; dap/das/czn hold the editable curve settings (das and czn in volts)
+	/// Data holds the words; SingleCurveOffsetEnabled/SingleCurveOffset/CurvePointOffsets hold the editable curve settings (SingleCurveOffset and CurvePointOffsets in volts)
 	/// and go into words 15-20 when the table is written.
 	/// </summary>
 	internal sealed class PowerPlayTable
