@@ -418,7 +418,7 @@ namespace CoreTuning {
             this.WriteLog("\n");
         }
         
-        private async void ConfirmBoostTest(object dt, EventArgs du) {
+        private async void ConfirmBoostTest(object sender, EventArgs e) {
             string answer;
             Point mainLoc = this.Location;
             // The dialog returns "1" for YES. Any other result does nothing.
@@ -470,7 +470,7 @@ namespace CoreTuning {
             }
         }
         
-        private async void RunSelectedAction(object dt, EventArgs du) {
+        private async void RunSelectedAction(object sender, EventArgs e) {
             Point mainLoc = this.Location;
             int choice = ChoiceMenu.Ask(mainLoc.X + 640 - 300, mainLoc.Y + 384 - 100);
             this.RestoreFocus();

@@ -287,8 +287,7 @@ namespace CoreTuning
 			// If CanStart() returns false, the process exits at once and nothing below runs.
 			if (CanStart())
 			{
-				Task task = new Task(new Action(this.WarmUp));
-				task.Start();
+				new Task(new Action(this.WarmUp)).Start();
 				Process process = Process.GetCurrentProcess();
 				this.TrackedPids.Add(process.Id);
 				// The affinity is saved before anything changes it; later the process is moved to
@@ -340,21 +339,21 @@ namespace CoreTuning
 				this.CleanupOldLogs();
 				// Detection and log preparation run in parallel with settings loading. Each task
 				// is waited on, with a 10-second cap, before its results are needed.
-				Task task2 = new Task(new Action(this.DetectProcessor));
-				Task task3 = new Task(new Action(this.DetectGraphics));
-				Task task4 = new Task(new Action(this.PrepareLogs));
-				Task task5 = new Task(new Action(this.DetectMemory));
-				Task task6 = new Task(new Action(this.PrepareTelemetry));
+				Task detectProcessorTask = new Task(new Action(this.DetectProcessor));
+				Task detectGraphicsTask = new Task(new Action(this.DetectGraphics));
+				Task prepareLogsTask = new Task(new Action(this.PrepareLogs));
+				Task detectMemoryTask = new Task(new Action(this.DetectMemory));
+				Task prepareTelemetryTask = new Task(new Action(this.PrepareTelemetry));
 				// Checked before loading settings. HasInpout is passed to Session.Level later.
 				if (!File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\inpoutx64.dll"))
 				{
 					this.HasInpout = false;
 				}
-				task2.Start();
-				task3.Start();
-				task4.Start();
-				task5.Start();
-				task6.Start();
+				detectProcessorTask.Start();
+				detectGraphicsTask.Start();
+				prepareLogsTask.Start();
+				detectMemoryTask.Start();
+				prepareTelemetryTask.Start();
 				// The flag stays set while settings are loaded and applied, and is cleared only
 				// afterwards.
 				this.IsLoadingSettings = true;
@@ -385,9 +384,9 @@ namespace CoreTuning
 				{
 					// Wait(10000) returns false on timeout instead of throwing, so start-up goes
 					// on with whatever detection has filled in by then.
-					task2.Wait(10000);
-					task3.Wait(10000);
-					task5.Wait(10000);
+					detectProcessorTask.Wait(10000);
+					detectGraphicsTask.Wait(10000);
+					detectMemoryTask.Wait(10000);
 					this.HardwareBridge.Initialize(1u);
 					this.ReadHardwareState();
 					if (this.DetectedCpu != CpuModel.Undefined)
@@ -400,14 +399,11 @@ namespace CoreTuning
 							{
 								this.SplashScreen.Dismiss();
 							}
-							int num;
-							int num2;
-							this.GetDialogOrigin(out num, out num2);
-							// Offsets of 640 and 384 move the dialog origin by half of
-							// 1280x384-sized... more precisely: 640 and 384 are added to the
-							// origin, and 300 and 100 are subtracted, before the message box is
-							// placed.
-							MessageDialog.ShowMessage("CPPC tags are not available!", "Sometimes rebooting the system can solve this problem.", num + 640 - 300, num2 + 384 - 100);
+							int dialogX;
+							int dialogY;
+							this.GetDialogOrigin(out dialogX, out dialogY);
+							// The message box is placed 640 - 300 and 384 - 100 from the dialog origin.
+							MessageDialog.ShowMessage("CPPC tags are not available!", "Sometimes rebooting the system can solve this problem.", dialogX + 640 - 300, dialogY + 384 - 100);
 							this.RestoreFocus();
 							this.cpuTuneButton.Enabled = false;
 							this.cpuDiagnosticButton.Enabled = false;
@@ -497,15 +493,14 @@ namespace CoreTuning
 							this.BackgroundTask = new Task(new Action(this.RunBackgroundLoop));
 							if (this.AutoStartEnabled && !this.StartedByScheduler)
 							{
-								Task task7 = new Task(new Action(this.RunAutoStart));
-								task7.Start();
+								new Task(new Action(this.RunAutoStart)).Start();
 							}
-							task6.Wait(10000);
+							prepareTelemetryTask.Wait(10000);
 							this.BackgroundTask.Start();
 							this.StartTelemetry();
 							this.StartWatchdog();
 							this.StartCpuPolling();
-							task4.Wait(10000);
+							prepareLogsTask.Wait(10000);
 							this.RestoreWindowLayout();
 							// The affinity is changed only after polling has started and the log
 							// preparation (task4) has been waited for.
@@ -573,7 +568,7 @@ namespace CoreTuning
 									this.rxTunerButton.Enabled = false;
 								}
 							}
-							task6.Wait(10000);
+							prepareTelemetryTask.Wait(10000);
 							this.PrepareGpuOnlyMode();
 							if (this.IsSplashShown)
 							{
@@ -582,12 +577,11 @@ namespace CoreTuning
 							this.RestoreFocus();
 							if (this.AutoStartEnabled && !this.StartedByScheduler)
 							{
-								Task task8 = new Task(new Action(this.RunGpuAutoStart));
-								task8.Start();
+								new Task(new Action(this.RunGpuAutoStart)).Start();
 							}
 							this.StartWatchdog();
 							this.StartTelemetry();
-							task4.Wait(10000);
+							prepareLogsTask.Wait(10000);
 							this.RestoreWindowLayout();
 							if (!this.StartMinimized || this.IsSplashShown)
 							{
@@ -631,10 +625,10 @@ namespace CoreTuning
 							this.mainTabs.SelectedIndex = 2;
 							this.settingsTabs.SelectedIndex = 1;
 							this.WriteLog("The processor and GPU is unsupported!");
-							int num3;
-							int num4;
-							this.GetDialogOrigin(out num3, out num4);
-							MessageDialog.ShowMessage("The processor and GPU is unsupported!", "", num3 - 300, num4 - 100);
+							int dialogX;
+							int dialogY;
+							this.GetDialogOrigin(out dialogX, out dialogY);
+							MessageDialog.ShowMessage("The processor and GPU is unsupported!", "", dialogX - 300, dialogY - 100);
 							this.RestoreFocus();
 						}
 					}
