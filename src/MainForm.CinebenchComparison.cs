@@ -128,7 +128,7 @@ namespace CoreTuning
                     // The run counts as started once the total thread load reaches two threads
                     // short of full. For example, 16 threads need a sum of at least 1400. Sampling
                     // before this point would average idle readings.
-                    if ((double)System.Linq.Enumerable.Sum(this.telemetry.ThreadLoads) >= (double)((this.threadCount - 2) * 100))
+                    if (System.Linq.Enumerable.Sum(this.telemetry.ThreadLoads) >= (double)((this.threadCount - 2) * 100))
                     {
                         break;
                     }
@@ -193,7 +193,7 @@ namespace CoreTuning
                     // The run counts as finished only when the total load falls below half of full
                     // and no Cinebench process has more than 52 threads. Both conditions must
                     // hold, so load from another heavy process delays the end.
-                    if ((double)System.Linq.Enumerable.Sum(this.telemetry.ThreadLoads) < (double)(this.threadCount * 50) && Process.GetProcessesByName("Cinebench").OrderBy(a => a.Threads.Count).Count(p => p.Threads.Count > 52) == 0)
+                    if (System.Linq.Enumerable.Sum(this.telemetry.ThreadLoads) < (double)(this.threadCount * 50) && Process.GetProcessesByName("Cinebench").OrderBy(a => a.Threads.Count).Count(p => p.Threads.Count > 52) == 0)
                     {
                         testRunning = false;
                     }
@@ -347,7 +347,7 @@ namespace CoreTuning
                 {
                     await Task.Delay(1000);
                 
-                    if ((double)System.Linq.Enumerable.Sum(this.telemetry.ThreadLoads) >= (double)((this.threadCount - 2) * 100))
+                    if (System.Linq.Enumerable.Sum(this.telemetry.ThreadLoads) >= (double)((this.threadCount - 2) * 100))
                     {
                         break;
                     }
@@ -398,7 +398,7 @@ namespace CoreTuning
 
                 do
                 {
-                    if ((double)System.Linq.Enumerable.Sum(this.telemetry.ThreadLoads) < (double)(this.threadCount * 50) && Process.GetProcessesByName("Cinebench").OrderBy(a => a.Threads.Count).Count(p => p.Threads.Count > 52) == 0)
+                    if (System.Linq.Enumerable.Sum(this.telemetry.ThreadLoads) < (double)(this.threadCount * 50) && Process.GetProcessesByName("Cinebench").OrderBy(a => a.Threads.Count).Count(p => p.Threads.Count > 52) == 0)
                     {
                         testRunning = false;
                     }

@@ -236,9 +236,9 @@ namespace CoreTuning {
             // Enables the profile button only when IsProfileReady reports true. This runs after
             // the try, so it runs even when the review threw.
             if(this.IsProfileReady() == false){
-                ((Control)this.profilesButton).Enabled = false;
+                this.profilesButton.Enabled = false;
             }else{
-                ((Control)this.profilesButton).Enabled = true;
+                this.profilesButton.Enabled = true;
             }
             await this.RefreshState();
         }
@@ -389,7 +389,7 @@ namespace CoreTuning {
                         
                         // The integer division rounds down. With 12 cores each step is 8, so the
                         // bar ends at 96, not 100.
-                        this.progressBar.Value = (int)(100/this.coreCount)*(coreIndex+1);
+                        this.progressBar.Value = (100/this.coreCount)*(coreIndex+1);
                     }
                 }
             }catch{

@@ -67,11 +67,11 @@ namespace CoreTuning
                 {
                     // Without the automatic search the VID is read from the grid's VID column; the
                     // row depends on the CCD count. Any other CCD count leaves the VID at 0.
-                    vid = long.Parse(((DataGridView)profileGrid)[2, 5].Value.ToString());
+                    vid = long.Parse(profileGrid[2, 5].Value.ToString());
                 }
                 else if (ccdCount == 1)
                 {
-                    vid = long.Parse(((DataGridView)profileGrid)[2, 3].Value.ToString());
+                    vid = long.Parse(profileGrid[2, 3].Value.ToString());
                 }
                 if (applyFinalSettings && RunActive)
                 {
@@ -120,23 +120,23 @@ namespace CoreTuning
                     // read from the grid stays as it was.
                     if (autoVid)
                     {
-                        ((DataGridView)profileGrid)[2, 5].Value = vid;
+                        profileGrid[2, 5].Value = vid;
                     }
-                    ((DataGridView)profileGrid)[3, 5].Value = ccdFrequencies[0] - 25;
-                    ((DataGridView)profileGrid)[4, 5].Value = ccdFrequencies[1] - 25;
+                    profileGrid[3, 5].Value = ccdFrequencies[0] - 25;
+                    profileGrid[4, 5].Value = ccdFrequencies[1] - 25;
                     // Logs the values read back from the grid, so the log shows the stored
                     // margin-reduced frequency. With 4625 MHz found, 4600 MHz is stored.
-                    WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 5].Value.ToString()) + "MHz");
-                    WriteLog("CCD2 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[4, 5].Value.ToString()) + "MHz");
+                    WriteLog("CCD1 FREQUENCY: " + long.Parse(profileGrid[3, 5].Value.ToString()) + "MHz");
+                    WriteLog("CCD2 FREQUENCY: " + long.Parse(profileGrid[4, 5].Value.ToString()) + "MHz");
                 }
                 else
                 {
                     if (autoVid)
                     {
-                        ((DataGridView)profileGrid)[2, 3].Value = vid;
+                        profileGrid[2, 3].Value = vid;
                     }
-                    ((DataGridView)profileGrid)[3, 3].Value = ccdFrequencies[0] - 25;
-                    WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 3].Value.ToString()) + "MHz");
+                    profileGrid[3, 3].Value = ccdFrequencies[0] - 25;
+                    WriteLog("CCD1 FREQUENCY: " + long.Parse(profileGrid[3, 3].Value.ToString()) + "MHz");
                 }
                 SetStatus("Filling in the tables by the obtained results...");
                 SetStatus("ALL (FMA3) profile successfully created!");
@@ -219,11 +219,11 @@ namespace CoreTuning
                 }
                 else if (ccdCount == 2)
                 {
-                    vid = long.Parse(((DataGridView)profileGrid)[2, 6].Value.ToString());
+                    vid = long.Parse(profileGrid[2, 6].Value.ToString());
                 }
                 else if (ccdCount == 1)
                 {
-                    vid = long.Parse(((DataGridView)profileGrid)[2, 4].Value.ToString());
+                    vid = long.Parse(profileGrid[2, 4].Value.ToString());
                 }
                 if (applyOnFinish && RunActive)
                 {
@@ -262,21 +262,21 @@ namespace CoreTuning
                 {
                     if (autoVid)
                     {
-                        ((DataGridView)profileGrid)[2, 6].Value = vid;
+                        profileGrid[2, 6].Value = vid;
                     }
-                    ((DataGridView)profileGrid)[3, 6].Value = ccdFrequencies[0] - 50;
-                    ((DataGridView)profileGrid)[4, 6].Value = ccdFrequencies[1] - 50;
-                    WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 6].Value.ToString()) + "MHz");
-                    WriteLog("CCD2 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[4, 6].Value.ToString()) + "MHz");
+                    profileGrid[3, 6].Value = ccdFrequencies[0] - 50;
+                    profileGrid[4, 6].Value = ccdFrequencies[1] - 50;
+                    WriteLog("CCD1 FREQUENCY: " + long.Parse(profileGrid[3, 6].Value.ToString()) + "MHz");
+                    WriteLog("CCD2 FREQUENCY: " + long.Parse(profileGrid[4, 6].Value.ToString()) + "MHz");
                 }
                 else
                 {
                     if (autoVid)
                     {
-                        ((DataGridView)profileGrid)[2, 4].Value = vid;
+                        profileGrid[2, 4].Value = vid;
                     }
-                    ((DataGridView)profileGrid)[3, 4].Value = ccdFrequencies[0] - 50;
-                    WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 4].Value.ToString()) + "MHz");
+                    profileGrid[3, 4].Value = ccdFrequencies[0] - 50;
+                    WriteLog("CCD1 FREQUENCY: " + long.Parse(profileGrid[3, 4].Value.ToString()) + "MHz");
                 }
                 SetStatus("Filling in the tables by the obtained results...");
                 SetStatus("ALL (GAME) profile successfully created!");
@@ -324,20 +324,20 @@ namespace CoreTuning
                 {
                     if (customSlot == 1)
                     {
-                        vid = long.Parse(((DataGridView)profileGrid)[2, 7].Value.ToString());
+                        vid = long.Parse(profileGrid[2, 7].Value.ToString());
                     }
                     else if (customSlot == 2)
                     {
-                        vid = long.Parse(((DataGridView)profileGrid)[2, 8].Value.ToString());
+                        vid = long.Parse(profileGrid[2, 8].Value.ToString());
                     }
                 }
                 else if (customSlot == 1)
                 {
-                    vid = long.Parse(((DataGridView)profileGrid)[2, 5].Value.ToString());
+                    vid = long.Parse(profileGrid[2, 5].Value.ToString());
                 }
                 else if (customSlot == 2)
                 {
-                    vid = long.Parse(((DataGridView)profileGrid)[2, 6].Value.ToString());
+                    vid = long.Parse(profileGrid[2, 6].Value.ToString());
                 }
                 FindingOptimalFrequencyValues((int)vid, out int startFrequency, out int frequencyLimit);
                 if (!RunActive)
@@ -372,28 +372,28 @@ namespace CoreTuning
                 {
                     if (customSlot == 1)
                     {
-                        ((DataGridView)profileGrid)[3, 7].Value = ccdFrequencies[0] - 100;
-                        ((DataGridView)profileGrid)[4, 7].Value = ccdFrequencies[1] - 100;
-                        WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 7].Value.ToString()) + "MHz");
-                        WriteLog("CCD2 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[4, 7].Value.ToString()) + "MHz");
+                        profileGrid[3, 7].Value = ccdFrequencies[0] - 100;
+                        profileGrid[4, 7].Value = ccdFrequencies[1] - 100;
+                        WriteLog("CCD1 FREQUENCY: " + long.Parse(profileGrid[3, 7].Value.ToString()) + "MHz");
+                        WriteLog("CCD2 FREQUENCY: " + long.Parse(profileGrid[4, 7].Value.ToString()) + "MHz");
                     }
                     else if (customSlot == 2)
                     {
-                        ((DataGridView)profileGrid)[3, 8].Value = ccdFrequencies[0] - 100;
-                        ((DataGridView)profileGrid)[4, 8].Value = ccdFrequencies[1] - 100;
-                        WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 8].Value.ToString()) + "MHz");
-                        WriteLog("CCD2 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[4, 8].Value.ToString()) + "MHz");
+                        profileGrid[3, 8].Value = ccdFrequencies[0] - 100;
+                        profileGrid[4, 8].Value = ccdFrequencies[1] - 100;
+                        WriteLog("CCD1 FREQUENCY: " + long.Parse(profileGrid[3, 8].Value.ToString()) + "MHz");
+                        WriteLog("CCD2 FREQUENCY: " + long.Parse(profileGrid[4, 8].Value.ToString()) + "MHz");
                     }
                 }
                 else if (customSlot == 1)
                 {
-                    ((DataGridView)profileGrid)[3, 5].Value = ccdFrequencies[0] - 100;
-                    WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 5].Value.ToString()) + "MHz");
+                    profileGrid[3, 5].Value = ccdFrequencies[0] - 100;
+                    WriteLog("CCD1 FREQUENCY: " + long.Parse(profileGrid[3, 5].Value.ToString()) + "MHz");
                 }
                 else if (customSlot == 2)
                 {
-                    ((DataGridView)profileGrid)[3, 6].Value = ccdFrequencies[0] - 100;
-                    WriteLog("CCD1 FREQUENCY: " + long.Parse(((DataGridView)profileGrid)[3, 6].Value.ToString()) + "MHz");
+                    profileGrid[3, 6].Value = ccdFrequencies[0] - 100;
+                    WriteLog("CCD1 FREQUENCY: " + long.Parse(profileGrid[3, 6].Value.ToString()) + "MHz");
                 }
                 SetStatus("Filling in the tables by the obtained results...");
                 SetStatus("CUSTOM#" + customSlot + " profile successfully created!");

@@ -455,7 +455,7 @@ namespace CoreTuning
 		/// </summary>
 		private void ApplyWatchedProfile()
 		{
-			double load = this.threadCount > 0 ? (double)Enumerable.Sum(this.telemetry.ThreadLoads) / this.threadCount : 0;
+			double load = this.threadCount > 0 ? Enumerable.Sum(this.telemetry.ThreadLoads) / this.threadCount : 0;
 			bool excluded = this.ExcludedWatchedProcesses.Count > 0;
 			this.GameProcessRunning = this.WatchedProcesses.Count > 0 && !excluded;
 			this.HeavyProcessRunning = load > this.CurrentLoadThreshold();

@@ -83,15 +83,15 @@ namespace CoreTuning
 					}
 					// The grid cell must hold an integer string. A non-numeric or empty cell
 					// throws here, and the catch block below resets the tuning state.
-					if (vid > long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 0].Value.ToString()))
+					if (vid > long.Parse(this.profileGrid[2, 0].Value.ToString()))
 					{
-						vid = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 0].Value.ToString());
+						vid = long.Parse(this.profileGrid[2, 0].Value.ToString());
 					}
 					this.WriteLog("Optimal VID found: " + vid + "mV");
 				}
 				else
 				{
-					vid = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 1].Value.ToString());
+					vid = long.Parse(this.profileGrid[2, 1].Value.ToString());
 				}
 				// Must run after vid is final, because the start frequency and tolerance are
 				// derived from the millivolt value.
@@ -168,16 +168,16 @@ namespace CoreTuning
 					this.WriteLog("VID: " + vid + "mV");
 					if (this.autoVid)
 					{
-						((System.Windows.Forms.DataGridView)this.profileGrid)[2, 1].Value = vid;
-						if (int.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 1].Value.ToString()) < vid)
+						this.profileGrid[2, 1].Value = vid;
+						if (int.Parse(this.profileGrid[2, 1].Value.ToString()) < vid)
 						{
-							((System.Windows.Forms.DataGridView)this.profileGrid)[2, 0].Value = vid;
+							this.profileGrid[2, 0].Value = vid;
 						}
 					}
-					((System.Windows.Forms.DataGridView)this.profileGrid)[3, 1].Value = coreFrequencies[0] - 100;
+					this.profileGrid[3, 1].Value = coreFrequencies[0] - 100;
 					// The stored frequency is the tuned value minus 100 MHz, and the log reads it
 					// back from the grid.
-					this.WriteLog("CCD1 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[3, 1].Value.ToString()) + "MHz");
+					this.WriteLog("CCD1 FREQUENCY: " + long.Parse(this.profileGrid[3, 1].Value.ToString()) + "MHz");
 					this.SetStatus("Filling in the tables by the obtained results...");
 					this.SetStatus(ProfileName + " profile successfully created!");
 					this.WriteLog("\n");
@@ -243,15 +243,15 @@ namespace CoreTuning
 					{
 						voltage = 1375.0;
 					}
-					if (voltage > long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 0].Value.ToString()))
+					if (voltage > long.Parse(this.profileGrid[2, 0].Value.ToString()))
 					{
-						voltage = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 0].Value.ToString());
+						voltage = long.Parse(this.profileGrid[2, 0].Value.ToString());
 					}
 					this.WriteLog("Optimal VID found: " + voltage + "mV");
 				}
 				else
 				{
-					voltage = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 1].Value.ToString());
+					voltage = long.Parse(this.profileGrid[2, 1].Value.ToString());
 				}
 				if (ApplyFinalSettings && this.RunActive)
 				{
@@ -311,16 +311,16 @@ namespace CoreTuning
 					this.WriteLog("VID: " + voltage + "mV");
 					if (this.autoVid)
 					{
-						((System.Windows.Forms.DataGridView)this.profileGrid)[2, 1].Value = voltage;
-						if (int.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 1].Value.ToString()) < voltage)
+						this.profileGrid[2, 1].Value = voltage;
+						if (int.Parse(this.profileGrid[2, 1].Value.ToString()) < voltage)
 						{
-							((System.Windows.Forms.DataGridView)this.profileGrid)[2, 0].Value = voltage;
+							this.profileGrid[2, 0].Value = voltage;
 						}
 					}
-					((System.Windows.Forms.DataGridView)this.profileGrid)[3, 1].Value = coreRatios[0] - 100;
-					((System.Windows.Forms.DataGridView)this.profileGrid)[4, 1].Value = coreRatios[1] - 100;
-					this.WriteLog("CCD1 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[3, 1].Value.ToString()) + "MHz");
-					this.WriteLog("CCD2 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[4, 1].Value.ToString()) + "MHz");
+					this.profileGrid[3, 1].Value = coreRatios[0] - 100;
+					this.profileGrid[4, 1].Value = coreRatios[1] - 100;
+					this.WriteLog("CCD1 FREQUENCY: " + long.Parse(this.profileGrid[3, 1].Value.ToString()) + "MHz");
+					this.WriteLog("CCD2 FREQUENCY: " + long.Parse(this.profileGrid[4, 1].Value.ToString()) + "MHz");
 					this.SetStatus("Filling in the tables by the obtained results...");
 					this.SetStatus(ProfileName + " profile successfully created!");
 					this.WriteLog("\n");
@@ -382,25 +382,25 @@ namespace CoreTuning
 					// 4. Otherwise they use rows 1 and 2.
 					if (this.ccdCount == 2)
 					{
-						if (voltage > long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 3].Value.ToString()))
+						if (voltage > long.Parse(this.profileGrid[2, 3].Value.ToString()))
 						{
-							voltage = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 3].Value.ToString());
+							voltage = long.Parse(this.profileGrid[2, 3].Value.ToString());
 						}
 					}
-					else if (voltage > long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 1].Value.ToString()))
+					else if (voltage > long.Parse(this.profileGrid[2, 1].Value.ToString()))
 					{
-						voltage = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 1].Value.ToString());
+						voltage = long.Parse(this.profileGrid[2, 1].Value.ToString());
 					}
 					this.WriteLog("Optimal VID found: " + voltage + "mV");
 				}
 				else if (this.ccdCount == 2)
 				{
 					// With ccdCount other than 1 or 2 and autoVid off, voltage stays 0.
-					voltage = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 4].Value.ToString());
+					voltage = long.Parse(this.profileGrid[2, 4].Value.ToString());
 				}
 				else if (this.ccdCount == 1)
 				{
-					voltage = long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[2, 2].Value.ToString());
+					voltage = long.Parse(this.profileGrid[2, 2].Value.ToString());
 				}
 				if (ApplyFinalSettings && this.RunActive)
 				{
@@ -438,21 +438,21 @@ namespace CoreTuning
 					{
 						if (this.autoVid)
 						{
-							((System.Windows.Forms.DataGridView)this.profileGrid)[2, 4].Value = voltage;
+							this.profileGrid[2, 4].Value = voltage;
 						}
-						((System.Windows.Forms.DataGridView)this.profileGrid)[3, 4].Value = this.ccdFrequencies[0] - 125;
-						((System.Windows.Forms.DataGridView)this.profileGrid)[4, 4].Value = this.ccdFrequencies[1] - 125;
-						this.WriteLog("CCD1 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[3, 4].Value.ToString()) + "MHz");
-						this.WriteLog("CCD2 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[4, 4].Value.ToString()) + "MHz");
+						this.profileGrid[3, 4].Value = this.ccdFrequencies[0] - 125;
+						this.profileGrid[4, 4].Value = this.ccdFrequencies[1] - 125;
+						this.WriteLog("CCD1 FREQUENCY: " + long.Parse(this.profileGrid[3, 4].Value.ToString()) + "MHz");
+						this.WriteLog("CCD2 FREQUENCY: " + long.Parse(this.profileGrid[4, 4].Value.ToString()) + "MHz");
 					}
 					else
 					{
 						if (this.autoVid)
 						{
-							((System.Windows.Forms.DataGridView)this.profileGrid)[2, 2].Value = voltage;
+							this.profileGrid[2, 2].Value = voltage;
 						}
-						((System.Windows.Forms.DataGridView)this.profileGrid)[3, 2].Value = this.ccdFrequencies[0] - 125;
-						this.WriteLog("CCD1 FREQUENCY: " + long.Parse(((System.Windows.Forms.DataGridView)this.profileGrid)[3, 2].Value.ToString()) + "MHz");
+						this.profileGrid[3, 2].Value = this.ccdFrequencies[0] - 125;
+						this.WriteLog("CCD1 FREQUENCY: " + long.Parse(this.profileGrid[3, 2].Value.ToString()) + "MHz");
 					}
 					this.SetStatus("Filling in the tables by the obtained results...");
 					this.SetStatus("ALL (AVX) profile successfully created!");
