@@ -16,25 +16,25 @@ internal static class AdlNative
 
 	internal enum AdlStatus
 	{
-		Code4 = 4,
-		Code3 = 3,
-		Code2 = 2,
-		Code1 = 1,
-		Code0 = 0,
-		CodeMinus1 = -1,
-		CodeMinus2 = -2,
-		CodeMinus3 = -3,
-		CodeMinus4 = -4,
-		CodeMinus5 = -5,
-		CodeMinus6 = -6,
-		CodeMinus7 = -7,
-		CodeMinus8 = -8,
-		CodeMinus9 = -9,
-		CodeMinus10 = -10,
-		CodeMinus11 = -11,
-		CodeMinus12 = -12,
-		CodeMinus20 = -20,
-		CodeMinus21 = -21
+		OkWait = 4,
+		OkRestart = 3,
+		OkModeChange = 2,
+		OkWarning = 1,
+		Ok = 0,
+		Error = -1,
+		NotInitialized = -2,
+		InvalidParameter = -3,
+		InvalidParameterSize = -4,
+		InvalidAdapterIndex = -5,
+		InvalidControllerIndex = -6,
+		InvalidDisplayIndex = -7,
+		NotSupported = -8,
+		NullPointer = -9,
+		DisabledAdapter = -10,
+		InvalidCallback = -11,
+		ResourceConflict = -12,
+		SetIncomplete = -20,
+		NoXDisplay = -21
 	}
 
 	/// <summary>
@@ -44,41 +44,41 @@ internal static class AdlNative
 	/// </summary>
 	internal struct AdapterInfo
 	{
-		public int StructSize;
+		public int Size;
 
-		public int Index;
-
-		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-		public string AdapterPath;
-
-		public int VendorId;
-
-		public int DeviceId;
-
-		public int SubSystemId;
-
-		public int RevisionId;
+		public int AdapterIndex;
 
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-		public string DriverPath;
-
-		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-		public string PnpString;
+		public string Udid;
 
 		public int BusNumber;
 
 		public int DeviceNumber;
 
-		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-		public string UdidText;
+		public int FunctionNumber;
+
+		public int VendorId;
 
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-		public string Location;
+		public string AdapterName;
 
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-		public string Manufacturer;
+		public string DisplayName;
 
 		public int Present;
+
+		public int Exist;
+
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+		public string DriverPath;
+
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+		public string DriverPathExt;
+
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+		public string PnpString;
+
+		public int OSDisplayIndex;
 	}
 
 	/// <summary>
@@ -90,10 +90,10 @@ internal static class AdlNative
 		public string DriverVersion;
 
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-		public string AdlVersion;
+		public string CatalystVersion;
 
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-		public string CatalystVersion;
+		public string CatalystWebLink;
 	}
 
 	internal struct MetricEntry
@@ -147,11 +147,11 @@ internal static class AdlNative
 
 	public const int Option16 = 0;
 
-	public const int Option17 = 1;
+	public const int EnumerateConnectedAdapters = 1;
 
-	public const int Option18 = 4098;
+	public const int AmdVendorId = 4098;
 
-	internal const int Option19 = 256;
+	internal const int PmLogMaxSensors = 256;
 
 	internal const string LibraryName = "atiadlxx.dll";
 

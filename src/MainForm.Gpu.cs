@@ -78,11 +78,6 @@ namespace CoreTuning
 			CurrentAndFactory
 		}
 
-		private static string ExeFolder
-		{
-			get { return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location); }
-		}
-
 		/// <summary>Finds the graphics adapters through the AMD display library and sets GpuName (runs on a pool thread at start-up).</summary>
 		private void DetectGraphics()
 		{
@@ -91,10 +86,9 @@ namespace CoreTuning
 			{
 				foreach (AdlNative.AdapterInfo info in this.ReadAdapters())
 				{
-					// By position (ADL SDK order) the field named DriverPath holds the adapter name.
-					if (!names.Contains(info.DriverPath))
+					if (!names.Contains(info.AdapterName))
 					{
-						names.Add(info.DriverPath);
+						names.Add(info.AdapterName);
 					}
 				}
 			}
@@ -115,9 +109,9 @@ namespace CoreTuning
 		/// <summary>The adapters ADL lists, one entry per display output.</summary>
 		private AdlNative.AdapterInfo[] ReadAdapters()
 		{
-			AdlNative.ADL_Main_Control_Create(AdlNative.MemoryAllocator, AdlNative.Option17);
+			AdlNative.ADL_Main_Control_Create(AdlNative.MemoryAllocator, AdlNative.EnumerateConnectedAdapters);
 			int count = 0;
-			if (AdlNative.ADL_Adapter_NumberOfAdapters_Get(ref count) != AdlNative.AdlStatus.Code0 || count <= 0)
+			if (AdlNative.ADL_Adapter_NumberOfAdapters_Get(ref count) != AdlNative.AdlStatus.Ok || count <= 0)
 			{
 				return new AdlNative.AdapterInfo[0];
 			}
@@ -130,7 +124,7 @@ namespace CoreTuning
 				{
 					Marshal.WriteByte(buffer, i, 0);
 				}
-				if (AdlNative.ADL_Adapter_AdapterInfo_Get(buffer, size * count) != AdlNative.AdlStatus.Code0)
+				if (AdlNative.ADL_Adapter_AdapterInfo_Get(buffer, size * count) != AdlNative.AdlStatus.Ok)
 				{
 					return new AdlNative.AdapterInfo[0];
 				}
@@ -172,30 +166,29 @@ namespace CoreTuning
 			List<int> buses = new List<int>();
 			foreach (AdlNative.AdapterInfo info in adapters)
 			{
-				// By position: VendorId = iBusNumber, RevisionId = iVendorID, DriverPath =
-				// strAdapterName, UdidText = strDriverPath (the adapter's class key).
-				if (info.RevisionId != AdlNative.Option18 || buses.Contains(info.VendorId) || buses.Count >= 6)
+				// DriverPath is the adapter's class key.
+				if (info.VendorId != AdlNative.AmdVendorId || buses.Contains(info.BusNumber) || buses.Count >= 6)
 				{
 					continue;
 				}
 				int status;
-				if (AdlNative.ADL_Adapter_Active_Get(info.Index, out status) != AdlNative.AdlStatus.Code0 || status == 0)
+				if (AdlNative.ADL_Adapter_Active_Get(info.AdapterIndex, out status) != AdlNative.AdlStatus.Ok || status == 0)
 				{
 					continue;
 				}
 				int channel = buses.Count;
-				buses.Add(info.VendorId);
-				this.ChannelLabels[channel] = info.DriverPath;
-				int generation = info.DriverPath.Contains("RX 6") ? 6 : (info.DriverPath.Contains("RX 5") ? 5 : 0);
+				buses.Add(info.BusNumber);
+				this.ChannelLabels[channel] = info.AdapterName;
+				int generation = info.AdapterName.Contains("RX 6") ? 6 : (info.AdapterName.Contains("RX 5") ? 5 : 0);
 				if (generation != 0)
 				{
-					this.ChannelAssignments[channel] = info.Index;
-					this.ChannelInstances[channel] = info.UdidText.Substring(info.UdidText.LastIndexOf('\\') + 1);
+					this.ChannelAssignments[channel] = info.AdapterIndex;
+					this.ChannelInstances[channel] = info.DriverPath.Substring(info.DriverPath.LastIndexOf('\\') + 1);
 					if (!this.DisabledDevices.Contains(generation))
 					{
 						this.DisabledDevices.Add(generation);
 					}
-					this.WriteLog("GPU #" + channel + ": " + info.DriverPath);
+					this.WriteLog("GPU #" + channel + ": " + info.AdapterName);
 				}
 			}
 		}
@@ -294,7 +287,7 @@ namespace CoreTuning
 		private void LoadProfiles()
 		{
 			List<GpuProfileEntry> entries = new List<GpuProfileEntry>();
-			string path = Path.Combine(ExeFolder, "ProfilesGPU.ini");
+			string path = Path.Combine(AppFolder, "ProfilesGPU.ini");
 			if (File.Exists(path))
 			{
 				GpuProfileEntry entry = null;
@@ -341,8 +334,8 @@ namespace CoreTuning
 			{
 				text.Append("[PROFILE_" + i + "]\r\nNAME=" + this.Profiles[i].Name + "\r\nACTIVE=" + this.Profiles[i].IsActive + "\r\n");
 			}
-			File.WriteAllText(Path.Combine(ExeFolder, "ProfilesGPU.ini"), text.ToString());
-			File.WriteAllText(Path.Combine(ExeFolder, "ProfilesBackupGPU.ini"), text.ToString());
+			File.WriteAllText(Path.Combine(AppFolder, "ProfilesGPU.ini"), text.ToString());
+			File.WriteAllText(Path.Combine(AppFolder, "ProfilesBackupGPU.ini"), text.ToString());
 		}
 
 		/// <summary>Shows the selected GPU's table on the GPU page and enables the PowerPlay buttons.</summary>
@@ -430,7 +423,7 @@ namespace CoreTuning
 				table.PowerOffset = factory.PowerOffset;
 				table.Data[0] = table.Data[0] & ~0x3000u | factory.Data[0] & 0x3000u;
 			}
-			string file = ExeFolder + "\\DumpGPU\\temp_" + gpu + ".pp";
+			string file = AppFolder + "\\DumpGPU\\temp_" + gpu + ".pp";
 			this.StopGpuDriver(gpu);
 			SavePowerTable(file);
 			WriteTable(table);

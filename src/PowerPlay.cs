@@ -392,7 +392,7 @@ namespace CoreTuning
 			int status;
 			try
 			{
-				return AdlNative.ADL_Adapter_Active_Get(adapter, out status) == AdlNative.AdlStatus.Code0 && status != 0;
+				return AdlNative.ADL_Adapter_Active_Get(adapter, out status) == AdlNative.AdlStatus.Ok && status != 0;
 			}
 			catch (DllNotFoundException)
 			{

@@ -16,7 +16,7 @@ namespace CoreTuning
 		/// <summary>The readings of one adapter; the array is replaced as a whole at each poll.</summary>
 		internal sealed class GpuReadings
 		{
-			public int[] Sensors = new int[AdlNative.Option19];
+			public int[] Sensors = new int[AdlNative.PmLogMaxSensors];
 		}
 
 		/// <summary>Limits and curve values of one GPU channel, taken from its PowerPlay table.</summary>
@@ -109,7 +109,7 @@ namespace CoreTuning
 						context = IntPtr.Zero;
 					}
 					IntPtr created = IntPtr.Zero;
-					if (AdlNative.ADL2_Main_Control_Create(AdlNative.MemoryAllocator, AdlNative.Option17, ref created) == AdlNative.AdlStatus.Code0)
+					if (AdlNative.ADL2_Main_Control_Create(AdlNative.MemoryAllocator, AdlNative.EnumerateConnectedAdapters, ref created) == AdlNative.AdlStatus.Ok)
 					{
 						context = created;
 					}
@@ -180,14 +180,14 @@ namespace CoreTuning
 			}
 			foreach (int adapter in adapters)
 			{
-				int[] values = new int[AdlNative.Option19];
+				int[] values = new int[AdlNative.PmLogMaxSensors];
 				AdlNative.PmLogData data = default(AdlNative.PmLogData);
-				data.Entries = new AdlNative.MetricEntry[AdlNative.Option19];
+				data.Entries = new AdlNative.MetricEntry[AdlNative.PmLogMaxSensors];
 				try
 				{
 					// While the driver is stopped or restarting the call fails and the readings
 					// are all 0 (no data).
-					if (AdlNative.ADL2_New_QueryPMLogData_Get(ctx, adapter, ref data) == AdlNative.AdlStatus.Code0 && data.Entries != null)
+					if (AdlNative.ADL2_New_QueryPMLogData_Get(ctx, adapter, ref data) == AdlNative.AdlStatus.Ok && data.Entries != null)
 					{
 						for (int id = 0; id < values.Length && id < data.Entries.Length; id++)
 						{
