@@ -274,11 +274,11 @@ namespace CoreTuning
                 }
 
                 int gpuResult = TuningRunner.Configure(ShowWarnings, powerPlayRestoreDeclined, SelectedGpu, ChannelLabels, ChannelSkipped,
-                    ref GpuTestDuration, ref GpuTestExtended, ref Initialized, ref GpuTestEnabled, ref GpuTestMode, ref GpuTestLoop,
-                    ref GpuCoreStep, ref GpuMemStep, ref GpuPowerStep, ref GpuVoltageStep, ref GpuFanStep,
-                    ref GpuCoreTarget, ref GpuCoreTargetText, ref GpuCoreTargetLimit, ref GpuMemTarget, ref GpuMemTargetText, ref GpuMemTargetLimit,
-                    ref GpuTestIterations, ref GpuCoreScale, ref GpuMemScale, ref GpuCoreOffset, ref GpuMemOffset,
-                    ref GpuCoreFactor, ref GpuMemFactor, ref GpuTestResult,
+                    ref GpuTest1Duration, ref GpuTest2Duration, ref GpuUndervolting, ref GpuCompareBenchmark, ref GpuResetCurve, ref GpuVramFromMax,
+                    ref GpuUvStep, ref GpuOcStep, ref GpuUvPowerOffset, ref GpuOcVid, ref GpuOcPowerOffset,
+                    ref GpuUvMaxFrequency, ref GpuTest1Name, ref GpuCoreClockLimit, ref GpuVramClock, ref GpuTest2Name, ref GpuVramClockLimit,
+                    ref GpuPowerLimit, ref GpuCoreClockFloor, ref GpuVramClockFloor, ref GpuUvStartOffset, ref GpuOcStartOffset,
+                    ref GpuVidMax, ref GpuVidMin, ref GpuFanLimit,
                     Telemetry.Gpus[SelectedGpu].MinMemClock, Telemetry.Gpus[SelectedGpu].MaxPowerLimit, Telemetry.Gpus[SelectedGpu].MaxMemClock,
                     Telemetry.Gpus[SelectedGpu].MaxCoreClock, Telemetry.Gpus[SelectedGpu].MinCoreClock,
                     GpuLimits[SelectedGpu].MemoryMin, GpuLimits[SelectedGpu].MemoryMax, GpuLimits[SelectedGpu].CoreMin, GpuLimits[SelectedGpu].CoreMax,

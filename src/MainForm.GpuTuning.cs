@@ -20,46 +20,46 @@ namespace CoreTuning
 		#region Options written by TuningRunner.Configure (saved in Settings2.ini, section GPU_DIAGNOSTICS)
 
 		/// <summary>Test #1 (maximum frequencies, Kombustor phong donut): name and duration in seconds.</summary>
-		private string GpuCoreTargetText = "Phong donut";
-		private int GpuTestDuration = 60;
+		private string GpuTest1Name = "Phong donut";
+		private int GpuTest1Duration = 60;
 
 		/// <summary>Test #2 (minimum frequencies, Kombustor furry torus): name and duration in seconds.</summary>
-		private string GpuMemTargetText = "Furry torus";
-		private int GpuTestExtended = 60;
+		private string GpuTest2Name = "Furry torus";
+		private int GpuTest2Duration = 60;
 
 		/// <summary>Kombustor benchmark before and after the search, results compared.</summary>
-		private bool GpuTestEnabled;
+		private bool GpuCompareBenchmark;
 
 		/// <summary>Pre-step: the curve offsets start from the factory table.</summary>
-		private bool GpuTestMode;
+		private bool GpuResetCurve;
 
 		/// <summary>Pre-step: the VRAM search starts from the highest VRAM clock.</summary>
-		private bool GpuTestLoop;
+		private bool GpuVramFromMax;
 
 		/// <summary>Undervolting: highest core frequency (MHz), start offset and step (mV), power offset (%).</summary>
-		private int GpuCoreTarget;
-		private int GpuCoreOffset;
-		private int GpuCoreStep = 5;
-		private int GpuPowerStep;
+		private int GpuUvMaxFrequency;
+		private int GpuUvStartOffset;
+		private int GpuUvStep = 5;
+		private int GpuUvPowerOffset;
 
 		/// <summary>Overclocking: core VID (mV), start offset and step (mV), power offset (%).</summary>
-		private int GpuVoltageStep;
-		private int GpuMemOffset;
-		private int GpuMemStep = 5;
-		private int GpuFanStep;
+		private int GpuOcVid;
+		private int GpuOcStartOffset;
+		private int GpuOcStep = 5;
+		private int GpuOcPowerOffset;
 
 		/// <summary>VRAM clock of the run, MHz; the VRAM search lowers it.</summary>
-		private int GpuMemTarget;
+		private int GpuVramClock;
 
 		/// <summary>The card's limits the dialog bounded the values by (kept with the results).</summary>
-		private int GpuCoreTargetLimit;
-		private int GpuCoreScale;
-		private int GpuMemTargetLimit;
-		private int GpuMemScale;
-		private int GpuTestIterations;
-		private int GpuCoreFactor;
-		private int GpuMemFactor;
-		private int GpuTestResult;
+		private int GpuCoreClockLimit;
+		private int GpuCoreClockFloor;
+		private int GpuVramClockLimit;
+		private int GpuVramClockFloor;
+		private int GpuPowerLimit;
+		private int GpuVidMax;
+		private int GpuVidMin;
+		private int GpuFanLimit;
 
 		#endregion
 
@@ -141,23 +141,23 @@ namespace CoreTuning
 		private void SaveGpuDialogSettings()
 		{
 			const string section = "GPU_DIAGNOSTICS";
-			this.SettingsStore.WriteValue("UNDERVOLTING", this.Initialized.ToString(), 2, section);
-			this.SettingsStore.WriteValue("TEST1_NAME", this.GpuCoreTargetText, 2, section);
-			this.SettingsStore.WriteValue("TEST1_DURATION", this.GpuTestDuration.ToString(), 2, section);
-			this.SettingsStore.WriteValue("TEST2_NAME", this.GpuMemTargetText, 2, section);
-			this.SettingsStore.WriteValue("TEST2_DURATION", this.GpuTestExtended.ToString(), 2, section);
-			this.SettingsStore.WriteValue("COMPARE", this.GpuTestEnabled.ToString(), 2, section);
-			this.SettingsStore.WriteValue("RESET_CURVE", this.GpuTestMode.ToString(), 2, section);
-			this.SettingsStore.WriteValue("VRAM_FROM_MAX", this.GpuTestLoop.ToString(), 2, section);
-			this.SettingsStore.WriteValue("UV_MAX_FREQ", this.GpuCoreTarget.ToString(), 2, section);
-			this.SettingsStore.WriteValue("UV_START", this.GpuCoreOffset.ToString(), 2, section);
-			this.SettingsStore.WriteValue("UV_STEP", this.GpuCoreStep.ToString(), 2, section);
-			this.SettingsStore.WriteValue("UV_POWER", this.GpuPowerStep.ToString(), 2, section);
-			this.SettingsStore.WriteValue("OC_VID", this.GpuVoltageStep.ToString(), 2, section);
-			this.SettingsStore.WriteValue("OC_START", this.GpuMemOffset.ToString(), 2, section);
-			this.SettingsStore.WriteValue("OC_STEP", this.GpuMemStep.ToString(), 2, section);
-			this.SettingsStore.WriteValue("OC_POWER", this.GpuFanStep.ToString(), 2, section);
-			this.SettingsStore.WriteValue("VRAM", this.GpuMemTarget.ToString(), 2, section);
+			this.SettingsStore.WriteValue("UNDERVOLTING", this.GpuUndervolting.ToString(), 2, section);
+			this.SettingsStore.WriteValue("TEST1_NAME", this.GpuTest1Name, 2, section);
+			this.SettingsStore.WriteValue("TEST1_DURATION", this.GpuTest1Duration.ToString(), 2, section);
+			this.SettingsStore.WriteValue("TEST2_NAME", this.GpuTest2Name, 2, section);
+			this.SettingsStore.WriteValue("TEST2_DURATION", this.GpuTest2Duration.ToString(), 2, section);
+			this.SettingsStore.WriteValue("COMPARE", this.GpuCompareBenchmark.ToString(), 2, section);
+			this.SettingsStore.WriteValue("RESET_CURVE", this.GpuResetCurve.ToString(), 2, section);
+			this.SettingsStore.WriteValue("VRAM_FROM_MAX", this.GpuVramFromMax.ToString(), 2, section);
+			this.SettingsStore.WriteValue("UV_MAX_FREQ", this.GpuUvMaxFrequency.ToString(), 2, section);
+			this.SettingsStore.WriteValue("UV_START", this.GpuUvStartOffset.ToString(), 2, section);
+			this.SettingsStore.WriteValue("UV_STEP", this.GpuUvStep.ToString(), 2, section);
+			this.SettingsStore.WriteValue("UV_POWER", this.GpuUvPowerOffset.ToString(), 2, section);
+			this.SettingsStore.WriteValue("OC_VID", this.GpuOcVid.ToString(), 2, section);
+			this.SettingsStore.WriteValue("OC_START", this.GpuOcStartOffset.ToString(), 2, section);
+			this.SettingsStore.WriteValue("OC_STEP", this.GpuOcStep.ToString(), 2, section);
+			this.SettingsStore.WriteValue("OC_POWER", this.GpuOcPowerOffset.ToString(), 2, section);
+			this.SettingsStore.WriteValue("VRAM", this.GpuVramClock.ToString(), 2, section);
 		}
 
 		private void LoadGpuDialogSettings()
@@ -166,33 +166,33 @@ namespace CoreTuning
 			bool flag;
 			if (bool.TryParse(this.SettingsStore.ReadValue("UNDERVOLTING", 2, section), out flag))
 			{
-				this.Initialized = flag;
+				this.GpuUndervolting = flag;
 			}
-			this.GpuCoreTargetText = this.SettingsStore.ReadValue("TEST1_NAME", 2, section) ?? this.GpuCoreTargetText;
-			this.GpuMemTargetText = this.SettingsStore.ReadValue("TEST2_NAME", 2, section) ?? this.GpuMemTargetText;
-			this.GpuTestDuration = this.ReadGpuNumber("TEST1_DURATION", this.GpuTestDuration);
-			this.GpuTestExtended = this.ReadGpuNumber("TEST2_DURATION", this.GpuTestExtended);
+			this.GpuTest1Name = this.SettingsStore.ReadValue("TEST1_NAME", 2, section) ?? this.GpuTest1Name;
+			this.GpuTest2Name = this.SettingsStore.ReadValue("TEST2_NAME", 2, section) ?? this.GpuTest2Name;
+			this.GpuTest1Duration = this.ReadGpuNumber("TEST1_DURATION", this.GpuTest1Duration);
+			this.GpuTest2Duration = this.ReadGpuNumber("TEST2_DURATION", this.GpuTest2Duration);
 			if (bool.TryParse(this.SettingsStore.ReadValue("COMPARE", 2, section), out flag))
 			{
-				this.GpuTestEnabled = flag;
+				this.GpuCompareBenchmark = flag;
 			}
 			if (bool.TryParse(this.SettingsStore.ReadValue("RESET_CURVE", 2, section), out flag))
 			{
-				this.GpuTestMode = flag;
+				this.GpuResetCurve = flag;
 			}
 			if (bool.TryParse(this.SettingsStore.ReadValue("VRAM_FROM_MAX", 2, section), out flag))
 			{
-				this.GpuTestLoop = flag;
+				this.GpuVramFromMax = flag;
 			}
-			this.GpuCoreTarget = this.ReadGpuNumber("UV_MAX_FREQ", this.GpuCoreTarget);
-			this.GpuCoreOffset = this.ReadGpuNumber("UV_START", this.GpuCoreOffset);
-			this.GpuCoreStep = this.ReadGpuNumber("UV_STEP", this.GpuCoreStep);
-			this.GpuPowerStep = this.ReadGpuNumber("UV_POWER", this.GpuPowerStep);
-			this.GpuVoltageStep = this.ReadGpuNumber("OC_VID", this.GpuVoltageStep);
-			this.GpuMemOffset = this.ReadGpuNumber("OC_START", this.GpuMemOffset);
-			this.GpuMemStep = this.ReadGpuNumber("OC_STEP", this.GpuMemStep);
-			this.GpuFanStep = this.ReadGpuNumber("OC_POWER", this.GpuFanStep);
-			this.GpuMemTarget = this.ReadGpuNumber("VRAM", this.GpuMemTarget);
+			this.GpuUvMaxFrequency = this.ReadGpuNumber("UV_MAX_FREQ", this.GpuUvMaxFrequency);
+			this.GpuUvStartOffset = this.ReadGpuNumber("UV_START", this.GpuUvStartOffset);
+			this.GpuUvStep = this.ReadGpuNumber("UV_STEP", this.GpuUvStep);
+			this.GpuUvPowerOffset = this.ReadGpuNumber("UV_POWER", this.GpuUvPowerOffset);
+			this.GpuOcVid = this.ReadGpuNumber("OC_VID", this.GpuOcVid);
+			this.GpuOcStartOffset = this.ReadGpuNumber("OC_START", this.GpuOcStartOffset);
+			this.GpuOcStep = this.ReadGpuNumber("OC_STEP", this.GpuOcStep);
+			this.GpuOcPowerOffset = this.ReadGpuNumber("OC_POWER", this.GpuOcPowerOffset);
+			this.GpuVramClock = this.ReadGpuNumber("VRAM", this.GpuVramClock);
 		}
 
 		private int ReadGpuNumber(string key, int fallback)
@@ -230,9 +230,9 @@ namespace CoreTuning
 			this.defaultResult = default(BenchmarkResult);
 			this.tunedResult = default(BenchmarkResult);
 			this.gpuTableBeforeRun = this.powerTables[this.SelectedGpu] != null ? this.powerTables[this.SelectedGpu].Clone() : null;
-			if (this.GpuMemTarget <= 0 && this.powerTables[this.SelectedGpu] != null)
+			if (this.GpuVramClock <= 0 && this.powerTables[this.SelectedGpu] != null)
 			{
-				this.GpuMemTarget = this.powerTables[this.SelectedGpu].MemClock;
+				this.GpuVramClock = this.powerTables[this.SelectedGpu].MemClock;
 			}
 			this.profileDropdown.Text = this.SelectedGpu.ToString();
 			this.PrepareBenchmark();
@@ -263,14 +263,14 @@ namespace CoreTuning
 		{
 			PowerPlayTable table = this.powerTables[this.SelectedGpu];
 			uint[] before = (uint[])table.Data.Clone();
-			table.MemClock = Math.Max(table.MinMemClock, Math.Min(table.MaxMemClock, this.GpuMemTarget));
+			table.MemClock = Math.Max(table.MinMemClock, Math.Min(table.MaxMemClock, this.GpuVramClock));
 			table.PowerOffset = Math.Max(-table.MaxPowerOffset, Math.Min(table.MaxPowerOffset, this.gpuTargetPowerOffset));
-			if (this.Initialized && this.gpuTargetFrequency > 0)
+			if (this.GpuUndervolting && this.gpuTargetFrequency > 0)
 			{
 				// Word 3 (GFX clock max): the curve is capped at the target frequency.
 				table.Data[3] = (uint)this.gpuTargetFrequency;
 			}
-			else if (!this.Initialized && this.gpuTargetVid > 0)
+			else if (!this.GpuUndervolting && this.gpuTargetVid > 0)
 			{
 				// Word 13 (VID max): the curve top gets the target voltage.
 				table.Data[13] = (uint)this.gpuTargetVid;
@@ -331,9 +331,9 @@ namespace CoreTuning
 		/// <summary>Pre-step: the VRAM search starts at the highest VRAM clock of the table.</summary>
 		private void StartVramFromMaximum()
 		{
-			this.GpuMemTarget = this.powerTables[this.SelectedGpu].MaxMemClock;
-			this.gpuStartVramClock = this.GpuMemTarget;
-			this.WriteLog("The VRAM search starts from " + this.GpuMemTarget + "MHz.");
+			this.GpuVramClock = this.powerTables[this.SelectedGpu].MaxMemClock;
+			this.gpuStartVramClock = this.GpuVramClock;
+			this.WriteLog("The VRAM search starts from " + this.GpuVramClock + "MHz.");
 		}
 
 		/// <summary>Waits until the GPU activity reaches loadPct %, at most timeoutSec seconds (or until the run is stopped).</summary>
@@ -486,16 +486,16 @@ namespace CoreTuning
 		private void SaveGpuResults()
 		{
 			string section = "GPU" + this.SelectedGpu;
-			string mode = this.Initialized ? "UNDERVOLTING" : "OVERCLOCKING";
+			string mode = this.GpuUndervolting ? "UNDERVOLTING" : "OVERCLOCKING";
 			this.SettingsStore.WriteValue("MODE", mode, 2, section);
 			this.SettingsStore.WriteValue("CURVE_OFFSET", this.CurveOffsetText(), 2, section);
-			this.SettingsStore.WriteValue("VRAM_FREQ", this.GpuMemTarget.ToString(), 2, section);
+			this.SettingsStore.WriteValue("VRAM_FREQ", this.GpuVramClock.ToString(), 2, section);
 			this.SettingsStore.WriteValue("TARGET_FREQ", this.gpuTargetFrequency.ToString(), 2, section);
 			this.SettingsStore.WriteValue("TARGET_VID", this.gpuTargetVid.ToString(), 2, section);
 			this.SettingsStore.WriteValue("POWER_OFFSET", this.gpuTargetPowerOffset.ToString(), 2, section);
-			this.SettingsStore.WriteValue("LIMITS", string.Join(",", new int[] { this.GpuCoreScale, this.GpuCoreTargetLimit, this.GpuMemScale, this.GpuMemTargetLimit, this.GpuTestIterations, this.GpuMemFactor, this.GpuCoreFactor, this.GpuTestResult }.Select(value => value.ToString()).ToArray()), 2, section);
+			this.SettingsStore.WriteValue("LIMITS", string.Join(",", new int[] { this.GpuCoreClockFloor, this.GpuCoreClockLimit, this.GpuVramClockFloor, this.GpuVramClockLimit, this.GpuPowerLimit, this.GpuVidMin, this.GpuVidMax, this.GpuFanLimit }.Select(value => value.ToString()).ToArray()), 2, section);
 			string path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "LOGS", "DIAGNOSTICS.txt");
-			File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\tGPU " + this.SelectedGpu + "\t" + mode + " CURVE OFFSET " + this.CurveOffsetText() + "mV VRAM " + this.GpuMemTarget + "MHz POWER " + this.gpuTargetPowerOffset + "%" + Environment.NewLine);
+			File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\tGPU " + this.SelectedGpu + "\t" + mode + " CURVE OFFSET " + this.CurveOffsetText() + "mV VRAM " + this.GpuVramClock + "MHz POWER " + this.gpuTargetPowerOffset + "%" + Environment.NewLine);
 		}
 
 		/// <summary>Shows the results of the GPU run on the RESULTS page.</summary>
@@ -507,7 +507,7 @@ namespace CoreTuning
 				this.diagnosticResultsGrid.Columns.Add(column.Replace(" ", ""), column);
 			}
 			this.diagnosticResultsGrid.Rows.Clear();
-			this.diagnosticResultsGrid.Rows.Add(this.SelectedGpu, this.Initialized ? "UV" : "OC", this.CurveOffsetText(), Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency, this.gpuTargetFrequency, this.gpuTargetVid, this.gpuTargetPowerOffset, this.GpuMemTarget);
+			this.diagnosticResultsGrid.Rows.Add(this.SelectedGpu, this.GpuUndervolting ? "UV" : "OC", this.CurveOffsetText(), Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency, this.gpuTargetFrequency, this.gpuTargetVid, this.gpuTargetPowerOffset, this.GpuVramClock);
 		}
 
 		/// <summary>The GPU page shows the settings of the tuned GPU again (GPU-only systems).</summary>

@@ -15,7 +15,7 @@ namespace CoreTuning
 public partial class MainForm : Form
 {
 /// <summary>
-/// Runs one tuning pass on GPU SelectedGpu. Undervolting when Initialized is set, otherwise overclocking.
+/// Runs one tuning pass on GPU SelectedGpu. Undervolting when GpuUndervolting is set, otherwise overclocking.
 /// With IsTuned the starting values are kept and the core search stops after its first step. With
 /// IsDefault a VRAM search runs before the core search.
 /// </summary>
@@ -27,15 +27,15 @@ if (this.factoryTableMissing)
 this.WriteLog("Critical error. Problem with the video driver or PowerPlay table!");
 }
 this.WriteLog("GPU: " + this.SelectedGpu.ToString());
-if (this.GpuTestDuration != 0)
+if (this.GpuTest1Duration != 0)
 {
-this.WriteLog("TEST#1: " + this.GpuCoreTargetText + "    DURATION: " + this.GpuTestDuration.ToString());
+this.WriteLog("TEST#1: " + this.GpuTest1Name + "    DURATION: " + this.GpuTest1Duration.ToString());
 }
-if (this.GpuTestExtended != 0)
+if (this.GpuTest2Duration != 0)
 {
-this.WriteLog("TEST#2: " + this.GpuMemTargetText + "    DURATION: " + this.GpuTestExtended.ToString());
+this.WriteLog("TEST#2: " + this.GpuTest2Name + "    DURATION: " + this.GpuTest2Duration.ToString());
 }
-if (this.Initialized)
+if (this.GpuUndervolting)
 {
 this.SetTestIndicator(true, 5, false);
 this.WriteLog("UNDERVOLTING started...");
@@ -67,21 +67,21 @@ this.profileDropdown.Enabled = false;
 // already had.
 if (!IsTuned)
 {
-this.gpuStartVramClock = this.GpuMemTarget;
-if (this.Initialized)
+this.gpuStartVramClock = this.GpuVramClock;
+if (this.GpuUndervolting)
 {
-this.gpuTargetFrequency = this.GpuCoreTarget;
+this.gpuTargetFrequency = this.GpuUvMaxFrequency;
 this.gpuTargetVid = Telemetry.Gpus[this.SelectedGpu].CoreVid;
-this.gpuTargetPowerOffset = this.GpuPowerStep;
+this.gpuTargetPowerOffset = this.GpuUvPowerOffset;
 }
 else
 {
 this.gpuTargetFrequency = Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency;
-this.gpuTargetVid = this.GpuVoltageStep;
-this.gpuTargetPowerOffset = this.GpuFanStep;
+this.gpuTargetVid = this.GpuOcVid;
+this.gpuTargetPowerOffset = this.GpuOcPowerOffset;
 }
 }
-if (this.GpuTestEnabled && !IsTuned)
+if (this.GpuCompareBenchmark && !IsTuned)
 {
 await this.RunComparativeTest();
 if (!this.RunActive)
@@ -89,33 +89,33 @@ if (!this.RunActive)
 return;
 }
 }
-if (this.GpuTestMode && !IsTuned)
+if (this.GpuResetCurve && !IsTuned)
 {
 this.ResetCurveToFactory();
 }
-if (this.GpuTestLoop && !IsTuned)
+if (this.GpuVramFromMax && !IsTuned)
 {
 this.StartVramFromMaximum();
 }
 if (this.RunActive && !IsTuned)
 {
-if (this.Initialized)
+if (this.GpuUndervolting)
 {
 if (this.GpuLimits[this.SelectedGpu].Layout != 3)
 {
 this.powerTables[this.SelectedGpu].SingleCurveOffsetEnabled[0] = 1;
-// GpuCoreOffset and GpuMemOffset are in millivolts. Multiplying by 0.001 turns them into the offset's volt scale, so 25
+// GpuUvStartOffset and GpuOcStartOffset are in millivolts. Multiplying by 0.001 turns them into the offset's volt scale, so 25
 // becomes 0.025.
-this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = (double)this.GpuCoreOffset * 0.001;
+this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = (double)this.GpuUvStartOffset * 0.001;
 }
 else
 {
 // Layout 3 stores the offset across CurvePointOffsets[1..4], so every adjustment shifts all four entries by the
 // same amount.
-this.powerTables[this.SelectedGpu].CurvePointOffsets[1] += (double)this.GpuCoreOffset * 0.001;
-this.powerTables[this.SelectedGpu].CurvePointOffsets[2] += (double)this.GpuCoreOffset * 0.001;
-this.powerTables[this.SelectedGpu].CurvePointOffsets[3] += (double)this.GpuCoreOffset * 0.001;
-this.powerTables[this.SelectedGpu].CurvePointOffsets[4] += (double)this.GpuCoreOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[1] += (double)this.GpuUvStartOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[2] += (double)this.GpuUvStartOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[3] += (double)this.GpuUvStartOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[4] += (double)this.GpuUvStartOffset * 0.001;
 }
 }
 else
@@ -123,14 +123,14 @@ else
 if (this.GpuLimits[this.SelectedGpu].Layout != 3)
 {
 this.powerTables[this.SelectedGpu].SingleCurveOffsetEnabled[0] = 1;
-this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = (double)this.GpuMemOffset * 0.001;
+this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = (double)this.GpuOcStartOffset * 0.001;
 }
 else
 {
-this.powerTables[this.SelectedGpu].CurvePointOffsets[1] += (double)this.GpuMemOffset * 0.001;
-this.powerTables[this.SelectedGpu].CurvePointOffsets[2] += (double)this.GpuMemOffset * 0.001;
-this.powerTables[this.SelectedGpu].CurvePointOffsets[3] += (double)this.GpuMemOffset * 0.001;
-this.powerTables[this.SelectedGpu].CurvePointOffsets[4] += (double)this.GpuMemOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[1] += (double)this.GpuOcStartOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[2] += (double)this.GpuOcStartOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[3] += (double)this.GpuOcStartOffset * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[4] += (double)this.GpuOcStartOffset * 0.001;
 }
 }
 }
@@ -152,14 +152,14 @@ if (IsDefault)
 this.WriteLog("\n");
 this.WriteLog("The VRAM stability testing process has begun...");
 process = this.CreateBenchmarkProcess(MainForm.LaunchMode.MaxFrequencyLoad);
-if (this.GpuTestDuration != 0)
+if (this.GpuTest1Duration != 0)
 {
 // The VRAM loop uses the first test's duration, or the second test's when the first is zero.
-durationMs = this.GpuTestDuration * 1000;
+durationMs = this.GpuTest1Duration * 1000;
 }
 else
 {
-durationMs = this.GpuTestExtended * 1000;
+durationMs = this.GpuTest2Duration * 1000;
 }
 while (this.RunActive)
 {
@@ -182,7 +182,7 @@ this.gpuTargetFrequency.ToString(),
 "MHz    CORE MAX CURVER FREQ: ",
 Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency.ToString(),
 "MHz    VRAM FREQ: ",
-this.GpuMemTarget.ToString(),
+this.GpuVramClock.ToString(),
 "MHz"
 }));
 this.SaveGpuResumeState(true, this.LogFolders[0], true);
@@ -194,13 +194,13 @@ if (this.RunActive)
 process.Start();
 }
 await this.WaitForLoadAsync(85, 60);
-if (this.GpuTestDuration != 0)
+if (this.GpuTest1Duration != 0)
 {
-this.GpuStepStatistics(MainForm.StepStatisticsCommand.Start, this.GpuTestDuration, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.StepStatisticsCommand.Start, this.GpuTest1Duration, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
 else
 {
-this.GpuStepStatistics(MainForm.StepStatisticsCommand.Start, this.GpuTestExtended, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.StepStatisticsCommand.Start, this.GpuTest2Duration, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
 while (elapsedMs <= durationMs && this.RunActive)
 {
@@ -253,10 +253,10 @@ startTime = DateTime.Now;
 }
 // A failure lowers VRAM by 25 MHz, never below MinMemClock. Once the clock is clamped, further failures
 // keep retrying at the floor.
-this.GpuMemTarget -= 25;
-if (this.GpuMemTarget < Telemetry.Gpus[this.SelectedGpu].MinMemClock)
+this.GpuVramClock -= 25;
+if (this.GpuVramClock < Telemetry.Gpus[this.SelectedGpu].MinMemClock)
 {
-this.GpuMemTarget = Telemetry.Gpus[this.SelectedGpu].MinMemClock;
+this.GpuVramClock = Telemetry.Gpus[this.SelectedGpu].MinMemClock;
 }
 this.WriteLog("The VRAM frequency has been reduced...");
 this.WriteLog("\n");
@@ -271,9 +271,9 @@ return;
 }
 isRunning = false;
 // The progress bar spans both tests. Phase 1 runs until elapsed time reaches this combined total.
-durationMs = (this.GpuTestDuration + this.GpuTestExtended) * 1000;
+durationMs = (this.GpuTest1Duration + this.GpuTest2Duration) * 1000;
 this.WriteLog("\n");
-if (this.Initialized)
+if (this.GpuUndervolting)
 {
 this.WriteLog("The process of finding the highest possible Core offset voltage has begun...");
 }
@@ -283,7 +283,7 @@ this.WriteLog("The process of finding the highest possible Core frequency has be
 }
 while (this.RunActive && !isRunning)
 {
-if (!this.Initialized)
+if (!this.GpuUndervolting)
 {
 this.gpuTargetFrequency = Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency;
 }
@@ -306,7 +306,7 @@ this.gpuTargetFrequency.ToString(),
 "MHz    CORE MAX CURVER FREQ: ",
 Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency.ToString(),
 "MHz    VRAM FREQ: ",
-this.GpuMemTarget.ToString(),
+this.GpuVramClock.ToString(),
 "MHz"
 }));
 this.SaveGpuResumeState(false, this.LogFolders[0], true);
@@ -314,19 +314,19 @@ this.SaveGpuResumeState(false, this.LogFolders[0], true);
 // duration is skipped.
 for (int phase = 0; phase < 2; phase++)
 {
-if (phase == 0 && this.GpuTestDuration != 0)
+if (phase == 0 && this.GpuTest1Duration != 0)
 {
 process = this.CreateBenchmarkProcess(MainForm.LaunchMode.MaxFrequencyLoad);
 this.WriteLog("Testing of GPU stability in the range of maximum frequencies...");
-coreDurationMs = this.GpuTestDuration * 1000;
+coreDurationMs = this.GpuTest1Duration * 1000;
 }
 else
 {
-if (phase == 0 && this.GpuTestDuration == 0)
+if (phase == 0 && this.GpuTest1Duration == 0)
 {
 continue;
 }
-if (phase == 1 && this.GpuTestExtended != 0)
+if (phase == 1 && this.GpuTest2Duration != 0)
 {
 process = this.CreateBenchmarkProcess(MainForm.LaunchMode.MinFrequencyLoad);
 this.WriteLog("Testing of GPU stability in the range of minimum frequencies...");
@@ -334,7 +334,7 @@ this.WriteLog("Testing of GPU stability in the range of minimum frequencies...")
 // 60 and 30, phase 1 covers 60000 to 90000 ms.
 coreDurationMs = durationMs;
 }
-else if (phase == 1 && this.GpuTestExtended == 0)
+else if (phase == 1 && this.GpuTest2Duration == 0)
 {
 continue;
 }
@@ -348,11 +348,11 @@ process.Start();
 await this.WaitForLoadAsync(85, 60);
 if (phase == 0)
 {
-this.GpuStepStatistics(MainForm.StepStatisticsCommand.Start, this.GpuTestDuration, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.StepStatisticsCommand.Start, this.GpuTest1Duration, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
 else
 {
-this.GpuStepStatistics(MainForm.StepStatisticsCommand.Start, this.GpuTestExtended, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
+this.GpuStepStatistics(MainForm.StepStatisticsCommand.Start, this.GpuTest2Duration, ref logCounter, ref sampleSeries1, ref coreFreqSamples, ref fpsSamples, ref minFpsSamples, ref avgFpsSamples, ref maxFpsSamples, ref sampleSeries7, ref sampleSeries8);
 }
 while (elapsedMs <= coreDurationMs && this.RunActive)
 {
@@ -445,7 +445,7 @@ break;
 if (Telemetry.Gpus[this.SelectedGpu].CurveMaxFrequency >= this.GpuLimits[this.SelectedGpu].CoreMax - 12)
 {
 this.WriteLog("\n");
-if (this.Initialized)
+if (this.GpuUndervolting)
 {
 this.WriteLog("The offset limit for the volt-frequency curve is reached, further undervolting is not possible.");
 }
@@ -455,34 +455,34 @@ this.WriteLog("The offset limit for the volt-frequency curve is reached, further
 }
 break;
 }
-if (this.Initialized)
+if (this.GpuUndervolting)
 {
 if (this.GpuLimits[this.SelectedGpu].Layout != 3)
 {
-// After a passing step the offset is lowered by GpuCoreStep mV when undervolting, or by GpuMemStep mV when
+// After a passing step the offset is lowered by GpuUvStep mV when undervolting, or by GpuOcStep mV when
 // overclocking, and then reapplied through ApplyGpuTableAsync.
-this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = this.powerTables[this.SelectedGpu].SingleCurveOffset[0] - (double)this.GpuCoreStep * 0.001;
+this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = this.powerTables[this.SelectedGpu].SingleCurveOffset[0] - (double)this.GpuUvStep * 0.001;
 }
 else
 {
-this.powerTables[this.SelectedGpu].CurvePointOffsets[1] = this.powerTables[this.SelectedGpu].CurvePointOffsets[1] - (double)this.GpuCoreStep * 0.001;
-this.powerTables[this.SelectedGpu].CurvePointOffsets[2] = this.powerTables[this.SelectedGpu].CurvePointOffsets[2] - (double)this.GpuCoreStep * 0.001;
-this.powerTables[this.SelectedGpu].CurvePointOffsets[3] = this.powerTables[this.SelectedGpu].CurvePointOffsets[3] - (double)this.GpuCoreStep * 0.001;
-this.powerTables[this.SelectedGpu].CurvePointOffsets[4] = this.powerTables[this.SelectedGpu].CurvePointOffsets[4] - (double)this.GpuCoreStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[1] = this.powerTables[this.SelectedGpu].CurvePointOffsets[1] - (double)this.GpuUvStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[2] = this.powerTables[this.SelectedGpu].CurvePointOffsets[2] - (double)this.GpuUvStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[3] = this.powerTables[this.SelectedGpu].CurvePointOffsets[3] - (double)this.GpuUvStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[4] = this.powerTables[this.SelectedGpu].CurvePointOffsets[4] - (double)this.GpuUvStep * 0.001;
 }
 }
 else
 {
 if (this.GpuLimits[this.SelectedGpu].Layout != 3)
 {
-this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = this.powerTables[this.SelectedGpu].SingleCurveOffset[0] - (double)this.GpuMemStep * 0.001;
+this.powerTables[this.SelectedGpu].SingleCurveOffset[0] = this.powerTables[this.SelectedGpu].SingleCurveOffset[0] - (double)this.GpuOcStep * 0.001;
 }
 else
 {
-this.powerTables[this.SelectedGpu].CurvePointOffsets[1] = this.powerTables[this.SelectedGpu].CurvePointOffsets[1] - (double)this.GpuMemStep * 0.001;
-this.powerTables[this.SelectedGpu].CurvePointOffsets[2] = this.powerTables[this.SelectedGpu].CurvePointOffsets[2] - (double)this.GpuMemStep * 0.001;
-this.powerTables[this.SelectedGpu].CurvePointOffsets[3] = this.powerTables[this.SelectedGpu].CurvePointOffsets[3] - (double)this.GpuMemStep * 0.001;
-this.powerTables[this.SelectedGpu].CurvePointOffsets[4] = this.powerTables[this.SelectedGpu].CurvePointOffsets[4] - (double)this.GpuMemStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[1] = this.powerTables[this.SelectedGpu].CurvePointOffsets[1] - (double)this.GpuOcStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[2] = this.powerTables[this.SelectedGpu].CurvePointOffsets[2] - (double)this.GpuOcStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[3] = this.powerTables[this.SelectedGpu].CurvePointOffsets[3] - (double)this.GpuOcStep * 0.001;
+this.powerTables[this.SelectedGpu].CurvePointOffsets[4] = this.powerTables[this.SelectedGpu].CurvePointOffsets[4] - (double)this.GpuOcStep * 0.001;
 }
 }
 await this.ApplyGpuTableAsync();
@@ -490,7 +490,7 @@ await this.ApplyGpuTableAsync();
 if (this.RunActive)
 {
 this.WriteLog("\n");
-if (this.Initialized)
+if (this.GpuUndervolting)
 {
 this.WriteLog("GPU - " + this.SelectedGpu.ToString() + "    UNDERVOLTING results:");
 }
@@ -513,12 +513,12 @@ this.WriteLog(string.Concat(new string[]
 "TARGET MAX CORE FREQ: ",
 this.gpuTargetFrequency.ToString(),
 "MHz    TARGET VRAM FREQ: ",
-this.GpuMemTarget.ToString(),
+this.GpuVramClock.ToString(),
 "MHz"
 }));
 }
-// Runs only when the pass finished without being stopped and GpuTestEnabled was set at the start.
-if (this.RunActive && this.GpuTestEnabled)
+// Runs only when the pass finished without being stopped and GpuCompareBenchmark was set at the start.
+if (this.RunActive && this.GpuCompareBenchmark)
 {
 await this.RunComparativeTestAsync();
 }

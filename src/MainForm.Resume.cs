@@ -89,7 +89,7 @@ namespace CoreTuning
 		private void SaveGpuResumeState(bool vram, string path, bool verify)
 		{
 			List<string> lines = new List<string>();
-			lines.Add("mode=" + (this.Initialized ? 5 : 6));
+			lines.Add("mode=" + (this.GpuUndervolting ? 5 : 6));
 			lines.Add("vram=" + vram);
 			lines.Add("gpu=" + this.SelectedGpu);
 			lines.Add("shutdown=" + this.ShutdownWhenDone);
@@ -356,7 +356,7 @@ namespace CoreTuning
 			{
 				this.ShutdownWhenDone = shutdown;
 			}
-			this.Initialized = mode == 5;
+			this.GpuUndervolting = mode == 5;
 			return true;
 		}
 

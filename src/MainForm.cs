@@ -27,7 +27,7 @@ namespace CoreTuning
 		private int[] ChannelVoltages = new int[6];
 		private int[] ChannelCodes = new int[6];
 		private bool[] ChannelFlags = new bool[6];
-		private bool Initialized = true;
+		private bool GpuUndervolting = true;
 		private List<string> LogLines = new List<string>();
 		private int SampleIntervalMs = 100;
 		private int TestDurationSec = 900;
