@@ -203,7 +203,7 @@ namespace CoreTuning
                         }
                         // QuickMode limits a mode 1 restore to the per-core pass and skips
                         // the cycle and memory stages.
-                        if (DiagSweepStage && RunActive && !QuickMode)
+                        if (DiagHybridStage && RunActive && !QuickMode)
                         {
                             SetTestIndicator(true, 2, false);
                             AbortRequested = false;

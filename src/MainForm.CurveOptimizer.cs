@@ -103,7 +103,7 @@ namespace CoreTuning
 		/// <summary>The MODE label of a test channel, after the instruction set WriteStressConfig gives Prime95.</summary>
 		private string GetTypeLabel(int channel)
 		{
-			switch (this.ChannelCodes[channel])
+			switch (this.ChannelModes[channel])
 			{
 				case 1:
 					return "SSE";
@@ -119,7 +119,7 @@ namespace CoreTuning
 		/// <summary>The SMT label of a test channel.</summary>
 		private string GetSmtLabel(int channel)
 		{
-			return this.ChannelFlags[channel] ? "ON" : "OFF";
+			return this.ChannelSmt[channel] ? "ON" : "OFF";
 		}
 
 		/// <summary>After a "FATAL ERROR" the results file is removed (up to four tries, 333 ms apart, while Prime95 may still hold it), so that the next test starts clean.</summary>

@@ -60,7 +60,7 @@ namespace CoreTuning
                 {
                     // Sums the durations of the enabled tests only, so a disabled channel adds no
                     // time to the budget.
-                    stepIndex += this.ChannelVoltages[channel];
+                    stepIndex += this.ChannelDurations[channel];
                 }
             }
             // The per-core budget in milliseconds. With enabled durations 60 and 120 it is 180 *
@@ -155,7 +155,7 @@ namespace CoreTuning
                                         minTemperature = 0;
                                         maxTemperature = 0;
 
-                                        maxAttempts += this.ChannelVoltages[countdown];
+                                        maxAttempts += this.ChannelDurations[countdown];
                                         // With durations 60 then 120, the first test stops at
                                         // 60000 ms and the second at 180000 ms. loopIndex is not
                                         // reset between tests, so the second test polls only for
@@ -164,17 +164,17 @@ namespace CoreTuning
 
                                         this.Set_and_verify(1, attemptCount, this.LogFolders[countdown + 1], true);
                                         await Task.Delay(3000);
-                                        this.WriteStressConfig(this.ChannelCommandRates[countdown], this.ChannelTimings[countdown], 1, this.ChannelCodes[countdown], 1, this.ChannelFlags[countdown]);
+                                        this.WriteStressConfig(this.ChannelFftMin[countdown], this.ChannelFftMax[countdown], 1, this.ChannelModes[countdown], 1, this.ChannelSmt[countdown]);
                                         await Task.Delay(1000);
                                         this.SetStatus("Test #" + (countdown + 1) + " started!");
-                                        this.WriteLog("FFT MIN: " + this.ChannelCommandRates[countdown] + "    FFT MAX: " + this.ChannelTimings[countdown] + "    DURATION: " + this.ChannelVoltages[countdown] + "    MODE: " + this.GetTypeLabel(countdown) + "    SMT: " + this.GetSmtLabel(countdown));
+                                        this.WriteLog("FFT MIN: " + this.ChannelFftMin[countdown] + "    FFT MAX: " + this.ChannelFftMax[countdown] + "    DURATION: " + this.ChannelDurations[countdown] + "    MODE: " + this.GetTypeLabel(countdown) + "    SMT: " + this.GetSmtLabel(countdown));
                                         primaryProcess.Start();
                                         await Task.Delay(2000);
 
                                         // The channel flag picks which of the two routines fills
                                         // in the affinity mask. The mask is then applied after the
                                         // process has started.
-                                        if (this.ChannelFlags[countdown])
+                                        if (this.ChannelSmt[countdown])
                                         {
                                             this.BuildAffinityMask(attemptCount, ref timestampTicks);
                                         }
@@ -836,7 +836,7 @@ namespace CoreTuning
                                         this.Set_and_verify(1, attemptCount, this.LogFolders[countdown + 1], true);
                                         await Task.Delay(3000);
 
-                                        maxAttempts += this.ChannelVoltages[countdown];
+                                        maxAttempts += this.ChannelDurations[countdown];
                                         phase = 1000 * maxAttempts;
 
                                         // ccdFrequencies[0] is set by model: Raphael gets 4900, other models
@@ -850,14 +850,14 @@ namespace CoreTuning
                                             this.ccdFrequencies[0] = 4200;
                                         }
 
-                                        this.WriteStressConfig(this.ChannelCommandRates[countdown], this.ChannelTimings[countdown], 1, this.ChannelCodes[countdown], 1, this.ChannelFlags[countdown]);
+                                        this.WriteStressConfig(this.ChannelFftMin[countdown], this.ChannelFftMax[countdown], 1, this.ChannelModes[countdown], 1, this.ChannelSmt[countdown]);
                                         await Task.Delay(1000);
                                         this.SetStatus("Test #" + (countdown + 1) + " started!");
-                                        this.WriteLog("FFT MIN: " + this.ChannelCommandRates[countdown] + "    FFT MAX: " + this.ChannelTimings[countdown] + "    DURATION: " + this.ChannelVoltages[countdown] + "    MODE: " + this.GetTypeLabel(countdown) + "    SMT: " + this.GetSmtLabel(countdown));
+                                        this.WriteLog("FFT MIN: " + this.ChannelFftMin[countdown] + "    FFT MAX: " + this.ChannelFftMax[countdown] + "    DURATION: " + this.ChannelDurations[countdown] + "    MODE: " + this.GetTypeLabel(countdown) + "    SMT: " + this.GetSmtLabel(countdown));
                                         primaryProcess.Start();
                                         await Task.Delay(2000);
 
-                                        if (this.ChannelFlags[countdown])
+                                        if (this.ChannelSmt[countdown])
                                         {
                                             this.BuildAffinityMask(attemptCount, ref timestampTicks);
                                         }

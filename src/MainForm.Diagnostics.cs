@@ -25,81 +25,13 @@ namespace CoreTuning
 		private bool[] DiagCoreStageCores = new bool[0];
 
 		/// <summary>Stage 2: Hybrid OC (HybridOC).</summary>
-		private bool DiagSweepStage = true;
+		private bool DiagHybridStage = true;
 
 		/// <summary>Stage 3: the profiles are created (RunDiagnostics(bool)).</summary>
 		private bool DiagProfileStage = true;
 
 		/// <summary>Only stage 1 runs; set by the QUICK option of the dialog's caller and kept in the settings.</summary>
 		private bool QuickMode;
-
-		// The dialog also sets the Curve Optimizer search options and the limits, which belong to
-		// the search (src/MainForm.CurveOptimizer.cs); these are their names in MainForm.DiagnosticsMenu.
-		private ref bool DiagCoreStageExtended
-		{
-			get { return ref this.coSearchCinebench; }
-		}
-
-		private ref int DiagCoreStageCycles
-		{
-			get { return ref this.coSearchStepDown; }
-		}
-
-		private ref bool DiagUseAvx
-		{
-			get { return ref this.coSearchAllCore; }
-		}
-
-		private ref bool DiagUseFma
-		{
-			get { return ref this.coSearchNoHoc; }
-		}
-
-		private ref bool DiagUseSse
-		{
-			get { return ref this.coSearchCoreSweep; }
-		}
-
-		/// <summary>The sampling interval of the CPU readings (ms); the stages wait multiples of it between samples.</summary>
-		private ref int DiagSweepDuration
-		{
-			get { return ref this.SampleIntervalMs; }
-		}
-
-		private ref bool DiagProfileExtended
-		{
-			get { return ref this.autoVid; }
-		}
-
-		private ref int DiagProfileParam1
-		{
-			get { return ref this.valPPT; }
-		}
-
-		private ref int DiagProfileParam2
-		{
-			get { return ref this.valEDC; }
-		}
-
-		private ref int DiagProfileParam3
-		{
-			get { return ref this.valTDC; }
-		}
-
-		private ref int DiagProfileParam4
-		{
-			get { return ref this.valTemp; }
-		}
-
-		private ref int DiagProfileParam5
-		{
-			get { return ref this.valFreqMax; }
-		}
-
-		private ref int DiagChannelSelection
-		{
-			get { return ref this.valTemp2; }
-		}
 
 		#endregion
 
@@ -295,29 +227,29 @@ namespace CoreTuning
 		{
 			const string section = "DIAGNOSTICS";
 			this.SettingsStore.WriteValue("CORE_STAGE", this.DiagCoreStage.ToString(), 2, section);
-			this.SettingsStore.WriteValue("CORE_STAGE_CINEBENCH", this.DiagCoreStageExtended.ToString(), 2, section);
-			this.SettingsStore.WriteValue("CORE_STAGE_STEP", this.DiagCoreStageCycles.ToString(), 2, section);
+			this.SettingsStore.WriteValue("CORE_STAGE_CINEBENCH", this.coSearchCinebench.ToString(), 2, section);
+			this.SettingsStore.WriteValue("CORE_STAGE_STEP", this.coSearchStepDown.ToString(), 2, section);
 			this.SettingsStore.WriteValue("CORE_STAGE_CORES", JoinValues(this.DiagCoreStageCores), 2, section);
-			this.SettingsStore.WriteValue("CORE_STAGE_ALL_CORE", this.DiagUseAvx.ToString(), 2, section);
-			this.SettingsStore.WriteValue("CORE_STAGE_NO_HOC", this.DiagUseFma.ToString(), 2, section);
-			this.SettingsStore.WriteValue("CORE_STAGE_SWEEP", this.DiagUseSse.ToString(), 2, section);
-			this.SettingsStore.WriteValue("HYBRID_STAGE", this.DiagSweepStage.ToString(), 2, section);
-			this.SettingsStore.WriteValue("POLL_INTERVAL", this.DiagSweepDuration.ToString(), 2, section);
+			this.SettingsStore.WriteValue("CORE_STAGE_ALL_CORE", this.coSearchAllCore.ToString(), 2, section);
+			this.SettingsStore.WriteValue("CORE_STAGE_NO_HOC", this.coSearchNoHoc.ToString(), 2, section);
+			this.SettingsStore.WriteValue("CORE_STAGE_SWEEP", this.coSearchCoreSweep.ToString(), 2, section);
+			this.SettingsStore.WriteValue("HYBRID_STAGE", this.DiagHybridStage.ToString(), 2, section);
+			this.SettingsStore.WriteValue("POLL_INTERVAL", this.SampleIntervalMs.ToString(), 2, section);
 			this.SettingsStore.WriteValue("PROFILE_STAGE", this.DiagProfileStage.ToString(), 2, section);
-			this.SettingsStore.WriteValue("AUTO_VID", this.DiagProfileExtended.ToString(), 2, section);
-			this.SettingsStore.WriteValue("PPT", this.DiagProfileParam1.ToString(), 2, section);
-			this.SettingsStore.WriteValue("EDC", this.DiagProfileParam2.ToString(), 2, section);
-			this.SettingsStore.WriteValue("TDC", this.DiagProfileParam3.ToString(), 2, section);
-			this.SettingsStore.WriteValue("THM", this.DiagProfileParam4.ToString(), 2, section);
-			this.SettingsStore.WriteValue("FMAX", this.DiagProfileParam5.ToString(), 2, section);
-			this.SettingsStore.WriteValue("THM2", this.DiagChannelSelection.ToString(), 2, section);
+			this.SettingsStore.WriteValue("AUTO_VID", this.autoVid.ToString(), 2, section);
+			this.SettingsStore.WriteValue("PPT", this.valPPT.ToString(), 2, section);
+			this.SettingsStore.WriteValue("EDC", this.valEDC.ToString(), 2, section);
+			this.SettingsStore.WriteValue("TDC", this.valTDC.ToString(), 2, section);
+			this.SettingsStore.WriteValue("THM", this.valTemp.ToString(), 2, section);
+			this.SettingsStore.WriteValue("FMAX", this.valFreqMax.ToString(), 2, section);
+			this.SettingsStore.WriteValue("THM2", this.valTemp2.ToString(), 2, section);
 			this.SettingsStore.WriteValue("QUICK_MODE", this.QuickMode.ToString(), 2, section);
 			this.SettingsStore.WriteValue("CHANNEL_ENABLED", JoinValues(this.ChannelEnabled), 2, section);
-			this.SettingsStore.WriteValue("CHANNEL_FFT_MIN", JoinValues(this.ChannelCommandRates), 2, section);
-			this.SettingsStore.WriteValue("CHANNEL_FFT_MAX", JoinValues(this.ChannelTimings), 2, section);
-			this.SettingsStore.WriteValue("CHANNEL_DURATION", JoinValues(this.ChannelVoltages), 2, section);
-			this.SettingsStore.WriteValue("CHANNEL_MODE", JoinValues(this.ChannelCodes), 2, section);
-			this.SettingsStore.WriteValue("CHANNEL_SMT", JoinValues(this.ChannelFlags), 2, section);
+			this.SettingsStore.WriteValue("CHANNEL_FFT_MIN", JoinValues(this.ChannelFftMin), 2, section);
+			this.SettingsStore.WriteValue("CHANNEL_FFT_MAX", JoinValues(this.ChannelFftMax), 2, section);
+			this.SettingsStore.WriteValue("CHANNEL_DURATION", JoinValues(this.ChannelDurations), 2, section);
+			this.SettingsStore.WriteValue("CHANNEL_MODE", JoinValues(this.ChannelModes), 2, section);
+			this.SettingsStore.WriteValue("CHANNEL_SMT", JoinValues(this.ChannelSmt), 2, section);
 			this.SaveGpuDialogSettings();
 		}
 
@@ -333,32 +265,32 @@ namespace CoreTuning
 			}
 			if (bool.TryParse(this.SettingsStore.ReadValue("CORE_STAGE_CINEBENCH", 2, section), out flag))
 			{
-				this.DiagCoreStageExtended = flag;
+				this.coSearchCinebench = flag;
 			}
 			if (int.TryParse(this.SettingsStore.ReadValue("CORE_STAGE_STEP", 2, section), out number))
 			{
-				this.DiagCoreStageCycles = number;
+				this.coSearchStepDown = number;
 			}
 			this.DiagCoreStageCores = SplitValues(this.SettingsStore.ReadValue("CORE_STAGE_CORES", 2, section), bool.Parse) ?? this.DiagCoreStageCores;
 			if (bool.TryParse(this.SettingsStore.ReadValue("CORE_STAGE_ALL_CORE", 2, section), out flag))
 			{
-				this.DiagUseAvx = flag;
+				this.coSearchAllCore = flag;
 			}
 			if (bool.TryParse(this.SettingsStore.ReadValue("CORE_STAGE_NO_HOC", 2, section), out flag))
 			{
-				this.DiagUseFma = flag;
+				this.coSearchNoHoc = flag;
 			}
 			if (bool.TryParse(this.SettingsStore.ReadValue("CORE_STAGE_SWEEP", 2, section), out flag))
 			{
-				this.DiagUseSse = flag;
+				this.coSearchCoreSweep = flag;
 			}
 			if (bool.TryParse(this.SettingsStore.ReadValue("HYBRID_STAGE", 2, section), out flag))
 			{
-				this.DiagSweepStage = flag;
+				this.DiagHybridStage = flag;
 			}
 			if (int.TryParse(this.SettingsStore.ReadValue("POLL_INTERVAL", 2, section), out number))
 			{
-				this.DiagSweepDuration = number;
+				this.SampleIntervalMs = number;
 			}
 			if (bool.TryParse(this.SettingsStore.ReadValue("PROFILE_STAGE", 2, section), out flag))
 			{
@@ -366,31 +298,31 @@ namespace CoreTuning
 			}
 			if (bool.TryParse(this.SettingsStore.ReadValue("AUTO_VID", 2, section), out flag))
 			{
-				this.DiagProfileExtended = flag;
+				this.autoVid = flag;
 			}
 			if (int.TryParse(this.SettingsStore.ReadValue("PPT", 2, section), out number))
 			{
-				this.DiagProfileParam1 = number;
+				this.valPPT = number;
 			}
 			if (int.TryParse(this.SettingsStore.ReadValue("EDC", 2, section), out number))
 			{
-				this.DiagProfileParam2 = number;
+				this.valEDC = number;
 			}
 			if (int.TryParse(this.SettingsStore.ReadValue("TDC", 2, section), out number))
 			{
-				this.DiagProfileParam3 = number;
+				this.valTDC = number;
 			}
 			if (int.TryParse(this.SettingsStore.ReadValue("THM", 2, section), out number))
 			{
-				this.DiagProfileParam4 = number;
+				this.valTemp = number;
 			}
 			if (int.TryParse(this.SettingsStore.ReadValue("FMAX", 2, section), out number))
 			{
-				this.DiagProfileParam5 = number;
+				this.valFreqMax = number;
 			}
 			if (int.TryParse(this.SettingsStore.ReadValue("THM2", 2, section), out number))
 			{
-				this.DiagChannelSelection = number;
+				this.valTemp2 = number;
 			}
 			if (bool.TryParse(this.SettingsStore.ReadValue("QUICK_MODE", 2, section), out flag))
 			{
@@ -404,19 +336,19 @@ namespace CoreTuning
 				for (int test = 0; test < 6; test++)
 				{
 					this.ChannelEnabled[test] = test == 0 || test == 3;
-					this.ChannelCommandRates[test] = fftSizes[test];
-					this.ChannelTimings[test] = fftSizes[test];
-					this.ChannelVoltages[test] = 120;
-					this.ChannelCodes[test] = test == 1 || test == 4 ? 1 : 0;
-					this.ChannelFlags[test] = test >= 3;
+					this.ChannelFftMin[test] = fftSizes[test];
+					this.ChannelFftMax[test] = fftSizes[test];
+					this.ChannelDurations[test] = 120;
+					this.ChannelModes[test] = test == 1 || test == 4 ? 1 : 0;
+					this.ChannelSmt[test] = test >= 3;
 				}
 			}
 			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_ENABLED", 2, section), bool.Parse), this.ChannelEnabled);
-			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_FFT_MIN", 2, section), int.Parse), this.ChannelCommandRates);
-			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_FFT_MAX", 2, section), int.Parse), this.ChannelTimings);
-			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_DURATION", 2, section), int.Parse), this.ChannelVoltages);
-			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_MODE", 2, section), int.Parse), this.ChannelCodes);
-			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_SMT", 2, section), bool.Parse), this.ChannelFlags);
+			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_FFT_MIN", 2, section), int.Parse), this.ChannelFftMin);
+			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_FFT_MAX", 2, section), int.Parse), this.ChannelFftMax);
+			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_DURATION", 2, section), int.Parse), this.ChannelDurations);
+			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_MODE", 2, section), int.Parse), this.ChannelModes);
+			this.CopyInto(SplitValues(this.SettingsStore.ReadValue("CHANNEL_SMT", 2, section), bool.Parse), this.ChannelSmt);
 			this.coreCurveValueArray = SplitValues(this.SettingsStore.ReadValue("CO_RESULTS", 2, section), int.Parse) ?? this.coreCurveValueArray;
 			this.CoreCurveOffsets = SplitValues(this.SettingsStore.ReadValue("HYBRID_OFFSETS", 2, section), int.Parse) ?? this.CoreCurveOffsets;
 			this.CoreCurveFlags = SplitValues(this.SettingsStore.ReadValue("SETTLED_CORES", 2, section), bool.Parse) ?? this.CoreCurveFlags;

@@ -56,11 +56,11 @@ namespace CoreTuning
                 }
 
                 int cpuResult = BenchmarkRunner.Configure(ShowWarnings, QuickMode, DetectedCpu.ToString(), coreCount, threadCount, cppcRanking,
-                    ref DiagCoreStage, ref DiagCoreStageExtended, ref DiagCoreStageCycles, ref DiagCoreStageCores,
-                    ref DiagUseAvx, ref DiagUseFma, ref DiagUseSse, ref DiagSweepStage, ref DiagSweepDuration,
-                    ref DiagProfileStage, ref DiagProfileExtended, ref DiagProfileParam1, ref DiagProfileParam2,
-                    ref DiagProfileParam3, ref DiagProfileParam4, ref DiagProfileParam5, ref DiagChannelSelection,
-                    ref ChannelEnabled, ref ChannelCommandRates, ref ChannelTimings, ref ChannelVoltages, ref ChannelCodes, ref ChannelFlags,
+                    ref DiagCoreStage, ref coSearchCinebench, ref coSearchStepDown, ref DiagCoreStageCores,
+                    ref coSearchAllCore, ref coSearchNoHoc, ref coSearchCoreSweep, ref DiagHybridStage, ref SampleIntervalMs,
+                    ref DiagProfileStage, ref autoVid, ref valPPT, ref valEDC,
+                    ref valTDC, ref valTemp, ref valFreqMax, ref valTemp2,
+                    ref ChannelEnabled, ref ChannelFftMin, ref ChannelFftMax, ref ChannelDurations, ref ChannelModes, ref ChannelSmt,
                     DesktopLocation.X + 640 - 484, DesktopLocation.Y + 384 - 333);
                 RestoreFocus();
                 // Dialog settings are applied before the result check, so choices stay stored even
@@ -122,7 +122,7 @@ namespace CoreTuning
                     SetTestIndicator(false, 0, false);
                 }
 
-                if (DiagSweepStage && RunActive && !QuickMode)
+                if (DiagHybridStage && RunActive && !QuickMode)
                 {
                     // StageCounter advances only if an earlier stage already moved it off 0. If no
                     // earlier stage did, it stays 0 for this stage.

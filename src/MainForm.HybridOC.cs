@@ -29,7 +29,7 @@ namespace CoreTuning
             {
                 if (ChannelEnabled[t + 3])
                 {
-                    sampleCount += ChannelVoltages[t + 3];
+                    sampleCount += ChannelDurations[t + 3];
                 }
             }
             // sampleCount is the total of all enabled test durations in milliseconds. Durations of
@@ -212,18 +212,18 @@ namespace CoreTuning
                             continue;
                         }
 
-                        WriteStressConfig(ChannelCommandRates[attempt + 3], ChannelTimings[attempt + 3], 1, ChannelCodes[attempt + 3], coreCount, true);
+                        WriteStressConfig(ChannelFftMin[attempt + 3], ChannelFftMax[attempt + 3], 1, ChannelModes[attempt + 3], coreCount, true);
 
                         await Task.Delay(1000);
 
                         SetStatus("Test #" + (attempt + 1) + " started!");
-                        WriteLog("FFT MIN: " + ChannelCommandRates[attempt + 3] + "    FFT MAX: " + ChannelTimings[attempt + 3] + "    DURATION: " + ChannelVoltages[attempt + 3] + "    MODE: " + GetTypeLabel(attempt + 3));
+                        WriteLog("FFT MIN: " + ChannelFftMin[attempt + 3] + "    FFT MAX: " + ChannelFftMax[attempt + 3] + "    DURATION: " + ChannelDurations[attempt + 3] + "    MODE: " + GetTypeLabel(attempt + 3));
                         // iteration is reused here as the running sum of enabled durations.
                         // exitCode is the cumulative millisecond mark at which this test ends. For
                         // example, tests of 60 and 120 end at 60000 and 180000. elapsed is not
                         // reset between tests, so each test runs until the shared counter reaches
                         // its own mark.
-                        iteration += ChannelVoltages[attempt + 3];
+                        iteration += ChannelDurations[attempt + 3];
                         int exitCode = 1000 * iteration;
 
                         CcdStatistics("Test", ref powerSamples, ref previousValues, ref frequencySamples, ref errorCounts, ref buffer, ref coreSamples, ref elapsedSeconds);

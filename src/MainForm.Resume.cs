@@ -65,11 +65,11 @@ namespace CoreTuning
 				lines.Add("core=" + core);
 				lines.Add("channel=" + channel);
 				lines.Add("enabled=" + this.ChannelEnabled[channel]);
-				lines.Add("fftmin=" + this.ChannelCommandRates[channel]);
-				lines.Add("fftmax=" + this.ChannelTimings[channel]);
-				lines.Add("duration=" + this.ChannelVoltages[channel]);
-				lines.Add("code=" + this.ChannelCodes[channel]);
-				lines.Add("smt=" + this.ChannelFlags[channel]);
+				lines.Add("fftmin=" + this.ChannelFftMin[channel]);
+				lines.Add("fftmax=" + this.ChannelFftMax[channel]);
+				lines.Add("duration=" + this.ChannelDurations[channel]);
+				lines.Add("code=" + this.ChannelModes[channel]);
+				lines.Add("smt=" + this.ChannelSmt[channel]);
 				lines.Add("time=" + DateTime.Now.Ticks);
 			}
 			this.WriteStateFile(path, lines, verify);
@@ -143,16 +143,16 @@ namespace CoreTuning
 			lines.Add("nohoc=" + this.coSearchNoHoc);
 			lines.Add("coresweep=" + this.coSearchCoreSweep);
 			lines.Add("targets=" + this.StateList(new int[] { this.valPPT, this.valEDC, this.valTDC, this.valTemp, this.valTemp2, this.valFreqMax }));
-			lines.Add("sweep=" + this.DiagSweepStage);
+			lines.Add("sweep=" + this.DiagHybridStage);
 			lines.Add("profile=" + this.DiagProfileStage);
 			lines.Add("quick=" + this.QuickMode);
 			lines.Add("shutdown=" + this.ShutdownWhenDone);
 			lines.Add("channel_enabled=" + this.StateFlagList(this.ChannelEnabled));
-			lines.Add("channel_fftmin=" + this.StateList(this.ChannelCommandRates));
-			lines.Add("channel_fftmax=" + this.StateList(this.ChannelTimings));
-			lines.Add("channel_duration=" + this.StateList(this.ChannelVoltages));
-			lines.Add("channel_code=" + this.StateList(this.ChannelCodes));
-			lines.Add("channel_smt=" + this.StateFlagList(this.ChannelFlags));
+			lines.Add("channel_fftmin=" + this.StateList(this.ChannelFftMin));
+			lines.Add("channel_fftmax=" + this.StateList(this.ChannelFftMax));
+			lines.Add("channel_duration=" + this.StateList(this.ChannelDurations));
+			lines.Add("channel_code=" + this.StateList(this.ChannelModes));
+			lines.Add("channel_smt=" + this.StateFlagList(this.ChannelSmt));
 			lines.Add("time=" + DateTime.Now.Ticks);
 			return lines;
 		}
@@ -403,16 +403,16 @@ namespace CoreTuning
 				this.valTemp2 = targets[4];
 				this.valFreqMax = targets[5];
 			}
-			this.DiagSweepStage = this.StateBool("sweep", this.DiagSweepStage);
+			this.DiagHybridStage = this.StateBool("sweep", this.DiagHybridStage);
 			this.DiagProfileStage = this.StateBool("profile", this.DiagProfileStage);
 			this.QuickMode = this.StateBool("quick", this.QuickMode);
 			this.ShutdownWhenDone = this.StateBool("shutdown", this.ShutdownWhenDone);
 			this.CopyFlags(this.StateFlags("channel_enabled"), this.ChannelEnabled);
-			this.CopyValues(this.StateValues("channel_fftmin"), this.ChannelCommandRates);
-			this.CopyValues(this.StateValues("channel_fftmax"), this.ChannelTimings);
-			this.CopyValues(this.StateValues("channel_duration"), this.ChannelVoltages);
-			this.CopyValues(this.StateValues("channel_code"), this.ChannelCodes);
-			this.CopyFlags(this.StateFlags("channel_smt"), this.ChannelFlags);
+			this.CopyValues(this.StateValues("channel_fftmin"), this.ChannelFftMin);
+			this.CopyValues(this.StateValues("channel_fftmax"), this.ChannelFftMax);
+			this.CopyValues(this.StateValues("channel_duration"), this.ChannelDurations);
+			this.CopyValues(this.StateValues("channel_code"), this.ChannelModes);
+			this.CopyFlags(this.StateFlags("channel_smt"), this.ChannelSmt);
 			this.WriteLog("STEP #" + this.stepNumber + " PHASE: " + this.testMode + "    CORE#" + (this.StateInt("core", 0) + 1));
 			return true;
 		}

@@ -22,11 +22,11 @@ namespace CoreTuning
 		public HCIMemTestController.Controller MemTestController = new HCIMemTestController.Controller();
 		private readonly List<ProfileEntry> Entries = new List<ProfileEntry>();
 		private bool[] ChannelEnabled = new bool[6];
-		private int[] ChannelCommandRates = new int[6];
-		private int[] ChannelTimings = new int[6];
-		private int[] ChannelVoltages = new int[6];
-		private int[] ChannelCodes = new int[6];
-		private bool[] ChannelFlags = new bool[6];
+		private int[] ChannelFftMin = new int[6];
+		private int[] ChannelFftMax = new int[6];
+		private int[] ChannelDurations = new int[6];
+		private int[] ChannelModes = new int[6];
+		private bool[] ChannelSmt = new bool[6];
 		private bool GpuUndervolting = true;
 		private List<string> LogLines = new List<string>();
 		private int SampleIntervalMs = 100;
