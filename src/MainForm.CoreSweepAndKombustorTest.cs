@@ -105,7 +105,7 @@ namespace CoreTuning
 					// Set affinity
 					BuildAffinityMask(coreIndex, ref affinityMask);
 					Process.ProcessorAffinity = (IntPtr)(long)affinityMask;
-					// Unlike the first pass, this pass calls bey for the core before sampling and
+					// Unlike the first pass, this pass calls SetCoreState for the core before sampling and
 					// calls it again with true once the row is printed.
 					SetCoreState(1, coreIndex, false);
 

@@ -920,7 +920,7 @@ namespace CoreTuning
                                             if (primaryProcess.HasExited && this.RunActive)
                                             {
                                                 this.SetCoreState(1, attemptCount, true);
-                                                // bfi is called on every exit from a phase 4 test,
+                                                // RestoreDefaults is called on every exit from a phase 4 test,
                                                 // whether it failed or passed.
                                                 this.RestoreDefaults();
 
@@ -1101,7 +1101,7 @@ namespace CoreTuning
                 this.SaveRmpSettings();
             }
 
-            // bfl runs on every exit, including a stop, after all phases end.
+            // RestoreStockLimits runs on every exit, including a stop, after all phases end.
             this.RestoreStockLimits();
         }
     }

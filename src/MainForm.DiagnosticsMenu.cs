@@ -170,7 +170,7 @@ namespace CoreTuning
 
                 if (RunActive && ShouldApplyResults())
                 {
-                    // The first six copies always move 9 entries. The curve copies move CoreCount
+                    // The first six copies always move 9 entries. The curve copies move coreCount
                     // entries, so every destination array must hold at least that many or
                     // Array.Copy throws. Results are copied only when the run was not aborted and
                     // ShouldApplyResults agrees.

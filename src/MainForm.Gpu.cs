@@ -353,7 +353,7 @@ namespace CoreTuning
 			this.rmpButton.Enabled = assigned;
 		}
 
-		/// <summary>Shows the first lines of the selected GPU's table: Mode1 the factory values, Mode2 the program's table next to them.</summary>
+		/// <summary>Shows the first lines of the selected GPU's table: Factory the factory values, CurrentAndFactory the program's table next to them.</summary>
 		private void ShowGpuTable(int lines, GpuTableView mode)
 		{
 			PowerPlayTable table = this.powerTables[this.SelectedGpu];

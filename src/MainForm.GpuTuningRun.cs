@@ -241,7 +241,7 @@ if (!this.RunActive)
 continue;
 }
 await Task.Delay(1000);
-// When bfn finds nothing in the Kombustor log and no failure is detected, the current VRAM clock
+// When CountKombustorErrors finds nothing in the Kombustor log and no failure is detected, the current VRAM clock
 // is accepted and the loop exits.
 if (this.CountKombustorErrors(logPath) <= 0 && !this.DriverFailedSince(startTime, false))
 {

@@ -525,7 +525,7 @@ namespace CoreTuning
                 }
 
                 // The final offset per core is the mean over enabled tests of (averaged
-                // temperature − averaged SOC_PPT) × 1000. Each term is truncated to int before the
+                // temperature − averaged TargetVoltage) × 1000. Each term is truncated to int before the
                 // sum is divided. This overwrites the stepped corrections.
                 if (RunActive)
                 {

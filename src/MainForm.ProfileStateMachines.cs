@@ -739,7 +739,7 @@ namespace CoreTuning
 			{
 				for (int i = 0; i < form.coreCount; i++)
 				{
-					// Error in mV for each core: measured voltage minus target minus VidOffset.
+					// Error in mV for each core: measured voltage minus target minus TargetVoltage.
 					// For example, 1.250 V against a 1240 target with a 0.005 V offset gives 1250
 					// - 1240 - 5 = 5. A positive value means the core is above its target.
 					this.coreErrors[i] = form.telemetry.CoreVids[i] * 1000.0 - form.coreVoltageTargets[i] - form.voltageSource.TargetVoltage * 1000.0;

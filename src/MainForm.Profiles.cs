@@ -9,9 +9,9 @@ namespace CoreTuning
 {
 	/// <summary>
 	/// CPU profile creation: the kickoffs of the hand-written state machines in
-	/// MainForm.ProfileStateMachines.cs, the names RunDiagnostics(bool) in MainForm.ProfileRunAndLoops.cs calls the stages by, the
-	/// helpers the stages in MainForm.FrequencySearch, ProfileStateMachines, ThreadProfiles and InstructionAndCustomProfiles.cs share, the profile grid and the profiles
-	/// button.
+	/// MainForm.ProfileStateMachines.cs, the helpers the stages in MainForm.FrequencySearch,
+	/// ProfileStateMachines, ThreadProfiles and InstructionAndCustomProfiles.cs share, the profile
+	/// grid and the profiles button.
 	/// </summary>
 	public partial class MainForm : Form
 	{
@@ -76,11 +76,6 @@ namespace CoreTuning
 
 		#endregion
 
-		#region Stage names used by RunDiagnostics(bool) (MainForm.ProfileRunAndLoops.cs)
-
-
-		#endregion
-
 		#region Profile creation state
 
 		/// <summary>Auto VID mode: each stage measures its VID under load instead of reading it from the profile grid.</summary>
@@ -109,7 +104,7 @@ namespace CoreTuning
 			set { this.adjustVidOffsetValues = value; }
 		}
 
-		/// <summary>Per core, in mV: the targets of TuneCcdFrequenciesAsync, read at the last core of each CCD (the Hybrid OC values, `corrections` in MainForm.HybridOC.cs).</summary>
+		/// <summary>Per core, in mV: the targets of TuneCcdFrequenciesAsync, read at the last core of each CCD (the Hybrid OC values).</summary>
 		private int[] ccdTargetVids
 		{
 			get { return this.PerCoreArray(ref this.ccdTargetVidValues); }
